@@ -1,0 +1,13 @@
+namespace Fennedor.Services.Tools.Enums.Config
+{
+    /// <summary>
+    /// Get and Set pairs sit next to each other; reordering them changes their numeric values.
+    /// </summary>
+    internal enum ReactivConfigEnum
+    {
+        AppPath_Get,
+        AppPath_Set,
+        AdminPassword_Get,
+        AdminPassword_Set,
+    }
+}

@@ -1,0 +1,23 @@
+namespace Fennedor.Services.Tools.Enums.Config
+{
+    /// <summary>
+    /// Implicit values from zero; inserting a member shifts every later command, so append new
+    /// ones.
+    /// </summary>
+    internal enum WindowsConfigEnum
+    {
+        OpenTabletPCSettings,
+        ConfigureMiracastP2P,
+        SetLockScreenImage,
+        ResetLockScreenImage,
+        LockWindows,
+        DeleteItem,
+        MoveItem,
+        CheckEnvironmentVariable,
+        SetEnvironmentVariable,
+        SetFullPermissions,
+        KillProcess,
+        KillProcessWithDesc,
+        WinShutDown,
+    }
+}

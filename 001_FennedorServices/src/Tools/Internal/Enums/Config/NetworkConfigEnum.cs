@@ -1,0 +1,13 @@
+namespace Fennedor.Services.Tools.Internal.Enums.Config
+{
+    /// <summary>
+    /// Implicit values from zero; keep the order stable and append new members.
+    /// </summary>
+    internal enum NetworkConfigEnum
+    {
+        ReactivCert_Get,
+        OpenFirewall,
+        CloseFirewall,
+        GetFirewallStatus,
+    }
+}

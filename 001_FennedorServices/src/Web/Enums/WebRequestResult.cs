@@ -1,0 +1,14 @@
+namespace Fennedor.Services.Web.Enums
+{
+    /// <summary>
+    /// Failed is zero and therefore the default for an unassigned result.
+    /// </summary>
+    public enum WebRequestResult
+    {
+        Failed,
+        Succeeded,
+        ServerDown,
+        Cancelled,
+        AccessDenied
+    }
+}

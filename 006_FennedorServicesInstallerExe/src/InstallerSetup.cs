@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace Fennedor.Services.InstallerExe
+{
+    public class InstallerSetup
+    {
+        public static void Main(string[] args)
+        {
+            // Fewer than two arguments, or an unrecognised switch, exits without doing anything;
+            // args[1] is the install folder.
+            if (args != null && args.Length >= 2)
+            {
+                // Strip quotes the setup may wrap around a folder path containing spaces, so
+                // Path.Combine gets a bare path.
+                var path = args[1].Trim('"');
+                // The -i switches install native images and the -u switches remove them; both
+                // product variants take the same path.
+                switch (args[0])
+                {
+                    case "-iiwb":
+                        NGenDevExpress(path, true);
+                        break;
+                    case "-uiwb":
+                        NGenDevExpress(path, false);
+                        break;
+                    case "-ipro":
+                        NGenDevExpress(path, true);
+                        break;
+                    case "-upro":
+                        NGenDevExpress(path, false);
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only these file names are processed, each resolved inside the install folder.
+        /// </summary>
+        private static List<string> DevExpressItems = new List<string>
+        {
+            "DevExpress.Spreadsheet.v21.1.Core.dll",
+
+            "DevExpress.Xpf.Themes.Office2019Colorful.v21.1.dll",
+            "DevExpress.Images.v21.1.dll",
+            "DevExpress.Office.v21.1.Core.dll",
+            "DevExpress.Xpf.Office.v21.1.dll",
+            "DevExpress.Xpf.Charts.v21.1.dll",
+            "DevExpress.Charts.v21.1.Core.dll",
+
+
+        };
+        private static void NGenDevExpress(string installFolder, bool install)
+        {
+            var sw = Stopwatch.StartNew();
+            const string framework4 = @"v4.0.30319";
+            // Uses the 64-bit v4 ngen only; if it is absent no images are built or removed.
+            var ngenLoc = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Microsoft.NET",
+                "Framework64", framework4, "ngen.exe");
+
+            // Any failure to start ngen is swallowed so setup is never failed by precompilation;
+            // useCount has no effect.
+            void command(string command, bool useCount = true)
+            {
+                try
+                {
+                    var p = new ProcessStartInfo
+                    {
+                        FileName = ngenLoc,
+                        Arguments = command,
+                        Verb = "runas",
+                        CreateNoWindow = true,
+                        UseShellExecute = false
+                    };
+                    var process = Process.Start(p);
+                    process.WaitForExit();
+                }
+                catch (Exception)
+                {
+                    return;
+
+                }
+            }
+
+            if (File.Exists(ngenLoc))
+            {
+                var exePath = Path.Combine(installFolder, "Jallavex.Suite.App.exe");
+                // Pause the ngen service queue while the parallel commands run, resuming it
+                // afterwards.
+                command("/queue pause", false);
+
+                Parallel.ForEach(DevExpressItems, item =>
+
+                    {
+                        var path = Path.Combine(installFolder, item);
+                        var c = $"install \"{path}\" /NoDependencies /ExeConfig:\"{exePath}\" /queue:3";
+                        if (!install)
+                            c = $"uninstall \"{path}\" /NoDependencies /ExeConfig:\"{exePath}\"";
+                        command(c, true);
+                    }
+                );
+
+            }
+            // Runs even when ngen.exe is missing, where the start failure is swallowed.
+            command("/queue continue", false);
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Management.Automation;
+
+namespace Fennedor.Services.InstallerExe
+{
+    public class PowerShellTools
+    {
+        /// <summary>
+        /// Returns false if any error was recorded, including non-terminating ones; script output
+        /// is discarded.
+        /// </summary>
+        public static bool RunPsCommand(string script)
+        {
+            using (PowerShell PowerShellInstance = PowerShell.Create())
+            {
+                PowerShellInstance.AddScript(script);
+                PowerShellInstance.Invoke();
+                return !PowerShellInstance.HadErrors;
+            }
+        }
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace Fennedor.Reactiv.Events
+{
+        /// <summary>
+        /// Has no payload, and its type alone is the request.
+        /// </summary>
+        public class ForceScribbleCanvasSaveEvent
+        {
+                public ForceScribbleCanvasSaveEvent()
+                {
+                }
+        }
+}

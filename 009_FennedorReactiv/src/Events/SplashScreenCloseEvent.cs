@@ -1,0 +1,9 @@
+namespace Fennedor.Reactiv.Events
+{
+    public class SplashScreenCloseEvent
+    {
+        public SplashScreenCloseEvent()
+        {
+        }
+    }
+}

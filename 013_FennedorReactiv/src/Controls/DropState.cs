@@ -1,0 +1,11 @@
+namespace Fennedor.Reactiv.Controls
+{
+    public enum DropState
+    {
+        /// <summary>
+        /// Whether the current drag target accepts a drop.
+        /// </summary>
+        CanDrop,
+        CannotDrop
+    }
+}

@@ -1,0 +1,14 @@
+namespace Fennedor.Reactiv.Controls.Scatter
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    public class Arrange
+    {
+       
+       public Arrange()
+       {
+
+       }
+    }
+}

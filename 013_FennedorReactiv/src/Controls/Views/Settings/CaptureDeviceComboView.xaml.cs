@@ -1,0 +1,102 @@
+using ReactiveUI;
+using System;
+using System.Windows;
+using Fennedor.Reactiv.ViewModels;
+using System.Reactive.Linq;
+using System.Reactive.Disposables;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using System.Windows.Controls;
+using Splat;
+
+namespace Fennedor.Reactiv.Controls.Views.Settings
+{
+	using Services.Trace;
+	/// <summary>
+	///		Interaction logic for CaptureDeviceComboView.xaml
+	/// </summary>
+	public partial class CaptureDeviceComboView : System.Windows.Controls.UserControl, IViewFor<CaptureDeviceCombo>, IDisposable
+	{
+
+        /// <summary>
+        /// Identifies the <see cref="ViewModel"/> dependency property.
+        /// </summary>
+        /// <returns>Id of the ViewModel property.</returns>
+        public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register("ViewModel",
+			typeof(CaptureDeviceCombo), typeof(CaptureDeviceComboView));
+
+		public CaptureDeviceCombo ViewModel
+		{
+			get { return (CaptureDeviceCombo)GetValue(ViewModelProperty); }
+			set { SetValue(ViewModelProperty, value); }
+		}
+
+		object IViewFor.ViewModel
+			{ get => ViewModel; set => ViewModel = value as CaptureDeviceCombo; }
+
+        private CompositeDisposable disposables = new CompositeDisposable();
+
+        public CaptureDeviceComboView()
+		{
+			InitializeComponent();
+
+			this.WhenAnyValue(x => x.ViewModel)
+				.BindTo(this, x => x.DataContext)
+				.DisposeWith(this.disposables);
+
+			// Each activation restarts the fade: opacity is reset to zero, then animated back to
+			// one once the dispatcher is idle.
+			this.WhenActivated(d =>
+			{
+				UIAnimationHelper.ReleaseOpacityAnimator(this.mainGrid);
+				this.mainGrid.Opacity = 0.0;
+				// This is called without a null check, so ViewModel must be set before the view is
+				// activated.
+				this.ViewModel.SetDeleteButton();
+                this.Dispatcher.BeginInvoke(new Action(() =>
+				{
+					UIAnimationHelper.OpacityToAnimator(this.mainGrid, 1.0, UIAnimationHelper.SETTINGS_FADE_TIME, null);
+				}), System.Windows.Threading.DispatcherPriority.ContextIdle);
+
+				Disposable
+					.Create(() => { })
+					.DisposeWith(d);
+			}).DisposeWith(this.disposables);
+		}
+
+
+
+		#region IDisposable pattern
+		private bool disposed = false;
+
+		/// <summary>
+		/// The disposed flag makes repeated calls no-ops. Only the explicit Dispose path touches
+		/// the managed subscriptions; the finalizer path leaves them alone.
+		/// </summary>
+		protected virtual void Dispose(bool disposing)
+		{
+			if (!this.disposed)
+			{
+				if (disposing)
+				{
+					this.disposables.Dispose();
+					this.disposables = null;
+				}
+				disposed = true;
+			}
+		}
+
+		~CaptureDeviceComboView()
+		{
+			Dispose(false);
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			// Cleanup is already done, so the finalizer need not run.
+			GC.SuppressFinalize(this);
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,58 @@
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactiv.Extensions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using ReactiveUI;
+using Fennedor.Reactiv.Controls;
+using Fennedor.Reactiv.ViewModels;
+
+namespace Fennedor.Reactiv.Views;
+
+/// <summary>
+/// Interaction logic for LicensingSettingsMasterView.xaml
+/// </summary>
+public partial class LicensingSettingsMasterView : UserControl, IViewFor<LicensingMasterViewModel>
+{
+  private CompositeDisposable disposables = new CompositeDisposable();
+
+  // Using a DependencyProperty as the backing store for ViewModel.  This enables animation, styling, binding, etc...
+  public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(
+    nameof(ViewModel),
+    typeof( LicensingMasterViewModel ),
+    typeof( LicensingSettingsMasterView )
+    );
+
+  public LicensingSettingsMasterView()
+  {
+    InitializeComponent();
+    // Keeps DataContext equal to ViewModel so the XAML bindings resolve against the assigned view
+    // model.
+    this.WhenAnyValue( x => x.ViewModel ).BindTo( this, x => x.DataContext );
+
+    this.WhenActivated( d =>
+    {
+      //  Fade visual content
+      Fennedor.Reactiv.Controls.UIAnimationHelper.ReleaseOpacityAnimator( mainStackPanel );
+      // The panel starts hidden, and each activation replays the fade at ContextIdle, after
+      // layout.
+      mainStackPanel.Opacity = 0.0;
+      this.Dispatcher.BeginInvoke( () => { UIAnimationHelper.OpacityToAnimator( mainStackPanel, 1.0, UIAnimationHelper.SETTINGS_FADE_TIME ); }, System.Windows.Threading.DispatcherPriority.ContextIdle );
+      // Nothing is released on deactivation.
+      Disposable.Create( () => { } ).DisposeWith( d );
+    }).DisposeWith( disposables );
+  }
+
+  public LicensingMasterViewModel? ViewModel
+  {
+    get => (LicensingMasterViewModel?)GetValue( ViewModelProperty );
+    set => SetValue( ViewModelProperty, value );
+  }
+
+  /// <summary>
+  /// Assigning a view model of another type throws InvalidCastException.
+  /// </summary>
+  object? IViewFor.ViewModel { get => ViewModel; set => ViewModel = (LicensingMasterViewModel?)value; }
+}

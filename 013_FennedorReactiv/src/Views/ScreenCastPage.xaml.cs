@@ -1,0 +1,38 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Fennedor.Reactiv.Common.Common.Extensions;
+using Fennedor.Reactiv.Infrastructure;
+using Fennedor.Reactiv.Logic;
+
+
+namespace Fennedor.Reactiv.Views
+{
+    /// <summary>
+    /// Interaction logic for ScreenCastPage.xaml
+    /// </summary>
+	public partial class ScreenCastPage : UserControl
+    {
+		/// <summary>
+		/// Holds one visual for the cast window; a new page is created for every switch so the
+		/// transition animates from the old page to the new one.
+		/// </summary>
+		public ScreenCastPage()
+        {
+            InitializeComponent();
+        }
+
+		/// <summary>
+		/// Nothing on this page reads the value; it only holds the visual.
+		/// </summary>
+		public static readonly DependencyProperty ScreenCastVisualProperty =
+			DependencyProperty.Register("ScreenCastVisual", typeof(Visual), typeof(ScreenCastPage),
+			new PropertyMetadata(null));
+
+		public Visual ScreenCastVisual
+		{
+			get { return (Visual)GetValue(ScreenCastVisualProperty); }
+			set { SetValue(ScreenCastVisualProperty, value); }
+		}
+	}
+}

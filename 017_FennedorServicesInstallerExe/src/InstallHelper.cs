@@ -1,0 +1,48 @@
+using System.Net;
+using System.Net.Sockets;
+using Fennedor.Services.ConfigServices.ServiceProviders;
+using Fennedor.Services.Tools.Internal.Common;
+using Fennedor.Services.WindowsServices.Enums;
+using Fennedor.Services.WindowsServices.Helpers;
+
+namespace Fennedor.Services.InstallerExe
+{
+    internal static class InstallHelper
+    {
+        public static void RegesterIpcPorts()
+        {
+            // Each port is written under the same name through both registry helpers. The four
+            // calls are separate, so the values are not guaranteed to differ.
+            var p = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("ReactivPort", p, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("ReactivPort", p, "Software\\Fennedor\\Reactiv\\AppPorts");
+
+            var tap = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("TrayAppPort", tap, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("TrayAppPort", tap, "Software\\Fennedor\\Reactiv\\AppPorts");
+
+            var nsp = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("NetworkServicesPort", nsp, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("NetworkServicesPort", nsp, "Software\\Fennedor\\Reactiv\\AppPorts");
+
+            var csp = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("ConfigServicesPort", csp, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("ConfigServicesPort", csp, "Software\\Fennedor\\Reactiv\\AppPorts");
+        }
+
+        /// <summary>
+        /// Binding the loopback address to port 0 makes the OS assign a free port, which is read
+        /// back and released. Nothing holds it afterwards, so another process may take it before
+        /// the app binds it.
+        /// </summary>
+        public static int GetFreeTcpPort()
+        {
+            var tcpListener = new TcpListener(IPAddress.Loopback, 0);
+            tcpListener.Start();
+            int result = ((IPEndPoint)tcpListener.LocalEndpoint).Port;
+            tcpListener.Stop();
+
+            return result;
+        }
+    }
+}
