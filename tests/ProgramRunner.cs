@@ -1,0 +1,38 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Fennedor.Tests
+{
+    /// <summary>Runs one of the suite's programs under Mono, with its own scratch registry.</summary>
+    internal static class ProgramRunner
+    {
+        public static string OutputPath(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+
+        public static string NewScratchFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "fennedor-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static (int ExitCode, string Output, string Error) Run(string exe, string registryPath, params string[] args)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + OutputPath(exe) + "\" " + string.Join(" ", args))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
+            using (var process = Process.Start(psi))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEndAsync();
+                if (!process.WaitForExit(60000)) { process.Kill(); throw new TimeoutException(exe); }
+                process.WaitForExit();
+                return (process.ExitCode, output.Result, error.Result);
+            }
+        }
+    }
+}
