@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// Tests start programs, servers and change process-wide state: run them one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Fennedor.Tests
 {
     /// <summary>Runs one of the suite's programs under Mono, with its own scratch registry.</summary>

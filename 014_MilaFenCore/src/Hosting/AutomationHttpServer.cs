@@ -282,7 +282,14 @@ namespace MilaFen.Core.Hosting
         if (string.IsNullOrWhiteSpace(body))
             return default;
 
-        return JsonConvert.DeserializeObject<T>(body);
+        try
+        {
+            return JsonConvert.DeserializeObject<T>(body);
+        }
+        catch (JsonException)
+        {
+            return default;
+        }
     }
 
     private static async Task WriteResponseAsync(HttpListenerResponse response, ApiResult result)

@@ -20,6 +20,8 @@ namespace MilaFen.Core.Services
 
     public static IReadOnlyList<MediaConfig> MediaConfigs => _mediaConfigs.AsReadOnly();
 
+    public static string? ConfigFilePath => _configFilePath;
+
     /// <summary>
     /// Load media configurations from a JSON file
     /// </summary>
@@ -30,8 +32,7 @@ namespace MilaFen.Core.Services
         
         if (!File.Exists(filePath))
         {
-            _mediaConfigs = new List<MediaConfig>();
-            SaveDefaultConfig(filePath);
+            _mediaConfigs = SaveDefaultConfig(filePath);
             _hasLoadedSuccessfully = true;
             _lastLoadFailed = false;
             return;
@@ -70,7 +71,7 @@ namespace MilaFen.Core.Services
         if (!File.Exists(filePath))
             return;
 
-        var directory = Path.GetDirectoryName(filePath);
+        var directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
         var fileName = Path.GetFileName(filePath);
         
         if (string.IsNullOrEmpty(directory) || string.IsNullOrEmpty(fileName))
@@ -115,6 +116,23 @@ namespace MilaFen.Core.Services
                 ConfigReloaded?.Invoke(null, EventArgs.Empty);
             }
         }
+    }
+
+    /// <summary>
+    /// Reloads the configuration file loaded last; raises ConfigReloaded when it parses
+    /// </summary>
+    /// <returns>False when nothing was loaded yet or the file failed to parse</returns>
+    public static bool Reload()
+    {
+        if (_configFilePath == null)
+            return false;
+
+        LoadFromFile(_configFilePath);
+        if (_lastLoadFailed)
+            return false;
+
+        ConfigReloaded?.Invoke(null, EventArgs.Empty);
+        return true;
     }
 
     /// <summary>
@@ -164,7 +182,7 @@ namespace MilaFen.Core.Services
         return config?.SubIdMappings?.Any(s => s.SubId == subId) == true;
     }
 
-    private static void SaveDefaultConfig(string filePath)
+    private static List<MediaConfig> SaveDefaultConfig(string filePath)
     {
         var defaultConfigs = new List<MediaConfig>
         {
@@ -252,6 +270,8 @@ namespace MilaFen.Core.Services
         {
             Console.WriteLine($"Error saving default config: {ex.Message}");
         }
+
+        return defaultConfigs;
     }
 }
 }

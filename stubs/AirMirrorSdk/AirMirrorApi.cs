@@ -1,0 +1,89 @@
+// Plain stand-in for the native AirPlay receiver SDK that the 022 wrapper (AirMirrorManagedApi) calls:
+// the native AirMirrorApi object (constructed in place in memory the wrapper allocates to its size)
+// and its two setting enums. It keeps the receiver's settings and open/broadcasting state; it receives,
+// decodes and shows nothing (the real SDK is a device host and is not rebuilt). Compiled into the
+// wrapper's assembly, as the native side of the mixed-mode original is.
+using System.Runtime.InteropServices;
+
+namespace evmenia.airmirror.sdk
+{
+    // The values come from the caller as plain ints; no member names are used by the wrapper.
+    internal enum AirMirrorInterfacePasswordType_
+    {
+    }
+
+    internal enum AirMirrorInterfaceMirrorQuality_
+    {
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct AirMirrorApi
+    {
+        private const int S_OK = 0;
+
+        private AirMirrorInterfacePasswordType_ m_passwordType;
+        private AirMirrorInterfaceMirrorQuality_ m_quality;
+        private int m_youTubeMbps;
+        private int m_disconnectThresholdSec;
+        private bool m_serverOpen;
+        private bool m_broadcasting;
+
+        public AirMirrorApi()
+        {
+            m_passwordType = default;
+            m_quality = default;
+            m_youTubeMbps = 0;
+            m_disconnectThresholdSec = 0;
+            m_serverOpen = true;
+            m_broadcasting = true;
+        }
+
+        public int SetPasswordType(AirMirrorInterfacePasswordType_ passwordType)
+        {
+            m_passwordType = passwordType;
+            return S_OK;
+        }
+
+        public int SetYouTubeBandWidth(int mbps)
+        {
+            m_youTubeMbps = mbps;
+            return S_OK;
+        }
+
+        public int SetMirroringQuality(AirMirrorInterfaceMirrorQuality_ quality)
+        {
+            m_quality = quality;
+            return S_OK;
+        }
+
+        public int SetDisconnectThreshold(int timeSec)
+        {
+            m_disconnectThresholdSec = timeSec;
+            return S_OK;
+        }
+
+        public void CloseServer()
+        {
+            m_broadcasting = false;
+            m_serverOpen = false;
+        }
+
+        public int ResumeBroadcast()
+        {
+            m_broadcasting = true;
+            return S_OK;
+        }
+
+        public int StopBroadcast()
+        {
+            m_broadcasting = false;
+            return S_OK;
+        }
+
+        public void Dispose()
+        {
+            if (m_serverOpen)
+                CloseServer();
+        }
+    }
+}
