@@ -48,7 +48,7 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
                     return Serialization.Serialize(WindowsLockScreen.ResetLockScreenImage(Serialization.Deserialize<string>(data, null)));
                 case WindowsConfigEnum.LockWorkstation:
                     return Serialization.Serialize(WindowsManager.LockWorkStation());
-                case WindowsConfigEnum.DeleteDirectory:
+                case WindowsConfigEnum.DeleteItem:
                     string dirToDelete = Serialization.Deserialize<string>(data, null);
                     if (Directory.Exists(dirToDelete))
                     {
@@ -56,7 +56,7 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
                         return Serialization.Serialize(true);
                     }
                     return Serialization.Serialize(false);
-                case WindowsConfigEnum.CopyFilesNDirsTo:
+                case WindowsConfigEnum.MoveItem:
                     return Serialization.Serialize(CopyItems(Serialization.Deserialize<FileCopyData>(data, null)));
                 case WindowsConfigEnum.CheckEnvironmentVariable:
                     return Serialization.Serialize(WindowsEnvironmentVariables.CheckEnvironmentVariable(Serialization.Deserialize<EnvironmentVariableData>(data, null)));
@@ -128,9 +128,9 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
 
                         return Serialization.Serialize(false);
                     }
-                case WindowsConfigEnum.GrantFullPermission:
+                case WindowsConfigEnum.SetFullPermissions:
                     return Serialization.Serialize(SetFullPermissions(Serialization.Deserialize<string>(data, null)));
-                case WindowsConfigEnum.Signout:
+                case WindowsConfigEnum.WinShutDown:
                     return Serialization.Serialize(SignOutOfWindows(Serialization.Deserialize<WinShutdownModel>(data, null)));
                 case WindowsConfigEnum.KillProcess:
                     return Serialization.Serialize(Fennedor.Services.Tools.Helpers.Internal.WindowsHelper.KillProcess(Serialization.Deserialize<KillProcessModel>(data, null)));
@@ -252,16 +252,16 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
         {
             switch (options.Option)
             {
-                case SignOutEnum.SignOutCurrent:
+                case SignOutEnum.SignOut:
                     WindowsPowerOptionsTools.SignOutUser(options.CurrentUser);
                     break;
-                case SignOutEnum.ShutdownLocalMachine:
+                case SignOutEnum.ShutDown:
                     PowerShellTools.RunDosCommand($"shutdown.exe -s -t {options.WaitSeconds} -d p:0:0 -c \"{SanitizeComment(options.Comment)}\"");
                     break;
-                case SignOutEnum.RestartLocalMachine:
+                case SignOutEnum.Restart:
                     PowerShellTools.RunDosCommand($"shutdown.exe -r -t {options.WaitSeconds}");
                     break;
-                case SignOutEnum.SleepLocalMachine:
+                case SignOutEnum.Hibernate:
                     PowerShellTools.RunDosCommand($"shutdown.exe -h -t {options.WaitSeconds} -d p:0:0 -c \"{SanitizeComment(options.Comment)}\"");
                     break;
                 default:

@@ -230,10 +230,10 @@ namespace Fennedor.Services.WindowsServices
             {
                 try
                 {
-                    ConfigService.Version = IpcManager.ConfigService.Config.SendMessage<string>(ConfigEnum.Version);
+                    ConfigService.Version = IpcManager.ConfigService.Config.SendMessage<string>(ConfigEnum.GetVersion, string.Empty);
                     // An empty or null version is taken to mean the config service is not running.
                     ConfigService.IsRunning = !string.IsNullOrEmpty(ConfigService.Version);
-                    Keyboard.IsRunning = IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.IsRunning);
+                    Keyboard.IsRunning = IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.Ping, false);
 
                     if (CanRefresh())
                     {
@@ -344,7 +344,7 @@ namespace Fennedor.Services.WindowsServices
                             case ReactivAppEnum.DownloadFileList:
                                 Keyboard.InvokeDownloadFileList(Serialization.Deserialize<FileDownloadRequestModel>(requestData.Data, null));
                                 break;
-                            case ReactivAppEnum.ReactivAppRequestUserList:
+                            case ReactivAppEnum.UserListChanged:
                                 Keyboard.InvokeUserListUpdated(Serialization.Deserialize<List<KeyboardUserModel>>(requestData.Data, null));
                                 break;
                             case ReactivAppEnum.TextUploaded:

@@ -118,85 +118,89 @@ namespace Fennedor.Services.NetworkServices.Service
 
                 switch(command)
                 {
-                    case KeyboardEnum.UsersGet:
+                    case KeyboardEnum.UserList_Get:
                         args.Response = Serialization.Serialize(UserManager.Instance.ConnectedUsers.Values);
                         break;
 
-                    case KeyboardEnum.RemoteTextGet:
+                    case KeyboardEnum.EnableRemoteText_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.EnableRemoteText);
                         break;
-                    case KeyboardEnum.RemoteTextSet:
+                    case KeyboardEnum.EnableRemoteText_Set:
                         var enableRemoteText = Serialization.Deserialize<bool>(value);
                         HtmlKeyboardServer.Instance.EnableRemoteText = enableRemoteText;
                         args.Response = Serialization.Serialize(true);
                         break;
 
-                    case KeyboardEnum.RemoteFileGet:
+                    case KeyboardEnum.EnableFileTransfer_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.EnableFileTransfer);
                         break;
-                    case KeyboardEnum.RemoteFileSet:
+                    case KeyboardEnum.EnableFileTransfer_Set:
                         var enableRemoteFile = Serialization.Deserialize<bool>(value);
                         HtmlKeyboardServer.Instance.EnableFileTransfer = enableRemoteFile;
                         args.Response = Serialization.Serialize(true);
                         break;
 
-                    case KeyboardEnum.WebBrowsingGet:
+                    case KeyboardEnum.EnableWebBrowsing_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.EnableWebBrowsing);
                         break;
-                    case KeyboardEnum.WebBrowsingSet:
+                    case KeyboardEnum.EnableWebBrowsing_Set:
                         var enableWebBrowsing = Serialization.Deserialize<bool>(value);
                         HtmlKeyboardServer.Instance.EnableWebBrowsing = enableWebBrowsing;
                         args.Response = Serialization.Serialize(true);
                         break;
 
-                    case KeyboardEnum.RemoteFileDownloadGet:
+                    case KeyboardEnum.EnableDownload_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.EnableDownload);
                         break;
-                    case KeyboardEnum.RemoteFileDownloadSet:
+                    case KeyboardEnum.EnableDownload_Set:
                         var enableFileDownload = Serialization.Deserialize<bool>(value);
                         HtmlKeyboardServer.Instance.EnableDownload = enableFileDownload;
                         args.Response = Serialization.Serialize(true);
                         break;
 
-                    case KeyboardEnum.PageTitleGet:
+                    case KeyboardEnum.Title_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.Title);
                         break;
-                    case KeyboardEnum.PageTitleSet:
+                    case KeyboardEnum.Title_Set:
                         var pageTitle = Serialization.Deserialize<string>(value);
                         HtmlKeyboardServer.Instance.Title = pageTitle;
                         args.Response = Serialization.Serialize(true);
                         break;
 
-                    case KeyboardEnum.CustomDisplayHostnameGet:
+                    case KeyboardEnum.CustomDisplayHostname_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.CustomDisplayHostname);
                         break;
-                    case KeyboardEnum.CustomDisplayHostnameSet:
+                    case KeyboardEnum.CustomDisplayHostname_Set:
                         var customDisplayHostname = Serialization.Deserialize<string>(value);
                         HtmlKeyboardServer.Instance.CustomDisplayHostname = customDisplayHostname;
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.HtmlKeyboardUrl);
                         break;
 
-                    case KeyboardEnum.PreferredIpGet:
+                    case KeyboardEnum.CurrentIP_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.PreferredIP);
                         break;
-                    case KeyboardEnum.PreferredIpSet:
+                    case KeyboardEnum.CurrentIP_Set:
                         HtmlKeyboardServer.Instance.PreferredIP = Serialization.Deserialize<string>(value);
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.HtmlKeyboardUrl);
                         break;
 
-                    case KeyboardEnum.HtmlKeyboardUrlGet:
+                    case KeyboardEnum.KeyboardUrl_Get:
                         args.Response = Serialization.Serialize(HtmlKeyboardServer.Instance.HtmlKeyboardUrl);
+                        break;
+
+                    case KeyboardEnum.Ping:
+                        args.Response = Serialization.Serialize(IsRunning);
                         break;
 
                     case KeyboardEnum.ShowQRCode:
                         args.Response = Serialization.Serialize(true);
                         break;
-                    case KeyboardEnum.SetApprovedJsonList:
+                    case KeyboardEnum.DownloadList_Set:
                         HtmlKeyboardServer.Instance.FileDownloadJson = string.IsNullOrWhiteSpace(value) || value == "null" ? string.Empty : value;
                         args.Response = Serialization.Serialize(true);
                         break;
 
-                    case KeyboardEnum.SetApprovedList:
+                    case KeyboardEnum.DownloadApprovedList_Set:
                         if (string.IsNullOrWhiteSpace(value) || value == "null")
                         {
                             FileManager.Instance.ApprovedDownloadList = new List<FileDownloadDataModel>();

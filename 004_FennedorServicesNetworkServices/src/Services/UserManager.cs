@@ -128,7 +128,7 @@ namespace Fennedor.Services.NetworkServices.Services
                 var data0 = new ReactivAppReturnData
                 {
                     Data = Serialization.Serialize(ConnectedUsers.Values.ToList()),
-                    DataType = ServerData.ReactivAppEnum.KeyboardConnectedUsers
+                    DataType = ServerData.ReactivAppEnum.UserListChanged
                 };
                 var data = Serialization.Serialize(data0);
 

@@ -136,6 +136,9 @@ namespace Fennedor.Services.TrayApp
 
                         args.Response = Serialization.Serialize(true);
                         break;
+                    case TrayAppEnum.TrayAppIsRunning:
+                        args.Response = Serialization.Serialize(true);
+                        break;
                     case TrayAppEnum.ShutDown:
                         Application.Exit();
                         args.Response = Serialization.Serialize(true);
@@ -188,7 +191,7 @@ namespace Fennedor.Services.TrayApp
                         }
 
                         break;
-                    case TrayAppEnum.StartUpdate:
+                    case TrayAppEnum.StartUpdateDownload:
                         if (AppUpdateService.Instance.StartUpdateAsync())
                         {
                             args.Response = Serialization.Serialize(TrayAppEnum.Started);
@@ -199,7 +202,7 @@ namespace Fennedor.Services.TrayApp
                         }
 
                         break;
-                    case TrayAppEnum.GetUploadStatus:
+                    case TrayAppEnum.GetDownloadProgress:
                         if (AppUpdateService.Instance.DownloadStatus == DownloadStatusEnum.NoCheck)
                         {
                             AutoUpdate();
@@ -232,7 +235,7 @@ namespace Fennedor.Services.TrayApp
                         args.Response = Serialization.Serialize(true);
 
                         break;
-                    case TrayAppEnum.O365SignIn:
+                    case TrayAppEnum.O365BoardSignIn:
                         var req = Serialization.Deserialize<CalendarSignInRequest>(value, null);
                         var si = O365BoardService.Instance
                             .SignIn(req.Email, req.HWnd, req.UseSystemBrowser)
@@ -247,19 +250,19 @@ namespace Fennedor.Services.TrayApp
                         args.Response = Serialization.Serialize(true);
 
                         break;
-                    case TrayAppEnum.GetEvents:
+                    case TrayAppEnum.O365BoardEvents_Get:
                         var req2 = Serialization.Deserialize<CalendarEventsRequestModel>(value, null);
                         var evs = O365BoardService.Instance.GetEvents(req2).Result;
                         args.Response = Serialization.Serialize(evs);
 
                         break;
-                    case TrayAppEnum.GetCalendars:
+                    case TrayAppEnum.CalendarList_Get:
                         var req3 = Serialization.Deserialize<CalendarRequestModel>(value, null);
                         var cals = O365BoardService.Instance.GetCalendarList(req3).Result;
                         args.Response = Serialization.Serialize(cals);
 
                         break;
-                    case TrayAppEnum.ShowTrayNotification:
+                    case TrayAppEnum.ShowNotification:
                         var trayMessage = Serialization.Deserialize<string>(value, null);
                         TrayAppMenu.showNotification(trayMessage);
                         args.Response = Serialization.Serialize(true);
@@ -280,7 +283,7 @@ namespace Fennedor.Services.TrayApp
         private static void StartKiosk()
         {
             var path = IpcManager.ConfigService.Reactiv.SendMessage(ReactivConfigEnum.GetCurrentVersionPath, string.Empty);
-            if (IpcManager.ConfigService.TrayApp.SendMessage(TrayAppConfigEnum.KioskEnabled, false) && File.Exists(path))
+            if (IpcManager.ConfigService.TrayApp.SendMessage(TrayAppConfigEnum.KioskMode_Get, false) && File.Exists(path))
             {
                 KioskModeTools.Instance.StartKioskMode(path);
             }

@@ -26,7 +26,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             // no files itself, and the returned bool is the service's reply. contentsOnly is
             // passed on unchanged.
             var fileData = new FileCopyData() { ContentsOnly = contentsOnly, DestinationFolder = dest, Source = source };
-            return IpcManager.ConfigService.Windows.SendMessage<bool, FileCopyData>(WindowsConfigEnum.MoveFolder, fileData, false);
+            return IpcManager.ConfigService.Windows.SendMessage<bool, FileCopyData>(WindowsConfigEnum.MoveItem, fileData, false);
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         /// <returns></returns>
         public bool DeleteFolder(string folderPath)
         {
-            return IpcManager.ConfigService.Windows.SendMessage<bool, string>(WindowsConfigEnum.DeleteFolder, folderPath, false);
+            return IpcManager.ConfigService.Windows.SendMessage<bool, string>(WindowsConfigEnum.DeleteItem, folderPath, false);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         /// <returns></returns>
         public bool DeleteFile(string filePath)
         {
-            return IpcManager.ConfigService.Windows.SendMessage<bool, string>(WindowsConfigEnum.DeleteFolder, filePath, false);
+            return IpcManager.ConfigService.Windows.SendMessage<bool, string>(WindowsConfigEnum.DeleteItem, filePath, false);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         /// <returns></returns>
         public bool SetFullPermissions(string filePath)
         {
-            return IpcManager.ConfigService.Windows.SendMessage<bool, string>(WindowsConfigEnum.FullPermissions, filePath, false);
+            return IpcManager.ConfigService.Windows.SendMessage<bool, string>(WindowsConfigEnum.SetFullPermissions, filePath, false);
         }
     }
 }

@@ -95,7 +95,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                     return false;
                 }
             }
-            set { IpcManager.ConfigService.Hotspot.SendMessage<bool, bool>(HotspotConfigEnum.SetShare, value, false); }
+            set { IpcManager.ConfigService.Hotspot.SendMessage<bool, bool>(HotspotConfigEnum.SetShareConnection, value, false); }
         }
     }
 }

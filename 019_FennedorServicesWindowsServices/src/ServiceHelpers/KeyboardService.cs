@@ -30,7 +30,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         #region Keyboard
         public bool SetPageTitle(string title)
         {
-            return IpcManager.NetworkService.SendMessage<bool, string>(KeyboardEnum.SetPageTitle, title);
+            return IpcManager.NetworkService.SendMessage<bool, string>(KeyboardEnum.Title_Set, title, false);
         }
         public void UpdateDownloadList(List<FileDownloadModel> downloadList = null)
         {
@@ -39,16 +39,16 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             {
                 data = FileDownloadDataModel.CopyData(downloadList, true);
             }
-            IpcManager.NetworkService.SendMessage<bool, List<FileDownloadDataModel>>(KeyboardEnum.UpdateFileList, data);
+            IpcManager.NetworkService.SendMessage<bool, List<FileDownloadDataModel>>(KeyboardEnum.DownloadList_Set, data, false);
         }
         public string HtmlKeyboardUrl { get; internal set; }
 
         public string CustomDisplayHostname
         {
-            get { return IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.GetCustomKeyboardUrl, string.Empty); }
+            get { return IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.CustomDisplayHostname_Get, string.Empty); }
             set
             {
-                var newUrl = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.SetCustomDisplayHostname, value, string.Empty);
+                var newUrl = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.CustomDisplayHostname_Set, value, string.Empty);
                 // The URL and the change event are updated only when the service returns a
                 // non-empty URL; an empty reply leaves both as they were.
                 if (!string.IsNullOrEmpty(newUrl))
@@ -66,9 +66,9 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         {
             // When the reply equals the requested IP the method returns false, so false here does
             // not only mean the call failed.
-            if (ipToUse == IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.SetKeyboardIP, ipToUse, string.Empty))
+            if (ipToUse == IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.CurrentIP_Get, ipToUse, string.Empty))
                 return false;
-            var url = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.BuildKeyboardUrl, ipToUse, string.Empty);
+            var url = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.CurrentIP_Set, ipToUse, string.Empty);
             if (string.IsNullOrEmpty(url))
                 return false;
             return true;
@@ -125,7 +125,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         }
         public List<KeyboardUserModel> KeyboardUsers
         {
-            get { return IpcManager.NetworkService.SendMessage<List<KeyboardUserModel>>(KeyboardEnum.GetKeyboardUsers, new List<KeyboardUserModel>()); }
+            get { return IpcManager.NetworkService.SendMessage<List<KeyboardUserModel>>(KeyboardEnum.UserList_Get, new List<KeyboardUserModel>()); }
         }
         public event EventHandler<UsersChangedEventArgs> UserListChanged;
         internal void InvokeUserListUpdated(List<KeyboardUserModel> userList)
@@ -140,13 +140,13 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         public event EventHandler<TextUploadedEventArgs> TextSent;
         public bool EnableRemoteText
         {
-            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.GetEnableRemoteText); }
-            set { IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.SetEnableRemoteText, value); }
+            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.EnableRemoteText_Get, false); }
+            set { IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.EnableRemoteText_Set, value, false); }
         }
         public bool EnableWebBrowsing
         {
-            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.GetEnableBrowsing); }
-            set { IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.SetEnableBrowsing, value); }
+            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.EnableWebBrowsing_Get, false); }
+            set { IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.EnableWebBrowsing_Set, value, false); }
         }
 
         internal void InvokeTextUploaded(UploadedTextModel data)
@@ -162,10 +162,10 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         }
         public bool EnableFileTransfer
         {
-            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.GetEnableFileTransfer); }
+            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.EnableFileTransfer_Get, false); }
             set
             {
-                IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.SetEnableFileTransfer, value);
+                IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.EnableFileTransfer_Set, value, false);
 
             }
         }
@@ -200,8 +200,8 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         }
         public bool EnableDownload
         {
-            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.GetEnableDownload); }
-            set { IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.SetEnableDownload, value); }
+            get { return IpcManager.NetworkService.SendMessage<bool>(KeyboardEnum.EnableDownload_Get, false); }
+            set { IpcManager.NetworkService.SendMessage<bool, bool>(KeyboardEnum.EnableDownload_Set, value, false); }
         }
         internal void InvokeDownloadFileList(FileDownloadRequestModel fileRequest)
         {
@@ -270,7 +270,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                 };
                 data.Add(newFile);
             }
-            IpcManager.NetworkService.SendMessage<bool, List<FileDownloadDataModel>>(KeyboardEnum.ResultFileSelection, data);
+            IpcManager.NetworkService.SendMessage<bool, List<FileDownloadDataModel>>(KeyboardEnum.DownloadApprovedList_Set, data, false);
         }
 
         #endregion Keyboard
@@ -300,7 +300,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             if (!ConfigSettings.IsRunning)
                 return false;
             if (Status == KeyboardServiceStatusEnum.Paused || Status == KeyboardServiceStatusEnum.Running)
-                return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.StopService); return true;
+                return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.Stop, false); return true;
         }
 
         public bool TryStart()
@@ -316,7 +316,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                 currentStatus = Status;
             }
             if (currentStatus == KeyboardServiceStatusEnum.Paused || currentStatus == KeyboardServiceStatusEnum.Stopped)
-                return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.StartService);
+                return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.Start, false);
             // Any state other than Paused or Stopped, including Unknown, counts as success without
             // sending a start request.
             return true;
@@ -328,13 +328,13 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             // An already-installed service counts as success.
             if (Status != KeyboardServiceStatusEnum.Uninstalled)
                 return true;
-            return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.InstallService);
+            return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.Install, false);
         }
         public bool TryUninstall()
         {
             if (!ConfigSettings.IsRunning)
                 return false;
-            return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.UninstallService);
+            return IpcManager.ConfigService.Keyboard.SendMessage<bool>(KeyboardConfigEnum.Uninstall, false);
         }
     }
 }

@@ -6,7 +6,7 @@ using Fennedor.Services.Tools.Internal.ConfigIpc;
 using Fennedor.Services.Tools.Internal.Enums;
 using Fennedor.Services.Tools.Internal.Enums.Config;
 using Fennedor.Services.Tools.Internal.Models.Network;
-using Helpers = Fennedor.Services.Tools.Helpers;
+using ToolsHelpers = Fennedor.Services.Tools.Helpers;
 using Fennedor.Services.WindowsServices.Enums;
 namespace Fennedor.Services.WindowsServices.ServiceHelpers
 {
@@ -81,7 +81,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         {
             // IpcError is the default reply when the IPC call fails, which keeps a failure apart
             // from a real empty answer.
-            PreferredIP = IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.SetKeyboardIP, IpcError);
+            PreferredIP = IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.CurrentIP_Get, IpcError);
             if (string.IsNullOrWhiteSpace(PreferredIP) || PreferredIP == IpcError)
             {
                 var ipList = GetIpAddressList();
@@ -89,7 +89,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                 {
                     // With no usable stored IP, the first address in the local list is used.
                     PreferredIP = ipList[0];
-                    var keyboardUrl = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.BuildKeyboardUrl, PreferredIP, IpcError);
+                    var keyboardUrl = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.CurrentIP_Set, PreferredIP, IpcError);
                     if (keyboardUrl != IpcError && !string.IsNullOrWhiteSpace(keyboardUrl))
                     {
                         Keyboard.HtmlKeyboardUrl = keyboardUrl;
@@ -101,19 +101,19 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
 
             // Reached when a stored IP exists or the fallback could not build a URL; the service's
             // current keyboard URL is then used.
-            Keyboard.HtmlKeyboardUrl = IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.GetKeyboardUrl, string.Empty);
+            Keyboard.HtmlKeyboardUrl = IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.KeyboardUrl_Get, string.Empty);
         }
         public List<string> GetIpAddressList()
         {
-            return Helpers.Internal.NetworkHelper.GetIPAddresses();
+            return ToolsHelpers.Internal.NetworkHelper.GetIPAddresses();
         }
         public bool SetPreferredIP(string preferredIP)
         {
-            var currentPref = IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.SetKeyboardIP, IpcError);
+            var currentPref = IpcManager.NetworkService.SendMessage<string>(KeyboardEnum.CurrentIP_Get, IpcError);
             if (preferredIP == currentPref)
                 return true;
 
-            var keyboardUrl = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.BuildKeyboardUrl, preferredIP, IpcError);
+            var keyboardUrl = IpcManager.NetworkService.SendMessage<string, string>(KeyboardEnum.CurrentIP_Set, preferredIP, IpcError);
             // Only the IpcError reply is treated as failure; an empty URL is still stored.
             if (keyboardUrl.Equals(IpcError))
                 return false;
@@ -123,7 +123,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         }
         public bool IsPreferredIPAvailable()
         {
-            return Helpers.Internal.NetworkHelper.IsValidIP(PreferredIP);
+            return ToolsHelpers.Internal.NetworkHelper.IsValidIP(PreferredIP);
 
         }
         public string PreferredIP { get; private set; }
@@ -135,16 +135,16 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                 RuleName = firewallRuleName,
                 Protocol = protocol,
             };
-            return IpcManager.ConfigService.Network.SendMessage<bool, FirewallData>(NetworkConfigEnum.OpenFirewallPort, args, false);
+            return IpcManager.ConfigService.Network.SendMessage<bool, FirewallData>(NetworkConfigEnum.OpenFirewall, args, false);
         }
 
         public bool CloseFirewallPort(string firewallRuleName)
         {
-            return IpcManager.ConfigService.Network.SendMessage<bool, string>(NetworkConfigEnum.CloseFirewallPort, firewallRuleName, false);
+            return IpcManager.ConfigService.Network.SendMessage<bool, string>(NetworkConfigEnum.CloseFirewall, firewallRuleName, false);
         }
         public bool? IsFirewallOpen(string firewallRuleName, bool? defValue = null)
         {
-            return IpcManager.ConfigService.Network.SendMessage<bool?, string>(NetworkConfigEnum.IsFirewallPortOpen, firewallRuleName, defValue);
+            return IpcManager.ConfigService.Network.SendMessage<bool?, string>(NetworkConfigEnum.GetFirewallStatus, firewallRuleName, defValue);
         }
 
         private class TimeoutWebClient : WebClient

@@ -5,7 +5,7 @@ using Fennedor.Services.Tools.Models;
 using Fennedor.Services.Tools.Helpers;
 using Fennedor.Services.Tools.Web_Proxy;
 using System.Threading.Tasks;
-using Fennedor.Services.Web.MicrosoftProxy;
+using static Fennedor.Services.Web.MicrosoftProxy;
 using Fennedor.Services.Web.Enums;
 using Fennedor.Services.Tools.Enums;
 using ReactiveUI;
@@ -105,7 +105,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                     await ServiceManager.TrayApp.StartTrayApp();
                     // If the tray program does not answer, the supplied default comes back:
                     // ServerDown with ServerDownError as the message.
-                    return IpcManager.TrayApp.SendMessage<MicrosoftSignInResult, CalendarSignInRequest>(TrayAppEnum.CalendarSignin, new CalendarSignInRequest
+                    return IpcManager.TrayApp.SendMessage<MicrosoftSignInResult, CalendarSignInRequest>(TrayAppEnum.O365BoardSignIn, new CalendarSignInRequest
                     {
                         HWnd = hWnd,
                         UseSystemBrowser = useSystemBrowser
@@ -125,7 +125,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             var groupResult = await Task.Run(async () =>
             {
                 await ServiceManager.TrayApp.StartTrayApp();
-                return IpcManager.TrayApp.SendMessage<List<CalendarGroupModel>, CalendarRequestModel>(TrayAppEnum.CalendarGroups, new CalendarRequestModel
+                return IpcManager.TrayApp.SendMessage<List<CalendarGroupModel>, CalendarRequestModel>(TrayAppEnum.CalendarList_Get, new CalendarRequestModel
                 {
                     HWnd = hWnd,
                     EmailAddress = email,
@@ -178,7 +178,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                             Calendar = calendar,
                             UseSystemBrowser = useSystemBrowser
                         };
-                        return IpcManager.TrayApp.SendMessage<CalendarEventsResponseModel, CalendarEventsRequestModel>(TrayAppEnum.CalendarEvents, request, new CalendarEventsResponseModel { ErrorMessage = ServerDownError });
+                        return IpcManager.TrayApp.SendMessage<CalendarEventsResponseModel, CalendarEventsRequestModel>(TrayAppEnum.O365BoardEvents_Get, request, new CalendarEventsResponseModel { ErrorMessage = ServerDownError });
                     });
 
                     // The tray program's fallback result carries ServerDownError, so matching that

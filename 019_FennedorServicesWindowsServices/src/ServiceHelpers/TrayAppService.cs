@@ -97,10 +97,9 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
 
         public bool StartDownloadingUpdate()
         {
-            var r = IpcManager.TrayApp.SendMessage<TrayAppEnum>(TrayAppEnum.DownloadNowVersion, TrayAppEnum.Yes);
-            // Both a pending and an already downloaded version count as started, so progress
-            // polling begins in either case.
-            if (r == TrayAppEnum.NewVersionAvailable || r == TrayAppEnum.VersionDownloaded)
+            var r = IpcManager.TrayApp.SendMessage<TrayAppEnum>(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes);
+            // The tray answers Started when the download began; progress polling begins then.
+            if (r == TrayAppEnum.Started)
             {
                 StartUpdatePolling();
                 return true;
@@ -114,7 +113,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             stopDisp?.Dispose();
             stopDisp = Observable.Interval(TimeSpan.FromSeconds(5)).Subscribe(x =>
             {
-                var status = IpcManager.TrayApp.SendMessage<UploadStatusModel>(TrayAppEnum.UploadStatus, null);
+                var status = IpcManager.TrayApp.SendMessage<UploadStatusModel>(TrayAppEnum.GetDownloadProgress, null);
                 if (status != null)
                 {
                     downloadProgress.OnNext(status);
@@ -178,7 +177,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         public int IpcPort { get { return TrayAppSettings.IpcPort; } }
 
         public string TrayAppPath { get; private set; }
-        public bool KioskMode { get { return IpcManager.ConfigService.TrayApp.SendMessage<bool>(TrayAppConfigEnum.IsKioskMode, false); } }
+        public bool KioskMode { get { return IpcManager.ConfigService.TrayApp.SendMessage<bool>(TrayAppConfigEnum.KioskMode_Get, false); } }
 
         #region Downloading Updates
         public IObservable<bool> UpdateDownloadComplete => updateDownloadComplete;

@@ -9,6 +9,14 @@ namespace Fennedor.Services.Web.Enums
         Succeeded,
         ServerDown,
         Cancelled,
-        AccessDenied
+        AccessDenied,
+        Forbidden,
+        Unknown,
+        AppNotFound,
+        NotLoggedIn,
+        EmptyCache,
+        // Other names callers use for the same outcomes.
+        Success = Succeeded,
+        Error = Failed,
     }
 }

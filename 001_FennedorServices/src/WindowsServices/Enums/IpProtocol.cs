@@ -9,5 +9,6 @@ namespace Fennedor.Services.WindowsServices.Enums
         UDP,
         ICMPv4,
         ICMPv6,
+        Tcp = TCP,
     }
 }

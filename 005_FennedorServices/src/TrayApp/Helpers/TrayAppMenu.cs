@@ -11,6 +11,7 @@ using Fennedor.Services.Tools.Helpers;
 using Fennedor.Services.Tools.Internal;
 using Fennedor.Services.Tools.Internal.Common;
 using Fennedor.Services.Tools.Internal.ConfigIpc;
+using ConfigIpc = Fennedor.Services.Tools.Internal.ConfigIpc;
 using Fennedor.Services.TrayApp.Services;
 using Fennedor.Services.TrayApp.ViewModel;
 using Fennedor.Services.TrayApp.Views;
@@ -24,9 +25,13 @@ namespace Fennedor.Services.TrayApp.Helpers
         private readonly ToolStripSeparator UpdateSeparator = new ToolStripSeparator();
         private readonly ToolStripSeparator DownloadingSeparator = new ToolStripSeparator();
         private readonly NotifyIcon trayIcon;
-        private AboutView aboutView;
+        // The About window and its icon are WPF. They are held as object and as the WinForms icon
+        // (made a WPF ImageSource when About opens), so this class, and the tray with it, still
+        // loads where WPF is missing (Mono): a field of a WPF type stops the class from loading.
+        private object aboutWindow;
+        private AboutView aboutView { get => (AboutView)aboutWindow; set => aboutWindow = value; }
         private readonly AboutViewModel aboutViewModel;
-        private readonly ImageSource appIcon;
+        private readonly Icon appIcon;
         private readonly ToolStripMenuItem UpdateMenuItem;
         private readonly ToolStripMenuItem DownloadingMenuItem;
 
@@ -78,8 +83,7 @@ namespace Fennedor.Services.TrayApp.Helpers
             if (ConfigIpc.IpcManager.IsIWB)
             {
                 var icon = isWallSku ? Resources.WALL : Resources.IWB;
-                appIcon = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty,
-                    BitmapSizeOptions.FromEmptyOptions());
+                appIcon = icon;
 
                 trayIcon = new NotifyIcon
                 {
@@ -92,8 +96,7 @@ namespace Fennedor.Services.TrayApp.Helpers
             }
             else
             {
-                appIcon = Imaging.CreateBitmapSourceFromHIcon(Resources.PRO.Handle, Int32Rect.Empty,
-                    BitmapSizeOptions.FromEmptyOptions());
+                appIcon = Resources.PRO;
 
                 trayIcon = new NotifyIcon
                 {
@@ -331,7 +334,12 @@ namespace Fennedor.Services.TrayApp.Helpers
                     aboutViewModel.ServicesVersion = serviceVersion;
                 }
 
-                aboutView = new AboutView() { DataContext = aboutViewModel, Icon = appIcon };
+                aboutView = new AboutView()
+                {
+                    DataContext = aboutViewModel,
+                    Icon = Imaging.CreateBitmapSourceFromHIcon(appIcon.Handle, Int32Rect.Empty,
+                        BitmapSizeOptions.FromEmptyOptions())
+                };
                 aboutView.Closing += (sender, e) => aboutView = null;
                 aboutView.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 aboutView.Show();

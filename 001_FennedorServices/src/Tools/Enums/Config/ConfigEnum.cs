@@ -7,6 +7,6 @@ namespace Fennedor.Services.Tools.Enums.Config
     {
         Ping,
         GetVersion,
-        AutomationConfigPath_Set,
+        AutomationConfigFile,
     }
 }

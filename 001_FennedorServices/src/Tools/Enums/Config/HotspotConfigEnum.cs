@@ -6,7 +6,8 @@ namespace Fennedor.Services.Tools.Enums.Config
     internal enum HotspotConfigEnum
     {
         SetPassword,
-        SetHotspotName,
+        SetName,
         SetShareConnection,
+        Unknown,
     }
 }

@@ -9,5 +9,6 @@ namespace Fennedor.Services.Tools.Enums.Config
         Stop,
         Install,
         Uninstall,
+        Unknown,
     }
 }

@@ -5,7 +5,7 @@ namespace Fennedor.Services.Tools.Enums.Config
     /// </summary>
     internal enum ReactivConfigEnum
     {
-        AppPath_Get,
+        GetCurrentVersionPath,
         AppPath_Set,
         AdminPassword_Get,
         AdminPassword_Set,

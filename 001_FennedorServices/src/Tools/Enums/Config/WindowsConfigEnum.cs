@@ -7,10 +7,10 @@ namespace Fennedor.Services.Tools.Enums.Config
     internal enum WindowsConfigEnum
     {
         OpenTabletPCSettings,
-        ConfigureMiracastP2P,
+        LaunchWirelessDisplay,
         SetLockScreenImage,
         ResetLockScreenImage,
-        LockWindows,
+        LockWorkstation,
         DeleteItem,
         MoveItem,
         CheckEnvironmentVariable,
@@ -19,5 +19,8 @@ namespace Fennedor.Services.Tools.Enums.Config
         KillProcess,
         KillProcessWithDesc,
         WinShutDown,
+        LaunchNotePad,
+        SetOnScreenKeyboardPos,
+        AddAppToStartUp,
     }
 }

@@ -95,7 +95,7 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class Config
             {
-                public static RES SendMessage<RES>(ConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(ConfigEnum command, RES defaultRes = default)
                 {
                     // The wire format is "Service::Command:" with an empty payload. The receiver
                     // first splits on "::" and then on the first ":", so the trailing colon must
@@ -107,7 +107,7 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
                 /// The payload is serialized and appended after the first single colon, so it may
                 /// itself contain colons.
                 /// </summary>
-                public static RES SendMessage<RES, T>(ConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(ConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Config}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -134,12 +134,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class Reactiv
             {
-                public static RES SendMessage<RES>(ReactivConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(ReactivConfigEnum command, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Reactiv}::{command}:", defaultRes);
                 }
 
-                public static RES SendMessage<RES, T>(ReactivConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(ReactivConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Reactiv}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -162,12 +162,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class Hotspot
             {
-                public static RES SendMessage<RES>(HotspotConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(HotspotConfigEnum command, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Hotspot}::{command}:", defaultRes);
                 }
 
-                public static RES SendMessage<RES, T>(HotspotConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(HotspotConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Hotspot}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -190,12 +190,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class Keyboard
             {
-                public static RES SendMessage<RES>(KeyboardConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(KeyboardConfigEnum command, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Keyboard}::{command}:", defaultRes);
                 }
 
-                public static RES SendMessage<RES, T>(KeyboardConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(KeyboardConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Keyboard}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -218,12 +218,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class Network
             {
-                public static RES SendMessage<RES>(NetworkConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(NetworkConfigEnum command, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Network}::{command}:", defaultRes);
                 }
 
-                public static RES SendMessage<RES, T>(NetworkConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(NetworkConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Network}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -247,12 +247,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class TrayApp
             {
-                public static RES SendMessage<RES>(Internal.Enums.Config.TrayAppConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(Internal.Enums.Config.TrayAppConfigEnum command, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.TrayApp}::{command}:", defaultRes);
                 }
 
-                public static RES SendMessage<RES, T>(Internal.Enums.Config.TrayAppConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(Internal.Enums.Config.TrayAppConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.TrayApp}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -275,12 +275,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
             public static class Windows
             {
-                public static RES SendMessage<RES>(WindowsConfigEnum command, RES defaultRes)
+                public static RES SendMessage<RES>(WindowsConfigEnum command, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Windows}::{command}:", defaultRes);
                 }
 
-                public static RES SendMessage<RES, T>(WindowsConfigEnum command, T message, RES defaultRes)
+                public static RES SendMessage<RES, T>(WindowsConfigEnum command, T message, RES defaultRes = default)
                 {
                     return SendIpcMessage($"{ConfigServiceType.Windows}::{command}:{Common.Serialization.Serialize(message)}", defaultRes);
                 }
@@ -315,7 +315,7 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
             /// Sends an empty string as the payload, which serializes to whatever Serialize gives
             /// for "".
             /// </summary>
-            public static RES SendMessage<RES>(TrayAppEnum command, RES defaultRes)
+            public static RES SendMessage<RES>(TrayAppEnum command, RES defaultRes = default)
             {
                 return SendMessage(command, string.Empty, defaultRes);
             }
@@ -324,7 +324,7 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
             /// Unlike the configuration service, there is no "Type::" prefix here; the tray
             /// application receives "Command:payload" directly.
             /// </summary>
-            public static RES SendMessage<RES, T>(TrayAppEnum command, T message, RES defaultRes)
+            public static RES SendMessage<RES, T>(TrayAppEnum command, T message, RES defaultRes = default)
             {
                 lock (sendIpcLock)
                 {
@@ -378,7 +378,7 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
         public class NetworkService
         {
             private static readonly object sendIpcLock = new object();
-            public static RES SendMessage<RES>(Internal.Enums.KeyboardEnum command, RES defaultRes)
+            public static RES SendMessage<RES>(Internal.Enums.KeyboardEnum command, RES defaultRes = default)
             {
                 return SendMessage(command, string.Empty, defaultRes);
             }
@@ -388,7 +388,7 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
             /// receiver must decode it before GetCommand. Failures are logged and then return
             /// defaultRes.
             /// </summary>
-            public static RES SendMessage<RES, T>(Internal.Enums.KeyboardEnum command, T message, RES defaultRes)
+            public static RES SendMessage<RES, T>(Internal.Enums.KeyboardEnum command, T message, RES defaultRes = default)
             {
                 lock (sendIpcLock)
                 {

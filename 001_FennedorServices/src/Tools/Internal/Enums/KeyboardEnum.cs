@@ -24,6 +24,7 @@ namespace Fennedor.Services.Tools.Internal.Enums
         KeyboardUrl_Get,
         Ping,
         DownloadList_Set,
-        DownloadApprovedList_Set
+        DownloadApprovedList_Set,
+        ShowQRCode,
     }
 }

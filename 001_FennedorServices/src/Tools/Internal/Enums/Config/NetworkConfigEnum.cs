@@ -5,9 +5,10 @@ namespace Fennedor.Services.Tools.Internal.Enums.Config
     /// </summary>
     internal enum NetworkConfigEnum
     {
-        ReactivCert_Get,
+        GetCertInfo,
         OpenFirewall,
         CloseFirewall,
         GetFirewallStatus,
+        Unknown,
     }
 }

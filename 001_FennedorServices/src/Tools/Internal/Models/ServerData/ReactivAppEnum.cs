@@ -6,8 +6,8 @@ namespace Fennedor.Services.Tools.Internal.Models.ServerData
     public enum ReactivAppEnum
     {
         UserListChanged,
-        FilesUploaded,
-        FileDownloadRequest,
+        FileUploaded,
+        DownloadFileList,
         NetworkChanged,
         TextUploaded,
         AutomationRequest,
