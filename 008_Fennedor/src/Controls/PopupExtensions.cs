@@ -61,7 +61,7 @@ public static class PopupExtensions
 	///   The <see cref="CustomPlacementMode"/> value.
 	/// </param>
 	[AttachedPropertyBrowsableForType(typeof(Popup))]
-	public static void SetCustomPlacementMode(DependencyObject obj, CustomPlacementMode value)
+	public static void SetCustomPlacementMode(this DependencyObject obj, CustomPlacementMode value)
 	{
 		obj.SetValue(CustomPlacementModeProperty, value);
 	}

@@ -90,7 +90,7 @@ namespace Fennedor.Helpers
             if (window == null) throw new ArgumentNullException(nameof(window));
 
             var possibilities = window
-                .ReversePreorderVisualTreeTraversal(excludeSelf: true)
+                .ReversePreorderVisualTreeTraversal(includeNode: false)
                 .OfType<DialogHost>();
 
             var firstOrDefault =

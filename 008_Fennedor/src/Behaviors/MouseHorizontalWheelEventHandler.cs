@@ -1,0 +1,4 @@
+namespace Fennedor.Behaviors
+{
+    public delegate void MouseHorizontalWheelEventHandler(object sender, MouseHorizontalWheelEventArgs e);
+}
