@@ -9,7 +9,7 @@ namespace ShadowSense
     /// made beyond the array's own, so writing past the end throws IndexOutOfRangeException or
     /// ArgumentException.
     /// </summary>
-    internal struct DataBufferWriter
+    internal struct HidDataBufferWriter
     {
         private byte[] buffer;
         private int offset;
@@ -18,7 +18,7 @@ namespace ShadowSense
         /// Wraps the caller's array without copying, so writes are visible to whoever else holds
         /// it.
         /// </summary>
-        public DataBufferWriter(byte[] buffer)
+        public HidDataBufferWriter(byte[] buffer)
         {
             this.buffer = buffer;
             this.offset = 0;
@@ -27,7 +27,7 @@ namespace ShadowSense
         /// <summary>
         /// Allocates a zero-filled buffer, so any byte skipped with SkipBytes stays 0.
         /// </summary>
-        public DataBufferWriter(int length)
+        public HidDataBufferWriter(int length)
         {
             this.buffer = new byte[length];
             this.offset = 0;

@@ -42,13 +42,13 @@ namespace ShadowSense
             // Overloads without a timeout use DefaultTimeout, and overloads without a token use
             // CancellationToken.None. All of them end in the virtual overload, so overriding that
             // one changes every form.
-            return this.SetTouchRejectMaximumAreaAsync(data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.SetTouchRejectMaximumAreaAsync(data, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="SetTouchRejectMaximumArea(ushort)"/>
         public Task<AcknowledgeEvent> SetTouchRejectMaximumAreaAsync(ushort data, CancellationToken token)
         {
-            return this.SetTouchRejectMaximumAreaAsync(data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.SetTouchRejectMaximumAreaAsync(data, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="SetTouchRejectMaximumArea(ushort)"/>
@@ -113,13 +113,13 @@ namespace ShadowSense
         /// <inheritdoc cref="GetTouchRejectMinimumArea(out ushort)"/>
         public Task<AcknowledgeEvent<ushort>> GetTouchRejectMinimumAreaAsync()
         {
-            return this.GetTouchRejectMinimumAreaAsync(ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.GetTouchRejectMinimumAreaAsync(this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="GetTouchRejectMinimumArea(out ushort)"/>
         public Task<AcknowledgeEvent<ushort>> GetTouchRejectMinimumAreaAsync(CancellationToken token)
         {
-            return this.GetTouchRejectMinimumAreaAsync(ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.GetTouchRejectMinimumAreaAsync(this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="GetTouchRejectMinimumArea(out ushort)"/>
@@ -165,13 +165,13 @@ namespace ShadowSense
         /// <inheritdoc cref="SetTouchRejectMinimumArea(ushort)"/>
         public Task<AcknowledgeEvent> SetTouchRejectMinimumAreaAsync(ushort data)
         {
-            return this.SetTouchRejectMinimumAreaAsync(data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.SetTouchRejectMinimumAreaAsync(data, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="SetTouchRejectMinimumArea(ushort)"/>
         public Task<AcknowledgeEvent> SetTouchRejectMinimumAreaAsync(ushort data, CancellationToken token)
         {
-            return this.SetTouchRejectMinimumAreaAsync(data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.SetTouchRejectMinimumAreaAsync(data, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="SetTouchRejectMinimumArea(ushort)"/>
@@ -218,13 +218,13 @@ namespace ShadowSense
         /// <inheritdoc cref="ReadPowerModeData(out PowerModeData)"/>
         public Task<AcknowledgeEvent<PowerModeData>> ReadPowerModeDataAsync()
         {
-            return this.ReadPowerModeDataAsync(ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.ReadPowerModeDataAsync(this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="ReadPowerModeData(out PowerModeData)"/>
         public Task<AcknowledgeEvent<PowerModeData>> ReadPowerModeDataAsync(CancellationToken token)
         {
-            return this.ReadPowerModeDataAsync(ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.ReadPowerModeDataAsync(this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="ReadPowerModeData(out PowerModeData)"/>
@@ -250,13 +250,13 @@ namespace ShadowSense
         /// <inheritdoc cref="WritePowerModeData(PowerModeData)"/>
         public Task<AcknowledgeEvent> WritePowerModeDataAsync(PowerModeData data)
         {
-            return this.WritePowerModeDataAsync(data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.WritePowerModeDataAsync(data, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="WritePowerModeData(PowerModeData)"/>
         public Task<AcknowledgeEvent> WritePowerModeDataAsync(PowerModeData data, CancellationToken token)
         {
-            return this.WritePowerModeDataAsync(data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.WritePowerModeDataAsync(data, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="WritePowerModeData(PowerModeData)"/>
@@ -280,13 +280,13 @@ namespace ShadowSense
         /// <inheritdoc cref="GetPowerMode(out DevicePowerMode)"/>
         public Task<AcknowledgeEvent<DevicePowerMode>> GetPowerModeAsync()
         {
-            return this.GetPowerModeAsync(ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.GetPowerModeAsync(this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="GetPowerMode(out DevicePowerMode)"/>
         public Task<AcknowledgeEvent<DevicePowerMode>> GetPowerModeAsync(CancellationToken token)
         {
-            return this.GetPowerModeAsync(ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.GetPowerModeAsync(this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="GetPowerMode(out DevicePowerMode)"/>
@@ -326,13 +326,13 @@ namespace ShadowSense
         /// <inheritdoc cref="SetPowerMode(DevicePowerMode)"/>
         public Task<AcknowledgeEvent> SetPowerModeAsync(DevicePowerMode data)
         {
-            return this.SetPowerModeAsync(data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.SetPowerModeAsync(data, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="SetPowerMode(DevicePowerMode)"/>
         public Task<AcknowledgeEvent> SetPowerModeAsync(DevicePowerMode data, CancellationToken token)
         {
-            return this.SetPowerModeAsync(data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.SetPowerModeAsync(data, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="SetPowerMode(DevicePowerMode)"/>
@@ -375,13 +375,13 @@ namespace ShadowSense
         /// <inheritdoc cref="ReadRegionsMaskData(out RegionsMaskData)"/>
         public Task<AcknowledgeEvent<RegionsMaskData>> ReadRegionsMaskDataAsync()
         {
-            return this.ReadRegionsMaskDataAsync(ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.ReadRegionsMaskDataAsync(this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="ReadRegionsMaskData(out RegionsMaskData)"/>
         public Task<AcknowledgeEvent<RegionsMaskData>> ReadRegionsMaskDataAsync(CancellationToken token)
         {
-            return this.ReadRegionsMaskDataAsync(ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.ReadRegionsMaskDataAsync(this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="ReadRegionsMaskData(out RegionsMaskData)"/>
@@ -403,13 +403,13 @@ namespace ShadowSense
         /// <inheritdoc cref="WriteRegionsMaskData(RegionsMaskData)"/>
         public Task<AcknowledgeEvent> WriteRegionsMaskDataAsync(RegionsMaskData data)
         {
-            return this.WriteRegionsMaskDataAsync(data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.WriteRegionsMaskDataAsync(data, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="WriteRegionsMaskData(RegionsMaskData)"/>
         public Task<AcknowledgeEvent> WriteRegionsMaskDataAsync(RegionsMaskData data, CancellationToken token)
         {
-            return this.WriteRegionsMaskDataAsync(data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.WriteRegionsMaskDataAsync(data, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="WriteRegionsMaskData(RegionsMaskData)"/>
@@ -432,13 +432,13 @@ namespace ShadowSense
         /// <inheritdoc cref="GetRegionMask(Regions, out ScreenMask)"/>
         public Task<AcknowledgeEvent<ScreenMask>> GetRegionMaskAsync(Regions id)
         {
-            return this.GetRegionMaskAsync(id, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.GetRegionMaskAsync(id, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="GetRegionMask(Regions, out ScreenMask)"/>
         public Task<AcknowledgeEvent<ScreenMask>> GetRegionMaskAsync(Regions id, CancellationToken token)
         {
-            return this.GetRegionMaskAsync(id, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.GetRegionMaskAsync(id, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="GetRegionMask(Regions, out ScreenMask)"/>
@@ -520,13 +520,13 @@ namespace ShadowSense
         /// <inheritdoc cref="SetRegionMask(Regions, ScreenMask)"/>
         public Task<AcknowledgeEvent> SetRegionMaskAsync(Regions id, ScreenMask data)
         {
-            return this.SetRegionMaskAsync(id, data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.SetRegionMaskAsync(id, data, this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="SetRegionMask(Regions, ScreenMask)"/>
         public Task<AcknowledgeEvent> SetRegionMaskAsync(Regions id, ScreenMask data, CancellationToken token)
         {
-            return this.SetRegionMaskAsync(id, data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.SetRegionMaskAsync(id, data, this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="SetRegionMask(Regions, ScreenMask)"/>
@@ -609,12 +609,12 @@ namespace ShadowSense
         /// <inheritdoc cref="GetRegionsEnable(out Regions)"/>
         public Task<AcknowledgeEvent<Regions>> GetRegionsEnableAsync()
         {
-            return this.GetRegionsEnableAsync(ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.GetRegionsEnableAsync(this.DefaultTimeout, CancellationToken.None);
         }
         /// <inheritdoc cref="GetRegionsEnable(out Regions)"/>
         public Task<AcknowledgeEvent<Regions>> GetRegionsEnableAsync(CancellationToken token)
         {
-            return this.GetRegionsEnableAsync(ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.GetRegionsEnableAsync(this.DefaultTimeout, token);
         }
         /// <inheritdoc cref="GetRegionsEnable(out Regions)"/>
         public Task<AcknowledgeEvent<Regions>> GetRegionsEnableAsync(Int32 milliSecondsTimeout)
@@ -674,12 +674,12 @@ namespace ShadowSense
         /// <inheritdoc cref="SetRegionsEnable(Regions)"/>
         public Task<AcknowledgeEvent> SetRegionsEnableAsync(Regions data)
         {
-            return this.SetRegionsEnableAsync(data, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.SetRegionsEnableAsync(data, this.DefaultTimeout, CancellationToken.None);
         }
         /// <inheritdoc cref="SetRegionsEnable(Regions)"/>
         public Task<AcknowledgeEvent> SetRegionsEnableAsync(Regions data, CancellationToken token)
         {
-            return this.SetRegionsEnableAsync(data, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.SetRegionsEnableAsync(data, this.DefaultTimeout, token);
         }
         /// <inheritdoc cref="SetRegionsEnable(Regions)"/>
         public Task<AcknowledgeEvent> SetRegionsEnableAsync(Regions data, Int32 milliSecondsTimeout)
@@ -725,12 +725,12 @@ namespace ShadowSense
         /// <inheritdoc cref="GetRegionsTouchesAllowed(Regions, out byte)"/>
         public Task<AcknowledgeEvent<byte>> GetRegionsTouchesAllowedAsync(Regions id)
         {
-            return this.GetRegionsTouchesAllowedAsync(id, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.GetRegionsTouchesAllowedAsync(id, this.DefaultTimeout, CancellationToken.None);
         }
         /// <inheritdoc cref="GetRegionsTouchesAllowed(Regions, out byte)"/>
         public Task<AcknowledgeEvent<byte>> GetRegionsTouchesAllowedAsync(Regions id, CancellationToken token)
         {
-            return this.GetRegionsTouchesAllowedAsync(id, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.GetRegionsTouchesAllowedAsync(id, this.DefaultTimeout, token);
         }
         /// <inheritdoc cref="GetRegionsTouchesAllowed(Regions, out byte)"/>
         public Task<AcknowledgeEvent<byte>> GetRegionsTouchesAllowedAsync(Regions id, Int32 milliSecondsTimeout)
@@ -787,12 +787,12 @@ namespace ShadowSense
         /// <inheritdoc cref="SetRegionsTouchesAllowed(Regions, byte)"/>
         public Task<AcknowledgeEvent> SetRegionsTouchesAllowedAsync(Regions id, byte TouchesAllowed)
         {
-            return this.SetRegionsTouchesAllowedAsync(id, TouchesAllowed, ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.SetRegionsTouchesAllowedAsync(id, TouchesAllowed, this.DefaultTimeout, CancellationToken.None);
         }
         /// <inheritdoc cref="SetRegionsTouchesAllowed(Regions, byte)"/>
         public Task<AcknowledgeEvent> SetRegionsTouchesAllowedAsync(Regions id, byte TouchesAllowed, CancellationToken token)
         {
-            return this.SetRegionsTouchesAllowedAsync(id, TouchesAllowed, ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.SetRegionsTouchesAllowedAsync(id, TouchesAllowed, this.DefaultTimeout, token);
         }
         /// <inheritdoc cref="SetRegionsTouchesAllowed(Regions, byte)"/>
         public Task<AcknowledgeEvent> SetRegionsTouchesAllowedAsync(Regions id, byte TouchesAllowed, Int32 milliSecondsTimeout)
@@ -851,13 +851,13 @@ namespace ShadowSense
         /// <inheritdoc cref="ReadScreenMaskData(out ScreenMaskData)"/>
         public Task<AcknowledgeEvent<ScreenMaskData>> ReadScreenMaskDataAsync()
         {
-            return this.ReadScreenMaskDataAsync(ShadowSenseDeviceShell.DefaultTimeout, CancellationToken.None);
+            return this.ReadScreenMaskDataAsync(this.DefaultTimeout, CancellationToken.None);
         }
 
         /// <inheritdoc cref="ReadScreenMaskData(out ScreenMaskData)"/>
         public Task<AcknowledgeEvent<ScreenMaskData>> ReadScreenMaskDataAsync(CancellationToken token)
         {
-            return this.ReadScreenMaskDataAsync(ShadowSenseDeviceShell.DefaultTimeout, token);
+            return this.ReadScreenMaskDataAsync(this.DefaultTimeout, token);
         }
 
         /// <inheritdoc cref="ReadScreenMaskData(out ScreenMaskData)"/>

@@ -109,14 +109,14 @@ namespace ShadowSense.Events
             this.data = data;
         }
 
-        public AcknowledgeEvent(AcknowledgeState state, int retry)
-            : base(state, retry)
+        public AcknowledgeEvent(AcknowledgeState state, int retries)
+            : base(state, retries)
         {
             this.data = default(TData);
         }
 
-        public AcknowledgeEvent(AcknowledgeState state, int retry, TData data)
-            : base(state, retry)
+        public AcknowledgeEvent(AcknowledgeState state, int retries, TData data)
+            : base(state, retries)
         {
             this.data = data;
         }
@@ -133,14 +133,14 @@ namespace ShadowSense.Events
             this.data = data;
         }
 
-        public AcknowledgeEvent(byte id, AcknowledgeState state, int retry)
-            : base(id, state, retry)
+        public AcknowledgeEvent(byte id, AcknowledgeState state, int retries)
+            : base(id, state, retries)
         {
             this.data = default(TData);
         }
 
-        public AcknowledgeEvent(byte id, AcknowledgeState state, int retry, TData data)
-            : base(id, state, retry)
+        public AcknowledgeEvent(byte id, AcknowledgeState state, int retries, TData data)
+            : base(id, state, retries)
         {
             this.data = data;
         }

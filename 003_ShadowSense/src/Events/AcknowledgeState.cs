@@ -40,5 +40,32 @@ namespace ShadowSense.Events
         /// Received request did not complete. (TIMEOUT)
         /// </summary>
         Timeout = (byte)0xFF,
+
+        // Host-side states and the names other API generations use for the same outcomes. A name
+        // that means a device state above is an alias of it, so Successful/Failed read the same
+        // whichever vocabulary a handler uses.
+
+        /// <summary>The device is not open, nothing was sent.</summary>
+        Offline = (byte)0x40,
+
+        /// <summary>The request could not be formatted or its reply could not be parsed.</summary>
+        DeviceReportFormattingFailed = (byte)0x41,
+
+        /// <summary>The pipe the request needs is not active.</summary>
+        PipeNotActive = (byte)0x42,
+
+        DeviceReportSuccessReceived = Ok,
+        DeviceReportFailureReceived = Fail,
+        OperationNotSupported = Unsupported,
+
+        Acknowledged = Ok,
+        WriteFail = Fail,
+        FormatFail = DeviceReportFormattingFailed,
+        NotSupported = Unsupported,
+
+        Success = Ok,
+        BadResponse = Fail,
+        MalformedData = DeviceReportFormattingFailed,
+        NotConnected = Offline,
     }
 }

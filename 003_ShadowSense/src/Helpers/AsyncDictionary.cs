@@ -155,7 +155,7 @@ namespace ShadowSense.Helpers
                 if (this.dictionary.TryGetValue(key, out lazy))
                     return lazy.Value;
                 else
-                    return null;
+                    return Task.FromResult(default(TValue));
             });
         }
         

@@ -188,6 +188,11 @@ namespace ShadowSense
         /// This connection is over UART
         /// </summary>
         UART = 1,
+
+        /// <summary>
+        /// This connection is over the UB-100 USB bridge (HID reports).
+        /// </summary>
+        UB_100 = 2,
     }
 
     /// <summary>

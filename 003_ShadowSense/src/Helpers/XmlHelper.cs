@@ -80,10 +80,11 @@ namespace ShadowSense.Helpers
         private static Regex falseAttribute = new Regex("\"false\"", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Runs on the thread pool and never throws. A missing file, a read error or a parse error
-        /// all come back as a Failed result with the exception message.
+        /// Runs on the thread pool. A missing file, a read error or a parse error all come back as
+        /// a Failed result with the exception message, unless throwException asks for the
+        /// exception itself.
         /// </summary>
-        public static Task<XmlHelperResult<TData>> ReadFromFileAsync<TData>(String filePath, Boolean fixXml = true) where TData : class, new()
+        public static Task<XmlHelperResult<TData>> ReadFromFileAsync<TData>(String filePath, Boolean fixXml = true, Boolean throwException = false) where TData : class, new()
         {
             return Task.Run(() =>
             {
@@ -109,6 +110,7 @@ namespace ShadowSense.Helpers
                 }
                 catch (Exception exception)
                 {
+                    if (throwException) throw;
                     return new XmlHelperResult<TData>(XmlHelper.ConvertToState(exception), exception.Message, default(TData));
                 }
             });

@@ -16,5 +16,6 @@ namespace ShadowSense.Models
         NoCommunication,
         DFUMode,
         CalibrationTimeout,
+        NoCalibration,
     }
 }

@@ -11,5 +11,8 @@ namespace ShadowSense.Services
         Dfu,
         Unnamed_Dfu,
         Unnamed_Old_Dfu,
+        None,
+        Recovery,
+        Bootloader,
     }
 }

@@ -71,6 +71,9 @@ namespace ShadowSense.Services
         /// </summary>
         Task<IShadowSenseDevice> GetDeviceAsync(string devicePath, bool ensureOpen);
 
+        IShadowSenseDevice GetDevice(string devicePath, bool ensureOpen, ConnectionType connectionType);
+        Task<IShadowSenseDevice> GetDeviceAsync(string devicePath, bool ensureOpen, ConnectionType connectionType);
+
         /// <summary>
         /// Executes the driver uninstall and service restart.
         /// </summary>
