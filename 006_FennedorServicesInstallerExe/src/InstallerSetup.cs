@@ -3,6 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
+using Fennedor.Services.ConfigServices.ServiceProviders;
+using Fennedor.Services.ConfigServices.Tools;
+using Fennedor.Services.Tools.Helpers.Internal;
+using Fennedor.Services.Tools.Internal.Common;
+using Fennedor.Services.WindowsServices.Enums;
 
 namespace Fennedor.Services.InstallerExe
 {
@@ -10,30 +15,74 @@ namespace Fennedor.Services.InstallerExe
     {
         public static void Main(string[] args)
         {
-            // Fewer than two arguments, or an unrecognised switch, exits without doing anything;
-            // args[1] is the install folder.
-            if (args != null && args.Length >= 2)
+            // No arguments, a precompile switch without a folder, or an unrecognised switch, exits
+            // without doing anything; args[1] is the install folder.
+            if (args != null && args.Length >= 1)
             {
                 // Strip quotes the setup may wrap around a folder path containing spaces, so
                 // Path.Combine gets a bare path.
-                var path = args[1].Trim('"');
+                var path = args.Length >= 2 ? args[1].Trim('"') : null;
                 // The -i switches install native images and the -u switches remove them; both
-                // product variants take the same path.
+                // product variants take the same path. -i and -u alone install and uninstall the
+                // services' settings.
                 switch (args[0])
                 {
-                    case "-iiwb":
+                    case "-i":
+                        Install();
+                        break;
+                    case "-u":
+                        Uninstall();
+                        break;
+                    case "-iiwb" when path != null:
                         NGenDevExpress(path, true);
                         break;
-                    case "-uiwb":
+                    case "-uiwb" when path != null:
                         NGenDevExpress(path, false);
                         break;
-                    case "-ipro":
+                    case "-ipro" when path != null:
                         NGenDevExpress(path, true);
                         break;
-                    case "-upro":
+                    case "-upro" when path != null:
                         NGenDevExpress(path, false);
                         break;
                 }
+            }
+        }
+
+        private static void Install()
+        {
+            // Any exception is logged, not rethrown, so the process still ends normally. A
+            // failure in port registration skips the firewall step.
+            try
+            {
+                InstallHelper.RegesterIpcPorts();
+
+                RegestryServiceTools.SetValue("Reactiv_RemoteKeyboardService", true, "Software\\Fennedor\\Reactiv\\FirewallRules");
+                // Remote RemoteKeyboardEntry firewall rule
+                if (!NetworkManager.Instance.IsFirewallOpen("Reactiv_RemoteKeyboardService"))
+                {
+                    NetworkManager.Instance.OpenFirewall("Reactiv_RemoteKeyboardService",
+                             80, IpProtocol.Tcp);
+                }
+            }
+            catch (System.Exception e)
+            {
+                Logger.Config.LogError("Install Error: " + e.Message);
+            }
+        }
+
+        private static void Uninstall()
+        {
+            // If restoring the lock screen throws, the firewall rules stay open.
+            try
+            {
+                WindowsLockScreen.ResetLockScreenImage(WindowsHelper.OriginalLockScreenImagePath);
+                UninstallHelper.CloseFirewalls();
+                UninstallHelper.DeleteRegestryEntries();
+            }
+            catch (System.Exception e)
+            {
+                Logger.Config.LogError("Uninstall Error: " + e.Message);
             }
         }
 
@@ -57,9 +106,13 @@ namespace Fennedor.Services.InstallerExe
         {
             var sw = Stopwatch.StartNew();
             const string framework4 = @"v4.0.30319";
+            // Mono has no Windows folder; there %windir% names it.
+            var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (string.IsNullOrEmpty(windowsFolder))
+                windowsFolder = Environment.GetEnvironmentVariable("windir") ?? string.Empty;
             // Uses the 64-bit v4 ngen only; if it is absent no images are built or removed.
             var ngenLoc = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Microsoft.NET",
+                windowsFolder, "Microsoft.NET",
                 "Framework64", framework4, "ngen.exe");
 
             // Any failure to start ngen is swallowed so setup is never failed by precompilation;

@@ -15,19 +15,19 @@ namespace Fennedor.Services.InstallerExe
             // calls are separate, so the values are not guaranteed to differ.
             var p = GetFreeTcpPort();
             RegestryServiceTools.SetValue("ReactivPort", p, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("ReactivPort", p, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("ReactivPort", p, "AppPorts");
 
             var tap = GetFreeTcpPort();
             RegestryServiceTools.SetValue("TrayAppPort", tap, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("TrayAppPort", tap, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("TrayAppPort", tap, "AppPorts");
 
             var nsp = GetFreeTcpPort();
             RegestryServiceTools.SetValue("NetworkServicesPort", nsp, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("NetworkServicesPort", nsp, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("NetworkServicesPort", nsp, "AppPorts");
 
             var csp = GetFreeTcpPort();
             RegestryServiceTools.SetValue("ConfigServicesPort", csp, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("ConfigServicesPort", csp, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("ConfigServicesPort", csp, "AppPorts");
         }
 
         /// <summary>

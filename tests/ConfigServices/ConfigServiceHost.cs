@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using ZetaIpc.Runtime.Client;
+
+namespace Fennedor.Tests.ConfigServices
+{
+    /// <summary>
+    /// Runs the configuration service under mono-service with a scratch registry whose settings point
+    /// its IPC port, the app's port and the automation server at free loopback ports.
+    /// </summary>
+    public sealed class ConfigServiceHost : IDisposable
+    {
+        private readonly Process process;
+
+        public ConfigServiceHost()
+        {
+            Scratch = ProgramRunner.NewScratchFolder();
+            Registry = Path.Combine(Scratch, "registry");
+            OsHost = Path.Combine(Scratch, "oshost");
+            IpcPort = FreePort();
+            AppPort = FreePort();
+            AutomationPort = FreePort();
+            WriteServiceSettings(Registry,
+                $"<value name=\"ConfigServiceIpcPort\" type=\"int\">{IpcPort}</value>",
+                $"<value name=\"ReactivAppIpcPort\" type=\"int\">{AppPort}</value>",
+                $"<value name=\"AutomationPort\" type=\"int\">{AutomationPort}</value>",
+                "<value name=\"AutomationListenOnAllInterfaces\" type=\"int\">0</value>");
+
+            var psi = new ProcessStartInfo("mono",
+                $"/usr/lib/mono/4.5/mono-service.exe -d:\"{ProgramRunner.OutputPath("")}\" -l:\"{Path.Combine(Scratch, "service.lock")}\" Fennedor.Services.ConfigServices.exe")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+            // Mono keeps HKEY_CURRENT_USER under $HOME/.mono/registry.
+            psi.EnvironmentVariables["HOME"] = Scratch;
+            psi.EnvironmentVariables["FENNEDOR_OSHOST_DIR"] = OsHost;
+            psi.EnvironmentVariables["FENNEDOR_SCM_DIR"] = Path.Combine(Scratch, "scm");
+            psi.EnvironmentVariables["FENNEDOR_POWERSHELL"] = ProgramRunner.OutputPath("WindowsShell.exe");
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (Send("Config::Ping:") != "true")
+            {
+                if (process.HasExited || DateTime.UtcNow > until)
+                {
+                    Dispose();
+                    throw new TimeoutException("The configuration service did not answer Ping");
+                }
+                Thread.Sleep(250);
+            }
+        }
+
+        public string Scratch { get; }
+        public string Registry { get; }
+        public string OsHost { get; }
+        public int IpcPort { get; }
+        public int AppPort { get; }
+        public int AutomationPort { get; }
+
+        /// <summary>Sends one "Service::Command:json" message the way IpcManager does; null when unreachable.</summary>
+        public string Send(string message)
+        {
+            try
+            {
+                var client = new IpcClient { Timeout = 20000 };
+                client.Initialize(IpcPort);
+                return client.Send(message);
+            }
+            catch (WebException)
+            {
+                return null;
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Writes values under HKLM\Software\Fennedor\Reactiv\Services in Mono's registry files.</summary>
+        public static void WriteServiceSettings(string registry, params string[] values)
+        {
+            var dir = Path.Combine(registry, "LocalMachine", "software", "fennedor", "reactiv", "services");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"),
+                "<values>\n" + string.Join("\n", values) + "\n</values>\n", Encoding.UTF8);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit(10000);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Fennedor.Services.Tools.Enums;
+using Fennedor.Services.Tools.Internal.Models.ServerData;
+using Xunit;
+using ZetaIpc.Runtime.Server;
+
+namespace Fennedor.Tests.ConfigServices
+{
+    public class ConfigServiceTests : IClassFixture<ConfigServiceHost>
+    {
+        private readonly ConfigServiceHost host;
+
+        public ConfigServiceTests(ConfigServiceHost host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public void AppPathSetIsWhatGetCurrentVersionPathAnswers()
+        {
+            Assert.Equal("true", host.Send("Reactiv::AppPath_Set:\"/opt/reactiv/Reactiv.Suite.App.exe\""));
+
+            Assert.Equal("\"/opt/reactiv/Reactiv.Suite.App.exe\"", host.Send("Reactiv::GetCurrentVersionPath:"));
+        }
+
+        [Fact]
+        public void SetEnvironmentVariableIsFoundByCheck()
+        {
+            Assert.Equal("false", host.Send("Windows::CheckEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));
+
+            Assert.Equal("true", host.Send("Windows::SetEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));
+
+            Assert.Equal("true", host.Send("Windows::CheckEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));
+        }
+
+        [Fact]
+        public void ShutdownAsksTheHostForShutdownExe()
+        {
+            Assert.Equal("true", host.Send("Windows::WinShutDown:{\"Option\":" + (int)SignOutEnum.ShutDown + ",\"WaitSeconds\":30,\"Comment\":\"bye\"}"));
+
+            Assert.Contains("shutdown.exe -s -t 30 -d p:0:0 -c \"bye\"", File.ReadAllText(Path.Combine(host.OsHost, "commands.log")));
+        }
+
+        [Fact]
+        public void KeyboardInstallRegistersTheNetworkServiceUninstallRemovesIt()
+        {
+            var service = Path.Combine(host.Registry, "LocalMachine", "system", "currentcontrolset", "services", "reactiv_networkservice", "values.xml");
+
+            Assert.Equal("true", host.Send("Keyboard::Install:"));
+            Assert.Contains("Fennedor.Services.NetworkServices.exe</value>", File.ReadAllText(service));
+
+            Assert.Equal("true", host.Send("Keyboard::Uninstall:"));
+            Assert.False(File.Exists(service));
+        }
+
+        [Fact]
+        public void HandledAutomationRequestReachesTheApp()
+        {
+            var config = Path.Combine(host.Scratch, "stage", "mediaConfig.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "[{\"Id\":7,\"Description\":\"Welcome\"}]");
+            var received = new BlockingCollection<string>();
+            using (var app = new IpcServer())
+            {
+                app.ReceivedRequest += (s, e) => { received.Add(e.Request); e.Response = "true"; };
+                app.Start(host.AppPort);
+
+                Assert.Equal("true", host.Send("Config::AutomationConfigFile:" + Newtonsoft.Json.JsonConvert.SerializeObject(config)));
+                using (var web = new WebClient())
+                {
+                    web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    web.UploadString($"http://127.0.0.1:{host.AutomationPort}/api/media/add", "POST", "{\"Id\":7}");
+                }
+
+                Assert.True(received.TryTake(out string message, TimeSpan.FromSeconds(20)));
+                var data = JObject.Parse(message);
+                Assert.Equal((int)ReactivAppEnum.AutomationRequest, (int)data["DataType"]);
+                var request = JObject.Parse((string)data["Data"]);
+                Assert.Equal("/api/media/add", (string)request["Path"]);
+                Assert.Equal(7, (int)request["Id"]);
+                Assert.True((bool)request["Success"]);
+            }
+        }
+    }
+}
