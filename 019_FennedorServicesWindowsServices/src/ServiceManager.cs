@@ -13,17 +13,16 @@ using Fennedor.Services.Events;
 using Fennedor.Services.Models;
 using Fennedor.Services.Tools.Enums.Config;
 using Fennedor.Services.Tools.Helpers;
-using Fennedor.Services.Tools.Internal.Api;
 using Fennedor.Services.Tools.Internal.Common;
 using Fennedor.Services.Tools.Internal.ConfigIpc;
 using Fennedor.Services.Tools.Internal.Enums;
 using Fennedor.Services.Tools.Internal.Models;
-using Fennedor.Services.Tools.Internal.Models.Args;
 using Fennedor.Services.Tools.Internal.Models.ServerData;
 using Fennedor.Services.Tools.Internal.Settings;
 using Fennedor.Services.Tools.Models;
 using Fennedor.Services.WindowsServices.ServiceHelpers;
 using ZetaIpc.Runtime.Server;
+using Splat;
 
 namespace Fennedor.Services.WindowsServices
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Fennedor.Services.NetworkServices.Services;
+using Fennedor.Services.Tools.Settings;
 
 namespace Fennedor.Services.NetworkServices.Helpers
 {
@@ -18,6 +19,8 @@ namespace Fennedor.Services.NetworkServices.Helpers
 
         public string GetKeyboardUrlFromIp(string ipaddress, bool isHttps = false)
         {
+            var port = NetworkSettings.KeyboardPort;
+            if (port != 80) ipaddress += ":" + port;
             if (!isHttps)
             {
                 return "http://" + ipaddress + "/Reactiv/";

@@ -5,6 +5,7 @@ using ShadowSense;
 using ShadowSense.Services;
 using Fennedor.Services.Tools.Internal.Common;
 using Fennedor.Services.Tools.Internal.Models;
+using ServerData = Fennedor.Services.Tools.Internal.Models.ServerData;
 using Fennedor.Services.Tools.Internal.Settings;
 using Fennedor.Services.Tools.Models;
 using Fennedor.Services.Tools.Settings;
@@ -63,7 +64,7 @@ namespace Fennedor.Services.NetworkServices.Services
                     var data = new ReactivAppReturnData
                     {
                         Data = Serialization.Serialize(textData),
-                        DataType = ServerData.ReactivAppEnum.TextKeyboardData
+                        DataType = ServerData.ReactivAppEnum.TextUploaded
                     };
                     var strdata = Serialization.Serialize(data);
 

@@ -7,6 +7,7 @@ using ZetaIpc.Runtime.Client;
 using Fennedor.Services.Tools.Internal.Common;
 using Fennedor.Services.Models;
 using Fennedor.Services.Tools.Internal.Models;
+using ServerData = Fennedor.Services.Tools.Internal.Models.ServerData;
 using Fennedor.Services.Tools.Internal.Settings;
 
 namespace Fennedor.Services.NetworkServices.Services

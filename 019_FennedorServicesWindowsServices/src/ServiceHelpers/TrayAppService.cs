@@ -8,7 +8,6 @@ using Fennedor.Services.Tools.Helpers;
 using Fennedor.Services.Tools.Internal.ConfigIpc;
 using Fennedor.Services.Tools.Internal.Enums.Config;
 using Fennedor.Services.Tools.Internal.Models;
-using Fennedor.Services.Tools.IpcCommands.Delegates;
 using Fennedor.Services.Tools.Models;
 using Fennedor.Services.Tools.Settings;
 using Fennedor.Services.WindowsServices.Helpers;
