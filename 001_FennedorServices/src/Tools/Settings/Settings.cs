@@ -4,9 +4,49 @@ using System.ServiceProcess;
 using QRCoder;
 using QRCodeGenerator = QRCoder.QRCodeGenerator;
 using System;
+using Microsoft.Win32;
+using Fennedor.Services.Tools.Helpers;
 
 namespace Fennedor.Services.Tools.Settings
 {
+    /// <summary>
+    /// Read-only look-ups of machine settings (HKLM), so the service and the user app, which may
+    /// not write HKLM, read the same values. A missing or unreadable value gives the default.
+    /// </summary>
+    internal static class MachineSettings
+    {
+        public const string ServicesPath = @"Software\Fennedor\Reactiv\Services";
+
+        public static int GetInt(string path, string name, int defaultValue)
+        {
+            var value = Get(path, name);
+            if (value is int number)
+                return number;
+            return value is string text && int.TryParse(text, out number) ? number : defaultValue;
+        }
+
+        public static string GetString(string path, string name, string defaultValue)
+        {
+            var value = Get(path, name) as string;
+            return string.IsNullOrWhiteSpace(value) ? defaultValue : value;
+        }
+
+        private static object Get(string path, string name)
+        {
+            try
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    return key?.GetValue(name);
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+
     //Network settings shared between Reactiv and its service
     internal static class NetworkSettings
     {
@@ -17,7 +57,19 @@ namespace Fennedor.Services.Tools.Settings
         /// connect.
         /// </summary>
         public const int SignedInUserTrackTime = 5;
-        public static int IpcPort => 1544;
+        public static int IpcPort => MachineSettings.GetInt(AppPortInfo.AppPortsPath, AppPortInfo.NetworkServicesPortName, 1544);
+
+        /// <summary>
+        /// Port of the phone keyboard web page; 80 leaves it out of the URL.
+        /// </summary>
+        public static int KeyboardPort => MachineSettings.GetInt(MachineSettings.ServicesPath, "KeyboardPort", 80);
+
+        /// <summary>
+        /// Folder that holds the Fennedor data shared by the service and the app (ProgramData by
+        /// default, "DataRoot" under the services key when set).
+        /// </summary>
+        public static string DataRoot => MachineSettings.GetString(MachineSettings.ServicesPath, "DataRoot",
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
         public static int MaxPayloadSize => 6;//in MB
 
         //Windows Service Settings
@@ -74,14 +126,14 @@ namespace Fennedor.Services.Tools.Settings
         }
 
         /// <summary>
-        /// Upload folders sit under ProgramData, so both the service and the user app can reach the
+        /// Upload folders sit under DataRoot (ProgramData), so both the service and the user app can reach the
         /// same paths.
         /// </summary>
         public static string FileUploadRootFolder
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennedor", "Uploads", "UploadDir");
+                return Path.Combine(DataRoot, "Fennedor", "Uploads", "UploadDir");
             }
         }
 
@@ -89,7 +141,7 @@ namespace Fennedor.Services.Tools.Settings
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennedor", "Uploads", "TempUploadDir");
+                return Path.Combine(DataRoot, "Fennedor", "Uploads", "TempUploadDir");
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.ServiceProcess;
+using Fennedor.Services.Tools.Helpers;
+using Fennedor.Services.Tools.Settings;
 
 namespace Fennedor.Services.Tools.Internal.Settings
 {
@@ -8,7 +10,7 @@ namespace Fennedor.Services.Tools.Internal.Settings
         /// <summary>
         /// Port used by IpcManager.ConfigService for every configuration message.
         /// </summary>
-        public static int IpcPort => 1543;
+        public static int IpcPort => MachineSettings.GetInt(AppPortInfo.AppPortsPath, AppPortInfo.ConfigServicesPortName, 1543);
         public const int TimeoutTime = 20000;
         public const string ServiceDisplayName = "Reactiv - Configuration Service";
         public const string ServiceName = "Reactiv_ConfigurationService";
