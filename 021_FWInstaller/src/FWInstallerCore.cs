@@ -22,6 +22,7 @@ namespace FWInstaller
             // Arguments are read when the options are first resolved, not when Register is called.
             Locator.CurrentMutable.RegisterLazySingleton(() => CreateOptionsViewModel(parseCommandArgs), typeof(OptionsViewModel));
             Locator.CurrentMutable.RegisterLazySingleton(() => CreateDeviceDataService(), typeof(IDeviceDataService));
+            Locator.CurrentMutable.RegisterLazySingleton(() => new Fennedor.Services.OpenFileDialogService(), typeof(Fennedor.Services.IOpenFileDialogService));
             // Lazy singletons are built only on first resolve, so the returned CompositeDisposable
             // disposes only the services and views that were actually created.
             Locator.CurrentMutable.RegisterLazySingleton(() => CreateShadowSenseService().DisposeWith(disposables), typeof(IShadowSenseService));
@@ -87,7 +88,7 @@ namespace FWInstaller
             // This resolves the options singleton, so the first request for the data service also
             // triggers command-line parsing if it has not happened yet.
             var options = Locator.Current.GetService<OptionsViewModel>();
-            var dataService = new DeviceDataService(120);
+            var dataService = new DeviceDataService();
             dataService.Open(GetBaseMediaPath(options), GetDefaultMedia(options));
             return dataService;
         }

@@ -141,9 +141,9 @@ namespace ShadowSense
         public abstract Task<bool> OpenDeviceAsync();
         public abstract Task CloseDeviceAsync();
         public AcknowledgeState HidDetach(short slaveId, int retryCount = 2) => this.SetSynchronousValue(async () => await this.HidDetachAsync(slaveId, retryCount));
-        public Task<AcknowledgeEvent> HidDetachAsync(short slaveId, int retryCount) => this.HidDetachAsync(slaveId, this.DefaultTimeout, CancellationToken.None, retryCount);
-        public Task<AcknowledgeEvent> HidDetachAsync(short slaveId, CancellationToken token, int retryCount) => this.HidDetachAsync(slaveId, this.DefaultTimeout, token, retryCount);
-        public Task<AcknowledgeEvent> HidDetachAsync(short slaveId, int milliSecondsTimeout, int retryCount) => this.HidDetachAsync(slaveId, milliSecondsTimeout, CancellationToken.None, retryCount);
+        public Task<AcknowledgeEvent> HidDetachAsync(short slaveId, int retryCount = 2) => this.HidDetachAsync(slaveId, this.DefaultTimeout, CancellationToken.None, retryCount);
+        public Task<AcknowledgeEvent> HidDetachAsync(short slaveId, CancellationToken token, int retryCount = 2) => this.HidDetachAsync(slaveId, this.DefaultTimeout, token, retryCount);
+        public Task<AcknowledgeEvent> HidDetachAsync(short slaveId, int milliSecondsTimeout, int retryCount = 2) => this.HidDetachAsync(slaveId, milliSecondsTimeout, CancellationToken.None, retryCount);
         public abstract Task<AcknowledgeEvent> HidDetachAsync(short slaveId, int milliSecondsTimeout, CancellationToken token, int retryCount);
         public AcknowledgeState ReadAuxiliaryPortData(out AuxiliaryPortData data) => this.GetSynchronousValue(async () => await this.ReadAuxiliaryPortDataAsync(), out data);
         public Task<AcknowledgeEvent<AuxiliaryPortData>> ReadAuxiliaryPortDataAsync() => this.ReadAuxiliaryPortDataAsync(this.DefaultTimeout, CancellationToken.None);

@@ -1,5 +1,6 @@
 using ReactiveUI;
 using System;
+using Splat;
 using System.IO;
 using System.Reactive;
 using System.Reactive.Concurrency;

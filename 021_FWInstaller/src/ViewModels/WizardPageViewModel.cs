@@ -16,7 +16,7 @@ namespace FWInstaller.ViewModels
     /// <summary>
     /// Base for every wizard step; derived pages decide which navigation buttons are enabled.
     /// </summary>
-    public abstract class WizardPageViewModel : ReactiveObject, ISupportsActivation, IDisposable
+    public abstract class WizardPageViewModel : ReactiveObject, IActivatableViewModel, IDisposable
     {
         #region Fields
 

@@ -19,7 +19,7 @@ using Fennedor.Helpers;
 
 namespace FWInstaller.ViewModels
 {
-    public class WizardViewModel : Fennedor.Services.ReactiveObject<int>, ISupportsActivation, IDisposable
+    public class WizardViewModel : Fennedor.Services.ReactiveObject<int>, IActivatableViewModel, IDisposable
     {
         private bool disposed = false;
 
@@ -183,20 +183,20 @@ namespace FWInstaller.ViewModels
 
             // A button is enabled only when the state machine allows the trigger and the current
             // page also allows it. A null page flag, or no current page yet, counts as false.
-            var backObservable = this.WhenAnyValue(x => x.CanFireBack, x => x.CurrentPage.CanPressBack, (canFire, canPress) => canFire && canPress.GetValueOrDefault()).ObserveOn(RxApp.MainThreadScheduler);
-            var nextObservable = this.WhenAnyValue(x => x.CanFireNext, x => x.CurrentPage.CanPressNext, (canFire, canPress) => canFire && canPress.GetValueOrDefault()).ObserveOn(RxApp.MainThreadScheduler);
-            var exitObservable = this.WhenAnyValue(x => x.CanFireExit, x => x.CurrentPage.CanPressExit, (canFire, canPress) => canFire && canPress.GetValueOrDefault()).ObserveOn(RxApp.MainThreadScheduler);
+            var backObservable = this.WhenAnyValue(x => x.CanFireBack, x => x.CurrentPage.CanPressBack, (canFire, canPress) => canFire && canPress).ObserveOn(RxApp.MainThreadScheduler);
+            var nextObservable = this.WhenAnyValue(x => x.CanFireNext, x => x.CurrentPage.CanPressNext, (canFire, canPress) => canFire && canPress).ObserveOn(RxApp.MainThreadScheduler);
+            var exitObservable = this.WhenAnyValue(x => x.CanFireExit, x => x.CurrentPage.CanPressExit, (canFire, canPress) => canFire && canPress).ObserveOn(RxApp.MainThreadScheduler);
 
             backObservable
-                .ToProperty(this, x => x.CanPressBack, out _CanPressBack, false)
+                .ToProperty(this, x => x.CanPressBack, out _CanPressBack, initialValue: false)
                 .DisposeWith(_disposables);
 
             nextObservable
-                .ToProperty(this, x => x.CanPressNext, out _CanPressNext, false)
+                .ToProperty(this, x => x.CanPressNext, out _CanPressNext, initialValue: false)
                 .DisposeWith(_disposables);
 
             exitObservable
-                .ToProperty(this, x => x.CanPressExit, out _CanPressExit, false)
+                .ToProperty(this, x => x.CanPressExit, out _CanPressExit, initialValue: false)
                 .DisposeWith(_disposables);
 
             BackButton = ReactiveCommand.CreateFromTask(async () => await FireTriggerAsync(WizardTrigger.Back), backObservable)

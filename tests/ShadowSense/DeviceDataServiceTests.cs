@@ -1,0 +1,49 @@
+using System.IO;
+using ShadowSense;
+using ShadowSense.Services;
+using Xunit;
+
+namespace Fennedor.Tests.ShadowSense
+{
+    public class DeviceDataServiceTests
+    {
+        private const string Layout =
+            "<Device xmlns=\"urn:mtdiagnostic_app\" Type=\"Frame\" Revision=\"11.20\" Rows=\"1\" Columns=\"2\">" +
+            "<SensorBar Id=\"0\"><Camera Id=\"0\"><Led Id=\"0\" Value=\"200\" Visible=\"true\"/></Camera></SensorBar>" +
+            "<SensorBar Id=\"1\"/></Device>";
+
+        private static string MediaFolder()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "ssmedia-" + Path.GetRandomFileName());
+            var version = Directory.CreateDirectory(Path.Combine(root, "Media", "11.20")).FullName;
+            File.WriteAllText(Path.Combine(version, "FRAME_config.xml"), "<Device xmlns=\"urn:mtdiagnostic_app\" />");
+            File.WriteAllText(Path.Combine(version, "FRAME.xml"), Layout);
+            File.WriteAllText(Path.Combine(version, "BROKEN_config.xml"), "<Device xmlns=\"urn:mtdiagnostic_app\"><oops");
+            return root;
+        }
+
+        [Fact]
+        public void LoadsTheNewestMediaNotNewerThanAsked()
+        {
+            var service = new DeviceDataService();
+            Assert.True(service.Open(MediaFolder(), "Media").Successful);
+
+            var result = service.GetDeviceConfiguration("FRAME", new ShadowSenseVersion(12, 0));
+
+            Assert.True(result.Successful);
+            Assert.Equal(2, result.Data.SensorBars.Count);
+            Assert.Equal(2, result.Data.Columns);
+        }
+
+        [Fact]
+        public void MissingOlderOrBrokenFilesFail()
+        {
+            var service = new DeviceDataService();
+            service.Open(MediaFolder(), "Media");
+
+            Assert.Equal(DataServiceState.FileNotFound, service.GetDeviceSettings("OTHER", new ShadowSenseVersion(12, 0)).State);
+            Assert.Equal(DataServiceState.FileNotFound, service.GetDeviceSettings("FRAME", new ShadowSenseVersion(10, 0)).State);
+            Assert.Equal(DataServiceState.Exception, service.GetDeviceSettings("BROKEN", new ShadowSenseVersion(12, 0)).State);
+        }
+    }
+}
