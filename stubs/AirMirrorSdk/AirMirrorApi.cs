@@ -21,12 +21,13 @@ namespace evmenia.airmirror.sdk
     {
         private const int S_OK = 0;
 
-        private AirMirrorInterfacePasswordType_ m_passwordType;
-        private AirMirrorInterfaceMirrorQuality_ m_quality;
-        private int m_youTubeMbps;
-        private int m_disconnectThresholdSec;
-        private bool m_serverOpen;
-        private bool m_broadcasting;
+        internal AirMirrorInterfacePasswordType_ m_passwordType;
+        internal AirMirrorInterfaceMirrorQuality_ m_quality;
+        internal int m_youTubeMbps;
+        internal int m_disconnectThresholdSec;
+        // One-byte C++ bools, so the struct reads back from native memory as laid out.
+        [MarshalAs(UnmanagedType.U1)] internal bool m_serverOpen;
+        [MarshalAs(UnmanagedType.U1)] internal bool m_broadcasting;
 
         public AirMirrorApi()
         {
