@@ -41,6 +41,9 @@ namespace Fennedor.Controls
 
         public IViewLocator ViewLocator { get; set; }
 
+        /// <summary>The view shown (the resolved view, or whatever else is the content now).</summary>
+        public object VisualChild => Content;
+
         private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) => ((ViewModelViewHost)d).ResolveView();
 
         private void ResolveView()

@@ -18,7 +18,7 @@ namespace Fennedor.Helpers
         private List<ComThread> threads;
         private bool disposed;
 
-        public ComTaskScheduler(int numberOfThreads)
+        public ComTaskScheduler(int numberOfThreads = 1)
         {
             // Credentials are null here. The logon type is passed along but comes with no
             // credentials.

@@ -18,7 +18,7 @@ namespace Fennedor.Input
 	/// </summary>
 	public class ReactivPointerArgs : InputEventArgs
 	{
-		public enum EventType { Mouse, Touch, Stylus }
+		public enum EventType { Mouse, Touch, Pen }
 		private TouchEventArgs touchEventArgs;
 		private MouseEventArgs mouseEventArgs;
 		private StylusEventArgs stylusEventArgs;
@@ -42,7 +42,7 @@ namespace Fennedor.Input
 					this.PointerType = EventType.Mouse;
 				}
 				else if( us.IsStylus ) {
-					this.PointerType = EventType.Stylus;
+					this.PointerType = EventType.Pen;
 				}
 				else {
 					this.PointerType = EventType.Touch;
@@ -65,7 +65,7 @@ namespace Fennedor.Input
 		public ReactivPointerArgs( StylusEventArgs e ) : base( e.Device, e.Timestamp )
 		{
 			this.Id = e.StylusDevice.Id;
-			this.PointerType = EventType.Stylus;
+			this.PointerType = EventType.Pen;
 			this.stylusEventArgs = e;
 
 			if( e.Source is IInputElement si ) {

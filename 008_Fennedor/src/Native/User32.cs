@@ -16,6 +16,10 @@ namespace Fennedor.Native
             public int Right;
             public int Bottom;
 
+            public int Width => Right - Left;
+
+            public int Height => Bottom - Top;
+
             public static explicit operator System.Windows.Rect(RECT r)
                 => new System.Windows.Rect(r.Left, r.Top, Math.Max(0, r.Right - r.Left), Math.Max(0, r.Bottom - r.Top));
         }
@@ -32,6 +36,14 @@ namespace Fennedor.Native
                 Y = y;
             }
         }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool MoveWindow(IntPtr hWnd, int x, int y, int nWidth, int nHeight, [MarshalAs(UnmanagedType.Bool)] bool bRepaint);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool GetWindowRect(IntPtr hWnd, ref RECT lpRect);
 
         [DllImport("user32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]

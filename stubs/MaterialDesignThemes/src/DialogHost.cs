@@ -82,6 +82,12 @@ namespace MaterialDesignThemes.Wpf
         public static readonly DependencyProperty DialogContentProperty = DependencyProperty.Register(
             nameof(DialogContent), typeof(object), typeof(DialogHost), new PropertyMetadata(null));
 
+        public static readonly DependencyProperty DialogMarginProperty = DependencyProperty.Register(
+            nameof(DialogMargin), typeof(Thickness), typeof(DialogHost), new PropertyMetadata(default(Thickness)));
+
+        // Loaded hosts, so a dialog can be shown on the host with a given Identifier.
+        private static readonly System.Collections.Generic.List<WeakReference<DialogHost>> loadedInstances = new System.Collections.Generic.List<WeakReference<DialogHost>>();
+
         private TaskCompletionSource<object> completion;
         private DialogClosingEventHandler sessionClosingHandler;
 
@@ -95,6 +101,7 @@ namespace MaterialDesignThemes.Wpf
             var dialog = new FrameworkElementFactory(typeof(ContentPresenter));
             dialog.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(DialogContent)) { RelativeSource = RelativeSource.TemplatedParent });
             dialog.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(IsOpen)) { RelativeSource = RelativeSource.TemplatedParent, Converter = new BooleanToVisibilityConverter() });
+            dialog.SetBinding(FrameworkElement.MarginProperty, new Binding(nameof(DialogMargin)) { RelativeSource = RelativeSource.TemplatedParent });
             grid.AppendChild(dialog);
             TemplateProperty.OverrideMetadata(typeof(DialogHost), new FrameworkPropertyMetadata(new ControlTemplate(typeof(DialogHost)) { VisualTree = grid }));
         }
@@ -102,6 +109,35 @@ namespace MaterialDesignThemes.Wpf
         public DialogHost()
         {
             CommandBindings.Add(new CommandBinding(CloseDialogCommand, (s, e) => CurrentSession?.Close(e.Parameter), (s, e) => e.CanExecute = CurrentSession != null));
+            Loaded += (s, e) => { lock (loadedInstances) loadedInstances.Add(new WeakReference<DialogHost>(this)); };
+            Unloaded += (s, e) => { lock (loadedInstances) loadedInstances.RemoveAll(w => !w.TryGetTarget(out var h) || h == this); };
+        }
+
+        /// <summary>Margin around the open dialog.</summary>
+        public Thickness DialogMargin
+        {
+            get => (Thickness)GetValue(DialogMarginProperty);
+            set => SetValue(DialogMarginProperty, value);
+        }
+
+        /// <summary>
+        /// Shows the content on the loaded DialogHost whose Identifier equals dialogIdentifier;
+        /// throws when there is no such host (or more than one).
+        /// </summary>
+        public static Task<object> Show(object content, object dialogIdentifier, DialogOpenedEventHandler openedEventHandler, DialogClosingEventHandler closingEventHandler)
+        {
+            System.Collections.Generic.List<DialogHost> hosts;
+            lock (loadedInstances)
+            {
+                hosts = new System.Collections.Generic.List<DialogHost>();
+                foreach (var w in loadedInstances)
+                {
+                    if (w.TryGetTarget(out var h) && Equals(h.Identifier, dialogIdentifier) && !hosts.Contains(h)) hosts.Add(h);
+                }
+            }
+            if (hosts.Count == 0) throw new InvalidOperationException("No loaded DialogHost has the Identifier " + dialogIdentifier + ".");
+            if (hosts.Count > 1) throw new InvalidOperationException("More than one loaded DialogHost has the Identifier " + dialogIdentifier + ".");
+            return hosts[0].Show(content, openedEventHandler, closingEventHandler);
         }
 
         public event DialogOpenedEventHandler DialogOpened;

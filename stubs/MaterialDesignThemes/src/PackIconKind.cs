@@ -1,5 +1,4 @@
-// Stand-in part (added for the firmware installer, 021): the icon names the installer's wizard
-// pages use.
+// Stand-in part: the icon names the firmware installer (021) and the app (009/013/016) use.
 namespace MaterialDesignThemes.Wpf
 {
     public enum PackIconKind
@@ -10,5 +9,32 @@ namespace MaterialDesignThemes.Wpf
         ListStatus,
         Panorama,
         USBPlugOutline,
+        AccountMultipleOutline,
+        ArrowLeft,
+        ArrowRight,
+        Bookmark,
+        BookmarkOutline,
+        Camera,
+        Cart,
+        CartOutline,
+        Check,
+        Close,
+        CloseThick,
+        CursorDefault,
+        Delete,
+        DotsHorizontal,
+        FileImport,
+        HelpCircleOutline,
+        History,
+        Import,
+        Refresh,
+        Sync,
+        SyncOff,
+        Tablet,
+        VolumeHigh,
+        VolumeLow,
+        VolumeMedium,
+        VolumeMute,
+        VolumeOff,
     }
 }
