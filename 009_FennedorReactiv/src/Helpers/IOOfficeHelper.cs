@@ -361,7 +361,7 @@ namespace Fennedor.Reactiv.Helpers
                     }
                     catch (AccessViolationException x)
                     {
-                        Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBox(NonTranslatedStrings.OfficeCorrupted, StandardMessageBoxButton.Ok, StandardMessageBoxImage.Error, true);
+                        Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBox(NonTranslatedStrings.OfficeCorrupted, StandardMessageBoxButton.OK, StandardMessageBoxImage.Error, true);
                         this.Log().Error(x);
                         return null;
                     }
@@ -623,7 +623,7 @@ namespace Fennedor.Reactiv.Helpers
                 }
                 catch (AccessViolationException x)
                 {
-                    Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBox(NonTranslatedStrings.OfficeCorrupted, StandardMessageBoxButton.Ok, StandardMessageBoxImage.Error, true);
+                    Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBox(NonTranslatedStrings.OfficeCorrupted, StandardMessageBoxButton.OK, StandardMessageBoxImage.Error, true);
                     this.Log().Error(x);
                     return null;
                 }
@@ -827,7 +827,7 @@ namespace Fennedor.Reactiv.Helpers
                 }
                 catch (AccessViolationException x)
                 {
-                    Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBox(NonTranslatedStrings.OfficeCorrupted, StandardMessageBoxButton.Ok, StandardMessageBoxImage.Error, true);
+                    Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBox(NonTranslatedStrings.OfficeCorrupted, StandardMessageBoxButton.OK, StandardMessageBoxImage.Error, true);
                     this.Log().Error(x);
                     return null;
                 }

@@ -149,7 +149,7 @@ namespace Fennedor.Reactiv.ViewModels
                             await dialogBox.ShowMessageBoxAsync(
                                 LocalizationProviderHelper.GetLocalizedValue<string>("SettingsHaveBeenApplied"),
                                 icon: StandardMessageBoxImage.Done,
-                                forceResult: true);
+                                isModal: true);
                             svm.SetWindowClosable(true);
                             CanSaveFoldersCommand = false;
                         }

@@ -186,7 +186,7 @@ namespace Fennedor.Reactiv.ViewModels
               else
               {
                 await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(NonTranslatedStrings.FolderDataFileCorrupted,
-                  StandardMessageBoxButton.OK, StandardMessageBoxImage.Info, true);
+                  StandardMessageBoxButton.OK, StandardMessageBoxImage.Information, true);
               }
             }
             catch (Exception)
@@ -195,7 +195,7 @@ namespace Fennedor.Reactiv.ViewModels
               // model below then replaces the content, and the next save overwrites the damaged
               // file.
               await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(NonTranslatedStrings.FolderDataFileCorrupted,
-                StandardMessageBoxButton.OK, StandardMessageBoxImage.Info, true);
+                StandardMessageBoxButton.OK, StandardMessageBoxImage.Information, true);
             }
 
 

@@ -203,7 +203,7 @@ namespace Fennedor.Reactiv.ViewModels
             var messageBox = Locator.Current.GetService<IStandardMessageBoxService>();
             var svm = Locator.Current.GetService<SettingsViewModel>();
             svm.SetWindowClosable(false);
-            await messageBox.ShowMessageBoxAsync(NonTranslatedStrings.RestartReactiv, message_box_image: Fennedor.Services.StandardMessageBoxImage.Restart);
+            await messageBox.ShowMessageBoxAsync(NonTranslatedStrings.RestartReactiv, icon: Fennedor.Services.StandardMessageBoxImage.Restart);
             svm.SetWindowClosable(true);
         }
 

@@ -388,7 +388,7 @@ namespace Fennedor.Reactiv.ViewModels
 
                     await standardMessageBoxService.ShowMessageBoxAsync(
                         LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
-                        StandardMessageBoxButton.Ok,
+                        StandardMessageBoxButton.OK,
                         StandardMessageBoxImage.Warning,
                         true);
 

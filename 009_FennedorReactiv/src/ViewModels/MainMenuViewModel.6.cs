@@ -106,7 +106,7 @@ namespace Fennedor.Reactiv.ViewModels
                     await messageBoxService.ShowMessageBoxAsync(
                         LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
                         "Workspace name is invalid or reserved.",
-                        StandardMessageBoxButton.Ok,
+                        StandardMessageBoxButton.OK,
                         StandardMessageBoxImage.Warning);
                 }
 
@@ -122,7 +122,7 @@ namespace Fennedor.Reactiv.ViewModels
                         LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
                         "Workspace name contains unsupported characters: " +
                         string.Join(" ", invalidNameChars.Select(c => $"'{c}'")),
-                        StandardMessageBoxButton.Ok,
+                        StandardMessageBoxButton.OK,
                         StandardMessageBoxImage.Warning);
                 }
 
@@ -144,7 +144,7 @@ namespace Fennedor.Reactiv.ViewModels
                         LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
                         "Workspace folder path contains unsupported characters: " +
                         string.Join(" ", invalidFolderChars.Select(c => $"'{c}'")),
-                        StandardMessageBoxButton.Ok,
+                        StandardMessageBoxButton.OK,
                         StandardMessageBoxImage.Warning);
                 }
 
@@ -179,7 +179,7 @@ namespace Fennedor.Reactiv.ViewModels
                                 LogHost.Default.Error(e, "Workspace folder creation failed: " + result.WorkspacePath, "OpenAddEditWorkspaceWizard");
                                 await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("AddFolder"),
                                         LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
-                                        StandardMessageBoxButton.Ok,
+                                        StandardMessageBoxButton.OK,
                                         StandardMessageBoxImage.Error);
                                 return false;
                             }
@@ -207,7 +207,7 @@ namespace Fennedor.Reactiv.ViewModels
                                         LogHost.Default.Error(e, "Workspace folder creation failed: " + result.WorkspacePath, "OpenAddEditWorkspaceWizard");
                                         await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("AddFolder"),
                                                LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
-                                               StandardMessageBoxButton.Ok,
+                                               StandardMessageBoxButton.OK,
                                                StandardMessageBoxImage.Error);
                                         return false;
                                     }
@@ -216,7 +216,7 @@ namespace Fennedor.Reactiv.ViewModels
                                 {
                                     await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("FolderInaccessable"),
                                             LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
-                                            StandardMessageBoxButton.Ok,
+                                            StandardMessageBoxButton.OK,
                                             StandardMessageBoxImage.Error);
                                     return false;
                                 }
@@ -613,7 +613,7 @@ namespace Fennedor.Reactiv.ViewModels
                                 var message =
                                     $"There is an existing Presentation found in {inputPath} exist.... {sectionText} ?";
                                 var caption = "Existing Presentation";
-                                var buttons = StandardMessageBoxButton.OK_Cancel;
+                                var buttons = StandardMessageBoxButton.OKCancel;
                                 var image = StandardMessageBoxImage.Information;
                                 String[] buttonsLabels = null;
 
@@ -622,8 +622,7 @@ namespace Fennedor.Reactiv.ViewModels
                                     caption,
                                     buttons,
                                     image,
-                                    true,
-                                    buttonsLabels);
+                                    isModal: true);
                             }) == StandardMessageBoxResult.OK)
                         {
                             await vm.StartPresentation.Execute(alreadyFoundExistingPresentation);

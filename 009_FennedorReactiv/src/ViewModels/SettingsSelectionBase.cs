@@ -3,6 +3,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Fennedor.Events;
 using Fennedor.Helpers;
@@ -45,7 +46,7 @@ namespace Fennedor.Reactiv.ViewModels
         private SettingsSelectionBase previousSettingsView;
         private bool _IsBusy = false;
 
-        public SettingsSelectionBase(PlayerSettings playerSettings, string nameKey, string iconKey, bool customIcon)
+        public SettingsSelectionBase(PlayerSettings playerSettings, string nameKey, string iconKey, bool customIcon = false)
         {
             Activator = new ViewModelActivator();
 

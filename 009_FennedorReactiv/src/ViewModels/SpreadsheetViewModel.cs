@@ -560,7 +560,7 @@ namespace Fennedor.Reactiv.ViewModels
                                     {
                                         await standardMessageBoxService.ShowMessageBoxAsync($"{LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError")}: {ex.Message}",
                                                                             LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
-                                                                            StandardMessageBoxButton.Ok,
+                                                                            StandardMessageBoxButton.OK,
                                                                             StandardMessageBoxImage.Error,
                                                                             true);
                                     }
@@ -649,7 +649,7 @@ namespace Fennedor.Reactiv.ViewModels
                         {
                             await standardMessageBoxService.ShowMessageBoxAsync($"{LocalizationProviderHelper.GetLocalizedValue<string>("FileLoadError")}: {ex.Message}",
                                                                 LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
-                                                                StandardMessageBoxButton.Ok,
+                                                                StandardMessageBoxButton.OK,
                                                                 StandardMessageBoxImage.Error,
                                                                 true);
                         }

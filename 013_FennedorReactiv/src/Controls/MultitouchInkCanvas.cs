@@ -779,7 +779,7 @@ namespace Fennedor.Reactiv.Controls
                 pointerIds.Add(e.Id);
             }
 
-            if (e.PointerType == ReactivPointerArgs.EventType.Stylus)
+            if (e.PointerType == ReactivPointerArgs.EventType.Pen)
             {
 
 
@@ -1057,7 +1057,7 @@ namespace Fennedor.Reactiv.Controls
                 pointerIds.Add(e.Id);
             }
 
-            if (e.PointerType == ReactivPointerArgs.EventType.Stylus)
+            if (e.PointerType == ReactivPointerArgs.EventType.Pen)
             {
 
                 if (AppInfo.Instance.UsePhantomStrokeRemoval)

@@ -445,7 +445,7 @@ namespace Fennedor.Reactiv.Controls
                 var result = await popup.ShowAsync();
                 // An unspecified result, such as the popup being dismissed, counts as confirming
                 // the discard.
-                if (result == StandardMessageBoxResult.Yes || result == StandardMessageBoxResult.Unspecified)
+                if (result == StandardMessageBoxResult.Yes || result == StandardMessageBoxResult.None)
                 {
                     //delete
                     Remove();

@@ -222,7 +222,7 @@ namespace Fennedor.Reactiv.Controls
 					{
 						// A pen over the video controls passes through to the item unless a touch
 						// is also over those controls.
-						var shouldBypass = (e != null && e.PointerType == ReactivPointerArgs.EventType.PenEvent) && !childGrid.AreAnyTouchesOver;
+						var shouldBypass = (e != null && e.PointerType == ReactivPointerArgs.EventType.Pen) && !childGrid.AreAnyTouchesOver;
 
 						if (childGrid.IsMouseOver && !shouldBypass)
 						{

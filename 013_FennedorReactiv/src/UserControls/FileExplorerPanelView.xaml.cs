@@ -155,7 +155,7 @@ namespace Fennedor.Reactiv.UserControls
                         if (currentItem is FileFSModel)
                         {
                             // A double press on a file closes the session with Ok.
-                            ViewModel.FileExplorer.Session?.Close(Fennedor.Services.StandardMessageBoxResult.Ok);
+                            ViewModel.FileExplorer.Session?.Close(Fennedor.Services.StandardMessageBoxResult.OK);
                         }
                         else
                         {                            

@@ -291,7 +291,7 @@ namespace Fennedor.Reactiv.Views
                             {
                                 Title = LocalizationProviderHelper.GetLocalizedValue<string>("ToolTip_BackToZoomSwitch"),
                                 UseButtonIcons = true,
-                                MessageBoxButtons = StandardMessageBoxButton.OkCancel,
+                                MessageBoxButtons = StandardMessageBoxButton.OKCancel,
                                 Placement = PlacementMode.Top,
                                 PlacementTarget = this.ZoomBtn
                             }.ShowAsync();
@@ -313,7 +313,7 @@ namespace Fennedor.Reactiv.Views
                         {
                             Title = LocalizationProviderHelper.GetLocalizedValue<string>("ToolTip_BackToTeamsSwitch"),
                             UseButtonIcons = true,
-                            MessageBoxButtons = StandardMessageBoxButton.OkCancel,
+                            MessageBoxButtons = StandardMessageBoxButton.OKCancel,
                             Placement = PlacementMode.Top,
                             PlacementTarget = this.TeamsBtn
                         }.ShowAsync();

@@ -1,7 +1,6 @@
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Reactiv.Extensions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;

@@ -115,16 +115,16 @@ namespace Fennedor.Reactiv.Views
 						{
 							// The message box is queued onto the UI thread and is not awaited by
 							// the drop handler.
-							UIThreadHelper.Run(async () => await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("DragAndDropError"), Fennedor.Services.StandardMessageBoxButton.Ok, StandardMessageBoxImage.Warning, true));
+							UIThreadHelper.Run(async () => await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("DragAndDropError"), Fennedor.Services.StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning, true));
 						}
 						else if (AppInfo.Instance.CurrentWorkspaceTab == WorkspaceTabEnum.Online_MarketPlace)
 						{
-							UIThreadHelper.Run(async () => await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("Workspace_CantCreateInMarketplaceTab"), Fennedor.Services.StandardMessageBoxButton.Ok, StandardMessageBoxImage.Warning, true));
+							UIThreadHelper.Run(async () => await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("Workspace_CantCreateInMarketplaceTab"), Fennedor.Services.StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning, true));
 						}
 						else if (Fennedor.Helpers.IO.Directory.HasWritePermission(DroppedFilePaths[0]) == false)
 						{
 							IStandardMessageBoxService messageBox = Locator.Current.GetService<IStandardMessageBoxService>();
-							UIThreadHelper.Run(async () => await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(string.Format(LocalizationProviderHelper.GetLocalizedValue<string>("Workspace_YouDontHaveAccess"), DroppedFilePaths[0]), Fennedor.Services.StandardMessageBoxButton.Ok, StandardMessageBoxImage.Warning, true));
+							UIThreadHelper.Run(async () => await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(string.Format(LocalizationProviderHelper.GetLocalizedValue<string>("Workspace_YouDontHaveAccess"), DroppedFilePaths[0]), Fennedor.Services.StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning, true));
 						}
 						else
 						{

@@ -113,7 +113,7 @@ namespace Fennedor.Reactiv.Views
                         var popUpMessageBoxResultTask = new PopupMessageBox
                         {
                             Title = LocalizationProviderHelper.GetLocalizedValue<string>("Delete"),
-                            MessageBoxButtons = StandardMessageBoxButton.OKCANCEL,
+                            MessageBoxButtons = StandardMessageBoxButton.OKCancel,
                         };
 
                         if (!AppInfo.Instance.IsWallSku)

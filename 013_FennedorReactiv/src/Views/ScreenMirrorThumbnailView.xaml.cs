@@ -124,7 +124,7 @@ namespace Fennedor.Reactiv.Views
                     {
                         Title = LocalizationProviderHelper.GetLocalizedValue<string>("Remove"),
                         Text = LocalizationProviderHelper.GetLocalizedValue<string>("AreYouSure"),
-                        MessageBoxButtons = StandardMessageBoxButton.OkCancel,
+                        MessageBoxButtons = StandardMessageBoxButton.OKCancel,
                         ImageKind = StandardMessageBoxImage.Question,
                         Placement = PlacementMode.Top,
                         PlacementTarget = fe,
@@ -134,7 +134,7 @@ namespace Fennedor.Reactiv.Views
 
                     // Both Ok and Yes count as confirmation; any other result leaves the device
                     // connected.
-                    if (messageBoxResult == StandardMessageBoxResult.Ok || messageBoxResult == StandardMessageBoxResult.Yes)
+                    if (messageBoxResult == StandardMessageBoxResult.OK || messageBoxResult == StandardMessageBoxResult.Yes)
                     {
                         var shellVm = Splat.Locator.Current.GetService<IShellContentViewModel>();
                         if (shellVm != null)

@@ -1,6 +1,5 @@
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Reactiv.Extensions;
 using System.Windows.Threading;
 using CefSharp.DevTools.WebAuthn;
 using Splat;

@@ -132,7 +132,7 @@ namespace Fennedor.Reactiv.Views
                 {
 
                     bool isStylusTap = false;
-                    if (e.PointerType == ReactivPointerArgs.EventType.Stylus)
+                    if (e.PointerType == ReactivPointerArgs.EventType.Pen)
                     {
                         isStylusTap = true;
                     }

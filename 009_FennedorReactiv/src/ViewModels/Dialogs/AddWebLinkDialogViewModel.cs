@@ -64,7 +64,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
                         this.IsValidWebLinkName = true;
                         this.IsValidWebLinkUrl = true;
                         // With no Session attached, Ok only updates the validity flags.
-                        Session?.Close(StandardMessageBoxResult.Ok);
+                        Session?.Close(StandardMessageBoxResult.OK);
                     }
                 }
             }).DisposeWith(disposables);

@@ -134,7 +134,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
                     });
                     // Reached once Impersonate returns. It does not wait for the copy task started
                     // inside it.
-                    SetDialogResult(StandardMessageBoxResult.Ok);
+                    SetDialogResult(StandardMessageBoxResult.OK);
                 }
                 catch (PathTooLongException)
                 {

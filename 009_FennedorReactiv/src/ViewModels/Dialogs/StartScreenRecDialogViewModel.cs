@@ -193,7 +193,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
             // when executed.
             this.OkButtonCommand = ReactiveCommand.Create(() =>
             {
-                Session.Close(StandardMessageBoxResult.Ok);
+                Session.Close(StandardMessageBoxResult.OK);
             }).DisposeWith(disposables);
 
             this.CancelButtonCommand = ReactiveCommand.Create(() =>

@@ -310,7 +310,7 @@ namespace Fennedor.Reactiv.Controls.Services
             var flags = CefEventFlags.LeftMouseButton;
             // Touch-driven moves are sent without a pressed button so the page sees hover rather
             // than a drag.
-            if (lastInputDeviceType == ReactivPointerArgs.EventType.TouchFromWPF || lastInputDeviceType == ReactivPointerArgs.EventType.TouchFromUWP)
+            if (lastInputDeviceType == ReactivPointerArgs.EventType.Touch)
             {
                 flags = CefEventFlags.None;
             }

@@ -191,7 +191,7 @@ namespace Fennedor.Reactiv.Views.Dialogs
         {
             if (WindowState == WindowState.Minimized)
             {
-                Application.Current?.MainWindow?.SetWindowState(MetroWindowState.MINIMIZED);
+                Application.Current?.MainWindow?.SetWindowState(MetroWindowState.Minimized);
             }
         }
 

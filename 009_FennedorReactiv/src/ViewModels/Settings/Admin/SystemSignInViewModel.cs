@@ -79,7 +79,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                     var svm = Locator.Current.GetService<SettingsViewModel>();
                     // The settings window is kept open until the message box is dismissed.
                     svm.SetWindowClosable(false);
-                    await msgService.ShowMessageBoxAsync(message, StandardMessageBoxButton.OK, StandardMessageBoxImage.Info);
+                    await msgService.ShowMessageBoxAsync(message, StandardMessageBoxButton.OK, StandardMessageBoxImage.Information);
                     svm.SetWindowClosable(true);
                 }
             }).DisposeWith(disposables);
@@ -97,7 +97,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                 var svm = Locator.Current.GetService<SettingsViewModel>();
                 svm.SetWindowClosable(false);
                 await msgService.ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("System_SignIn_InvalidPassword"),
-                    AppInfo.Instance.AppTitle, StandardMessageBoxButton.OK, StandardMessageBoxImage.Info);
+                    AppInfo.Instance.AppTitle, StandardMessageBoxButton.OK, StandardMessageBoxImage.Information);
                 svm.SetWindowClosable(true);
             }).DisposeWith(disposables);
 

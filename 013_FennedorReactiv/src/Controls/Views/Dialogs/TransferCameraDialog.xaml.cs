@@ -41,14 +41,14 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs
                     if (viewModel.FoundZoomWindow)
                     {
                         _ = await viewModel.ToggleZoomMuteCommand.Execute();
-                        this.PopupDialog.Close(Fennedor.Services.StandardMessageBoxResult.Ok);
+                        this.PopupDialog.Close(Fennedor.Services.StandardMessageBoxResult.OK);
                     }
                     break;
                 case nameof(this.StartTeamsVideoBtn):
                     if (viewModel.FoundTeamsWindow)
                     {
                         _ = await viewModel.ToggleTeamsMuteCommand.Execute();
-                        this.PopupDialog.Close(Fennedor.Services.StandardMessageBoxResult.Ok);
+                        this.PopupDialog.Close(Fennedor.Services.StandardMessageBoxResult.OK);
                     }
                     break;
                 default:

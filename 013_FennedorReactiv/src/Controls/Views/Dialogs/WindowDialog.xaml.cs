@@ -139,7 +139,7 @@ public partial class WindowDialog : Window
                             LocalizationProviderHelper.GetLocalizedValue<string>("AreYouSure"),
                             LocalizationProviderHelper.GetLocalizedValue<string>("DiscardChanges"),
                             StandardMessageBoxButton.YesNo,
-                            async: true) == StandardMessageBoxResult.Yes;
+                            isModal: true) == StandardMessageBoxResult.Yes;
 
                     // On "No" the handler stays attached and the window stays open.
                     if (promptAnswer)

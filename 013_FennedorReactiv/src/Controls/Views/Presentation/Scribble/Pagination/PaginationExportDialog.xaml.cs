@@ -1296,7 +1296,7 @@ namespace Fennedor.Reactiv.Controls.Views.Presentation.Scribble.Pagination
         public async Task<bool> ShowAsync()
         {
             var msgBtn = await this.PopupDialog.ShowAsync();
-            return msgBtn == Services.StandardMessageBoxResult.Ok;
+            return msgBtn == Services.StandardMessageBoxResult.OK;
         }
 
         /// <summary>
