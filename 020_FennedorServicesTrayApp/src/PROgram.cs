@@ -3,14 +3,10 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using Fennedor.Services.Tools.Data.Settings;
 using Fennedor.Services.Tools.Enums;
-using Fennedor.Services.Tools.Extensions.Static;
 using Fennedor.Services.Tools.Helpers;
 using Fennedor.Services.Tools.Internal.Common;
 using Fennedor.Services.Tools.Internal.ConfigIpc;
-using Fennedor.Services.Tools.Internal.IO;
-using Fennedor.Services.Tools.Internal.Win32;
 using Fennedor.Services.Tools.Settings;
 using Fennedor.Services.TrayApp;
 
@@ -36,7 +32,7 @@ namespace Fennedor.Services.TrayApp
                     {
                         // Asks the running copy to exit. Errors are ignored because that copy may
                         // already be gone. The pause gives it time to shut down.
-                        bool exitResult = IpcManager.TrayApp.SendMessage<bool>(TrayAppEnum.Exit, false);
+                        bool exitResult = IpcManager.TrayApp.SendMessage<bool>(TrayAppEnum.ShutDown, false);
                         Thread.Sleep(300);
                     }
                     catch (Exception)

@@ -75,9 +75,14 @@ namespace Fennedor.Services.Web
                 MsCachePath = System.IO.Path.Combine(MicrosoftTokenHelper.MsGraphDataDir, "BoardO365.msalcache.bin3");
                 tokenHelper = new MicrosoftTokenHelper(MsCachePath);
 
-                app = PublicClientApplicationBuilder.Create(AppID)
-                                .WithAuthority(AzureCloudInstance.AzurePublic, Tenant)
-                                .WithRedirectUri("http://localhost")
+                // "O365Authority" under the services key points sign-in at another authority (a
+                // run here: a loopback stand-in); none set: the public cloud.
+                var authority = Tools.Settings.MachineSettings.GetString(Tools.Settings.MachineSettings.ServicesPath, "O365Authority", null);
+                var builder = PublicClientApplicationBuilder.Create(AppID);
+                builder = authority == null
+                    ? builder.WithAuthority(AzureCloudInstance.AzurePublic, Tenant)
+                    : builder.WithAuthority(authority, false).WithInstanceDiscovery(false);
+                app = builder.WithRedirectUri("http://localhost")
                                 .Build();
                 // Serialization must be hooked up before the first token call, or accounts already
                 // on disk are not seen.

@@ -73,9 +73,8 @@ namespace Fennedor.Services.TrayApp.Services
                     }
                     catch (Exception e)
                     {
-                        // With throwException true, the error ends the loop and the failure stays
-                        // inside the unobserved task.
-                        Logger.Config.LogError(e, throwException: true);
+                        // The error is logged with its trace and the loop goes on.
+                        Logger.Config.LogError(e, true);
                     }
 
                     await Task.Delay(waitInterval);
@@ -97,10 +96,22 @@ namespace Fennedor.Services.TrayApp.Services
 
             foreach (var Rxp in xProcesses)
             {
+                // On Windows the list carries each name; Mono reads it when asked, and a process
+                // that ended since the list was taken has none (InvalidOperationException).
+                string processName;
+                try
+                {
+                    processName = Rxp.ProcessName;
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
+
                 // StartInfo is only filled in for processes started through it. For processes
                 // found with GetProcesses, WindowStyle is the default value, not the real window
                 // state.
-                if (Rxp.ProcessName.Contains("Reactiv") && Rxp.StartInfo.WindowStyle == ProcessWindowStyle.Hidden)
+                if (processName.Contains("Reactiv") && Rxp.StartInfo.WindowStyle == ProcessWindowStyle.Hidden)
                 {
                     Rxp.Kill();
                     Logger.TrayApp.LogWarning("Non-responsive Reactiv instance closed.");

@@ -28,6 +28,13 @@ namespace Fennedor.Services.Tools.Internal.Settings
         {
             get
             {
+                // Mono has no service manager (its ServiceController throws NotImplementedException):
+                // there the SCM stand-in, which runs the services with mono-service, answers.
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    return ServiceControl.ServiceControlManager.IsRunning(ServiceName);
+                }
+
                 lock (lockObject)
                 {
                     using (ServiceController serviceController = new ServiceController(ServiceName))

@@ -75,7 +75,7 @@ namespace Fennedor.Services.Tools.Internal.Common
 
         public static volatile bool UPDATE_IN_PROGRESS = false;
 
-        public Enums.DownloadStatusEnum DownloadStatus { get; set; }
+        public DownloadStatusEnum DownloadStatus { get; set; }
 
         private static volatile bool DOWNLOAD_EXITED_WITH_ERROR = false;
 
@@ -100,7 +100,7 @@ namespace Fennedor.Services.Tools.Internal.Common
                         var verComparison = currentVersion < otherVersion;
                         if (verComparison)
                         {
-                            Fennedor.Services.TrayApp.Helpers.TrayAppMenu.Instance.ShowUpdateAvailable(hideMenuItemAfterDelay: true, showToast: true);
+                            Fennedor.Services.TrayApp.Helpers.TrayAppMenu.Instance.ShowUpdateAvailable(isAvailable: true, notifyUserNow: true);
                         }
                         else
                         {
@@ -285,10 +285,10 @@ namespace Fennedor.Services.Tools.Internal.Common
                     return AppUpdateCheckStatus.ErrorRetreivingUpdate;
                 }
 
-                Version.TryParse(latest.Version, out updateVersion);
+                System.Version.TryParse(latest.Version, out updateVersion);
 
                 var currentVersion = new Version();
-                Version.TryParse(this.Version, out currentVersion);
+                System.Version.TryParse(this.Version, out currentVersion);
                 Splat.LogHost.Log(this).Debug("Update Check Version Info. Current {0} New {1}", currentVersion.ToString(), updateVersion.ToString());
 
                 // Parse the filename/URL from XML
