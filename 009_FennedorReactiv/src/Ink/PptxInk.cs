@@ -72,7 +72,7 @@ namespace Fennedor.Reactiv.Ink
                 // Numbering starts above the highest existing ink part and carries across slides
                 // by ref, so every new part name is unique in the package; with no ink parts the
                 // first is ink1.
-                var nextInkFileNo = GetMaxInkFileNo(doc.Package) + 1;
+                var nextInkFileNo = GetMaxInkFileNo(doc.GetPackage()) + 1;
 
                 var slideIdx = 0;
                 foreach (var slidePart in slides)
@@ -144,7 +144,7 @@ namespace Fennedor.Reactiv.Ink
         static void AddInkFiles(SlidePart slidePart, StrokeCollection strokes, ref int nextInkFileNo, double xFactor, double yFactor)
         {
 
-            var package = slidePart.OpenXmlPackage.Package;
+            var package = slidePart.OpenXmlPackage.GetPackage();
             var slidePackagePart = package.GetPart(slidePart.Uri);
             // New relationship ids start above the highest numeric rId already on the slide so
             // they cannot clash.

@@ -8,21 +8,11 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Core.Messages;
 using Fennedor.Extensions;
 using Fennedor.Helpers;
-using Fennedor.Helpers.Extensions;
-using Fennedor.Model;
-using Fennedor.Reactiv.Infrastructure.Messages;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;
-using Fennedor.Services.Windows;
-using Fennedor.Services.Windows.Enumerations;
-using Fennedor.Services.Extensions;
-using Fennedor.Services.License.Exceptions;
-using Fennedor.Services.License.ExternalEntities;
-using Fennedor.Services.License;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -47,7 +37,7 @@ namespace Fennedor.Reactiv.ViewModels
 
             // Runs on every activation, not once. It puts the user interface settings view model
             // back to automatic scrolling whenever this page is shown.
-            this.WhenActivated(waDisposable => {
+            this.WhenActivated((CompositeDisposable waDisposable) => {
                 Locator.Current.GetService<UserInterfaceSettingsViewModel>().ScrollBarVisibility = ScrollBarVisibility.Auto;
             });
 

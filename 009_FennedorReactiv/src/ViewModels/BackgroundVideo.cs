@@ -6,18 +6,11 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Core.Messages;
 using Fennedor.Extensions;
 using Fennedor.Helpers;
-using Fennedor.Helpers.Extensions;
-using Fennedor.Model;
-using Fennedor.Reactiv.Infrastructure.Messages;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;
-using Fennedor.Services.Windows;
-using Fennedor.Services.Windows.Enumerations;
-using Fennedor.Services.Extensions;
 using Fennedor.Services.Tools;
 
 namespace Fennedor.Reactiv.ViewModels

@@ -89,7 +89,7 @@ namespace Fennedor.Reactiv.ViewModels
 				this.UpdateCurrentLanguage(lang);
 			}).DisposeWith(this.disposables);
 
-			this.WhenActivated(waDisposable =>
+			this.WhenActivated((CompositeDisposable waDisposable) =>
 			{
 				var scrollHost = Locator.Current.GetService<UserInterfaceSettingsViewModel>();
 				scrollHost.ScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto;

@@ -1,5 +1,4 @@
 using DynamicData;
-using Mirror.Enums;
 using ReactiveUI;
 using Splat;
 using System;
@@ -9,21 +8,12 @@ using System.Reactive.Linq;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Core.Messages;
 using Fennedor.Extensions;
 using Fennedor.Helpers;
-using Fennedor.Helpers.Extensions;
-using Fennedor.Mirror;
-using Fennedor.Model;
-using Fennedor.Reactiv.Infrastructure.Messages;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.Services.UserManagement;
 using Fennedor.Services;
-using Fennedor.Services.Windows;
-using Fennedor.Services.Windows.Enumerations;
-using Fennedor.Services.Extensions;
 using ListExtensions = DynamicData.ListExtensions;
 
 namespace Fennedor.Reactiv.ViewModels

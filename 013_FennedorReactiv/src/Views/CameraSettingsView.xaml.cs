@@ -7,7 +7,6 @@ using Fennedor.Reactiv.ViewModels;
 using MaterialDesignThemes.Wpf;
 
 using Splat;
-using Utils = Fennedor.Reactiv.Controls.Utils;
 using Fennedor.Reactiv.Controls;
 using System.Reactive.Disposables;
 

@@ -8,7 +8,6 @@ using Fennedor.Reactiv.ViewModels;
 using MaterialDesignThemes.Wpf;
 
 using Splat;
-using Utils = Fennedor.Reactiv.Controls.Utils;
 using Fennedor.Reactiv.Controls;
 
 namespace Fennedor.Reactiv.Views

@@ -136,7 +136,7 @@ namespace Fennedor.Reactiv.Views
                 {
                     try
                     {
-                        var screen = Helpers.Screen.FromWindow(windowHostView);
+                        var screen = Fennedor.Helpers.Screen.FromWindow(windowHostView);
                         if (screen == null)
                             return;
 

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Fennedor.Reactiv.Ink.Document
+namespace Fennedor.Reactiv
 {
     public class SheetState
     {

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
-namespace Fennedor.Reactiv.Ink.Document
+namespace Fennedor.Reactiv
 {
     /// <summary>
     /// Serialised with Json.NET. Sheets stays null until it is assigned or deserialised.

@@ -44,7 +44,7 @@ namespace Fennedor.Reactiv.Ink.Excel
             using var doc = SpreadsheetDocument.Open(fileStream, true);
             // One saver per document, so ink file numbers keep climbing across every sheet handled
             // in this call.
-            var inkSaverFunc = InkPackageSaver(doc.Package);
+            var inkSaverFunc = InkPackageSaver(doc.GetPackage());
 
             var workbookPart = doc.WorkbookPart;
             var sheetParts = workbookPart.VisibleSheetParts().ToList();
@@ -115,7 +115,7 @@ namespace Fennedor.Reactiv.Ink.Excel
             if (worksheetPart.DrawingsPart != null) return worksheetPart.DrawingsPart;
             // The new ID is one above the highest numeric rId on the sheet part, so existing
             // rId1..rId3 gives rId4.
-            var newRelationshipId = worksheetPart.OpenXmlPackage.Package.
+            var newRelationshipId = worksheetPart.OpenXmlPackage.GetPackage().
                 GetPart(worksheetPart.Uri)!.GetMaxRelationshipId() + 1;
             var relationshipId = $"rId{newRelationshipId}";
 
@@ -173,7 +173,7 @@ namespace Fennedor.Reactiv.Ink.Excel
             IEnumerable<SpreadsheetInkStrokes> worksheetStrokes, InkSaverFunc inkSaverFunc)
         {
             var drawingsPart = worksheetDrawing.DrawingsPart;
-            var packagePart = drawingsPart.OpenXmlPackage.Package.GetPart(drawingsPart.Uri);
+            var packagePart = drawingsPart.OpenXmlPackage.GetPackage().GetPart(drawingsPart.Uri);
             // Each stroke set takes two relationship IDs, one for the ink and one for the image.
             // With rId2 as the current maximum, the first set gets rId3 and rId4, and the next
             // gets rId5 and rId6.
@@ -299,7 +299,7 @@ namespace Fennedor.Reactiv.Ink.Excel
             }
             foreach (var wsPart in doc.WorkbookPart.WorksheetParts)
             {
-                var sheetFile = wsPart.OpenXmlPackage.Package.GetPart(wsPart.Uri);
+                var sheetFile = wsPart.OpenXmlPackage.GetPackage().GetPart(wsPart.Uri);
                 foreach (var relationship in sheetFile.GetRelationships())
                 {
                 }

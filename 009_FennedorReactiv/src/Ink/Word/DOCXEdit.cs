@@ -25,11 +25,11 @@ namespace Fennedor.Reactiv.Ink.Word
 
     public class DOCXEdit : OfficeBase
     {
-        public override Task<(bool complete, string warningMessage)> SaveNative(string cacheTempPath, string name)
+        public override Task<(bool, string)> SaveNative(string cacheTempPath, string name)
         {
             return Task.FromResult((true, (string)null));
         }
-        public override async Task<(bool complete, string warningMessage)> SaveDocument(string filePath, string dest, List<StrokeCollection> strokes, Size canvasSize)
+        public override async Task<(bool, string)> SaveDocument(string filePath, string dest, List<StrokeCollection> strokes, Size canvasSize)
         {
             var sourceExtension = Path.GetExtension(filePath);
             if (string.IsNullOrEmpty(sourceExtension))

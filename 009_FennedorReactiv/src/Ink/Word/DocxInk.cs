@@ -18,6 +18,7 @@ using Run = DocumentFormat.OpenXml.Wordprocessing.Run;
 using RunProperties = DocumentFormat.OpenXml.Wordprocessing.RunProperties;
 using NonVisualGraphicFrameDrawingProperties = DocumentFormat.OpenXml.Drawing.Wordprocessing.NonVisualGraphicFrameDrawingProperties;
 using Office2010 = DocumentFormat.OpenXml.Office2010;
+using Anchor = DocumentFormat.OpenXml.Drawing.Wordprocessing.Anchor;
 
 namespace Fennedor.Reactiv.Ink.Word
 {
@@ -61,7 +62,7 @@ namespace Fennedor.Reactiv.Ink.Word
 			{
 				// Numbering continues after existing ink parts, because CreatePart throws on an
 				// existing URI. With ink1 to ink3 present, the first new part is ink4.
-				int inkFileNameCounter = GetMaxInkFileNo(wordprocessingDocument.Package) + 1;
+				int inkFileNameCounter = GetMaxInkFileNo(wordprocessingDocument.GetPackage()) + 1;
 				var documentRoot = wordprocessingDocument.MainDocumentPart?.Document?.Body;
 				if (documentRoot == null)
 					throw new FileFormatException("Word file does not have a body");
@@ -179,7 +180,7 @@ namespace Fennedor.Reactiv.Ink.Word
 		private static RunsOnPage AddInkFiles(MainDocumentPart docPart, PositionedStrokeCollection positionedStrokes, ref int nextInkFileNo, ref uint nextNonVisualId,
 			uint zOrder, double xFactor, double yFactor)
 		{
-			var package = docPart.OpenXmlPackage.Package;
+			var package = docPart.OpenXmlPackage.GetPackage();
 			var packagePart = package.GetPart(docPart.Uri);
 			// This is recomputed on each call, so relationships added for an earlier page are
 			// counted. Ids not of the form rId<number> are ignored.
