@@ -1000,6 +1000,10 @@ namespace ShadowSense
 
             task.ContinueWith(_ =>
             {
+                // The shared signal is cleared before completion so later acknowledges are ignored
+                // and the signal of the call that runs next is kept.
+                this.readAckEvent = null;
+
                 if (task.IsFaulted)
                 {
                     tcs.SetResult(new HidDeviceAsyncCallStatus(AcknowledgeState.Fail, task.Exception.InnerException));
@@ -1012,11 +1016,6 @@ namespace ShadowSense
                 {
                     tcs.TrySetResult(task.Result);
                 }
-
-                // The shared signal is cleared after completion so later acknowledges are ignored.
-                // This clear can also remove a signal registered by another call that is running
-                // concurrently.
-                this.readAckEvent = null;
             });
 
             return tcs.Task;
@@ -1069,6 +1068,8 @@ namespace ShadowSense
 
             task.ContinueWith(_ =>
             {
+                this.readAckEvent = null;
+
                 if (task.IsFaulted)
                 {
                     tcs.SetResult(new HidDeviceAsyncCallStatus(AcknowledgeState.Fail, task.Exception.InnerException));
@@ -1081,8 +1082,6 @@ namespace ShadowSense
                 {
                     tcs.TrySetResult(task.Result);
                 }
-
-                this.readAckEvent = null;
             });
 
             return tcs.Task;
@@ -1153,6 +1152,8 @@ namespace ShadowSense
 
             task.ContinueWith(_ =>
             {
+                this.readAckEvent = null;
+
                 if (task.IsFaulted)
                 {
                     tcs.SetResult(new HidDeviceAsyncCallStatus(AcknowledgeState.Fail, task.Exception.InnerException));
@@ -1165,8 +1166,6 @@ namespace ShadowSense
                 {
                     tcs.TrySetResult(task.Result);
                 }
-
-                this.readAckEvent = null;
             });
 
             return tcs.Task;
@@ -1208,6 +1207,8 @@ namespace ShadowSense
 
             task.ContinueWith(_ =>
             {
+                writeAckEvent = null;
+
                 if (task.IsFaulted)
                 {
                     tcs.SetResult(new HidDeviceAsyncCallStatus(AcknowledgeState.Fail, task.Exception.InnerException));
@@ -1220,8 +1221,6 @@ namespace ShadowSense
                 {
                     tcs.TrySetResult(task.Result);
                 }
-
-                writeAckEvent = null;
             });
 
             return tcs.Task;
@@ -1328,6 +1327,8 @@ namespace ShadowSense
 
             task.ContinueWith(_ =>
             {
+                this.readInputAckEvent = null;
+
                 if (task.IsFaulted)
                 {
                     tcs.SetResult(new HidDeviceAsyncCallStatus(AcknowledgeState.Fail, task.Exception.InnerException));
@@ -1340,8 +1341,6 @@ namespace ShadowSense
                 {
                     tcs.TrySetResult(task.Result);
                 }
-
-                this.readInputAckEvent = null;
             });
 
             return tcs.Task;

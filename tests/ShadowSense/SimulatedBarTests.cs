@@ -99,13 +99,12 @@ namespace Fennedor.Tests.ShadowSense
             Assert.Equal("11.21", (await device.GetRevisionNumberAsync()).Data);
 
             Assert.True((await device.SetCalibrationPeriodAsync(9)).Successful);
-            // A command whose acknowledge comes late is sent again, so the bar may see it twice.
             Assert.True((await device.ResetCalibrationAsync()).Successful);
-            Assert.True(bar.CalibrationResets >= 1);
+            Assert.Equal(1, bar.CalibrationResets);
             Assert.Equal((byte)0, (await device.GetCalibrationPeriodAsync()).Data);
 
             Assert.True((await device.RebootAsync()).Successful);
-            Assert.True(bar.Reboots >= 1);
+            Assert.Equal(1, bar.Reboots);
         }
 
         [Fact]
