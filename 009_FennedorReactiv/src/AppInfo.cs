@@ -18,15 +18,11 @@ using Fennedor.Helpers;
 using Fennedor.Helpers.IO;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Models.Cloud;
 using Fennedor.Reactiv.Models.FileIO;
-using Fennedor.Reactiv.Models.Online;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.ProxyClasses;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Watcher;
-using Fennedor.Services.Api.PublishiyHook;
-using Fennedor.Services.Api.Update;
 using Fennedor.Services.WindowsServices;
 using System.Windows.Media;
 

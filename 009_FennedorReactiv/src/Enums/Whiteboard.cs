@@ -51,3 +51,16 @@ namespace Fennedor.Reactiv
         Select,
     }
 }
+
+namespace Fennedor.Reactiv
+{
+    /// <summary>
+    /// Keyboard-held editing of an annotated item (mouse drag with a key down): none, resize or rotate.
+    /// </summary>
+    public enum FauxKeyboardEditMode
+    {
+        None,
+        Resize,
+        Rotate,
+    }
+}

@@ -350,7 +350,7 @@ namespace Fennedor.Reactiv.Models
 
                             var previewImage = new FileInfo(previewImagePath);
 
-                            isWorkspaceAvailable = Fennedor.Helpers.IO.Drive.IsAvailable(previewImage);
+                            isWorkspaceAvailable = Fennedor.Helpers.IO.Drive.IsAvailable(previewImage.FullName);
                         }
 
                         if (isWorkspaceAvailable)

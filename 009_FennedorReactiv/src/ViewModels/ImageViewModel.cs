@@ -2,10 +2,7 @@ using ReactiveUI;
 using System.Reactive.Disposables;
 using System.Xml.Serialization;
 using System.Reactive.Linq;
-using Fennedor.Helpers.Logging;
 using Fennedor.Helpers.IO;
-using FilePath = Fennedor.Helpers.IO.FilePath;
-using DriveInfo = Fennedor.Helpers.IO.DriveInfo;
 using File = Fennedor.Helpers.IO.File;
 
 namespace Fennedor.Reactiv.ViewModels

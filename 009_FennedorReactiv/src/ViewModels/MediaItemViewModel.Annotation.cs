@@ -23,6 +23,7 @@ namespace Fennedor.Reactiv.ViewModels
         partial void OnCreated()
         {
             AnnotationViewModel = new AnnotationViewModel(this);
+            AddPens(AnnotationViewModel);
         }
 
         /// <summary>The pens the item's annotation offers: pencil and eraser (documents add the highlighter).</summary>

@@ -123,8 +123,8 @@ namespace Fennedor.Reactiv.ViewModels
         public MediaItemViewModel()
         {
             InkSaveCommand = ReactiveCommand.CreateFromTask(SaveInk);
-            ZoomInCommand = ReactiveCommand.Create(() => { ZoomScale *= ZoomStep; Zoomed = ZoomScale > 1.0; });
-            ZoomOutCommand = ReactiveCommand.Create(() => { ZoomScale = Math.Max(1.0, ZoomScale / ZoomStep); Zoomed = ZoomScale > 1.0; });
+            ZoomInCommand = ReactiveCommand.Create(() => { ZoomScale *= ZoomFactor; Zoomed = ZoomScale > 1.0; });
+            ZoomOutCommand = ReactiveCommand.Create(() => { ZoomScale = Math.Max(1.0, ZoomScale / ZoomFactor); Zoomed = ZoomScale > 1.0; });
             // Passes the screen saver state on: true while the screen saver shows (videos play), false when it hides.
             ScreenSaverCommand = ReactiveCommand.Create<bool, bool>(x => x);
             OnCreated();
@@ -133,7 +133,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// <summary>Completes construction in the other parts (the annotation layer).</summary>
         partial void OnCreated();
 
-        private const double ZoomStep = 1.25;
+        private const double ZoomFactor = 1.25;
 
         #region Identity and files
 

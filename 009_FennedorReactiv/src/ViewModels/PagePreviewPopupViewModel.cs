@@ -8,11 +8,20 @@ namespace Fennedor.Reactiv.ViewModels
     /// </summary>
     public class PagePreviewPopupViewModel : ReactiveObject
     {
+        private double pagePreviewScrollPosition;
+
         public PagePreviewPopupViewModel(PaginationViewModel paginationViewModel)
         {
             PaginationViewModel = paginationViewModel;
         }
 
         public PaginationViewModel PaginationViewModel { get; }
+
+        /// <summary>Horizontal offset of the preview strip; dragging a page near an edge scrolls it.</summary>
+        public double PagePreviewScrollPosition
+        {
+            get => pagePreviewScrollPosition;
+            set => this.RaiseAndSetIfChanged(ref pagePreviewScrollPosition, value);
+        }
     }
 }

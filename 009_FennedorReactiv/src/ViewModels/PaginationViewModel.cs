@@ -2,6 +2,7 @@ namespace Fennedor.Reactiv.ViewModels
 {
     using GongSolutions.Wpf.DragDrop;
     using ReactiveUI;
+    using Splat;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;

@@ -8,7 +8,7 @@ namespace Fennedor.Reactiv.ViewModels
 {
     /// <summary>
     /// The settings window: its menu (Views) holds the user interface, device manager, display
-    /// layout and system pages; the selected page is CurrentSettingsView. Shown by the shell in a
+    /// layout, system, help and software update pages; the selected page is CurrentSettingsView. Shown by the shell in a
     /// hosted window whose size and place come from, and go back to, PlayerSettings. Pages block
     /// closing with SetWindowClosable(false) while they run a task.
     /// </summary>
@@ -31,6 +31,8 @@ namespace Fennedor.Reactiv.ViewModels
 
             Views = new ObservableCollection<SettingsSelectionBase>();
             AddPages(playerSettings, windowManager, windowsDialogs);
+            AddView(Locator.Current.GetService<HelpSettingsViewModel>() ?? new HelpSettingsViewModel(playerSettings));
+            AddView(Locator.Current.GetService<SWUpdateViewModel>() ?? new SWUpdateViewModel(playerSettings));
         }
 
         /// <summary>

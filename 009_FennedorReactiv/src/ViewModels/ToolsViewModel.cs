@@ -119,7 +119,7 @@ namespace Fennedor.Reactiv.ViewModels
         public void UpdatePaginationToolbarText()
         {
             PaginationRatio[] ratios = (PaginationRatio[])Enum.GetValues(typeof(PaginationRatio));
-            for (int i = 0; i < ratios.Length; i++)
+            for (int i = 0; i < PageRatioStringsList.Count; i++)
             {
                 string localizedName = LocalizationProviderHelper.GetLocalizedValue<string>(ratios[i].ToString());
                 if (!string.IsNullOrEmpty(localizedName))
@@ -154,6 +154,8 @@ namespace Fennedor.Reactiv.ViewModels
             // that order to match names by index.
             foreach (PaginationRatio ratio in (PaginationRatio[])Enum.GetValues(typeof(PaginationRatio)))
             {
+                // None and Full (negative, so last in Enum.GetValues order) mark pages, not sizes to pick: they have no lookup entry.
+                if (!PaginationViewModel.PaginationRatioLookUp.ContainsKey(ratio)) continue;
                 PageRatiosList.Add(ratio);
                 string localizedName = LocalizationProviderHelper.GetLocalizedValue<string>(ratio.ToString());
                 string regionIcon = "";
@@ -266,13 +268,13 @@ namespace Fennedor.Reactiv.ViewModels
             ObservableCollectionHelper.AddRange(HighlightColors, colors);
 
             penSizes = new ObservableCollection<double>();
-            foreach (double size in PlayerSettings.StandardPenSizes)
+            foreach (double size in playerSettings.StandardPenSizes)
             {
                 penSizes.Add(size);
             }
 
             _HighlighterSizes = new ObservableCollection<double>();
-            foreach (double size in PlayerSettings.StandardHighlighterSizes)
+            foreach (double size in playerSettings.StandardHighlighterSizes)
             {
                 _HighlighterSizes.Add(size);
             }
@@ -782,7 +784,7 @@ namespace Fennedor.Reactiv.ViewModels
                     }
                     else
                     {
-                        UiPlacement.TryGetLastTriggerRectScreen(maxAge, ref triggerWindow, ref triggerRect);
+                        UiPlacement.TryGetLastTriggerRectScreen(maxAge, out triggerWindow, out triggerRect);
                     }
 
                     // triggerRect stays Rect.Empty when neither lookup finds a trigger, and then

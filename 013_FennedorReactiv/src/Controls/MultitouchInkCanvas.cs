@@ -296,7 +296,7 @@ namespace Fennedor.Reactiv.Controls
                 return;
             }
 
-            if (vm.SelectedPenMode == PenMode.eraser)
+            if (vm.SelectedPenMode == PenMode.Eraser)
             {
                 var pt = Mouse.GetPosition(this);
                 ProcessStrokeErase(new Point(pt.X, pt.Y));
@@ -371,7 +371,7 @@ namespace Fennedor.Reactiv.Controls
                 return;
             }
 
-            if (vm.SelectedPenMode == PenMode.eraser)
+            if (vm.SelectedPenMode == PenMode.Eraser)
             {
                 return;
             }
@@ -597,7 +597,7 @@ namespace Fennedor.Reactiv.Controls
 
                 // annotationVm is read again here rather than the local copy. The field is the
                 // same object unless Dispose ran while this was executing.
-                if (annotationVm.SelectedPenMode == PenMode.eraser)
+                if (annotationVm.SelectedPenMode == PenMode.Eraser)
                 {
                     ProcessStrokeErase(new Point(p.X, p.Y));
                 }
@@ -627,7 +627,7 @@ namespace Fennedor.Reactiv.Controls
 
             var pt = e.GetPosition(this);
 
-            if (e.IsEraser || vm.SelectedPenMode == PenMode.eraser)
+            if (e.IsEraser || vm.SelectedPenMode == PenMode.Eraser)
             {
                 ProcessStrokeErase(new Point(pt.X, pt.Y));
                 e.Handled = true;
@@ -1278,7 +1278,7 @@ namespace Fennedor.Reactiv.Controls
         {
             // Laser pointer mode takes precedence over both the normal path and the overlay path
             // for every touch phase.
-            if (annotationVm?.SelectedPenMode == PenMode.laserPointer)
+            if (annotationVm?.SelectedPenMode == PenMode.LaserPointer)
             {
                 DoTouchDown3LaserPointer(new ReactivPointerArgs(e));
                 return;
@@ -1303,7 +1303,7 @@ namespace Fennedor.Reactiv.Controls
 
         protected void OnPreviewPointerMove(ReactivPointerArgs e)
         {
-            if (annotationVm?.SelectedPenMode == PenMode.laserPointer)
+            if (annotationVm?.SelectedPenMode == PenMode.LaserPointer)
             {
                 DoTouchMove3LaserPoint(e);
                 return;
@@ -1326,7 +1326,7 @@ namespace Fennedor.Reactiv.Controls
 
         protected void OnPreviewPointerUp(ReactivPointerArgs e)
         {
-            if (annotationVm?.SelectedPenMode == PenMode.laserPointer)
+            if (annotationVm?.SelectedPenMode == PenMode.LaserPointer)
             {
                 DoTouchUp3LaserPointer(e);
                 return;

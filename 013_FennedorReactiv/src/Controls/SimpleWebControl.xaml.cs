@@ -1253,7 +1253,7 @@ namespace Fennedor.Reactiv.Controls
 
             // Turning on hit testing lets the ink canvas take the following strokes; the browser
             // gets nothing for this press.
-            if (ViewModel.AnnotationViewModel != null && ((e.PointerType == ReactivPointerArgs.EventType.Pen && PART_InkCanvas != null) || ((ViewModel.AnnotationViewModel.FauxKeyboardEditMode != FauxKeyboardEditMode.NONE) || (ViewModel.AnnotationViewModel.EditMode))))
+            if (ViewModel.AnnotationViewModel != null && ((e.PointerType == ReactivPointerArgs.EventType.Pen && PART_InkCanvas != null) || ((ViewModel.AnnotationViewModel.FauxKeyboardEditMode != FauxKeyboardEditMode.None) || (ViewModel.AnnotationViewModel.EditMode))))
             {
                 PART_InkCanvas.IsHitTestVisible = true;           
                 return;
@@ -1313,7 +1313,7 @@ namespace Fennedor.Reactiv.Controls
 
             // Stylus and annotation edits end here without forwarding, matching the down handler
             // that routed them to the ink canvas.
-            if ((e.PointerType == ReactivPointerArgs.EventType.Pen && PART_InkCanvas != null) || ((ViewModel.AnnotationViewModel.FauxKeyboardEditMode != FauxKeyboardEditMode.NONE) || (ViewModel.AnnotationViewModel.EditMode)))
+            if ((e.PointerType == ReactivPointerArgs.EventType.Pen && PART_InkCanvas != null) || ((ViewModel.AnnotationViewModel.FauxKeyboardEditMode != FauxKeyboardEditMode.None) || (ViewModel.AnnotationViewModel.EditMode)))
             {
                 return;
             }
@@ -1349,7 +1349,7 @@ namespace Fennedor.Reactiv.Controls
                 return;
             }
 
-            if (e.PointerType == ReactivPointerArgs.EventType.Pen || (ViewModel.AnnotationViewModel.FauxKeyboardEditMode != FauxKeyboardEditMode.NONE) || (ViewModel.AnnotationViewModel.EditMode))
+            if (e.PointerType == ReactivPointerArgs.EventType.Pen || (ViewModel.AnnotationViewModel.FauxKeyboardEditMode != FauxKeyboardEditMode.None) || (ViewModel.AnnotationViewModel.EditMode))
             {
                 return;
             }

@@ -61,7 +61,7 @@ namespace Fennedor.Reactiv.Views
         {
             get
             {
-                return settings.IsAutoUpdate;
+                return settings.IsAutoUpdate == true;
             }
             set
             {

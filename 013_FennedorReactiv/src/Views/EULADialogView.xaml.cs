@@ -1,5 +1,4 @@
 using Fennedor.Reactiv.ViewModels;
-using Reactiv.Resources.Languages;
 using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;

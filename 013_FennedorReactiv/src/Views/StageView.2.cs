@@ -18,6 +18,7 @@ using Action = System.Action;
 using TuioNet.Common;
 using TuioNet.Demo;
 using MilaFen.Core.Services;
+using MediaLookupService = TuioNet.Demo.MediaLookupService;
 
 namespace Fennedor.Reactiv.Views {
     public partial class StageView : UserControl, IWorkArea, IViewFor<StageViewModel>, IActivatableView, IDisposable {

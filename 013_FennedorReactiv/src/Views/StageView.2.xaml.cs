@@ -499,31 +499,6 @@ namespace Fennedor.Reactiv.Views
             await Task.Delay(StageView.TuioZStride);
         }
 
-        private class TuioPuckState : IDisposable
-        {
-            public List<TuioContentInstance> BaseContent { get; set; } = new List<TuioContentInstance>();
-            public List<TuioContentInstance> RotationContent { get; set; } = new List<TuioContentInstance>();
-            public int BaseZTier { get; set; } = 1;
-            public int MaxBaseContentZ { get; set; } = 0;
-            public PuckListMediaHandle ActiveListMedia { get; set; }
-            public bool ActiveListMediaScaleToFit { get; set; }
-            public int ActiveListMediaIndex { get; set; } = -1;
-            public double? ActiveListRotationMax { get; set; }
-            public CancellationTokenSource ListMediaCts { get; set; }
-            public Task ListMediaLoop { get; set; }
-
-            /// <summary>
-            /// Only the content lists and the list-media handle are reset; the
-            /// CancellationTokenSource and ListMediaLoop are left untouched here.
-            /// </summary>
-            public void Dispose()
-            {
-                BaseContent = new List<TuioContentInstance>();
-                RotationContent = new List<TuioContentInstance>();
-                ActiveListMedia = null;
-            }
-        }
-
         /// <summary>
         /// Recalculates ZIndexes for all TUIO puck content on the Stage based on LIFO
         /// stacking order and z-offsets. This "smoothly" shifts content Z-levels
@@ -910,12 +885,5 @@ namespace Fennedor.Reactiv.Views
             inactivityTimer.Start();
         }
         #endregion Event Handlers
-
-        public enum FauxDrawingState
-        {
-            Released,
-            Static,
-            Moving
-        }
     }
 }

@@ -1,5 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using ReactiveUI;
+using Splat;
 using System;
 using System.Reactive.Disposables;
 using System.Windows;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
-using Fennedor.Helpers.Screen;
+using static Fennedor.Helpers.Screen;
 
 namespace Fennedor.Reactiv.Models.MachineConfig
 {

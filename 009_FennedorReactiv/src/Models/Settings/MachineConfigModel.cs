@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PdfiumViewer;
 using ReactiveUI;
 using Splat;
 using System;
@@ -10,7 +9,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Fennedor.Reactiv.ViewModels;
-using FennedorJsonComparer.ComparableAttributes;
 
 namespace Fennedor.Reactiv.Models.Settings
 {
@@ -314,7 +312,7 @@ namespace Fennedor.Reactiv.Models.Settings
         private string _translationString;
         private string commandString;
 
-        System.Reactive.Disposables.CompositeDisposable disposables = new System.Reactive.Disposables.CompositeDisposable();
+        global::System.Reactive.Disposables.CompositeDisposable disposables = new global::System.Reactive.Disposables.CompositeDisposable();
 
         public TranslationCommandPairModel(string translation, string command)
         {
@@ -322,7 +320,7 @@ namespace Fennedor.Reactiv.Models.Settings
             // Parsed with en-US rules, so a numeric translation must use '.' as its decimal point
             // whatever the UI language. NumberStyles.Any also accepts ',' as a group separator, so
             // "1,5" reads as 15.
-            if (double.TryParse(translation, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out translationDouble))
+            if (double.TryParse(translation, global::System.Globalization.NumberStyles.Any, new global::System.Globalization.CultureInfo("en-US"), out translationDouble))
             {
                 // Counts the digits after the point so trailing zeros survive formatting: "12.50"
                 // gives 2, while "3" leaves 0.
@@ -335,7 +333,7 @@ namespace Fennedor.Reactiv.Models.Settings
 
                 // Formats again for each culture value the observable delivers; the subscription
                 // is held in disposables until Dispose(true).
-                Helpers.LocalizationProviderHelper.Instance.CurrentCultureObservable.SubscribeOn(ReactiveUI.RxApp.MainThreadScheduler).Subscribe(x =>
+                Fennedor.Helpers.LocalizationProviderHelper.Instance.CurrentCultureObservable.SubscribeOn(ReactiveUI.RxApp.MainThreadScheduler).Subscribe(x =>
                 {
                     if (string.IsNullOrWhiteSpace(translation))
                     {
@@ -346,7 +344,7 @@ namespace Fennedor.Reactiv.Models.Settings
                     // Combines the parsed value, the counted decimals and the current culture's
                     // separator. For example, "12.50" under a culture using "," shows "12,50". "F"
                     // adds no group separators.
-                    TranslationString = string.Format(new System.Globalization.NumberFormatInfo { NumberDecimalDigits = decimalPlaces, NumberDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator }, "{0:F}", translationDouble);
+                    TranslationString = string.Format(new global::System.Globalization.NumberFormatInfo { NumberDecimalDigits = decimalPlaces, NumberDecimalSeparator = global::System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator }, "{0:F}", translationDouble);
 
                 }).DisposeWith(disposables);
             }
@@ -354,7 +352,7 @@ namespace Fennedor.Reactiv.Models.Settings
             {
                 // Non-numeric text goes through GetTranslationSafely again on every culture
                 // change, so the caption follows the language.
-                Helpers.LocalizationProviderHelper.Instance.CurrentCultureObservable.SubscribeOn(ReactiveUI.RxApp.MainThreadScheduler).Subscribe(x =>
+                Fennedor.Helpers.LocalizationProviderHelper.Instance.CurrentCultureObservable.SubscribeOn(ReactiveUI.RxApp.MainThreadScheduler).Subscribe(x =>
                 {
                     TranslationString = SettingsSelectionBase.GetTranslationSafely(translation);
                 }).DisposeWith(disposables);

@@ -9,13 +9,13 @@ namespace Fennedor.Reactiv.Models.Settings {
   [Serializable]
   public class VideoInputModel {
     [JsonIgnore]
-    public System.Windows.Controls.Image PreviewThumbnail { get; set; }
+    public global::System.Windows.Controls.Image PreviewThumbnail { get; set; }
 
     [JsonIgnore]
-    public System.Windows.FrameworkElement Visual { get; set; }
+    public global::System.Windows.FrameworkElement Visual { get; set; }
 
     [JsonIgnore]
-    public System.Windows.Controls.Canvas WebCanvas { get; set; }
+    public global::System.Windows.Controls.Canvas WebCanvas { get; set; }
 
     public string Name { get; set; } = string.Empty;
     public string CapMoniker { get; set; } = string.Empty;

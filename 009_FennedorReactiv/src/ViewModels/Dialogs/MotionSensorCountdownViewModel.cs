@@ -5,9 +5,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Helpers;
-using Fennedor.Models;
 using Fennedor.Services;
-using Fennedor.Services.Helpers;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs
 {

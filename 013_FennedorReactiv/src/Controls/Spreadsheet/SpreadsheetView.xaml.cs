@@ -153,7 +153,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
                 // Touch manipulation is on only when neither annotation editing nor the keyboard
                 // edit mode is active, so ink and typing are not taken as pans.
                 vm.WhenAnyValue(x => x.AnnotationViewModel.EditMode, x => x.AnnotationViewModel.FauxKeyboardEditMode,
-                    (edit, kbedit) => { return !edit && kbedit == FauxKeyboardEditMode.Disabled; })
+                    (edit, kbedit) => { return !edit && kbedit == FauxKeyboardEditMode.None; })
                     .Subscribe(x => { IsManipulationEnabled = x; })
                     .DisposeWith(d);
 

@@ -1,6 +1,6 @@
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
-using Fennedor.Reactiv.Repositories;
+using Splat;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Settings;
 using System;

@@ -4,7 +4,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Reactiv.Controls.Views.Handlers;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels.Settings;
 using System.Windows.Input;

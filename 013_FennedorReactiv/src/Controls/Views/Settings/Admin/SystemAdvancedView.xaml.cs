@@ -4,6 +4,7 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
+using Splat;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
 using WpfKb.Controls;
 

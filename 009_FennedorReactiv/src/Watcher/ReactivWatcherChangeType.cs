@@ -1,0 +1,11 @@
+namespace Fennedor.Reactiv.Watcher
+{
+    /// <summary>The kind of file-system change a ReactivWatcherChange reports.</summary>
+    public enum ReactivWatcherChangeType
+    {
+        Created,
+        Changed,
+        Deleted,
+        Renamed
+    }
+}
