@@ -45,7 +45,7 @@ namespace Fennedor.Reactiv
         public static readonly string[] PdfFiles = { ".pdf" };
         public static readonly string[] WordFiles = { ".doc", ".docx", ".docm" };
         public static readonly string[] PowerpointFiles = { ".pptx", ".pptm" };
-        public static readonly string[] ExcelFiles = { ".xls", ".xlsx", ".xlsm", ".xlt", ".xltx", ".csv" };
+        public static readonly string[] ExcelFiles = { ".xls", ".xlsx", ".xlt", ".xltx", ".csv" };
         public static readonly string[] XpsFiles = { ".xps" };
         public static readonly string[] TextFiles = { ".txt" };
         public static readonly string[] WebFiles = { ".url", ".website", ".svg" };

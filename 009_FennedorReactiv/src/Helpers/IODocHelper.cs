@@ -7,7 +7,7 @@ namespace Fennedor.Reactiv.Helpers
     /// <summary>
     /// Writes documents to disk the safe way the workspace files need: into a temporary file next
     /// to the target first, then moved over it, so a failed write never leaves a half-written
-    /// .stage file. Written from its callers (Presentation.LoadFromFile).
+    /// .stage file. Written from its callers (Presentation.LoadFromFile, the cache creators).
     /// </summary>
     public static partial class IODocHelper
     {
@@ -29,6 +29,12 @@ namespace Fennedor.Reactiv.Helpers
             }
 
             return await Fennedor.Helpers.IO.File.MoveAsync(tmpFileName, path);
+        }
+
+        /// <summary>Saves the PDF (a text file rendered by the cache) to path as PDF.</summary>
+        public static Task<bool> SaveToFileAsync(Spire.Pdf.PdfDocument doc, string path)
+        {
+            return SaveToFileAsync(doc, path, Spire.Pdf.FileFormat.PDF);
         }
     }
 }

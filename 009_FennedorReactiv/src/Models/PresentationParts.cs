@@ -47,6 +47,13 @@ namespace Fennedor.Reactiv.Models
         public string Name { get; set; }
     }
 
+    /// <summary>Whether a workspace is being created or edited (PresentationIOService.ProcessSavePresentation*).</summary>
+    public enum AddEditMode
+    {
+        Add,
+        Edit
+    }
+
     public enum PresentationType
     {
         Normal,

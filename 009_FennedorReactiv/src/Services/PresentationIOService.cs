@@ -17,8 +17,6 @@ using Fennedor.Reactiv.Scribble.Events;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Services;
 using Fennedor.Views;
-using static Fennedor.Reactiv.Views.Views.SettingsViews;
-using Message = Fennedor.Services.Message;
 
 namespace Fennedor.Reactiv.Services
 {

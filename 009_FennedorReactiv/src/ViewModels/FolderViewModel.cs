@@ -12,7 +12,7 @@ namespace Fennedor.Reactiv.ViewModels
     /// file): its sub-folders and items as the library lists them, which folder keeps stage and
     /// scribble data, and its background/cache files. Written from its callers.
     /// </summary>
-    public class FolderViewModel : MediaItemViewModel
+    public partial class FolderViewModel : MediaItemViewModel
     {
         private bool disposed;
         private bool defaultFolder;

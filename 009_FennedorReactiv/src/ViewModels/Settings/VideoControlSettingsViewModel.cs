@@ -9,7 +9,7 @@ namespace Fennedor.Reactiv.ViewModels
     public class VideoControlSettingsViewModel : SettingsSelectionBase
     {
         public VideoControlSettingsViewModel(PlayerSettings playerSettings)
-            : base(playerSettings, "VideoControl", "Video", false)
+            : base(playerSettings, "Video", "Video", false)
         {
         }
 

@@ -357,10 +357,10 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                         case Substate.Setup:
                             WindowIsBusy = true;
                             // Stage gets workspace titles and other apps get whiteboard titles.
-                            // "New" wording is used only for NewWorkspaceFromWizard.
+                            // "New" wording is used only for NewWorkspace.
                             if(AppContext == AppID.Stage)
                             {
-                                if(EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromWizard)
+                                if(EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspace)
                                 {
                                     WindowTitle = LocalizationProviderHelper.GetLocalizedValue<string>("Workspace").ToUpper();
 
@@ -371,7 +371,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                                 }
                             } else
                             {
-                                if (EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromWizard)
+                                if (EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspace)
                                 {
                                     WindowTitle = LocalizationProviderHelper.GetLocalizedValue<string>("Whiteboard").ToUpper();
 
@@ -400,8 +400,8 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                             ThumbnailImageSectionSelected = false;
                             PickFolderRadioBtnEnabled = true;
                             pickFolderPathVisited = true;
-                            // In NewWorkspaceFromWizard mode NextEnabled is left untouched here.
-                            if (EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromWizard)
+                            // In NewWorkspace mode NextEnabled is left untouched here.
+                            if (EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspace)
                             {
                                 NextEnabled = true;
                             }
@@ -458,8 +458,8 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                                 ResetCompletedDisposable(PickFolderImageViewModel);                                
                                 CurrentView = PickFolderImageViewModel;
                                 // Next is enabled at once only for Stage in modes other than
-                                // NewWorkspaceFromWizard.
-                                if (EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromWizard)
+                                // NewWorkspace.
+                                if (EditExistingMode != MainMenuViewModel.WorkspaceEditMode.NewWorkspace)
                                 {
                                     if (AppContext == AppID.Stage)
                                     {
@@ -511,7 +511,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                                 {
                                     NextEnabled = false;
                                 }
-                                else if(EditExistingMode == MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromFolder || EditExistingMode == MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromWizard)
+                                else if(EditExistingMode == MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromFolder || EditExistingMode == MainMenuViewModel.WorkspaceEditMode.NewWorkspace)
                                 {
                                     ShowBtn2 = true;
                                     Btn2Content = new WindowNavBtn(ReactivIconKind.Create);

@@ -10,7 +10,6 @@ using Splat;
 using Fennedor.Controls;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.Services.Settings;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using Microsoft.Web.WebView2.Wpf;
 

@@ -325,7 +325,7 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs.AddEditWorkspace
 
         ///--------------------------------------------------------------------------------------------------  
         public Task<AddEditServiceData> EditOrCreateWorkspaceFromExistingFolder(Window owner, AppID appContext, string folderPath, string description,
-            WorkspaceEditMode edit = WorkspaceEditMode.NewWorkspaceFromExistingFolder, string title = null)
+            WorkspaceEditMode edit = WorkspaceEditMode.NewWorkspaceFromFolder, string title = null)
         {
             return this.EditWorkspace(owner, appContext, folderPath, description, null, null, edit, title);
         }

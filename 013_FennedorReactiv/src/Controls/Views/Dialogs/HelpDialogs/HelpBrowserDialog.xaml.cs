@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Fennedor.Helpers;
+using Splat;
 
 #endregion
 
@@ -272,7 +273,7 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs.HelpDialogs
 
         protected override void OnSourceInitialized(EventArgs e)
         {
-            WindowExtensions.HideMinimizeButton(this);
+            WindowHelper.HideMinimizeButton(this);
         }
         #endregion Other Methods
 
