@@ -3775,455 +3775,80 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string DefaultDeviceSettingsNotFound {
-            get {
-                return ResourceManager.GetString("DefaultDeviceSettingsNotFound", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CheckForAppDeviceFailed {
-            get {
-                return ResourceManager.GetString("DfuText_CheckForAppDeviceFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CheckForAppDeviceOperation {
-            get {
-                return ResourceManager.GetString("DfuText_CheckForAppDeviceOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CheckForDfuDeviceFailed {
-            get {
-                return ResourceManager.GetString("DfuText_CheckForDfuDeviceFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CheckForDfuDeviceOperation {
-            get {
-                return ResourceManager.GetString("DfuText_CheckForDfuDeviceOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CloseConnectionToDeviceFailed {
-            get {
-                return ResourceManager.GetString("DfuText_CloseConnectionToDeviceFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CloseConnectionToDeviceOperation {
-            get {
-                return ResourceManager.GetString("DfuText_CloseConnectionToDeviceOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CreateMappingFromDeviceFailed {
-            get {
-                return ResourceManager.GetString("DfuText_CreateMappingFromDeviceFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_CreateMappingFromDeviceOperation {
-            get {
-                return ResourceManager.GetString("DfuText_CreateMappingFromDeviceOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DetachWaitForNotifyAttachedOperation {
-            get {
-                return ResourceManager.GetString("DfuText_DetachWaitForNotifyAttachedOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DetachWaitForNotifyAttachedTimeout {
-            get {
-                return ResourceManager.GetString("DfuText_DetachWaitForNotifyAttachedTimeout", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DetachWaitForNotifyRemovedOperation {
-            get {
-                return ResourceManager.GetString("DfuText_DetachWaitForNotifyRemovedOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DetachWaitForNotifyRemovedTimeout {
-            get {
-                return ResourceManager.GetString("DfuText_DetachWaitForNotifyRemovedTimeout", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DnloadBlockFailed {
-            get {
-                return ResourceManager.GetString("DfuText_DnloadBlockFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DnloadBlockOperation {
-            get {
-                return ResourceManager.GetString("DfuText_DnloadBlockOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DnloadComplete {
-            get {
-                return ResourceManager.GetString("DfuText_DnloadComplete", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_DnloadPreparationFailed {
-            get {
-                return ResourceManager.GetString("DfuText_DnloadPreparationFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_EnsureIdleModeFailed {
-            get {
-                return ResourceManager.GetString("DfuText_EnsureIdleModeFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_EnsureIdleModeOperation {
-            get {
-                return ResourceManager.GetString("DfuText_EnsureIdleModeOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_EraseBlockFailed {
-            get {
-                return ResourceManager.GetString("DfuText_EraseBlockFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_EraseBlockOperation {
-            get {
-                return ResourceManager.GetString("DfuText_EraseBlockOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_EraseComplete {
-            get {
-                return ResourceManager.GetString("DfuText_EraseComplete", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_ErasePreparationFailed {
-            get {
-                return ResourceManager.GetString("DfuText_ErasePreparationFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_FinalizeDFUUpgradeFailed {
-            get {
-                return ResourceManager.GetString("DfuText_FinalizeDFUUpgradeFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_FinalizeDFUUpgradeOperation {
-            get {
-                return ResourceManager.GetString("DfuText_FinalizeDFUUpgradeOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_GetDFUDescriptorFailed {
-            get {
-                return ResourceManager.GetString("DfuText_GetDFUDescriptorFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_GetDFUDescriptorOperation {
-            get {
-                return ResourceManager.GetString("DfuText_GetDFUDescriptorOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_GetDFUDeviceNameFailed {
-            get {
-                return ResourceManager.GetString("DfuText_GetDFUDeviceNameFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_GetDFUDeviceNameOperation {
-            get {
-                return ResourceManager.GetString("DfuText_GetDFUDeviceNameOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_GetDFUSlaveInfoFailed {
-            get {
-                return ResourceManager.GetString("DfuText_GetDFUSlaveInfoFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_GetDFUSlaveInfoOperation {
-            get {
-                return ResourceManager.GetString("DfuText_GetDFUSlaveInfoOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_LeaveDfuModeFailed {
-            get {
-                return ResourceManager.GetString("DfuText_LeaveDfuModeFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_LeaveDfuModeOperation {
-            get {
-                return ResourceManager.GetString("DfuText_LeaveDfuModeOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_OpenConnectionToDeviceFailed {
-            get {
-                return ResourceManager.GetString("DfuText_OpenConnectionToDeviceFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_OpenConnectionToDeviceOperation {
-            get {
-                return ResourceManager.GetString("DfuText_OpenConnectionToDeviceOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_PrepareDnloadImageFailed {
-            get {
-                return ResourceManager.GetString("DfuText_PrepareDnloadImageFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_PrepareDnloadImageOperation {
-            get {
-                return ResourceManager.GetString("DfuText_PrepareDnloadImageOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_PrepareEraseImageFailed {
-            get {
-                return ResourceManager.GetString("DfuText_PrepareEraseImageFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_PrepareEraseImageOperation {
-            get {
-                return ResourceManager.GetString("DfuText_PrepareEraseImageOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_PrepareUploadImageFailed {
-            get {
-                return ResourceManager.GetString("DfuText_PrepareUploadImageFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_PrepareUploadImageOperation {
-            get {
-                return ResourceManager.GetString("DfuText_PrepareUploadImageOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_ReturnWaitForNotifyAttachedOperation {
-            get {
-                return ResourceManager.GetString("DfuText_ReturnWaitForNotifyAttachedOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_ReturnWaitForNotifyAttachedTimeout {
-            get {
-                return ResourceManager.GetString("DfuText_ReturnWaitForNotifyAttachedTimeout", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_ReturnWaitForNotifyRemovedOperation {
-            get {
-                return ResourceManager.GetString("DfuText_ReturnWaitForNotifyRemovedOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_ReturnWaitForNotifyRemovedTimeout {
-            get {
-                return ResourceManager.GetString("DfuText_ReturnWaitForNotifyRemovedTimeout", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SearchForAppDeviceFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SearchForAppDeviceFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SearchForAppDeviceOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SearchForAppDeviceOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SelectAlternateConfigurationFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SelectAlternateConfigurationFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SelectAlternateConfigurationOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SelectAlternateConfigurationOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SelectSlaveFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SelectSlaveFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SelectSlaveOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SelectSlaveOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SendAppDetachFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SendAppDetachFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SendAppDetachOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SendAppDetachOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SetDFUModeMasterFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SetDFUModeMasterFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SetDFUModeMasterOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SetDFUModeMasterOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SetDFUModeSlaveFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SetDFUModeSlaveFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SetDFUModeSlaveOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SetDFUModeSlaveOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SetSlavesNumFailed {
-            get {
-                return ResourceManager.GetString("DfuText_SetSlavesNumFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_SetSlavesNumOperation {
-            get {
-                return ResourceManager.GetString("DfuText_SetSlavesNumOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UninstallAndRescanFailed {
-            get {
-                return ResourceManager.GetString("DfuText_UninstallAndRescanFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UninstallAndRescanOperation {
-            get {
-                return ResourceManager.GetString("DfuText_UninstallAndRescanOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UpgradeMasterForDevice1 {
-            get {
-                return ResourceManager.GetString("DfuText_UpgradeMasterForDevice1", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UpgradeMasterForDevice2 {
-            get {
-                return ResourceManager.GetString("DfuText_UpgradeMasterForDevice2", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UpgradeNoDevices {
-            get {
-                return ResourceManager.GetString("DfuText_UpgradeNoDevices", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UpgradeSlaveForDevice1 {
-            get {
-                return ResourceManager.GetString("DfuText_UpgradeSlaveForDevice1", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UpgradeSlaveForDevice2 {
-            get {
-                return ResourceManager.GetString("DfuText_UpgradeSlaveForDevice2", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UpgradeSuccess {
-            get {
-                return ResourceManager.GetString("DfuText_UpgradeSuccess", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UploadBlockFailed {
-            get {
-                return ResourceManager.GetString("DfuText_UploadBlockFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UploadBlockOperation {
-            get {
-                return ResourceManager.GetString("DfuText_UploadBlockOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UploadComplete {
-            get {
-                return ResourceManager.GetString("DfuText_UploadComplete", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_UploadPreparationFailed {
-            get {
-                return ResourceManager.GetString("DfuText_UploadPreparationFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_VerifyFinalizeFailed {
-            get {
-                return ResourceManager.GetString("DfuText_VerifyFinalizeFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_VerifyFinalizeOperation {
-            get {
-                return ResourceManager.GetString("DfuText_VerifyFinalizeOperation", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_VerifyUpgradeFailed {
-            get {
-                return ResourceManager.GetString("DfuText_VerifyUpgradeFailed", resourceCulture);
-            }
-        }
-        
-        public static string DfuText_VerifyUpgradeOperation {
-            get {
-                return ResourceManager.GetString("DfuText_VerifyUpgradeOperation", resourceCulture);
-            }
-        }
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
+        
         
         public static string DisabledInFreemium {
             get {
@@ -4261,35 +3886,10 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string ErrorUpgradeFile_BadUpgradeFile {
-            get {
-                return ResourceManager.GetString("ErrorUpgradeFile_BadUpgradeFile", resourceCulture);
-            }
-        }
         
-        public static string ErrorUpgradeFile_InvalidUpgradeFile {
-            get {
-                return ResourceManager.GetString("ErrorUpgradeFile_InvalidUpgradeFile", resourceCulture);
-            }
-        }
         
-        public static string ErrorUpgradeFile_SelectUpgradeFile {
-            get {
-                return ResourceManager.GetString("ErrorUpgradeFile_SelectUpgradeFile", resourceCulture);
-            }
-        }
         
-        public static string ErrorUpgradingMaster {
-            get {
-                return ResourceManager.GetString("ErrorUpgradingMaster", resourceCulture);
-            }
-        }
         
-        public static string ErrorUpgradingSlave {
-            get {
-                return ResourceManager.GetString("ErrorUpgradingSlave", resourceCulture);
-            }
-        }
         
         public static string ExitPresentation {
             get {
@@ -4411,17 +4011,7 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string SelectUpgradeFile_Caption {
-            get {
-                return ResourceManager.GetString("SelectUpgradeFile_Caption", resourceCulture);
-            }
-        }
         
-        public static string SelectUpgradeFile_Types {
-            get {
-                return ResourceManager.GetString("SelectUpgradeFile_Types", resourceCulture);
-            }
-        }
         
         public static string SelectWhiteboardFolderImage {
             get {
@@ -4501,11 +4091,6 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string UpgradeSuccessful {
-            get {
-                return ResourceManager.GetString("UpgradeSuccessful", resourceCulture);
-            }
-        }
         
         public static string Video_Source {
             get {
