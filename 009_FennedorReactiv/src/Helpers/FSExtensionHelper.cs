@@ -77,5 +77,21 @@ namespace Fennedor.Reactiv.Helpers
             return null;
         }
 
+        /// <summary>
+        /// Sorts the list in place by the models' own order (alias, as files are sorted), moving
+        /// items so bound views follow.
+        /// </summary>
+        public static void Sort(this ObservableCollection<BaseFSModel> list)
+        {
+            var sorted = new List<BaseFSModel>(list);
+            sorted.Sort((a, b) => a.CompareTo(b));
+            for (int i = 0; i < sorted.Count; i++)
+            {
+                int index = list.IndexOf(sorted[i]);
+                if (index != i)
+                    list.Move(index, i);
+            }
+        }
+
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Reactive;
 using System.Threading.Tasks;
+using Fennedor.Helpers;
 using Fennedor.Reactiv.Models;
 using ReactiveUI;
 

@@ -30,10 +30,8 @@ using System.Linq.Expressions;
 using System.Security.AccessControl;
 using System.Windows.Threading;
 using Ookii.Dialogs.Wpf;
-using Fennedor.Helpers.PowerShell;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Services;
-using Fennedor.Services.BaseServices.Interfaces;
 using Fennedor.Services.WindowsServices;
 
 namespace Fennedor.Reactiv.Models.UserManagement

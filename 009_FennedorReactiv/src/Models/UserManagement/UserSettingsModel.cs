@@ -1,5 +1,4 @@
 using Fennedor.Helpers;
-using Fennedor.Helpers.Security;
 using Fennedor.Reactiv.Models.FileIO;
 using ReactiveUI;
 using Splat;
@@ -61,7 +60,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
         /// </summary>
         public static async Task<UserSettingsModel> Load(string filePath)
         {
-            if (Helpers.IO.File.Exists(filePath))
+            if (Fennedor.Helpers.IO.File.Exists(filePath))
             {
                 JsonHelperResult<UserSettingsModel> load;
 
@@ -128,13 +127,13 @@ namespace Fennedor.Reactiv.Models.UserManagement
         private static object fileLock = new object();
         public async Task<bool> Save()
         {
-            return await Helpers.IO.Impersonate(async () =>
+            return await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
             {
                 FileInfo file = new FileInfo(settingsFilePath);
 
-                if (!Helpers.IO.Directory.Exists(file.DirectoryName))
+                if (!Fennedor.Helpers.IO.Directory.Exists(file.DirectoryName))
                 {
-                    await Helpers.IO.Directory.CreateDirectoryAsync(file.DirectoryName);
+                    await Fennedor.Helpers.IO.Directory.CreateDirectoryAsync(file.DirectoryName);
                 }
 
                 JsonHelperResult result;
@@ -147,7 +146,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
                 }
 
                 // Its result is not part of the returned flag.
-                await Helpers.IO.Workspace.SyncFileAsync(settingsFilePath);
+                await Fennedor.Helpers.IO.Workspace.SyncFileAsync(settingsFilePath);
                 
                 return result.Successful;
             });
