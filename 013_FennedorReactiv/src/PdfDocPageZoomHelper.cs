@@ -31,7 +31,7 @@ public static class PdfDocPageZoomHelper
         // Only a cache miss opens the file under the impersonated account.
         if (!_cache.TryGetValue(pdfFilePath, out var pdfDocument))
         {
-            await Fennedor.Helpers.IO.Impersonate(async () =>
+            await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
             {
                 try
                 {

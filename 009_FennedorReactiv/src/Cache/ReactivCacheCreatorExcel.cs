@@ -114,7 +114,7 @@ namespace Fennedor.Reactiv.Cache
             }
 
             excelBook.Save();
-            await Unmanaged.SyncAsync(path);
+            await Workspace.SyncFileAsync(path);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Fennedor.Reactiv.Cache
 							slides2.InsertFromFile(this.EmptyPPPath, 0, 1, 1);
 							ppp2.Doc.Save();
 
-							await Unmanaged.SyncAsync(src);
+							await Workspace.SyncFileAsync(src);
 
 							return await this.CreateSlidesDocumentAsync(ppp2, dst, cancellationToken);
 						}

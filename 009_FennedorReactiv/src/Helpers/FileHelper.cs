@@ -69,7 +69,7 @@ namespace Fennedor.Reactiv.Helpers
         {
             return Task.Run(() =>
             {
-                return Fennedor.Helpers.IO.Impersonate(() =>
+                return Fennedor.Helpers.IO.Workspace.Impersonate(() =>
                 {
                     var targetFile = Path.GetDirectoryName(filePath);
 

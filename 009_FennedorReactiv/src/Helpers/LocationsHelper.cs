@@ -45,7 +45,7 @@ namespace Fennedor.Reactiv.Helpers
         /// </summary>
         public static string CheckFolderPath(string path)
         {
-            return Fennedor.Helpers.IO.Impersonate(() => 
+            return Fennedor.Helpers.IO.Workspace.Impersonate(() => 
             {
                 if (!string.IsNullOrWhiteSpace(path))
                 {
@@ -81,7 +81,7 @@ namespace Fennedor.Reactiv.Helpers
         /// </summary>
         public Task<bool> Load()
         {
-            return Fennedor.Helpers.IO.Impersonate(() =>
+            return Fennedor.Helpers.IO.Workspace.Impersonate(() =>
             {
                 // Run the task on a background thread to avoid deadlocks with the UserSettings auto-save timer
                 return Task.Run(async () =>

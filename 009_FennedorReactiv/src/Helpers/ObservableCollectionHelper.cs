@@ -9,7 +9,7 @@ namespace Fennedor.Helpers
     public static class ObservableCollectionHelper
     {
         /// <summary>Adds the items in order (one change notification each).</summary>
-        public static void AddRange<T>(ObservableCollection<T> collection, IEnumerable<T> items)
+        public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
         {
             foreach (var item in items)
             {

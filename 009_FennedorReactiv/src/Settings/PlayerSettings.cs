@@ -17,7 +17,7 @@ namespace Fennedor.Reactiv
     /// [JsonProperty] are stored; a missing file or member keeps the default below.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
-    public class PlayerSettings : ReactiveObject, IUIScaler
+    public partial class PlayerSettings : ReactiveObject, IUIScaler
     {
         /// <summary>
         /// Update channels that ApplicationUpdateAzurePath may name.
@@ -89,9 +89,16 @@ namespace Fennedor.Reactiv
             }
         }
 
-        public Task SaveAsync()
+        /// <summary>
+        /// Save on a worker thread; true when the file was written (false when there is no FilePath).
+        /// </summary>
+        public Task<bool> SaveAsync()
         {
-            return Task.Run(() => Save());
+            return Task.Run(() =>
+            {
+                Save();
+                return !string.IsNullOrEmpty(FilePath);
+            });
         }
 
         /// <summary>
@@ -931,6 +938,42 @@ namespace Fennedor.Reactiv
         {
             get => _DefaultLaserPointerSizeScribble;
             set => this.RaiseAndSetIfChanged(ref _DefaultLaserPointerSizeScribble, value);
+        }
+
+        private int _DefaultLaserPointerDelayTimerScribble = 2000;
+
+        [JsonProperty]
+        public int DefaultLaserPointerDelayTimerScribble
+        {
+            get => _DefaultLaserPointerDelayTimerScribble;
+            set => this.RaiseAndSetIfChanged(ref _DefaultLaserPointerDelayTimerScribble, value);
+        }
+
+        private int _BezierSteps = 2;
+
+        [JsonProperty]
+        public int BezierSteps
+        {
+            get => _BezierSteps;
+            set => this.RaiseAndSetIfChanged(ref _BezierSteps, value);
+        }
+
+        private Fennedor.Reactiv.Infrastructure.DefaultFolders _DefaultFolders = new Fennedor.Reactiv.Infrastructure.DefaultFolders();
+
+        [JsonProperty]
+        public Fennedor.Reactiv.Infrastructure.DefaultFolders DefaultFolders
+        {
+            get => _DefaultFolders;
+            set => this.RaiseAndSetIfChanged(ref _DefaultFolders, value);
+        }
+
+        private List<string> _RecentWorkspaceParentFolders = new List<string>();
+
+        [JsonProperty]
+        public List<string> RecentWorkspaceParentFolders
+        {
+            get => _RecentWorkspaceParentFolders;
+            set => this.RaiseAndSetIfChanged(ref _RecentWorkspaceParentFolders, value);
         }
 
         private List<double> _StandardPenSizes = new List<double>();

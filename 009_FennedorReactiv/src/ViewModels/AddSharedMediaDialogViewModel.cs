@@ -86,7 +86,7 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     // The picker runs inside IO.Impersonate. A null result means no folder was
                     // chosen, and nothing changes.
-                    var result = await IO.Impersonate(() => FileExplorer.SelectFolderAsync(this, model.Path));
+                    var result = await Fennedor.Helpers.IO.Workspace.Impersonate(() => FileExplorer.SelectFolderAsync(this, model.Path));
                     if (result != null)
                     {
                         // A bare drive gets a trailing backslash so it names the drive root, not

@@ -13,44 +13,19 @@ using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Controls;
 using Fennedor.Core;
-using Fennedor.Core.Controls;
-using Fennedor.Core.Http.Requests;
-using Fennedor.Dialogs;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.Audience;
-using Fennedor.Reactiv.Business;
 using Fennedor.Reactiv.Controls;
-using Fennedor.Reactiv.DataStore;
-using Fennedor.Reactiv.Dialogs.Presentation;
-using Fennedor.Reactiv.Dialogs.Slides;
 using Fennedor.Reactiv.Events;
-using Fennedor.Reactiv.Http.Requests;
-using Fennedor.Reactiv.Http.Responses;
-using Fennedor.Reactiv.Methods;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Models.Auth;
-using Fennedor.Reactiv.Models.StorageService;
 using Fennedor.Reactiv.Models.UserManagement;
-using Fennedor.Reactiv.Models.WorkspacesModels;
-using Fennedor.Reactiv.Scribble.Dialogs;
 using Fennedor.Reactiv.Scribble.Events;
-using Fennedor.Reactiv.Scribble.Methods;
-using Fennedor.Reactiv.Scribble.ShareToPublic;
-using Fennedor.Reactiv.Scribble.ShareToPublic.ShareActivity;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Services.Licensing;
-using Fennedor.Reactiv.Services.Usb;
-using Fennedor.Reactiv.Stage.Business;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using Fennedor.Reactiv.Views;
 using Fennedor.Reactiv.Views.Dialogs;
-using Fennedor.Resources;
-using Fennedor.Services.MarketingRepositories;
-using Fennedor.Services.MarketingRepositories.Business.Profile;
-using Fennedor.Services.MarketingRepositories.Models.Session;
 using Fennedor.Services.Tools;
 using Fennedor.Services.WindowsServices;
-using Fennedor.Tools;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -136,7 +111,7 @@ namespace Fennedor.Reactiv.ViewModels
 					//Detect changes to the user
 				}
 			}).DisposeWith(this.disposables);
-			this.WhenAnyValue(x => x.ProjectListIndex).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => ProjectListIndexSubscribe(x)).DisposeWith(this.disposables);
+			this.WhenAnyValue(x => x.ProjectListIndex).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => ChangeActiveWorkspaceTab(x)).DisposeWith(this.disposables);
 			this.ShowSettingsCommand = ReactiveCommand.Create(() =>
 			{
 				MessageBus.Current.SendMessage(new ShowSettingsEvent(ShowSettingsState.Open));
@@ -144,7 +119,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 			this.NewPublicPresentation = ReactiveCommand.CreateFromTask<string[]>(CreatePublicWorkspace).DisposeWith(this.disposables);
 
-			this.AddExistingFolderCommand = ReactiveCommand.CreateFromTask(AddExistingFolderCommandSubscribe).DisposeWith(this.disposables);
+			this.AddExistingFolderCommand = ReactiveCommand.CreateFromTask(CreateWorkspaceFromFolderAsync).DisposeWith(this.disposables);
 
 			this.NewUserPresentation = ReactiveCommand.CreateFromTask<string[]>(CreateUserWorkspace).DisposeWith(this.disposables);
 
@@ -152,7 +127,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 			this.DeletePresentationCache = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await DeletePresentationCommandCache(p); }).DisposeWith(this.disposables);
 
-			this.DeletePresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await DeletePresentationCommand(p); }).DisposeWith(this.disposables);
+			this.DeletePresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await DeletePresentationAsync(p); }).DisposeWith(this.disposables);
 
 			this.CancelPresentationMenu = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await CancelPresentationMenuCommand(p); }).DisposeWith(this.disposables);
 
@@ -209,7 +184,7 @@ namespace Fennedor.Reactiv.ViewModels
 			SetTabTitles();
 
 			// listen for events from scribble
-			MessageBus.Current.Listen<PresentationEvent>().ObserveOn(RxApp.MainThreadScheduler).Subscribe(PresentationEventSubscribe).DisposeWith(this.disposables);
+			MessageBus.Current.Listen<PresentationEvent>().ObserveOn(RxApp.MainThreadScheduler).Subscribe(OnPresentationImported).DisposeWith(this.disposables);
 			// Runs on every activation, not once, so the presenter role is checked again each time
 			// the view comes back.
 			this.WhenActivated((CompositeDisposable disposables) =>

@@ -17,8 +17,6 @@ using Fennedor.Services;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Interfaces;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Models.Branding;
-using Fennedor.Reactiv.Models.Subscription;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.Scribble.Events;
@@ -128,7 +126,7 @@ namespace Fennedor.Reactiv.ViewModels
             mainMenuModel.LauncherMenu.StageMenuButtonViewModel.Selected.Subscribe(x => StartStage(x)).DisposeWith(wadisposables);
             // Observed on the main thread because the handler reacts to app switches started from
             // StartScribble and StartStage.
-            AppInfo.Instance.WhenAnyValue(x => x.CurrentApp).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => AppIDHasChanged(x)).DisposeWith(wadisposables);
+            AppInfo.Instance.WhenAnyValue(x => x.CurrentApp).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => CurrentAppChanged(x)).DisposeWith(wadisposables);
 
             if(mainMenuModel.MarketplacePresentations == null)
             {

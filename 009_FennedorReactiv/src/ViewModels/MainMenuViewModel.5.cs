@@ -10,24 +10,16 @@ using Newtonsoft.Json;
 using ReactiveUI;
 using Fennedor.Core;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.Core.Extensions;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Helpers;
-using Fennedor.Reactiv.Helpers.MachineLearning;
-using Fennedor.Reactiv.Helpers.Marketplace;
-using Fennedor.Reactiv.Helpers.Marketplace.Responses;
-using Fennedor.Reactiv.Helpers.Presentations;
 using Fennedor.Reactiv.Interfaces;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Models.ContextCapture;
-using Fennedor.Reactiv.Models.ImageStabilization;
 using Fennedor.Reactiv.Models.UserManagement;
 
 using DynamicData;
 
 using Splat;
 
-using Fennedor.Reactiv.Helpers.Templates;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Services;
 
@@ -35,7 +27,6 @@ using System.Reactive.Disposables;
 using Fennedor.Helpers.IO;
 
 using CefSharp;
-using Fennedor.Helpers.Caching;
 
 namespace Fennedor.Reactiv.ViewModels
 {

@@ -10,10 +10,8 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using Fennedor.App;
 using Fennedor.Helpers;
 using Fennedor.Reactiv;
-using Fennedor.Reactiv.Exceptions;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Services;
@@ -21,15 +19,12 @@ using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace;
 using Fennedor.Services;
 using Path = System.IO.Path;
+using IO = Fennedor.Helpers.IO;
 using Newtonsoft.Json;
-using Fennedor.Reactiv.Managers;
 using Fennedor.Reactiv.Views;
 using Fennedor.Services.Tools;
 using System.IO;
-using Fennedor.Reactiv.Models.Data;
 using Fennedor.Reactiv.Models.UserManagement;
-using Fennedor.Reactiv.Models.UserManagement.API;
-using Fennedor.Reactiv.Services.Filesystems;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using Application = System.Windows.Application;
 
@@ -53,7 +48,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// images, then saves the stage and the recent parent folders. Returns true only when the
         /// stage was saved.
         /// </summary>
-        public async Task<bool> OpenAddEditWorkspaceWizard(string path, string description, WorkspaceEditMode workspaceEditMode, string title = null)
+        public async Task<bool> OpenAddEditWorkspaceWizard(string path, WorkspaceEditMode workspaceEditMode, string description, string title = null)
         {
             var presentationIOService = Locator.Current.GetService<PresentationIOService>();
             var library = Locator.Current.GetService<LibraryViewModel>();
@@ -166,7 +161,7 @@ namespace Fennedor.Reactiv.ViewModels
 
                 // Folder and file work runs off the UI thread inside IO.Impersonate. A false
                 // result means the workspace folder is not usable and nothing is saved.
-                if (!await Task.Run(async () => await IO.Impersonate(async () =>
+                if (!await Task.Run(async () => await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                     {
                         if (workspaceEditMode == WorkspaceEditMode.NewWorkspace)
                         {
@@ -484,7 +479,7 @@ namespace Fennedor.Reactiv.ViewModels
                     // The lookup uses the original path argument, not the wizard result, so a
                     // workspace whose folder was changed in the wizard is still matched to its
                     // stage file.
-                    var presentations = (AppInfo.Instance.CurrentWorkspaceTab == Tabs.PublicProjects) ? vm.PublicPresentations.Items : vm.PrivatePresentations.Items;
+                    var presentations = (AppInfo.Instance.CurrentWorkspaceTab == Fennedor.Reactiv.Enums.WorkspaceTabEnum.Public) ? vm.PublicPresentations.Items : vm.PrivatePresentations.Items;
                     selectedPres = presentations
                         .FirstOrDefault(x => (x.RootProjectPaths.Count > 0 && PathsEqual(x.RootProjectPaths[0], path))); // path is the actual workspace path in editing scenario
 
@@ -591,7 +586,7 @@ namespace Fennedor.Reactiv.ViewModels
 
                 // Only the list of the active tab is searched, so a match under the other tab does
                 // not stop creation.
-                var presentations = (AppInfo.Instance.CurrentWorkspaceTab == Tabs.PublicProjects) ? vm.PublicPresentations.Items : vm.PrivatePresentations.Items;
+                var presentations = (AppInfo.Instance.CurrentWorkspaceTab == Fennedor.Reactiv.Enums.WorkspaceTabEnum.Public) ? vm.PublicPresentations.Items : vm.PrivatePresentations.Items;
                 var alreadyFoundExistingPresentation = presentations
                     .FirstOrDefault(x => (x.RootProjectPaths.Count > 0 && PathsEqual(x.RootProjectPaths[0], inputPath))); //inputPath is always assumed to be the root or workspace path (same same here!)
 
@@ -617,7 +612,7 @@ namespace Fennedor.Reactiv.ViewModels
                                 var image = StandardMessageBoxImage.Information;
                                 String[] buttonsLabels = null;
 
-                                return GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(
+                                return Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(
                                     message,
                                     caption,
                                     buttons,

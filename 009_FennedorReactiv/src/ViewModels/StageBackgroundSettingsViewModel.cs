@@ -195,7 +195,7 @@ public class StageBackgroundSettingsViewModel : ReactiveObject, IBackgroundPicke
             // pending logo skip.
             CancelAddBrandingImage = false;
             KeepChanges = false;
-            IO.Impersonate(() =>
+            Fennedor.Helpers.IO.Workspace.Impersonate(() =>
             {
                 this.InitBackground();
                 this.InitBrandingImage();
@@ -599,7 +599,7 @@ public class StageBackgroundSettingsViewModel : ReactiveObject, IBackgroundPicke
 
     private Task SaveChanges()
     {
-        return IO.Impersonate(async () =>
+        return Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
         {
             if (!HasBackground)
             {

@@ -198,7 +198,7 @@ namespace Fennedor.Reactiv.ViewModels
                 // Reads the position on the UI thread. TimeSpan.ToString gives "hh:mm:ss" plus
                 // ".fffffff" when there is a fraction, so 00:01:30.5 becomes "00_01_30.5000000".
                 // Positions of a day or more get a "d." prefix.
-                return Util.GetUniqueFileName(OriginalPath, VideoSeekPosition.ToString().Replace(":", "_"));
+                return Fennedor.Helpers.IO.Util.GetUniqueFileName(OriginalPath, VideoSeekPosition.ToString().Replace(":", "_"));
             });
         }
 

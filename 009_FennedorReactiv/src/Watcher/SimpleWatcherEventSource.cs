@@ -66,7 +66,7 @@ namespace Fennedor.Reactiv.Watcher
             watcher = null;
             IsWatching = false;
             // Local is the status used while no workspace is watched.
-            AppInfo.Instance.CurrentWorkspaceCheckinStatus = Enums.MappedDriveType.Local;
+            AppInfo.Instance.CurrentWorkspaceCheckinStatus = MappedDriveType.Local;
         }
 
         public static event FileSystemEventHandler Created;
@@ -102,7 +102,7 @@ namespace Fennedor.Reactiv.Watcher
                 {
                     IsWatching = true;
                     AppInfo.Instance.SharePointCheckInRequired = Workspace.RequireCheckin(currentPresentation.RootProjectPaths[0]);
-                    AppInfo.Instance.CurrentWorkspaceCheckinStatus = AppInfo.Instance.SharePointCheckInRequired ? Enums.MappedDriveType.CloudCheckinRequired : Enums.MappedDriveType.CloudNoCheckinRequired;
+                    AppInfo.Instance.CurrentWorkspaceCheckinStatus = AppInfo.Instance.SharePointCheckInRequired ? MappedDriveType.CloudCheckinRequired : MappedDriveType.CloudNoCheckinRequired;
                     if (currentPresentation.RootFolder != null)
                     {
                         // If RootFolder is null, IsWatching stays true with no instance. The next

@@ -266,7 +266,7 @@ namespace Fennedor.Reactiv.Controls
         {
             await Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(async () =>
             {
-                var sourcePath = args.ChangeType == ReactivWatcherChangeType.Rename ? args.OldFilePath : args.FilePath;
+                var sourcePath = args.ChangeType == ReactivWatcherChangeType.Renamed ? args.OldFilePath : args.FilePath;
 
                 if ((this.ViewModel != null) && (sourcePath == this.ViewModel.AbsolutePath))
                 {
@@ -304,7 +304,7 @@ namespace Fennedor.Reactiv.Controls
                     cacheFilePath = cacheFilePath.GetCacheFilePath(".pdf");
                 }
 
-                await Fennedor.Helpers.IO.Impersonate<Task>(async () =>
+                await Fennedor.Helpers.IO.Workspace.Impersonate<Task>(async () =>
                 {
                     // An Office file needs Office installed to produce its cached PDF. Without
                     // Office, the OfficeRequired placeholder is shown instead.

@@ -163,7 +163,7 @@ namespace Fennedor.Reactiv.Controls
                     }
                     else
                     {
-                        Fennedor.Helpers.IO.Impersonate(() =>
+                        Fennedor.Helpers.IO.Workspace.Impersonate(() =>
                         {
                             if (Fennedor.Helpers.IO.File.Exists(this.ViewModel.AbsolutePath))
                             {

@@ -149,7 +149,7 @@ namespace Fennedor.Reactiv.Controls
                 LastOpened = DateTime.Now
             };
 
-            await Fennedor.Helpers.IO.Impersonate(async () =>
+            await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
             {
                 // Save camera background state before workspace items
                 var pitchCamVm = Locator.Current.GetService<PitchCameraBackgroundViewModel>();
@@ -259,7 +259,7 @@ namespace Fennedor.Reactiv.Controls
             var webCamScatterView = VisualUtility.FindChild(shellView, "PART_ScatterView_WebCams") as ScatterView;
             string rootPath = Path.Combine(await Locator.Current.GetService<IShellContentViewModel>().StageViewModel.GetStageDataFolderAsync(), "stageLayouts");
 
-            await Fennedor.Helpers.IO.Impersonate(async () =>
+            await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
             {
                 Directory.CreateDirectory(rootPath);
 

@@ -89,7 +89,7 @@ namespace Fennedor.Reactiv.Controls
         /// <summary>
         /// Phantom matching parameters are passed to the tracker as given.
         /// </summary>
-        private PhantomStrokeTracker phantomStrokes = new PhantomStrokeTracker(thicknessThreshold: 60, lifetimeThreshold: 400);
+        private PhantomStrokeTracker phantomStrokes = new PhantomStrokeTracker(maxDistance: 60, maxTimespan: 400);
         List<long> debugTime = new List<long>();
         private int mouseID = 1;
         private Dictionary<Stroke, EraseStroke> strokeEraseDelays = new Dictionary<Stroke, EraseStroke>();
@@ -708,8 +708,8 @@ namespace Fennedor.Reactiv.Controls
                             var picPt = e.GetPosition(System.Windows.Application.Current.MainWindow);
 
                             StylusPoint pt = new StylusPoint(picPt.X, picPt.Y, e.Pressure);
-                            phantomStrokes.AddStroke(stroke: pt,
-                                                     time: e.Timestamp,
+                            phantomStrokes.AddStroke(point: pt,
+                                                     timestamp: e.Timestamp,
                                                      activeStrokes[e.Id]);
                         }
 
@@ -979,8 +979,8 @@ namespace Fennedor.Reactiv.Controls
                             var picPt = e.GetPosition(System.Windows.Application.Current.MainWindow);
 
                             StylusPoint pt = new StylusPoint(picPt.X, picPt.Y, e.Pressure);
-                            phantomStrokes.AddStroke(stroke: pt,
-                                                     time: e.Timestamp,
+                            phantomStrokes.AddStroke(point: pt,
+                                                     timestamp: e.Timestamp,
                                                      activeStrokes[e.Id]);
                         }
 
@@ -1231,8 +1231,8 @@ namespace Fennedor.Reactiv.Controls
                             var picPt = e.GetPosition(System.Windows.Application.Current.MainWindow);
 
                             StylusPoint pt = new StylusPoint(picPt.X, picPt.Y, e.Pressure);
-                            phantomStrokes.AddStroke(stroke: pt,
-                                                     time: e.Timestamp,
+                            phantomStrokes.AddStroke(point: pt,
+                                                     timestamp: e.Timestamp,
                                                      activeStrokes[e.Id]);
                         }
 

@@ -10,7 +10,7 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Controls;
 using Fennedor.Helpers;
-using static Fennedor.Helpers.IO;
+using Fennedor.Helpers.IO;
 using Fennedor.Input.Utility;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Events;
@@ -423,7 +423,7 @@ namespace Fennedor.Reactiv.Controls
 
                     // The source is overwritten-copied only if it exists; if it does not, the new
                     // path is still used without a file behind it.
-                    await Impersonate(async () =>
+                    await Workspace.Impersonate(async () =>
                     {
                         if (File.Exists(incomingVM.AbsolutePath))
                         {

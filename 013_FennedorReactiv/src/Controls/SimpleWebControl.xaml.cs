@@ -608,7 +608,7 @@ namespace Fennedor.Reactiv.Controls
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                var oldpath = args.ChangeType == ReactivWatcherChangeType.Moved ? args.OldFilePath : args.FilePath;
+                var oldpath = args.ChangeType == ReactivWatcherChangeType.Renamed ? args.OldFilePath : args.FilePath;
 
                 if (ViewModel != null && oldpath == ViewModel.AbsolutePath)
                 {

@@ -15,7 +15,7 @@ using System.Windows.Threading;
 using Fennedor.Controls;
 using Fennedor.Core;
 using Fennedor.Helpers;
-using static Fennedor.Helpers.IO;
+using Fennedor.Helpers.IO;
 using Fennedor.Input;
 using Fennedor.Input.Utility;
 using Fennedor.Reactiv.Events;
@@ -463,7 +463,7 @@ namespace Fennedor.Reactiv.Controls
 		// Screensaver has this code
 		private void ReadVideoOrientation()
 		{
-			Fennedor.Helpers.IO.Impersonate(() =>
+			Fennedor.Helpers.IO.Workspace.Impersonate(() =>
 			{
 				if (ViewModel is null)
 					return;

@@ -1174,7 +1174,7 @@ namespace Fennedor.Reactiv.Views
                 // Thumbnail creation runs under impersonation so the cache write uses the active
                 // user's rights. Errors are logged and leave bmp null, which skips the library
                 // update.
-                await Fennedor.Helpers.IO.Impersonate(async () =>
+                await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                 {
                     try
                     {

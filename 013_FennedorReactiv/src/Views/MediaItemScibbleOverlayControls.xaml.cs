@@ -796,7 +796,7 @@ namespace Fennedor.Reactiv.Views
 
             // The file work runs under IO.Impersonate so that the library folder is written with
             // its rights.
-            await IO.Impersonate(
+            await Fennedor.Helpers.IO.Workspace.Impersonate(
             async () =>
             {
                 vm.CanScreenShot = false;

@@ -489,7 +489,7 @@ namespace Fennedor.Reactiv.Views
                     // folder does not exist.
                     string folderPath = LibraryViewModel.GetCurrentFolderOrDefault(library);
 
-                    await IO.Impersonate(async () =>
+                    await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                     {
                         if (IO.Directory.Exists(folderPath))
                         {

@@ -488,7 +488,7 @@ namespace Fennedor.Reactiv.Views
                     return;
                 }
 
-                await IO.Impersonate(async () =>
+                await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                 {
                     var filename = $"{ViewModel.Id}.txt";
                     var filename_strokes = $"{ViewModel.Id}.sc";
@@ -646,7 +646,7 @@ namespace Fennedor.Reactiv.Views
             {
                 try
                 {
-                    await IO.Impersonate(async () =>
+                    await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                     {
                         // !!!!!!!!!!! dont remove this
                         await Task.Delay(100); // If thumbnail used to be generated, must do it here.

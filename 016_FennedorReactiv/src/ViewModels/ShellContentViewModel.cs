@@ -1910,7 +1910,7 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     (Locator.Current.GetService<IWindowManager>() as AppWindowManager).ChangeAccent(SCRIBBLE_UI_COLOR);
 
-                    IO.Impersonate(async () =>
+                    Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                     {
                         if (AppInfo.Instance.CurrentPresentation.InitialScribbleEntry && AppInfo.Instance.CurrentPresentation.RootProjectPaths.Count > 0)
                         {
@@ -2667,7 +2667,7 @@ namespace Fennedor.Reactiv.ViewModels
                                             // added, without its size set.
                                             try
                                             {
-                                                await IO.Impersonate(async () =>
+                                                await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                                                 {
                                                     // FileShare.ReadWrite allows opening a file another
                                                     // handle still writes. DelayCreation reads size and

@@ -841,8 +841,8 @@ namespace Fennedor.Reactiv.ViewModels
                     {
                         await s.ShowDialogAsync<bool>(
                             windowHostSettings,
-                            owner: this,
-                            contentViewModel: this.SettingsViewModel);
+                            ownerViewModel: this,
+                            viewModel: this.SettingsViewModel);
 
                     }
                     catch (Exception e)

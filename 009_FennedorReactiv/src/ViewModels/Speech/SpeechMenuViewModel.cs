@@ -214,7 +214,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
             SelectFileCommand = ReactiveCommand.CreateFromTask(() =>
             {
                 // The location store, the picker and the load all run impersonated.
-                return IO.Impersonate(async () =>
+                return IO.Workspace.Impersonate(async () =>
                 {
                     SelectedRecentSpeech = null;
                     // The file tile shows as picked while the picker is open. The ResetSelections
@@ -339,7 +339,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                     return Unit.Default;
                 }
                 // A null background means a new one is added.
-                await IO.Impersonate(() => AddEditBackground(null));
+                await IO.Workspace.Impersonate(() => AddEditBackground(null));
                 return Unit.Default;
             }).DisposeWith(disposables);
 
@@ -390,7 +390,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                         // here. Links and devices go straight to the wizard.
                         if (SelectedRecentSpeech.MediaType == SpeechMediaType.File && (SelectedRecentSpeech.FileType == SpeechFileType.Document || SelectedRecentSpeech.FileType == SpeechFileType.Image || SelectedRecentSpeech.FileType == SpeechFileType.Video))
                         {
-                            var wasFileMissing = await IO.Impersonate(async () =>
+                            var wasFileMissing = await IO.Workspace.Impersonate(async () =>
                         {
                             if (!IO.File.Exists(SelectedRecentSpeech.ItemPath))
                             {
@@ -478,7 +478,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                         privateSpeechSettings = AppInfo.SignedInUser.SpeechSettings;
                         privateSpeechSettings.IsPublic = false;
                         IsSignInVisible = true;
-                        IO.Impersonate(() =>
+                        IO.Workspace.Impersonate(() =>
                         {
                             InitializeSettings(privateSpeechSettings, false);
                         });
@@ -625,7 +625,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                     speech.IsPublic = true;
                 }
 
-                await IO.Impersonate(async () =>
+                await IO.Workspace.Impersonate(async () =>
                 {
                     // Only capture devices skip the existence check. Files and screen mirrors are
                     // checked by ItemPath.
@@ -1443,7 +1443,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                                 speech.DeviceMoniker = e.SelectedDevice?.ConnectionMoniker;
                             }
 
-                            await IO.Impersonate(async () =>
+                            await IO.Workspace.Impersonate(async () =>
                             {
                                 // Screen mirrors are never stored in the recent list.
                                 if (await LoadMediaItem(speech, true) && speech.MediaType != SpeechMediaType.ScreenMirror)
@@ -1941,7 +1941,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                     speech.IsPublic = true;
                 }
 
-                await IO.Impersonate(async () =>
+                await IO.Workspace.Impersonate(async () =>
                 {
                     if (await ReactivSuite.CheckIfMediaIsCurrent(speech.ItemPath))
                     {

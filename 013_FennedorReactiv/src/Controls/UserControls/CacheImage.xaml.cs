@@ -199,7 +199,7 @@ namespace Fennedor.Reactiv.Controls.UserControls
 
                 BitmapImage bmp = null;
 
-                bmp = IO.Impersonate(() =>
+                bmp = Fennedor.Helpers.IO.Workspace.Impersonate(() =>
                 {
                     return BitmapImageConverter.GetBitmapImage(path);
                 });
@@ -312,7 +312,7 @@ namespace Fennedor.Reactiv.Controls.UserControls
         {
             if (System.IO.File.Exists(FilePath))
             {
-                return IO.Impersonate(() =>
+                return Fennedor.Helpers.IO.Workspace.Impersonate(() =>
                 {
                     try
                     {

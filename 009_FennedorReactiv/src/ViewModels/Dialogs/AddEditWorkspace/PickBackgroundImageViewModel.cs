@@ -313,7 +313,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
 
             if (string.IsNullOrWhiteSpace(BackgroundPath))
             {
-                await IO.Impersonate(async () =>
+                await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                 {
                     string bgImagePath = ReactivSuite.GetBackgroundImagePath(workspacePath);
                     // The logo file is looked up only when a background path was found. Without a

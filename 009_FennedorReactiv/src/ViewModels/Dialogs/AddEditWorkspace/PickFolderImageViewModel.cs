@@ -36,7 +36,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
         {
             GetFolderCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                await IO.Impersonate(async () =>
+                await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                 {
                     var locations = new LocationsHelper();
                     bool loaded = await locations.Load();
@@ -90,7 +90,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                 {
                     fullPath = workspacePath;
                 }
-                var imagePath = IO.Impersonate(() => ReactivSuite.GetFolderImagePath(fullPath));
+                var imagePath = Fennedor.Helpers.IO.Workspace.Impersonate(() => ReactivSuite.GetFolderImagePath(fullPath));
                 // A user's choice always wins, and the preview is left untouched.
                 if (string.IsNullOrWhiteSpace(UserSelectedThumbnailImage))
                 {

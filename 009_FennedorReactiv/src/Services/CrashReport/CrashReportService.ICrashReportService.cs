@@ -1,0 +1,6 @@
+namespace Fennedor.Reactiv.Services
+{
+    public partial class CrashReportService : ICrashReportService
+    {
+    }
+}
