@@ -84,6 +84,29 @@ namespace Fennedor.Reactiv.Models.UserManagement
         /// <summary>Root of the folders and drives this user may browse.</summary>
         public abstract BaseFSModel FileSystemRoot { get; }
 
+        /// <summary>
+        /// A user's root: a container the user cannot read from, write to or create in; access
+        /// comes from the drives and folders listed under it.
+        /// </summary>
+        protected static FolderFSModel NewRootFolder()
+        {
+            return new FolderFSModel
+            {
+                ID = "Root",
+                Alias = "Root",
+                Parent = null,
+                FileSystemType = FileSystemTypeEnum.LocalDir,
+                IsSelected = true,
+                IsExpanded = true,
+                DisplayToUser = true,
+                DisplayInExplorer = true,
+                IsRootFolder = true,
+                HasReadPermission = false,
+                HasWritePermission = false,
+                CanCreateFolder = false
+            };
+        }
+
         /// <summary>Folder the file pickers open in.</summary>
         public virtual string DefaultDir
         {

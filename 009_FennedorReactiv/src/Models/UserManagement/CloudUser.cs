@@ -14,21 +14,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
     {
         public CloudUser() : base(UserTypeEnum.Microsoft)
         {
-            FileSystemRoot = new FolderFSModel
-            {
-                ID = "Root",
-                Alias = "Root",
-                Parent = null,
-                FileSystemType = FileSystemTypeEnum.LocalDir,
-                IsSelected = true,
-                IsExpanded = true,
-                DisplayToUser = true,
-                DisplayInExplorer = true,
-                IsRootFolder = true,
-                HasReadPermission = false,
-                HasWritePermission = false,
-                CanCreateFolder = false
-            };
+            FileSystemRoot = NewRootFolder();
         }
 
         public override BaseFSModel FileSystemRoot { get; }

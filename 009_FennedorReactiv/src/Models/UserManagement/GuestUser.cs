@@ -16,21 +16,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
         public GuestUser() : base(UserTypeEnum.Guest)
         {
             Avatar = new UserAvatarModel();
-            FileSystemRoot = new FolderFSModel
-            {
-                ID = "Root",
-                Alias = "Root",
-                Parent = null,
-                FileSystemType = FileSystemTypeEnum.LocalDir,
-                IsSelected = true,
-                IsExpanded = true,
-                DisplayToUser = true,
-                DisplayInExplorer = true,
-                IsRootFolder = true,
-                HasReadPermission = false,
-                HasWritePermission = false,
-                CanCreateFolder = false
-            };
+            FileSystemRoot = NewRootFolder();
         }
 
         public override BaseFSModel FileSystemRoot { get; }

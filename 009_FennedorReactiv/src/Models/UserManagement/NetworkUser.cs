@@ -192,21 +192,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
         /// </summary>
         private NetworkUser() : base(UserTypeEnum.Network)
         {
-            FileSystemRoot = new FolderFSModel
-            {
-                ID = "Root",
-                Alias = "Root",
-                Parent = null,
-                FileSystemType = FileSystemTypeEnum.LocalDir,
-                IsSelected = true,
-                IsExpanded = true,
-                DisplayToUser = true,
-                DisplayInExplorer = true,
-                IsRootFolder = true,
-                HasReadPermission = false,
-                HasWritePermission = false,
-                CanCreateFolder = false
-            };
+            FileSystemRoot = NewRootFolder();
 
             // When the shared folder list is replaced, the subscription to the old list is dropped
             // first, so only the current list triggers rebuilds. Only added items trigger a
