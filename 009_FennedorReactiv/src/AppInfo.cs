@@ -273,6 +273,8 @@ namespace Fennedor.Reactiv
 
         private bool _IsNewlineSku = false;
 
+        private bool _IsRalvirixSku = false;
+
         private ObservableCollection<BaseFSModel> _CurrentRootDrives;
 
         private readonly object CurrentIOOperationsLock = new object();
@@ -931,6 +933,12 @@ namespace Fennedor.Reactiv
         {
             get { return _IsNewlineSku; }
             set { this.RaiseAndSetIfChanged(ref _IsNewlineSku, value); }
+        }
+
+        public bool IsRalvirixSku
+        {
+            get { return _IsRalvirixSku; }
+            set { this.RaiseAndSetIfChanged(ref _IsRalvirixSku, value); }
         }
 
         public ObservableCollection<BaseFSModel> CurrentRootDrives

@@ -686,7 +686,7 @@ namespace Fennedor.Reactiv
                             {
                                 path = await FileExplorer.SelectFolderAsync(mvm);
                             }
-                            await MainMenuViewModel.OpenAddEditWorkspaceWizard(path);
+                            await mvm.OpenAddEditWorkspaceWizard(path, path == null ? MainMenuViewModel.WorkspaceEditMode.NewWorkspace : MainMenuViewModel.WorkspaceEditMode.NewWorkspaceFromFolder, null);
                         }
                     }
                     else

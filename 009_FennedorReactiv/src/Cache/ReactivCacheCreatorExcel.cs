@@ -12,7 +12,6 @@ namespace Fennedor.Reactiv.Cache
     using System.Threading.Tasks;
     using System.Windows;
     using Splat;
-    using Fennedor.Helpers.OS;
     using Fennedor.Reactiv.Helpers;
 
     /// <summary>

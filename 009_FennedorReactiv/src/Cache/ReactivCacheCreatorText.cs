@@ -154,7 +154,7 @@ namespace Fennedor.Reactiv.Cache
                         }
 
                         // bs is still null here when Render returned no image.
-                        return new ReactivCacheResult(ReactivCacheStatus.Success, bs);
+                        return new ReactivCacheResult(ReactivCacheStatus.Success, bs, ReactivCacheOperation.Create);
                     }
                 }
                 catch (ArgumentException)

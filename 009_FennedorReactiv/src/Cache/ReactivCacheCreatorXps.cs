@@ -271,9 +271,9 @@ namespace Fennedor.Reactiv.Cache
 
                         // The thumb size is passed only to the PNG save. The returned bitmap keeps
                         // the page size.
-                        await Reactiv.Helpers.ImageHelper.SaveAsPngAsync(writable, dst, (int)thumb.Width, (int)thumb.Height);
+                        await Fennedor.Helpers.ImageHelper.SaveAsPngAsync(writable, dst, (int)thumb.Width, (int)thumb.Height);
 
-                        return new ReactivCacheResult(ReactivCacheStatus.Success, writable);
+                        return new ReactivCacheResult(ReactivCacheStatus.Success, writable, ReactivCacheOperation.Create);
                     }
                 }
                 catch (OperationCanceledException)

@@ -516,8 +516,8 @@ namespace Fennedor.Reactiv.Helpers
                     {
                         child.CanBeBackground = ReactivSuite.ImageFileSet.Contains(info.Extension);
                         // Null masks hide every file, an empty set shows every file, and otherwise
-                        // the alias must be in the set exactly.
-                        child.DisplayInExplorer = masks != null && (masks.Count == 0 || masks.Contains(child.Alias));
+                        // the alias's extension must be in the set.
+                        child.DisplayInExplorer = masks != null && (masks.Count == 0 || masks.Contains(System.IO.Path.GetExtension(child.Alias)));
                         await parentFolder.InsertFile(child, skipSort);
                     }
                 }

@@ -31,7 +31,7 @@ namespace Fennedor.Reactiv.Helpers
                 var readAllow = false;
                 var readDeny = false;
 
-                var accessControlList = Directory.GetAccessControl(path);
+                var accessControlList = new System.IO.DirectoryInfo(path).GetAccessControl();
                 if (accessControlList == null)
                     return false;
                 var accessRules = accessControlList.GetAccessRules(true, true, typeof(SecurityIdentifier));

@@ -24,7 +24,7 @@ namespace Fennedor.Reactiv.Helpers
         private IOOfficeHelper()
         {
             //Closing off all Word processes that have been left open by Reactiv.
-            Services.WindowsServices.ServiceManager.Windows.KillProcess("WINWORD", true);
+            Fennedor.Services.WindowsServices.ServiceManager.Windows.KillProcess("WINWORD", true);
         }
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace Fennedor.Reactiv.Helpers
                             }
 
                             ComRelease.FinalReleaseComObjects(wordDocApp);
-                            Services.WindowsServices.ServiceManager.Windows.KillProcess("WINWORD", true);
+                            Fennedor.Services.WindowsServices.ServiceManager.Windows.KillProcess("WINWORD", true);
                             wordDocApp = RetrieveDocReference();
                             wordDocuments = wordDocApp.Documents;
                             throw new System.ServiceModel.Channels.RetryException();
@@ -606,7 +606,7 @@ namespace Fennedor.Reactiv.Helpers
                     var doc = xlsWorkbooks.Open(FilePath);
                     if (doc == null)
                     {
-                        Services.WindowsServices.ServiceManager.Windows.KillProcess("EXCEL", true);
+                        Fennedor.Services.WindowsServices.ServiceManager.Windows.KillProcess("EXCEL", true);
                         xlsApp = RetrieveDocReference();
                         // xlsApp has just been replaced, so the old Workbooks reference is dropped
                         // so the next attempt fetches it from the new application.
@@ -763,7 +763,7 @@ namespace Fennedor.Reactiv.Helpers
                     var doc = pptPresentations.Open(FilePath, ReadOnly: IsReadOnly ? MsoTriState.msoTrue : MsoTriState.msoFalse, Untitled: MsoTriState.msoFalse, WithWindow: MsoTriState.msoFalse);
                     if (doc == null)
                     {
-                        Services.WindowsServices.ServiceManager.Windows.KillProcess("POWERPOINT", true);
+                        Fennedor.Services.WindowsServices.ServiceManager.Windows.KillProcess("POWERPOINT", true);
                         pptApp = RetrieveDocReference();
                         if (pptPresentations != null)
                         {

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
-using Fennedor.Reactiv.DiskFile;
 using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.Models

@@ -1,4 +1,3 @@
-using Microsoft.IdentityModel.Tokens;
 using Microsoft.VisualBasic.Devices;
 using Newtonsoft.Json;
 using ReactiveUI;
@@ -6,7 +5,6 @@ using Splat;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Management;
 using System.Net;
@@ -19,16 +17,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Fennedor.Enums;
 using Fennedor.Helpers;
 using Fennedor.Interfaces;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Models.BroadcastNetwork;
 using Fennedor.Reactiv.Models.MachineConfig;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Services.Licensing;
-using Fennedor.Reactiv.Services.ShadowsirensDevice;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using Fennedor.Services.WindowsServices;
 using Fennedor.ViewModels;
@@ -958,7 +953,7 @@ namespace Fennedor.Reactiv.ProxyClasses
             }); 
         }
 
-        private EdidData GetEDID(Helpers.Screen.ScreenEdid display)
+        private EdidData GetEDID(Fennedor.Helpers.Screen.ScreenEdid display)
         {
             return new EdidData 
             {
@@ -1562,7 +1557,7 @@ namespace Fennedor.Reactiv.ProxyClasses
         private static List<DisplayModel> GetDisplaysInfo()
         {
             var displayInfo = new List<DisplayModel>();
-            foreach (var screen in Helpers.Screen.AllScreens)
+            foreach (var screen in Fennedor.Helpers.Screen.AllScreens)
             {
                 DisplayModel display = new DisplayModel
                 {

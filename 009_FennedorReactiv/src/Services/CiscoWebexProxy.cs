@@ -1,4 +1,4 @@
-using Fennedor.Reactiv.Helpers;
+using Fennedor.Helpers;
 using System.Text.RegularExpressions;
 
 namespace Fennedor.Reactiv.Services

@@ -315,7 +315,7 @@ namespace Fennedor.Reactiv.Services
                 }
 
                 List<FolderViewModel> removeFolders = new List<FolderViewModel>();
-                var acceptedMedia = Media.GetSupportedExtensions();
+                var acceptedMedia = Fennedor.Reactiv.Helpers.Media.GetSupportedExtensions();
                 foreach (var item in removeFolders)
                 {
                     await ProcessDeletePresentationFolder(item, lvm);
@@ -328,7 +328,7 @@ namespace Fennedor.Reactiv.Services
                     string filePath = System.IO.Path.Combine(presentation.FullRoot,
                         presentation.Title + ".stage");
 
-                    presentation.FullName = await Util.CreateUniquePathAsync(filePath);
+                    presentation.FullName = await Fennedor.Helpers.IO.Util.CreateUniquePathAsync(filePath);
                     presentation.RootPath = string.Empty; // Should be empty because it's at the root; otherwise, this will save the root path within the root path
                 }
 

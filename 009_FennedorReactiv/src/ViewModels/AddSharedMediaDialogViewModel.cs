@@ -6,8 +6,6 @@ using System.Reactive.Disposables;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models.FileIO;
 using Fennedor.Reactiv.Services.FileIO;
-using Fennedor.Reactiv.Services.Settings;
-using Fennedor.Reactiv.Services.VideoMeeting.VideoMeetingOrganizer;
 using Splat;
 using Fennedor.Helpers;
 using System.Reactive;

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ReactiveUI;
 using Splat;
-using Fennedor.DTO.Models;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Resources;

@@ -18,7 +18,6 @@ using ReactiveUI;
 using Splat;
 
 using Fennedor.Helpers;
-using Fennedor.Logging;
 using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.ViewModels

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using ReactiveUI;
+using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.ViewModels
 {

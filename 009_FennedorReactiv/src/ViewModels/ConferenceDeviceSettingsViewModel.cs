@@ -17,9 +17,7 @@ using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.Model;
 using Fennedor.Reactiv.Services;
-using Fennedor.Resources;
 using Fennedor.Services;
 
 namespace Fennedor.Reactiv.ViewModels

@@ -3,7 +3,6 @@ using Splat;
 using System.Reactive.Disposables;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.ViewModels.Settings;
-using Fennedor.Resources;
 
 namespace Fennedor.Reactiv.ViewModels
 {

@@ -1,4 +1,6 @@
 using Splat;
+using Fennedor.Reactiv.ViewModels.Settings;
+using Fennedor.Reactiv.ViewModels.Settings.HuddleSettings;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -13,6 +15,10 @@ namespace Fennedor.Reactiv.ViewModels
             AddView(Locator.Current.GetService<ConferenceDeviceSettingsViewModel>());
             AddView(Locator.Current.GetService<GFXSettingsViewModel>());
             AddView(Locator.Current.GetService<ProjectorLinkViewModel>());
+            AddView(Locator.Current.GetService<DefaultAudioSettingsViewModel>());
+            AddView(Locator.Current.GetService<VideoStandControlSettingsViewModel>());
+            AddView(Locator.Current.GetService<SleepSettingsViewModel>());
+            AddView(Locator.Current.GetService<HotspotSettingsViewModel>() ?? new HotspotSettingsViewModel(PlayerSettings));
         }
     }
 }

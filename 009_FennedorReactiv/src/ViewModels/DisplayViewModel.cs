@@ -4,11 +4,8 @@ using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Windows;
 using Splat;
-using Fennedor.Model;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;
-using Fennedor.Services.Windows;
-using Fennedor.Services.Windows.Enumerations;
 using Fennedor.Helpers;
 
 namespace Fennedor.Reactiv.ViewModels

@@ -10,9 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using ReactiveUI;
 using Splat;
-using Fennedor.Helpers.Logging;
 using Fennedor.Services.Tools;
-using Fennedor.Services.Utility;
 using Fennedor.Reactiv.Services;
 using System.Xml.Serialization;
 

@@ -5,7 +5,6 @@ using System.Reactive.Disposables;
 using MaterialDesignThemes.Wpf;
 using ReactiveUI;
 using Fennedor.Reactiv.Events;
-using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Services.Licensing;
 using Splat;

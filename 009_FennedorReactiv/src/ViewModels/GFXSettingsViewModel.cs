@@ -1,13 +1,10 @@
 #nullable enable
 using ReactiveUI;
 using System.Threading.Tasks;
-using Fennedor.Models.Language;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Services.Models;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;
-using Fennedor.Services.ExpansionCard;
 using Locator = Splat.Locator;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;

@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using Fennedor.Helpers;
 using Fennedor.Reactiv;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Utils;
 using Fennedor.Services;
 using Fennedor.Reactiv.Interfaces;
 

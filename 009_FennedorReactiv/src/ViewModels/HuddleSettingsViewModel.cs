@@ -8,7 +8,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Reactiv.Utils;
 using Fennedor.Reactiv.Interfaces;
 
 namespace Fennedor.Reactiv.ViewModels

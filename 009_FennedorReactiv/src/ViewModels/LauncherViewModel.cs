@@ -1,7 +1,6 @@
 using ReactiveUI;
 using System.ComponentModel;
 using System.Reactive.Linq;
-using Fennedor.Reactiv.UiServices.Shell;
 using DynamicData;
 using Fennedor.Reactiv.Services;
 using System.Windows.Media;
@@ -14,7 +13,6 @@ using System.IO;
 using Fennedor.Reactiv.Models.Huddle;
 using System.Reactive.Disposables;
 using Fennedor.Reactiv.Events;
-using Fennedor.Reactiv.Behaviors;
 using Fennedor.Services;
 using Fennedor.Reactiv.ViewModels.Controls;
 using Fennedor.Reactiv.ProxyClasses;

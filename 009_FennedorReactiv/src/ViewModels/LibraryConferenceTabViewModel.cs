@@ -97,7 +97,7 @@ namespace Fennedor.Reactiv.ViewModels
 					// Ref-count changes for cameras not in the cache are ignored.
 					if (webcamStream.HasValue)
 					{
-						if (c.RefCountType == DSRefCountType.Increment)
+						if (c.RefCountType == RefCountType.Increment)
 						{
 							webcamStream.Value.Increment();
 						}

@@ -11,15 +11,10 @@ using DynamicData.Binding;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Events;
-using Fennedor.Reactiv.Providers;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.Views.Controls;
 using Fennedor.Services;
-using Fennedor.Services.Contracts;
 using ReactiveUI;
 using Splat;
-using EventConstants = Fennedor.Reactiv.Constants.Events;
-using Fennedor.Reactiv.Core;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -168,7 +163,7 @@ namespace Fennedor.Reactiv.ViewModels
                     var webcamCombo = webcamCache.Lookup(c.ComboDeviceId);
                     if (webcamCombo.HasValue)
                     {
-                        if (c.RefCountType == ComboDeviceRefCountChange.Type.Add)
+                        if (c.RefCountType == RefCountType.Increment)
                         {
                             webcamCombo.Value.Increment();
                         }

@@ -264,7 +264,7 @@ namespace Fennedor.Reactiv.ViewModels
 
             try
             {
-                await folder.SetAbsolutePath(model.Path);
+                folder.SetAbsolutePath(model.Path);
 
                 folder.DisplayName = model.Alias;
             }

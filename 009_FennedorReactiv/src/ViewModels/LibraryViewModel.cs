@@ -259,7 +259,7 @@ namespace Fennedor.Reactiv.ViewModels {
                 var lmtvm = this.MediaTab;
                 var folder = lmtvm?.CurrentFolder;
                 if (folder != null) {
-                    await folder.SetAbsolutePath(folder.AbsolutePath);
+                    folder.SetAbsolutePath(folder.AbsolutePath);
                     folder.DidInitialSync = false;
                     await lmtvm.SelectFolder(folder, false);
                 }
@@ -367,7 +367,7 @@ namespace Fennedor.Reactiv.ViewModels {
                 if (currfolder == null) return; // should not happen
                 if (!await EnsureCanWriteToFolderAsync(LocalizationProviderHelper.GetLocalizedValue<string>("ScreenShot"), currfolder)) return;
 
-                MessageBus.Current.SendMessage(new LibraryButtonEvent(LibraryCommands.ScreenShot));
+                MessageBus.Current.SendMessage(new LibraryButtonEvent(LibraryCommands.Screenshot));
             }).DisposeWith(disposables);
 
             this.RemoveAllCommand = ReactiveCommand.Create(()

@@ -45,10 +45,7 @@ namespace Fennedor.Reactiv.ViewModels
 				new WorkspaceSortOption(Fennedor.Controls.SortOption.OldestToNewest, ReactivIconKind.SortUpArrowOrdered),
 				new WorkspaceSortOption(Fennedor.Controls.SortOption.NewestToOldest, ReactivIconKind.SortDownArrowOrdered)
 			};
-			// The enum value is cast to an index into the list above, so the list order must match
-			// the numeric order of the sort options; a value outside 0 to 3 throws
-			// ArgumentOutOfRangeException.
-			this.SelectedWorkspaceSortOption = this.WorkspaceSortOptionList[(int)PlayerSettings.DefultSortOption];
+			this.SelectedWorkspaceSortOption = this.WorkspaceSortOptionList.FirstOrDefault(x => x.SortOption == PlayerSettings.DefultSortOption) ?? this.WorkspaceSortOptionList[0];
 			this.HelpVideoCommand_STAGE_SCRIBBLE_Lobby = ReactiveCommand.CreateFromTask(async () =>
 			{
 				// Help is shown on the UI thread. Apps other than Stage and Scribble get no help
@@ -79,7 +76,7 @@ namespace Fennedor.Reactiv.ViewModels
 			// launcher request has completed.
 			if (AppInfo.Instance.RootApplication == AppID.Suite)
 			{
-				await menuService.RequestToSuiteLauncher();
+				await menuService.RequestToSuiteLauncher(false, 1d);
 				this.EnableHuddleSwitch = true;
 			}
 			else
@@ -102,6 +99,7 @@ namespace Fennedor.Reactiv.ViewModels
 			// Detect a change in user
 			AppInfo.Instance.WhenAnyValue(x => x.SignedInUser).ObserveOn(RxApp.MainThreadScheduler).Subscribe(b =>
 			{
+				OnUserChanged(b);
 				if (b == null)
 				{
 					// sign out	
@@ -123,11 +121,11 @@ namespace Fennedor.Reactiv.ViewModels
 
 			this.NewUserPresentation = ReactiveCommand.CreateFromTask<string[]>(CreateUserWorkspace).DisposeWith(this.disposables);
 
-			this.EditPresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { this.EditPresentationCommand(p); }).DisposeWith(this.disposables);
+			this.EditPresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await this.OnStartPresentation(p); }).DisposeWith(this.disposables);
 
-			this.DeletePresentationCache = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await DeletePresentationCommandCache(p); }).DisposeWith(this.disposables);
+			this.DeletePresentationCache = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await ResetPresentationThumbnailsAsync(p); }).DisposeWith(this.disposables);
 
-			this.DeletePresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await DeletePresentationAsync(p); }).DisposeWith(this.disposables);
+			this.DeletePresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await ConfirmDeletePresentationAsync(p); }).DisposeWith(this.disposables);
 
 			this.CancelPresentationMenu = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await CancelPresentationMenuCommand(p); }).DisposeWith(this.disposables);
 
@@ -135,20 +133,20 @@ namespace Fennedor.Reactiv.ViewModels
 
 			this.USBMode = ReactiveCommand.CreateFromTask(async (p) => { await SetUsbModeDialog(); }).DisposeWith(this.disposables);
 
-			this.GetMarketplacePresentationsCommand = ReactiveCommand.CreateFromTask(async (p) => { await MarketToolCommand(); }).DisposeWith(this.disposables);
+			this.GetMarketplacePresentationsCommand = ReactiveCommand.CreateFromTask(async (p) => { await TryToGetMarketplacePresentationsAsync(); }).DisposeWith(this.disposables);
 
 
 			this.AddFile = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await EditBeforeGetFile1(p); }).DisposeWith(this.disposables);
 			// Passes null, so closing the dialog is not tied to any presentation.
-			this.CloseEditDialog = ReactiveCommand.CreateFromTask(async (p) => { await EditBeforeGetFile3(null); }).DisposeWith(this.disposables);
+			this.CloseEditDialog = ReactiveCommand.CreateFromTask(async (p) => { await ProcessCloseEditDialog(); }).DisposeWith(this.disposables);
 
 			this.StartPresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) =>
 			{
-				await SetupPresentation(p);
+				await ProcessStartPresentation(p);
 			}).DisposeWith(this.disposables);
 
 			// Only sets the hold flag on the given model; a null argument throws.
-			this.Hold = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { p.IsHold = true; ; }).DisposeWith(this.disposables);
+			this.Hold = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { p.IsHeld = true; ; }).DisposeWith(this.disposables);
 
 			var licensingService = Locator.Current.GetService<LicensingService>();
 			licensingService.WhenAnyValue(x => x.IsLicenseValidSuite).ObserveOn(RxApp.MainThreadScheduler).Subscribe(b =>
@@ -189,6 +187,7 @@ namespace Fennedor.Reactiv.ViewModels
 			// the view comes back.
 			this.WhenActivated((CompositeDisposable disposables) =>
 			{
+				OnLoadingComplete(disposables);
 				if (AppInfo.Instance.IsIwbSku)
 				{
 					string username;

@@ -165,22 +165,22 @@ namespace Fennedor.Reactiv.ViewModels
 		private async Task NewPresentationAsync(string[] files)
 		{
 			// The only difference from NewPresentationAlternateAsync is the true flag.
-			await ProcessNewPresentation(files, true);
+			await CreatePublicWorkspace(files);
 		}
 
 		private async Task NewPresentationAlternateAsync(string[] files)
 		{
-			await ProcessNewPresentation(files, false);
+			await CreateUserWorkspace(files);
 		}
 
 		private async Task EditPresentationAsync(PresentationModel pres)
 		{
-			await ProcessEditPresentation(pres);
+			await OnStartPresentation(pres);
 		}
 
 		private async Task DeletePresentationCacheAsync(PresentationModel pres)
 		{
-			await ProcessDeletePresentationCache(pres);
+			await ResetPresentationThumbnailsAsync(pres);
 		}
 
 		private async Task DeletePresentationAsync(PresentationModel pres)
@@ -190,7 +190,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private async Task CancelPresentationMenuAsync(PresentationModel pres)
 		{
-			await ProcessCancelPresentationMenu(pres);
+			await CancelPresentationMenuCommand(pres);
 		}
 
 		private async Task<bool> ShowOpenDialogAsync()
@@ -200,17 +200,17 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private async Task RunUSBModeAsync()
 		{
-			await ProcessUSBMode();
+			await SetUsbModeDialog();
 		}
 
 		private async Task GetMarketplacePresentationsAsync()
 		{
-			await ProcessGetMarketplacePresentations();
+			await TryToGetMarketplacePresentationsAsync();
 		}
 
 		private async Task AddFileAsync(PresentationModel pres)
 		{
-			await ProcessAddFile(pres);
+			await EditBeforeGetFile1(pres);
 		}
 
 		#endregion Commands and Actions

@@ -37,7 +37,7 @@ namespace Fennedor.Reactiv.ViewModels
         private async void OnPresentationImported(PresentationEvent e)
         {
             //If this is an added event 
-            if (e.Mode == PresentationEvent.PresentationModType.Add)
+            if (e.Mode == AddEditMode.Add)
             {
                 // Guest users get imported presentations in the public list and signed-in users in
                 // the private list. Any mode other than Add reloads all workspaces.
@@ -253,7 +253,7 @@ namespace Fennedor.Reactiv.ViewModels
 
             try
             {
-                await mainMenuModel.ProcessStartPresentation(pres);
+                await mainMenuModel.SetupPresentation(pres);
             }
             catch (System.Threading.Tasks.TaskCanceledException ex)
             {

@@ -596,7 +596,7 @@ namespace Fennedor.Reactiv.ViewModels
                     {
                         var sectionText = LocalizationProviderHelper.GetLocalizedValue<string>("StartPresentation");
 
-                        if (AppInfo.Instance.CurrentApp == AppType.Whiteboard)
+                        if (AppInfo.Instance.CurrentApp == AppID.Whiteboard)
                         {
                             sectionText = LocalizationProviderHelper.GetLocalizedValue<string>("EnterWhiteboard");
                         }

@@ -213,7 +213,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         // Two workspace paths name the same folder: full paths compared without trailing separators,
         // ignoring case (Windows file system).
-        private static bool PathsEqual(string a, string b)
+        internal static bool PathsEqual(string a, string b)
         {
             if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b))
             {

@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using Fennedor.DocumentPresenter.SharedServices;
 
 namespace Fennedor.Reactiv.ViewModels
 {

@@ -5,7 +5,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Fennedor.Controls;
 using Fennedor.Services;
-using Fennedor.DocumentPresenter.SharedServices;
 using Fennedor.Reactiv.Events;
 using ReactiveUI.Fody.Helpers;
 using Fennedor.Helpers;
@@ -14,16 +13,10 @@ using MaterialDesignThemes.Wpf;
 using System.Windows.Controls;
 using System.Reactive;
 using Splat;
-using Fennedor.DocumentPresenter;
 using System.Windows.Media.Animation;
-using Fennedor.DocumentPresenter.Docs;
 using System.Reactive.Threading.Tasks;
 using Fennedor.Reactiv.Models;
-using Fennedor.Logging.Services;
-using Fennedor.Logging.Event;
-using Fennedor.Reactiv.ViewModels.Helpers;
 using System.Windows.Threading;
-using Fennedor.Controls.VirtualizingWrapPanel;
 using Fennedor.Reactiv.Resources;
 
 namespace Fennedor.Reactiv.ViewModels

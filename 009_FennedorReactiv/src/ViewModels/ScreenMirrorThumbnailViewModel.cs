@@ -9,7 +9,6 @@ using System.Reactive.Linq;
 using System.Windows;
 using Fennedor.Helpers;
 using System.Windows.Media.Effects;
-using Fennedor.Reactiv.Media;
 using Splat;
 using System.Reactive.Subjects;
 using System.Reactive.Disposables;

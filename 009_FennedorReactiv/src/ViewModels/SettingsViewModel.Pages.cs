@@ -4,7 +4,7 @@ namespace Fennedor.Reactiv.ViewModels
 {
     /// <summary>
     /// The pages of the settings menu, in menu order: user interface, device manager, display
-    /// layout, system.
+    /// layout, system, Huddle feature, about, exit options.
     /// </summary>
     public partial class SettingsViewModel
     {
@@ -22,6 +22,9 @@ namespace Fennedor.Reactiv.ViewModels
             AddView(DeviceManager);
             AddView(Displays);
             AddView(Locator.Current.GetService<SystemSettingsViewModel>());
+            AddView(Locator.Current.GetService<HuddleFeatureSettingsViewModel>());
+            AddView(Locator.Current.GetService<AboutSettingsViewModel>());
+            AddView(Locator.Current.GetService<ExitApplicationOptionsViewModel>());
         }
 
         public UserInterfaceSettingsViewModel UserInterface { get; private set; }

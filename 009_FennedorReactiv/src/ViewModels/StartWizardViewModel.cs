@@ -5,7 +5,6 @@ using System.Reactive.Disposables;
 using System.Reactive;
 using Fennedor.Services;
 using Splat;
-using Fennedor.Reactiv.Services.VideoMeeting.VideoMeetingOrganizer;
 
 namespace Fennedor.Reactiv.ViewModels
 {

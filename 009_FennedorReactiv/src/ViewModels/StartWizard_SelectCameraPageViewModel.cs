@@ -8,13 +8,9 @@ using ReactiveUI;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.Services.ConfeCam;
 using Fennedor.Reactiv.Services.Licensing;
-using Fennedor.Reactiv.Services.Profile;
-using Fennedor.Reactiv.Services.VideoMeeting.VideoMeetingOrganizer;
 using Fennedor.Services;
 using Splat;
-using Fennedor.Reactiv.Services.VideoMeeting;
 
 namespace Fennedor.Reactiv.ViewModels
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using ReactiveUI;
 using Fennedor.Reactiv;
-using Fennedor.Reactiv.Services.VideoMeeting;
-using Fennedor.Reactiv.Services.VideoMeeting.VideoMeetingOrganizer;
 using Fennedor.Helpers;
 using System;
 using Fennedor.Reactiv.Services;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Reactive.Linq;
 using Fennedor.Controls;
 using Fennedor.Services.Tools;
-using Fennedor.Diagnostics;
 using Microsoft.VisualBasic;
 using Fennedor.Reactiv.Services;
 using Transitionals.Core;

@@ -14,7 +14,6 @@ using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;
-using ListExtensions = DynamicData.ListExtensions;
 
 namespace Fennedor.Reactiv.ViewModels
 {

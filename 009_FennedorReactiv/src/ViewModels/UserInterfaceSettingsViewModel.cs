@@ -25,9 +25,18 @@ namespace Fennedor.Reactiv.ViewModels
             Language = Splat.Locator.Current.GetService<LanguageSettingsViewModel>();
             BackgroundMedia = new(playerSettings, windowManager, windowsDialogs);
             AdditionalSettings = new(playerSettings, windowManager, windowsDialogs);
+            Theme = new(playerSettings, windowManager, windowsDialogs);
+            AccentColor = new(playerSettings, windowManager, windowsDialogs);
+            ToggleFullScreen = new(playerSettings, windowManager, windowsDialogs);
+            OnScreenKeyboard = new(playerSettings);
             Views.Add(Language);
+            Views.Add(Theme);
+            Views.Add(AccentColor);
             Views.Add(new UIScaleSettingsViewModel(playerSettings, windowManager, windowsDialogs));
             Views.Add(DefaultPen);
+            Views.Add(new PenQualitySettingsViewModel(playerSettings));
+            Views.Add(OnScreenKeyboard);
+            Views.Add(ToggleFullScreen);
             Views.Add(VideoControlSettings);
             Views.Add(BackgroundMedia);
             Views.Add(AdditionalSettings);

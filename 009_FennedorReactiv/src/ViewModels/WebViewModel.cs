@@ -15,7 +15,7 @@ namespace Fennedor.Reactiv.ViewModels
     /// ([InternetShortcut] URL=...), which LoadUrl reads into Address; the view (SimpleWebControl)
     /// shows Address in the browser and runs the navigation commands. Written from its callers.
     /// </summary>
-    public class WebViewModel : MediaItemViewModel
+    public class WebViewModel : MediaItemViewModel, IWebViewModel
     {
         private string address;
         private bool isYoutubeEmbed;

@@ -16,13 +16,11 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Controls;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.Data.Entities;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Services.Licensing;
 using Fennedor.Services.Tools;
-using Fennedor.WindowsServices;
 using Window = System.Windows.Window;
 
 namespace Fennedor.Reactiv.ViewModels

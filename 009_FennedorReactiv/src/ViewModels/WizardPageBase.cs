@@ -3,7 +3,6 @@ using System;
 using ReactiveUI;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
-using Fennedor.Reactiv.Services.VideoMeeting.VideoMeetingOrganizer;
 
 namespace Fennedor.Reactiv.ViewModels
 {

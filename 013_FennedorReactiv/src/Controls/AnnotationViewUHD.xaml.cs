@@ -1,7 +1,6 @@
 using System.CodeDom;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.ReactiveUI; 
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Fennedor.Reactiv.ViewModels;

@@ -7,7 +7,6 @@ using Fennedor.ReactiveUI;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Linq;
-using Fennedor.Core.Logging;
 using Fennedor.Helpers;
 using Sessions;
 

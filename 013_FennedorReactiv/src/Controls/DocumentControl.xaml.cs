@@ -38,20 +38,15 @@ namespace Fennedor.Reactiv.Controls
     using static Fennedor.Helpers.IO.File;
 
     using Fennedor.Reactiv.Controls.Viewer;
-    using Fennedor.Reactiv.Core;
     using Fennedor.Reactiv.Events;
     using Fennedor.Reactiv.Helpers;
     using Fennedor.Reactiv.Ink;
     using Fennedor.Reactiv.Ink.Word;
-    using Fennedor.Reactiv.Logic;
     using Fennedor.Reactiv.Resources.Dialogs;
     using Fennedor.Reactiv.Services.Licensing;
     using Fennedor.Reactiv.ViewModels;
-    using Fennedor.Reactiv.ViewModels.Auth;
-    using Fennedor.Reactiv.ViewModels.Monitor;
     using Fennedor.Reactiv.Watcher;
     using Fennedor.Services;
-    using Fennedor.Services.Settings;
 
     using static Fennedor.Helpers.Util;
 

@@ -3,7 +3,6 @@ namespace Fennedor.Reactiv.Controls
     using CefSharp;
     using DevExpress.Spreadsheet;
     using DevExpress.Xpf.Spreadsheet;
-    using Reactiv.Extensions;
     using ReactiveUI;
     using Splat;
     using System;
@@ -24,14 +23,10 @@ namespace Fennedor.Reactiv.Controls
     using System.Windows.Media.Imaging;
     using System.Windows.Threading;
     using Fennedor;
-    using Fennedor.Annotations;
-    using Fennedor.BigIron;
-    using Fennedor.Core.Physics;
     using Fennedor.Helpers;
     using Fennedor.Input.Utility;
     using Fennedor.Reactiv.Controls;
     using Fennedor.Reactiv.Controls.Helpers;
-    using Fennedor.Reactiv.Controls.Office;
     using Fennedor.Reactiv.Controls.Services;
     using Fennedor.Reactiv.Controls.Viewer;
     using Fennedor.Reactiv.Events;

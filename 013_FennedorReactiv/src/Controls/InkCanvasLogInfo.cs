@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media;
-using Fennedor.Reactiv.Reporting;
 
 namespace Fennedor.Reactiv.Controls {
     /// <summary>

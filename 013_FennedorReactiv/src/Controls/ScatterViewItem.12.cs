@@ -21,11 +21,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Fennedor.Core;
-using Fennedor.Core.Extensions;
 using Fennedor.Reactiv.Controls.Events;
 using Fennedor.Reactiv.ViewModels;
-using Fennedor.Services.AutomationApi;
-using Fennedor.Services.Tools.Config;
 
 namespace Fennedor.Reactiv.Controls
 {

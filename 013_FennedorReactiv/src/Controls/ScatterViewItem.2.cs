@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Numerics;
+using Vector = System.Windows.Vector;
 using System.Reactive.Linq;
 using Fennedor.Reactiv.Controls.Events;
 using ReactiveUI;
@@ -19,11 +20,9 @@ using System.Reactive.Disposables;
 using Fennedor.Reactiv.Services;
 using System.Reactive.Subjects;
 using System.Reactive;
-using Fennedor.Reactiv.ViewModel;
 using Fennedor.Reactiv.Views;
 using Fennedor.Reactiv.ViewModels;
 using System.Windows.Shapes;
-using Fennedor.Reactiv.Types;
 using ViewModelViewHost = Fennedor.Controls.ViewModelViewHost;
 
 namespace Fennedor.Reactiv.Controls

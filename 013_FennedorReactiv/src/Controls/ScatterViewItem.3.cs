@@ -24,17 +24,10 @@ namespace Fennedor.Reactiv.Controls
     using Fennedor.Helpers;
     using Fennedor.Input;
     using Fennedor.Input.Utility;
-    using Fennedor.IO;
-    using Fennedor.Player;
-    using Fennedor.Reactiv.Animator;
     using Fennedor.Reactiv.Controls.Helpers;
     using Fennedor.Reactiv.Controls.Interfaces;
     using Fennedor.Reactiv.Events;
-    using Fennedor.Reactiv.INotes;
-    using Fennedor.Reactiv.INotes.Helpers;
-    using Fennedor.Reactiv.Locator;
     using Fennedor.Reactiv.ViewModels;
-    using Fennedor.Reactiv.VO;
     using Fennedor.Reactiv.Views;
     using Fennedor.Services;
     using Fennedor.Views;

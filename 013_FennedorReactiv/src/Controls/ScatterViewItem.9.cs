@@ -15,22 +15,14 @@ using System.Windows.Media.Animation;
 
 using NLog;
 
-using Fennedor.App.Feeds;
 using Fennedor.Controls;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.Controls.UIComponents.ScatterViewItem;
-using static Fennedor.Reactiv.Controls.UIComponents.ScatterViewItem.ScatterViewItemStore;
 using static ReactiveUI.RxApp;
 using Fennedor.Reactiv.Views;
-using Fennedor.Reactiv.Controls.StrokesControls;
 using System.Runtime.ExceptionServices;
-using Fennedor.Reactiv.Input;
-using Fennedor.Reactiv.Controls.AppCaptures;
 using Fennedor.Services.Tools;
-using Fennedor.Reactiv.Controls.AppEvents;
 using System.Windows.Controls.Primitives;
-using Fennedor.Reactiv.Services.FullScreenService;
 using Fennedor.Reactiv.Controls.Events;
 using Splat;
 using System.Windows.Media.Imaging;
@@ -39,7 +31,6 @@ using ReactiveUI;
 using DevExpress.Mvvm;
 using System.Reactive.Disposables;
 using Fennedor.Input;
-using Fennedor.Reactiv.Settings;
 
 namespace Fennedor.Reactiv.Controls
 {

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Fennedor.Reactiv.ViewModels;
 using Splat;
 using Fennedor.Input;
-using Fennedor.Reactiv.WindowsServices;
 
 namespace Fennedor.Reactiv.Controls
 {
@@ -48,7 +47,7 @@ namespace Fennedor.Reactiv.Controls
 
             if (AppInfo.Instance.CurrentApp == AppID.ReactiV)
             {
-                if (e.StylusDevice.IsStylus())
+                if (InputHelpers.IsStylus(e.StylusDevice))
                     return;
 
                 if (Locator.Current.GetService<ToolsViewModel>().FauxPenMode)
@@ -92,7 +91,7 @@ namespace Fennedor.Reactiv.Controls
         {
             // Touch and stylus also raise promoted mouse events. Ignoring them here keeps one
             // gesture from being handled twice, once by the stylus handlers and once by these.
-            if (e.StylusDevice.IsTouch() || e.StylusDevice.IsStylus())
+            if (InputHelpers.IsTouch(e.StylusDevice) || InputHelpers.IsStylus(e.StylusDevice))
                 return;
 
             e.Handled = true;
@@ -102,7 +101,7 @@ namespace Fennedor.Reactiv.Controls
 
         protected override void OnPreviewMouseMove(MouseEventArgs e)
         {
-            if (e.StylusDevice.IsTouch() || e.StylusDevice.IsStylus())
+            if (InputHelpers.IsTouch(e.StylusDevice) || InputHelpers.IsStylus(e.StylusDevice))
                 return;
 
             if ( IsMouseCaptured)
@@ -117,7 +116,7 @@ namespace Fennedor.Reactiv.Controls
 
         protected override void OnPreviewMouseLeftButtonUp( MouseButtonEventArgs e)
         {
-            if (e.StylusDevice.IsTouch() || e.StylusDevice.IsStylus())
+            if (InputHelpers.IsTouch(e.StylusDevice) || InputHelpers.IsStylus(e.StylusDevice))
                 return;
 
             if (IsMouseCaptured)

@@ -14,12 +14,8 @@ using System.Windows.Media;
 using Fennedor.Helpers;
 using Fennedor.Input;
 using Fennedor.Reactiv.Enums;
-using Fennedor.Reactiv.Html;
 using Fennedor.Reactiv.Models.FileIO;
-using Fennedor.Reactiv.State;
-using Fennedor.Reactiv.Util;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
-using Fennedor.System;
 
 namespace Fennedor.Reactiv.UserControls
 {

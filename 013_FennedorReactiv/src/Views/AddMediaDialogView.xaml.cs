@@ -12,7 +12,6 @@ using Fennedor.Reactiv.ViewModels;
 using System.Windows.Interop;
 using DevExpress.Xpf.Spreadsheet;
 using System.IO;
-using Fennedor.Reactiv.Controls.Dialogs;
 using System.Windows.Forms.VisualStyles;
 
 namespace Fennedor.Reactiv.Views

@@ -12,8 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Shapes;
 using Fennedor.Reactiv.Controls;
-using Fennedor.Reactiv.Controls.Dialogs;
-using Fennedor.Reactiv.Converters;
 using Fennedor.Reactiv.ViewModels;
 using Path = System.IO.Path;
 

@@ -18,7 +18,6 @@ using Fennedor.Helpers;
 using Fennedor.Reactiv.Enums;
 using System.Reactive.Disposables;
 using WPFLocalizeExtension.Engine;
-using static Fennedor.Reactiv.Workflows.Workflows;
 
 
 namespace Fennedor.Reactiv.Views

@@ -1,8 +1,6 @@
 using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Core.Enums;
-using Fennedor.Core.Tools;
 using Fennedor.Helpers;
 using ReactiveUI;
 using Splat;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ReactiveUI;
 using Fennedor.Reactiv.Controls.Services;
-using Fennedor.Reactiv.Extensions;
 using Fennedor.Reactiv.Models.FileIO;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using Splat;

@@ -13,6 +13,7 @@ using Fennedor.Reactiv.Services;
 using Fennedor.Services;
 
 using static Fennedor.Reactiv.Controls.UIAnimationHelper;
+using static Fennedor.Reactiv.Views.LauncherAnimationHelper;
 using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.Views

@@ -11,6 +11,7 @@ using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;
 
 using static Fennedor.Reactiv.Controls.UIAnimationHelper;
+using static Fennedor.Reactiv.Views.LauncherAnimationHelper;
 
 namespace Fennedor.Reactiv.Views
 {

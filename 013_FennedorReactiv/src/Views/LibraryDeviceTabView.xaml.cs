@@ -16,7 +16,6 @@ namespace Fennedor.Reactiv.Views
     using Fennedor.Input;
     using Fennedor.Controls;
     using Fennedor.Extensions;
-    using Fennedor.Devices;
     using Fennedor.Helpers;
     using Fennedor.Core;
     using Fennedor.Input.Utility;
@@ -24,7 +23,6 @@ namespace Fennedor.Reactiv.Views
     using Splat;
     using System.Reactive.Disposables;
     using System.Windows.Media.Effects;
-    using Fennedor.Input.Gesture;
     using WPFLocalizeExtension.Engine;
     using Fennedor.Reactiv.Controls.Behaviors;
 

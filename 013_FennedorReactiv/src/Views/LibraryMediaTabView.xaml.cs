@@ -1213,10 +1213,10 @@ namespace Fennedor.Reactiv.Views
                         targetItemVM.IsFocused = false;
 
                         // Step 2: Grab a copy of the bitmap image of the visual
-                        bmp = await ImageHelper.TakeSnapshot(lastInteractedItem, ReactivSuite.ThumbSize.Width);
+                        bmp = await ImageHelper.TakeSnapshot(lastInteractedItem);
 
                         // Step 3: Save the image
-                        await ImageHelper.SaveAsPngAsync(bmp, fileToCache);
+                        await ImageHelper.SaveAsPngAsync(bmp, fileToCache, (int)ReactivSuite.ThumbSize.Width, (int)ReactivSuite.ThumbSize.Height);
 
                         if (wasFocused)
                         {
@@ -1541,7 +1541,7 @@ namespace Fennedor.Reactiv.Views
                 return;
             }
 
-            libraryViewModel.SetLibraryCollapsedState(!libraryViewModel.Collapsed, storeState: true);
+            libraryViewModel.SetLibraryCollapsedState(!libraryViewModel.Collapsed, overrideCollapseState: true);
         }
 
         #endregion

@@ -18,7 +18,6 @@ namespace Fennedor.Reactiv.Views
     using Fennedor.Controls;
     using Fennedor.Helpers;
     using Fennedor.Input.Utility;
-    using Fennedor.Reactiv.ComplexComposition.Behaviors;
     using Fennedor.Reactiv.Controls;
     using Fennedor.Reactiv.Controls.Views;
     using Fennedor.Reactiv.Controls.Views.Dialogs;
@@ -30,9 +29,7 @@ namespace Fennedor.Reactiv.Views
     using Fennedor.Reactiv.ViewModels.Dialogs;
     using Fennedor.Services;
     using Fennedor.Views;
-    using Fennedor.Views.Behaviors;
     using WpfKb.Controls;
-    using static Fennedor.Reactiv.Controls.Views.OverlayView;
     using TabControlEx = Fennedor.Controls.TabControlEx;
     using UserControl = System.Windows.Controls.UserControl;
 

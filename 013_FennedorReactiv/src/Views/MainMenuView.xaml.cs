@@ -13,11 +13,8 @@ using Fennedor.Helpers;
 using Fennedor.Helpers.IO;
 using Fennedor.Reactiv.Controls.Views.Controls;
 using Fennedor.Reactiv.Enums;
-using Fennedor.Reactiv.Exceptions;
-using Fennedor.Reactiv.DirectX.Graphics;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Button = System.Windows.Controls.Button;
-using Fennedor.Core.Enums;
 
 namespace Fennedor.Reactiv.Views
 {

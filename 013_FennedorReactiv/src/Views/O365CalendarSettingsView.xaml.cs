@@ -2,7 +2,6 @@
 #pragma warning disable 114 // new keyword hiding
 namespace Fennedor.Reactiv.Views
 {
-    using CommonCode.Helpers;
     using MahApps.Metro;
     using ReactiveUI;
     using System;
@@ -13,23 +12,12 @@ namespace Fennedor.Reactiv.Views
     using System.Windows.Controls;
     using System.Windows.Media.Animation;
     using System.Windows.Threading;
-    using Fennedor.Controls.Converters;
-    using Fennedor.Controls.Services;
-    using Fennedor.Controls.Services.Logs;
     using Fennedor.Helpers;
-    using Fennedor.Network;
     using Fennedor.Services;
     using Fennedor.Reactiv.Services;
-    using Fennedor.Services.PasswordManager;
     using Fennedor.Reactiv.Controls;
-    using Fennedor.Reactiv.Ethernet;
     using Fennedor.Reactiv.Events;
-    using Fennedor.Reactiv.Services.Base;
     using Fennedor.Reactiv.ViewModels;
-    using Fennedor.Reactiv.VMS.Services.Network;
-    using Fennedor.Services.License;
-    using Fennedor.Services.Local;
-    using Fennedor.Services.Socket;
     
     
     /// <summary>

@@ -6,13 +6,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ReactiveUI;
 using Fennedor.Helpers;
-using Fennedor.MilaFen;
 using Fennedor.Reactiv.ViewModels;
 using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using DialogResult = System.Windows.Forms.DialogResult;
 using static Fennedor.Helpers.LocalizationProviderHelper;
 using Fennedor.Helpers.IO;
-using Fennedor.Reactiv.Ui;
 
 namespace Fennedor.Reactiv.Views
 {

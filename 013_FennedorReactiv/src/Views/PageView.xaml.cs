@@ -18,7 +18,6 @@ using Fennedor.Input;
 using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Controls.Events;
 using Fennedor.Reactiv.Controls.Helpers;
-using Fennedor.Reactiv.Sdk.Helpers;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Services;
 using Fennedor.Views;

@@ -1,5 +1,4 @@
 using Splat;
-using Fennedor.Core.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Fennedor.CoreServices;
 using Fennedor.Reactiv.Controls.Services;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;

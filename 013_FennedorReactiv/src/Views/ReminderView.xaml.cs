@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Fennedor.Reactiv.ViewModels;
-using Fennedor.Services.Tools.Calendar;
 
 namespace Fennedor.Reactiv.Views
 {

@@ -7,9 +7,7 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Media;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.Common.Common.Extensions;
 using Fennedor.Reactiv.Infrastructure;
-using Fennedor.Reactiv.Logic;
 using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.Views

@@ -1,9 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Fennedor.Reactiv.Common.Common.Extensions;
 using Fennedor.Reactiv.Infrastructure;
-using Fennedor.Reactiv.Logic;
 
 
 namespace Fennedor.Reactiv.Views

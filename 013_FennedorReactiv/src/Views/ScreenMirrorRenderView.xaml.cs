@@ -13,14 +13,11 @@ using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Resources.Dialogs;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;
-using Fennedor.Services.Contracts;
-using Fennedor.Services.Duet;
 using ReactiveUI;
 using System.Reactive.Disposables;
 using DependencyProperty = System.Windows.DependencyProperty;
 using Point = System.Windows.Point;
 using System.Reactive.Linq;
-using Fennedor.Reactiv.Modules.Behaviors;
 
 namespace Fennedor.Reactiv.Views
 {

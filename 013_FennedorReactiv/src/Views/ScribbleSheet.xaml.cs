@@ -21,7 +21,6 @@ using System.Threading;
 using Fennedor.Input;
 using Fennedor.Input.Utility;
 using Fennedor.Reactiv.Controls.Helpers;
-using Fennedor.Reactiv.ViewModels.Interfaces;
 using Fennedor.Services;
 using Fennedor.Controls;
 using System.Collections.Generic;
@@ -35,9 +34,6 @@ using System.Reactive.Concurrency;
 using Fennedor.Behaviors;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Controls;
-using Fennedor.Reactiv.Extensions;
-using Fennedor.Reactiv.Views.Controls;
-using Fennedor.Helpers.Logging;
 
 namespace Fennedor.Reactiv.Views;
 

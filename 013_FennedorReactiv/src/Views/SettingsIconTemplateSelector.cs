@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Reactiv.Services.Events;
 using Fennedor.Reactiv.ViewModels;
 
 

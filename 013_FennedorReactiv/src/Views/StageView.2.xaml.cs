@@ -17,16 +17,12 @@ using System.Windows.Media.Animation;
 using Fennedor.Controls;
 using Fennedor.Helpers;
 using Fennedor.Input;
-using Fennedor.Input.PresentationControls;
 using Fennedor.Input.Utility;
 using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Controls.Interfaces;
-using Fennedor.Reactiv.Data.Interfaces;
-using Fennedor.Reactiv.Injection;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Services.WindowsServices;
-using Fennedor.WpfUtent;
 using Point = System.Windows.Point;
 using System.Numerics;
 using Fennedor.Reactiv.Services.Licensing;
@@ -38,14 +34,11 @@ using System.Diagnostics.Eventing.Reader;
 using System.Security.Permissions;
 using Fennedor.Reactiv.ViewModels.Speech;
 using CefSharp.DevTools.HeadlessExperimental;
-using static Fennedor.Reactiv.ViewModels.ScatterViewViewModel;
 using System.Net.Http;
 using System.Net.WebSockets;
 using Microsoft.Xaml.Behaviors;
-using Fennedor.Reactiv.ViewModels.Teams;
 using System.Security.Cryptography;
 using TuioNet.Demo;
-using TabletDevice = Fennedor.Reactiv.Controls.MultitouchInkCanvasDevices.TabletDevice;
 
 namespace Fennedor.Reactiv.Views
 {

@@ -13,14 +13,9 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Core;
-using Fennedor.Core.Enums;
-using Fennedor.Reactiv.Common.Common.Extensions;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Infrastructure;
-using Fennedor.Reactiv.Logic;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.MVVM.Extensions;
-using Fennedor.Reactiv.Services.Watermark;
 using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.Views

@@ -8,7 +8,6 @@ using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.ViewModels;
 using ReactiveUI;
 using Splat;
-using Fennedor.Reactiv.Controls.Dialogs;
 
 namespace Fennedor.Reactiv.Views
 {

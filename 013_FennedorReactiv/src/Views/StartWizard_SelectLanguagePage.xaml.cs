@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using Fennedor.Services.Tools;
-using Fennedor.Reactiv.ViewModels.Dialogs.StartWizard;
 using static Fennedor.Helpers.LocalizationProviderHelper;
 using WPFLocalizeExtension.Extensions;
 using WPFLocalizeExtension.Engine;

@@ -20,7 +20,6 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
 using Fennedor.Input;
-using Fennedor.Logging;
 using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Controls.Behaviors;
 using Fennedor.Reactiv.Controls.Services;

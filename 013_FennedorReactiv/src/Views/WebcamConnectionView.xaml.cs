@@ -20,7 +20,6 @@ using Fennedor.Core;
 using Fennedor.Helpers;
 using Fennedor.Helpers.IO;
 using Fennedor.Input.Utility;
-using Fennedor.Reactiv.Commands;
 using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Events;
@@ -30,7 +29,6 @@ using Fennedor.Reactiv.Services.Licensing;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Views;
 using Fennedor.Services;
-using Fennedor.Windows.Common;
 
 namespace Fennedor.Reactiv.Views
 {

@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Services;
 using Splat;
-using Fennedor.XamlTools.ClassVisuals;
-using Fennedor.XamlTools.Helpers;
 using WPFLocalizeExtension.Engine;
 
 namespace Fennedor.Reactiv.Views

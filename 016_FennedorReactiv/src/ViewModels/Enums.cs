@@ -19,6 +19,19 @@ namespace Fennedor.Reactiv.ViewModels
     }
 
     /// <summary>
+    /// The screen the shell shows, as the tour and help pages are picked for it.
+    /// </summary>
+    public enum AppContext
+    {
+        Launcher,
+        Lobby,
+        Stage,
+        Scribble,
+        Browser,
+        PresentationVideoConferencing
+    }
+
+    /// <summary>
     /// Parent states group leaves for substates, while transitions mark a screen change in
     /// progress.
     /// </summary>

@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using ReactiveUI;
 using Splat;
 using Fennedor.Core;
-using Fennedor.Reactiv.Controls.Presentation.Display;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models;
@@ -30,16 +29,10 @@ using Fennedor.Reactiv.ViewModels.Dialogs;
 using Fennedor.Reactiv.ViewModels.Settings;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
 using Fennedor.Services;
-using Fennedor.Services.Controls;
-using Fennedor.Services.Essentials.Serialization;
 using Fennedor.Services.Events;
 using Fennedor.Services.WindowsServices;
-using fennedor.services.essentials;
 using Fennedor.Interfaces;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.AppAdminSettings;
-using Fennedor.Reactiv.ViewModels.Settings.Devices;
-using Fennedor.Reactiv.ViewModels.Settings.System;
 
 namespace Fennedor.Reactiv.ViewModels
 {

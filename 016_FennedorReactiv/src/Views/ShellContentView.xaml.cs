@@ -19,7 +19,6 @@ using Fennedor.Helpers;
 using Fennedor.Input.Utility;
 using Fennedor.Reactiv;
 using Fennedor.Reactiv.Controls;
-using Fennedor.Reactiv.Controls.Extensions;
 using Fennedor.Reactiv.Controls.Interfaces;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Helpers;

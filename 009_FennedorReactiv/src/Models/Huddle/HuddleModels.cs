@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
 using ReactiveUI;
 using System;
-using FennedorJsonComparer.ComparableAttributes;
 
-using JsonIgnoreAttribute = FennedorJsonComparer.ComparableAttributes.ComparableIgnoreAttribute;
 
 
 namespace Fennedor.Reactiv.Models.Huddle

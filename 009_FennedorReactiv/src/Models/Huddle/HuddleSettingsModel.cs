@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FennedorJsonComparer.ComparableAttributes;
 
-using JsonIgnoreAttribute = FennedorJsonComparer.ComparableAttributes.ComparableIgnoreAttribute;
 
 
 namespace Fennedor.Reactiv.Models.Huddle

@@ -151,14 +151,14 @@ namespace Fennedor.Reactiv.Models.UserManagement
                                 // unchanged.
                                 if (!networkFolder.CanCreateFolder.HasValue)
                                 {
-                                    var hasWriteAccess = networkFolder.Path.HasWritePermission();
+                                    var hasWriteAccess = Fennedor.Helpers.IO.Directory.HasWritePermission(networkFolder.Path);
                                     // Write access implies read access, so the read probe runs
                                     // only when write is denied.
-                                    var hasReadAccess = hasWriteAccess || networkFolder.Path.HasReadPermission();
+                                    var hasReadAccess = hasWriteAccess || Fennedor.Helpers.IO.Directory.HasReadPermission(networkFolder.Path);
 
                                     networkFolder.HasReadPermission = hasReadAccess;
                                     networkFolder.HasWritePermission = hasWriteAccess;
-                                    networkFolder.CanCreateFolder = hasWriteAccess || networkFolder.Path.CanCreateFolder();
+                                    networkFolder.CanCreateFolder = hasWriteAccess || Fennedor.Helpers.IO.Directory.CanCreateFolder(networkFolder.Path);
                                 }
                             }
 

@@ -7,7 +7,6 @@ using System.Management;
 using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Helpers;
-using Fennedor.Types.FileIO;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Models.FileIO;
 using Fennedor.Services;

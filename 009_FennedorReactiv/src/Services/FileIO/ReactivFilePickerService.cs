@@ -49,13 +49,13 @@ namespace Fennedor.Reactiv.Services.FileIO
 
         public async Task<List<BaseFSModel>> ShowFileDialogAsync(ReactiveObject ownerViewModel, bool singleSelect, FileMasks masks, string title)
         {
-            var mode = singleSelect ? FileSelectionEnum.SingleFile : FileSelectionEnum.MultipleFiles;
+            var mode = singleSelect ? FileSelectionEnum.SingleFile : FileSelectionEnum.MultiFile;
             return await ShowDialogInternalAsync(ownerViewModel, string.Empty, mode, masks, title);
         }
 
         public async Task<List<BaseFSModel>> ShowFileDialogAsync(ReactiveObject ownerViewModel, bool singleSelect, DirectoryInfo parentFolder, FileMasks masks, string title)
         {
-            var mode = singleSelect ? FileSelectionEnum.SingleFile : FileSelectionEnum.MultipleFiles;
+            var mode = singleSelect ? FileSelectionEnum.SingleFile : FileSelectionEnum.MultiFile;
             return await ShowDialogInternalAsync(ownerViewModel, parentFolder?.FullName ?? string.Empty, mode, masks, title);
         }
 

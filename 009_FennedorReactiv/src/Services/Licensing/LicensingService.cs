@@ -29,7 +29,7 @@ namespace Fennedor.Reactiv.Services.Licensing
     /// gates the start on) and may run the paid features (CanRunSuite, behind the freemium gates).
     /// Both are read from the licensing library on every check.
     /// </summary>
-    public class LicensingService : ReactiveObject, IEnableLogger
+    public partial class LicensingService : ReactiveObject, IEnableLogger
     {
         /// <summary>
         /// The product the licensing library checks the activation of.

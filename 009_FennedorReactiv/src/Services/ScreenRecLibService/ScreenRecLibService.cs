@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Fennedor.Helpers;
 using Fennedor.Native;
-using Fennedor.Reactiv.Displays;
 using Fennedor.Reactiv.Infrastructure;
 using Fennedor.Services;
 using Screen = Fennedor.Helpers.Screen;

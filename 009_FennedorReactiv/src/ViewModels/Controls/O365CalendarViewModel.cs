@@ -17,6 +17,7 @@ using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services.Tools;
 using Fennedor.Services.Tools.Helpers;
+using Fennedor.Services.Tools.Enums;
 using Fennedor.Services.Tools.Models;
 using Fennedor.Services.WindowsServices;
 using Fennedor.Services.WindowsServices.Events;

@@ -4,8 +4,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Fennedor.Reactiv.Events;
-using Fennedor.Reactiv.Sources;
-using Fennedor.Reactiv.View.Dialogs;
 using Fennedor.Services;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs

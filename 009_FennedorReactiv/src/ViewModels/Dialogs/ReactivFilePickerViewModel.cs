@@ -721,6 +721,17 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 					}
 					catch { }
 				}
+
+				// Callers that pick media from a stick (FileExplorer.ShowRemovableDrives) get the ready
+				// removable drives as roots too.
+				if (FileExplorer.ShowRemovableDrives)
+				{
+					foreach (var drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Removable && d.IsReady))
+					{
+						if (seen.Add(NormalizePath(drive.RootDirectory.FullName)))
+							_curatedRoots.Add(new CuratedRoot { PhysicalPath = NormalizePath(drive.RootDirectory.FullName), DisplayName = drive.Name, IconKind = "Usb" });
+					}
+				}
 			}
 			catch
 			{

@@ -14,7 +14,6 @@ using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Infrastructure;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.View.Dialogs;
 using Fennedor.Reactiv.ViewModels.Settings;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
 using Fennedor.Services;

@@ -12,6 +12,7 @@ namespace Fennedor.Reactiv.ViewModels
         {
             AddView(Locator.Current.GetService<LocalFoldersViewModel>());
             AddView(Locator.Current.GetService<OneDriveFoldersViewModel>());
+            AddView(Locator.Current.GetService<NetworkFoldersViewModel>());
         }
     }
 }

@@ -14,11 +14,9 @@ using Fennedor.Helpers;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Services;
-using Fennedor.Reactiv.ViewModels.DialogSettings;
 using Fennedor.Reactiv.ViewModels.Huddle;
 using Fennedor.Reactiv.ViewModels.Speech;
 using Fennedor.Services;
-using Fennedor.Services.Communicator;
 using Fennedor.Services.WindowsServices;
 using Splat;
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks.Dataflow;
 using ReactiveUI;
 using Splat;
-using Fennedor.Cache;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Cache;
 using Fennedor.Reactiv.Models;

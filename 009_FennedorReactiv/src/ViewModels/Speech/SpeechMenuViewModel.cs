@@ -12,16 +12,11 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Helpers;
-using Fennedor.Inking.Models;
-using Fennedor.Reactiv.Annotations;
 using Fennedor.Reactiv.Cache;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Events;
-using Fennedor.Reactiv.Events.Launcher;
 using Fennedor.Reactiv.Helpers;
-using Fennedor.Reactiv.LauncherApp;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Models.Backgrounds;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.Services;
@@ -29,8 +24,6 @@ using Fennedor.Reactiv.Services.Licensing;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using Fennedor.Reactiv.ViewModels.Dialogs.PITCHEnterWorkspaceWizard;
 using Fennedor.Services;
-using Fennedor.Services.Local;
-using Fennedor.Services.Tools.Messaging.Inking.Models;
 using Fennedor.Services.WindowsServices;
 
 namespace Fennedor.Reactiv.ViewModels.Speech
@@ -1407,7 +1400,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
         /// speech starts. Errors from either path are logged and shown, since this async void
         /// handler has no caller to catch them.
         /// </summary>
-        private async void Wizard_WizardCompleted(object sender, WizardBase.CompleteEventArgs e)
+        private async void Wizard_WizardCompleted(object sender, Dialogs.WizardBase.CompleteEventArgs e)
         {
             try
             {

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Threading.Tasks;
 using Fennedor.Helpers;
-using Fennedor.Helpers.Converters;
 using Splat;
 
 namespace Fennedor.Reactiv.Controls.UserControls

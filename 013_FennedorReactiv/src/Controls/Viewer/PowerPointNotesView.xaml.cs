@@ -14,7 +14,6 @@ using System.Windows.Media.Imaging;
 using ReactiveUI;
 using Fennedor.Controls;
 using Fennedor.Helpers;
-using Fennedor.Printing;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.ViewModels;

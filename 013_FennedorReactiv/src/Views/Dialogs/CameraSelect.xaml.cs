@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Fennedor.Reactiv.Resources;
-using Fennedor.Services.Paths;
+using CameraItem = Fennedor.Reactiv.ViewModels.ConferenceDeviceCombo;
 using Splat;
 using Fennedor.Reactiv.ViewModels;
 using System.Windows.Media.Animation;

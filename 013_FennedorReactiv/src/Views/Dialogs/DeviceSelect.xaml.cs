@@ -8,8 +8,6 @@ using System.Windows.Input;
 using Fennedor.Interfaces;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.ViewModels.Dialogs.PITCHEnterWorkspaceWizard;
-using Fennedor.Services.ExceptionHandling;
-using Fennedor.Services.Paths;
 
 namespace Fennedor.Reactiv.Views.Dialogs
 {

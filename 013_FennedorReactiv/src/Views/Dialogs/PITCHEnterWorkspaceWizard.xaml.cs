@@ -10,11 +10,8 @@ using Fennedor.Core;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Dialogs.PITCHEnterWorkspaceWizard;
-using Fennedor.Services.ExceptionHandling;
 using Fennedor.Events;
 using Fennedor.Interfaces;
-using Fennedor.Reactiv.Controls.Toolbars;
-using Fennedor.UI.AutomationAPI;
 using ReactiveUI.Events;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.ViewModels.Dialogs.WizardBase;
@@ -22,9 +19,7 @@ using System.Windows.Controls;
 using MahApps.Metro.Controls;
 using Fennedor.Reactiv.ViewModels.Dialogs;
 using System.Reactive.Disposables;
-using Fennedor.Reactiv.AutomationAPI;
 using System.Windows.Interop;
-using Fennedor.Reactiv.ViewModels.CommandBars;
 
 namespace Fennedor.Reactiv.Views.Dialogs
 {
@@ -206,7 +201,7 @@ namespace Fennedor.Reactiv.Views.Dialogs
             {
                 if (cachedCompleteEvent == null)
                 {
-                    Completed?.Invoke(this, new CompleteEventArgs(null, null, isCancel: true, isBack: false));
+                    Completed?.Invoke(this, new CompleteEventArgs(null, null, abort: true));
                 }
                 else
                 {

@@ -6,13 +6,9 @@ using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Controls;
-using Fennedor.Enums;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.ProxyClasses;
-using Fennedor.Reactiv.Services.BaseData;
-using Fennedor.ReactivWindow.Services;
 using Fennedor.Services;
-using Fennedor.ViewModel.Services;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
 {
@@ -351,7 +347,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
                                     else
                                     {
                                         var getTrialKeyResult = await registrationVm.WaitForKey(registrationVm.UserRedeemingOffer);
-                                        if (getTrialKeyResult == TrialKeyResult.Success)
+                                        if (getTrialKeyResult == TrialKeyResult.Valid)
                                         {
                                             // The fetched trial key is handed to the Activation
                                             // page, which the user then confirms with Activate.

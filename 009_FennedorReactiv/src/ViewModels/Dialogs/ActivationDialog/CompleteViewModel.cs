@@ -3,7 +3,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Fennedor.Reactiv;
 using Fennedor.Reactiv.ViewModels;
-using Fennedor.Services.Testing;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
 {

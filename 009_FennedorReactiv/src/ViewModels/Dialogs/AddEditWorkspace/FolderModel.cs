@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
+using IO = Fennedor.Helpers.IO;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;

@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Helpers;
-using Fennedor.Reactiv.Helpers.Workflows;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.Services;

@@ -5,7 +5,7 @@ using System.Reactive.Linq;
 using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
-using Fennedor.Reactiv.Dialogs;
+using IO = Fennedor.Helpers.IO;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Reactiv.Services;

@@ -19,7 +19,6 @@ using Splat;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models.FileIO;
-using Fennedor.Services.DialogBoxService;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Helpers.IO;

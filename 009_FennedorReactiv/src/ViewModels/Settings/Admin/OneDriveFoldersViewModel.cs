@@ -1,14 +1,10 @@
 using ReactiveUI;
 using Splat;
 using System.Reactive.Disposables;
-using Fennedor.Reactiv.LogHelper;
-using Fennedor.Reactiv.Objects.DataServices.Environment.Storage;
 using Fennedor.Reactiv.Services.UserManagement;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.ViewModels.Settings;
-using Fennedor.Reactiv.Services.APIResources;
-using Fennedor.Reactiv.Models.ServerRequests;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Services;
 using Fennedor.Services.Tools;

@@ -1,6 +1,5 @@
 using DevExpress.Mvvm.Native;
 
-using Fennedor.Logging;
 
 using System;
 using System.Linq;

@@ -23,7 +23,6 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
     using Fennedor.Reactiv.Models;
     using Fennedor.Reactiv.Models.FileIO;
     using Fennedor.Reactiv.Models.UserManagement;
-    using Fennedor.Reactiv.Services.Dialogs;
     using Fennedor.Reactiv.Services.FileIO;
 	using Fennedor.Services;
 	using LocalizationProviderHelper = Fennedor.Helpers.LocalizationProviderHelper;

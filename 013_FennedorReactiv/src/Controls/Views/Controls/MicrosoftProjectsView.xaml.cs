@@ -1,5 +1,6 @@
 using System;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -55,7 +56,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                         shell.IsBusyProgressText = Fennedor.Reactiv.Resources.NonTranslatedStrings.LoadingPresentation;
                         // The indicator is queued under this view as its key; DeQueueIsBusy below
                         // must use the same key or it stays queued.
-                        shell.QueueIsBusy(this, age: 0.5);
+                        shell.QueueIsBusy(this, bgOpacity: 0.5);
                         // The short delay lets the busy indicator render before StartPresentation
                         // runs.
                         await Task.Delay(100);

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using Splat;
 using Fennedor.Reactiv.ViewModels;
 using System.Reactive;
 using Fennedor.Helpers;

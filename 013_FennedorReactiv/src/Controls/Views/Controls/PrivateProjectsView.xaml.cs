@@ -1,5 +1,6 @@
 using System;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -67,7 +68,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                                 {
                                     IShellContentViewModel shell = Locator.Current.GetService<IShellContentViewModel>();
                                     shell.IsBusyProgressText = Fennedor.Reactiv.Resources.NonTranslatedStrings.LoadingPresentation;
-                                    shell.QueueIsBusy(this, age: 0.5);
+                                    shell.QueueIsBusy(this, bgOpacity: 0.5);
                                     await mainMenuViewModel?.StartPresentation?.Execute(presentation);
                                     shell.DeQueueIsBusy(this);
                                 }

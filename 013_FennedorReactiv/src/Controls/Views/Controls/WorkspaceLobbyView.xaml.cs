@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using Fennedor.Services;
 using ReactiveUI;
 using Fennedor.Views;
-using Fennedor.Reactiv.Output.Wpf;
 using Windows.System;
 using System.Windows.Input;
 using System.Windows.Interop;

@@ -13,8 +13,6 @@ using Fennedor.Helpers;
 using Fennedor.Interfaces;
 using Fennedor.Reactiv;
 using Fennedor.Reactiv.Controls.Services;
-using Fennedor.Reactiv.Controls.SideNav.Interfaces;
-using Fennedor.Reactiv.Controls.Views.EnterWorkspace.Pages;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Dialogs;

@@ -10,13 +10,11 @@ using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
 using Fennedor.Core;
-using Fennedor.Reactiv.Extensions;
 using Fennedor.Reactiv.ViewModels.Huddle;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Enums;
 using System.Reactive.Linq;
-using Fennedor.Reactiv.Services.Remote.Models;
 using Newtonsoft.Json.Linq;
 
 namespace Fennedor.Reactiv.Controls.Views.Huddle

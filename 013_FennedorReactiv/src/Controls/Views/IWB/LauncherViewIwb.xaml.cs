@@ -14,7 +14,6 @@ using System.Reactive.Concurrency;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Controls.Events;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Services.Off365;
 using Fennedor.Reactiv.Services.Licensing;
 using System.Reactive.Subjects;
 using System.Windows.Media.Imaging;

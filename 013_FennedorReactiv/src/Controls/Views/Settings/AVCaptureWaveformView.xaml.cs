@@ -8,7 +8,6 @@ using ReactiveUI;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Services;
 using System.Windows.Media.Animation;
-using Fennedor.Reactiv.Repositories;
 using System.Reactive.Disposables;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings

@@ -15,7 +15,6 @@ using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings
 {
-	using Services.Trace;
 	/// <summary>
 	///		Interaction logic for CaptureDeviceSettingsView.xaml
 	/// </summary>

@@ -11,7 +11,6 @@ using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings
 {
-	using Services.Trace;
 	/// <summary>
 	///		Interaction logic for ConferenceDeviceComboView.xaml
 	/// </summary>

@@ -7,7 +7,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Reactiv.Repositories;
 using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
 using Fennedor.Reactiv.ViewModels;
-using Fennedor.Reactiv.Repositories;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings
 {

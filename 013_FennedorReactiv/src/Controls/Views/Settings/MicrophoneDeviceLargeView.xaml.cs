@@ -3,7 +3,6 @@ using System;
 using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
-using Fennedor.Reactiv.Controls.Views.Handlers;
 using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings

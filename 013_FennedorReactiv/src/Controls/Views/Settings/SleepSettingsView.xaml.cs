@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Settings;
-using Fennedor.Services.Trace;
 using ReactiveUI;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.ViewModels;
-using Fennedor.Reactiv.ViewModels.InPresentation;
 
 namespace Fennedor.Reactiv.Controls.Views.Speech;
 /// <summary>

@@ -13,8 +13,6 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
 using Fennedor.Input;
-using Fennedor.Models.Utilities;
-using Fennedor.Reactiv.Framework.Helpers;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Speech;

@@ -1,4 +1,3 @@
-using Fennedor.Reactiv.Controls.Converters;
 using System.Windows;
 using System.Windows.Controls;
 using System.Linq;

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Fennedor.Reactiv.Annotations;
-using Fennedor.Reactiv.Controls.Converters;
 using ReactiveUI;
 using Fennedor.Reactiv.ViewModels.Speech;
 

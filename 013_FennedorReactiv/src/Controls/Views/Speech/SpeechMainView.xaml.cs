@@ -7,12 +7,8 @@ using Fennedor.Reactiv.ViewModels.Speech;
 using Fennedor.Reactiv.ViewModels;
 using NLog;
 using ReactiveUI;
-using Fennedor.Reactiv.Controls.Converters;
-using Fennedor.Reactiv.BugReportSystem;
 using Fennedor.Reactiv.Models;
-using Fennedor.Reactiv.Common.Controls.Views;
 using static Fennedor.Reactiv.ViewModels.Speech.SpeechMenuViewModel;
-using Fennedor.Reactiv.Library;
 
 namespace Fennedor.Reactiv.Controls.Views.Speech
 {

@@ -7,7 +7,6 @@ using Splat;
 using Fennedor.Events;
 using Fennedor.Reactiv.Controls.Services;
 using Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog;
-using Fennedor.Reactiv.ViewModels.DialogServices;
 using Fennedor.Reactiv.Views.Dialogs;
 using Fennedor.Helpers;
 using System.Security.Cryptography.X509Certificates;

@@ -9,15 +9,9 @@ using System.Reactive.Threading.Tasks;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
-using Fennedor.Reactiv.Services.Localization.Multilingual.Interface;
-using Fennedor.Reactiv.GlobalDependencyProvider;
-using Fennedor.Reactiv.Services.Appsettings;
 
 using Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog;
 
-using Fennedor.Services.Tools.EvmeniaTools;
-using Fennedor.Reactiv.Services.WindowsServices.ShellApp;
-using Fennedor.Reactiv.RemoteControlsServices.HDMI.BenQ;
 
 namespace Fennedor.Reactiv.Controls.Views.Dialogs.ActivationDialog
 {

@@ -67,7 +67,7 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs.ActivationDialog
 		/// </summary>
 		private void KeyText_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			Controls.UserControls.TextBoxIsValid thisTextbox = (UserControls.TextBoxIsValid)sender;
+			UserControls.TextBoxIsValid thisTextbox = (UserControls.TextBoxIsValid)sender;
 			// Any edit clears the invalid mark; it is raised again only by later validation.
 			ProductTrialKeyText.IsValidEntry = true;
 

@@ -10,7 +10,7 @@ using Fennedor.Helpers;
 using Fennedor.Interfaces;
 using Fennedor.Reactiv.Controls.Services;
 using Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace;
-using Fennedor.Reactiv.ViewModels.MainMenuViewModel;
+using static Fennedor.Reactiv.ViewModels.MainMenuViewModel;
 using Fennedor.Services;
 using ReactiveUI;
 using Splat;

@@ -6,8 +6,6 @@ using ReactiveUI;
 
 using Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace;
 
-using Fennedor.Services.WindowsServices.WindowsImaging;
-using Fennedor.Reactiv.Controls.Views.Dialogs.FileBrowser;
 using Fennedor.Reactiv.Controls.Views.Dialogs;
 
 namespace Fennedor.Reactiv.Controls.Views.Dialogs.AddEditWorkspace

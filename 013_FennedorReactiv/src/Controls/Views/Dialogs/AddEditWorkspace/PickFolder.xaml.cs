@@ -7,7 +7,6 @@ using ReactiveUI;
 
 using Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace;
 
-using Fennedor.Services.WindowsServices.WindowsImaging;
 
 namespace Fennedor.Reactiv.Controls.Views.Dialogs.AddEditWorkspace
 {

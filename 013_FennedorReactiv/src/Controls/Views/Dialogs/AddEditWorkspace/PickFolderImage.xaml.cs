@@ -11,12 +11,9 @@ using System.Reactive.Linq;
 using System.Drawing.Imaging;
 using System.Windows.Media.Effects;
 using Newtonsoft.Json.Linq;
-using Fennedor.Services.WindowsServices.WpfAutocomplete.DirectoryDataSource;
-using Fennedor.Services.WindowsServices.WindowsImaging;
 using SImage = System.Drawing.Image;
 using Fennedor.Reactiv.DirectX;
 using Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace;
-using Fennedor.Services.WindowsServices.ShellApp;
 
 namespace Fennedor.Reactiv.Controls.Views.Dialogs.AddEditWorkspace
 {

@@ -13,8 +13,6 @@ namespace Fennedor.Reactiv.Controls.Views.Presentation.Scribble.Pagination
     using ReactiveUI;
     using Splat;
     using Fennedor.Core;
-    using Fennedor.Core.Utilities;
-    using Fennedor.Core.Extensions;
     using Fennedor.Reactiv.ViewModels;
 
     /// <summary>

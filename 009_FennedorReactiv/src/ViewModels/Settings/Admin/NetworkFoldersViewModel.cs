@@ -1,0 +1,60 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Concurrency;
+using ReactiveUI;
+using Splat;
+using Fennedor.Services.WindowsServices;
+
+namespace Fennedor.Reactiv.ViewModels.Settings.Admin
+{
+    /// <summary>
+    /// Settings page listing the network folders (mapped network drives) the Windows-services
+    /// facade reports; the list follows its drive changes while the page is shown.
+    /// </summary>
+    public class NetworkFoldersViewModel : SettingsSelectionBase, IEnableLogger
+    {
+        public NetworkFoldersViewModel(PlayerSettings playerSettings)
+            : base(playerSettings, "NetworkFolders", "Folder", false)
+        {
+            this.WhenActivated((CompositeDisposable d) =>
+            {
+                EventHandler<Fennedor.Services.Events.DriveChangedEventArgs> changed =
+                    (s, e) => RxApp.MainThreadScheduler.Schedule(() => Refresh());
+                try
+                {
+                    ServiceManager.Windows.DriveChanged += changed;
+                    Disposable.Create(() => ServiceManager.Windows.DriveChanged -= changed).DisposeWith(d);
+                }
+                catch (Exception e)
+                {
+                    this.Log().Warn(e, "Drive changes cannot be followed");
+                }
+                Refresh();
+            });
+        }
+
+        public ObservableCollection<string> NetworkFolders { get; } = new ObservableCollection<string>();
+
+        private void Refresh()
+        {
+            NetworkFolders.Clear();
+            try
+            {
+                var drives = ServiceManager.Windows.DriveList;
+                if (drives == null)
+                    return;
+                foreach (var drive in drives.Where(x => x.DriveType == DriveType.Network).OrderBy(x => x.Name))
+                {
+                    NetworkFolders.Add(drive.Name);
+                }
+            }
+            catch (Exception e)
+            {
+                this.Log().Warn(e, "Network folders could not be listed");
+            }
+        }
+    }
+}
