@@ -1,3 +1,4 @@
+using Microsoft.IdentityModel.Tokens;
 using Microsoft.VisualBasic.Devices;
 using Newtonsoft.Json;
 using ReactiveUI;
@@ -5,6 +6,7 @@ using Splat;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Management;
 using System.Net;
