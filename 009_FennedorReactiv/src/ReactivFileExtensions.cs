@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Fennedor.Reactiv
 {
@@ -36,5 +37,26 @@ namespace Fennedor.Reactiv
         public static bool IsXlsxFile(this string path) => ReactivSuite.IsXlsxFile(path);
 
         public static bool IsTextFile(this string path) => ReactivSuite.IsTxtFile(path);
+
+        public static bool IsSupportedFile(this string path, bool includeSpecialFiles) => ReactivSuite.IsSupportedFile(path, includeSpecialFiles);
+
+        /// <summary>The file's cache file with the given extension (ReactivSuite.GetCacheFilePath).</summary>
+        public static string GetCacheFilePath(this string path, string extension) => ReactivSuite.GetCacheFilePath(path, extension);
+
+        /// <summary>Makes the document's backing PDF when it is missing or out of date (ReactivSuite.EnsureBackingFile).</summary>
+        public static Task<bool> EnsureBackingFile(this string path) => ReactivSuite.EnsureBackingFile(path);
+
+        /// <summary>
+        /// The full path with the platform's separators and no trailing separator (except for a
+        /// drive root); a blank path comes back unchanged.
+        /// </summary>
+        public static string NormalizePath(this string path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                return path;
+            var full = Path.GetFullPath(path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar));
+            var root = Path.GetPathRoot(full);
+            return full.Length > (root?.Length ?? 0) ? full.TrimEnd(Path.DirectorySeparatorChar) : full;
+        }
     }
 }

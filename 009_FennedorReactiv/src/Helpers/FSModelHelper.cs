@@ -733,7 +733,7 @@ namespace Fennedor.Reactiv.Helpers
         {
             foreach (string subDirFile in await Directory.EnumerateFilesAsync(parentFolder.PhysicalPath, "*.lnk"))
             {
-                string resolvedInfo = Util.ResolveShortcut(subDirFile);
+                string resolvedInfo = Fennedor.Helpers.IO.Util.ResolveShortcut(subDirFile);
                 if (string.IsNullOrWhiteSpace(resolvedInfo))
                 {
                     continue;
@@ -858,7 +858,7 @@ namespace Fennedor.Reactiv.Helpers
 
                         foreach (string shortcutFilePath in await Directory.EnumerateFilesAsync(subDir.PhysicalPath, "*.lnk"))
                         {
-                            string resolvedInfo = Util.ResolveShortcut(shortcutFilePath);
+                            string resolvedInfo = Fennedor.Helpers.IO.Util.ResolveShortcut(shortcutFilePath);
                             if (string.IsNullOrWhiteSpace(resolvedInfo))
                             {
                                 continue;

@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using System.Security.Cryptography;
 using System.Windows.Threading;
 using Fennedor.Reactiv.ViewModels;
+using Splat;
 
 namespace Fennedor.Reactiv.Services
 {

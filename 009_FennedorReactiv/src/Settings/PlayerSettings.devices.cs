@@ -116,3 +116,21 @@ namespace Fennedor.Reactiv
         }
     }
 }
+
+namespace Fennedor.Reactiv
+{
+    public partial class PlayerSettings
+    {
+        private string _CastBackground = string.Empty;
+
+        /// <summary>
+        /// The background (image path) of the cast screen window.
+        /// </summary>
+        [JsonProperty]
+        public string CastBackground
+        {
+            get => _CastBackground;
+            set => this.RaiseAndSetIfChanged(ref _CastBackground, value);
+        }
+    }
+}

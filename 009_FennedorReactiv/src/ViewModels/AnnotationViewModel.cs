@@ -98,6 +98,16 @@ namespace Fennedor.Reactiv.ViewModels
             ConfirmSaveInk = new Interaction<bool, bool>();
             ShowBackupFreemiumPopup = new Interaction<bool, Unit>();
 
+            // The save button (and the S key on the item): once the view's save dialog confirms,
+            // the item saves its ink (MediaItemViewModel.InkSaveCommand; the item's view writes
+            // the file). Declined: (false, null, null).
+            InkSaveCommand = ReactiveCommand.CreateFromTask(async () =>
+            {
+                if (Parent?.InkSaveCommand == null || !await ConfirmSaveInk.Handle(true))
+                    return Tuple.Create(false, (string)null, (string)null);
+                return await Parent.InkSaveCommand.Execute();
+            }).DisposeWith(disposables);
+
             // The highlighter draws a wide, see-through stroke; the other pens an opaque one.
             this.WhenAnyValue(x => x.SelectedPenMode)
                 .Subscribe(mode =>
@@ -121,7 +131,7 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         /// <summary>The item the layer annotates; null for a layer without an item.</summary>
-        public MediaItemViewModel Parent { get; }
+        public MediaItemViewModel Parent { get; set; }
 
         /// <summary>The pens the item offers (MediaItemViewModel.AddPens).</summary>
         public ObservableCollection<PenMode> PenModes { get; }
@@ -211,6 +221,9 @@ namespace Fennedor.Reactiv.ViewModels
         public ReactiveCommand<Unit, Unit> CancelSave { get; }
 
         public ReactiveCommand<Unit, bool> OpenComfCamSettings { get; }
+
+        /// <summary>Saves the item's ink after the save dialog confirms; (saved, folder\name, extension).</summary>
+        public ReactiveCommand<Unit, Tuple<bool, string, string>> InkSaveCommand { get; }
 
         /// <summary>Asks the view to confirm saving the ink (input: started from the save button); answers whether to save.</summary>
         public Interaction<bool, bool> ConfirmSaveInk { get; }

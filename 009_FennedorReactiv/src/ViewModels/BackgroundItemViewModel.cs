@@ -55,6 +55,10 @@ namespace Fennedor.Reactiv.ViewModels
             set { this.RaiseAndSetIfChanged(ref background, value); }
         }
 
+        /// <summary>While set, the stage keeps the background's annotation controls shown when the pointer leaves them.</summary>
+        [XmlIgnore]
+        public bool PinAnnotation { get; set; }
+
         /// <summary>
         /// The disposed flag makes repeat calls skip the subscription cleanup, while base disposal
         /// still runs every time.

@@ -18,6 +18,14 @@ namespace Fennedor.Reactiv.ViewModels
         private string connectionName;
         private string connectionMoniker;
         private Visual screenVisual;
+        private string connectionAddress;
+        private int pixelHeight;
+        private int pixelWidth;
+        private double physicalHeight;
+        private double physicalWidth;
+        private double screenRotation;
+        private double frameRotation;
+        private double frameAspect;
 
         public ViewModelActivator Activator { get; } = new ViewModelActivator();
 
@@ -30,6 +38,25 @@ namespace Fennedor.Reactiv.ViewModels
         public string ConnectionName { get => connectionName; set => this.RaiseAndSetIfChanged(ref connectionName, value); }
 
         public string ConnectionMoniker { get => connectionMoniker; set => this.RaiseAndSetIfChanged(ref connectionMoniker, value); }
+
+        public string ConnectionAddress { get => connectionAddress; set => this.RaiseAndSetIfChanged(ref connectionAddress, value); }
+
+        /// <summary>
+        /// Size and turn of the source picture, as its sender reports them.
+        /// </summary>
+        public int PixelHeight { get => pixelHeight; set => this.RaiseAndSetIfChanged(ref pixelHeight, value); }
+
+        public int PixelWidth { get => pixelWidth; set => this.RaiseAndSetIfChanged(ref pixelWidth, value); }
+
+        public double PhysicalHeight { get => physicalHeight; set => this.RaiseAndSetIfChanged(ref physicalHeight, value); }
+
+        public double PhysicalWidth { get => physicalWidth; set => this.RaiseAndSetIfChanged(ref physicalWidth, value); }
+
+        public double ScreenRotation { get => screenRotation; set => this.RaiseAndSetIfChanged(ref screenRotation, value); }
+
+        public double FrameRotation { get => frameRotation; set => this.RaiseAndSetIfChanged(ref frameRotation, value); }
+
+        public double FrameAspect { get => frameAspect; set => this.RaiseAndSetIfChanged(ref frameAspect, value); }
 
         [XmlIgnore]
         public Visual ScreenVisual { get => screenVisual; set => this.RaiseAndSetIfChanged(ref screenVisual, value); }

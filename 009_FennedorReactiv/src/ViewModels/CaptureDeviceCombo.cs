@@ -49,12 +49,12 @@ namespace Fennedor.Reactiv.ViewModels
                 throw new ArgumentNullException(nameof(avds));
 
             // WhenAnyValue watches the whole chain, so replacing Video or Microphone re-evaluates
-            // this. A null flag on either device counts as false.
+            // this.
             this
                 .WhenAnyValue(
                     x => x.Video.HasSetting,
                     x => x.Microphone.HasSetting,
-                    (v, m) => (v ?? false) || (m ?? false))
+                    (v, m) => v || m)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(b => HasSetting = b)
                 .DisposeWith(disposables);
@@ -62,8 +62,7 @@ namespace Fennedor.Reactiv.ViewModels
             // HasDevices follows the camera only. The microphone does not affect it.
             this
                 .WhenAnyValue(
-                    x => x.Video.HasDevice,
-                    v => v ?? false)
+                    x => x.Video.HasDevice)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(b => HasDevices = b)
                 .DisposeWith(disposables);

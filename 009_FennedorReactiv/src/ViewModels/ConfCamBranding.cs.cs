@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using ReactiveUI;
-using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.ViewModels
 {

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using DynamicData;
 using DynamicData.Binding;
+using DynamicData.Kernel;
 using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
@@ -38,6 +39,9 @@ namespace Fennedor.Reactiv.ViewModels
         private bool thumbnailSelected;
         private bool saveCameraSettings;
         private bool allowWindowClose = true;
+        private bool isMirrorImage;
+        private double cameraZoomFactor = 1.0;
+        private Point cameraNormalizedZoomCenter = new Point(0.5, 0.5);
         private bool disposed;
 
         public ConferenceCamSettingsViewModel()
@@ -136,6 +140,13 @@ namespace Fennedor.Reactiv.ViewModels
 
             CloseCommand = ReactiveCommand.Create(() =>
             {
+                if (DeviceCombo != null)
+                {
+                    DeviceCombo.IsMirrored = IsMirrorImage;
+                    DeviceCombo.DefaultZoomScale = CameraZoomFactor;
+                    DeviceCombo.DefaultNormalizedZoomCenterX = CameraNormalizedZoomCenter.X;
+                    DeviceCombo.DefaultNormalizedZoomCenterY = CameraNormalizedZoomCenter.Y;
+                }
                 allowWindowClose = true;
                 SaveCameraSettings = true;
                 Session?.Close(true);
@@ -162,6 +173,11 @@ namespace Fennedor.Reactiv.ViewModels
                 ThumbnailSelected = false;
                 SaveCameraSettings = false;
                 CustomLabel = DeviceCombo?.Name ?? string.Empty;
+                IsMirrorImage = DeviceCombo?.IsMirrored ?? false;
+                CameraZoomFactor = DeviceCombo?.DefaultZoomScale ?? 1.0;
+                CameraNormalizedZoomCenter = DeviceCombo == null
+                    ? new Point(0.5, 0.5)
+                    : new Point(DeviceCombo.DefaultNormalizedZoomCenterX, DeviceCombo.DefaultNormalizedZoomCenterY);
                 CameraCurrent = DeviceCombo?.Video?.Moniker == null ? null : cameraCache.Lookup(DeviceCombo.Video.Moniker).ValueOrDefault();
 
                 Disposable.Create(() => CameraCurrent = null).DisposeWith(d);
@@ -198,6 +214,20 @@ namespace Fennedor.Reactiv.ViewModels
         /// True when the dialog was left through Done, so the caller keeps the changes.
         /// </summary>
         public bool SaveCameraSettings { get => saveCameraSettings; set => this.RaiseAndSetIfChanged(ref saveCameraSettings, value); }
+
+        public bool IsMirrorImage { get => isMirrorImage; set => this.RaiseAndSetIfChanged(ref isMirrorImage, value); }
+
+        /// <summary>
+        /// The zoom set in the preview (1 is the whole picture).
+        /// </summary>
+        public double CameraZoomFactor { get => cameraZoomFactor; set => this.RaiseAndSetIfChanged(ref cameraZoomFactor, value); }
+
+        /// <summary>
+        /// The zoom center in the preview, 0..1 across and down.
+        /// </summary>
+        public Point CameraNormalizedZoomCenter { get => cameraNormalizedZoomCenter; set => this.RaiseAndSetIfChanged(ref cameraNormalizedZoomCenter, value); }
+
+        public WebcamConnectionViewModel.OpacityMask GetMask() => Mask;
 
         public ConfCamNameType NameType => DeviceCombo?.NameType ?? ConfCamNameType.Custom;
 

@@ -19,6 +19,7 @@ using System.Windows;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Services;
 using Fennedor.Services;
+using LocalResources = Fennedor.Reactiv.Resources.Translations;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -224,7 +225,7 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     if (deviceCombo == null)
                     {
-                        await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>(nameof(LocalResources.DeviceDisconnected)), StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning);
+                        await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("DeviceDisconnected"), StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning);
                     }
                     else
                     {

@@ -3,6 +3,7 @@ using Splat;
 using System.Reactive.Disposables;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.ViewModels.Settings;
+using LocalResources = Fennedor.Reactiv.Resources.Translations;
 
 namespace Fennedor.Reactiv.ViewModels
 {

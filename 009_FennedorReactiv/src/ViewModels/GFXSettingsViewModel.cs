@@ -14,6 +14,7 @@ using System.Reactive;
 using Fennedor.Helpers;
 using Fennedor.Services.WindowsServices.Helpers;
 using System;
+using Splat;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -33,7 +34,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         #region Constructor
         public GFXSettingsViewModel(PlayerSettings playerSettings) :
-            base(playerSettings, "GFX", "ExpansionCard", isEnabled: false)
+            base(playerSettings, "GFX", "ExpansionCard", false)
         {
             Locator.Current.GetService<PlayerSettings>();
 

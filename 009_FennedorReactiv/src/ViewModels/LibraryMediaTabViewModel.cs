@@ -49,7 +49,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         /// <summary>The media tab of a workspace library (its folders are the library's folders).</summary>
         public LibraryMediaTabViewModel(LibraryViewModel lbvm)
-            : this(lbvm, LibraryTabEnum.Media, MaterialDesignThemes.Wpf.PackIconKind.FolderMultipleImage, "LibraryTab_Media")
+            : this(lbvm, LibraryTabEnum.Media, MaterialDesignThemes.Wpf.PackIconKind.Panorama, "LibraryTab_Media")
         {
             useLibraryFolders = true;
         }
@@ -96,6 +96,8 @@ namespace Fennedor.Reactiv.ViewModels
         public ViewModelActivator Activator { get; } = new ViewModelActivator();
 
         public LibraryViewModel LibraryViewModel { get; private set; }
+
+        public AppInfo AppInfo { get; } = AppInfo.Instance;
 
         /// <summary>Folders opened below the start folder, the last one being the current folder.</summary>
         public ObservableCollection<FolderViewModel> Breadcrumb { get; } = new ObservableCollection<FolderViewModel>();

@@ -1291,7 +1291,7 @@ namespace Fennedor.Reactiv.ViewModels {
 
             foreach (var item in items) {
                 if (item.Items == null && item.Selected == true) {
-                    var fileName = Path.GetFileName(item.FullName);
+                    var fileName = System.IO.Path.GetFileName(item.FullName);
                     if (string.IsNullOrWhiteSpace(fileName))
                         continue;
 
@@ -1315,12 +1315,12 @@ namespace Fennedor.Reactiv.ViewModels {
 
                 foreach (BaseFSModel item in contentList) {
                     if (item.IsFile) {
-                        await Fennedor.Helpers.IO.File.CopyAsync(item.Path, Path.Combine(currPath, Path.GetFileName(item.Path)), true);
+                        await Fennedor.Helpers.IO.File.CopyAsync(item.Path, System.IO.Path.Combine(currPath, System.IO.Path.GetFileName(item.Path)), true);
                     }
                     else {
                         string tempDir = Fennedor.Helpers.IO.Directory.GetTempDirPath(true);
                         await CopyDir(item.Path, tempDir);
-                        string dest = Path.Combine(currPath, item.Alias);
+                        string dest = System.IO.Path.Combine(currPath, item.Alias);
                         await Fennedor.Helpers.IO.Directory.MoveAsync(tempDir, dest);
                     }
                 }
@@ -1362,7 +1362,7 @@ namespace Fennedor.Reactiv.ViewModels {
                     var recordConfig = Locator.Current.GetService<PlayerSettings>().RecordConfig.Clone();
                     screenRecordPath = GetScreenRecordFilePath();
 
-                    var saveDirectory = Path.GetDirectoryName(screenRecordPath);
+                    var saveDirectory = System.IO.Path.GetDirectoryName(screenRecordPath);
                     if (saveDirectory == null) return;
 
                     if (!Fennedor.Helpers.IO.Directory.Exists(saveDirectory)) {
@@ -1446,15 +1446,15 @@ namespace Fennedor.Reactiv.ViewModels {
 
             try {
                 var message = new ScreenRecordDialogViewModel();
-                screenRecordPath = Path.GetFullPath(screenRecordPath);
-                var saveDirectory = Path.GetDirectoryName(screenRecordPath);
+                screenRecordPath = System.IO.Path.GetFullPath(screenRecordPath);
+                var saveDirectory = System.IO.Path.GetDirectoryName(screenRecordPath);
 
                 // Optimize for already existing folder
                 if (!Fennedor.Helpers.IO.Directory.Exists(saveDirectory)) {
                     await Fennedor.Helpers.IO.Directory.CreateDirectoryAsync(saveDirectory);
                 }
 
-                var name = Path.GetFileNameWithoutExtension(screenRecordPath);
+                var name = System.IO.Path.GetFileNameWithoutExtension(screenRecordPath);
 
                 message.TempFilePath = screenRecordTemp;
                 message.SaveFileName = name;
@@ -1507,7 +1507,7 @@ namespace Fennedor.Reactiv.ViewModels {
 
                     // Set it to documents if an invalid Path is specified for Speech Guest User
                     if (string.IsNullOrWhiteSpace(folderDestinationPath))
-                        folderDestinationPath = Path.Combine(
+                        folderDestinationPath = System.IO.Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                             ReactivSuite.AppInfo.DefaultScreenRecordName);
                 }
@@ -1536,7 +1536,7 @@ namespace Fennedor.Reactiv.ViewModels {
 
             for (var i = 0; i < maxTries; i++) {
                 var file = "ScreenCapture_" + Fennedor.Helpers.IO.Util.GetReactivDateTime() + ".mp4";
-                var modifiedPath = Path.Combine(folderDestinationPath, file);
+                var modifiedPath = System.IO.Path.Combine(folderDestinationPath, file);
                 if (!File.Exists(modifiedPath)) return modifiedPath;
                 date += TimeSpan.FromSeconds(1);
             }
@@ -1546,17 +1546,17 @@ namespace Fennedor.Reactiv.ViewModels {
         private async Task CopyDir(string sourcePath, string destPath) {
             var folderPaths = await Fennedor.Helpers.IO.Directory.EnumerateDirectoriesAsync(sourcePath);
             foreach (var folderPath in folderPaths) {
-                var folder = Path.GetFileName(folderPath);
+                var folder = System.IO.Path.GetFileName(folderPath);
                 if (ReactivSuite.SpecialFolders.Contains(folder))
                     continue;
-                var destDir = Path.Combine(destPath, folder);
+                var destDir = System.IO.Path.Combine(destPath, folder);
                 await Fennedor.Helpers.IO.Directory.CreateDirectoryAsync(destDir);
                 await CopyDir(folderPath, destDir);
             }
 
             var files = await Fennedor.Helpers.IO.Directory.EnumerateFilesAsync(sourcePath);
             foreach (var filePath in files)
-                await Fennedor.Helpers.IO.File.CopyAsync(filePath, Path.Combine(destPath, Path.GetFileName(filePath)), true);
+                await Fennedor.Helpers.IO.File.CopyAsync(filePath, System.IO.Path.Combine(destPath, System.IO.Path.GetFileName(filePath)), true);
         }
 
         /// <summary>
@@ -1567,7 +1567,7 @@ namespace Fennedor.Reactiv.ViewModels {
         private static async Task<bool> EnsureCanWriteToFolderAsync(string dlgTitle, string folderPath) {
             try {
                 ReactivSuite.AppInfo.ActiveUser.Impersonate(() => {
-                    var probePath = Path.Combine(folderPath, Path.GetRandomFileName()) + ".tmp";
+                    var probePath = System.IO.Path.Combine(folderPath, System.IO.Path.GetRandomFileName()) + ".tmp";
                     using (File.Create(probePath)) {
                     }
                     File.Delete(probePath);
@@ -1591,7 +1591,7 @@ namespace Fennedor.Reactiv.ViewModels {
         /// </summary>
         internal static string? GetSelectedSpeechFolder() {
             try {
-                return Path.GetDirectoryName(Locator.Current.GetService<SpeechMenuViewModel>()?.SelectedFile);
+                return System.IO.Path.GetDirectoryName(Locator.Current.GetService<SpeechMenuViewModel>()?.SelectedFile);
             }
             catch {
                 return string.Empty;
@@ -1925,7 +1925,7 @@ namespace Fennedor.Reactiv.ViewModels {
 
                     // GetTempFileName creates an empty file, and ".zip" is appended to that name,
                     // so the zip is a second file beside it.
-                    var zipPath = Path.GetTempFileName() + ".zip";
+                    var zipPath = System.IO.Path.GetTempFileName() + ".zip";
                     try {
                         var compressionLevel = 9;
 
@@ -2033,7 +2033,7 @@ namespace Fennedor.Reactiv.ViewModels {
                     else {
                         var fileInfo = new FileInfo(folderOrFile.Path);
                         if (fileInfo.Exists) {
-                            var entry = new ZipEntry(Path.Combine(path, fileInfo.Name)) {
+                            var entry = new ZipEntry(System.IO.Path.Combine(path, fileInfo.Name)) {
                                 DateTime = DateTime.Now,
                                 IsUnicodeText = true
                             };
@@ -2066,7 +2066,7 @@ namespace Fennedor.Reactiv.ViewModels {
                 if (folders == null)
                     return false;
 
-                var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var fullPath = System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
 
                 // Iterates a snapshot, so a change to Folders during the check does not throw.
                 foreach (var folder in folders.ToList()) {
@@ -2074,7 +2074,7 @@ namespace Fennedor.Reactiv.ViewModels {
                     if (string.IsNullOrWhiteSpace(root))
                         continue;
 
-                    var rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    var rootFull = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                     if (fullPath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                         return true;
                 }

@@ -278,7 +278,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         private async Task ProcessHold(PresentationModel presentationModel)
         {
-            await mainMenuModel.ProcessHold(presentationModel);
+            await mainMenuModel.Hold.Execute(presentationModel);
         }
 
         private async Task ProcessCancelEditDialog()

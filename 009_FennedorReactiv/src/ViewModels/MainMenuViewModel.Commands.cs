@@ -358,6 +358,13 @@ namespace Fennedor.Reactiv.ViewModels
                 return;
             }
 
+            // The workspace stays locked while it is open; the shell releases the lock on leaving.
+            if (!await this.workspaceLock.Lock(roots[0]))
+            {
+                await ShowPresentationLockedDialog();
+                return;
+            }
+
             pres.LastOpenedDate = DateTime.Now;
             if (!string.IsNullOrWhiteSpace(pres.FullName))
             {
@@ -402,7 +409,7 @@ namespace Fennedor.Reactiv.ViewModels
                 return;
             }
             await CancelPresentationMenuCommand(pres);
-            string file = await FileExplorer.SelectFileAsync(this, null, null, LocalizationProviderHelper.GetLocalizedValue<string>("AddFile"));
+            string file = await FileExplorer.SelectFileAsync(this, null, FileMasks.Supported, LocalizationProviderHelper.GetLocalizedValue<string>("AddFile"));
             if (string.IsNullOrWhiteSpace(file))
             {
                 return;
@@ -421,24 +428,21 @@ namespace Fennedor.Reactiv.ViewModels
             }
         }
 
-        // Closes the open workspace menu: no tile stays held or busy.
-        private Task ProcessCloseEditDialog()
+        // Closes the open workspace menu and the lobby menu.
+        private async Task ProcessCloseEditDialog()
         {
-            foreach (var pres in AllPresentations())
-            {
-                pres.IsHeld = false;
-            }
+            await CancelPresentationMenuCommand(null);
             this.MenuIsOpen = false;
-            return Task.CompletedTask;
         }
 
+        // Closes the menu of the given workspace tile; the views pass none (a press beside the
+        // tiles), which closes every open menu.
         private Task CancelPresentationMenuCommand(PresentationModel pres)
         {
-            if (pres != null)
+            foreach (var p in pres != null ? new[] { pres } : AllPresentations())
             {
-                pres.IsHeld = false;
+                p.IsHeld = false;
             }
-            this.CancelHold = true;
             return Task.CompletedTask;
         }
 

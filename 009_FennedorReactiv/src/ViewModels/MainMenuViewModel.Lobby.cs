@@ -62,8 +62,9 @@ namespace Fennedor.Reactiv.ViewModels
 
         public AppInfo AppInfo => AppInfo.Instance;
 
-        // Held while the lobby clears a workspace's caches, so the workspace is not opened meanwhile.
-        private readonly ReactivWorkspaceLock workspaceLock = new ReactivWorkspaceLock();
+        // Held while a workspace is open (the shell releases it on leaving) and while the lobby clears
+        // a workspace's caches, so no other instance opens it meanwhile.
+        public readonly ReactivWorkspaceLock workspaceLock = new ReactivWorkspaceLock();
 
         #region Commands (created in Activate)
 

@@ -8,14 +8,14 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Reactiv.Services;
 
-namespace Fennedor.Reactiv.ViewModels;
+namespace Fennedor.Reactiv.Services;
 
 /// <summary>
 /// Only Id, Moniker and Name are serialized. The JsonIgnore members are rebuilt from observables
 /// after the object is created.
 /// </summary>
 [JsonObject]
-public class MicrophoneDevice : ReactiveObject, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
+public partial class MicrophoneDevice : ReactiveObject, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
 {
     private bool _disposed = false;
 

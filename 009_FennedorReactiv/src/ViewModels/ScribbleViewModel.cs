@@ -167,6 +167,9 @@ namespace Fennedor.Reactiv.ViewModels
             try
             {
                 saveCanvasState.OnNext(exiting);
+                // The views write their state on the main thread (ObserveOn); yielding once lets
+                // those queued writes run before the models are read.
+                await Task.Yield();
 
                 var sheet = CurrentScribbleSheetViewModel;
                 var data = ScribbleDataModel ?? new ScribbleDataModel();

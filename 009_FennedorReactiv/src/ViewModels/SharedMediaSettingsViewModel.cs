@@ -1,4 +1,5 @@
 using ReactiveUI;
+using Splat;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Reactive.Disposables;
@@ -115,7 +116,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         #region Constructor
         public SharedMediaSettingsViewModel(PlayerSettings playerSettings) :
-            base(playerSettings, "LibraryTab_SharedMedia", "FolderAccount", isEnabled: false)
+            base(playerSettings, "LibraryTab_SharedMedia", "FolderAccount", customIcon: false)
         {
             // Runs in the constructor, so the list holds the stored folders before the first
             // activation.

@@ -8,14 +8,14 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Reactiv.Services;
 
-namespace Fennedor.Reactiv.ViewModels;
+namespace Fennedor.Reactiv.Services;
 
 /// <summary>
 /// Only Id, Moniker and Name are written to JSON. The ignored members come from observables set up
 /// in the constructor.
 /// </summary>
 [JsonObject]
-public class SpeakerDevice : ReactiveObject, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
+public partial class SpeakerDevice : ReactiveObject, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
 {
     private bool _disposed = false;
 

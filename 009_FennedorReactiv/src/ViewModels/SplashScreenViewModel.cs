@@ -30,5 +30,14 @@ namespace Fennedor.Reactiv.ViewModels
         /// The screen to centre the splash on; null leaves the window where it opens.
         /// </summary>
         public int? StartScreenId { get; set; }
+
+        /// <summary>
+        /// Called once on the main thread after the splash window is shown: starts the step text
+        /// empty, so the first ShowText of the start-up is what the user sees.
+        /// </summary>
+        public void Initialize()
+        {
+            Message = string.Empty;
+        }
     }
 }

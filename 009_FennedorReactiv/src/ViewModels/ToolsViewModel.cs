@@ -1333,6 +1333,10 @@ namespace Fennedor.Reactiv.ViewModels
             Highlighter = 1,
             Eraser = 2,
             LaserPointer = 3,
+            Annotate = 4,
+            Pan = 5,
+            Select = 6,
+            Lasso = 7,
         }
 
         public enum ToolsDockPos

@@ -4,16 +4,15 @@ using System.Reactive.Linq;
 using Newtonsoft.Json;
 using ReactiveUI;
 using Splat;
-using Fennedor.Reactiv.Services;
 
-namespace Fennedor.Reactiv.ViewModels;
+namespace Fennedor.Reactiv.Services;
 
 /// <summary>
 /// The camera slot of a capture or conference combo, saved in the settings. Id, Moniker, Name and
 /// ModeIndex are serialized; the device found on the system is resolved through the device service.
 /// </summary>
 [JsonObject]
-public class VideoDevice : ReactiveObject, IDisposable, IVideoDeviceId
+public partial class VideoDevice : ReactiveObject, IDisposable, IVideoDeviceId
 {
     private bool _disposed;
     private string _id;
@@ -22,7 +21,7 @@ public class VideoDevice : ReactiveObject, IDisposable, IVideoDeviceId
     private int _modeIndex = -1;
     private bool _hasSetting;
     private bool _hasDevice;
-    private Services.VideoDevice _device;
+    private VideoDevice _device;
     private CompositeDisposable disposables = new();
 
     public VideoDevice()
@@ -53,7 +52,7 @@ public class VideoDevice : ReactiveObject, IDisposable, IVideoDeviceId
 
         // The slot follows its moniker: a new moniker resolves to another device.
         this.WhenAnyValue(x => x.Moniker)
-            .Select(m => avds.CreateVideoDeviceObservable(new Services.VideoDevice(Id, m, Name)))
+            .Select(m => avds.CreateVideoDeviceObservable(m))
             .Switch()
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(d =>
@@ -82,7 +81,9 @@ public class VideoDevice : ReactiveObject, IDisposable, IVideoDeviceId
     public bool HasDevice { get => _hasDevice; private set => this.RaiseAndSetIfChanged(ref _hasDevice, value); }
 
     [JsonIgnore]
-    public Services.VideoDevice Device { get => _device; private set => this.RaiseAndSetIfChanged(ref _device, value); }
+    public VideoDevice Device { get => _device; private set => this.RaiseAndSetIfChanged(ref _device, value); }
+
+    public override string ToString() => Name ?? Moniker ?? string.Empty;
 
     public VideoDevice Clone()
     {

@@ -726,6 +726,7 @@ namespace Fennedor.Reactiv.Common
             Locator.CurrentMutable.Register<IViewFor<ReactivFilePickerViewModel>>(() => new ReactivFilePickerView());
             Locator.CurrentMutable.RegisterLazySingleton<IFileExplorerService>(() => new ReactivFilePickerService());
             Locator.CurrentMutable.RegisterLazySingleton<IOnScreenKeyboard>(() => new OnScreenKeyboardService());
+            Locator.CurrentMutable.Register(() => (OnScreenKeyboardService)Locator.Current.GetService<IOnScreenKeyboard>());
 
             Locator.CurrentMutable.Register(() => new FileDownloadDialogViewModel());
             Locator.CurrentMutable.Register<IViewFor<FileDownloadDialogViewModel>>(() => new FileDownloadDialogView());

@@ -354,13 +354,13 @@ namespace Fennedor.Reactiv.Controls
                 Point touchPoint = e.GetTouchPoint(topWindow).Position;
                 Mouse.OverrideCursor = AppInfo.Instance.HandCursor;
 
-                double previewControlHalfWidth = dragDropPreviewControl.ActualWidth / 2;
-                double previewControlHalfHeight = dragDropPreviewControl.ActualHeight / 2;
+                double touchHalfWidth = dragDropPreviewControl.ActualWidth / 2;
+                double touchHalfHeight = dragDropPreviewControl.ActualHeight / 2;
                 // The touch point is in window coordinates. It is translated into the preview's
                 // parent canvas because Canvas.Left and Canvas.Top are relative to that canvas.
                 Point dragDropPreviewTranslatedPoint = topWindow.TranslatePoint(touchPoint, dragDropPreviewControl.Parent as UIElement);
-                Point newDragDropPreviewPosition = new Point(dragDropPreviewTranslatedPoint.X - previewControlHalfWidth,
-                                                             dragDropPreviewTranslatedPoint.Y - previewControlHalfHeight);
+                Point newDragDropPreviewPosition = new Point(dragDropPreviewTranslatedPoint.X - touchHalfWidth,
+                                                             dragDropPreviewTranslatedPoint.Y - touchHalfHeight);
 
                 Canvas.SetLeft(dragDropPreviewControl, newDragDropPreviewPosition.X);
                 Canvas.SetTop(dragDropPreviewControl, newDragDropPreviewPosition.Y);

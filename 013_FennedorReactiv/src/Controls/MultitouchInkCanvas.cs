@@ -19,6 +19,7 @@ using Fennedor.Reactiv.Controls.Interfaces;
 using System.Numerics;
 using ReactiveUI;
 using Splat;
+using NativeMethods = Fennedor.Input.NativeMethods;
 
 namespace Fennedor.Reactiv.Controls
 {
@@ -879,7 +880,7 @@ namespace Fennedor.Reactiv.Controls
                     var par = Window.GetWindow(this);
                     var parPoint = e.GetPosition(par);
 
-                    float pressure = iea.Pressure;
+                    float pressure = (float)iea.Pressure;
 
                     if (DefaultDrawingAttributes.IsHighlighter == true)
                     {

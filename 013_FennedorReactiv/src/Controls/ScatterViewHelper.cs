@@ -16,6 +16,7 @@ using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;
+using Util = Fennedor.Helpers.IO.Util;
 
 namespace Fennedor.Reactiv.Controls
 {

@@ -11,6 +11,7 @@ using Fennedor.Core;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Input.Utility;
 using Splat;
+using ReactiveUI;
 using System.Reactive.Subjects;
 using Fennedor.Reactiv.Events;
 using Fennedor.Input;

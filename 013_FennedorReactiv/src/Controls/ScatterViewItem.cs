@@ -92,7 +92,7 @@ namespace Fennedor.Reactiv.Controls
         private const double UPPER_RADIUS_HEIGHT_SCALE_FACTOR = 0.3;
         public int MIN_PIXEL_THRESHOLD = 50;
         private double MIN_MOUSE_SCALE_FACTOR = 0.8;
-        private AdornerScalerState AdornerScalerState = AdornerScalerState.BottomRight; // correct options are BottomRight, TopLeft, BottomLeft, or TopRight
+        private AdornerScalerState AdornerScalerState = AdornerScalerState.Idle;
 
         private double initialScreenPercentSize = 0.4;
         private ResizeButtonDownState resizeBtnDownState = ResizeButtonDownState.none;
@@ -112,10 +112,10 @@ namespace Fennedor.Reactiv.Controls
         /// <summary>
         /// Disposed together when the item is disposed; anything added here lives until then.
         /// </summary>
-        private readonly CompositeDisposable disposables = new();
+        private CompositeDisposable disposables = new();
 
-        private readonly Storyboard adornerStartAnimationStoryboard = new();
-        private readonly Storyboard adornerStopAnimationStoryboard = new();
+        private Storyboard adornerStartAnimationStoryboard = new();
+        private Storyboard adornerStopAnimationStoryboard = new();
 
         private double UNPINTIME = 400; // How long before we unpin when the item is dragged near the Unpin Border. 
         private TimeSpan RIGHTCLICKTOOLBARDELAY = TimeSpan.FromMilliseconds(450);
@@ -164,7 +164,7 @@ namespace Fennedor.Reactiv.Controls
         private ScreenCast sTopRightView;
         private ScreenCast sRightView;
         private DispatcherTimer unpinTimer;
-        private readonly Subject<MatrixTransform> contentTransformChanged;
+        private Subject<MatrixTransform> contentTransformChanged;
 
         private MatrixTransform startTransform;
         private Matrix preFullScreenMatrix;

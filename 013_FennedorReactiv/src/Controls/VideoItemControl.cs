@@ -30,6 +30,7 @@ using Fennedor.Services;
 using Microsoft.WindowsAPICodePack.Shell;
 using ReactiveUI;
 using Splat;
+using Util = Fennedor.Helpers.Util;
 
 namespace Fennedor.Reactiv.Controls
 {

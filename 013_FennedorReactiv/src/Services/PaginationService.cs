@@ -683,7 +683,7 @@ namespace Fennedor.Reactiv.Services
                     {
                         Point[] pointsArray;
                         pointsArray = poly.ToArray();
-                        gfx.DrawLines(penDrawStroke, pointsArray);
+                        gfx.DrawLines(penDrawStroke, pointsArray.Select(p => new XPoint(p.X, p.Y)).ToArray());
                         // The list is cleared only when it was drawn; a new list is created for
                         // each stroke anyway.
                         poly.Clear();
@@ -1071,10 +1071,10 @@ namespace Fennedor.Reactiv.Services
             var polygonPoints = new XGraphicsPath();
             // The corners are joined in the order p1, p4, p3, p2, so p1 and p2 sit on one end and
             // p3 and p4 on the other, and the outline doesn't cross itself.
-            polygonPoints.AddLine(p1, p4);
-            polygonPoints.AddLine(p4, p3);
-            polygonPoints.AddLine(p3, p2);
-            polygonPoints.AddLine(p2, p1);
+            polygonPoints.AddLine(new XPoint(p1.X, p1.Y), new XPoint(p4.X, p4.Y));
+            polygonPoints.AddLine(new XPoint(p4.X, p4.Y), new XPoint(p3.X, p3.Y));
+            polygonPoints.AddLine(new XPoint(p3.X, p3.Y), new XPoint(p2.X, p2.Y));
+            polygonPoints.AddLine(new XPoint(p2.X, p2.Y), new XPoint(p1.X, p1.Y));
             return polygonPoints;
         }
 
@@ -1109,7 +1109,7 @@ namespace Fennedor.Reactiv.Services
                 new XPoint(300, 0)
             };
             test.AddPolygon(anotherpoly);
-            var path = test.Internals.WpfPath;
+            var path = new PathGeometry(new[] { new PathFigure(new Point(anotherpoly[0].X, anotherpoly[0].Y), anotherpoly.Skip(1).Select(p => (PathSegment)new LineSegment(new Point(p.X, p.Y), true)), true) });
 
             var pathGeometry = path.GetOutlinedPathGeometry();
 
@@ -1153,7 +1153,7 @@ namespace Fennedor.Reactiv.Services
             // add all the discrete points to new path
             Point[] array2 = points2.ToArray();
             XGraphicsPath test1 = new XGraphicsPath();
-            test1.AddPolygon(array2);
+            test1.AddPolygon(array2.Select(p => new XPoint(p.X, p.Y)).ToArray());
             gfx.DrawPath(new XPen(XColors.Red), test1);
 
             poly.Save(saveLarge);
@@ -1181,7 +1181,7 @@ namespace Fennedor.Reactiv.Services
 
             test.AddEllipse(100, 0, 100, 100);
 
-            var path = test.Internals.WpfPath;
+            var path = new EllipseGeometry(new Rect(100, 0, 100, 100));
 
             var pathGeometry = path.GetOutlinedPathGeometry();
 
@@ -1223,7 +1223,7 @@ namespace Fennedor.Reactiv.Services
             // add all the discrete points to new path
             Point[] array2 = points2.ToArray();
             XGraphicsPath test1 = new XGraphicsPath();
-            test1.AddPolygon(array2);
+            test1.AddPolygon(array2.Select(p => new XPoint(p.X, p.Y)).ToArray());
             gfx.DrawPath(new XPen(XColors.Red), test1);
 
             pdfLarge.Save(saveLarge);

@@ -141,7 +141,7 @@ namespace Fennedor.Reactiv.UserControls
                     // experimental ShowMenu setting is on; otherwise the press falls through to
                     // the double-click and empty-selection checks below, which run only after the
                     // hold check resolves.
-                    if (await fe.TouchHold(TimeSpan.FromSeconds(1)) && ViewModel.PlayerSettings.Experimental.Explorer.ShowMenu)
+                    if (await Fennedor.Helpers.Util.TouchHold(fe, TimeSpan.FromSeconds(1)) && ViewModel.PlayerSettings.Experimental.Explorer.ShowMenu)
                     {
                         ViewModel.MenuOpenedFolder = currentItem;
                         ViewModel.MenuOpenedFolder.MenuRequested = true;
@@ -171,7 +171,7 @@ namespace Fennedor.Reactiv.UserControls
         {
             // Touch presses also raise promoted mouse events. They are dropped here because touch
             // is handled in ListViewItem_StylusSystemGesture, so one tap is not handled twice.
-            if (e.StylusDevice.IsTouch())
+            if (InputHelpers.IsTouch(e.StylusDevice))
                 return;
 
             // ClickCount above one counts as a double click.

@@ -8,6 +8,7 @@ using System.Windows.Shapes;
 using Fennedor.Input;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.ViewModels;
+using Splat;
 
 namespace Fennedor.Reactiv.Views
 {

@@ -1295,7 +1295,7 @@ namespace Fennedor.Reactiv.Views
                 }
             }
 
-            string pdfOutputFile = "SCRIBBLE_output_" + IO.Util.GetReactivDateTime();
+            string pdfOutputFile = "SCRIBBLE_output_" + Fennedor.Helpers.IO.Util.GetReactivDateTime();
 
             await pdfService.CreatePDF(pagesInfo, pdfOutputFile, Brushes.White.Color);
         }

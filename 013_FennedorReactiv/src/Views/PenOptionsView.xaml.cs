@@ -9,6 +9,7 @@ using System.Windows.Input;
 using Fennedor.Reactiv.ViewModels;
 using System.Windows.Threading;
 using Fennedor.Reactiv.Controls;
+using Splat;
 
 namespace Fennedor.Reactiv.Views
 {

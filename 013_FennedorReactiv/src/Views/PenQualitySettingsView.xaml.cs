@@ -7,6 +7,7 @@ using System.Windows.Media;
 using Fennedor.Reactiv.ViewModels;
 using System.Windows.Threading;
 using Fennedor.Reactiv.Controls;
+using Splat;
 
 namespace Fennedor.Reactiv.Views
 {

@@ -1,4 +1,5 @@
 using System;
+using Splat;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;

@@ -87,7 +87,7 @@ namespace Fennedor.Reactiv.Views
                             {
                                 var s = new MessageDialog
                                 {
-                                    Message = Helpers.LocalizationProviderHelper
+                                    Message = Fennedor.Helpers.LocalizationProviderHelper
                                         .GetLocalizedValue<string>("ErrorWhileSaving")
                                 };
                                 session?.UpdateContent(s);

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Fennedor.Reactiv.Services.Licensing;
 using Fennedor.Reactiv.Services;
+using Splat;
 using System.Windows.Controls.Primitives;
 
 namespace Fennedor.Reactiv.Views

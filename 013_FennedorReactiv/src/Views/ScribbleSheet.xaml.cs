@@ -367,7 +367,7 @@ public partial class ScribbleSheet : UserControl, IWorkArea, IViewFor<ScribbleSh
                 {
                     var res = true;
                     var innerVM = ViewModel.ScribbleViewModel;
-                    var qVar = new n<bool>(res);
+                    var qVar = new System.Runtime.CompilerServices.StrongBox<bool>(res);
 
                     var shellContentVM = Locator.Current.GetService<IShellContentViewModel>();
                     shellContentVM.QueueIsBusy(qVar, null, 0.5);
@@ -2550,7 +2550,7 @@ public partial class ScribbleSheet : UserControl, IWorkArea, IViewFor<ScribbleSh
             // a page adorner is being used.
             if (this.IsDoubleTap(e) && !Tools.SmartInsertActivated && !paginationIsBusy())
             {
-                var itemPoint = parentWindow.TranslatePoint(p: windowPointUp, to: Scribble_ScatterView?.MainCanvas);
+                var itemPoint = parentWindow.TranslatePoint(point: windowPointUp, relativeTo: Scribble_ScatterView?.MainCanvas);
                 if (!ReactivHitTestHelper.CheckCanvasChildHit<ScatterViewItem>(itemPoint, Scribble_ScatterView?.MainCanvas))
                 {
                     SmartInsertCanvas.SetStart(itemPoint, null);

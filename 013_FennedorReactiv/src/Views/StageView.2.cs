@@ -67,11 +67,11 @@ namespace Fennedor.Reactiv.Views {
 
             ViewModel?.WhenAnyValue(x => x.Background.Background)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnStageBackgroundChanged)
+                .Subscribe(SetupBackground)
                 .DisposeWith(waDisposables);
 
             backgroundSettings.RequestStageBGUpdate
-                .Subscribe(OnRequestStageBackgroundUpdate)
+                .Subscribe(SetupTuioDevice)
                 .DisposeWith(waDisposables);
 
             ViewModel?.WhenAnyValue(
@@ -81,7 +81,7 @@ namespace Fennedor.Reactiv.Views {
                     x => x.Background.Background.BrandingImageWidth,
                     x => x.Background.Background.BrandingImageHeight)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnBrandingImageChanged)
+                .Subscribe(SetupBrandIcon)
                 .DisposeWith(waDisposables);
 
             shellContentVM.UpdateAcytivityStatusOnLibraryMediaItems();
@@ -115,13 +115,13 @@ namespace Fennedor.Reactiv.Views {
             isPointerDown = false;
 
             BackgroundView.WhenAnyValue(x => x.IsKeyboardFocusWithin)
-                .Subscribe(OnBackgroundKeyboardFocusChanged)
+                .Subscribe(SetupContentView)
                 .DisposeWith(waDisposables);
 
             this.WhenAnyValue(x => x.ViewModel.FocusBackgroundOnLoad)
                 .Where(x => x)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnFocusBackgroundOnLoad)
+                .Subscribe(SetupFocusBackgroundOnLoad)
                 .DisposeWith(waDisposables);
 
             var playerSettings = Locator.Current.GetService<PlayerSettings>();
@@ -184,23 +184,23 @@ namespace Fennedor.Reactiv.Views {
                 .Where(p => !string.IsNullOrWhiteSpace(p))
                 .DistinctUntilChanged(StringComparer.OrdinalIgnoreCase)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnStageDataPathChanged)
+                .Subscribe(WaViewModel_WhenAnyValue_StageDataPath)
                 .DisposeWith(waDisposables);
 
             MessageBus.Current.Listen<WorkspaceLoadCompletedEvent>()
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnWorkspaceLoadCompleted)
+                .Subscribe(OnSubscribeWorkspaceLoadCompletedEvent)
                 .DisposeWith(waDisposables);
 
             MessageBus.Current.Listen<RemoveMediaItemEvent>()
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnRemoveMediaItem)
+                .Subscribe(OnSubscribeRemoveMediaItem)
                 .DisposeWith(waDisposables);
 
             AppInfo.Instance
                 .WhenAnyValue(x => x.CurrentPresentation)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnCurrentPresentationChanged)
+                .Subscribe(OnSubscribePresentationModel)
                 .DisposeWith(waDisposables);
 
             IDisposable pitchKeysDisp = PitchSendKeysToDocumentHandler();

@@ -183,7 +183,7 @@ namespace Fennedor.Reactiv.Views
             {
                 try
                 {
-                    bool isWebcam = item.MediaType == LayoutModel.MediaType.Webcam;
+                    bool isWebcam = item.MediaType == LayoutModel.MediaType.WebCam;
 
                     MediaItemViewModel vm = StageLayoutContentFactory.CreateViewModel(item);
 
@@ -356,7 +356,7 @@ namespace Fennedor.Reactiv.Views
             {
                 // If the webcam overlay cannot be found, webcam items fall back to the workspace
                 // ScatterView instead of being dropped.
-                if (mediaType == LayoutModel.MediaType.Webcam)
+                if (mediaType == LayoutModel.MediaType.WebCam)
                 {
                     var overlay = GetWebcamScatterView();
                     if (overlay != null)

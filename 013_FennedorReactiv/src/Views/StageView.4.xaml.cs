@@ -167,7 +167,7 @@ namespace Fennedor.Reactiv.Views
                                 automationEvent.Id,
                                 state,
                                 "Tracked base instance missing on canvas",
-                                rebuild: true);
+                                gateAlreadyHeld: true);
                     }
                 }
 

@@ -99,14 +99,17 @@ namespace Fennedor.Reactiv.Views
                 .DisposeWith(this.disposables);
             this.WhenAnyValue(x => x.ViewModel).Subscribe(vm =>
             {
+                SetupStage(vm);
                 if (vm == null) return;
                 vm.PropertyChanged -= vmPropertyChanged;
                 vm.PropertyChanged += vmPropertyChanged;
+                vmPropertyChanged(vm, new System.ComponentModel.PropertyChangedEventArgs(nameof(StageViewModel.AnnotationViewModel)));
 
             })
             .DisposeWith(this.disposables);
             this.WhenActivated(async (CompositeDisposable waDisposables) =>
             {
+                ActivateStage(waDisposables);
             })
             .DisposeWith(this.disposables);
         }

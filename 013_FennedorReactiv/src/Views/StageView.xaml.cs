@@ -434,7 +434,7 @@ namespace Fennedor.Reactiv.Views
         private async Task HandleAutomationAllClearedAsync()
         {
             StageView stageView = this;
-            if (!await stageView.TryWaitAutomationGateAsync(stageView._automationGate,
+            if (!await TryWaitAutomationGateAsync(stageView._automationGate,
                     "HandleAutomationAllClearedAsync()"))
                 return;
             stageView.BeginTuioSpinner("Automation CLEAR ALL");
@@ -493,7 +493,7 @@ namespace Fennedor.Reactiv.Views
             if (!gateAlreadyHeld)
             {
                 acquiredHere =
-                    await stageView.TryWaitAutomationGateAsync(stageView._automationGate,
+                    await TryWaitAutomationGateAsync(stageView._automationGate,
                         string.Format("InvalidateAutomationStateAsync(id={0})", (object)automationId));
                 if (!acquiredHere)
                     return;
@@ -523,7 +523,7 @@ namespace Fennedor.Reactiv.Views
         /// check. Relative paths and file URIs must exist on disk, or nothing is spawned.
         /// </summary>
         private async Task<List<TuioContentInstance>> SpawnAutomationContentAsync(
-            ContentDefinition definition, Vector2 tuioPosition, double baseZ)
+            ContentDefinition definition, Vector2 tuioPosition, double baseZ = 0)
         {
             TuioContentDefinition tuioContent = this.ConvertToTuioContent(definition);
             if (tuioContent == null)
@@ -706,7 +706,7 @@ namespace Fennedor.Reactiv.Views
             List<TuioContentInstance> instances =
                 await this.SpawnContentAsync(state.Config.BaseContent, tuioPosition, state.BaseZTier, true);
             state.BaseContent.AddRange((IEnumerable<TuioContentInstance>)instances);
-            string label = this.BuildTuioContentSpinnerLabel(puckId, state.Config.BaseContent, new int?());
+            string label = this.BuildTuioContentSpinnerLabel(puckId, state.Config.BaseContent, null);
             if (!string.IsNullOrWhiteSpace(label))
                 this.UpdateTuioSpinnerMessage(label);
             // MaxBaseContentZ is the highest rounded z of the base content. With BaseZTier 10 and
@@ -773,7 +773,7 @@ namespace Fennedor.Reactiv.Views
                         TuioContentInstance instance = instances[index];
                         double zOffset = instance.ZOffset - val1;
                         bool isWebcam = instance.IsWebcam;
-                        Guid? viewModelId = instance.ViewModelId;
+                        Guid viewModelId = instance.ViewModelId;
                         instances[index] =
                             new TuioContentInstance()
                             {
@@ -789,7 +789,7 @@ namespace Fennedor.Reactiv.Views
                         TuioContentInstance instance = instances[index];
                         double zOffset = instance.ZOffset + adjustment;
                         bool isWebcam = instance.IsWebcam;
-                        Guid? viewModelId = instance.ViewModelId;
+                        Guid viewModelId = instance.ViewModelId;
                         instances[index] =
                             new TuioContentInstance()
                             {
@@ -800,7 +800,7 @@ namespace Fennedor.Reactiv.Views
                 await this.CaptureScatterItemsAsync(instances, state.BaseZTier);
             }
             state.RotationContent.AddRange((IEnumerable<TuioContentInstance>)instances);
-            string label = this.BuildTuioContentSpinnerLabel(puckId, mapping.Content, new int?());
+            string label = this.BuildTuioContentSpinnerLabel(puckId, mapping.Content, null);
             if (string.IsNullOrWhiteSpace(label))
                 return;
             this.UpdateTuioSpinnerMessage(label);

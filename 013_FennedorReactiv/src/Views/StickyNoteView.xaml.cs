@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using IO = Fennedor.Helpers.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;

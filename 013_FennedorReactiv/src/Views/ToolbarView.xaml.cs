@@ -285,7 +285,7 @@ public partial class ToolbarView : UserControl
                     {
                         if (settings.DefaultToPenScribble)
                         {
-                            viewModel.LastSelectedDrawingTool = ToolsViewModel.InputMode.Pen;
+                            viewModel.LastSelectedDrawingTool = ToolsViewModel.InputMode.Pencil;
                         }
                         else if (settings.DefaultToHighlighterScribble)
                         {

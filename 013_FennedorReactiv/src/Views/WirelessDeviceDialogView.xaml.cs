@@ -53,7 +53,7 @@ namespace Fennedor.Reactiv.Views
                     var s = Locator.Current.GetService<PlayerSettings>();
                     // GetWindow returns null when the control is not inside a Window, and then the
                     // settings stay unchanged.
-                    var w = GetWindow(this);
+                    var w = Window.GetWindow(this);
 
                     if (w != null)
                     {

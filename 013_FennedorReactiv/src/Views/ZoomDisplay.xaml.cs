@@ -6,6 +6,7 @@ using System.Reactive.Disposables;
 using ReactiveUI;
 using Splat;
 using Fennedor.Input;
+using Fennedor.Input.NativeMethods;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Controls;

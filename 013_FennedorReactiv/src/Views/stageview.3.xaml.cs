@@ -382,6 +382,7 @@ namespace Fennedor.Reactiv.Views
             public double LastAngleRadians;
             public double BaseZTier;
             public int MaxBaseContentZ;
+            public bool IsInitialized;
 
             // Instances bookkeeping: base stays; rotation for the current bucket only
             public List<TuioContentInstance> BaseContent = new();

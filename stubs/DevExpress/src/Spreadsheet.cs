@@ -250,6 +250,7 @@ namespace DevExpress.Spreadsheet
         SheetCollection Sheets { get; }
         WorksheetCollection Worksheets { get; }
         DevExpress.Office.History.DocumentHistory History { get; }
+        bool LoadDocument(byte[] contents);
     }
 
     public class Workbook : IWorkbook, IDisposable
@@ -299,6 +300,41 @@ namespace DevExpress.Spreadsheet
 
             FileName = fileName;
             Format = format;
+            return true;
+        }
+
+        /// <summary>Reads the sheet list of an Open XML workbook given as its bytes.</summary>
+        public bool LoadDocument(byte[] contents)
+        {
+            Sheets.Items.Clear();
+            if (contents == null)
+            {
+                return false;
+            }
+
+            try
+            {
+                using (var stream = new System.IO.MemoryStream(contents))
+                using (var doc = global::DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(stream, false))
+                {
+                    var sheets = doc.WorkbookPart?.Workbook?.Sheets;
+                    if (sheets == null)
+                    {
+                        return false;
+                    }
+
+                    foreach (var sheet in sheets.Elements<global::DocumentFormat.OpenXml.Spreadsheet.Sheet>())
+                    {
+                        Sheets.Items.Add(new Worksheet(this, sheet.Name?.Value, Sheets.Items.Count));
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is global::DocumentFormat.OpenXml.Packaging.OpenXmlPackageException || ex is System.IO.InvalidDataException)
+            {
+                return false;
+            }
+
+            Format = DocumentFormat.OpenXml;
             return true;
         }
 

@@ -50,6 +50,7 @@ namespace Microsoft.Office.Interop.Excel
         void Save();
         bool CanCheckIn();
         void Close([Optional] object SaveChanges, [Optional] object Filename, [Optional] object RouteWorkbook);
+        void ExportAsFixedFormat(XlFixedFormatType Type, [Optional] object Filename);
     }
 
     [ComImport, Guid("6F1E7A10-3C2B-4C51-9B70-1D2A5E000105"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]

@@ -56,6 +56,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         void Save();
         void Close();
         bool CanCheckIn();
+        void ExportAsFixedFormat(string Path, PpFixedFormatType FixedFormatType);
     }
 
     [ComImport, Guid("6F1E7A10-3C2B-4C51-9B70-1D2A5E000206"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
@@ -67,5 +68,8 @@ namespace Microsoft.Office.Interop.PowerPoint
     public interface Slides : IEnumerable
     {
         int Count { get; }
+
+        /// <summary>Inserts slides SlideStart..SlideEnd of FileName after slide Index (0: at the start); returns the number inserted.</summary>
+        int InsertFromFile(string FileName, int Index, int SlideStart = 1, int SlideEnd = -1);
     }
 }

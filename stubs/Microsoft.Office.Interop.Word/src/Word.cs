@@ -111,6 +111,7 @@ namespace Microsoft.Office.Interop.Word
             [Optional] ref object AddBiDiMarks, [Optional] ref object CompatibilityMode);
 
         bool CanCheckin();
+        void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat);
         void CheckIn([Optional, DefaultParameterValue(true)] bool SaveChanges, [Optional] ref object Comments, [Optional, DefaultParameterValue(false)] bool MakePublic);
         int ComputeStatistics(WdStatistic Statistic, [Optional] ref object IncludeFootnotesAndEndnotes);
     }

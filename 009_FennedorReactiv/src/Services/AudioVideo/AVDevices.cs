@@ -3,54 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
+using Newtonsoft.Json;
 using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
 
 namespace Fennedor.Reactiv.Services
 {
-    /// <summary>
-    /// A microphone present on the system, as the device service lists it.
-    /// </summary>
-    public class MicrophoneDevice : ReactiveObject, IAudioDeviceId
-    {
-        public MicrophoneDevice(string id, string moniker, string name)
-        {
-            Id = id;
-            Moniker = moniker;
-            Name = name;
-        }
-
-        public string Id { get; }
-
-        public string Moniker { get; }
-
-        public string Name { get; }
-
-        public override string ToString() => Name ?? Moniker ?? string.Empty;
-    }
-
-    /// <summary>
-    /// A speaker (audio render endpoint) present on the system.
-    /// </summary>
-    public class SpeakerDevice : ReactiveObject, IAudioDeviceId
-    {
-        public SpeakerDevice(string id, string moniker, string name)
-        {
-            Id = id;
-            Moniker = moniker;
-            Name = name;
-        }
-
-        public string Id { get; }
-
-        public string Moniker { get; }
-
-        public string Name { get; }
-
-        public override string ToString() => Name ?? Moniker ?? string.Empty;
-    }
-
     /// <summary>
     /// What the snapshot command needs from the dialog that asked for it: the mode to grab in,
     /// the countdown it shows, and where the snapshot goes.
@@ -80,15 +39,26 @@ namespace Fennedor.Reactiv.Services
     /// </summary>
     public static class VideoSnapshot
     {
-        public static string Folder => Path.Combine(AppInfo.Instance.ApplicationCommonDataPath, "CameraSnapshots");
+        /// <summary>
+        /// "CameraSnapshots" next to the settings file (the app's common data folder); null while
+        /// the settings are not loaded.
+        /// </summary>
+        public static string Folder
+        {
+            get
+            {
+                var settingsFile = Locator.Current.GetService<PlayerSettings>()?.FilePath;
+                return string.IsNullOrEmpty(settingsFile) ? null : Path.Combine(Path.GetDirectoryName(settingsFile), "CameraSnapshots");
+            }
+        }
 
-        public static string GetImagePath(string deviceId) => Path.Combine(Folder, deviceId + ".png");
+        public static string GetImagePath(string deviceId) => Folder == null ? null : Path.Combine(Folder, deviceId + ".png");
 
-        public static string GetVideoPath(string deviceId, string extension) => Path.Combine(Folder, deviceId + extension);
+        public static string GetVideoPath(string deviceId, string extension) => Folder == null ? null : Path.Combine(Folder, deviceId + extension);
 
         public static string FindVideoPath(string deviceId)
         {
-            if (string.IsNullOrEmpty(deviceId) || !Directory.Exists(Folder))
+            if (string.IsNullOrEmpty(deviceId) || Folder == null || !Directory.Exists(Folder))
                 return null;
             return Directory.EnumerateFiles(Folder, deviceId + ".*")
                 .FirstOrDefault(f => !string.Equals(Path.GetExtension(f), ".png", StringComparison.OrdinalIgnoreCase));
@@ -108,45 +78,36 @@ namespace Fennedor.Reactiv.Services
     }
 
     /// <summary>
-    /// A camera present on the system. The snapshot shown while the camera is muted or not
-    /// rendering is kept here, so every view of the camera shows the same one; it is stored on
-    /// disk under the device id.
+    /// The snapshot part of a camera: the picture (or video) shown while the camera is muted or
+    /// not rendering. It is kept on the system's device object (a slot's Device), so every view of
+    /// the camera shows the same one, and stored on disk under the device id.
     /// </summary>
-    public class VideoDevice : ReactiveObject, IVideoDeviceId
+    public partial class VideoDevice
     {
         private System.Windows.Controls.Image snapshotImage;
         private string snapshotVideoPath;
         private bool hasSnapshotImage;
         private bool hasSnapshotVideo;
+        private ReactiveCommand<ITakeSnapshotInfo, bool> takeSnapshotCommand;
 
-        public VideoDevice(string id, string moniker, string name)
-        {
-            Id = id;
-            Moniker = moniker;
-            Name = name;
-
-            TakeSnapshotCommand = ReactiveCommand.CreateFromTask<ITakeSnapshotInfo, bool>(TakeSnapshotAsync);
-        }
-
-        public string Id { get; }
-
-        public string Moniker { get; }
-
-        public string Name { get; }
-
+        [JsonIgnore]
         public System.Windows.Controls.Image SnapshotImage { get => snapshotImage; set => this.RaiseAndSetIfChanged(ref snapshotImage, value); }
 
+        [JsonIgnore]
         public string SnapshotVideoPath { get => snapshotVideoPath; set => this.RaiseAndSetIfChanged(ref snapshotVideoPath, value); }
 
+        [JsonIgnore]
         public bool HasSnapshotImage { get => hasSnapshotImage; set => this.RaiseAndSetIfChanged(ref hasSnapshotImage, value); }
 
+        [JsonIgnore]
         public bool HasSnapshotVideo { get => hasSnapshotVideo; set => this.RaiseAndSetIfChanged(ref hasSnapshotVideo, value); }
 
         /// <summary>
         /// Counts down from the info's countdown, grabs one frame in the info's mode and keeps it
         /// as this camera's snapshot picture.
         /// </summary>
-        public ReactiveCommand<ITakeSnapshotInfo, bool> TakeSnapshotCommand { get; }
+        [JsonIgnore]
+        public ReactiveCommand<ITakeSnapshotInfo, bool> TakeSnapshotCommand => takeSnapshotCommand ??= ReactiveCommand.CreateFromTask<ITakeSnapshotInfo, bool>(TakeSnapshotAsync);
 
         /// <summary>
         /// Reads the snapshot stored for this device, if any.
@@ -156,7 +117,7 @@ namespace Fennedor.Reactiv.Services
             try
             {
                 var image = VideoSnapshot.GetImagePath(Id);
-                if (File.Exists(image))
+                if (image != null && File.Exists(image))
                 {
                     UIThreadHelper.Run(() =>
                     {
@@ -268,7 +229,7 @@ namespace Fennedor.Reactiv.Services
         private async Task<bool> TakeSnapshotAsync(ITakeSnapshotInfo info)
         {
             var renderService = Locator.Current.GetService<IVideoRenderService>();
-            if (renderService == null || info == null)
+            if (renderService == null || info == null || VideoSnapshot.Folder == null)
                 return false;
 
             info.ShowCountdown = true;
@@ -316,7 +277,5 @@ namespace Fennedor.Reactiv.Services
                 await renderService.StopCameraRenderingAsync(Moniker);
             }
         }
-
-        public override string ToString() => Name ?? Moniker ?? string.Empty;
     }
 }

@@ -34,12 +34,12 @@ namespace Fennedor.Reactiv.Services
         /// <summary>
         /// The system default microphone, as a settings slot following the default moniker.
         /// </summary>
-        ViewModels.MicrophoneDevice DefaultMicrophone { get; }
+        MicrophoneDevice DefaultMicrophone { get; }
 
         /// <summary>
         /// The system default speaker, as a settings slot following the default moniker.
         /// </summary>
-        ViewModels.SpeakerDevice DefaultSpeaker { get; }
+        SpeakerDevice DefaultSpeaker { get; }
 
         /// <summary>
         /// Emits each camera that appears after the first listing.
@@ -58,7 +58,7 @@ namespace Fennedor.Reactiv.Services
 
         IObservable<SpeakerDevice> CreateSpeakerDeviceObservable(IAudioDeviceId id);
 
-        IObservable<VideoDevice> CreateVideoDeviceObservable(IVideoDeviceId id);
+        IObservable<VideoDevice> CreateVideoDeviceObservable(string moniker);
     }
 
     /// <summary>
@@ -79,8 +79,8 @@ namespace Fennedor.Reactiv.Services
         private readonly ReadOnlyObservableCollection<VideoDevice> videoCollection;
         private readonly ReadOnlyObservableCollection<MicrophoneDevice> microphoneCollection;
         private readonly ReadOnlyObservableCollection<SpeakerDevice> speakerCollection;
-        private ViewModels.MicrophoneDevice defaultMicrophone;
-        private ViewModels.SpeakerDevice defaultSpeaker;
+        private MicrophoneDevice defaultMicrophone;
+        private SpeakerDevice defaultSpeaker;
         private bool listed;
         private bool disposed;
 
@@ -93,7 +93,7 @@ namespace Fennedor.Reactiv.Services
             // Cameras plugged in or out while the app runs are picked up by listing again.
             Locator.Current.GetService<VideoDeviceNotification>()?.Changed
                 .Throttle(TimeSpan.FromMilliseconds(500))
-                .Subscribe(_ => _ = RefreshAsync())
+                .Subscribe(x => { RefreshAsync(); })
                 .DisposeWith(disposables);
         }
 
@@ -109,14 +109,14 @@ namespace Fennedor.Reactiv.Services
 
         public IObservable<VideoDevice> VideoDeviceConnected => videoDeviceConnected.AsObservable();
 
-        public ViewModels.MicrophoneDevice DefaultMicrophone
+        public MicrophoneDevice DefaultMicrophone
         {
-            get => defaultMicrophone ??= new ViewModels.MicrophoneDevice(this, string.Empty, SpecialMoniker.Default, string.Empty);
+            get => defaultMicrophone ??= new MicrophoneDevice(this, string.Empty, SpecialMoniker.Default, string.Empty);
         }
 
-        public ViewModels.SpeakerDevice DefaultSpeaker
+        public SpeakerDevice DefaultSpeaker
         {
-            get => defaultSpeaker ??= new ViewModels.SpeakerDevice(this, string.Empty, SpecialMoniker.Default, string.Empty);
+            get => defaultSpeaker ??= new SpeakerDevice(this, string.Empty, SpecialMoniker.Default, string.Empty);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace Fennedor.Reactiv.Services
                 var microphones = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture);
                 var speakers = await DeviceInformation.FindAllAsync(DeviceClass.AudioRender);
 
-                var newVideos = videos.Where(d => d.IsEnabled).Select(d => new VideoDevice(BuildDeviceId(d.Id), d.Id, d.Name)).ToList();
+                var newVideos = videos.Where(d => d.IsEnabled).Select(d => new VideoDevice(this, BuildDeviceId(d.Id), d.Id, d.Name)).ToList();
                 var added = newVideos.Where(v => !videoCache.Lookup(v.Moniker).HasValue).ToList();
                 foreach (var v in added)
                     v.LoadStoredSnapshot();
@@ -171,13 +171,13 @@ namespace Fennedor.Reactiv.Services
                 {
                     var list = microphones.Where(d => d.IsEnabled).ToList();
                     u.RemoveKeys(u.Keys.Where(k => list.All(d => d.Id != k)).ToList());
-                    u.AddOrUpdate(list.Where(d => !u.Lookup(d.Id).HasValue).Select(d => new MicrophoneDevice(BuildDeviceId(d.Id), d.Id, d.Name)));
+                    u.AddOrUpdate(list.Where(d => !u.Lookup(d.Id).HasValue).Select(d => new MicrophoneDevice(this, BuildDeviceId(d.Id), d.Id, d.Name)));
                 });
                 speakerCache.Edit(u =>
                 {
                     var list = speakers.Where(d => d.IsEnabled).ToList();
                     u.RemoveKeys(u.Keys.Where(k => list.All(d => d.Id != k)).ToList());
-                    u.AddOrUpdate(list.Where(d => !u.Lookup(d.Id).HasValue).Select(d => new SpeakerDevice(BuildDeviceId(d.Id), d.Id, d.Name)));
+                    u.AddOrUpdate(list.Where(d => !u.Lookup(d.Id).HasValue).Select(d => new SpeakerDevice(this, BuildDeviceId(d.Id), d.Id, d.Name)));
                 });
 
                 var defaultMic = MediaDevice.GetDefaultAudioCaptureId(AudioDeviceRole.Default);
@@ -212,9 +212,8 @@ namespace Fennedor.Reactiv.Services
         public IObservable<SpeakerDevice> CreateSpeakerDeviceObservable(IAudioDeviceId id)
             => CreateDeviceObservable(speakerCache, defaultSpeakerMoniker, id?.Moniker);
 
-        public IObservable<VideoDevice> CreateVideoDeviceObservable(IVideoDeviceId id)
+        public IObservable<VideoDevice> CreateVideoDeviceObservable(string moniker)
         {
-            var moniker = id?.Moniker;
             if (SpecialMoniker.IsNone(moniker))
                 return Observable.Return<VideoDevice>(null);
             return videoCache.Connect()

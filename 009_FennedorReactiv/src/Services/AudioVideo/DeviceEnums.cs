@@ -60,7 +60,7 @@ namespace Fennedor.Reactiv.Services
     /// <summary>
     /// What capture and conference combos have in common for the camera pickers.
     /// </summary>
-    public interface IConfDeviceComboItem
+    public partial interface IConfDeviceComboItem
     {
         string Id { get; }
 

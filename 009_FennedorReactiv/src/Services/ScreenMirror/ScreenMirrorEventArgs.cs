@@ -51,9 +51,17 @@ namespace Fennedor.Reactiv.Services
 
         public double ScreenRotation { get; }
 
-        public double PhoneAspect { get; }
+        /// <summary>
+        /// Short side over long side of the picture; the render view fills it in.
+        /// </summary>
+        public double PhoneAspect { get; set; }
 
         public double PhoneRotation { get; }
+
+        /// <summary>
+        /// The element showing the sender's picture; the render view fills it in.
+        /// </summary>
+        public System.Windows.Media.Visual ScreenVisual { get; set; }
     }
 
     public class ScreenMirrorReceiveVideoEventArgs : EventArgs

@@ -14,6 +14,7 @@ using Splat;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Fennedor.Helpers;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models.FileIO;
@@ -990,7 +991,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 							try
 							{
 								token.ThrowIfCancellationRequested();
-								thumb = ImageHelper.GetBitmapImage(next.FullPath, ImageThumbDecodeWidth);
+								thumb = ImageHelper.GetBitmapImage(next.FullPath);
 								if (thumb != null)
 								{
 									var ext = string.Empty;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -13,6 +14,7 @@ using Fennedor.Reactiv.Models.Huddle;
 using Fennedor.Reactiv.Models.Settings;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Services;
+using Fennedor.Reactiv.Services.Remote.Models;
 
 namespace Fennedor.Reactiv.ViewModels.Huddle
 {
@@ -248,6 +250,24 @@ namespace Fennedor.Reactiv.ViewModels.Huddle
             {
                 await SaveTeam();
             }).DisposeWith(disposables);
+        }
+
+        /// <summary>
+        /// Adds the members of the chosen premade teams to the meeting's team. A member whose
+        /// e-mail is already in the team is not added again.
+        /// </summary>
+        public void PopulatePremadeTeamDetails(HashSet<RemotePremadeTeam> premadeTeams)
+        {
+            foreach (RemotePremadeTeam team in premadeTeams)
+            {
+                foreach (TeamMember member in team.TeamMembers)
+                {
+                    if (!CurrentMeetingTeam.Any(x => string.Equals(x.Email, member.Email, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        CurrentMeetingTeam.Add(member);
+                    }
+                }
+            }
         }
 
         private async Task SaveContact()

@@ -8,7 +8,7 @@ using Fennedor.Reactiv.Services;
 namespace Fennedor.Reactiv.ViewModels
 {
     /// <summary>
-    /// The speaker list of the audio settings and of screen recording: "system default" and the
+    /// The speaker list of the audio settings: "system default" and the
     /// speakers the device service lists. The chosen one is copied into DefaultSpeaker by
     /// the view, which then sets Dirty; the page that owns the choice stores it and clears Dirty.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using ReactiveUI;
 using Splat;
+using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.ViewModels.Speech
 {
@@ -11,11 +12,11 @@ namespace Fennedor.Reactiv.ViewModels.Speech
     public class SpeechCameraSelectViewModel : ReactiveObject
     {
         /// <summary>
-        /// The stored conference camera combos (ConferenceDeviceSettingsViewModel), or an empty
-        /// list when that view model is not registered.
+        /// The stored conference camera combos (PlayerSettings.ConferenceDeviceCollection), or an
+        /// empty list when no settings are registered.
         /// </summary>
         public ObservableCollection<ConferenceDeviceCombo> Combos { get; } =
-            Locator.Current.GetService<ConferenceDeviceSettingsViewModel>()?.Combos ?? new ObservableCollection<ConferenceDeviceCombo>();
+            Locator.Current.GetService<PlayerSettings>()?.ConferenceDeviceCollection ?? new ObservableCollection<ConferenceDeviceCombo>();
 
         private IConfDeviceComboItem _SelectedCamera;
 

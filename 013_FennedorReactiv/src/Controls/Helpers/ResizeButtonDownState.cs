@@ -13,6 +13,7 @@ namespace Fennedor.Reactiv.Controls.Helpers
         centerRightAdornerIsDown,
         centerTopAdornerIsDown,
         centerBottomAdornerIsDown,
-        none
+        none,
+        None = none
     }
 }

@@ -663,7 +663,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
         {
             // Touch also raises stylus events. Only a real pen passes here, so touch is not
             // handled twice.
-            if (!e.StylusDevice.IsStylus())
+            if (!InputHelpers.IsStylus(e.StylusDevice))
             {
                 return;
             }
@@ -673,7 +673,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
 
         private void SpreadsheetView_PreviewStylusMove(object sender, StylusEventArgs e)
         {
-            if (!e.StylusDevice.IsStylus())
+            if (!InputHelpers.IsStylus(e.StylusDevice))
             {
                 return;
             }
@@ -683,7 +683,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
 
         private void SpreadsheetView_PreviewStylusUp(object sender, StylusEventArgs e)
         {
-            if (!e.StylusDevice.IsStylus())
+            if (!InputHelpers.IsStylus(e.StylusDevice))
             {
                 return;
             }

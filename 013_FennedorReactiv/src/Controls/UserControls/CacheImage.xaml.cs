@@ -200,7 +200,7 @@ namespace Fennedor.Reactiv.Controls.UserControls
 
                 bmp = Fennedor.Helpers.IO.Workspace.Impersonate(() =>
                 {
-                    return BitmapImageConverter.GetBitmapImage(path);
+                    return Fennedor.Helpers.ImageHelper.GetBitmapImage(path);
                 });
 
                 if ((bmp != null))

@@ -80,7 +80,7 @@ namespace Fennedor.Reactiv.Controls.Viewer
                         return ret;
                     var page = doc.Pages[pageIndex];
                     var pageHeight = page.Height.Point;
-                    var annotations = page.Elements.GetArray(PdfPage.Keys.Annots);
+                    var annotations = page.Elements.GetArray("/Annots");
                     if (annotations == null)
                         return ret;
                     foreach (var item in annotations.Elements)

@@ -1,4 +1,4 @@
-namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
+namespace Fennedor.Reactiv.ViewModels.Dialogs
 {
     /// <summary>
     /// Outcome of activating a product key (ActivationViewModel.ActivateKeyAsync).
@@ -10,6 +10,17 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
         KeyInUse,
         ActivationRefused,
         NetworkDisabled,
+        Failed
+    }
+
+    /// <summary>
+    /// Outcome of a deactivation, as the licence portal log records it.
+    /// </summary>
+    public enum DeactivateResultEnum
+    {
+        Success,
+        InvalidKey,
+        NotActivated,
         Failed
     }
 

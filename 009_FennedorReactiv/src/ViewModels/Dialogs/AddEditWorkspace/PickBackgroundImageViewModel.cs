@@ -13,6 +13,7 @@ using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Fennedor.Helpers;
+using IO = Fennedor.Helpers.IO;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Resources;

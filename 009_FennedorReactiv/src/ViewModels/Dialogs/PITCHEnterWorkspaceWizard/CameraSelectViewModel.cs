@@ -5,13 +5,14 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using ReactiveUI;
 using Splat;
+using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels.Dialogs.WizardBase;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs.PITCHEnterWorkspaceWizard
 {
     /// <summary>
-    /// Wizard step that lists the configured conference cameras (the combos of
-    /// ConferenceDeviceSettingsViewModel). The step is complete when the camera switch is off or
+    /// Wizard step that lists the configured conference cameras
+    /// (PlayerSettings.ConferenceDeviceCollection). The step is complete when the camera switch is off or
     /// a camera is chosen.
     /// </summary>
     public class CameraSelectViewModel : WizardViewModelBase
@@ -20,7 +21,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.PITCHEnterWorkspaceWizard
         {
             WizardNavigationBase = wizardNavigationBase;
 
-            Combos = Locator.Current.GetService<ConferenceDeviceSettingsViewModel>()?.Combos;
+            Combos = Locator.Current.GetService<PlayerSettings>()?.ConferenceDeviceCollection;
 
             // The first stored combo is preselected.
             SelectedConferenceCam = Combos?.FirstOrDefault();

@@ -7,6 +7,7 @@ using System.Reactive.Subjects;
 using System.Windows.Controls;
 using Fennedor.Controls;
 using Fennedor.Helpers;
+using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs.WizardBase

@@ -1,4 +1,5 @@
 using System;
+using Splat;
 using System.Collections.ObjectModel;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;

@@ -14,6 +14,7 @@ using Fennedor.Reactiv.ViewModels.Huddle;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Enums;
+using Fennedor.Reactiv.Services.Remote.Models;
 using System.Reactive.Linq;
 using Newtonsoft.Json.Linq;
 

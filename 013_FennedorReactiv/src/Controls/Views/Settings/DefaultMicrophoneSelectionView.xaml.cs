@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Settings;
 

@@ -247,13 +247,13 @@ namespace Fennedor.Reactiv.Controls.Views.Presentation.Huddle
                 Canvas.SetTop(ToolBar, DockLeftPos.Y);
                 // Any position away from the left dock is recorded as TOP_EXTENT. PlaceTools then
                 // sends every non-LEFT state to the right dock on resize.
-                toolsDockPos = ToolsViewModel.ToolsDockPos.LEFT;
+                toolsDockPos = ToolsViewModel.ToolsDockPos.Left;
             }
             else
             {
                 Canvas.SetLeft(ToolBar, VirtualToolBarPos.X);
                 Canvas.SetTop(ToolBar, VirtualToolBarPos.Y);
-                toolsDockPos = ToolsViewModel.ToolsDockPos.TOP_EXTENT;
+                toolsDockPos = ToolsViewModel.ToolsDockPos.Free;
             }
 
             PlaceSubMenus();
@@ -281,7 +281,7 @@ namespace Fennedor.Reactiv.Controls.Views.Presentation.Huddle
 
                 if (placeTools)
                 {
-                    if (toolsDockPos == ToolsViewModel.ToolsDockPos.LEFT)
+                    if (toolsDockPos == ToolsViewModel.ToolsDockPos.Left)
                     {
                         VirtualToolBarPos = DockLeftPos;
                         VirtualToolBarBotPos = new Point(VirtualToolBarPos.X, VirtualToolBarPos.Y + ToolBar.ActualHeight);
@@ -328,7 +328,7 @@ namespace Fennedor.Reactiv.Controls.Views.Presentation.Huddle
             {
                 // The manipulation and touch handlers read window, so they depend on this lookup
                 // finding a Window ancestor.
-                window = this.FindVisualParent<Window>();
+                window = VisualUtility.FindVisualParent<Window>(this);
                 if (window != null)
                 {
                     window.SizeChanged += Window_SizeChanged;

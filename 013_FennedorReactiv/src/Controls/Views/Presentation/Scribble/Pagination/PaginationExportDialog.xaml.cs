@@ -1294,7 +1294,7 @@ namespace Fennedor.Reactiv.Controls.Views.Presentation.Scribble.Pagination
         public async Task<bool> ShowAsync()
         {
             var msgBtn = await this.PopupDialog.ShowAsync();
-            return msgBtn == Services.StandardMessageBoxResult.OK;
+            return msgBtn == Fennedor.Services.StandardMessageBoxResult.OK;
         }
 
         /// <summary>
