@@ -137,13 +137,14 @@ namespace Fennedor.Helpers {
         /// <summary>
         /// Renders the visual (as it is laid out now, at screen resolution) and saves it as PNG;
         /// <paramref name="margin"/> pixels of transparent border are added on every side.
-        /// ".png" is added to a path without it.
+        /// ".png" is added to a path without it. True once written.
         /// </summary>
-        public static async Task SaveAsPngAsync(Visual visual, string path, int margin = 0)
+        public static async Task<bool> SaveAsPngAsync(Visual visual, string path, int margin = 0)
         {
             var bitmap = await TakeSnapshot(visual, margin);
             var file = PngPath(path);
             await Task.Run(() => WritePng(bitmap, file));
+            return true;
         }
 
         /// <summary>
@@ -169,6 +170,42 @@ namespace Fennedor.Helpers {
                 target.Render(drawing);
                 target.Freeze();
                 return (BitmapSource)target;
+            });
+        }
+
+        /// <summary>
+        /// Renders the visual, stretched to <paramref name="outputSize"/> pixels, and writes it to
+        /// <paramref name="path"/> in the format named by <paramref name="extension"/> (.jpg/.jpeg,
+        /// .bmp, .gif, .tif/.tiff; PNG otherwise).
+        /// </summary>
+        public static Task SaveAsImage(Visual visual, string path, string extension, Size outputSize)
+        {
+            var bitmap = UIThreadHelper.Run(() => {
+                var bounds = visual is UIElement element ? new Rect(element.RenderSize) : VisualTreeHelper.GetDescendantBounds(visual);
+                int width = Math.Max(1, (int)Math.Round(outputSize.Width));
+                int height = Math.Max(1, (int)Math.Round(outputSize.Height));
+                var drawing = new DrawingVisual();
+                using (var context = drawing.RenderOpen()) {
+                    var brush = new VisualBrush(visual) { Stretch = Stretch.Fill, ViewboxUnits = BrushMappingMode.Absolute, Viewbox = bounds };
+                    context.DrawRectangle(brush, null, new Rect(0, 0, width, height));
+                }
+                var target = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+                target.Render(drawing);
+                target.Freeze();
+                return (BitmapSource)target;
+            });
+            return Task.Run(() => {
+                BitmapEncoder encoder = (extension ?? string.Empty).ToLowerInvariant() switch {
+                    ".jpg" or ".jpeg" => new JpegBitmapEncoder(),
+                    ".bmp" => new BmpBitmapEncoder(),
+                    ".gif" => new GifBitmapEncoder(),
+                    ".tif" or ".tiff" => new TiffBitmapEncoder(),
+                    _ => new PngBitmapEncoder(),
+                };
+                encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None)) {
+                    encoder.Save(stream);
+                }
             });
         }
 

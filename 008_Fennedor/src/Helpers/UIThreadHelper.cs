@@ -109,6 +109,13 @@ namespace Fennedor.Helpers
             return dispatcher.InvokeAsync(action).Task;
         }
 
+        public static Task RunAsyncEx(Action action, DispatcherPriority priority)
+        {
+            var dispatcher = UIDispatcher;
+            if (dispatcher == null) return Task.Run(action);
+            return dispatcher.InvokeAsync(action, priority).Task;
+        }
+
         public static Task<T> RunAsyncEx<T>(Func<T> function)
         {
             var dispatcher = UIDispatcher;

@@ -49,7 +49,7 @@ namespace Fennedor.Reactiv.Cache
                             // The export goes to the cached path for dst. When that path differs
                             // from dst, the file is copied over dst and replaces any existing
                             // file.
-                            var tempDest = Workspace.GetCachedDocumentPath(dst, temp:false, useWorkspace:false);
+                            var tempDest = Workspace.GetCachedDocumentPath(dst, copyFile: false);
                             
                             await IODocHelper.SaveToFileAsync(
                                 xls.Doc,

@@ -69,5 +69,11 @@ namespace Fennedor.Reactiv
         MiviNor,
         MiraiApp,
         MONITOR_ROUND,
+        Reactiv1,
+        Reactiv3,
+        Reactiv360,
+        STAGE1,
+        Wall1x3,
+        Guest2020,
     }
 }

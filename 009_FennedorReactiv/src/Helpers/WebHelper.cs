@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Fennedor.Reactiv.Helpers
 {
     /// <summary>Web addresses as the canvas web items open them.</summary>
-    public static class WebHelper
+    public static partial class WebHelper
     {
         /// <summary>The address a web item opens, and whether it is a YouTube video shown as its embedded player.</summary>
         public class YouTubeUrlResult

@@ -98,7 +98,18 @@ namespace Fennedor.Reactiv.Models
         WebCam,
         Airplay,
         Chromecast,
-        Miracast
+        Miracast,
+        // Names the stage layout code (LayoutService, StageLayoutContentFactory) stores and reads.
+        Image = File,
+        Capture = AVCapture,
+        CaptureDevice = AVCapture,
+        AVCaptureCamera = WebCam,
+        AirplayMirror = Airplay,
+        ChromecastMirror = Chromecast,
+        MiracastMirror = Miracast,
+        ScreenMirrorD3D = 6,
+        ScreenMirrorMS,
+        ScreenMirrorDD
     }
     private List<ScatterItemModel> _ScatterItems;
     [JsonProperty]

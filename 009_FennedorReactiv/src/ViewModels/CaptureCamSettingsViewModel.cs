@@ -564,8 +564,8 @@ namespace Fennedor.Reactiv.ViewModels
 
                         // If hashing throws, the plain display string is used with no suffix.
                         var display = string.IsNullOrEmpty(hash)
-                            ? microphone.DisplayString
-                            : $"{microphone.DisplayString} ({hash})";
+                            ? microphone.DisplayName
+                            : $"{microphone.DisplayName} ({hash})";
 
                         AvailableMicrophones.Add(display);
                     }

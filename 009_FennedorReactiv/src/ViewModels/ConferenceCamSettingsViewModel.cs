@@ -104,9 +104,10 @@ namespace Fennedor.Reactiv.ViewModels
                 this.RaisePropertyChanged(nameof(NameType));
             }).DisposeWith(disposables);
 
-            SelectMaskCommand = ReactiveCommand.Create<WebcamConnectionViewModel.OpacityMask>(mask =>
+            // The parameter is the mask's name ("Circle"), as the overlay buttons pass it.
+            SelectMaskCommand = ReactiveCommand.Create<string>(name =>
             {
-                if (DeviceCombo == null)
+                if (DeviceCombo == null || !Enum.TryParse(name, out WebcamConnectionViewModel.OpacityMask mask))
                     return;
                 DeviceCombo.Mask = mask;
                 this.RaisePropertyChanged(nameof(Mask));
@@ -239,7 +240,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         public ReactiveCommand<ConfCamNameType, Unit> SelectNameTypeCommand { get; }
 
-        public ReactiveCommand<WebcamConnectionViewModel.OpacityMask, Unit> SelectMaskCommand { get; }
+        public ReactiveCommand<string, Unit> SelectMaskCommand { get; }
 
         public ReactiveCommand<Unit, Unit> GetThumbnailFromFile { get; }
 

@@ -420,9 +420,9 @@ namespace Fennedor.Reactiv.ViewModels
 
             AppInfo.Instance.WhenAnyValue(x => x.SignedInUser).Subscribe((user) =>
             {
-                // Avatar details are shown only for a MicrosoftUser with an avatar. Any other user
+                // Avatar details are shown only for a CloudUser (Microsoft) with an avatar. Any other user
                 // clears them and shows the calendar board name instead.
-                if (user is MicrosoftUser && user.Avatar != null)
+                if (user is CloudUser && user.Avatar != null)
                 {
                     // Background and Foreground must be strings that BrushConverter accepts, such
                     // as "#FF336699" or a named colour, otherwise ConvertFromString throws.

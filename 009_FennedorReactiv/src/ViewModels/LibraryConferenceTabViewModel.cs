@@ -48,7 +48,7 @@ namespace Fennedor.Reactiv.ViewModels
 		{
 		}
 
-		public LibraryConferenceTabViewModel(LibraryViewModel lvm) : base(LibraryTabEnum.Conference, PackIconKind.Camera, nameof(Properties.Resources.LibraryTab_Cameras))
+		public LibraryConferenceTabViewModel(LibraryViewModel lvm) : base(LibraryTabEnum.Conference, PackIconKind.Camera, "LibraryTab_Cameras")
 		{
 			Activator = new ViewModelActivator();
 			Library = lvm;
@@ -78,12 +78,12 @@ namespace Fennedor.Reactiv.ViewModels
 			lvm
 				.SafeWhenAnyValue<LibraryViewModel, bool>(x => x.CanExecute)
 				.ObserveOn(RxApp.MainThreadScheduler)
-				.ToProperty(this, x => x.CanExecute, out canExecute, false)
+				.ToProperty(this, x => x.CanExecute, out canExecute, initialValue: false)
 				.DisposeWith(disposables);
 			lvm
 				.SafeWhenAnyValue<LibraryViewModel, bool>(x => x.Collapsed)
 				.ObserveOn(RxApp.MainThreadScheduler)
-				.ToProperty(this, x => x.Collapsed, out collapsed, false)
+				.ToProperty(this, x => x.Collapsed, out collapsed, initialValue: false)
 				.DisposeWith(disposables);
 			SettingsCommand = ReactiveCommand.CreateFromTask(() => ProcessSettingsCommand())
 				.DisposeWith(disposables);

@@ -26,6 +26,7 @@ using Fennedor.Reactiv.Interfaces;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Resources.Dialogs;
+using Fennedor.Reactiv.Services.Media;
 using Fennedor.Reactiv.Watcher;
 using Fennedor.Services;
 using Fennedor.Services.Tools;
@@ -512,7 +513,7 @@ namespace Fennedor.Reactiv.ViewModels
                 }
                 // The extension comes from OriginalPath, not filePath, so conversion depends on
                 // the source format.
-                var ext = Path.GetExtension(OriginalPath);
+                var ext = System.IO.Path.GetExtension(OriginalPath);
                 if (string.IsNullOrEmpty(ext)) { throw new InvalidOperationException("Invalid extension in original path"); }
                 string tempDest = null;
                 try
@@ -524,14 +525,14 @@ namespace Fennedor.Reactiv.ViewModels
                     // Convert from .xls to .xlsx
                     if (ExcelFileConversions.TryGetValue(ext, out var newExt))
                     {
-                        tempDest = Path.GetTempFileName();
+                        tempDest = System.IO.Path.GetTempFileName();
                         await SaveAsOpenXml(OriginalPath, tempDest, newExt.Format);
                         if (inkList.Count > 0)
                         {
                             XlsxInk.AddInk(tempDest, inkList);
                         }
 
-                        var safeDest = Path.ChangeExtension(filePath, newExt.Extension);
+                        var safeDest = System.IO.Path.ChangeExtension(filePath, newExt.Extension);
                         if (await File.MoveAsync(tempDest, safeDest))
                         {
                             // IsInked is cleared only after a successful move. Every failure

@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Reactive;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using ReactiveUI;

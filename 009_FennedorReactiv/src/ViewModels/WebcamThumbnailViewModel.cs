@@ -662,6 +662,19 @@ this.WhenAnyValue(x => x.RefCount,
             set => this.RaiseAndSetIfChanged(ref opacityMaskPopupEnabled, value);
         }
 
+        private bool enabledInLibrary = true;
+
+        /// <summary>
+        /// Set by LibraryViewModel: while one instance of a camera is on the canvas, only that one
+        /// stays enabled in the library.
+        /// </summary>
+        [XmlIgnore]
+        public bool EnabledInLibrary
+        {
+            get => enabledInLibrary;
+            set => this.RaiseAndSetIfChanged(ref enabledInLibrary, value);
+        }
+
         [XmlIgnore]
         public bool IsCaptureDevice
         {

@@ -3,12 +3,6 @@ using System.Windows.Controls;
 
 namespace Fennedor.Reactiv.Controls
 {
-    /// <summary>State of a library drag preview over its drop target.</summary>
-    public enum DropState
-    {
-        Invalid,
-    }
-
     /// <summary>
     /// Base of the preview that follows the finger while a library item is dragged onto the canvas
     /// (LibraryDragDrop, DragPreview); a change of <see cref="DropState"/> goes to

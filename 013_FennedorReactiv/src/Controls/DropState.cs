@@ -6,6 +6,7 @@ namespace Fennedor.Reactiv.Controls
         /// Whether the current drag target accepts a drop.
         /// </summary>
         CanDrop,
-        CannotDrop
+        CannotDrop,
+        Invalid
     }
 }

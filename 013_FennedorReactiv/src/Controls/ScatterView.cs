@@ -50,6 +50,7 @@ namespace Fennedor.Reactiv.Controls
         private static double mediaOffset = 0;
 
         public int CurrentMaximumZIndex { get; set; } = 1;
+        public bool PreventHandlingNewContainerSelection { get; set; }
 
         static double webCamScreenSpacePercentage = 0.35;
         /// <summary>

@@ -42,10 +42,10 @@ namespace Fennedor.Reactiv.Controls
                 help.ShowMessage(
                     HelpOverlayVisEnum.RotationSnapped,
                     withCloseButton: false,
-                    xPosition: positionOnScreen.X,
-                    yPosition: positionOnScreen.Y,
-                    showLimit: SNAP_ROTATION_TOGGLE_DELAY,
-                    speed: SWIPE_SPEED,
+                    x: positionOnScreen.X,
+                    y: positionOnScreen.Y,
+                    duration: SNAP_ROTATION_TOGGLE_DELAY,
+                    fadeTime: SWIPE_SPEED,
                     scale: 1);
             }
             else if (stale)
@@ -54,10 +54,10 @@ namespace Fennedor.Reactiv.Controls
                 help.ShowMessage(
                     HelpOverlayVisEnum.RotationReleased,
                     withCloseButton: false,
-                    xPosition: positionOnScreen.X,
-                    yPosition: positionOnScreen.Y,
-                    showLimit: SNAP_ROTATION_TOGGLE_DELAY,
-                    speed: SWIPE_SPEED,
+                    x: positionOnScreen.X,
+                    y: positionOnScreen.Y,
+                    duration: SNAP_ROTATION_TOGGLE_DELAY,
+                    fadeTime: SWIPE_SPEED,
                     scale: 1);
             }
         }

@@ -880,7 +880,7 @@ namespace Fennedor.Reactiv.Controls
             Mouse.Capture(null);
             FinishManipComplete(() =>
             {
-                this.CompleteManip(e.TotalManipulation.Translation.Length, false, onCompleted: () =>
+                this.CompleteManip(e.TotalManipulation.Translation.Length, false, onCompletedCallback: () =>
                 {
                     Mouse.OverrideCursor = null;
                     this.SetPlacementPropsOnViewModel();

@@ -203,7 +203,7 @@ namespace Fennedor.Reactiv.Controls
                             // While the item's scribble sheet is not the window's current sheet,
                             // this returns early and leaves hadFocus set, so the reset happens on
                             // a later focus change.
-                            if (ScribbleSheet?.ScribbleSheetViewModel is ScribbleSheetViewModel vm5 && vm5 != window?.DataContext as ScribbleSheetViewModel)
+                            if (ScribbleSheet?.ViewModel is ScribbleSheetViewModel vm5 && vm5 != window?.DataContext as ScribbleSheetViewModel)
                             {
                                 return;
                             }
@@ -711,7 +711,7 @@ namespace Fennedor.Reactiv.Controls
                         // random offset of 0 to 150 on each axis.
                         if (DropLocation.Y > scatterView.PanelSize.Height)
                         {
-                            DropLocation = new Point(scatterView.PanelSize.Width / 2 + Helpers.Media.RandomNumber(0, 150), scatterView.PanelSize.Height / 2 + Helpers.Media.RandomNumber(0, 150));
+                            DropLocation = new Point(scatterView.PanelSize.Width / 2 + Fennedor.Reactiv.Helpers.Media.RandomNumber(0, 150), scatterView.PanelSize.Height / 2 + Fennedor.Reactiv.Helpers.Media.RandomNumber(0, 150));
                         }
                     }
                     if (useAnimation)

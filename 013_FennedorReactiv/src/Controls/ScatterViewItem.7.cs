@@ -117,7 +117,7 @@ namespace Fennedor.Reactiv.Controls
 			{
 				if (PART_Content != null
 				 && PART_Content.Content != null
-				 && PART_Content.Content is Views.WebcamConnectionView)
+				 && PART_Content.Content is Fennedor.Reactiv.Views.WebcamConnectionView)
 				{
 					return true;
 				}
@@ -235,7 +235,7 @@ namespace Fennedor.Reactiv.Controls
 			{
 				if (PART_Content != null && PART_Content.Content != null)
 				{
-					WebcamConnectionView contentControl = PART_Content.Content as Views.WebcamConnectionView;
+					WebcamConnectionView contentControl = PART_Content.Content as Fennedor.Reactiv.Views.WebcamConnectionView;
 					Grid childGrid = contentControl.PART_ControlsViewBox;
 
 					if (childGrid != null && childGrid.IsMouseOver)
@@ -250,7 +250,7 @@ namespace Fennedor.Reactiv.Controls
 				{
 					if (PART_Content != null && PART_Content.Content != null)
 					{
-						ScreenMirrorConnectionView contentControl = PART_Content.Content as Views.ScreenMirrorConnectionView;
+						ScreenMirrorConnectionView contentControl = PART_Content.Content as Fennedor.Reactiv.Views.ScreenMirrorConnectionView;
 						ContentControl childGrid = contentControl.PART_ControlsViewBox;
 
 						if (childGrid != null && childGrid.IsMouseOver)
@@ -266,7 +266,7 @@ namespace Fennedor.Reactiv.Controls
 				{
 					if (PART_Content != null && PART_Content.Content != null)
 					{
-						DocumentControl contentControl = PART_Content.Content as Views.DocumentControl;
+						DocumentControl contentControl = PART_Content.Content as DocumentControl;
 						Grid seekBar = contentControl.SliderViewBox;
 
 						if (seekBar != null && seekBar.IsMouseOver)

@@ -198,7 +198,7 @@ namespace Fennedor.Reactiv.Controls
 
         private Ellipse centerEllipse = new();
         private Ellipse posEllipse = new();
-        private SolidColorBrush midBrush = new SolidColorBrush();
+        private Brush midBrush = new SolidColorBrush();
         private SolidColorBrush redBrush = new SolidColorBrush();
         private bool firstInstance = true;
 

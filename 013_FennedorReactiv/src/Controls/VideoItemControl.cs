@@ -403,7 +403,7 @@ namespace Fennedor.Reactiv.Controls
 					if (!e.IsRepeat)
 					{
 						PlayPauseVideo();
-						scatterViewItem?.ShowControls();
+						scatterViewItem?.ShowControls(true);
 					}
 					e.Handled= true;
 					break;
@@ -413,7 +413,7 @@ namespace Fennedor.Reactiv.Controls
 					{
 						IsMuted = !IsMuted;
 						vm.VolumeWasMutedShowUI = IsMuted;
-						scatterViewItem?.ShowControls();
+						scatterViewItem?.ShowControls(true);
                         e.Handled = true;
                     }
 					break;
@@ -585,7 +585,7 @@ namespace Fennedor.Reactiv.Controls
 											// Write the file to disk.
 											var filePath = System.IO.Path.Combine(await ViewModel.GetDirectory(),
 												System.IO.Path.GetFileName(x.Item2));
-											await this.SaveAsPng(filePath);
+											await ImageHelper.SaveAsPngAsync(this, filePath);
 										});
 
 										if (session != null)
@@ -653,7 +653,7 @@ namespace Fennedor.Reactiv.Controls
 						// Having trouble with animations and SMB path on MediaElement.
 						// To play from displayElement.Source get the UIPath or a local path to the media.
 						// This will copy the file to AppData or return the AppData path if is already cached there.
-						string realSource = Workspace.GetCachedDocumentPath(ViewModel.Source);
+						string realSource = Workspace.GetCachedDocumentPath(ViewModel.Source, true);
 						MediaPlayer.Source = new Uri(realSource);
 					});
 				}

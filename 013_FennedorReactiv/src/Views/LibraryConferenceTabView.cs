@@ -247,7 +247,7 @@ namespace Fennedor.Reactiv.Views
 
             Point startPoint = e.GetPosition(this);
 
-            bool mouseHeld = await element.TouchHold(TimeSpan.FromMilliseconds(400));
+            bool mouseHeld = await Util.TouchHold(element, TimeSpan.FromMilliseconds(400));
 
             Point endPoint = e.GetPosition(this);
 

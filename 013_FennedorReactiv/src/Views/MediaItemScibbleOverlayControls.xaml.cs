@@ -32,6 +32,7 @@ using ReactiveUI;
 using Fennedor.Reactiv;
 using Fennedor.Services;
 using System.IO;
+using IO = Fennedor.Helpers.IO;
 using Fennedor.Reactiv.Controls.Helpers;
 
 namespace Fennedor.Reactiv.Views
@@ -50,6 +51,8 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         IDisposable clickOffDisposable;
         private LibraryViewModel Library;
+        public bool DetectMouseCursorApproach { get; set; }
+        public bool TriggerZoomOutAnimationPreview { get; set; }
         public bool MirrorImage
         {
             get { return (bool)GetValue(MirrorImageProperty); }

@@ -178,7 +178,7 @@ namespace Fennedor.Reactiv.Views
 
                                         await Workspace.Impersonate(async () =>
                                         {
-                                            await ImageHelper.SaveAsPng(TheGrid, fileName);
+                                            await ImageHelper.SaveAsPngAsync(TheGrid, fileName);
                                         });
 
                                         theControlsForScreenMirrorSoundIcon.Visibility = Visibility.Visible;

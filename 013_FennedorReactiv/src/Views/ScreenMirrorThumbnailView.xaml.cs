@@ -185,7 +185,7 @@ namespace Fennedor.Reactiv.Views
                                 foreach (var mediaItem in mediaItemsToRemove)
                                 {
                                     // Removed without saving changes.
-                                    MessageBus.Current.SendMessage(new RemoveMediaItemEvent(mediaItem, saveChanges: false));
+                                    MessageBus.Current.SendMessage(new RemoveMediaItemEvent(mediaItem));
                                 }
                             }
                         }

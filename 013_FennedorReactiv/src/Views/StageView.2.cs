@@ -40,7 +40,7 @@ namespace Fennedor.Reactiv.Views {
                     // Only Ctrl alone counts; Ctrl+Shift+Plus does not match because Modifiers
                     // must equal Control exactly.
                     if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.OemPlus) {
-                        var ls = Locator.Current.GetService<LayoutService>();
+                        var ls = Locator.Current.GetService<Fennedor.Reactiv.Controls.LayoutService>();
                         ls.SelectNextRecentLayout();
                     }
                 };

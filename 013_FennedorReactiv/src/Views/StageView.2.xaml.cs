@@ -810,7 +810,7 @@ namespace Fennedor.Reactiv.Views
 
         protected async void OnPreviewPointerDown(ReactivPointerArgs e)
         {
-            touchHoldService?.HoldOnDown(this, e);
+            HandleStagePointerDown(e);
         }
 
         protected override void OnPreviewTouchMove(TouchEventArgs e)

@@ -190,7 +190,7 @@ namespace Fennedor.Reactiv.Views
                                     this.RectOverlays.Visibility = Visibility.Collapsed;
                                     this.DefaultOverlays.Visibility = Visibility.Collapsed;
                                     break;
-                                case WebcamConnectionViewModel.OpacityMask.Rect:
+                                case WebcamConnectionViewModel.OpacityMask.Rect4_3:
                                     this.CircleOverlays.Visibility = Visibility.Collapsed;
                                     this.SquareOverlays.Visibility = Visibility.Collapsed;
                                     this.RectOverlays.Visibility = Visibility.Visible;

@@ -10,6 +10,8 @@ using Fennedor.Native;
 using Fennedor.Reactiv.Infrastructure;
 using Fennedor.Services;
 using Screen = Fennedor.Helpers.Screen;
+using Splat;
+using LogLevel = ScreenRecorderLib.LogLevel;
 
 namespace Fennedor.Reactiv.Services.ScreenRecLibService
 {

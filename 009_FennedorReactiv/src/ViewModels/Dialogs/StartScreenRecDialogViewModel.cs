@@ -311,7 +311,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
         public void SetupAvailableWindows()
         {
             AvailableWindows.Clear();
-            var mainWindow = App.Current.MainWindow;
+            var mainWindow = System.Windows.Application.Current.MainWindow;
             var windowReactiv_Name = LocalizationProviderHelper.GetLocalizedValue<string>("CaptureReactivWindow");
             var windowReactiv = new WindowCapture
             {

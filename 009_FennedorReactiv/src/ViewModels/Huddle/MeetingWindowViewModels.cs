@@ -15,6 +15,7 @@ using Fennedor.Reactiv.Models.Settings;
 using Fennedor.Reactiv.Resources;
 using Fennedor.Services;
 using Fennedor.Reactiv.Services.Remote.Models;
+using Splat;
 
 namespace Fennedor.Reactiv.ViewModels.Huddle
 {

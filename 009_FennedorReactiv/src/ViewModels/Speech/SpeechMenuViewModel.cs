@@ -481,7 +481,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                         {
                             PrivateTabName = NonTranslatedStrings.Active_Directory_Content;
                         }
-                        else if (AppInfo.Instance.SignedInUser is MicrosoftUser)
+                        else if (AppInfo.Instance.SignedInUser is CloudUser)
                         {
                             PrivateTabName = NonTranslatedStrings.Microsoft_OneDrive_Content;
                         }

@@ -490,7 +490,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
         private (Size size, int zoom) GetInitialSizeAndZoom()
         {
             // Set display size of document based on the size of the display.
-            var screen = Helpers.Screen.FromVisual(this) ?? Helpers.Screen.FromWindow(Application.Current.MainWindow);
+            var screen = Fennedor.Helpers.Screen.FromVisual(this) ?? Fennedor.Helpers.Screen.FromWindow(Application.Current.MainWindow);
             var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(Window.GetWindow(this) ?? Application.Current.MainWindow);
             // Scales the layout to a 2160-pixel-tall screen in DIPs. A 1080-pixel screen at 1.0
             // DPI scale gives 0.5, so the sheet is 900 x 500 at zoom 50. A 2160-pixel screen at

@@ -102,7 +102,7 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs
                 var viewModel = this.DataContext as EnterWorkspaceDialogViewModel ?? throw new NullReferenceException("EnterWorkspaceDialog DataContext was Null");
 
                 viewModel.AppContext = appContext;
-                EventHandler<WizardBase.CompleteEventArgs> authCompleteHandler = null;
+                EventHandler<Fennedor.Reactiv.ViewModels.Dialogs.WizardBase.CompleteEventArgs> authCompleteHandler = null;
                 authCompleteHandler = (o, ev) =>
                 {
                     this.allowClose = true;

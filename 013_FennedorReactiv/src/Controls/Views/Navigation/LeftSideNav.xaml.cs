@@ -11,6 +11,7 @@ using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.ViewModels.SideNav;
 using Fennedor.Services;
 using Fennedor.Views;
+using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Navigation
 {

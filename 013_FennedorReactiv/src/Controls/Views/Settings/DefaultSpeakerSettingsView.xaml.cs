@@ -8,6 +8,7 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Fennedor.Reactiv.ViewModels;
+using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings
 {

@@ -76,7 +76,7 @@ public partial class ConferenceDeviceComboSPEECHView : UserControl, IViewFor<Con
             // content is laid out.
             _ = Dispatcher.BeginInvoke(new Action(() =>
               {
-                  UIAnimationHelper.OpacityToAnimator(mainGrid, opacity: 1, time: UIAnimationHelper.SETTINGS_FADE_TIME);
+                  UIAnimationHelper.OpacityToAnimator(mainGrid, opacity: 1, durationMs: UIAnimationHelper.SETTINGS_FADE_TIME);
 
               }), DispatcherPriority.ContextIdle, null);
 

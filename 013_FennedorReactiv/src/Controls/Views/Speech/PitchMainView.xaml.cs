@@ -252,7 +252,7 @@ public partial class PitchMainView : UserControl
         // With no generated container, the popup is centered on the list. Otherwise it sits to the
         // right of the item. For example, an image found at index 3 with a realized container
         // opens to the right of item 3 with no text.
-        var placementTarget = (FrameworkElement)(container ?? UserBgListView);
+        var placementTarget = (FrameworkElement)container ?? UserBgListView;
         var placementMode = container != null ? PlacementMode.Right : PlacementMode.Center;
 
         var freemiumPopupDialog = new FreemiumPopupDialog

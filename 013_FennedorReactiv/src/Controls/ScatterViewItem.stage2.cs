@@ -1,0 +1,148 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using Fennedor.Reactiv.Controls.Events;
+using Fennedor.Reactiv.ViewModels;
+
+namespace Fennedor.Reactiv.Controls
+{
+    public partial class ScatterViewItem
+    {
+        /// <summary>Content zoom of this item, kept in step with the view model's ZoomScale.</summary>
+        public double ZoomScale { get; private set; } = 1.0;
+
+        /// <summary>A mirror item re-counter-scales its controls when the scribble container's scale changes.</summary>
+        private void ScaleScreenMirros(ScribbleContainerScaleChangedEvent e)
+        {
+            if (mivm is ScreenMirrorConnectionViewModel)
+            {
+                CounterScaleMediaItemUI();
+            }
+        }
+
+        private void RemoveMediaItem()
+        {
+            Remove();
+        }
+
+        private void ZoomOutScatteritem()
+        {
+            ContentZoomOut();
+        }
+
+        /// <summary>Mirrors the view model's pinning state and runs the unpin-border fade.</summary>
+        private void IsBeingPinnedChanged(bool beingPinned)
+        {
+            IsBeingPinned = beingPinned;
+            (beingPinned ? adornerStartAnimationStoryboard : adornerStopAnimationStoryboard)?.Begin();
+        }
+
+        private void IsPinnedChanged(bool pinned)
+        {
+            IsPinned = pinned;
+        }
+
+        private void ZoomScaleChanged(double scale)
+        {
+            ZoomScale = scale;
+            if (zoomSlider != null && zoomSlider.Value != scale)
+            {
+                zoomSlider.Value = scale;
+            }
+        }
+
+        /// <summary>The zoom slider's value becomes the content zoom.</summary>
+        private void SetZoomScale(double sliderValue)
+        {
+            if (MIVM != null && sliderValue > 0 && MIVM.ZoomScale != sliderValue)
+            {
+                SetInnerScale(sliderValue);
+                SetZoomProps(sliderValue, RotCenter.X, RotCenter.Y);
+            }
+        }
+
+        /// <summary>Turning snap rotation back on snaps the item at once.</summary>
+        private async void disableSnapRotationChanged(bool disabled)
+        {
+            if (!disabled)
+            {
+                await SnapRotationAsync();
+                SetPlacementPropsOnViewModel();
+            }
+        }
+
+        /// <summary>A muted item shows its controls so the mute state can be seen.</summary>
+        private void volumeMutedChanged(bool showMuted)
+        {
+            if (showMuted)
+            {
+                ShowControls(true);
+            }
+        }
+
+        private void EnterScreenMirrorFullScreen()
+        {
+            FullScreenTransform();
+        }
+
+        /// <summary>True for another item above this one, which a webcam going full screen swaps depth with.</summary>
+        private bool ShouldSwapZIndexWith(MediaItemViewModel item)
+        {
+            return item != null && item != MIVM && item.ZIndex > MIVM.ZIndex;
+        }
+
+        /// <summary>Wheelhouse delete: the item goes the usual way, through the delete prompt that checks its name.</summary>
+        private void DeleteItemAndCheckDisplayName(Matrix itemMatrix)
+        {
+            DeleteScatterItem();
+        }
+
+        /// <summary>The Alt key brings up the controls, toolbox placed at the item.</summary>
+        private void UpdateToolBoxPosition(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.System && (e.SystemKey == Key.LeftAlt || e.SystemKey == Key.RightAlt))
+            {
+                ShowControls(true, true, true, true);
+            }
+        }
+
+        /// <summary>Grows the item from its thumbnail matrix to its original size centred on the drop point.</summary>
+        private void AnimateFromThumbToOriginal(MediaItemViewModel vm)
+        {
+            Matrix to = Matrix.Identity;
+            to.Translate(DropLocation.X - OriginalSize.Width / 2, DropLocation.Y - OriginalSize.Height / 2);
+            Animate(RenderTransform.Value, to, null, 250, SetPlacementPropsOnViewModel);
+        }
+
+        /// <summary>Animates back, hands false to the callback when done; the counter-scaling of the controls may be left for the end.</summary>
+        public void Animate(Matrix fromMatrix, Matrix toMatrix, Action<bool> completedCallback, int timeInMilliseconds = 250, bool skipCounterScalingOnAnimateBack = false)
+        {
+            if (!(Transform is MatrixTransform trans) || !(RenderTransform is MatrixTransform rTrans))
+            {
+                return;
+            }
+            var animator = new RAnimator();
+            animator.Add(new RMatrixAnimation(fromMatrix, toMatrix, TimeSpan.FromMilliseconds(timeInMilliseconds), o =>
+            {
+                var matrix = (Matrix)o;
+                if (matrix != Matrix.Identity)
+                {
+                    rTrans.Matrix = trans.Matrix = matrix;
+                }
+                SetPlacementPropsOnViewModel();
+                if (!skipCounterScalingOnAnimateBack)
+                {
+                    CounterScaleMediaItemUI();
+                }
+            }, new ExponentialEase()), () =>
+            {
+                CounterScaleMediaItemUI();
+                completedCallback?.Invoke(false);
+                ReCalcBitmapCaching();
+            });
+            animator.BeginAnimations();
+        }
+    }
+}
