@@ -20,6 +20,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Fennedor.Helpers;
+using IO = Fennedor.Helpers.IO;
+using Properties = Fennedor.Reactiv.Controls.Properties;
 using Fennedor.Interfaces;
 using Fennedor.Reactiv.Enums;
 using Fennedor.Reactiv.Models;
@@ -285,7 +287,7 @@ namespace Fennedor.Reactiv.ProxyClasses
         {
             return Task.Run(async () =>
             {
-                await Helpers.UIThreadHelper.RunAsync(() =>
+                await Fennedor.Helpers.UIThreadHelper.RunAsync(() =>
                 {
                     // Runs on the UI thread because PlayerSettings data is bound to the UI.
                     PlayerSettings.ActivationData.Data.IPAddress = GetIPAddress();
@@ -337,7 +339,7 @@ namespace Fennedor.Reactiv.ProxyClasses
             {
                 await SaveEventAsync(EventLogType.Upgrade, GetConfigData(), TheKey);
                 // Execute on UI Thread, to Prevent "InvalidOperationExceptions" being thrown and caught 
-                await Helpers.UIThreadHelper.RunAsyncEx(() =>
+                await Fennedor.Helpers.UIThreadHelper.RunAsyncEx(() =>
                 {
                     PlayerSettings.SystemUpdateData.WindowsVersion = PlayerSettings.SystemUpdateData.GetWindowsVersion();
                 }, DispatcherPriority.ContextIdle);
@@ -508,7 +510,7 @@ namespace Fennedor.Reactiv.ProxyClasses
         /// </summary>
         /// <param name="er"> Destructured json response from event response</param>
         private static void GetZohoPlanStatus(EventLogHelper.EventResponse er) =>
-            Helpers.UIThreadHelper.Run(() =>
+            Fennedor.Helpers.UIThreadHelper.Run(() =>
             {
                 // A response without a plan, or with a blank plan code, sets the plan type to
                 // Undefined. The licence-refreshed notification fires in every case.
@@ -880,7 +882,7 @@ namespace Fennedor.Reactiv.ProxyClasses
             });
         }
 
-        public Task<TrialKeyResult> SendForOptomaTrialKey(
+        public Task<TrialKeyResult> SendForMivatixTrialKey(
             ActivationDialogViewModel.ActivationModels activationData)
         {
             return Task.Run(async () =>
@@ -1019,7 +1021,7 @@ namespace Fennedor.Reactiv.ProxyClasses
                 if (this.PlayerSettings.SystemUpdateData.IsWindowsUpdated() ||
                     this.PlayerSettings.SystemUpdateData.ReactivVersion != newVersion)
                 {
-                    Helpers.UIThreadHelper.Run(() =>
+                    Fennedor.Helpers.UIThreadHelper.Run(() =>
                     {
                         this.PlayerSettings.SystemUpdateData.ReactivVersion = newVersion;
                     });
@@ -1566,7 +1568,7 @@ namespace Fennedor.Reactiv.ProxyClasses
                     BitsPerPixel = screen.BitsPerPixel,
                     DpiX = screen.Dpi.X,
                     DpiY = screen.Dpi.Y,
-                    ManufacturerProductCode = screen.Edid.ManufacturerProductCode,
+                    ManufacturerProductCode = (ushort)screen.Edid.ManufacturerProductCode,
                     ModelName = screen.Edid.ModelName,
                     SerialNumber = screen.Edid.SerialNumber,
                     VendorCode = screen.Edid.VendorCode,

@@ -12,7 +12,7 @@ namespace Fennedor.Reactiv
     /// (isMainAppUIKeyboard); dialogs and settings pages take the keyboard over while they are
     /// loaded and hand it back to the main window with ResetOwner.
     /// </summary>
-    public class OnScreenKeyboardService : IOnScreenKeyboard
+    public partial class OnScreenKeyboardService : IOnScreenKeyboard
     {
         private FrameworkElement mainOwner;
         private Popup mainKeyboardView;

@@ -16,7 +16,7 @@ namespace Fennedor.Reactiv.ViewModels
     /// state of the toolbar and its flyouts, and the save/discard prompts for the item's ink.
     /// Parent is the item; the Stage may hand the layer to another item (camera background).
     /// </summary>
-    public class AnnotationViewModel : ReactiveObject, IDisposable
+    public partial class AnnotationViewModel : ReactiveObject, IDisposable
     {
         /// <summary>Laser strokes start to fade after this many milliseconds (as MultitouchInkCanvas).</summary>
         public const int DefaultUnfurlDelayTime = 2000;
@@ -107,6 +107,8 @@ namespace Fennedor.Reactiv.ViewModels
                     return Tuple.Create(false, (string)null, (string)null);
                 return await Parent.InkSaveCommand.Execute();
             }).DisposeWith(disposables);
+
+            InitFinish();
 
             // The highlighter draws a wide, see-through stroke; the other pens an opaque one.
             this.WhenAnyValue(x => x.SelectedPenMode)

@@ -35,7 +35,7 @@ namespace Fennedor.Reactiv.ViewModels
     /// fast it fades. ShowMessage sets it all and shows it; the view hides it again after
     /// Duration (or when the countdown of a screen recording ends).
     /// </summary>
-    public class HelpOverlayViewModel : ReactiveObject
+    public partial class HelpOverlayViewModel : ReactiveObject
     {
         public const int DefaultDuration = 2000;
         public const int DefaultFadeTime = 250;

@@ -21,6 +21,7 @@ using Fennedor.Reactiv.ViewModels;
 using Fennedor.Reactiv.ViewModels.Speech;
 using Fennedor.Reactiv.Views;
 using Fennedor.Services;
+using IO = Fennedor.Helpers.IO;
 
 namespace Fennedor.Reactiv.ViewModels;
 

@@ -183,7 +183,7 @@ namespace Fennedor.Reactiv.ViewModels
             var folder = await GetDirectory();
             var filename = await GetFileName();
             var inkdir = folder;
-            if (AppInfo.Instance.ActiveUser is MicrosoftUser)
+            if (AppInfo.Instance.ActiveUser is CloudUser)
             {
                 folder = inkdir;
             }

@@ -116,7 +116,7 @@ namespace Fennedor.Reactiv.Common
             Spire.License.LicenseProvider.SetLicenseKey("YOUR_SPIRE_LICENSE_KEY");
             Spire.License.LicenseProvider.LoadLicense();
 
-            Locator.CurrentMutable.RegisterLazySingleton<IPlatformOperations>(() => new PlatformOperations());
+            Locator.CurrentMutable.RegisterLazySingleton<Fennedor.Controls.IPlatformOperations>(() => new Fennedor.Controls.PlatformOperations());
 
             SplashScreenHelper.ShowText(NonTranslatedStrings.VerifyingCacheFolders);
             SplashScreenHelper.ShowText("Creating folder: " + AppInfo.Instance.ApplicationDataPath);
@@ -473,7 +473,7 @@ namespace Fennedor.Reactiv.Common
             Locator.CurrentMutable.Register<IViewFor<PptNotesViewerViewModel>>(() => new PowerPointNotesView());
             Locator.CurrentMutable.Register<IViewFor<StickyNoteViewModel>>(() => new StickyNoteView());
             Locator.CurrentMutable.Register<IViewFor<VideoItemViewModel>>(() => new VideoItemControl());
-            Locator.CurrentMutable.Register<IViewFor<SlideShowViewModel>>(() => new SlideShow());
+            Locator.CurrentMutable.Register<IViewFor<SlideShowViewModel>>(() => new SlideShowView());
             Locator.CurrentMutable.RegisterLazySingleton(() => new CustomPopupLayerService());
 
             Locator.CurrentMutable.RegisterLazySingleton(() => new SpeechLayoutPopupViewModel());
@@ -539,8 +539,8 @@ namespace Fennedor.Reactiv.Common
             Locator.CurrentMutable.Register<IViewFor<LicensingMasterViewModel>>(() => new LicensingSettingsMasterView());
             Locator.CurrentMutable.Register<IViewFor<ProjectorLinkViewModel>>(() => new ProjectorSettingsView());
             Locator.CurrentMutable.Register<IViewFor<SWUpdateViewModel>>(() => new SWUpdateView());
-            Locator.CurrentMutable.Register<IViewFor<LicensingStageViewModel>>(() => new LicensingSettingsView());
-            Locator.CurrentMutable.Register<IViewFor<LicensingScribbleViewModel>>(() => new LicensingSettingsView());
+            Locator.CurrentMutable.Register(() => new LicensingSettingsView(), typeof(IViewFor<LicensingStageViewModel>));
+            Locator.CurrentMutable.Register(() => new LicensingSettingsView(), typeof(IViewFor<LicensingScribbleViewModel>));
             Locator.CurrentMutable.RegisterLazySingleton(() => new HuddleFeatureSettingsViewModel(settings));
             Locator.CurrentMutable.Register<IViewFor<HuddleFeatureSettingsViewModel>>(() => new HuddleFeatureSettingsView());
 
@@ -696,7 +696,7 @@ namespace Fennedor.Reactiv.Common
 
             // This view is returned only when the Online contract is requested. A plain lookup
             // uses the registration made in AddSystemSettings.
-            Locator.CurrentMutable.Register<IViewFor<OfflineActivationDialogViewModel>>(() => new LicensingSettingsView(), LicensingViewModel.Contract.Online);
+            Locator.CurrentMutable.Register(() => new LicensingSettingsView(), typeof(IViewFor<OfflineActivationDialogViewModel>), LicensingViewModel.Contract.Online);
 
             //new dialog mvvm
             Locator.CurrentMutable.RegisterLazySingleton(() => new ActivationUserInfoViewModel());
@@ -857,7 +857,7 @@ namespace Fennedor.Reactiv.Common
             Locator.CurrentMutable.Register<IViewFor<SystemSignInViewModel>>(() => new SystemSignInView());
 
             Locator.CurrentMutable.RegisterLazySingleton(() => new OfflineActivationDialogViewModel(settings));
-            Locator.CurrentMutable.Register<IViewFor<OfflineActivationDialogViewModel>>(() => new LicensingSettingsView());
+            Locator.CurrentMutable.Register(() => new LicensingSettingsView(), typeof(IViewFor<OfflineActivationDialogViewModel>));
         }
 
         private void AddProjectSettings(PlayerSettings settings)
@@ -993,7 +993,7 @@ namespace Fennedor.Reactiv.Common
                     this.Log().Info("GPU Configuration Check:");
                     foreach (var gpu in gpuConfigResult.AllGpus)
                     {
-                        this.Log().Info($"  - {gpu.Name}: Integrated={gpu.IsIntegrated}, HasDisplay={gpu.HasDisplay}");
+                        this.Log().Info($"  - {gpu.Name}: Integrated={gpu.IsIntegrated}, HasDisplay={gpu.IsActive}");
                     }
                 }
 
@@ -1118,8 +1118,8 @@ namespace Fennedor.Reactiv.Common
 
                 // Failures are ignored here. CEF is still given these paths below and will report
                 // its own error if it cannot use them.
-                try { Directory.CreateDirectory(cachePath); } catch { }
-                try { Directory.CreateDirectory(userDataDir); } catch { }
+                try { System.IO.Directory.CreateDirectory(cachePath); } catch { }
+                try { System.IO.Directory.CreateDirectory(userDataDir); } catch { }
 
                 // Repair runs after the folders are created, so it may delete what was just made.
                 // The whole block is best-effort: each step swallows its own errors so the

@@ -491,7 +491,7 @@ namespace Fennedor.Reactiv.Views
 
                     await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                     {
-                        if (IO.Directory.Exists(folderPath))
+                        if (Fennedor.Helpers.IO.Directory.Exists(folderPath))
                         {
                             var shellContentVM = Locator.Current.GetService<IShellContentViewModel>();
                             

@@ -39,5 +39,11 @@ namespace Fennedor.Reactiv.Models.Settings
 
         [JsonProperty]
         public string CompanyAddress { get; set; } = string.Empty;
+
+        [JsonProperty]
+        public string IPAddress { get; set; } = string.Empty;
+
+        [JsonProperty]
+        public string ComputerID { get; set; } = string.Empty;
     }
 }

@@ -142,7 +142,7 @@ namespace Fennedor.Reactiv.Controls.Views
                 // in the captured image.
                 BrandingImagePreview.Visibility = Visibility.Visible;
 
-                var snapshot = await BackgroundContent.TakeSnapshot();
+                var snapshot = await ImageHelper.TakeSnapshot(BackgroundContent);
 
                 if (snapshot != null)
                 {
@@ -152,7 +152,7 @@ namespace Fennedor.Reactiv.Controls.Views
                         // plus "_preview".
                         var destPath = System.IO.Path.Combine(ReactivSuite.GetCacheFolderPath(viewModel.Folder.AbsolutePath), System.IO.Path.GetFileNameWithoutExtension(viewModel.BackgroundPath) + "_preview");
 
-                        await snapshot.SaveAsPngAsync(destPath);
+                        await ImageHelper.SaveAsPngAsync(snapshot, destPath);
 
                         if (AppInfo.Instance.CurrentApp == AppID.PitchLite)
                         {

@@ -9,6 +9,7 @@ using Fennedor.Controls;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.ProxyClasses;
 using Fennedor.Services;
+using Splat;
 
 namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
 {

@@ -59,7 +59,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                             // minutes, which is 73.8 seconds.
                             var val = Math.Round(x, 2);
 
-                            playerSettings.SignedInNoInteractionTimeout = val;
+                            playerSettings.SignedInNoInteractionTimeout = (int)Math.Round(val);
 
                             // Passes the current toggle with the timeout, so changing the minutes
                             // also reapplies whether the timer is active.

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using ReactiveUI;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
 using WpfKb.Controls;
+using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
 {

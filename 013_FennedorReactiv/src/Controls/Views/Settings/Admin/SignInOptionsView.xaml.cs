@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
+using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
 {

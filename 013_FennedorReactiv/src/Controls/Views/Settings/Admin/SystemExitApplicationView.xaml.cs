@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
+using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
 {
