@@ -4,8 +4,6 @@ namespace Fennedor.Reactiv.ViewModels
     using System.Reactive.Disposables;
     using System.Reactive.Linq;
     using ReactiveUI;
-    using Splat;
-    using Fennedor.Reactiv.Services.Licensing;
 
     /// <summary>
     /// Members of the annotation layer used by the item views: the clear command (Ctrl+D), the
@@ -34,12 +32,6 @@ namespace Fennedor.Reactiv.ViewModels
         /// <summary>The annotation controls are in their inactive state (set when a document pages).</summary>
         public bool ControlsInactive { get => controlsInactive; set => this.RaiseAndSetIfChanged(ref controlsInactive, value); }
 
-        /// <summary>
-        /// The background settings button: without a suite licence the freemium popup is shown at
-        /// the button; otherwise the background settings dialog opens for the stage background.
-        /// </summary>
-        public ReactiveCommand<Unit, Unit> OpenBackgroundSettings { get; private set; }
-
         /// <summary>Clears the ink of the layer when the workspace is left.</summary>
         public void ClearStrokesOnExit()
         {
@@ -56,20 +48,6 @@ namespace Fennedor.Reactiv.ViewModels
             this.WhenAnyValue(x => x.EditMode, x => x.SelectedPenMode, (edit, pen) => edit && pen == PenMode.Eraser)
                 .ToProperty(this, x => x.IsFauxEraseMode, out isFauxEraseMode)
                 .DisposeWith(disposables);
-
-            OpenBackgroundSettings = ReactiveCommand.CreateFromTask(async () =>
-            {
-                if (!Locator.Current.GetService<LicensingService>().CanRunSuite)
-                {
-                    await ShowBackupFreemiumPopup.Handle(true);
-                    return;
-                }
-                var folder = Locator.Current.GetService<IShellContentViewModel>()?.StageViewModel?.PitchBackgroundFolderInfo;
-                if (folder != null)
-                {
-                    await Locator.Current.GetService<StageBackgroundSettingsViewModel>().ShowDialog(this, folder);
-                }
-            }).DisposeWith(disposables);
         }
     }
 }
