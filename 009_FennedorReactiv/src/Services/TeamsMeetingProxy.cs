@@ -32,20 +32,5 @@ namespace Fennedor.Reactiv.Services
 
             return Regex.IsMatch(linkText, "^(href=\")?https\\:\\/\\/teams\\.(microsoft\\.com\\/l\\/meetup-join|live\\.com\\/meet)\\/", RegexOptions.IgnoreCase);  // html string
         }
-
-        public override string GetLink(string linkString)
-        {
-            linkString = linkString.Trim('>');
-            linkString = linkString.Trim('\"');
-
-            int indexOfLink = linkString.IndexOf("https://");
-
-            if (indexOfLink == -1)
-            {
-                return string.Empty;
-            }
-
-            return linkString.Substring(indexOfLink);
-        }
     }
 }
