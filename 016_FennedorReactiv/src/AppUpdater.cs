@@ -116,7 +116,7 @@ namespace Fennedor.Reactiv
 
             string updatesFolder = Path.Combine(AppInfo.Instance.ApplicationCommonDataPath, "updates");
             string updateExePath = (updatesFolder + @"\" + NewUpdateFileName);
-            if (IsInsideFolder(updateExePath, updatesFolder) && Helpers.IO.File.Exists(updateExePath))
+            if (IsInsideFolder(updateExePath, updatesFolder) && Fennedor.Helpers.IO.File.Exists(updateExePath))
             {
                 try
                 {

@@ -136,5 +136,12 @@ namespace Fennedor.Helpers
             if (dispatcher == null) return Task.Run(function);
             return dispatcher.InvokeAsync(function).Task.Unwrap();
         }
+
+        public static Task<T> RunAsyncEx<T>(Func<Task<T>> function, DispatcherPriority priority)
+        {
+            var dispatcher = UIDispatcher;
+            if (dispatcher == null) return Task.Run(function);
+            return dispatcher.InvokeAsync(function, priority).Task.Unwrap();
+        }
     }
 }

@@ -69,6 +69,7 @@ namespace Fennedor.Reactiv
             vm.ShowRemoteKeyboardInfo = false;
             vm.ShowOnScreenKeyboardTab = true;
             vm.ShowPopOutKeyboard = true;
+            showKeyboardSubject.OnNext(true);
         }
 
         /// <summary>
@@ -83,6 +84,8 @@ namespace Fennedor.Reactiv
                 vm.ShowPopOutKeyboard = false;
                 vm.ShowOnScreenKeyboardTab = false;
             }
+
+            showKeyboardSubject.OnNext(false);
 
             if (restoreFocus && PreviousTextBoxBaseWithFocus != null && PreviousTextBoxBaseWithFocus.IsVisible)
             {

@@ -127,5 +127,9 @@ namespace Fennedor.Reactiv
             get => _CastScreenRight_AutoUnMute;
             set => this.RaiseAndSetIfChanged(ref _CastScreenRight_AutoUnMute, value);
         }
+
+        /// <summary>The app's folder, where its Assets (e.g. the zoomed reader page) lie.</summary>
+        [JsonIgnore]
+        public string LocalFilePath => System.AppDomain.CurrentDomain.BaseDirectory;
     }
 }

@@ -1,6 +1,7 @@
 namespace Fennedor.Reactiv.ViewModels
 {
     using System.Reactive;
+    using System.Reactive.Linq;
     using ReactiveUI;
     using Splat;
     using Fennedor.Reactiv.Services.Licensing;

@@ -22,6 +22,7 @@ namespace Fennedor.Reactiv.ViewModels
         private bool isScribbleStorageFolder;
         private bool isStageStorageFolder;
         private bool isSharedItem;
+        private string backgroundFilePath;
         private ObservableCollection<FolderViewModel> folders = new ObservableCollection<FolderViewModel>();
         private ObservableCollection<MediaItemViewModel> items = new ObservableCollection<MediaItemViewModel>();
 
@@ -63,12 +64,15 @@ namespace Fennedor.Reactiv.ViewModels
         [XmlIgnore, JsonIgnore]
         public string CachePath => string.IsNullOrEmpty(AbsolutePath) ? null : Fennedor.Helpers.IO.Util.CreateCacheName(AbsolutePath);
 
-        /// <summary>The folder's stage background: its "background.*" image file, or null.</summary>
+        /// <summary>The folder's stage background: the path last set, else its "background.*" image file, or null.</summary>
         [XmlIgnore, JsonIgnore]
         public string BackgroundFilePath
         {
+            set => this.RaiseAndSetIfChanged(ref backgroundFilePath, value);
             get
             {
+                if (backgroundFilePath != null)
+                    return backgroundFilePath;
                 if (string.IsNullOrEmpty(AbsolutePath) || !System.IO.Directory.Exists(AbsolutePath))
                     return null;
                 return System.IO.Directory.EnumerateFiles(AbsolutePath, "background.*")

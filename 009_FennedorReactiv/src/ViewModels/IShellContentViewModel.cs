@@ -62,7 +62,7 @@ namespace Fennedor.Reactiv.ViewModels
     /// </summary>
     public interface IShellCommon
     {
-        bool IsBusy { get; set; }
+        bool IsBusy { get; }
 
         string IsBusyProgressText { get; set; }
 

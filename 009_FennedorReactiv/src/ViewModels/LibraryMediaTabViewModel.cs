@@ -298,6 +298,7 @@ namespace Fennedor.Reactiv.ViewModels
                     continue;
                 var sub = new FolderViewModel { IsSharedItem = folder.IsSharedItem };
                 sub.SetAbsolutePath(dir);
+                sub.Parent = folder;
                 folder.Folders.Add(sub);
             }
 

@@ -79,6 +79,9 @@ namespace Fennedor.Reactiv.ViewModels
 
         public ScribbleViewModel ScribbleViewModel { get; }
 
+        /// <summary>Identifies this sheet to the streams sent into it.</summary>
+        public Guid ScribbleID { get; } = Guid.NewGuid();
+
         public ToolsViewModel Tools { get; }
 
         public PaginationViewModel PaginationViewModel

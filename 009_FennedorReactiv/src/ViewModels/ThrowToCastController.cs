@@ -60,7 +60,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         public Point StartPosition { get; private set; }
 
-        public Point? LastTouchPos { get; set; }
+        public Vector? LastTouchPos { get; set; }
 
         /// <summary>The previous and the newest per-sample movement.</summary>
         public List<Point> Deltas { get; } = new List<Point>();

@@ -35,7 +35,7 @@ namespace Fennedor.Reactiv.Controls
         }
 
         /// <summary>DPI scale of the primary screen when the app started.</summary>
-        public static double PrimaryScreenOrigScale { get; }
+        public static double PrimaryScreenOrigScale { get; set; }
 
         /// <summary>
         /// The annotation layer whose pen this canvas draws with; its clear requests empty the canvas.

@@ -24,6 +24,7 @@ using Fennedor.Reactiv.Views;
 using Fennedor.Reactiv.ViewModels;
 using System.Windows.Shapes;
 using ViewModelViewHost = Fennedor.Controls.ViewModelViewHost;
+using ScreenMirrorManager = Fennedor.Reactiv.Services.IScreenMirrorService;
 
 namespace Fennedor.Reactiv.Controls
 {
@@ -380,10 +381,10 @@ namespace Fennedor.Reactiv.Controls
                         // CombineLatest only emits once both events have fired at least once.
                         // Take(1) makes this a one-shot trigger. In this branch only the streamer
                         // is created; no media is streamed from here.
-                        var observable = Observable.CombineLatest(Observable.FromEventPattern(
+                        var observable = Observable.CombineLatest(Observable.FromEventPattern<DependencyPropertyChangedEventHandler, DependencyPropertyChangedEventArgs>(
                             handler => mview.IsVisibleChanged += handler,
                             handler => mview.IsVisibleChanged -= handler),
-                            Observable.FromEventPattern(
+                            Observable.FromEventPattern<DependencyPropertyChangedEventHandler, DependencyPropertyChangedEventArgs>(
                             handler => mview.IsEnabledChanged += handler,
                             handler => mview.IsEnabledChanged -= handler),
                             (e1, e2) => mview.Visibility == Visibility.Visible && mview.IsEnabled)
@@ -410,10 +411,10 @@ namespace Fennedor.Reactiv.Controls
                     {
                         // Same one-shot wait as for media views. Here the mirror image is also
                         // streamed once the view is both visible and enabled.
-                        var observable = Observable.CombineLatest(Observable.FromEventPattern(
+                        var observable = Observable.CombineLatest(Observable.FromEventPattern<DependencyPropertyChangedEventHandler, DependencyPropertyChangedEventArgs>(
                         handler => miview.IsVisibleChanged += handler,
                         handler => miview.IsVisibleChanged -= handler),
-                        Observable.FromEventPattern(
+                        Observable.FromEventPattern<DependencyPropertyChangedEventHandler, DependencyPropertyChangedEventArgs>(
                         handler => miview.IsEnabledChanged += handler,
                         handler => miview.IsEnabledChanged -= handler),
                         (e1, e2) => miview.Visibility == Visibility.Visible && miview.IsEnabled)

@@ -6,6 +6,7 @@ namespace Fennedor.Reactiv.Views
     public enum ScreenActive
     {
         Current,
-        Mirror
+        Mirror,
+        Off
     }
 }

@@ -24,16 +24,13 @@ namespace Fennedor.Reactiv.ViewModels
     using Fennedor.Reactiv.Resources;
     using Fennedor.Reactiv.Services;
     using Fennedor.Reactiv.ViewModels.Dialogs;
-    using Fennedor.Reactiv.ViewModels.HtmlKeyboard;
     using Fennedor.Reactiv.Views;
-    using Fennedor.Reactiv.Views.Panels;
     using Fennedor.Services;
     using Fennedor.Services.WindowsServices;
     using Button = System.Windows.Controls.Button;
     using Ellipse = System.Windows.Shapes.Ellipse;
     using MenuItem = System.Windows.Controls.MenuItem;
     using RadioButton = System.Windows.Controls.RadioButton;
-    using ReactiveUIHelpers = Fennedor.Helpers.ReactiveUIHelpers;
 
     /// <summary>
     /// Status bar view model. Every subscription made in the constructor is added to disposables,

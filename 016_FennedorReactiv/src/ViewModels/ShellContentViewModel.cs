@@ -41,6 +41,7 @@ using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Services.UserManagement;
 using Fennedor.Reactiv.ViewModels.Huddle;
+using IO = Fennedor.Helpers.IO;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -983,7 +984,7 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 // Take the user directly to camera setup with a combobox allowing them to choose 
                 // a camera and get a preview of that devices video.
-                await Locator.Current.GetService<ConferenceDeviceSettingsViewModel>().OpenCamSettingsDirectlyAndAddDevice();
+                await Locator.Current.GetService<ConferenceDeviceSettingsViewModel>().OpenCamSettingsDirectlyAndAddDevice(true);
             }
         }
 
@@ -1375,9 +1376,9 @@ namespace Fennedor.Reactiv.ViewModels
                     if (!await ConfirmExitFromWorkspace())
                         return new TransitionResult(false);
 
-                    Controls.ScatterViewHelper.RESET_LAST_STAGE_ITEM_MANIPULATED();
-                    Controls.ScatterViewHelper.RESET_LAST_SCRIBBLE_ITEM_MANIPULATED();
-                    Controls.ScatterViewHelper.RESET_LAST_CAMERA_ITEM_MANIPULATED();
+                    Fennedor.Reactiv.Controls.ScatterViewHelper.RESET_LAST_STAGE_ITEM_MANIPULATED();
+                    Fennedor.Reactiv.Controls.ScatterViewHelper.RESET_LAST_SCRIBBLE_ITEM_MANIPULATED();
+                    Fennedor.Reactiv.Controls.ScatterViewHelper.RESET_LAST_CAMERA_ITEM_MANIPULATED();
 
                     await CheckZoomTeamsCameras();
 
@@ -1725,7 +1726,7 @@ namespace Fennedor.Reactiv.ViewModels
                 AppInfo.Instance.CurrentApp = AppID.Unknown;
                 AppInfo.Instance.CurrentAppBranding = AppID.Unknown;
 
-                ((Locator.Current.GetService<IWindowManager>() as AppWindowManager).ChangeAccent(STAGE_UI_COLOR));
+                (Locator.Current.GetService<IWindowManager>() as AppWindowManager).ChangeAccent(STAGE_UI_COLOR);
 
                 // Reset so the next lobby's app comes only from the launcher choice that leads
                 // there.

@@ -33,6 +33,7 @@ using Fennedor.Services.Events;
 using Fennedor.Services.WindowsServices;
 using Fennedor.Interfaces;
 using Fennedor.Helpers;
+using DependencyResolverMixins = Splat.DependencyResolverMixins;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -508,7 +509,7 @@ namespace Fennedor.Reactiv.ViewModels
             await UIThreadHelper.RunAsync(async () =>
             {
                 await this.PresentationMenuViewModel.SetupQuickStartPresentationAsync(false);
-                await this.menuService.RequestToSuiteLauncher(true);
+                await this.menuService.RequestToSuiteLauncher(true, 1d);
             });
         }
 
@@ -706,7 +707,7 @@ namespace Fennedor.Reactiv.ViewModels
                             triggerScreenRect = triggerWorkingAreaScreenRect;
                         }
 
-                        var navPanel = ((DependencyObject)mainWindow).FindVisualChildren<Controls.Views.Navigation.LeftSideNav>().FirstOrDefault();
+                        var navPanel = ((DependencyObject)mainWindow).FindVisualChildren<Fennedor.Reactiv.Controls.Views.Navigation.LeftSideNav>().FirstOrDefault();
                         if (navPanel != null)
                         {
                             if (navPanel.FindName("SettingsBtn") is Button settingsBtn)

@@ -1196,7 +1196,7 @@ namespace Fennedor.Reactiv.Views
                     FloatingKeyboard.VerticalOffset = wnd.Top + wnd.ActualHeight - kbHeight - 80;
                 }
             }
-            else if (UiPlacement.TryGetLastTriggerRectScreen(TimeSpan.FromSeconds(3), ref win, ref rectScreen))
+            else if (UiPlacement.TryGetLastTriggerRectScreen(TimeSpan.FromSeconds(3), out win, out rectScreen))
             {
                 try
                 {

@@ -220,8 +220,8 @@ namespace Fennedor.Reactiv.Views
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // Hidden rather than Collapsed, so the webcam layer keeps its layout
-                            // while the library is out.
-                            PART_ScatterView_WebCams.Visibility = (x == LibraryState.Out) ? Visibility.Hidden : Visibility.Visible;
+                            // while the library is hidden (outside a workspace).
+                            PART_ScatterView_WebCams.Visibility = (x == LibraryState.Hide) ? Visibility.Hidden : Visibility.Visible;
                         }), DispatcherPriority.Background);
                     }).DisposeWith(waDisposable);
             
@@ -315,27 +315,27 @@ namespace Fennedor.Reactiv.Views
                             if (screenInfo.CastScreenContract == "CastLeft")
                             {
                                 if (sCast != null)
-                                    sCast.ActiveVisual = screenInfo.Turnon ? ScreenActive.MirrorVisual : ScreenActive.Off;
+                                    sCast.ActiveVisual = screenInfo.Turnon ? ScreenActive.Mirror : ScreenActive.Off;
                             }
                             else if (screenInfo.CastScreenContract == "CastTop")
                             {
                                 if (topCast != null)
-                                    topCast.ActiveVisual = screenInfo.Turnon ? ScreenActive.MirrorVisual : ScreenActive.Off;
+                                    topCast.ActiveVisual = screenInfo.Turnon ? ScreenActive.Mirror : ScreenActive.Off;
                             }
                             else if (screenInfo.CastScreenContract == "CastRight")
                             {
                                 if (rightCast != null)
-                                    rightCast.ActiveVisual = screenInfo.Turnon ? ScreenActive.MirrorVisual : ScreenActive.Off;
+                                    rightCast.ActiveVisual = screenInfo.Turnon ? ScreenActive.Mirror : ScreenActive.Off;
                             }
                             else if (screenInfo.CastScreenContract == "CastTopLeft" && AppInfo.Instance.IsWallSku)
                             {
                                 if (topLeftView != null)
-                                    topLeftView.ActiveVisual = screenInfo.Turnon ? ScreenActive.MirrorVisual : ScreenActive.Off;
+                                    topLeftView.ActiveVisual = screenInfo.Turnon ? ScreenActive.Mirror : ScreenActive.Off;
                             }
                             else if (screenInfo.CastScreenContract == "CastTopRight" && AppInfo.Instance.IsWallSku)
                             {
                                 if (topRightView != null)
-                                    topRightView.ActiveVisual = screenInfo.Turnon ? ScreenActive.MirrorVisual : ScreenActive.Off;
+                                    topRightView.ActiveVisual = screenInfo.Turnon ? ScreenActive.Mirror : ScreenActive.Off;
                             }
                         })
                         .DisposeWith(waDisposable);

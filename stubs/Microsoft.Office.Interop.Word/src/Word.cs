@@ -32,6 +32,10 @@ namespace Microsoft.Office.Interop.Word
         wdContentControlCheckBox = 8,
     }
 
+    public enum WdUnits { wdCharacter = 1, wdParagraph = 4, wdRow = 10 }
+    public enum WdGoToItem { wdGoToPage = 1 }
+    public enum WdGoToDirection { wdGoToAbsolute = 1 }
+
     public enum WdBorderType { wdBorderTop = -1, wdBorderLeft = -2, wdBorderBottom = -3, wdBorderRight = -4 }
 
     public enum WdInformation
@@ -114,6 +118,7 @@ namespace Microsoft.Office.Interop.Word
         void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat);
         void CheckIn([Optional, DefaultParameterValue(true)] bool SaveChanges, [Optional] ref object Comments, [Optional, DefaultParameterValue(false)] bool MakePublic);
         int ComputeStatistics(WdStatistic Statistic, [Optional] ref object IncludeFootnotesAndEndnotes);
+        Range GoTo([Optional] ref object What, [Optional] ref object Which, [Optional] ref object Count, [Optional] ref object Name);
     }
 
     [ComImport, Guid("6F1E7A10-3C2B-4C51-9B70-1D2A5E000006"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
@@ -166,7 +171,10 @@ namespace Microsoft.Office.Interop.Word
         Frames Frames { get; }
         Paragraphs Paragraphs { get; }
         ContentControls ContentControls { get; }
+        ContentControl ParentContentControl { get; }
+        string Text { get; set; }
         void Collapse([Optional] ref object Direction);
+        int Move([Optional] ref object Unit, [Optional] ref object Count);
     }
 
     [ComImport, Guid("6F1E7A10-3C2B-4C51-9B70-1D2A5E00000D"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
@@ -212,6 +220,14 @@ namespace Microsoft.Office.Interop.Word
     {
         int Count { get; }
         float LeftIndent { get; set; }
+        Row this[int Index] { get; }
+    }
+
+    [ComImport, Guid("6F1E7A10-3C2B-4C51-9B70-1D2A5E00001A"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface Row
+    {
+        /// <summary>-1 when the row repeats as a heading on each page, 0 when not.</summary>
+        int HeadingFormat { get; set; }
     }
 
     [ComImport, Guid("6F1E7A10-3C2B-4C51-9B70-1D2A5E000013"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]

@@ -57,7 +57,7 @@ namespace Fennedor.Reactiv.Ink.Word
                 await AppInfo.Instance.ActiveUser.Impersonate(async () =>
                 {
                     await File.CopyAsync(filePath, tempNetworkUserFile, overwrite: true);
-                }, includeDomain: true);
+                }, true);
                 filePath = tempNetworkUserFile;
             }
 

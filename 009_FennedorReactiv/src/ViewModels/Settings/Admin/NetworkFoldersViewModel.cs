@@ -7,6 +7,9 @@ using System.Reactive.Concurrency;
 using ReactiveUI;
 using Splat;
 using Fennedor.Services.WindowsServices;
+using Fennedor.Helpers;
+using Fennedor.Reactiv.Models.FileIO;
+using Fennedor.Reactiv.Models.UserManagement;
 
 namespace Fennedor.Reactiv.ViewModels.Settings.Admin
 {
@@ -37,6 +40,26 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
         }
 
         public ObservableCollection<string> NetworkFolders { get; } = new ObservableCollection<string>();
+
+        private bool canSaveNetworkPaths;
+        private string networkProjectsRootFolder;
+
+        /// <summary>While true, a changed network projects root folder is written to the user settings.</summary>
+        public bool CanSaveNetworkPaths { get => canSaveNetworkPaths; set => this.RaiseAndSetIfChanged(ref canSaveNetworkPaths, value); }
+
+        public string NetworkProjectsRootFolder
+        {
+            get => networkProjectsRootFolder;
+            set
+            {
+                this.RaiseAndSetIfChanged(ref networkProjectsRootFolder, value);
+                if (CanSaveNetworkPaths)
+                    UserSettings.Instance.NetworkProjectsRootFolder = value;
+            }
+        }
+
+        /// <summary>The network root folders the signed-in user's settings list.</summary>
+        public ObservableCollectionEx<BaseFSModel> NetworkDirectories { get; } = new ObservableCollectionEx<BaseFSModel>();
 
         private void Refresh()
         {
