@@ -908,7 +908,7 @@ namespace Fennedor.Reactiv
             }
 
             Locator.Current.GetService<OfflineActivationDialogViewModel>()
-                .RefreshCommand.Execute();
+                .RefreshCommand.Execute().Subscribe(_ => { }, _ => { });
 
             Locator.Current.GetService<TourDialogViewModel>();
 

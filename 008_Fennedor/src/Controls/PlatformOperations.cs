@@ -1,6 +1,6 @@
 namespace Fennedor.Controls
 {
-    public class PlatformOperations : IPlatformOperations
+    public class PlatformOperations : ReactiveUI.IPlatformOperations
     {
         /// <inheritdoc/>
         public string GetOrientation()

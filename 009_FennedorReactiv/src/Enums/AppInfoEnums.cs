@@ -22,23 +22,25 @@ namespace Fennedor.Reactiv.Enums
     }
 
     /// <summary>The library tab shown (AppInfo.CurrentLibraryTab, LibraryViewModel.LibraryTabs, the tab view models).</summary>
+    /// LibraryViewModel shows a tab when LibraryTabs.HasFlag(tab.LibraryTab): each *Tab value holds its tab's bit.
+    [System.Flags]
     public enum LibraryTabEnum
     {
-        None,
-        All,
-        Files,
-        Media,
-        MediaTab,
-        SharedMediaTab,
-        Device,
-        DeviceTab,
-        Conference,
-        ConferenceTab,
-        Scribble,
-        Whiteboard,
-        MiraChat,
-        RemoteControl,
-        VizPileLogin
+        None = 0,
+        All = Media | Device | Conference,
+        Files = 1 << 3,
+        Media = 1 << 0,
+        MediaTab = Media | 1 << 4,
+        SharedMediaTab = Media | 1 << 5,
+        Device = 1 << 1,
+        DeviceTab = Device | 1 << 6,
+        Conference = 1 << 2,
+        ConferenceTab = Conference | 1 << 7,
+        Scribble = 1 << 8,
+        Whiteboard = 1 << 9,
+        MiraChat = 1 << 10,
+        RemoteControl = 1 << 11,
+        VizPileLogin = 1 << 12
     }
 
     /// <summary>What a file-system node stands for (BaseFSModel.FileSystemType).</summary>

@@ -241,7 +241,7 @@ namespace Fennedor.Reactiv.Services
 
                     if (sbmResult == StandardMessageBoxResult.Yes)
                     {
-                        mainMenuViewModel.StartPresentation.Execute(presentation);
+                        mainMenuViewModel.StartPresentation.Execute(presentation).Subscribe(_ => { }, _ => { });
                     }
                 }
 
@@ -445,7 +445,7 @@ namespace Fennedor.Reactiv.Services
 
                     if (sbmResult == StandardMessageBoxResult.Yes)
                     {
-                        mainMenuViewModel.StartPresentation.Execute(presentation);
+                        mainMenuViewModel.StartPresentation.Execute(presentation).Subscribe(_ => { }, _ => { });
                     }
                 }
 

@@ -21,7 +21,11 @@ namespace Fennedor.Reactiv.ViewModels
                 await ShowBackupFreemiumPopup.Handle(true);
                 return;
             }
-            var folder = Locator.Current.GetService<IShellContentViewModel>()?.StageViewModel?.PitchBackgroundFolderInfo;
+            // In Speech/PITCH the stage's background folder is the one the speech start set; in a
+            // workspace it is the workspace's root folder (as ShellContentViewModel's Select sets it).
+            IFolderInfo folder = AppInfo.Instance.CurrentApp == AppID.Speech
+                ? Locator.Current.GetService<IShellContentViewModel>()?.StageViewModel?.PitchBackgroundFolderInfo
+                : AppInfo.Instance.CurrentPresentation?.RootFolder;
             if (folder != null)
             {
                 await Locator.Current.GetService<StageBackgroundSettingsViewModel>().ShowDialog(this, folder);

@@ -1205,7 +1205,7 @@ namespace Fennedor.Reactiv.ViewModels
         {
             if (!allowWindowClose)
             {
-                CancelCommand.Execute();
+                CancelCommand.Execute().Subscribe(_ => { }, _ => { });
             }
 
             return allowWindowClose;

@@ -97,8 +97,8 @@ namespace Fennedor.Reactiv.ViewModels
 
                             if (!string.IsNullOrWhiteSpace(deviceCombo.Video.Name))
                             {
-                                settingsview.AddDeviceCombo.Execute();
-                                OpenCapCamSettings.Execute(this);
+                                settingsview.AddDeviceCombo.Execute().Subscribe(_ => { }, _ => { });
+                                OpenCapCamSettings.Execute(this).Subscribe(_ => { }, _ => { });
                             }
                         }
                         else

@@ -130,7 +130,7 @@ namespace Fennedor.Reactiv.ViewModels
             // Runs on every activation, not only the first.
             this.WhenActivated((disposables) =>
             {
-                AddDeviceCombo.Execute();
+                AddDeviceCombo.Execute().Subscribe(_ => { }, _ => { });
 
                 Disposable.Create(() =>
                 {

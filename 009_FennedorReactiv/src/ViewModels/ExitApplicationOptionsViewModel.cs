@@ -72,19 +72,19 @@ public class ExitApplicationOptionsViewModel : SettingsSelectionBase
             ExitAppOption = new ExitOptionItem(playerSettings, "CloseCircle", "ExitApplication", () =>
             {
                 currentExitOption = ExitOptions.ExitApplication;
-                ExitApplication.Execute();
+                ExitApplication.Execute().Subscribe(_ => { }, _ => { });
             });
 
             RestartPCOption = new ExitOptionItem(playerSettings, "Restore", "RestartPC", () =>
             {
                 currentExitOption = ExitOptions.RestartPC;
-                ExitApplication.Execute();
+                ExitApplication.Execute().Subscribe(_ => { }, _ => { });
             });
 
             WindowsSignOutOption = new ExitOptionItem(playerSettings, "ExitToApp", "WindowsSignout", () =>
             {
                 currentExitOption = ExitOptions.WindowsSignout;
-                ExitApplication.Execute();
+                ExitApplication.Execute().Subscribe(_ => { }, _ => { });
             });
 
             ExitOptionsList.Add(ExitAppOption);

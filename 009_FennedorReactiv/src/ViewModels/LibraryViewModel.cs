@@ -1611,7 +1611,7 @@ namespace Fennedor.Reactiv.ViewModels {
             if (ReactivSuite.AppInfo.CurrentApp == AppID.Stage)
                 (shellContentVm.CurrentViewModel as StageViewModel).CreateStageStickyNote();
             else if (ReactivSuite.AppInfo.CurrentApp == AppID.Scribble)
-                (shellContentVm.CurrentViewModel as ScribbleViewModel)?.Tools.CreateStickyNote.Execute();
+                (shellContentVm.CurrentViewModel as ScribbleViewModel)?.Tools.CreateStickyNote.Execute().Subscribe();
 
             await Task.Delay(1000);
             shellContentVm.UpdateAcytivityStatusOnLibraryMediaItems();
@@ -1706,7 +1706,7 @@ namespace Fennedor.Reactiv.ViewModels {
                 // app is Stage or Scribble.
                 if (x.Key == Key.F5 && this.ShowRefreshButton && shellVm.InWorkspace) {
                     if (ReactivSuite.AppInfo.CurrentApp == AppID.Stage || ReactivSuite.AppInfo.CurrentApp == AppID.Scribble)
-                        RefreshCommand.Execute();
+                        RefreshCommand.Execute().Subscribe();
                 }
             })
                 .DisposeWith(waDisposables);

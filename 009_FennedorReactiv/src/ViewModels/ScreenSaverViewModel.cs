@@ -55,8 +55,8 @@ namespace Fennedor.Reactiv.ViewModels
             this.WhenAnyValue(x => x.IsVisible)
                 .Subscribe(x =>
                 {
-                    background?.ScreenSaverCommand?.Execute(x);
-                    ScreenSaverCommand.Execute(x);
+                    background?.ScreenSaverCommand?.Execute(x).Subscribe(_ => { }, _ => { });
+                    ScreenSaverCommand.Execute(x).Subscribe(_ => { }, _ => { });
                 })
                 .DisposeWith(disposables);
 

@@ -75,6 +75,14 @@ namespace Fennedor.Reactiv.ViewModels
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => Strokes.Clear())
                 .DisposeWith(disposables);
+
+            // Items made while the whiteboard is open (the toolbar's sticky note, an item's
+            // screenshot) are put on the sheet; the scatter view places them at their DropLocation.
+            MessageBus.Current.Listen<Fennedor.Reactiv.Events.AddMediaItemEvent>()
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Where(x => x.MediaItemView != null && AppInfo.Instance.CurrentApp == AppID.Scribble)
+                .Subscribe(x => Items.Add(x.MediaItemView))
+                .DisposeWith(disposables);
         }
 
         public ScribbleViewModel ScribbleViewModel { get; }
@@ -206,6 +214,7 @@ namespace Fennedor.Reactiv.ViewModels
             Strokes = storedStrokes;
             ClearHistory();
             SheetContentsLoaded = true;
+            MessageBus.Current.SendMessage(new Fennedor.Reactiv.Events.AllScatterItemsLoadedEvent(this));
         }
 
         /// <summary>Empties the sheet when the workspace is left.</summary>

@@ -53,6 +53,13 @@ namespace Fennedor.Reactiv.ViewModels
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(async p => await LoadStageWorkspaceAsync(p))
                 .DisposeWith(disposables);
+
+            // The background settings saved the workspace folder's background: show its (maybe new) file.
+            Locator.Current.GetService<StageBackgroundSettingsViewModel>()?.RequestStageBGUpdate
+                .Where(_ => AppInfo.Instance.CurrentApp != AppID.Speech && AppInfo.Instance.CurrentPresentation?.RootFolder != null)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ => Background.Background = AppInfo.Instance.CurrentPresentation?.RootFolder?.BackgroundViewModel)
+                .DisposeWith(disposables);
         }
 
         public ObservableCollection<MediaItemViewModel> Items { get => items; set => this.RaiseAndSetIfChanged(ref items, value); }
@@ -128,6 +135,22 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 this.Log().Error(e, "Reading the stage data failed: " + StageDataPath);
                 stored = new System.Collections.Generic.List<MediaItemViewModel>();
+            }
+
+            // The workspace's background is its root folder's background file with the settings
+            // kept for it (the add/edit wizard and the background settings write them there).
+            var rootFolder = presentation.RootFolder;
+            if (rootFolder != null)
+            {
+                try
+                {
+                    await rootFolder.LoadMetadata();
+                }
+                catch (Exception e)
+                {
+                    this.Log().Error(e, "Reading the background settings failed: " + rootFolder.AbsolutePath);
+                }
+                Background.Background = rootFolder.BackgroundViewModel;
             }
 
             Items.Clear();

@@ -116,7 +116,7 @@ namespace Fennedor.Reactiv.Common
             Spire.License.LicenseProvider.SetLicenseKey("YOUR_SPIRE_LICENSE_KEY");
             Spire.License.LicenseProvider.LoadLicense();
 
-            Locator.CurrentMutable.RegisterLazySingleton<Fennedor.Controls.IPlatformOperations>(() => new Fennedor.Controls.PlatformOperations());
+            Locator.CurrentMutable.RegisterLazySingleton<IPlatformOperations>(() => new Fennedor.Controls.PlatformOperations());
 
             SplashScreenHelper.ShowText(NonTranslatedStrings.VerifyingCacheFolders);
             SplashScreenHelper.ShowText("Creating folder: " + AppInfo.Instance.ApplicationDataPath);
@@ -833,6 +833,7 @@ namespace Fennedor.Reactiv.Common
             Locator.CurrentMutable.RegisterLazySingleton(() => new SystemIdentityViewModel(settings));
             Locator.CurrentMutable.Register<IViewFor<SystemIdentityViewModel>>(() => new SystemIdentityView());
 
+            Locator.CurrentMutable.RegisterLazySingleton<global::Fennedor.Reactiv.Interfaces.IHuddleAuthServiceSettings>(() => new HuddleAuthServiceSettings(Path.Combine(AppInfo.Instance.ApplicationCommonDataPath, "huddleids.json"), Environment.MachineName));
             Locator.CurrentMutable.RegisterLazySingleton(() => new HuddleIDViewModel());
             Locator.CurrentMutable.Register<IViewFor<HuddleIDViewModel>>(() => new HuddleIDView());
             Locator.CurrentMutable.RegisterLazySingleton(() => new HuddleMeetingIDSettingsViewModel(settings));

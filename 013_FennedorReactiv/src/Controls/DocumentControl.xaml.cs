@@ -325,6 +325,15 @@ namespace Fennedor.Reactiv.Controls
                         return;
                     }
 
+                    // A missing backing PDF is made by the cache service (with the thumbnail), as
+                    // ReactivSuite.EnsureBackingFile does; nothing else makes it for a library file.
+                    var cacheService = Locator.Current.GetService<Fennedor.Reactiv.Cache.IReactivCacheService>();
+                    if (cacheService != null && !Fennedor.Helpers.IO.File.Exists(cacheFilePath))
+                    {
+                        await Fennedor.Helpers.IO.Directory.CreateDirectoryAsync(ReactivSuite.GetCacheFolderPathEx(this.Source));
+                        await cacheService.CreateThumbnailAsync(this.Source, ReactivSuite.GetThumbnailFilePath(this.Source));
+                    }
+
                     // The cachefile might be getting constructed on another thread, wait until its ready
                     await Task.Run(async () =>
                     {

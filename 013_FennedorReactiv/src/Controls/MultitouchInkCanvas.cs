@@ -390,7 +390,7 @@ namespace Fennedor.Reactiv.Controls
                 }
 
                 //Update our edit stamp.
-                vm.StylusActivated.Execute();
+                vm.StylusActivated.Execute().Subscribe();
 
                 vm.EditMode = true;
 
@@ -589,7 +589,7 @@ namespace Fennedor.Reactiv.Controls
                     EndFauxDrawOnKeyUp();
 
                     //Update our edit stamp.
-                    vm.StylusActivated.Execute(e);
+                    vm.StylusActivated.Execute(e).Subscribe();
 
                     vm.EditMode = true;
                 }
@@ -714,7 +714,7 @@ namespace Fennedor.Reactiv.Controls
                                                      activeStrokes[e.Id]);
                         }
 
-                        vm.StylusDeActivated.Execute(e);
+                        vm.StylusDeActivated.Execute(e).Subscribe();
                     }
 
                     if (UseBezier)
@@ -738,7 +738,7 @@ namespace Fennedor.Reactiv.Controls
                 // stylus must still be deactivated so the edit stamp closes.
                 if (e.PointerType == ReactivPointerArgs.EventType.Pen && pointerIds.Contains(e.Id))
                 {
-                    vm.StylusDeActivated.Execute(e);
+                    vm.StylusDeActivated.Execute(e).Subscribe();
                 }
             }
 
@@ -985,7 +985,7 @@ namespace Fennedor.Reactiv.Controls
                                                      activeStrokes[e.Id]);
                         }
 
-                        vm.StylusDeActivated.Execute(e);
+                        vm.StylusDeActivated.Execute(e).Subscribe();
                     }
 
                     if (UseBezier)
@@ -1237,7 +1237,7 @@ namespace Fennedor.Reactiv.Controls
                                                      activeStrokes[e.Id]);
                         }
 
-                        vm.StylusDeActivated.Execute(e);
+                        vm.StylusDeActivated.Execute(e).Subscribe();
                     }
 
                     if (UseBezier)

@@ -126,7 +126,7 @@ namespace Fennedor.Reactiv.Views
 						else
 						{
 							if (this.ViewModel != null)
-								this.ViewModel.NewPublicPresentation.Execute(DroppedFilePaths);
+								this.ViewModel.NewPublicPresentation.Execute(DroppedFilePaths).Subscribe(_ => { }, _ => { });
 						}
 					}
 					else
@@ -138,11 +138,11 @@ namespace Fennedor.Reactiv.Views
 						{
 							if (AppInfo.Instance.CurrentWorkspaceTab == WorkspaceTabEnum.Local)
 							{
-								this.ViewModel.NewPublicPresentation.Execute(DroppedFilePaths);
+								this.ViewModel.NewPublicPresentation.Execute(DroppedFilePaths).Subscribe(_ => { }, _ => { });
 							}
 							else if (AppInfo.Instance.CurrentWorkspaceTab == WorkspaceTabEnum.Remote  && AppInfo.Instance.ActiveUser is NetworkUser && DroppedFilePaths[0].StartsWith("\\\\"))
 							{
-								this.ViewModel.NewPublicPresentation.Execute(DroppedFilePaths);
+								this.ViewModel.NewPublicPresentation.Execute(DroppedFilePaths).Subscribe(_ => { }, _ => { });
 							}
 						}
 					}

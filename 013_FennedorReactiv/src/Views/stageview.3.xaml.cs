@@ -453,6 +453,7 @@ namespace Fennedor.Reactiv.Views
             // model the stage stays unbound.
             vmdisposables?.Clear();
             if (viewModel == null) return;
+            viewModel.ScatterView = this.PART_ScatterView;
 
             this.WhenAnyValue(x => x.ViewModel.Items)
                 .BindTo(this.PART_ScatterView, x => x.ItemsSource)

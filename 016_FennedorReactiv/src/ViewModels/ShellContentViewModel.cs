@@ -185,6 +185,7 @@ namespace Fennedor.Reactiv.ViewModels
             this.WhenAnyValue(x => x.CurrentViewModel)
                 .Subscribe(x =>
                 {
+                    Locator.Current.GetService<WebBrowserService>().BrowserShowing = x is LauncherWebControlViewModel;
                     if (CurrentViewModel is LauncherViewModel)
                     {
                         currentHelpContext = currentTourContext = AppContext.Launcher;
@@ -447,6 +448,10 @@ namespace Fennedor.Reactiv.ViewModels
                                 dispose.Dispose();
                             });
                         }
+                        else if (x.Command == LibraryCommands.Home)
+                            MessageBus.Current.SendMessage(new NavigateHomeEvent(true));
+                        else if (x.Command == LibraryCommands.MirrorScreen)
+                            ScreenMirror.Execute((LibraryButtonEvent.ScreenMirrorInfo)x.Parameter).Subscribe();
                     })
                     .DisposeWith(d);
 
@@ -524,7 +529,7 @@ namespace Fennedor.Reactiv.ViewModels
             SelectSettingsCommand = ReactiveCommand.Create(() =>
             {
                 PlayerSettings.IsInPresentation = true;
-                Locator.Current.GetService<MainMenuViewModel>().EditPresentation.Execute(AppInfo.Instance.CurrentPresentation);
+                Locator.Current.GetService<MainMenuViewModel>().EditPresentation.Execute(AppInfo.Instance.CurrentPresentation).Subscribe(_ => { }, _ => { });
             }).DisposeWith(disposables);
 
             ScreenMirror = ReactiveCommand.CreateFromTask<LibraryButtonEvent.ScreenMirrorInfo, LibraryButtonEvent.ScreenMirrorInfo>(
@@ -536,7 +541,7 @@ namespace Fennedor.Reactiv.ViewModels
                 .Subscribe(e =>
                 {
                     PlayerSettings.IsInPresentation = false;
-                    ExplorerCommand.Execute();
+                    ExplorerCommand.Execute().Subscribe();
                 })
                 .DisposeWith(disposables);
 

@@ -144,7 +144,7 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 // Presentation mode is set before the current presentation is opened for editing.
                 this.PlayerSettings.IsInPresentation = true;
-                DependencyResolverMixins.GetService<MainMenuViewModel>(Locator.Current, null).EditPresentation.Execute(this.AppInfo.CurrentPresentation);
+                DependencyResolverMixins.GetService<MainMenuViewModel>(Locator.Current, null).EditPresentation.Execute(this.AppInfo.CurrentPresentation).Subscribe(_ => { }, _ => { });
             })
             .DisposeWith(this.disposables);
 
@@ -155,7 +155,7 @@ namespace Fennedor.Reactiv.ViewModels
                 // Presentation mode is cleared before navigating home.
                 this.PlayerSettings.IsInPresentation = false;
 
-                this.ExplorerCommand.Execute();
+                this.ExplorerCommand.Execute().Subscribe(_ => { }, _ => { });
             })
             .DisposeWith(this.disposables);
 
@@ -169,7 +169,7 @@ namespace Fennedor.Reactiv.ViewModels
                 if (e.State != ShowSettingsState.Off)
                 {
                     this.FloatingKeyboardViewModel.ShowPopOutKeyboard = false;
-                    this.ShowSettingsCommand.Execute(e.State);
+                    this.ShowSettingsCommand.Execute(e.State).Subscribe(_ => { }, _ => { });
                 }
             })
             .DisposeWith(this.disposables);

@@ -757,7 +757,7 @@ namespace Fennedor.Reactiv.Views
                         return;
 
                     var library = AppInfo.Instance.CurrentLibraryVM;
-                    library?.ScreenRecordCommand.Execute();
+                    library?.ScreenRecordCommand.Execute().Subscribe(_ => { }, _ => { });
                 }
                 e.Handled = true;
             }

@@ -162,11 +162,15 @@ namespace Fennedor.Reactiv.Services
                 foreach (var v in added)
                     v.LoadStoredSnapshot();
 
+                var removed = videoCache.Keys.Where(k => newVideos.All(v => v.Moniker != k)).ToList();
                 videoCache.Edit(u =>
                 {
-                    u.RemoveKeys(u.Keys.Where(k => newVideos.All(v => v.Moniker != k)).ToList());
+                    u.RemoveKeys(removed);
                     u.AddOrUpdate(added);
                 });
+                // The views showing an unplugged camera stop it and retry later.
+                foreach (var moniker in removed)
+                    MessageBus.Current.SendMessage(new global::Fennedor.Reactiv.Events.VideoDeviceDisposedEvent(moniker));
                 microphoneCache.Edit(u =>
                 {
                     var list = microphones.Where(d => d.IsEnabled).ToList();

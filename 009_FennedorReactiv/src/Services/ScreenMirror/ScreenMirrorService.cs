@@ -52,6 +52,10 @@ namespace Fennedor.Reactiv.Services
                 .Bind(out miracastClients).Subscribe().DisposeWith(disposables);
             connections.Connect().Filter(c => c.ConnectionType == ScreenMirrorConnectionType.Chromecast)
                 .Bind(out chromecastClients).Subscribe().DisposeWith(disposables);
+
+            // The canvas, the shell and presenter mode set a sender's volume through the bus.
+            MessageBus.Current.Listen<Events.ScreenMirrorVolumeEvent>()
+                .Subscribe(e => SetVolume(e.ConnectionId, e.ConnectionType, e.Volume)).DisposeWith(disposables);
         }
 
         public IScreenMirrorServerApi AirPlayServer { get; }

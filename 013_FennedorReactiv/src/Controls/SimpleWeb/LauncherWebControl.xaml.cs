@@ -453,7 +453,7 @@ namespace Fennedor.Reactiv.Controls.SimpleWeb
                     // IsImportingURL stays true for the whole import, including the dialog, so
                     // shortcuts such as Ctrl+M stay off. It is reset on cancel and at the end.
                     ViewModel.IsImportingURL = true;
-                    if (await service.ShowDialogAsync(dialog) == StandardMessageBoxResult.Cancel)
+                    if (await service.ShowDialogAsync(dialog) != StandardMessageBoxResult.Yes)
                     {
                         ViewModel.IsImportingURL = false;
                         return;

@@ -93,7 +93,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
         /// </summary>
         private void MainGrid_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            mainMenuViewModel.CancelPresentationMenu.Execute();
+            mainMenuViewModel.CancelPresentationMenu.Execute().Subscribe(_ => { }, _ => { });
         }
     }
 }

@@ -110,7 +110,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                 mainMenuViewModel.LastTouchPos = e.GetPosition(this);
                 if (fe.DataContext is PresentationModel presentation)
                 {
-                    mainMenuViewModel?.Hold?.Execute(presentation);
+                    mainMenuViewModel?.Hold?.Execute(presentation).Subscribe(_ => { }, _ => { });
                 }
 
             }
@@ -138,7 +138,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                         // Keep the state of the MainMenu CurrentSignedInUserPresentation the same as the for loop                        
                         mainMenuViewModel.CurrentSignedInUserPresentation = presentation;
                     }
-                    mainMenuViewModel?.Hold?.Execute(presentation);
+                    mainMenuViewModel?.Hold?.Execute(presentation).Subscribe(_ => { }, _ => { });
                 }
 
             }
@@ -150,7 +150,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
         /// </summary>
         private void NetworkProjectPanel_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            mainMenuViewModel.CancelPresentationMenu.Execute();
+            mainMenuViewModel.CancelPresentationMenu.Execute().Subscribe(_ => { }, _ => { });
         }
 
 

@@ -97,7 +97,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                 mainMenuViewModel.LastTouchPos = e.GetPosition(this);
                 if (e1.DataContext is PresentationModel presentation)
                 {
-                    mainMenuViewModel?.Hold?.Execute(presentation);
+                    mainMenuViewModel?.Hold?.Execute(presentation).Subscribe(_ => { }, _ => { });
                 }
             }
         }
@@ -120,14 +120,14 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                     // user's before the menu opens.
                     if(e1.Name == "NetworkPresentationEllipsis") 
                         mainMenuViewModel.CurrentSignedInUserPresentation = rightUpPresentation;
-                    mainMenuViewModel?.Hold?.Execute(rightUpPresentation);
+                    mainMenuViewModel?.Hold?.Execute(rightUpPresentation).Subscribe(_ => { }, _ => { });
                 }
             }
         }
 
         private void NetworkProjectPanel_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            mainMenuViewModel.CancelPresentationMenu.Execute();
+            mainMenuViewModel.CancelPresentationMenu.Execute().Subscribe(_ => { }, _ => { });
         }
 
         protected virtual void Dispose(bool disposing)

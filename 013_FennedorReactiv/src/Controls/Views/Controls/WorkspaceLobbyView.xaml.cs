@@ -171,7 +171,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls {
 
         private void ItemMouseDown(object sender, MouseButtonEventArgs e) {
             // A press on any item or on the empty lobby closes an open presentation menu.
-            mainMenuViewModel?.CancelPresentationMenu.Execute();
+            mainMenuViewModel?.CancelPresentationMenu.Execute().Subscribe(_ => { }, _ => { });
         }
 
         private void Grid_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e) {
@@ -195,7 +195,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls {
 
             var presentationModel = fe.DataContext as PresentationModel;
             if (!(presentationModel is null)) {
-                mainMenuViewModel?.Hold?.Execute(presentationModel);
+                mainMenuViewModel?.Hold?.Execute(presentationModel).Subscribe(_ => { }, _ => { });
             }
         }
 
@@ -216,12 +216,12 @@ namespace Fennedor.Reactiv.Controls.Views.Controls {
                 mainMenuViewModel.CurrentSignedInUserPresentation = presentationModel;
             }
             if (!(presentationModel is null)) {
-                mainMenuViewModel?.Hold?.Execute(presentationModel);
+                mainMenuViewModel?.Hold?.Execute(presentationModel).Subscribe(_ => { }, _ => { });
             }
         }
 
         private void Viewbox_Loaded(object sender, RoutedEventArgs e) {
-            mainMenuViewModel?.CancelPresentationMenu.Execute();
+            mainMenuViewModel?.CancelPresentationMenu.Execute().Subscribe(_ => { }, _ => { });
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls {
         /// CancelPresentationMenu more than once.
         /// </summary>
         private void MainGrid_MouseDown(object sender, MouseButtonEventArgs e) {
-            mainMenuViewModel?.CancelPresentationMenu.Execute();
+            mainMenuViewModel?.CancelPresentationMenu.Execute().Subscribe(_ => { }, _ => { });
         }
 
 

@@ -125,7 +125,7 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
             // Does nothing until a device has been clicked at least once, or when the command is
             // not set.
             if (vm != null && c != null)
-                vm.OpenCaptureDeviceSettings?.Execute(c);
+                vm.OpenCaptureDeviceSettings?.Execute(c).Subscribe(_ => { }, _ => { });
         }
 
 		private void mainGrid_MouseUp(object sender, MouseButtonEventArgs e)

@@ -129,7 +129,7 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
             // Does nothing until a camera has been clicked at least once, or when the command is
             // not set.
             if (vm != null && c != null)
-                vm.OpenConfCamSettings?.Execute(c);
+                vm.OpenConfCamSettings?.Execute(c).Subscribe(_ => { }, _ => { });
         }
 
 		private void mainGrid_MouseUp(object sender, MouseButtonEventArgs e)

@@ -41,7 +41,7 @@ namespace Fennedor.Reactiv.Controls.Views.Speech
             // SelectedRecentSpeech currently holds.
             this.NextCommand = ReactiveUI.ReactiveCommand.Create(() =>
             {
-                (DataContext as SpeechMenuViewModel)?.SelectRecentSpeechCommand.Execute();
+                (DataContext as SpeechMenuViewModel)?.SelectRecentSpeechCommand.Execute().Subscribe(_ => { }, _ => { });
             });
 
             this.Loaded += OnViewLoaded;
@@ -146,7 +146,7 @@ namespace Fennedor.Reactiv.Controls.Views.Speech
                     if (DataContext is SpeechMenuViewModel viewModel)
                     {
                         viewModel.SelectedRecentSpeech = speech;
-                        viewModel.SelectRecentSpeechCommand.Execute();
+                        viewModel.SelectRecentSpeechCommand.Execute().Subscribe(_ => { }, _ => { });
                     }
                 }
             }

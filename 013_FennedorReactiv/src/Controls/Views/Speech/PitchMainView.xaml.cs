@@ -190,7 +190,7 @@ public partial class PitchMainView : UserControl
         // speech as its selection.
         if (selectedRecentSpeech is not null && viewModel is not null && selectedRecentSpeech == viewModel.SelectedRecentSpeech)
         {
-            viewModel.SelectRecentSpeechCommand.Execute();
+            viewModel.SelectRecentSpeechCommand.Execute().Subscribe(_ => { }, _ => { });
         }
     }
 

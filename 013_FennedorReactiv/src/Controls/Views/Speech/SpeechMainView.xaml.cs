@@ -1,3 +1,4 @@
+using System;
 using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
@@ -35,7 +36,7 @@ namespace Fennedor.Reactiv.Controls.Views.Speech
             var vm = this.DataContext as SpeechMenuViewModel;
             if (vm != null)
             {
-                vm.SelectRecentSpeechCommand.Execute();
+                vm.SelectRecentSpeechCommand.Execute().Subscribe(_ => { }, _ => { });
             }
         }
 
@@ -75,7 +76,7 @@ namespace Fennedor.Reactiv.Controls.Views.Speech
                 // Opens only when the clicked item is already the selected one, so a double click
                 // on an item not yet selected is ignored.
                 if (item == vm.SelectedRecentSpeech)
-                    vm.SelectRecentSpeechCommand.Execute();
+                    vm.SelectRecentSpeechCommand.Execute().Subscribe(_ => { }, _ => { });
             }
         }
         /// <summary>
