@@ -11,7 +11,7 @@ using File = Fennedor.Helpers.IO.File;
 namespace Fennedor.Reactiv.Cache
 {
     /// <summary>
-    /// The cache service: hands each file to the cache creator that lists its extension (image,
+    /// The cache service: hands each file to the cache creator that lists its extension (image, video,
     /// PDF, Word, Excel, PowerPoint, text, XPS, web link, sticky note) and makes its thumbnail of
     /// ReactivSuite.ThumbSize at the given cache path; loads, renames and deletes cached
     /// thumbnails. After work of a creator its GC weight is added up; at
@@ -30,6 +30,7 @@ namespace Fennedor.Reactiv.Cache
             creators = new List<ReactivCacheCreator>
             {
                 new ReactivCacheCreatorImage(),
+                new ReactivCacheCreatorVideo(),
                 new ReactivCacheCreatorPdf(),
                 new ReactivCacheCreatorWord(),
                 new ReactivCacheCreatorExcel(),

@@ -91,6 +91,16 @@ namespace Fennedor.Reactiv.ViewModels
             Back = ReactiveCommand.CreateFromTask(GoBack).DisposeWith(disposables);
             AddURLCommand = ReactiveCommand.Create(() => { }).DisposeWith(disposables);
             HelpCommand = ReactiveCommand.CreateFromTask(ProcessHelpCommand).DisposeWith(disposables);
+
+            // A view rewrote an item's file or thumbnail: the listed item reloads (or remakes) it.
+            MessageBus.Current.Listen<Fennedor.Reactiv.Events.ReplaceThumbEvent>().Subscribe(e =>
+            {
+                var item = CurrentItems?.FirstOrDefault(x => string.Equals(x.AbsolutePath, e.AbsolutePath, StringComparison.OrdinalIgnoreCase));
+                if (item == null)
+                    return;
+                item.ThumbTimestamp = File.GetLastWriteTimeUtc(item.AbsolutePath);
+                Locator.Current.GetService<Fennedor.Reactiv.Cache.IReactivCacheQueue>()?.LoadThumbnailAsync(item, true).Forget();
+            }).DisposeWith(disposables);
         }
 
         public ViewModelActivator Activator { get; } = new ViewModelActivator();
@@ -312,6 +322,11 @@ namespace Fennedor.Reactiv.ViewModels
                 item.Library = LibraryViewModel;
                 folder.Items.Add(item);
             }
+
+            // Each listed item gets its cached thumbnail loaded, or made by its cache creator.
+            var cacheQueue = Locator.Current.GetService<Fennedor.Reactiv.Cache.IReactivCacheQueue>();
+            foreach (var item in folder.Items.ToList())
+                cacheQueue?.LoadThumbnailAsync(item).Forget();
         }
 
         /// <summary>The sub-folders and the supported files of path (full paths); empty when it cannot be read.</summary>

@@ -533,7 +533,7 @@ namespace Fennedor.Reactiv.ViewModels
             IsBeingPinned = false;
             IsPinned = true;
             var folder = await GetDirectory();
-            var filename = await GetFileName();
+            var filename = await GetInkSaveFileName();
             IsInked = false;
             var source = string.IsNullOrEmpty(OriginalPath) ? AbsolutePath : OriginalPath;
             return Tuple.Create(false, System.IO.Path.Combine(folder, filename), System.IO.Path.GetExtension(source));

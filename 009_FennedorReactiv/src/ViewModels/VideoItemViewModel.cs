@@ -181,7 +181,7 @@ namespace Fennedor.Reactiv.ViewModels
             IsBeingPinned = false;
             IsPinned = true;
             var folder = await GetDirectory();
-            var filename = await GetFileName();
+            var filename = await GetInkSaveFileName();
             var inkdir = folder;
             if (AppInfo.Instance.ActiveUser is CloudUser)
             {

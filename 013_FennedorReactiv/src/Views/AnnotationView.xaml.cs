@@ -566,7 +566,9 @@ namespace Fennedor.Reactiv.Views
                     saveDialog.Placement = PlacementMode.Custom;
                 }
 
+                saveDialog.SaveFileName = await vm.Parent.GetFileName();
                 var saveResult = await saveDialog.ShowAsync();
+                vm.Parent.InkSaveFileName = saveResult ? saveDialog.SaveFileName : null;
                 interaction.SetOutput(saveResult);
             }).DisposeWith(disp);
 

@@ -186,8 +186,10 @@ namespace Fennedor.Reactiv.ViewModels
                     {
                         var scvm = DependencyResolverMixins.GetService<ShellContentViewModel>(Locator.Current, null);
                         // Nothing happens if the shell content cannot fire the browser trigger at
-                        // this moment.
-                        if (scvm.CanFire(ShellTrigger.Browser))
+                        // this moment, unless the browser shows: then the link is loaded in it
+                        // (LauncherWebControl listens for RemoteWebLinkInBrowserEvent).
+                        var browserShowing = Locator.Current.GetService<WebBrowserService>().BrowserShowing;
+                        if (scvm.CanFire(ShellTrigger.Browser) || browserShowing)
                         {
                             // The async lambda becomes an async void Action, so Invoke returns at
                             // the first await, before the dialog closes.
@@ -218,7 +220,10 @@ namespace Fennedor.Reactiv.ViewModels
                                 // result drops the link.
                                 if (await DependencyResolverMixins.GetService<IDialogHostService>(Locator.Current, null).ShowDialogAsync<FileUploadDialogResult>(dont) == FileUploadDialogResult.Launch)
                                 {
-                                    scvm.StartBrowserFromUrlImport(args.TextSent);
+                                    if (browserShowing)
+                                        MessageBus.Current.SendMessage(new RemoteWebLinkInBrowserEvent(args.TextSent));
+                                    else
+                                        scvm.StartBrowserFromUrlImport(args.TextSent);
                                 }
                             });
                         }
