@@ -245,7 +245,7 @@ namespace Fennedor.Reactiv.Views
 
                                      SaveMessageDialog message = new SaveMessageDialog();
 
-                                     var image = (vBrush.Visual as Image).Source;
+                                     var image = (vBrush.Visual as Image)?.Source;
 
                                      string scribbleDataFolderPath = LibraryViewModel.GetRootFolderPath(Library);
                                      // DEXT saves under Documents in a folder named after the
