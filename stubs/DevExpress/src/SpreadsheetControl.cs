@@ -106,38 +106,54 @@ namespace DevExpress.Xpf.Spreadsheet
         public bool ShowStatusBar { get; set; } = true;
         public bool ShowTabSelector { get; set; } = true;
 
+        /// <summary>The active sheet; an index outside the workbook is refused. A dependency property, so the view binds it.</summary>
+        public static readonly DependencyProperty ActiveSheetIndexProperty = DependencyProperty.Register(nameof(ActiveSheetIndex), typeof(int), typeof(SpreadsheetControl),
+            new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => ((SpreadsheetControl)d).OnActiveSheetIndexChanged((int)e.NewValue),
+                (d, v) => ((SpreadsheetControl)d).CoerceSheetIndex((int)v)));
+
         public int ActiveSheetIndex
         {
-            get => activeSheetIndex;
-            set
-            {
-                if (value < 0 || value >= workbook.Sheets.Count || value == activeSheetIndex)
-                {
-                    return;
-                }
+            get => (int)GetValue(ActiveSheetIndexProperty);
+            set => SetValue(ActiveSheetIndexProperty, value);
+        }
 
-                var old = ActiveWorksheet?.Name;
-                activeSheetIndex = value;
-                ActiveSheetChanged?.Invoke(this, new ActiveSheetChangedEventArgs(old, ActiveWorksheet?.Name));
-                RaiseVisibleRangeChanged();
+        private object CoerceSheetIndex(int value) => value < 0 || value >= workbook.Sheets.Count ? activeSheetIndex : value;
+
+        private void OnActiveSheetIndexChanged(int value)
+        {
+            if (value == activeSheetIndex)
+            {
+                return;
             }
+
+            var old = ActiveWorksheet?.Name;
+            activeSheetIndex = value;
+            ActiveSheetChanged?.Invoke(this, new ActiveSheetChangedEventArgs(old, ActiveWorksheet?.Name));
+            RaiseVisibleRangeChanged();
         }
 
         public Worksheet ActiveWorksheet => activeSheetIndex < workbook.Sheets.Count ? workbook.Sheets[activeSheetIndex] as Worksheet : null;
 
-        /// <summary>Zoom of the active view in percent.</summary>
+        /// <summary>Zoom of the active view in percent (10 to 400). A dependency property, so the view binds it.</summary>
+        public static readonly DependencyProperty ActiveViewZoomProperty = DependencyProperty.Register(nameof(ActiveViewZoom), typeof(int), typeof(SpreadsheetControl),
+            new FrameworkPropertyMetadata(100, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => ((SpreadsheetControl)d).OnActiveViewZoomChanged((int)e.NewValue),
+                (d, v) => Math.Max(10, Math.Min(400, (int)v))));
+
         public int ActiveViewZoom
         {
-            get => activeViewZoom;
-            set
+            get => (int)GetValue(ActiveViewZoomProperty);
+            set => SetValue(ActiveViewZoomProperty, value);
+        }
+
+        private void OnActiveViewZoomChanged(int zoom)
+        {
+            if (zoom != activeViewZoom)
             {
-                var zoom = Math.Max(10, Math.Min(400, value));
-                if (zoom != activeViewZoom)
-                {
-                    activeViewZoom = zoom;
-                    ZoomChanged?.Invoke(this, EventArgs.Empty);
-                    RaiseVisibleRangeChanged();
-                }
+                activeViewZoom = zoom;
+                ZoomChanged?.Invoke(this, EventArgs.Empty);
+                RaiseVisibleRangeChanged();
             }
         }
 
@@ -206,6 +222,7 @@ namespace DevExpress.Xpf.Spreadsheet
             }
 
             activeSheetIndex = 0;
+            SetCurrentValue(ActiveSheetIndexProperty, 0);
             foreach (var sheet in workbook.Worksheets)
             {
                 sheet.Scrolled += OnSheetScrolled;
