@@ -150,6 +150,9 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
                     PreviewTouchUp += SpreadsheetView_PreviewTouchUp;
                 }
 
+                // The sheet's ink is drawn with the item's pen (colour, eraser, laser).
+                PART_InkCanvas.AnnotationViewModel = vm.AnnotationViewModel;
+
                 // Touch manipulation is on only when neither annotation editing nor the keyboard
                 // edit mode is active, so ink and typing are not taken as pans.
                 vm.WhenAnyValue(x => x.AnnotationViewModel.EditMode, x => x.AnnotationViewModel.FauxKeyboardEditMode,
