@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -21,15 +22,15 @@ namespace Fennedor.Reactiv.Helpers
                 return;
             var user = AppInfo.Instance.ActiveUser;
             var workspaceFolder = AppInfo.Instance.CurrentPresentation?.RootProjectPaths.FirstOrDefault();
-            var files = paths.Where(File.Exists).ToList();
+            List<string> files;
 
             if (copyToWorkspace && !string.IsNullOrWhiteSpace(workspaceFolder))
             {
+                files = new List<string>();
                 var shell = Locator.Current.GetService<IShellContentViewModel>();
                 if (shell != null) shell.FileDropCopyingInProgress = true;
                 try
                 {
-                    files.Clear();
                     foreach (var path in paths)
                         await CopyIntoAsync(user, path, workspaceFolder, replaceExisting, files);
                 }
@@ -37,6 +38,10 @@ namespace Fennedor.Reactiv.Helpers
                 {
                     if (shell != null) shell.FileDropCopyingInProgress = false;
                 }
+            }
+            else
+            {
+                files = paths.Where(File.Exists).ToList();
             }
 
             foreach (var file in files)
@@ -47,7 +52,7 @@ namespace Fennedor.Reactiv.Helpers
             }
         }
 
-        private static async Task CopyIntoAsync(Models.UserManagement.BaseUser user, string source, string destFolder, bool replaceExisting, System.Collections.Generic.List<string> copiedFiles)
+        private static async Task CopyIntoAsync(Models.UserManagement.BaseUser user, string source, string destFolder, bool replaceExisting, List<string> copiedFiles)
         {
             if (Directory.Exists(source))
             {
