@@ -86,7 +86,7 @@ namespace Fennedor.Tests.AppDevices
         }
 
         private static Projector Connect(FakeProjector fake, string password = null)
-            => new Projector("127.0.0.1", null, "test", fake.Port, password) { TimeoutMilliseconds = 3000 };
+            => new Projector("127.0.0.1", null, "test", fake.Port, password);
 
         [Theory]
         [InlineData(true, "%1POWR 1", "%1POWR=OK", true)]
@@ -112,7 +112,7 @@ namespace Fennedor.Tests.AppDevices
                 cmd.StartsWith("%1INPT ") ? "%1INPT=OK" : "%1ERR1"))
             {
                 Projector reported = null;
-                var projector = new Projector("127.0.0.1", p => reported = p, "test", fake.Port) { TimeoutMilliseconds = 3000 };
+                var projector = new Projector("127.0.0.1", p => reported = p, "test", fake.Port);
 
                 Assert.True(await projector.FetchProjectorInputs());
                 Assert.Same(projector, reported);
@@ -157,7 +157,7 @@ namespace Fennedor.Tests.AppDevices
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var projector = new Projector("127.0.0.1", null, "test", port) { TimeoutMilliseconds = 2000 };
+            var projector = new Projector("127.0.0.1", null, "test", port);
             Assert.Equal(-1, await projector.GetPowerState());
         }
     }

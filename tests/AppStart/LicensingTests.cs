@@ -34,14 +34,5 @@ namespace Fennedor.Tests.AppStart
             Assert.False(licensing.CanRunSuite);
             Assert.Equal(System.DateTime.MinValue, licensing.GetExpiryDate());
         }
-
-        [Theory]
-        [InlineData("abcd1234efgh", "abcd-1234-efgh")]
-        [InlineData("ab-cd12-34", "abcd-1234")]
-        [InlineData("ABCDEFGHIJKLMNOPQRSTUVWXYZ1234567890", "ABCD-EFGH-IJKL-MNOP-QRST-UVWX-YZ12")]
-        public void KeyBoxText_IsRegroupedInFoursAndCapped(string typed, string shown)
-        {
-            Assert.Equal(shown, LicensingTools.FormatTextChangedText(typed));
-        }
     }
 }

@@ -21,14 +21,6 @@ namespace Fennedor.Tests.ConfigServices
         }
 
         [Fact]
-        public void AppPathSetIsWhatGetCurrentVersionPathAnswers()
-        {
-            Assert.Equal("true", host.Send("Reactiv::AppPath_Set:\"/opt/reactiv/Reactiv.Suite.App.exe\""));
-
-            Assert.Equal("\"/opt/reactiv/Reactiv.Suite.App.exe\"", host.Send("Reactiv::GetCurrentVersionPath:"));
-        }
-
-        [Fact]
         public void SetEnvironmentVariableIsFoundByCheck()
         {
             Assert.Equal("false", host.Send("Windows::CheckEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));

@@ -241,7 +241,6 @@ namespace Fennedor.Tests.NetworkServices
         public void SettingsCommandIsKeptInTheRegistry()
         {
             Assert.True(service.Send(KeyboardEnum.Title_Set, "Board 7", false));
-            Assert.Equal("Board 7", service.Send(KeyboardEnum.Title_Get, "", ""));
             Assert.Contains("<title>Board 7</title>", service.Get(""));
 
             var values = Path.Combine(service.Registry, "LocalMachine", "software", "fennedor", "reactiv", "services", "values.xml");

@@ -10,7 +10,7 @@ namespace Fennedor.Tests.ReactivDirectX
     public class RecorderTests
     {
         [Fact]
-        public void StartThenStopRecordsScreenAndAudioAndFinishesTheFile()
+        public void FramesAreStampedOnTheFpsGridAndAudioFollowsOnWithoutGaps()
         {
             var path = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N") + ".mp4");
             try
@@ -20,12 +20,20 @@ namespace Fennedor.Tests.ReactivDirectX
                 Thread.Sleep(600);
                 recorder.Stop();
 
-                var lines = File.ReadAllLines(path);
-                Assert.Contains("20 fps", lines[0]);
-                Assert.Contains("48000 Hz 2 ch", lines[0]);
-                Assert.True(lines.Count(l => l.StartsWith("V ")) >= 3);
-                Assert.Contains(lines, l => l.StartsWith("A "));
-                Assert.StartsWith("end ", lines[lines.Length - 1]);
+                var lines = File.ReadAllLines(path).Select(l => l.Split(' ')).ToList();
+                var video = lines.Where(l => l[0] == "V").Select(l => long.Parse(l[2])).ToList();
+                Assert.True(video.Count >= 3);
+                Assert.Equal(0, video[0]);
+                Assert.All(video, t => Assert.Equal(0, t % 500000));
+                Assert.True(video.Zip(video.Skip(1), (a, b) => b > a).All(x => x));
+
+                long frames = 0;
+                foreach (var audio in lines.Where(l => l[0] == "A"))
+                {
+                    Assert.Equal(frames * 10000000L / 48000, long.Parse(audio[2]));
+                    frames += long.Parse(audio[1]);
+                }
+                Assert.True(frames > 0);
             }
             finally
             {

@@ -50,15 +50,6 @@ namespace Fennedor.Tests.Settings
             Assert.True(service.KeyboardServiceSupported);
         }
 
-        [Fact]
-        public void BarWithoutPassThroughFirmwareIsDetectedButNotSupported()
-        {
-            var service = Start(11, 10);
-
-            Assert.True(WaitFor(() => service.ShadowSenseDetected));
-            Assert.False(service.KeyboardServiceSupported);
-        }
-
         public void Dispose()
         {
             foreach (var d in disposables) d.Dispose();

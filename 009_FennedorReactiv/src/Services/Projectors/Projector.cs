@@ -50,7 +50,7 @@ namespace Fennedor.Reactiv.Services.Projectors
 
         public int InitialSelectedInputIndex { get; private set; } = -1;
 
-        public int TimeoutMilliseconds { get; set; } = 5000;
+        private const int TimeoutMilliseconds = 5000;
 
         /// <summary>
         /// The name for an input code: its type word and number ("31" gives "DIGITAL 1").
