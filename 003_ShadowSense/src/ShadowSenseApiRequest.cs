@@ -13,20 +13,12 @@ namespace ShadowSense
 	/// RetryCount defaults to 10 attempts handed to the device write.
 	/// </summary>
 	internal class WriteFeatureReportWithAckRequest<TParameter> :
-		ShadowSenseApiRequest<AcknowledgeEvent>
+		WriteFeatureReportRequest<TParameter>
 	{
 		public WriteFeatureReportWithAckRequest(OutFeatureReport t, TParameter data, CancellationToken token, int retryCount = 10)
+			: base(t, data, token, retryCount)
 		{
-			ReportType = t;
-			Data = data;
-			Token = token;
-			RetryCount = retryCount;
 		}
-
-		public OutFeatureReport ReportType { get; private set; }
-		public TParameter Data { get; private set; }
-		public CancellationToken Token { get; private set; }
-		public int RetryCount { get; private set; }
 	}
 
 	/// <summary>
@@ -89,7 +81,7 @@ namespace ShadowSense
 				return;
 			}
 
-			var result = await device.HidWriteFeatureDataWithRetries(data, request.Token, request.RetryCount);
+			var result = await Write(device, request, data);
 			switch (result.State)
 			{
 				// A Fail carrying an exception is rethrown to the caller through SetException, and
@@ -125,6 +117,11 @@ namespace ShadowSense
 					request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.DeviceReportFailureReceived, (byte)result.Retries));
 					break;
 			}
+		}
+
+		protected virtual Task<ShadowSenseDevice.HidDeviceAsyncCallStatus> Write(ShadowSenseDevice device, TRequest request, byte[] data)
+		{
+			return device.HidWriteFeatureDataWithRetries(data, request.Token, request.RetryCount);
 		}
 
 		/// <summary>

@@ -2669,6 +2669,23 @@ namespace ShadowSense
         {
             if (configuration == null) return false;
 
+            this.activeCameras = new Dictionary<int, Camera>();
+            ReadSetupConfiguration(reader, configuration, key => activeCameras.Add(key, new Camera(key, configuration.GetTotalLeds())));
+
+            // Acknowledge id 85 releases any pending input-report request that is waiting for
+            // setup data. The raw report is passed along as the result.
+            this.readInputAckEvent?.CheckAndSendAcknowledge(85, AcknowledgeState.Ok, reader.Data);
+            this.deviceConfigurationObservable.OnNext(configuration);
+
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the body of a setup report into configuration; activeCamera (may be null) gets
+        /// the key of each active camera.
+        /// </summary>
+        internal static void ReadSetupConfiguration(HidDataBufferReader reader, DeviceConfiguration configuration, Action<int> activeCamera)
+        {
             // The configuration is rebuilt from scratch on every setup report, so bars and the
             // active camera count are never carried over from earlier reports.
             configuration.ActiveCameras = 0;
@@ -2681,10 +2698,6 @@ namespace ShadowSense
             configuration.VerticalLeds = reader.ReadByte();
             configuration.CornerLeds = reader.ReadByte();
 
-            var totalLeds = configuration.GetTotalLeds();
-
-            this.activeCameras = new Dictionary<int, Camera>();
-
             for (int i = 0; i < configuration.Columns; i++)
             {
                 var sensorbar = new SensorBar(i);
@@ -2696,20 +2709,13 @@ namespace ShadowSense
                         // The camera key is column*CamerasPerSensorBar+camera. For example, with 2
                         // cameras per bar, column 3, camera 1 is key 7. One boolean per camera is
                         // read in that order.
-                        activeCameras.Add((i * configuration.CamerasPerSensorBar) + j, new Camera((i * configuration.CamerasPerSensorBar) + j, totalLeds));
+                        activeCamera?.Invoke((i * configuration.CamerasPerSensorBar) + j);
                         configuration.ActiveCameras++;
                     }
                 }
 
                 configuration.SensorBars.Add(sensorbar);
             }
-
-            // Acknowledge id 85 releases any pending input-report request that is waiting for
-            // setup data. The raw report is passed along as the result.
-            this.readInputAckEvent?.CheckAndSendAcknowledge(85, AcknowledgeState.Ok, reader.Data);
-            this.deviceConfigurationObservable.OnNext(configuration);
-
-            return true;
         }
 
         private bool ParseSetupRevision(HidDataBufferReader reader, DeviceConfiguration configuration)

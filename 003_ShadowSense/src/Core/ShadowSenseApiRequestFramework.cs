@@ -302,11 +302,9 @@ namespace ShadowSense
     /// delays before and after it.
     /// </summary>
     internal abstract class WriteFeatureReportWithAckRequestHandler<TParameter, TRequest> :
-        ShadowSenseApiRequestHandler<TRequest>
+        WriteFeatureReportRequestHandler<TParameter, TRequest>
         where TRequest : WriteFeatureReportWithAckRequest<TParameter>
     {
-        public abstract bool FormatWriteBuffer(TRequest request, out byte[] data);
-
         public int DelayBeforeWrite { get; private set; }
 
         public int DelayAfterWrite { get; private set; }
@@ -328,80 +326,13 @@ namespace ShadowSense
             DelayAfterWrite = delayAfterWrite;
         }
 
-        public override void Validate(ShadowSenseDevice device, TRequest request)
+        protected override Task<ShadowSenseDevice.HidDeviceAsyncCallStatus> Write(ShadowSenseDevice device, TRequest request, byte[] data)
         {
-        }
-
-        public override async Task Process(ShadowSenseDevice device, TRequest request)
-        {
-            if (!device.IsDeviceOpen())
-            {
-                request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.Offline));
-                return;
-            }
-
-            if (!IsReportSupported)
-            {
-                request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.OperationNotSupported));
-                return;
-            }
-
-            byte[] data;
-            bool formatted;
-            try
-            {
-                formatted = FormatWriteBuffer(request, out data);
-            }
-            catch (Exception)
-            {
-                data = new byte[0];
-                formatted = false;
-            }
-
-            if (!formatted)
-            {
-                ClearQueue();
-                request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.DeviceReportFormattingFailed));
-                return;
-            }
-
-            ShadowSenseDevice.HidDeviceAsyncCallStatus result;
             if (Supports.Acknowledge)
             {
-                result = await device.HidWriteFeatureDataWithRetriesAndAckAsync(data, (byte)request.ReportType, request.Token, request.RetryCount);
+                return device.HidWriteFeatureDataWithRetriesAndAckAsync(data, (byte)request.ReportType, request.Token, request.RetryCount);
             }
-            else
-            {
-                result = await device.HidWriteFeatureDataWithRetriesAsync(data, (byte)request.ReportType, request.Token, request.RetryCount, DelayBeforeWrite, DelayAfterWrite);
-            }
-
-            switch (result.State)
-            {
-                case AcknowledgeState.Fail:
-                    ClearQueue();
-                    if (result.Exception != null)
-                    {
-                        request.SetException(result.Exception);
-                    }
-                    else
-                    {
-                        request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.DeviceReportFailureReceived, (byte)result.Retries));
-                    }
-                    break;
-                case AcknowledgeState.Ok:
-                    request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.DeviceReportSuccessReceived, (byte)result.Retries));
-                    break;
-                case AcknowledgeState.CRCFail:
-                case AcknowledgeState.Canceled:
-                case AcknowledgeState.Timeout:
-                    ClearQueue();
-                    request.SetResult(new AcknowledgeEvent((byte)request.ReportType, result.State, (byte)result.Retries));
-                    break;
-                default:
-                    ClearQueue();
-                    request.SetResult(new AcknowledgeEvent((byte)request.ReportType, AcknowledgeState.DeviceReportFailureReceived, (byte)result.Retries));
-                    break;
-            }
+            return device.HidWriteFeatureDataWithRetriesAsync(data, (byte)request.ReportType, request.Token, request.RetryCount, DelayBeforeWrite, DelayAfterWrite);
         }
-    }
+}
 }

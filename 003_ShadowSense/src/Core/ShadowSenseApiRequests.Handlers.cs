@@ -574,24 +574,7 @@ namespace ShadowSense
             if (reader.ReadEnum<Parsers.HeaderType>() != Parsers.HeaderType.Setup) return false;
 
             value = new DeviceConfiguration();
-            value.Rows = reader.ReadByte();
-            value.Columns = reader.ReadByte();
-            value.CamerasPerSensorBar = reader.ReadByte();
-            value.HorizontalLeds = reader.ReadByte();
-            value.VerticalLeds = reader.ReadByte();
-            value.CornerLeds = reader.ReadByte();
-            value.SensorBars.Clear();
-            for (int i = 0; i < value.Columns; i++)
-            {
-                for (int j = 0; j < value.CamerasPerSensorBar; j++)
-                {
-                    if (reader.ReadBoolean())
-                    {
-                        value.ActiveCameras++;
-                    }
-                }
-                value.SensorBars.Add(new SensorBar(i));
-            }
+            ShadowSenseDevice.ReadSetupConfiguration(reader, value, null);
             return true;
         }
     }
