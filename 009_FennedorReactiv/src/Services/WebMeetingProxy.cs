@@ -29,20 +29,7 @@ namespace Fennedor.Reactiv.Services
         /// <summary>
         /// The link inside a piece of HTML, from "https://" on, or empty when there is none.
         /// </summary>
-        public virtual string GetLink(string linkString)
-        {
-            linkString = linkString.Trim('>');
-            linkString = linkString.Trim('\"');
-
-            int indexOfLink = linkString.IndexOf("https://");
-
-            if (indexOfLink == -1)
-            {
-                return string.Empty;
-            }
-
-            return linkString.Substring(indexOfLink);
-        }
+        public abstract string GetLink(string linkString);
 
         /// <summary>
         /// The service a join URL belongs to. A URL no service claims is an OutlookMeeting.

@@ -32,5 +32,10 @@ namespace Fennedor.Reactiv.Services
 
             return Regex.IsMatch(linkText, "^(href=\")?https\\:\\/\\/([\\w-]+\\.)*zoom\\.us\\/(j|w|my)\\/[\\w.-]+", RegexOptions.IgnoreCase);  // html string
         }
+
+        /// <summary>
+        /// Join links are cut out of HTML as the Webex proxy cuts them.
+        /// </summary>
+        public override string GetLink(string linkString) => CiscoWebexProxy.Instance.GetLink(linkString);
     }
 }
