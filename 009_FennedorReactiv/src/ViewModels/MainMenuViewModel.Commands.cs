@@ -467,26 +467,10 @@ namespace Fennedor.Reactiv.ViewModels
             await OpenAddEditWorkspaceWizard(drive.RootDirectory.FullName, WorkspaceEditMode.NewWorkspaceFromFolder, null, null);
         }
 
-        // Lobby keys: Enter opens the selected workspace of the active tab, Delete deletes it (after
-        // the confirmation), F5 reads the workspace lists again.
-        public async Task HandleKeyboardAsync(System.Windows.Input.KeyEventArgs e)
+        // The lobby view hands its key-up events here; no key has a lobby meaning of its own.
+        public Task HandleKeyboardAsync(System.Windows.Input.KeyEventArgs e)
         {
-            var selected = this.ProjectListIndex == 2 ? this.CurrentSignedInUserPresentation : this.CurrentPresentation;
-            switch (e.Key)
-            {
-                case System.Windows.Input.Key.Enter when selected != null:
-                    e.Handled = true;
-                    await this.StartPresentation.Execute(selected);
-                    break;
-                case System.Windows.Input.Key.Delete when selected != null && selected.AllowDelete:
-                    e.Handled = true;
-                    await ConfirmDeletePresentationAsync(selected);
-                    break;
-                case System.Windows.Input.Key.F5:
-                    e.Handled = true;
-                    await InitializeWorkspaces();
-                    break;
-            }
+            return Task.CompletedTask;
         }
 
         private async Task ShowPresentationNotLoadedDialog()

@@ -15,7 +15,7 @@ namespace Fennedor.Reactiv.Services;
 /// after the object is created.
 /// </summary>
 [JsonObject]
-public partial class MicrophoneDevice : ReactiveObject, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
+public partial class MicrophoneDevice : AudioLevelDevice, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
 {
     private bool _disposed = false;
 

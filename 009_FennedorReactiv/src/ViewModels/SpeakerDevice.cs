@@ -15,7 +15,7 @@ namespace Fennedor.Reactiv.Services;
 /// in the constructor.
 /// </summary>
 [JsonObject]
-public partial class SpeakerDevice : ReactiveObject, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
+public partial class SpeakerDevice : AudioLevelDevice, IDisposable, IAudioDeviceId, IDragSource, IDropTarget
 {
     private bool _disposed = false;
 
