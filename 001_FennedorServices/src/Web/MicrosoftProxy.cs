@@ -75,8 +75,8 @@ namespace Fennedor.Services.Web
                 MsCachePath = System.IO.Path.Combine(MicrosoftTokenHelper.MsGraphDataDir, "BoardO365.msalcache.bin3");
                 tokenHelper = new MicrosoftTokenHelper(MsCachePath);
 
-                // "O365Authority" under the services key points sign-in at another authority (a
-                // run here: a loopback stand-in); none set: the public cloud.
+                // "O365Authority" under the services key points sign-in at another authority;
+                // none set: the public cloud.
                 var authority = Tools.Settings.MachineSettings.GetString(Tools.Settings.MachineSettings.ServicesPath, "O365Authority", null);
                 var builder = PublicClientApplicationBuilder.Create(AppID);
                 builder = authority == null

@@ -67,8 +67,7 @@ namespace Fennedor.Reactiv
         }
 
         /// <summary>
-        /// Writes every stored member to FilePath (through a temporary file, so a failed write
-        /// leaves the previous file whole).
+        /// Writes every stored member to FilePath.
         /// </summary>
         public void Save()
         {
@@ -80,12 +79,7 @@ namespace Fennedor.Reactiv
                 string dir = Path.GetDirectoryName(FilePath);
                 if (!string.IsNullOrEmpty(dir))
                     Directory.CreateDirectory(dir);
-                string temp = FilePath + ".tmp";
-                File.WriteAllText(temp, json);
-                if (File.Exists(FilePath))
-                    File.Replace(temp, FilePath, null);
-                else
-                    File.Move(temp, FilePath);
+                File.WriteAllText(FilePath, json);
             }
         }
 

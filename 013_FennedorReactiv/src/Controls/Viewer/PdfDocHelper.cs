@@ -28,7 +28,7 @@ namespace Fennedor.Reactiv.Controls.Viewer
 
     /// <summary>
     /// Reads pages of a document's (backing) PDF for the viewer (FlipView): the page rendered
-    /// through PDFium (the PdfiumViewer stand-in) at <see cref="RenderDpi"/>, and its URI link
+    /// through PdfiumViewer at <see cref="RenderDpi"/>, and its URI link
     /// annotations read with PDFsharp.
     /// </summary>
     public static class PdfDocHelper

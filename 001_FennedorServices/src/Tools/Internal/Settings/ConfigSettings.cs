@@ -29,7 +29,7 @@ namespace Fennedor.Services.Tools.Internal.Settings
             get
             {
                 // Mono has no service manager (its ServiceController throws NotImplementedException):
-                // there the SCM stand-in, which runs the services with mono-service, answers.
+                // there ServiceControlManager, which runs the services with mono-service, answers.
                 if (Type.GetType("Mono.Runtime") != null)
                 {
                     return ServiceControl.ServiceControlManager.IsRunning(ServiceName);
