@@ -1,5 +1,6 @@
 // Stand-in for WPFLocalizeExtension's LocExtension: looks up "Assembly:Dictionary:Key" in the named assembly's
 // embedded resources (the Dictionary.resources set), in the given culture or LocalizeDictionary's culture.
+// In XAML, {lex:Loc Assembly:Dictionary:Key} gives the text once, when the markup is loaded.
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -7,12 +8,23 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Windows.Data;
+using System.Windows.Markup;
 using WPFLocalizeExtension.Engine;
 
 namespace WPFLocalizeExtension.Extensions
 {
-    public class LocExtension
+    public class LocExtension : MarkupExtension
     {
+        public LocExtension() { }
+
+        public LocExtension(string key) { Key = key; }
+
+        [ConstructorArgument("key")]
+        public string Key { get; set; }
+
+        /// <summary>The text of Key, or Key itself where there is none.</summary>
+        public override object ProvideValue(IServiceProvider serviceProvider) => GetLocalizedValue<string>(Key) ?? Key;
+
         private static readonly ConcurrentDictionary<string, ResourceManager> managers = new ConcurrentDictionary<string, ResourceManager>();
 
         public static T GetLocalizedValue<T>(string key) => GetLocalizedValue<T>(key, (CultureInfo)null);
