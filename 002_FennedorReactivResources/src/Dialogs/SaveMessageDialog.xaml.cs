@@ -5,7 +5,7 @@ namespace Fennedor.Reactiv.Resources.Dialogs
     public partial class SaveMessageDialog : UserControl
     {
         /// <summary>
-        /// Has no properties or handlers; the view is an empty grid with a 16 margin.
+        /// Has no properties or handlers; the view shows a "saving" text and a running progress bar.
         /// </summary>
         public SaveMessageDialog() => InitializeComponent();
     }

@@ -21,7 +21,7 @@ namespace Fennedor.Reactiv.Views
         }
 
 		/// <summary>
-		/// Nothing on this page reads the value; it only holds the visual.
+		/// The visual the page draws (through a VisualBrush, so the visual keeps its own parent).
 		/// </summary>
 		public static readonly DependencyProperty ScreenCastVisualProperty =
 			DependencyProperty.Register("ScreenCastVisual", typeof(Visual), typeof(ScreenCastPage),

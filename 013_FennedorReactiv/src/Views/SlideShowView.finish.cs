@@ -4,7 +4,7 @@ using Fennedor.Reactiv.ViewModels;
 
 namespace Fennedor.Reactiv.Views
 {
-    // The view the Bootstrapper registers for SlideShowViewModel; the XAML binds to its DataContext.
+    // The view the Bootstrapper registers for SlideShowViewModel (which holds no slides, so the XAML shows none).
     public partial class SlideShowView : IViewFor<SlideShowViewModel>
     {
         public static readonly DependencyProperty ViewModelProperty =
