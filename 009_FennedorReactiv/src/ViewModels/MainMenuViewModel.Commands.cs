@@ -365,11 +365,9 @@ namespace Fennedor.Reactiv.ViewModels
                 return;
             }
 
+            // The .stage file is not rewritten here: leaving the workspace stamps its date
+            // (ShellContentViewModel.SavePresentationDateTimeStamp, which keeps its sheets).
             pres.LastOpenedDate = DateTime.Now;
-            if (!string.IsNullOrWhiteSpace(pres.FullName))
-            {
-                await user.Impersonate(() => Presentation.SaveToFileAsync(pres));
-            }
 
             var library = Locator.Current.GetService<LibraryViewModel>();
             var folders = new List<FolderViewModel>();

@@ -29,6 +29,8 @@ namespace Fennedor.Reactiv.ViewModels
                 user.Directory_CreateDirectory(folder);
                 pres = new PresentationModel { Type = PresentationType.QuickStart, FullName = projectFile, ShortName = Path.GetFileNameWithoutExtension(projectFile) };
                 pres.RootProjectPaths.Add(folder);
+                // The folder goes in a sheet, where Presentation.LoadFromFile reads it (as the wizard writes it).
+                pres.Sheets.Add(new PresentationSheetModel { Items = { new PresentationLibraryModel { Folders = { new PresentationFolderModel { Path = folder } } } } });
                 await user.Impersonate(() => Presentation.SaveToFileAsync(pres));
             }
 
