@@ -3,8 +3,9 @@ using System.Windows;
 namespace Fennedor.Reactiv.Models
 {
     /// <summary>
-    /// One page frame drawn on a scribble sheet, stored with the sheet (PresentationSheetModel's
-    /// PaginationPages) so the pages come back when the sheet is opened again.
+    /// One page frame drawn on a scribble sheet, stored with the sheet (ScribbleSheetModel's
+    /// PaginationPages, in the workspace's scribble data) so the pages come back when the sheet
+    /// is opened again.
     /// </summary>
     public class PaginationPageModel
     {

@@ -217,13 +217,15 @@ namespace Fennedor.Reactiv.ViewModels
             MessageBus.Current.SendMessage(new Fennedor.Reactiv.Events.AllScatterItemsLoadedEvent(this));
         }
 
-        /// <summary>Empties the sheet when the workspace is left.</summary>
+        /// <summary>Empties the sheet (items, ink, page frames) when the workspace is left.</summary>
         public void ClearSheet()
         {
             SheetContentsLoaded = false;
             Items.Clear();
             Strokes = new StrokeCollection();
             SheetModel = new ScribbleSheetModel { PaginationPages = new List<PaginationPageModel>() };
+            // The page frames go with the sheet (PaginationView removes them on ClearAll).
+            PaginationViewModel.ClearAll.Execute().Subscribe(_ => { }, _ => { });
             ClearHistory();
         }
 
