@@ -17,7 +17,7 @@ namespace evmenia.airmirror.managed.sdk
     /// can be called.
     ///
 	/// </summary>
-	public class AirMirrorManagedApi : IDisposable
+	public partial class AirMirrorManagedApi : IDisposable
 	{
 		private IntPtr m_private_instance;
 		public unsafe AirMirrorManagedApi()

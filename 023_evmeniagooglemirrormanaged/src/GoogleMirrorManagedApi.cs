@@ -2,7 +2,7 @@ using System;
 namespace evmenia.googlemirror.@managed
 {
     namespace sdk {
-        public class GoogleMirrorManagedApi:IDisposable {
+        public partial class GoogleMirrorManagedApi:IDisposable {
             public GoogleMirrorManagedApi() {
                 unsafe {
                     // Raw 8-byte allocation. If the qb call below throws, constructed stays false

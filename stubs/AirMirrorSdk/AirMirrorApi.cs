@@ -1,9 +1,12 @@
 // Plain stand-in for the native AirPlay receiver SDK that the 022 wrapper (AirMirrorManagedApi) calls:
 // the native AirMirrorApi object (constructed in place in memory the wrapper allocates to its size)
-// and its two setting enums. It keeps the receiver's settings and open/broadcasting state; it receives,
-// decodes and shows nothing (the real SDK is a device host and is not rebuilt). Compiled into the
-// wrapper's assembly, as the native side of the mixed-mode original is.
+// and its two setting enums. It keeps the receiver's settings and open/broadcasting state and reports
+// the simulated sender AIRPLAY_SIMULATED_SENDER names (stubs/MirrorSimulatedSender); it decodes and
+// shows nothing (the real SDK is a device host and is not rebuilt). Compiled into the wrapper's
+// assembly, as the native side of the mixed-mode original is.
+using System;
 using System.Runtime.InteropServices;
+using evmenia.sdk;
 
 namespace evmenia.airmirror.sdk
 {
@@ -28,6 +31,8 @@ namespace evmenia.airmirror.sdk
         // One-byte C++ bools, so the struct reads back from native memory as laid out.
         [MarshalAs(UnmanagedType.U1)] internal bool m_serverOpen;
         [MarshalAs(UnmanagedType.U1)] internal bool m_broadcasting;
+        // The simulated sender (a GCHandle): the struct lives in native memory, so it holds no reference.
+        internal IntPtr m_sender;
 
         public AirMirrorApi()
         {
@@ -37,6 +42,7 @@ namespace evmenia.airmirror.sdk
             m_disconnectThresholdSec = 0;
             m_serverOpen = true;
             m_broadcasting = true;
+            m_sender = IntPtr.Zero;
         }
 
         public int SetPasswordType(AirMirrorInterfacePasswordType_ passwordType)
@@ -67,7 +73,23 @@ namespace evmenia.airmirror.sdk
         {
             m_broadcasting = false;
             m_serverOpen = false;
+            Sender?.Leave();
         }
+
+        public int SetCallback(ReceiverCallbacks callbacks)
+        {
+            var sender = SimulatedSender.Connect("AIRPLAY", callbacks);
+            if (sender != null)
+                m_sender = GCHandle.ToIntPtr(GCHandle.Alloc(sender));
+            return S_OK;
+        }
+
+        public int SetD3dWindow(string clientId, IntPtr window)
+        {
+            return SimulatedSender.ShowIn(Sender, clientId, window);
+        }
+
+        private SimulatedSender Sender => m_sender == IntPtr.Zero ? null : (SimulatedSender)GCHandle.FromIntPtr(m_sender).Target;
 
         public int ResumeBroadcast()
         {
@@ -85,6 +107,9 @@ namespace evmenia.airmirror.sdk
         {
             if (m_serverOpen)
                 CloseServer();
+            if (m_sender != IntPtr.Zero)
+                GCHandle.FromIntPtr(m_sender).Free();
+            m_sender = IntPtr.Zero;
         }
     }
 }

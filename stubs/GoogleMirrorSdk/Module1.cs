@@ -1,10 +1,12 @@
 // Plain stand-in for the native Google Cast receiver SDK that the 023 wrapper (GoogleMirrorManagedApi)
 // calls: the assembly's global native functions (Module1, under the short names the wrapper calls) and
-// the native GoogleMirrorApi object. It keeps the server's open and broadcasting state; it receives,
-// decodes and shows nothing (the real SDK is a device host and is not rebuilt). Compiled into the
-// wrapper's assembly, as the native side of the mixed-mode original is.
+// the native GoogleMirrorApi object. It keeps the server's open and broadcasting state and reports the
+// simulated sender GOOGLECAST_SIMULATED_SENDER names (stubs/MirrorSimulatedSender); it decodes and
+// shows nothing (the real SDK is a device host and is not rebuilt). Compiled into the wrapper's
+// assembly, as the native side of the mixed-mode original is.
 using System;
 using System.Runtime.InteropServices;
+using evmenia.sdk;
 
 namespace evmenia.googlemirror.sdk
 {
@@ -21,6 +23,7 @@ namespace evmenia.googlemirror.sdk
     {
         internal bool ServerOpen = true;
         internal bool Broadcasting = true;
+        internal SimulatedSender Sender;
     }
 }
 
@@ -62,6 +65,20 @@ internal static unsafe class Module1
         var receiver = Receiver(self);
         receiver.Broadcasting = false;
         receiver.ServerOpen = false;
+        receiver.Sender?.Leave();
+    }
+
+    /// <summary>Sets the callbacks senders are reported through (the wrapper's SetCallback).</summary>
+    internal static int SetCallback(evmenia.googlemirror.sdk.GoogleMirrorApi* self, ReceiverCallbacks callbacks)
+    {
+        Receiver(self).Sender = SimulatedSender.Connect("GOOGLECAST", callbacks);
+        return S_OK;
+    }
+
+    /// <summary>Draws a sender's video for a window (the wrapper's SetD3dWindow).</summary>
+    internal static int SetD3dWindow(evmenia.googlemirror.sdk.GoogleMirrorApi* self, string clientId, IntPtr window)
+    {
+        return SimulatedSender.ShowIn(Receiver(self).Sender, clientId, window);
     }
 
     /// <summary>Resumes broadcasting (the wrapper's ResumeBroadcast).</summary>

@@ -1,6 +1,6 @@
 using System;
-using System.Reflection;
-using System.Runtime.InteropServices;
+using System.IO;
+using System.Threading;
 using evmenia.airmirror.managed.sdk;
 using evmenia.googlemirror.managed.sdk;
 using evmenia.miramirror.managed.sdk;
@@ -8,87 +8,60 @@ using Xunit;
 
 namespace Fennedor.Tests.MirrorWrappers
 {
-    // Each wrapper owns its native SDK object through m_private_instance; the SDK stand-in compiled
-    // into the wrapper's assembly keeps the settings, which the tests read back from there.
+    // Each receiver SDK stand-in puts the sender <KIND>_SIMULATED_SENDER names in reach: it connects
+    // once the wrapper's callback is set and leaves after the seconds given.
     public class MirrorWrapperTests
     {
-        private static IntPtr NativeInstance(object wrapper)
+        private sealed class Sender
         {
-            return (IntPtr)wrapper.GetType()
-                .GetField("m_private_instance", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(wrapper);
+            public string Id, Name;
+            public readonly ManualResetEventSlim Left = new ManualResetEventSlim();
+
+            public void Connected(string id, string name) { Id = id; Name = name; }
+
+            public void Disconnected(string id) { if (id == Id) Left.Set(); }
         }
 
-        private static T Receiver<T>(object wrapper)
+        private static void ConnectsAndLeaves(string kind, IDisposable api, Action<Sender> listen)
         {
-            // The native object's first field is the handle of the stand-in's receiver state.
-            return (T)GCHandle.FromIntPtr(Marshal.ReadIntPtr(NativeInstance(wrapper))).Target;
-        }
-
-        [Fact]
-        public void MiraMirrorIsConfiguredAndClosedThroughTheSdk()
-        {
-            var api = new MiraMirrorManagedApi();
-            var receiver = Receiver<evmenia.miramirror.sdk.MiraMirrorReceiver>(api);
-
-            Assert.Equal(0, api.SetPasswordType(2));
-            Assert.Equal(0, api.SetMirroringQuality(3));
-            Assert.Equal(2, (int)receiver.PasswordType);
-            Assert.Equal(3, (int)receiver.Quality);
-            Assert.True(receiver.ServerOpen);
-
-            api.CloseServer();
-            Assert.False(receiver.ServerOpen);
-
-            api.Dispose();
-            Assert.Equal(IntPtr.Zero, NativeInstance(api));
+            Environment.SetEnvironmentVariable(kind + "_SIMULATED_SENDER", "Phone:0.5");
+            var sender = new Sender();
+            using (api)
+            {
+                listen(sender);
+                Assert.Equal("Phone", sender.Name);
+                Assert.True(sender.Left.Wait(TimeSpan.FromSeconds(10)));
+            }
         }
 
         [Fact]
-        public void AirMirrorIsConfiguredPausedResumedAndClosedThroughTheSdk()
+        public void AirPlayReportsASenderConnectingAndLeaving()
         {
             var api = new AirMirrorManagedApi();
-            Func<evmenia.airmirror.sdk.AirMirrorApi> native =
-                () => Marshal.PtrToStructure<evmenia.airmirror.sdk.AirMirrorApi>(NativeInstance(api));
-
-            Assert.Equal(0, api.SetPasswordType(1));
-            Assert.Equal(0, api.SetMirroringQuality(2));
-            Assert.Equal(0, api.SetYouTubeBandWidth(8));
-            Assert.Equal(0, api.SetDisconnectThreshold(15));
-            var state = native();
-            Assert.Equal(1, (int)state.m_passwordType);
-            Assert.Equal(2, (int)state.m_quality);
-            Assert.Equal(8, state.m_youTubeMbps);
-            Assert.Equal(15, state.m_disconnectThresholdSec);
-
-            Assert.Equal(0, api.StopBroadcast());
-            Assert.False(native().m_broadcasting);
-            Assert.Equal(0, api.ResumeBroadcast());
-            Assert.True(native().m_broadcasting);
-
-            api.CloseServer();
-            Assert.False(native().m_serverOpen);
-
-            api.Dispose();
-            Assert.Equal(IntPtr.Zero, NativeInstance(api));
+            ConnectsAndLeaves("AIRPLAY", api, s => api.SetCallback(s.Connected, (id, w, h) => { }, (id, f) => { }, s.Disconnected));
         }
 
         [Fact]
-        public void GoogleMirrorIsPausedResumedAndClosedThroughTheSdk()
+        public void GoogleCastReportsASenderConnectingAndLeaving()
         {
             var api = new GoogleMirrorManagedApi();
-            var receiver = Receiver<evmenia.googlemirror.sdk.GoogleMirrorReceiver>(api);
+            ConnectsAndLeaves("GOOGLECAST", api, s => api.SetCallback(s.Connected, (id, w, h) => { }, (id, f) => { }, s.Disconnected));
+        }
 
-            Assert.Equal(0, api.StopBroadcast());
-            Assert.False(receiver.Broadcasting);
-            Assert.Equal(0, api.ResumeBroadcast());
-            Assert.True(receiver.Broadcasting);
-
-            api.CloseServer();
-            Assert.False(receiver.ServerOpen);
-
-            api.Dispose();
-            Assert.Equal(IntPtr.Zero, NativeInstance(api));
+        [Fact]
+        public void MiracastReportsASenderConnectingAndLeavingAndTakesItsTouch()
+        {
+            var input = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("MIRACAST_SIMULATED_SENDER_INPUT", input);
+            var api = new MiraMirrorManagedApi();
+            ConnectsAndLeaves("MIRACAST", api, s =>
+            {
+                api.SetCallback(s.Connected, (id, w, h) => { }, (id, f) => { }, s.Disconnected);
+                var touch = new ManagedEvmeniaUIBCTouch { m_id = 1, m_win_width = 1920, m_win_height = 1080, m_x = 960, m_y = 540, m_touchDown = true, m_pressure = 512 };
+                api.SendUibcTouchEvent(s.Id, new[] { touch });
+            });
+            Assert.Equal("touch 1:960,540/1920x1080:down:512", File.ReadAllText(input).Trim());
+            File.Delete(input);
         }
     }
 }

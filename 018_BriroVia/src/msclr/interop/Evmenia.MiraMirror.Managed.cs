@@ -128,7 +128,7 @@ namespace evmenia.miramirror.@managed.sdk
     /// <summary>
     /// Owns one native MiraMirrorApi object through m_private_instance and frees it on Dispose.
     /// </summary>
-    public class MiraMirrorManagedApi : IDisposable
+    public partial class MiraMirrorManagedApi : IDisposable
     {
 	    private System.IntPtr m_private_instance;
         
