@@ -55,6 +55,14 @@ namespace Fennedor.Reactiv.ViewModels
 			public void SetD3dImage(string ClientID, evmenia.managed.sdk.TTD3DImage image)
 			{
 			}
+
+			public event Action<string, string> ClientConnected { add { } remove { } }
+
+			public event Action<string, int, int> VideoInitialized { add { } remove { } }
+
+			public event Action<string, IntPtr> VideoFrame { add { } remove { } }
+
+			public event Action<string> ClientDisconnected { add { } remove { } }
 		}
 
 		[XmlIgnore]

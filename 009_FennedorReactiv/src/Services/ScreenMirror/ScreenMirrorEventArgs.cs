@@ -88,5 +88,17 @@ namespace Fennedor.Reactiv.Services
         bool ChangeSeverName(string serverName);
 
         void SetD3dImage(string ClientID, evmenia.managed.sdk.TTD3DImage image);
+
+        /// <summary>
+        /// Raised on the receiver's threads: a sender connected (client id, name), its picture started
+        /// or changed (client id, width, height), a frame (client id, Direct3D surface), it left (client id).
+        /// </summary>
+        event Action<string, string> ClientConnected;
+
+        event Action<string, int, int> VideoInitialized;
+
+        event Action<string, IntPtr> VideoFrame;
+
+        event Action<string> ClientDisconnected;
     }
 }

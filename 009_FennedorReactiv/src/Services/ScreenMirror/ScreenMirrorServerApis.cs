@@ -30,6 +30,27 @@ namespace Fennedor.Reactiv.Services
 
         protected abstract void Close(TApi api);
 
+        /// <summary>Sets the wrapper's callbacks to the Raise* methods.</summary>
+        protected abstract int Listen(TApi api);
+
+        protected abstract int SetD3dWindow(TApi api, string clientId, IntPtr window);
+
+        public event Action<string, string> ClientConnected;
+
+        public event Action<string, int, int> VideoInitialized;
+
+        public event Action<string, IntPtr> VideoFrame;
+
+        public event Action<string> ClientDisconnected;
+
+        protected void RaiseClientConnected(string clientId, string name) => ClientConnected?.Invoke(clientId, name);
+
+        protected void RaiseVideoInitialized(string clientId, int width, int height) => VideoInitialized?.Invoke(clientId, width, height);
+
+        protected void RaiseVideoFrame(string clientId, IntPtr surface) => VideoFrame?.Invoke(clientId, surface);
+
+        protected void RaiseClientDisconnected(string clientId) => ClientDisconnected?.Invoke(clientId);
+
         public bool StartServer(string serverName)
         {
             lock (sync)
@@ -40,6 +61,7 @@ namespace Fennedor.Reactiv.Services
                 try
                 {
                     api = Create();
+                    Listen(api);
                 }
                 catch (Exception ex)
                 {
@@ -83,8 +105,13 @@ namespace Fennedor.Reactiv.Services
 
         public void SetD3dImage(string ClientID, evmenia.managed.sdk.TTD3DImage image)
         {
-            // The vendor wrappers here hand out no per-client video surfaces, so there is nothing
-            // to attach the image to.
+            // The receiver draws the sender's video on a Direct3D device of the image's window and
+            // reports its frames (VideoFrame), which the render view puts into the image.
+            lock (sync)
+            {
+                if (Api != null)
+                    SetD3dWindow(Api, ClientID, image.WindowOwner);
+            }
         }
 
         public void Dispose() => CloseServer();
@@ -96,6 +123,10 @@ namespace Fennedor.Reactiv.Services
 
         protected override void Close(AirMirrorManagedApi api) => api.CloseServer();
 
+        protected override int Listen(AirMirrorManagedApi api) => api.SetCallback(RaiseClientConnected, RaiseVideoInitialized, RaiseVideoFrame, RaiseClientDisconnected);
+
+        protected override int SetD3dWindow(AirMirrorManagedApi api, string clientId, IntPtr window) => api.SetD3dWindow(clientId, window);
+
         public int StopBroadcast() => Api?.StopBroadcast() ?? 0;
 
         public int ResumeBroadcast() => Api?.ResumeBroadcast() ?? 0;
@@ -106,6 +137,17 @@ namespace Fennedor.Reactiv.Services
         protected override MiraMirrorManagedApi Create() => new MiraMirrorManagedApi();
 
         protected override void Close(MiraMirrorManagedApi api) => api.CloseServer();
+
+        protected override int Listen(MiraMirrorManagedApi api) => api.SetCallback(RaiseClientConnected, RaiseVideoInitialized, RaiseVideoFrame, RaiseClientDisconnected);
+
+        protected override int SetD3dWindow(MiraMirrorManagedApi api, string clientId, IntPtr window) => api.SetD3dWindow(clientId, window);
+
+        // Touch, pen and keys back to a Miracast sender (UIBC).
+        public int SendUibcTouchEvent(string clientId, ManagedEvmeniaUIBCTouch[] touches) => Api?.SendUibcTouchEvent(clientId, touches) ?? 0;
+
+        public int SendUibcPenEvent(string clientId, ManagedEvmeniaUIBCPen[] pens) => Api?.SendUibcPenEvent(clientId, pens) ?? 0;
+
+        public int SendUibcKeyboardEvent(string clientId, int hidCode, int modifiers) => Api?.SendUibcKeyboardEvent(clientId, hidCode, modifiers) ?? 0;
     }
 
     public class ChromecastServerApi : ScreenMirrorServerApiBase<GoogleMirrorManagedApi>
@@ -113,6 +155,10 @@ namespace Fennedor.Reactiv.Services
         protected override GoogleMirrorManagedApi Create() => new GoogleMirrorManagedApi();
 
         protected override void Close(GoogleMirrorManagedApi api) => api.CloseServer();
+
+        protected override int Listen(GoogleMirrorManagedApi api) => api.SetCallback(RaiseClientConnected, RaiseVideoInitialized, RaiseVideoFrame, RaiseClientDisconnected);
+
+        protected override int SetD3dWindow(GoogleMirrorManagedApi api, string clientId, IntPtr window) => api.SetD3dWindow(clientId, window);
 
         public int StopBroadcast() => Api?.StopBroadcast() ?? 0;
 

@@ -5,6 +5,8 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using DynamicData;
+using DynamicData.Kernel;
+using Fennedor.Controls;
 using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
@@ -45,6 +47,10 @@ namespace Fennedor.Reactiv.Services
             AirPlayServer = airPlay;
             MiracastServer = miracast;
             ChromecastServer = chromecast;
+
+            Listen(airPlay, ScreenMirrorConnectionType.AirPlay, ReactivIconKind.ApplePrimary);
+            Listen(miracast, ScreenMirrorConnectionType.Miracast, ReactivIconKind.MiracastPrimary);
+            Listen(chromecast, ScreenMirrorConnectionType.Chromecast, ReactivIconKind.GooglePrimary);
 
             connections.Connect().Filter(c => c.ConnectionType == ScreenMirrorConnectionType.AirPlay)
                 .Bind(out airplayClients).Subscribe().DisposeWith(disposables);
@@ -107,6 +113,34 @@ namespace Fennedor.Reactiv.Services
             });
         }
 
+        /// <summary>
+        /// Lists each sender the receiver reports (the device tab shows the list) until it leaves,
+        /// and hands its picture size and frames to the render views showing it.
+        /// </summary>
+        private void Listen(IScreenMirrorServerApi server, ScreenMirrorConnectionType type, ReactivIconKind iconKind)
+        {
+            server.ClientConnected += (id, name) =>
+            {
+                var thumbnail = new ScreenMirrorThumbnailViewModel(server) { ConnectionId = id, ConnectionName = name, ConnectionType = type, IconKind = iconKind };
+                // A render view showing the sender sets ScreenVisual; it is told the picture size
+                // then, and again whenever the size changes.
+                thumbnail.WhenAnyValue(x => x.ScreenVisual, x => x.PixelWidth, x => x.PixelHeight)
+                    .Where(x => x.Item1 != null && x.Item2 > 0 && x.Item3 > 0)
+                    .Subscribe(x => thumbnail.FireInitalizeVideo(x.Item3, x.Item2, thumbnail.PhysicalHeight, thumbnail.PhysicalWidth, thumbnail.ScreenRotation, 0, 0));
+                connections.AddOrUpdate(thumbnail);
+            };
+            server.VideoInitialized += (id, width, height) =>
+            {
+                var thumbnail = connections.Lookup(id).ValueOrDefault();
+                if (thumbnail == null)
+                    return;
+                thumbnail.PixelWidth = width;
+                thumbnail.PixelHeight = height;
+            };
+            server.VideoFrame += (id, surface) => (connections.Lookup(id).ValueOrDefault() as ScreenMirrorThumbnailViewModel)?.FireReceiveVideo(surface);
+            server.ClientDisconnected += id => DisconnectDevice(id, type);
+        }
+
         private static void Progress(TextBlock progressText, string name)
         {
             if (progressText == null)
@@ -167,19 +201,24 @@ namespace Fennedor.Reactiv.Services
         }
 
         /// <summary>
-        /// Touch, pen and key input sent back to a Miracast sender (UIBC). The 018 receiver wrapper
-        /// has no back channel, so the input goes nowhere.
+        /// Touch, pen and key input sent back to a Miracast sender (UIBC); other senders take none.
         /// </summary>
         public void SendUibcTouchEvent(string connectionId, ScreenMirrorConnectionType type, evmenia.miramirror.managed.sdk.ManagedEvmeniaUIBCTouch[] touches)
         {
+            if (type == ScreenMirrorConnectionType.Miracast)
+                (MiracastServer as MiracastServerApi)?.SendUibcTouchEvent(connectionId, touches);
         }
 
         public void SendUibcPenEvent(string connectionId, ScreenMirrorConnectionType type, evmenia.miramirror.managed.sdk.ManagedEvmeniaUIBCPen[] pens)
         {
+            if (type == ScreenMirrorConnectionType.Miracast)
+                (MiracastServer as MiracastServerApi)?.SendUibcPenEvent(connectionId, pens);
         }
 
         public void SendUibcKeyboardEvent(string connectionId, ScreenMirrorConnectionType type, int hidCode, int modifiers)
         {
+            if (type == ScreenMirrorConnectionType.Miracast)
+                (MiracastServer as MiracastServerApi)?.SendUibcKeyboardEvent(connectionId, hidCode, modifiers);
         }
 
         /// <summary>
