@@ -7,7 +7,7 @@ using Fennedor.Reactiv.ViewModels;
 namespace Fennedor.Reactiv.Views
 {
     /// <summary>
-    /// The shell's status bar; App registers it as IViewFor&lt;LayoutManagerViewModel&gt;, and the
+    /// The shell content above the status bar; App registers it as IViewFor&lt;LayoutManagerViewModel&gt;, and the
     /// shell's "LayoutManagerView" host shows it. Its parts bind to the view model (DataContext).
     /// </summary>
     public partial class LayoutManagerView : UserControl, IViewFor<LayoutManagerViewModel>

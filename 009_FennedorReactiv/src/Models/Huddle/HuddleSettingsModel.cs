@@ -55,10 +55,10 @@ namespace Fennedor.Reactiv.Models.Huddle
         }
 
         /// <summary>
-        /// WebAppList and CachedURLList are not created in the constructor and stay null until
-        /// assigned.
+        /// WebAppList starts empty (the launcher lists its web apps at start); CachedURLList is not
+        /// created in the constructor and stays null until assigned.
         /// </summary>
-        public List<WebAppShortcutDetails> WebAppList { get; set; }
+        public List<WebAppShortcutDetails> WebAppList { get; set; } = new List<WebAppShortcutDetails>();
         public List<WebAppShortcutDetails> CachedURLList { get; set; }
         public VideoSettings VideoSettings { get; private set; }
     }
