@@ -78,6 +78,8 @@ namespace Fennedor.Reactiv.ViewModels
 
         ReactiveCommand<Unit, Unit> HuddleCommand { get; }
 
+        ReactiveCommand<string, Unit> BrowserCommand { get; }
+
         ThrowToCastController ThrowToCastControl { get; }
     }
 }

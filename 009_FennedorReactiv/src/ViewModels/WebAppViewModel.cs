@@ -1,13 +1,12 @@
 using System.Reactive;
 using ReactiveUI;
 using Splat;
-using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.ViewModels
 {
     /// <summary>
     /// One web app tile of the launcher (from the huddle settings' web app list): its image and link;
-    /// OpenCommand opens the link the way the launcher menu's browser shortcuts do.
+    /// OpenCommand opens the link in the shell's browser (the Browser state).
     /// </summary>
     public class WebAppViewModel : ReactiveObject
     {
@@ -15,7 +14,7 @@ namespace Fennedor.Reactiv.ViewModels
         {
             this.ThumbnailImage = thumbnailImage;
             this.WebLink = webLink;
-            this.OpenCommand = ReactiveCommand.CreateFromTask(() => Locator.Current.GetService<WebHelpLaunchService>().ShowHelp(this.WebLink, null, false));
+            this.OpenCommand = ReactiveCommand.CreateFromObservable(() => Locator.Current.GetService<IShellCommon>().BrowserCommand.Execute(this.WebLink));
         }
 
         public string ThumbnailImage { get; }

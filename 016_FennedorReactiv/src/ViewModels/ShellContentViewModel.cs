@@ -86,6 +86,7 @@ namespace Fennedor.Reactiv.ViewModels
         private bool canExecuteScribble;
         private bool canExecuteHuddle;
         private bool canExecuteLeave;
+        private bool canExecuteBrowser;
 
         private Lazy<MainMenuViewModel> lobbyViewModel;
         private Lazy<SpeechMenuViewModel> speechViewModel;
@@ -449,7 +450,7 @@ namespace Fennedor.Reactiv.ViewModels
                             });
                         }
                         else if (x.Command == LibraryCommands.Home)
-                            MessageBus.Current.SendMessage(new NavigateHomeEvent(true));
+                            Locator.Current.GetService<SideNav.LeftSideNavViewModel>().HomeCommand.Execute().Subscribe(_ => { }, _ => { });
                         else if (x.Command == LibraryCommands.MirrorScreen)
                             ScreenMirror.Execute((LibraryButtonEvent.ScreenMirrorInfo)x.Parameter).Subscribe();
                     })
@@ -511,6 +512,11 @@ namespace Fennedor.Reactiv.ViewModels
                 .CombineLatest(transitionSubject, (enabled, transitioning) => enabled && !transitioning)
                 .ObserveOn(RxApp.MainThreadScheduler);
             LeaveCommand = ReactiveCommand.CreateFromTask(ProcessLeaveCommand, canLeave).DisposeWith(disposables);
+
+            IObservable<bool> canBrowser = this.WhenAnyValue(x => x.CanExecuteBrowser)
+                .CombineLatest(transitionSubject, (enabled, transitioning) => enabled && !transitioning)
+                .ObserveOn(RxApp.MainThreadScheduler);
+            BrowserCommand = ReactiveCommand.CreateFromTask<string>(ProcessBrowserCommand, canBrowser).DisposeWith(disposables);
 
             menuService = Locator.Current.GetService<IApplicationMenuService>();
 
@@ -741,6 +747,7 @@ namespace Fennedor.Reactiv.ViewModels
         public ReactiveCommand<Unit, Unit> ScribbleCommand { get; private set; }
         public ReactiveCommand<Unit, Unit> HuddleCommand { get; private set; }
         public ReactiveCommand<Unit, Unit> LeaveCommand { get; private set; }
+        public ReactiveCommand<string, Unit> BrowserCommand { get; private set; }
 
         public ReactiveCommand<Unit, Unit> ExplorerCommand { get; private set; }
 
@@ -770,6 +777,7 @@ namespace Fennedor.Reactiv.ViewModels
         private bool CanExecuteScribble { get => canExecuteScribble; set => this.RaiseAndSetIfChanged(ref canExecuteScribble, value); }
         private bool CanExecuteHuddle { get => canExecuteHuddle; set => this.RaiseAndSetIfChanged(ref canExecuteHuddle, value); }
         private bool CanExecuteLeave { get => canExecuteLeave; set => this.RaiseAndSetIfChanged(ref canExecuteLeave, value); }
+        private bool CanExecuteBrowser { get => canExecuteBrowser; set => this.RaiseAndSetIfChanged(ref canExecuteBrowser, value); }
 
         public bool IsBusy
         {
@@ -932,6 +940,25 @@ namespace Fennedor.Reactiv.ViewModels
             }
 
             return stateMachine.FireAsync(ShellTrigger.Scribble);
+        }
+
+        /// <summary>
+        /// Opens the browser on the given link (none: the page it shows); the browser state's entry
+        /// action applies the link.
+        /// </summary>
+        private Task ProcessBrowserCommand(string url)
+        {
+            if (!stateMachine.CanFire(ShellTrigger.Browser))
+            {
+                return Task.CompletedTask;
+            }
+
+            if (!string.IsNullOrWhiteSpace(url))
+            {
+                browserUrl = url;
+            }
+
+            return stateMachine.FireAsync(ShellTrigger.Browser);
         }
 
         private Task ProcessLeaveCommand()
@@ -1749,8 +1776,8 @@ namespace Fennedor.Reactiv.ViewModels
                 AppInfo.Instance.CurrentApp = AppID.Browser;
                 AppInfo.Instance.CurrentAppBranding = AppID.Browser;
 
-                // A home page left pending by a workspace visit that never opened the browser is
-                // applied here and consumed.
+                // A pending address (the link BrowserCommand opens, or a home page left by a
+                // workspace visit that never opened the browser) is applied here and consumed.
                 if (browserUrl != null)
                 {
                     BrowserViewModel.Address = browserUrl;
@@ -2291,6 +2318,7 @@ namespace Fennedor.Reactiv.ViewModels
             CanExecuteScribble = false;
             CanExecuteHuddle = false;
             CanExecuteLeave = false;
+            CanExecuteBrowser = false;
         }
 
         private void UpdateCommandStates()
@@ -2302,6 +2330,7 @@ namespace Fennedor.Reactiv.ViewModels
             CanExecuteScribble = stateMachine.CanFire(ShellTrigger.Scribble);
             CanExecuteHuddle = stateMachine.CanFire(ShellTrigger.Huddle);
             CanExecuteLeave = stateMachine.CanFire(ShellTrigger.Leave);
+            CanExecuteBrowser = stateMachine.CanFire(ShellTrigger.Browser);
         }
         #endregion
         #region State Operations

@@ -222,6 +222,7 @@ namespace Fennedor.Reactiv.Views
                             // Hidden rather than Collapsed, so the webcam layer keeps its layout
                             // while the library is hidden (outside a workspace).
                             PART_ScatterView_WebCams.Visibility = (x == LibraryState.Hide) ? Visibility.Hidden : Visibility.Visible;
+                            Part_Library.Visibility = (x == LibraryState.Hide) ? Visibility.Collapsed : Visibility.Visible;
                         }), DispatcherPriority.Background);
                     }).DisposeWith(waDisposable);
             
