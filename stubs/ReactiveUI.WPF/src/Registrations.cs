@@ -1,13 +1,16 @@
 // Stand-in for ReactiveUI.WPF's platform registrations. ReactiveUI's InitializeReactiveUI looks them up by
 // name (ReactiveUI.Wpf.Registrations in the assembly ReactiveUI.Wpf, at its own version or above) and
 // registers what they give: how a WPF view is activated (while it is loaded), how a dependency property of
-// a view is observed (WhenAnyValue(x => x.ViewModel) on a view), and the bool/Visibility binding converter.
+// a view is observed (WhenAnyValue(x => x.ViewModel) on a view), the bool/Visibility binding converter, and
+// the dispatcher as RxApp's main thread scheduler.
 using System;
 using System.ComponentModel;
 using Expression = System.Linq.Expressions.Expression;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reflection;
 using System.Windows;
+using Splat;
 
 [assembly: AssemblyVersion("20.1.0.0")]
 
@@ -20,6 +23,11 @@ namespace ReactiveUI.Wpf
             registerFunction(() => new ActivationForViewFetcher(), typeof(IActivationForViewFetcher));
             registerFunction(() => new DependencyObjectObservableForProperty(), typeof(ICreatesObservableForProperty));
             registerFunction(() => new BooleanToVisibilityTypeConverter(), typeof(IBindingTypeConverter));
+
+            if (!ModeDetector.InUnitTestRunner())
+            {
+                RxApp.MainThreadScheduler = new WaitForDispatcherScheduler(() => DispatcherScheduler.Current);
+            }
         }
     }
 }
