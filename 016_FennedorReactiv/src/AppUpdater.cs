@@ -34,18 +34,16 @@ namespace Fennedor.Reactiv
 
                     if (string.IsNullOrWhiteSpace(updateCheckResult))
                         return AppUpdateCheckStatus.UnableToCheckForUpdate.ToString();
-                    else if (updateCheckResult == AppUpdateCheckStatus.CouldNotGetAppVersions.ToString() ||
-                        updateCheckResult == AppUpdateCheckStatus.NoUserLicences.ToString() ||
-                        updateCheckResult == AppUpdateCheckStatus.AppVersionsListIsEmpty.ToString() ||
-                        updateCheckResult == AppUpdateCheckStatus.CouldNotDetermineAppVersion.ToString() ||
+                    else if (updateCheckResult == AppUpdateCheckStatus.UpdateCheckFailed.ToString() ||
+                        updateCheckResult == AppUpdateCheckStatus.ErrorRetreivingUpdate.ToString() ||
                         updateCheckResult == AppUpdateCheckStatus.UnableToCheckForUpdate.ToString())
                     {
                         return updateCheckResult;
                     }
 
                     //No newer version
-                    if (updateCheckResult == AppUpdateCheckStatus.NoUpdateNeeded.ToString())
-                        return AppUpdateCheckStatus.NoUpdateNeeded.ToString();
+                    if (updateCheckResult == AppUpdateCheckStatus.NoUpdateFound.ToString())
+                        return AppUpdateCheckStatus.NoUpdateFound.ToString();
 
                     NewUpdateFileName = updateCheckResult;
 
@@ -62,9 +60,11 @@ namespace Fennedor.Reactiv
                             });
                         }
                     }
-                    else
+                    else if (!StartDownload())
                     {
-                        StartDownload();
+                        // No download started (one is running already, or updates are disabled):
+                        // nothing will report completion.
+                        return AppUpdateCheckStatus.UploadAlreadyInProgress.ToString();
                     }
 
                     string version = NewUpdateFileName.Replace("_x64.exe", string.Empty);

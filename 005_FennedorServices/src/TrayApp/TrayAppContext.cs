@@ -158,7 +158,7 @@ namespace Fennedor.Services.TrayApp
                         break;
                     case TrayAppEnum.CheckForUpdate:
                         var status = AppUpdateService.Instance.CheckForUpdate(out var info);
-                        if ((status == AppUpdateCheckStatus.UpdateNeeded) || (status == AppUpdateCheckStatus.NoUpdateSet))
+                        if ((status == AppUpdateCheckStatus.UpdateFound) || (status == AppUpdateCheckStatus.NoUpdateSet))
                         {
                             args.Response = Serialization.Serialize(info);
                         }
@@ -296,7 +296,7 @@ namespace Fennedor.Services.TrayApp
         {
             if (!AppUpdateService.UPDATE_IN_PROGRESS)
             {
-                if (AppUpdateService.Instance.CheckForUpdate(out _) == AppUpdateCheckStatus.UpdateNeeded)
+                if (AppUpdateService.Instance.CheckForUpdate(out _) == AppUpdateCheckStatus.UpdateFound)
                 {
                     AppUpdateService.Instance.StartUpdateAsync();
                 }

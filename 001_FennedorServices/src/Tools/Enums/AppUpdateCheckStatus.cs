@@ -1,30 +1,20 @@
 namespace Fennedor.Services.Tools.Enums
 {
     /// <summary>
-    /// Outcome of an update check. The app compares these by name (ToString), so every member
-    /// keeps a name of its own, except UpdateNeeded, which is the tray's name for UpdateFound.
+    /// Outcome of an update check, one name each. The tray answers CheckForUpdate with the
+    /// installer's file name when an update is found, else with NoUpdateFound, UpdateCheckFailed or
+    /// ErrorRetreivingUpdate; the app compares these by name (ToString). UnableToCheckForUpdate is the
+    /// app's name for no answer, UploadAlreadyInProgress for a found update whose download did not
+    /// start.
     /// </summary>
     public enum AppUpdateCheckStatus
     {
-        Now,
         UpdateFound,
         NoUpdateFound,
         NoUpdateSet,
         UpdateCheckFailed,
         ErrorRetreivingUpdate,
-        NoUpdateNeeded,
         UnableToCheckForUpdate,
-        CouldNotGetAppVersions,
-        NoUserLicences,
-        AppVersionsListIsEmpty,
-        CouldNotDetermineAppVersion,
         UploadAlreadyInProgress,
-        VersionEncodeFormatError,
-        VersionIsUpToDate,
-        VersionIsHigherThanCurrent,
-        VersionFileNotFound,
-        RemoteFailedToRespond,
-        DownloadFileNotFound,
-        UpdateNeeded = UpdateFound,
     }
 }

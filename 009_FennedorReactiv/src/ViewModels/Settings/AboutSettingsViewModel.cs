@@ -86,7 +86,7 @@ namespace Fennedor.Reactiv.ViewModels
             }
             ApplyUpdateStatus(status);
 
-            if (status == AppUpdateCheckStatus.UpdateFound.ToString())
+            if (SWUpdateViewModel.IsInstallerName(status))
             {
                 var trayApp = ServiceManager.TrayApp;
                 trayApp.DownloadProgress.Subscribe(x => DownloadProgress = x.Progress);
@@ -101,17 +101,17 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         /// <summary>
-        /// Maps the tray app's answer (an AppUpdateCheckStatus name): no update means up to date,
-        /// a found update means not, and anything else (no answer, a failure) is a connection error.
+        /// Maps the tray app's answer: no update means up to date, an installer name (a found
+        /// update) means not, and anything else (no answer, a failure) is a connection error.
         /// </summary>
         public void ApplyUpdateStatus(string status)
         {
-            if (status == AppUpdateCheckStatus.NoUpdateFound.ToString() || status == AppUpdateCheckStatus.NoUpdateNeeded.ToString())
+            if (status == AppUpdateCheckStatus.NoUpdateFound.ToString())
             {
                 UpdateConnectionError = false;
                 AppIsUpToDate = true;
             }
-            else if (status == AppUpdateCheckStatus.UpdateFound.ToString())
+            else if (SWUpdateViewModel.IsInstallerName(status))
             {
                 UpdateConnectionError = false;
                 AppIsUpToDate = false;

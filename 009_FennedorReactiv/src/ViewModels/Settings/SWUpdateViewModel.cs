@@ -39,7 +39,7 @@ namespace Fennedor.Reactiv.ViewModels
             }, notChecking);
 
             var updateFound = this.WhenAnyValue(x => x.UpdateStatus, x => x.IsBusy,
-                (status, busy) => !busy && status == AppUpdateCheckStatus.UpdateFound.ToString());
+                (status, busy) => !busy && IsInstallerName(status));
             DownloadUpdateCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 DownloadStarted = await Task.Run(() => ServiceManager.TrayApp.StartDownloadingUpdate());
@@ -51,7 +51,16 @@ namespace Fennedor.Reactiv.ViewModels
         public ReactiveCommand<Unit, Unit> DownloadUpdateCommand { get; }
 
         /// <summary>
-        /// The tray app's answer to the last check (an AppUpdateCheckStatus name).
+        /// The tray app's answer to a check is the installer's file name when an update was found,
+        /// else an AppUpdateCheckStatus name.
+        /// </summary>
+        public static bool IsInstallerName(string status)
+        {
+            return !string.IsNullOrEmpty(status) && !Enum.IsDefined(typeof(AppUpdateCheckStatus), status);
+        }
+
+        /// <summary>
+        /// The tray app's answer to the last check.
         /// </summary>
         private string updateStatus;
         public string UpdateStatus

@@ -140,9 +140,9 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
         }
 
         /// <summary>
-        /// Returns false when internet checks are bypassed, when the updater reports one of the
-        /// listed statuses, or when an exception is thrown. Any other returned string is treated as
-        /// the new version.
+        /// Returns false when internet checks are bypassed, when the updater reports no version (an
+        /// update already shown, or one of the listed statuses), or when an exception is thrown. Any
+        /// other returned string is the new version, whose download has started.
         /// </summary>
         private async Task<bool> CheckForUpdate(Reactiv.PlayerSettings playerSettings)
         {
@@ -155,13 +155,12 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
                     var newVersion = await appUpdater
                             ?.CheckAndStartSoftwareUpdate(false);
 
-                    if (newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.UploadAlreadyInProgress.ToString()
-                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.VersionEncodeFormatError.ToString()
-                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.VersionIsUpToDate.ToString()
-                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.VersionIsHigherThanCurrent.ToString()
-                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.VersionFileNotFound.ToString()
-                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.RemoteFailedToRespond.ToString()
-                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.DownloadFileNotFound.ToString()
+                    if (string.IsNullOrEmpty(newVersion)
+                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.UploadAlreadyInProgress.ToString()
+                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.NoUpdateFound.ToString()
+                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.UpdateCheckFailed.ToString()
+                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.ErrorRetreivingUpdate.ToString()
+                        || newVersion == Fennedor.Services.Tools.Enums.AppUpdateCheckStatus.UnableToCheckForUpdate.ToString()
                        )
                     {
                         UpdateIsDownloading = false;
