@@ -164,9 +164,15 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             return IpcManager.TrayApp.SendMessage<bool, ShowTrayModel>(TrayAppEnum.ShowTray, req, false);
         }
 
+        /// <summary>
+        /// Sets the tray's current version (the app's file version) first: the tray compares the
+        /// update source's version with it. No answer is UnableToCheckForUpdate.
+        /// </summary>
         public string CheckForUpdate()
         {
-            return IpcManager.TrayApp.SendMessage<string>(TrayAppEnum.CheckForUpdate, AppUpdateCheckStatus.Now.ToString());
+            var fvi = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location);
+            IpcManager.TrayApp.SendMessage<bool, string>(TrayAppEnum.SetVersion, fvi.FileVersion, false);
+            return IpcManager.TrayApp.SendMessage<string>(TrayAppEnum.CheckForUpdate, AppUpdateCheckStatus.UnableToCheckForUpdate.ToString());
         }
 
         /// <summary>
