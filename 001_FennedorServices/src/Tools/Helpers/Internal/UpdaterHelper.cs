@@ -8,13 +8,15 @@ using Fennedor.Services.Tools.Models;
 namespace Fennedor.Services.Tools.Helpers.Internal
 {
     /// <summary>
-    /// Update settings of each tray update channel. The update server address comes from the
-    /// "UpdateServerUrl" value under the services key; each channel has its own container holding
-    /// version.xml and the installers.
+    /// Update settings of each tray update channel. The update server address and its shared-key
+    /// account ("UpdateServerAccountName", base64 "UpdateServerAccountKey") come from values under the
+    /// services key; each channel has its own container holding version.xml and the installers.
     /// </summary>
     public static class UpdaterHelper
     {
         public const string UpdateServerUrlName = "UpdateServerUrl";
+        public const string UpdateServerAccountNameName = "UpdateServerAccountName";
+        public const string UpdateServerAccountKeyName = "UpdateServerAccountKey";
         public const string VersionFileName = "version.xml";
 
         public static string DownloadLocation =>
@@ -47,6 +49,8 @@ namespace Fennedor.Services.Tools.Helpers.Internal
             return new AppUpdateModel
             {
                 BlobConnectionURL = RegestryServiceTools.GetValue(UpdateServerUrlName, string.Empty),
+                BlobAccountName = RegestryServiceTools.GetValue(UpdateServerAccountNameName, string.Empty),
+                BlobAccountKey = RegestryServiceTools.GetValue(UpdateServerAccountKeyName, string.Empty),
                 BlobContainerName = container,
                 VersionFileName = VersionFileName,
                 DownloadLocation = DownloadLocation,
