@@ -79,6 +79,9 @@ namespace Fennedor.Services.TrayApp.Services
 
                     await Task.Delay(waitInterval);
                 }
+
+                // Ended (KioskOff, or the config service not running): a later start may begin again.
+                KioskMode = false;
             });
         }
 
