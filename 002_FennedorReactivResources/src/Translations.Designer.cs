@@ -4109,5 +4109,41 @@ namespace Fennedor.Reactiv.Resources {
                 return ResourceManager.GetString("Workspace_RestorePITCHState", resourceCulture);
             }
         }
+        
+        public static string Activation_VendorName {
+            get {
+                return ResourceManager.GetString("Activation_VendorName", resourceCulture);
+            }
+        }
+        
+        public static string Activation_VendorCode {
+            get {
+                return ResourceManager.GetString("Activation_VendorCode", resourceCulture);
+            }
+        }
+        
+        public static string Activation_ProductCode {
+            get {
+                return ResourceManager.GetString("Activation_ProductCode", resourceCulture);
+            }
+        }
+        
+        public static string Activation_ModelName {
+            get {
+                return ResourceManager.GetString("Activation_ModelName", resourceCulture);
+            }
+        }
+        
+        public static string Activation_SerialNumber {
+            get {
+                return ResourceManager.GetString("Activation_SerialNumber", resourceCulture);
+            }
+        }
+        
+        public static string Activation_HardwareSerialNumber {
+            get {
+                return ResourceManager.GetString("Activation_HardwareSerialNumber", resourceCulture);
+            }
+        }
     }
 }
