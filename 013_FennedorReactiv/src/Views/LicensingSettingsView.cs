@@ -10,6 +10,8 @@ using Splat;
 using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Controls.UserControls;
 using Fennedor.Reactiv.Services.Licensing;
+using Fennedor.Reactiv.ViewModels;
+using Fennedor.Services;
 
 
 namespace Fennedor.Reactiv.Views
@@ -68,6 +70,16 @@ namespace Fennedor.Reactiv.Views
                     // Any other disposal logic when the view is deactivated
                 })).DisposeWith(waDisposables);
             });
+        }
+
+        /// <summary>
+        /// Deactivation is offline: the dialog turns the key typed here into a deactivation code.
+        /// </summary>
+        private async void DeactivateButton_Click(object sender, RoutedEventArgs e)
+        {
+            var offlineDeactivation = Locator.Current.GetService<OfflineDeactivationViewModel>();
+            offlineDeactivation.ProductKey = KeyText.Text;
+            await Locator.Current.GetService<IDialogHostService>().ShowDialogAsync(offlineDeactivation);
         }
 
         private void KeyText_TextChanged(object sender, TextChangedEventArgs e)
