@@ -23,29 +23,62 @@ namespace Fennedor.Tests.TrayApp
     public class TrayAppTests
     {
         [Fact]
-        public void IwbTrayAnswersUpdateChecksFromTheSourceItIsPointedAt()
+        public void IwbTrayFindsAndDownloadsAnUpdateFromTheSourceItIsPointedAt()
         {
             using (var source = new UpdateSource())
             {
                 var registry = ProgramRunner.NewScratchFolder();
                 WriteValues(registry, @"software\fennedor\reactiv\services",
-                    $"<value name=\"UpdateServerUrl\" type=\"string\">{source.Url}</value>");
-
-                using (var tray = TrayProcess.Start("Fennedor.Services.TrayAppIWB.exe", registry))
+                    $"<value name=\"UpdateServerUrl\" type=\"string\">{source.Url}</value>",
+                    "<value name=\"UpdateServerAccountName\" type=\"string\">fennedor</value>",
+                    "<value name=\"UpdateServerAccountKey\" type=\"string\">a2V5</value>");
+                // A version of this run's own: the download folder is the machine's, shared by runs.
+                var newer = "3.5.0." + new Random().Next(1, 60000);
+                var installer = "Reactiv_Setup_" + newer + ".exe";
+                var updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennedor", "Updates");
+                var failures = Path.Combine(updates, "UpdateFailures_" + newer + ".txt");
+                try
                 {
-                    Assert.True(IpcManager.TrayApp.SendMessage(TrayAppEnum.SetVersion, "1.0.0.0", false));
+                    using (var tray = TrayProcess.Start("Fennedor.Services.TrayAppIWB.exe", registry))
+                    {
+                        // Newer on the server: the answer is the installer the version file names.
+                        source.LatestVersion = newer;
+                        Assert.Equal(installer, CheckForUpdateAsTheAppDoes(AppFileVersion));
 
-                    // Newer on the server: the answer is the installer the version file names.
-                    source.LatestVersion = "2.0.0.0";
-                    Assert.Equal("Reactiv_Setup_2.0.0.0.exe", IpcManager.TrayApp.SendMessage<string>(TrayAppEnum.CheckForUpdate, null));
+                        // The download: fetched from the same source with the Blob client, then the
+                        // signature check, which fails on Mono (the installer is not signed).
+                        Assert.Equal(TrayAppEnum.Started, IpcManager.TrayApp.SendMessage(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes, TrayAppEnum.NotStarted));
+                        var until = DateTime.UtcNow.AddSeconds(30);
+                        while (!(File.Exists(failures) && File.ReadAllText(failures).Contains("signature verification failed")) && DateTime.UtcNow < until)
+                        {
+                            Thread.Sleep(200);
+                        }
+                        Assert.Contains("/iwb-release/" + installer + "\n", source.Requested);
+                        Assert.Contains("signature verification failed", File.ReadAllText(failures));
 
-                    // Same version on the server: the answer is the check's status.
-                    source.LatestVersion = "1.0.0.0";
-                    Assert.Equal(AppUpdateCheckStatus.NoUpdateFound.ToString(), IpcManager.TrayApp.SendMessage<string>(TrayAppEnum.CheckForUpdate, null));
-
-                    Assert.Contains("/iwb-release/version.xml", source.Requested);
+                        // Same version on the server: the answer is the check's status.
+                        Assert.Equal(AppUpdateCheckStatus.NoUpdateFound.ToString(), CheckForUpdateAsTheAppDoes(newer));
+                    }
+                }
+                finally
+                {
+                    File.Delete(failures);
+                    File.Delete(Path.Combine(updates, installer));
                 }
             }
+        }
+
+        /// <summary>The app's file version (016 AssemblyInfo).</summary>
+        private const string AppFileVersion = "3.4.4.17";
+
+        /// <summary>
+        /// The messages the app's update check sends (019 TrayAppService.CheckForUpdate, a WPF
+        /// library the tests can't load): the app's version, then the check.
+        /// </summary>
+        private static string CheckForUpdateAsTheAppDoes(string appVersion)
+        {
+            IpcManager.TrayApp.SendMessage<bool, string>(TrayAppEnum.SetVersion, appVersion, false);
+            return IpcManager.TrayApp.SendMessage<string>(TrayAppEnum.CheckForUpdate, AppUpdateCheckStatus.UnableToCheckForUpdate.ToString());
         }
 
         [Fact]
@@ -70,10 +103,9 @@ namespace Fennedor.Tests.TrayApp
         {
             var registry = ProgramRunner.NewScratchFolder();
             // The config service counts as running for the SCM stand-in while its lock file holds a
-            // live pid (this test's); its IPC port is pointed at a closed port.
+            // live pid (this test's), written below; its IPC port is pointed at a closed port.
             var scm = Path.Combine(registry, "scm");
             Directory.CreateDirectory(scm);
-            File.WriteAllText(Path.Combine(scm, "Reactiv_ConfigurationService.lock"), Process.GetCurrentProcess().Id.ToString());
             WriteValues(registry, @"software\fennedor\reactiv\appports",
                 $"<value name=\"ConfigServicesPort\" type=\"int\">{UpdateSource.FreePort()}</value>");
 
@@ -86,8 +118,11 @@ namespace Fennedor.Tests.TrayApp
 
             using (TrayProcess.Start("Fennedor.Services.TrayAppIWB.exe", registry, ("FENNEDOR_SCM_DIR", scm)))
             {
-                // The tray's once-a-second loop has to have seen the config service running first:
-                // a kiosk loop started before that ends at once.
+                // Sent while the config service is not running: the kiosk loop ends at once, and a
+                // later start still begins one.
+                Assert.True(IpcManager.TrayApp.SendMessage(TrayAppEnum.SendSettings, new KioskModeModel { KioskMode = true, ReactivFilePath = app }, false));
+                File.WriteAllText(Path.Combine(scm, "Reactiv_ConfigurationService.lock"), Process.GetCurrentProcess().Id.ToString());
+                // The tray's once-a-second loop has to have seen the config service running.
                 Thread.Sleep(2500);
                 Assert.True(IpcManager.TrayApp.SendMessage(TrayAppEnum.SendSettings, new KioskModeModel { KioskMode = true, ReactivFilePath = app }, false));
                 var until = DateTime.UtcNow.AddSeconds(20);
@@ -198,7 +233,8 @@ namespace Fennedor.Tests.TrayApp
 
             public UpdateSource()
             {
-                Url = $"http://127.0.0.1:{FreePort()}/";
+                // A host name: the Blob client takes an IP address for a path-style account.
+                Url = $"http://localhost:{FreePort()}/";
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
@@ -225,12 +261,19 @@ namespace Fennedor.Tests.TrayApp
                     try { context = listener.GetContext(); }
                     catch (Exception) { return; }
 
-                    Requested += context.Request.Url.AbsolutePath + "\n";
+                    var path = context.Request.Url.AbsolutePath;
+                    Requested += path + "\n";
                     var xml = "<versioninformation><latestversion>" + LatestVersion + "</latestversion>" +
                               "<filename>Reactiv_Setup_" + LatestVersion + "</filename></versioninformation>";
-                    var body = Encoding.UTF8.GetBytes(xml);
-                    context.Response.StatusCode = context.Request.Url.AbsolutePath.EndsWith("/version.xml") ? 200 : 404;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    // The installer: bytes that carry no signature.
+                    var isInstaller = path.EndsWith("/Reactiv_Setup_" + LatestVersion + ".exe");
+                    var body = isInstaller ? new byte[4096] : Encoding.UTF8.GetBytes(xml);
+                    context.Response.StatusCode = path.EndsWith("/version.xml") || isInstaller ? 200 : 404;
+                    context.Response.ContentLength64 = body.Length;
+                    if (context.Request.HttpMethod != "HEAD")
+                    {
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                    }
                     context.Response.Close();
                 }
             }
