@@ -5,31 +5,46 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Fennedor.Services.Tools.Helpers;
+using Fennedor.Tests.InstallerExe;
 using ZetaIpc.Runtime.Client;
 
 namespace Fennedor.Tests.ConfigServices
 {
     /// <summary>
-    /// Runs the configuration service under mono-service with a scratch registry whose settings point
-    /// its IPC port, the app's port and the automation server at free loopback ports.
+    /// Runs the configuration service under mono-service with a scratch registry: the installer's -i
+    /// writes its IPC port and the app's port, a setting points the automation server at a free loopback port.
     /// </summary>
     public sealed class ConfigServiceHost : IDisposable
     {
-        private readonly Process process;
+        private Process process;
 
         public ConfigServiceHost()
         {
             Scratch = ProgramRunner.NewScratchFolder();
             Registry = Path.Combine(Scratch, "registry");
             OsHost = Path.Combine(Scratch, "oshost");
-            IpcPort = FreePort();
-            AppPort = FreePort();
             AutomationPort = FreePort();
             WriteServiceSettings(Registry,
-                $"<value name=\"ConfigServiceIpcPort\" type=\"int\">{IpcPort}</value>",
-                $"<value name=\"ReactivAppIpcPort\" type=\"int\">{AppPort}</value>",
                 $"<value name=\"AutomationPort\" type=\"int\">{AutomationPort}</value>",
                 "<value name=\"AutomationListenOnAllInterfaces\" type=\"int\">0</value>");
+            InstallAndStart();
+        }
+
+        /// <summary>Stops the service, runs -i again (new ports) and starts it, as an upgrade does.</summary>
+        public void Reinstall()
+        {
+            Dispose();
+            // A killed mono-service leaves its lock file, which stops the next start.
+            File.Delete(Path.Combine(Scratch, "service.lock"));
+            InstallAndStart();
+        }
+
+        private void InstallAndStart()
+        {
+            InstallerTests.RunInstaller(Scratch, "-i");
+            IpcPort = int.Parse(InstallerTests.ReadValue(Scratch, "LocalMachine", AppPortInfo.AppPortsPath, AppPortInfo.ConfigServicesPortName));
+            AppPort = int.Parse(InstallerTests.ReadValue(Scratch, "LocalMachine", AppPortInfo.AppPortsPath, AppPortInfo.ReactivPortName));
 
             var psi = new ProcessStartInfo("mono",
                 $"/usr/lib/mono/4.5/mono-service.exe -d:\"{ProgramRunner.OutputPath("")}\" -l:\"{Path.Combine(Scratch, "service.lock")}\" Fennedor.Services.ConfigServices.exe")
@@ -65,8 +80,8 @@ namespace Fennedor.Tests.ConfigServices
         public string Scratch { get; }
         public string Registry { get; }
         public string OsHost { get; }
-        public int IpcPort { get; }
-        public int AppPort { get; }
+        public int IpcPort { get; private set; }
+        public int AppPort { get; private set; }
         public int AutomationPort { get; }
 
         /// <summary>Sends one "Service::Command:json" message the way IpcManager does; null when unreachable.</summary>

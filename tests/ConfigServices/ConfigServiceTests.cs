@@ -29,6 +29,17 @@ namespace Fennedor.Tests.ConfigServices
         }
 
         [Fact]
+        public void AfterAnotherInstallTheServiceAnswersTheNewPort()
+        {
+            var oldPort = host.IpcPort;
+
+            host.Reinstall();
+
+            Assert.NotEqual(oldPort, host.IpcPort);
+            Assert.Equal("true", host.Send("Config::Ping:"));
+        }
+
+        [Fact]
         public void SetEnvironmentVariableIsFoundByCheck()
         {
             Assert.Equal("false", host.Send("Windows::CheckEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));

@@ -9,7 +9,7 @@ namespace Fennedor.Tests.InstallerExe
 {
     public class InstallerTests
     {
-        private static (int ExitCode, string Output) RunInstaller(string scratch, params string[] args)
+        internal static (int ExitCode, string Output) RunInstaller(string scratch, params string[] args)
         {
             var psi = new ProcessStartInfo("mono", "\"" + ProgramRunner.OutputPath("Fennedor.Services.InstallerExe.exe") + "\" " + string.Join(" ", args))
             {
@@ -32,7 +32,7 @@ namespace Fennedor.Tests.InstallerExe
             }
         }
 
-        private static string ReadValue(string scratch, string hive, string key, string name)
+        internal static string ReadValue(string scratch, string hive, string key, string name)
         {
             var root = hive == "CurrentUser" ? Path.Combine(scratch, ".mono", "registry") : Path.Combine(scratch, "registry");
             var file = Path.Combine(new[] { root, hive }.Concat(key.ToLowerInvariant().Split('\\')).Concat(new[] { "values.xml" }).ToArray());

@@ -9,11 +9,11 @@ namespace Fennedor.Services.ConfigServices
     /// </summary>
     internal static class ConfigServiceSettings
     {
-        /// <summary>Port this service listens on for "Service::Command:json"; the app sends to ConfigSettings.IpcPort.</summary>
-        public static int IpcPort => RegestryServiceTools.GetValue("ConfigServiceIpcPort", ConfigSettings.IpcPort);
+        /// <summary>Port this service listens on for "Service::Command:json": the installer's AppPorts value the app sends to.</summary>
+        public static int IpcPort => ConfigSettings.IpcPort;
 
         /// <summary>Port of the Reactiv app, where handled automation requests are forwarded.</summary>
-        public static int ReactivAppIpcPort => RegestryServiceTools.GetValue("ReactivAppIpcPort", ReactivSettings.IpcPort);
+        public static int ReactivAppIpcPort => ReactivSettings.IpcPort;
 
         public static int AutomationPort => RegestryServiceTools.GetValue("AutomationPort", MilaFen.Core.AutomationDefaults.Port);
 
