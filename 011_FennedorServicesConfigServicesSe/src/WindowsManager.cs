@@ -55,6 +55,11 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
                         Directory.Delete(dirToDelete, true);
                         return Serialization.Serialize(true);
                     }
+                    if (File.Exists(dirToDelete))
+                    {
+                        File.Delete(dirToDelete);
+                        return Serialization.Serialize(true);
+                    }
                     return Serialization.Serialize(false);
                 case WindowsConfigEnum.MoveItem:
                     return Serialization.Serialize(CopyItems(Serialization.Deserialize<FileCopyData>(data, null)));

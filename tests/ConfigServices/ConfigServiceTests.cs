@@ -40,6 +40,16 @@ namespace Fennedor.Tests.ConfigServices
         }
 
         [Fact]
+        public void DeleteItemRemovesAFile()
+        {
+            var file = Path.Combine(host.Scratch, "EventLog.zip");
+            File.WriteAllText(file, "log");
+
+            Assert.Equal("true", host.Send("Windows::DeleteItem:" + Newtonsoft.Json.JsonConvert.SerializeObject(file)));
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
         public void SetEnvironmentVariableIsFoundByCheck()
         {
             Assert.Equal("false", host.Send("Windows::CheckEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));
