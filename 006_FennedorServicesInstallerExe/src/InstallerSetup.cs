@@ -23,8 +23,8 @@ namespace Fennedor.Services.InstallerExe
                 // Path.Combine gets a bare path.
                 var path = args.Length >= 2 ? args[1].Trim('"') : null;
                 // The -i switches install native images and the -u switches remove them; both
-                // product variants take the same path. -i and -u alone install and uninstall the
-                // services' settings.
+                // product variants take the same path. -i alone writes the IPC ports and opens the
+                // keyboard firewall rule; -u alone restores the lock screen and closes the firewall rules.
                 switch (args[0])
                 {
                     case "-i":
@@ -78,7 +78,6 @@ namespace Fennedor.Services.InstallerExe
             {
                 WindowsLockScreen.ResetLockScreenImage(WindowsHelper.OriginalLockScreenImagePath);
                 UninstallHelper.CloseFirewalls();
-                UninstallHelper.DeleteRegestryEntries();
             }
             catch (System.Exception e)
             {
