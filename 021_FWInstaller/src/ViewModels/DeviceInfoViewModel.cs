@@ -21,8 +21,8 @@ namespace FWInstaller.ViewModels
         private string upgradeFilePath;
         private string firmwareName = string.Empty;
         private ShadowSenseVersion firmwareVersion = new ShadowSenseVersion();
-        private UpgradeInfo upgradeInfo;
-        private bool allowMismatch;
+        // There from the start: the firmware-file page reads UpgradeInfo.AllowMismatch before the scan sets the plan.
+        private UpgradeInfo upgradeInfo = new UpgradeInfo();
         private bool allowNoCommunication;
         private DeviceSettings deviceSettings;
         private DeviceProfile deviceProfile;
@@ -44,7 +44,8 @@ namespace FWInstaller.ViewModels
         public string FirmwareName { get => firmwareName; set => this.RaiseAndSetIfChanged(ref firmwareName, value); }
         public ShadowSenseVersion FirmwareVersion { get => firmwareVersion; set => this.RaiseAndSetIfChanged(ref firmwareVersion, value); }
         public UpgradeInfo UpgradeInfo { get => upgradeInfo; set => this.RaiseAndSetIfChanged(ref upgradeInfo, value); }
-        public bool AllowMismatch { get => allowMismatch; set => this.RaiseAndSetIfChanged(ref allowMismatch, value); }
+        /// <summary>Kept on UpgradeInfo, which the firmware-file page checks (raising UpgradeInfo runs its check again) and the scan carries over.</summary>
+        public bool AllowMismatch { get => UpgradeInfo.AllowMismatch; set { UpgradeInfo.AllowMismatch = value; this.RaisePropertyChanged(); this.RaisePropertyChanged(nameof(UpgradeInfo)); } }
         public bool AllowNoCommunication { get => allowNoCommunication; set => this.RaiseAndSetIfChanged(ref allowNoCommunication, value); }
         public DeviceSettings DeviceSettings { get => deviceSettings; set => this.RaiseAndSetIfChanged(ref deviceSettings, value); }
         public DeviceProfile DeviceProfile { get => deviceProfile; set => this.RaiseAndSetIfChanged(ref deviceProfile, value); }
