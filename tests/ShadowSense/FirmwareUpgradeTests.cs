@@ -133,6 +133,20 @@ namespace Fennedor.Tests.ShadowSense
         }
 
         [Fact]
+        public async Task FrameWithoutMediaConfigurationGetsNoPlan()
+        {
+            using (var noMedia = new ShadowSenseDeviceDFU(service, name => Task.FromResult(new GetNumberOfSlavesFromMediaAsyncResult())))
+            {
+                await noMedia.OpenUpgradeFileAsync(UpgradeFile("SSB12345678", 12, 1));
+
+                var info = await noMedia.GetUpgradeInfoAsync(bar.DevicePath, false);
+
+                Assert.False(info.Successful);
+                Assert.Equal(UpgradeRequest.GetDFUSlaveInfo, info.FailedRequest);
+            }
+        }
+
+        [Fact]
         public async Task DamagedUpgradeFileIsNotOpened()
         {
             var path = UpgradeFile("SSB12345678", 12, 1);

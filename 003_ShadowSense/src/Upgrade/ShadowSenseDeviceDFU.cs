@@ -31,8 +31,8 @@ namespace ShadowSense.Upgrade
         /// <summary>
         /// Compares the opened file with the frame at devicePath. A frame in normal mode is left
         /// running unless detach is set; its slave count then comes from the media
-        /// configuration. With detach, or for a frame already in DFU mode, the bootloader is
-        /// asked.
+        /// configuration (none there: the result fails). With detach, or for a frame already in
+        /// DFU mode, the bootloader is asked.
         /// </summary>
         Task<GetUpgradeInfoAsyncResult> GetUpgradeInfoAsync(string devicePath, bool detach);
 
@@ -122,7 +122,9 @@ namespace ShadowSense.Upgrade
             {
                 masterVersion = info.DeviceVersion;
                 var media = this.getNumberOfSlavesFromMedia != null ? await this.getNumberOfSlavesFromMedia(info.DeviceName) : new GetNumberOfSlavesFromMediaAsyncResult();
-                slaves = media.Successful ? media.NumberOfSlaves : 0;
+                // No count for the frame: no plan, rather than upgrading the master alone.
+                if (!media.Successful) return new GetUpgradeInfoAsyncResult(DeviceError.BadParameter, UpgradeRequest.GetDFUSlaveInfo, this.Text.GetDFUSlaveInfoFailed());
+                slaves = media.NumberOfSlaves;
             }
             else
             {
