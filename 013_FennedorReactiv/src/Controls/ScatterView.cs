@@ -65,6 +65,11 @@ namespace Fennedor.Reactiv.Controls
 
         #region VM init
 #nullable enable
+        static ScatterView()
+        {
+            FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(ScatterView), new FrameworkPropertyMetadata(typeof(ScatterView)));
+        }
+
         public ScatterView()
         {
             Unloaded += ScatterViewUnloaded;

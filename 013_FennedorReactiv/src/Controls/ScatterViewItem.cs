@@ -256,6 +256,11 @@ namespace Fennedor.Reactiv.Controls
         private IDisposable inactivityDisposable;
         private Guid guid;
 
+        static ScatterViewItem()
+        {
+            FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(ScatterViewItem), new FrameworkPropertyMetadata(typeof(ScatterViewItem)));
+        }
+
         public ScatterViewItem(ScatterView parent)
         {
             // The left cast target is always looked up, but the top, right and corner targets stay
