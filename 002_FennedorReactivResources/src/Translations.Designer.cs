@@ -3715,12 +3715,6 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string Cast {
-            get {
-                return ResourceManager.GetString("Cast", resourceCulture);
-            }
-        }
-        
         public static string CastLeft {
             get {
                 return ResourceManager.GetString("CastLeft", resourceCulture);
@@ -3868,12 +3862,6 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string Downloading {
-            get {
-                return ResourceManager.GetString("Downloading", resourceCulture);
-            }
-        }
-        
         public static string EnterWhiteboard {
             get {
                 return ResourceManager.GetString("EnterWhiteboard", resourceCulture);
@@ -3894,12 +3882,6 @@ namespace Fennedor.Reactiv.Resources {
         public static string ExitPresentation {
             get {
                 return ResourceManager.GetString("ExitPresentation", resourceCulture);
-            }
-        }
-        
-        public static string ExitWhiteBoard {
-            get {
-                return ResourceManager.GetString("ExitWhiteBoard", resourceCulture);
             }
         }
         
@@ -4107,6 +4089,222 @@ namespace Fennedor.Reactiv.Resources {
         public static string Workspace_RestorePITCHState {
             get {
                 return ResourceManager.GetString("Workspace_RestorePITCHState", resourceCulture);
+            }
+        }
+        
+        public static string AddFile {
+            get {
+                return ResourceManager.GetString("AddFile", resourceCulture);
+            }
+        }
+        
+        public static string AddPage {
+            get {
+                return ResourceManager.GetString("AddPage", resourceCulture);
+            }
+        }
+        
+        public static string AddURL {
+            get {
+                return ResourceManager.GetString("AddURL", resourceCulture);
+            }
+        }
+        
+        public static string AutoUpdate {
+            get {
+                return ResourceManager.GetString("AutoUpdate", resourceCulture);
+            }
+        }
+        
+        public static string Background {
+            get {
+                return ResourceManager.GetString("Background", resourceCulture);
+            }
+        }
+        
+        public static string CheckForUpdateInterval {
+            get {
+                return ResourceManager.GetString("CheckForUpdateInterval", resourceCulture);
+            }
+        }
+        
+        public static string ClearPages {
+            get {
+                return ResourceManager.GetString("ClearPages", resourceCulture);
+            }
+        }
+        
+        public static string DeleteBackground {
+            get {
+                return ResourceManager.GetString("DeleteBackground", resourceCulture);
+            }
+        }
+        
+        public static string DeleteLogo {
+            get {
+                return ResourceManager.GetString("DeleteLogo", resourceCulture);
+            }
+        }
+        
+        public static string Done {
+            get {
+                return ResourceManager.GetString("Done", resourceCulture);
+            }
+        }
+        
+        public static string DoubleClickDragCancelThreshold {
+            get {
+                return ResourceManager.GetString("DoubleClickDragCancelThreshold", resourceCulture);
+            }
+        }
+        
+        public static string DownloadUpdate {
+            get {
+                return ResourceManager.GetString("DownloadUpdate", resourceCulture);
+            }
+        }
+        
+        public static string Eraser {
+            get {
+                return ResourceManager.GetString("Eraser", resourceCulture);
+            }
+        }
+        
+        public static string ExportPages {
+            get {
+                return ResourceManager.GetString("ExportPages", resourceCulture);
+            }
+        }
+        
+        public static string HideStylusCursor {
+            get {
+                return ResourceManager.GetString("HideStylusCursor", resourceCulture);
+            }
+        }
+        
+        public static string Highlighter {
+            get {
+                return ResourceManager.GetString("Highlighter", resourceCulture);
+            }
+        }
+        
+        public static string LaserPointer {
+            get {
+                return ResourceManager.GetString("LaserPointer", resourceCulture);
+            }
+        }
+        
+        public static string PagePreviews {
+            get {
+                return ResourceManager.GetString("PagePreviews", resourceCulture);
+            }
+        }
+        
+        public static string Pages {
+            get {
+                return ResourceManager.GetString("Pages", resourceCulture);
+            }
+        }
+        
+        public static string Pen {
+            get {
+                return ResourceManager.GetString("Pen", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_CamLeft {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_CamLeft", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_CamLeftBG {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_CamLeftBG", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_CamRight {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_CamRight", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_CamRightBG {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_CamRightBG", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_CamTopLeft {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_CamTopLeft", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_CamTopRight {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_CamTopRight", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_JustCamera {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_JustCamera", resourceCulture);
+            }
+        }
+        
+        public static string PITCH_Layout_JustMedia {
+            get {
+                return ResourceManager.GetString("PITCH_Layout_JustMedia", resourceCulture);
+            }
+        }
+        
+        public static string Recent {
+            get {
+                return ResourceManager.GetString("Recent", resourceCulture);
+            }
+        }
+        
+        public static string Redo {
+            get {
+                return ResourceManager.GetString("Redo", resourceCulture);
+            }
+        }
+        
+        public static string Refresh {
+            get {
+                return ResourceManager.GetString("Refresh", resourceCulture);
+            }
+        }
+        
+        public static string ShareConnection {
+            get {
+                return ResourceManager.GetString("ShareConnection", resourceCulture);
+            }
+        }
+        
+        public static string Undo {
+            get {
+                return ResourceManager.GetString("Undo", resourceCulture);
+            }
+        }
+        
+        public static string Zoom {
+            get {
+                return ResourceManager.GetString("Zoom", resourceCulture);
+            }
+        }
+        
+        public static string ZoomPagePreviews {
+            get {
+                return ResourceManager.GetString("ZoomPagePreviews", resourceCulture);
+            }
+        }
+        
+        public static string ZoomToFit {
+            get {
+                return ResourceManager.GetString("ZoomToFit", resourceCulture);
             }
         }
     }

@@ -65,7 +65,8 @@ namespace WPFLocalizeExtension.Extensions
 
             var resourceName = assembly.GetManifestResourceNames()
                 .FirstOrDefault(n => n.EndsWith("." + dictionary + ".resources", StringComparison.Ordinal) || n == dictionary + ".resources");
-            return resourceName == null ? null : new ResourceManager(resourceName.Substring(0, resourceName.Length - ".resources".Length), assembly);
+            // Keys are found whatever their case, as the app's lookups expect ("Cast" for the CAST entry).
+            return resourceName == null ? null : new ResourceManager(resourceName.Substring(0, resourceName.Length - ".resources".Length), assembly) { IgnoreCase = true };
         }
     }
 }
