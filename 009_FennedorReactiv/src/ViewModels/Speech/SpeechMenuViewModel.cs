@@ -291,7 +291,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                 var dialogViewModel = new AddWebLinkDialogViewModel(true);
 
                 var dialogResult = await Locator.Current.GetService<IDialogHostService>().ShowDialogAsync<StandardMessageBoxResult>(dialogViewModel);
-                if (dialogResult == StandardMessageBoxResult.Yes)
+                if (dialogResult == StandardMessageBoxResult.OK)
                 {
                     var url = dialogViewModel.WebLinkUrl;
                     // Only watch links are rewritten. Any other link is stored as entered.
