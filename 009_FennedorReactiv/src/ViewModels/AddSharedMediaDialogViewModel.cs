@@ -1,4 +1,5 @@
 using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -47,15 +48,14 @@ namespace Fennedor.Reactiv.ViewModels
             set => this.RaiseAndSetIfChanged(ref _MyNetworkFoldersTitle, value);
         }
 
-        public ReactiveCommand<Unit, Unit> AddPersonalMediaCommand { get; private set; }
-        public ReactiveCommand<BaseFSModel, Unit> EditPersonalMediaCommand { get; private set; }
-        public ReactiveCommand<Unit, Unit> SavePersonalMediaCommand { get; private set; }
-        public ReactiveCommand<Unit, Unit> ResetPersonalMediaCommand { get; private set; }
+        [Reactive] public ReactiveCommand<Unit, Unit> AddPersonalMediaCommand { get; private set; }
+        [Reactive] public ReactiveCommand<BaseFSModel, Unit> EditPersonalMediaCommand { get; private set; }
+        [Reactive] public ReactiveCommand<Unit, Unit> SavePersonalMediaCommand { get; private set; }
+        [Reactive] public ReactiveCommand<Unit, Unit> ResetPersonalMediaCommand { get; private set; }
 
         public AddSharedMediaDialogViewModel()
         {
-            // The commands are created only on activation, so they are null until the view first
-            // activates.
+            // The commands are created on activation; they notify, so bindings made before see them.
             this.WhenActivated(waDisposables =>
             {
                 // command for adding a media library folder

@@ -13,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
 using Splat;
 using Fennedor.Helpers;
 using Fennedor.Reactiv.Helpers;
@@ -789,11 +790,11 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         #region Commands
-        public ReactiveCommand<Unit, Unit> SignInCommand { get; private set; }
+        [Reactive] public ReactiveCommand<Unit, Unit> SignInCommand { get; private set; }
         public ReactiveCommand<Unit, Unit> CancelSignInCommand { get; private set; }
         public ReactiveCommand<Unit, Unit> RefreshCalendarListCommand { get; private set; }
-        public ReactiveCommand<Unit, Unit> SignOutCommand { get; private set; }
-        public ReactiveCommand<Unit, Unit> RefreshCalendarCommand { get; private set; }
+        [Reactive] public ReactiveCommand<Unit, Unit> SignOutCommand { get; private set; }
+        [Reactive] public ReactiveCommand<Unit, Unit> RefreshCalendarCommand { get; private set; }
         #endregion
 
         // Protected implementation of Dispose pattern. 
