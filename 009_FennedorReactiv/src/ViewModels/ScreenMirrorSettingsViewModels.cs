@@ -1,4 +1,5 @@
 using ReactiveUI;
+using Fennedor.Services.WindowsServices;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -24,7 +25,8 @@ namespace Fennedor.Reactiv.ViewModels
 
     /// <summary>
     /// The Miracast page: senders reach the receiver over the LAN or by direct (Wi-Fi Direct)
-    /// connection; the choice is saved in the settings.
+    /// connection; the choice is saved in the settings and set as Windows' policy through the
+    /// configuration service.
     /// </summary>
     public class MiracastSettingsViewModel : SettingsSelectionBase
     {
@@ -40,6 +42,7 @@ namespace Fennedor.Reactiv.ViewModels
                 if (value == LANEnabled)
                     return;
                 PlayerSettings.MiracastDirectConnect = !value;
+                ServiceManager.Windows.SetMiracastDirectConnect(PlayerSettings.MiracastDirectConnect);
                 this.RaisePropertyChanged(nameof(LANEnabled));
                 this.RaisePropertyChanged(nameof(DirectConnectEnabled));
             }
@@ -53,6 +56,7 @@ namespace Fennedor.Reactiv.ViewModels
                 if (value == DirectConnectEnabled)
                     return;
                 PlayerSettings.MiracastDirectConnect = value;
+                ServiceManager.Windows.SetMiracastDirectConnect(PlayerSettings.MiracastDirectConnect);
                 this.RaisePropertyChanged(nameof(LANEnabled));
                 this.RaisePropertyChanged(nameof(DirectConnectEnabled));
             }

@@ -107,6 +107,16 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         }
 
         /// <summary>
+        /// Miracast senders reach this PC by direct (Wi-Fi Direct) connection only (true) or over
+        /// the LAN as well (false): the configuration service sets the policy through its
+        /// elevated helper.
+        /// </summary>
+        public bool SetMiracastDirectConnect(bool directOnly)
+        {
+            return IpcManager.ConfigService.Windows.SendMessage<bool, bool>(WindowsConfigEnum.LaunchWirelessDisplay, directOnly, false);
+        }
+
+        /// <summary>
         /// True when the machine environment variable already holds this value.
         /// </summary>
         public bool CheckEnvironmentVariable(string variableName, string variableValue)
