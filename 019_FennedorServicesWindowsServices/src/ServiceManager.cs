@@ -131,7 +131,7 @@ namespace Fennedor.Services.WindowsServices
         ///
         /// </summary>
         public static FileIOService FileIO => fiLazy.Value;
-        internal static HotspotService Hotspot => hsLazy.Value;
+        public static HotspotService Hotspot => hsLazy.Value;
         /// <summary>
         ///
         /// </summary>
