@@ -5,7 +5,8 @@ using Fennedor.Reactiv.ViewModels.Settings.HuddleSettings;
 namespace Fennedor.Reactiv.ViewModels
 {
     /// <summary>
-    /// The device pages of the device manager menu, in menu order.
+    /// The device pages of the device manager menu, in menu order. The sleep and video stand pages
+    /// are left out: nothing in the app gives them a setting or a device to drive.
     /// </summary>
     public partial class DeviceManagerViewModel
     {
@@ -16,8 +17,6 @@ namespace Fennedor.Reactiv.ViewModels
             AddView(Locator.Current.GetService<GFXSettingsViewModel>());
             AddView(Locator.Current.GetService<ProjectorLinkViewModel>());
             AddView(Locator.Current.GetService<DefaultAudioSettingsViewModel>());
-            AddView(Locator.Current.GetService<VideoStandControlSettingsViewModel>());
-            AddView(Locator.Current.GetService<SleepSettingsViewModel>());
             AddView(Locator.Current.GetService<HotspotSettingsViewModel>() ?? new HotspotSettingsViewModel(PlayerSettings));
         }
     }
