@@ -886,9 +886,9 @@ namespace Fennedor.Reactiv
                             StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning);
                     }
 
-                    // Asset copying and the first-start wizard depend on the last message box
-                    // returning Yes. Both boxes are shown with OK only.
-                    if (tempResult == StandardMessageBoxResult.Yes)
+                    // Asset copying and the first-start wizard follow once the last message box
+                    // (OK only) is confirmed; the wizard is skipped when it was completed before.
+                    if (tempResult == StandardMessageBoxResult.OK)
                     {
                         IShellContentViewModel is2Vm = Locator.Current.GetService<IShellContentViewModel>();
 
@@ -896,7 +896,10 @@ namespace Fennedor.Reactiv
                         await CopyReactivUserAssets();
                         is2Vm.DeQueueIsBusy(this);
 
-                        await is2Vm.ShowFirstStartWizard();
+                        if (!settings.IsStartWizardCompleted)
+                        {
+                            await is2Vm.ShowFirstStartWizard();
+                        }
                         
                         STARTUP_IN_PROGRESS = false;
                     }
