@@ -6,6 +6,7 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using Fennedor.Services.Tools.Enums;
 using Fennedor.Services.Tools.Internal.Models.ServerData;
+using Fennedor.Tests.ElevatedPrivilegesHelper;
 using Xunit;
 using ZetaIpc.Runtime.Server;
 
@@ -44,6 +45,14 @@ namespace Fennedor.Tests.ConfigServices
             Assert.Equal("true", host.Send("Windows::WinShutDown:{\"Option\":" + (int)SignOutEnum.ShutDown + ",\"WaitSeconds\":30,\"Comment\":\"bye\"}"));
 
             Assert.Contains("shutdown.exe -s -t 30 -d p:0:0 -c \"bye\"", File.ReadAllText(Path.Combine(host.OsHost, "commands.log")));
+        }
+
+        [Fact]
+        public void MiracastOverTheLanIsAllowedThroughTheElevatedHelper()
+        {
+            Assert.Equal("true", host.Send("Windows::LaunchWirelessDisplay:false"));
+
+            Assert.Equal("1", MiracastPolicyTests.ReadPolicyValue(host.Registry, "AllowProjectionToPcOverInfrastructure"));
         }
 
         [Fact]

@@ -6,7 +6,7 @@ namespace Fennedor.Tests.ElevatedPrivilegesHelper
 {
     public class MiracastPolicyTests
     {
-        private static string ReadPolicyValue(string registryPath, string policy)
+        internal static string ReadPolicyValue(string registryPath, string policy)
         {
             // Mono keeps each key as a folder with a values.xml, names in lower case.
             var file = Path.Combine(registryPath, "LocalMachine", "software", "microsoft", "policymanager",
