@@ -22,6 +22,27 @@ namespace Fennedor.Tests.ConfigServices
         }
 
         [Fact]
+        public void AfterAnotherInstallTheServiceAnswersTheNewPort()
+        {
+            var oldPort = host.IpcPort;
+
+            host.Reinstall();
+
+            Assert.NotEqual(oldPort, host.IpcPort);
+            Assert.Equal("true", host.Send("Config::Ping:"));
+        }
+
+        [Fact]
+        public void DeleteItemRemovesAFile()
+        {
+            var file = Path.Combine(host.Scratch, "EventLog.zip");
+            File.WriteAllText(file, "log");
+
+            Assert.Equal("true", host.Send("Windows::DeleteItem:" + Newtonsoft.Json.JsonConvert.SerializeObject(file)));
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
         public void SetEnvironmentVariableIsFoundByCheck()
         {
             Assert.Equal("false", host.Send("Windows::CheckEnvironmentVariable:{\"VariableName\":\"REACTIV_HOME\",\"VariableValue\":\"/opt/reactiv\"}"));
