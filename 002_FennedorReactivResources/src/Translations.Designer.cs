@@ -3715,12 +3715,6 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string Cast {
-            get {
-                return ResourceManager.GetString("Cast", resourceCulture);
-            }
-        }
-        
         public static string CastLeft {
             get {
                 return ResourceManager.GetString("CastLeft", resourceCulture);
@@ -3868,12 +3862,6 @@ namespace Fennedor.Reactiv.Resources {
             }
         }
         
-        public static string Downloading {
-            get {
-                return ResourceManager.GetString("Downloading", resourceCulture);
-            }
-        }
-        
         public static string EnterWhiteboard {
             get {
                 return ResourceManager.GetString("EnterWhiteboard", resourceCulture);
@@ -3894,12 +3882,6 @@ namespace Fennedor.Reactiv.Resources {
         public static string ExitPresentation {
             get {
                 return ResourceManager.GetString("ExitPresentation", resourceCulture);
-            }
-        }
-        
-        public static string ExitWhiteBoard {
-            get {
-                return ResourceManager.GetString("ExitWhiteBoard", resourceCulture);
             }
         }
         
