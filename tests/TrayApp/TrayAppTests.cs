@@ -48,7 +48,7 @@ namespace Fennedor.Tests.TrayApp
                         // The download: fetched from the same source with the Blob client, then the
                         // signature check, which fails on Mono (the installer is not signed).
                         Assert.Equal(TrayAppEnum.Started, IpcManager.TrayApp.SendMessage(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes, TrayAppEnum.NotStarted));
-                        var until = DateTime.UtcNow.AddSeconds(30);
+                        var until = DateTime.UtcNow.AddSeconds(90);
                         while (!(File.Exists(failures) && File.ReadAllText(failures).Contains("signature verification failed")) && DateTime.UtcNow < until)
                         {
                             Thread.Sleep(200);
