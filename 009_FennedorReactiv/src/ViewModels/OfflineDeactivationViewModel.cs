@@ -1,4 +1,5 @@
 using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
 using Splat;
 using System;
 using System.IO;
@@ -324,8 +325,11 @@ namespace Fennedor.Reactiv.ViewModels
         #endregion
 
         #region Commands
+        [Reactive]
         public ReactiveCommand<Unit, Unit> GenerateCodeCommand { get; private set; }
+        [Reactive]
         public ReactiveCommand<Unit, Unit> CancelCommand { get; private set; }
+        [Reactive]
         public ReactiveCommand<Unit, Unit> CloseCommand { get; private set; }
 
         #endregion
