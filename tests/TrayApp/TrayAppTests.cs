@@ -55,6 +55,9 @@ namespace Fennedor.Tests.TrayApp
                         }
                         Assert.Contains("/iwb-release/" + installer + "\n", source.Requested);
                         Assert.Contains("signature verification failed", File.ReadAllText(failures));
+                        // The failed attempt leaves the app no finished download: reset, 0 %, no installer.
+                        var progress = IpcManager.TrayApp.SendMessage<UploadStatusModel>(TrayAppEnum.GetDownloadProgress, null);
+                        Assert.Equal((DownloadStatusEnum.Reset, 0, false), (progress.Status, progress.Progress, File.Exists(Path.Combine(updates, installer))));
 
                         // Same version on the server: the answer is the check's status.
                         Assert.Equal(AppUpdateCheckStatus.NoUpdateFound.ToString(), CheckForUpdateAsTheAppDoes(newer));

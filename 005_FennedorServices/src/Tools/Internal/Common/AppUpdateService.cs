@@ -564,6 +564,10 @@ namespace Fennedor.Services.Tools.Internal.Common
                             }
                             catch (Exception ex)
                             {
+                                // A failed attempt leaves no installer (the next one renames onto its name) and no 100 %.
+                                ClearDownloadDir(this.DownloadLocation, this.UpdateFileName);
+                                this.CurrentProgress = 0;
+                                this.DownloadStatus = DownloadStatusEnum.Reset;
                                 Logger.TrayApp.LogError(ex);
 
                                 attempt++;
@@ -700,6 +704,10 @@ namespace Fennedor.Services.Tools.Internal.Common
                         }
                         catch (Exception ex)
                         {
+                            // A failed attempt leaves no installer (the next one renames onto its name) and no 100 %.
+                            ClearDownloadDir(this.DownloadLocation, this.UpdateFileName);
+                            this.CurrentProgress = 0;
+                            this.DownloadStatus = DownloadStatusEnum.Reset;
                             Logger.TrayApp.LogError(ex);
 
                             attempt++;
