@@ -564,10 +564,7 @@ namespace Fennedor.Services.Tools.Internal.Common
                             }
                             catch (Exception ex)
                             {
-                                // A failed attempt leaves no installer (the next one renames onto its name) and no 100 %.
-                                ClearDownloadDir(this.DownloadLocation, this.UpdateFileName);
-                                this.CurrentProgress = 0;
-                                this.DownloadStatus = DownloadStatusEnum.Reset;
+                                ResetFailedAttempt();
                                 Logger.TrayApp.LogError(ex);
 
                                 attempt++;
@@ -704,10 +701,7 @@ namespace Fennedor.Services.Tools.Internal.Common
                         }
                         catch (Exception ex)
                         {
-                            // A failed attempt leaves no installer (the next one renames onto its name) and no 100 %.
-                            ClearDownloadDir(this.DownloadLocation, this.UpdateFileName);
-                            this.CurrentProgress = 0;
-                            this.DownloadStatus = DownloadStatusEnum.Reset;
+                            ResetFailedAttempt();
                             Logger.TrayApp.LogError(ex);
 
                             attempt++;
@@ -1043,6 +1037,17 @@ namespace Fennedor.Services.Tools.Internal.Common
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// After a failed download attempt: no installer is left (the next attempt renames onto its
+        /// name) and no 100 % is reported.
+        /// </summary>
+        private void ResetFailedAttempt()
+        {
+            ClearDownloadDir(this.DownloadLocation, this.UpdateFileName);
+            this.CurrentProgress = 0;
+            this.DownloadStatus = DownloadStatusEnum.Reset;
         }
 
         private static bool ClearDownloadDir(string path)
