@@ -20,7 +20,7 @@ namespace Fennedor.Reactiv.Cache
     public class ReactivCacheCreatorExcel : ReactivCacheCreatorOffice
     {
         public ReactivCacheCreatorExcel()
-            : base("pack://application:,,,/Fennedor.Reactiv;component/Images/Excel.png")
+            : base("pack://application:,,,/Fennedor.Reactiv.Controls;component/Images/Excel.png")
         {
         }
 

@@ -13,7 +13,7 @@ namespace Fennedor.Reactiv.Cache
 {
 	public class ReactivCacheCreatorPowerpoint : ReactivCacheCreatorOffice
 	{
-		public ReactivCacheCreatorPowerpoint() : base("pack://application:,,,/Fennedor.Reactiv;component/Images/Powerpoint.png")
+		public ReactivCacheCreatorPowerpoint() : base("pack://application:,,,/Fennedor.Reactiv.Controls;component/Images/Powerpoint.png")
 		{
 		}
 

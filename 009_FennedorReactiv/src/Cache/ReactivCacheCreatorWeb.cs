@@ -42,7 +42,7 @@ namespace Fennedor.Reactiv.Cache
                     cancellationToken.ThrowIfCancellationRequested();
                     // This image is loaded from the Fennedor.Reactiv assembly itself, not from the
                     // separate Resources assembly.
-                    var sri = Application.GetResourceStream(new Uri("pack://application:,,,/Fennedor.Reactiv;component/Images/Network.png", UriKind.RelativeOrAbsolute));
+                    var sri = Application.GetResourceStream(new Uri("pack://application:,,,/Fennedor.Reactiv.Controls;component/Images/Network.png", UriKind.RelativeOrAbsolute));
                     // A missing resource becomes an exception so that it is reported as Failed
                     // below.
                     if (sri == null)

@@ -20,7 +20,7 @@ namespace Fennedor.Reactiv.Cache
     public class ReactivCacheCreatorWord : ReactivCacheCreatorOffice
     {
         public ReactivCacheCreatorWord()
-            : base("pack://application:,,,/Fennedor.Reactiv;component/Images/Word.png")
+            : base("pack://application:,,,/Fennedor.Reactiv.Controls;component/Images/Word.png")
         {
         }
         public override string[] FileExtensions
