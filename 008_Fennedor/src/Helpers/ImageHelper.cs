@@ -46,8 +46,9 @@ namespace Fennedor.Helpers {
             return image;
         }
 
-        /// <summary>A frozen bitmap of the image file.</summary>
-        public static BitmapImage GetBitmapImage(string path) => LoadBitmapFromFile(path);
+        /// <summary>A frozen bitmap of the image file or pack URI.</summary>
+        public static BitmapImage GetBitmapImage(string path) =>
+            Uri.TryCreate(path, UriKind.Absolute, out var uri) && !uri.IsFile ? LoadBitmapFromResource(uri) : LoadBitmapFromFile(path);
 
         /// <summary>A frozen bitmap of a pack or file URI.</summary>
         public static BitmapImage GetBitmapImage(Uri uri)
