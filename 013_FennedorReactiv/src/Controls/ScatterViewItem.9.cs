@@ -63,7 +63,7 @@ namespace Fennedor.Reactiv.Controls
 
         public static readonly DependencyProperty IsBeingPinnedProperty = DependencyProperty.Register("IsBeingPinned", typeof(bool), typeof(ScatterViewItem), new UIPropertyMetadata(new PropertyChangedCallback(OnPinnedChanged)));
 
-        public static readonly DependencyProperty IsZoomableProperty = DependencyProperty.Register("IsZoomableProperty", typeof(bool), typeof(ScatterViewItem), new UIPropertyMetadata(false));
+        public static readonly DependencyProperty IsZoomableProperty = DependencyProperty.Register("IsZoomable", typeof(bool), typeof(ScatterViewItem), new UIPropertyMetadata(false));
 
         #region Swipe Props
 

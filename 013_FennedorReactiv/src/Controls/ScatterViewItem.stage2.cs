@@ -108,12 +108,10 @@ namespace Fennedor.Reactiv.Controls
             }
         }
 
-        /// <summary>Grows the item from its thumbnail matrix to its original size centred on the drop point.</summary>
+        /// <summary>Shows the item and grows it from its thumbnail matrix to its start size at the drop point (a stored item: to its stored placement).</summary>
         private void AnimateFromThumbToOriginal(MediaItemViewModel vm)
         {
-            Matrix to = Matrix.Identity;
-            to.Translate(DropLocation.X - OriginalSize.Width / 2, DropLocation.Y - OriginalSize.Height / 2);
-            Animate(RenderTransform.Value, to, null, 250, SetPlacementPropsOnViewModel);
+            Show(vm);
         }
 
         /// <summary>Animates back, hands false to the callback when done; the counter-scaling of the controls may be left for the end.</summary>
