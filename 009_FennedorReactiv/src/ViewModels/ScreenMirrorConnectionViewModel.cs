@@ -37,6 +37,8 @@ namespace Fennedor.Reactiv.ViewModels
             ConnectionName = thumbnail.ConnectionName;
             IconKind = thumbnail.IconKind;
             IsMuted = thumbnail.IsMuted;
+            PixelHeight = thumbnail.PixelHeight;
+            PixelWidth = thumbnail.PixelWidth;
             Name = thumbnail.ConnectionName;
             AbsolutePath = thumbnail.ConnectionId;
 
