@@ -55,6 +55,9 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         public IDisposable PageLoadedDisp { get; private set; }
 
+        /// <summary>The sheet whose saved frames were last put on the canvas.</summary>
+        private ScribbleSheetModel framesSheet;
+
         /// <summary>
         /// Frame views in creation order. Code that indexes by PageId first sorts this list, so
         /// PageIds must stay 0..n-1 with no gaps; DeletePage renumbers to keep that.
@@ -587,7 +590,8 @@ namespace Fennedor.Reactiv.Views
 
         /// <summary>
         /// Rebuilds the saved layout from the frames sorted by PageId; the old list is cleared
-        /// first so deleted frames are not saved.
+        /// first so deleted frames are not saved. A sheet whose frames are not on the canvas keeps
+        /// its list.
         /// </summary>
         private void SavePagesToModel()
         {
@@ -596,7 +600,7 @@ namespace Fennedor.Reactiv.Views
             var paginationPages = sheetModel?.PaginationPages;
             var children = Pages;
 
-            if (vm == null || sheetModel == null || children == null)
+            if (vm == null || sheetModel == null || children == null || sheetModel != framesSheet)
             {
                 return;
             }
@@ -799,6 +803,7 @@ namespace Fennedor.Reactiv.Views
         private void LoadPaginationPagesCache()
         {
             var sheetModel = scribbleSheetViewModel.SheetModel;
+            framesSheet = sheetModel;
 
             if (sheetModel.PaginationPages == null)
             {
