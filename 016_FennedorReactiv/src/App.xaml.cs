@@ -579,6 +579,8 @@ namespace Fennedor.Reactiv
             try { networkConnected = ServiceManager.Network.HasInternetConnection; }
             catch { networkConnected = false; }
             SplashScreenHelper.ShowText("Network: " + (networkConnected ? "Internet available" : "No internet"));
+            settings.UserSettings.WhenAnyValue(x => x.AllowUserSignIn)
+                .Subscribe(allow => AppInfo.Instance.CanSignIn = allow && networkConnected);
             
             SplashScreenHelper.ShowText("Services communication ready");
             
