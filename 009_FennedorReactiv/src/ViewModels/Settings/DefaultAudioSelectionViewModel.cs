@@ -59,11 +59,14 @@ namespace Fennedor.Reactiv.ViewModels
         public DefaultMicrophoneSelectionViewModel(IAudioVideoDeviceService avService, PlayerSettings playerSettings)
             : base(() => avService.MicrophoneCollection)
         {
+            DefaultMicrophone = playerSettings.RecordConfig.Microphone != null
+                ? new MicrophoneDevice(playerSettings.RecordConfig.Microphone)
+                : new MicrophoneDevice(string.Empty, SpecialMoniker.Default, string.Empty);
         }
 
         public ObservableCollection<DefaultAudio> Microphones => Devices;
 
-        public MicrophoneDevice DefaultMicrophone { get; } = new MicrophoneDevice(string.Empty, SpecialMoniker.Default, string.Empty);
+        public MicrophoneDevice DefaultMicrophone { get; }
 
         public DefaultAudio SelectedMicrophone
         {
