@@ -178,6 +178,11 @@ namespace Fennedor.Controls
             DefaultStyleKeyProperty.OverrideMetadata(typeof(PopupDialog), new FrameworkPropertyMetadata(typeof(PopupDialog)));
         }
 
+        public PopupDialog()
+        {
+            UpdateButtonContent(MessageBoxButtons, UseButtonIcons);
+        }
+
         public override void OnApplyTemplate()
         {
             // Cleared while template parts are swapped, so ShowAsync does not treat half-attached
@@ -962,8 +967,9 @@ namespace Fennedor.Controls
         }
 
         /// <summary>
-        /// Runs from the property-changed callbacks. Assigning null to PrimaryButtonContent for OK
-        /// leaves only one button, and the Enter key logic relies on that null.
+        /// Runs from the constructor and the property-changed callbacks. Assigning null to
+        /// PrimaryButtonContent for OK leaves only one button, and the Enter key logic relies on
+        /// that null.
         /// </summary>
         private void UpdateButtonContent(StandardMessageBoxButton button, bool useIcons)
         {
