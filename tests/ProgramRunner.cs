@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 // Tests start programs, servers and change process-wide state: run them one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +19,24 @@ namespace Fennedor.Tests
             var dir = Path.Combine(Path.GetTempPath(), "fennedor-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Writes the values of an HKLM key (e.g. software\fennedor\reactiv\services) in Mono's registry files.</summary>
+        public static void WriteValues(string registry, string key, params string[] values)
+        {
+            // Mono keeps each key as a folder (lower case) with a values.xml.
+            var dir = Path.Combine(registry, "LocalMachine", key.Replace('\\', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"), "<values>" + string.Join("", values) + "</values>");
         }
 
         public static (int ExitCode, string Output, string Error) Run(string exe, string registryPath, params string[] args)

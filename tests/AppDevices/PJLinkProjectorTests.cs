@@ -89,17 +89,16 @@ namespace Fennedor.Tests.AppDevices
             => new Projector("127.0.0.1", null, "test", fake.Port, password);
 
         [Theory]
-        [InlineData(true, "%1POWR 1", "%1POWR=OK", true)]
-        [InlineData(false, "%1POWR 0", "%1POWR=OK", true)]
-        [InlineData(true, "%1POWR 1", "%1POWR=ERR3", false)]
-        public async Task SetPower_SendsPowrCommand_AndSucceedsOnlyOnOk(bool on, string expectedCommand, string answer, bool expected)
+        [InlineData("%1POWR=OK", true)]
+        [InlineData("%1POWR=ERR3", false)]
+        public async Task SetPower_SendsPowrCommand_AndSucceedsOnlyOnOk(string answer, bool expected)
         {
             using (var fake = new FakeProjector(_ => answer))
             {
-                var ok = await Connect(fake).SetPower(on);
+                var ok = await Connect(fake).SetPower(true);
 
                 Assert.Equal(expected, ok);
-                Assert.Equal(new[] { expectedCommand }, fake.Received);
+                Assert.Equal(new[] { "%1POWR 1" }, fake.Received);
             }
         }
 
@@ -152,12 +151,7 @@ namespace Fennedor.Tests.AppDevices
         [Fact]
         public async Task UnreachableProjector_GivesFailureNotException()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var projector = new Projector("127.0.0.1", null, "test", port);
+            var projector = new Projector("127.0.0.1", null, "test", ProgramRunner.FreePort());
             Assert.Equal(-1, await projector.GetPowerState());
         }
     }

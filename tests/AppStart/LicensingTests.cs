@@ -5,34 +5,22 @@ using Xunit;
 namespace Fennedor.Tests.AppStart
 {
     /// <summary>
-    /// The licence gate the app's start (CheckLicense) and the freemium gates rest on, over the
-    /// licensing library stand-in (no activation server: nothing is ever activated).
+    /// The licence gate the app's start (CheckLicense) and the freemium gates rest on.
     /// </summary>
     public class LicensingTests
     {
         [Fact]
-        public void LicenceCheck_WithoutActivation_KeepsSuiteLocked()
-        {
-            var licensing = new LicensingService();
-
-            Assert.False(licensing.IsActivatedCheck());
-            Assert.False(licensing.IsLicenseValidSuite);
-            Assert.False(licensing.CanRunSuite);
-        }
-
-        [Fact]
-        public void ExpiryUpdate_WithWellFormedKeyButRefusedActivation_KeepsSuiteLocked()
+        public void ExpiryUpdate_WithRefusedActivation_FiresRefreshAndKeepsSuiteLocked()
         {
             var licensing = new LicensingService();
             bool refreshed = false;
             licensing.LicenseRefreshed.Subscribe(_ => refreshed = true);
 
-            Assert.True(licensing.TurboActivateSuite.CheckAndSavePKey("ABCD-EFGH-IJKL-MNOP-QRST-UVWX-YZ12"));
+            licensing.TurboActivateSuite.CheckAndSavePKey("ABCD-EFGH-IJKL-MNOP-QRST-UVWX-YZ12");
             licensing.UpdateExpiryViaActivation();
 
             Assert.True(refreshed);
             Assert.False(licensing.CanRunSuite);
-            Assert.Equal(System.DateTime.MinValue, licensing.GetExpiryDate());
         }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Fennedor.Services.Tools.Helpers;
 using Fennedor.Tests.InstallerExe;
@@ -24,8 +22,8 @@ namespace Fennedor.Tests.ConfigServices
             Scratch = ProgramRunner.NewScratchFolder();
             Registry = Path.Combine(Scratch, "registry");
             OsHost = Path.Combine(Scratch, "oshost");
-            AutomationPort = FreePort();
-            WriteServiceSettings(Registry,
+            AutomationPort = ProgramRunner.FreePort();
+            ProgramRunner.WriteValues(Registry, @"software\fennedor\reactiv\services",
                 $"<value name=\"AutomationPort\" type=\"int\">{AutomationPort}</value>",
                 "<value name=\"AutomationListenOnAllInterfaces\" type=\"int\">0</value>");
             InstallAndStart();
@@ -97,24 +95,6 @@ namespace Fennedor.Tests.ConfigServices
             {
                 return null;
             }
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        /// <summary>Writes values under HKLM\Software\Fennedor\Reactiv\Services in Mono's registry files.</summary>
-        public static void WriteServiceSettings(string registry, params string[] values)
-        {
-            var dir = Path.Combine(registry, "LocalMachine", "software", "fennedor", "reactiv", "services");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "values.xml"),
-                "<values>\n" + string.Join("\n", values) + "\n</values>\n", Encoding.UTF8);
         }
 
         public void Dispose()

@@ -15,7 +15,6 @@ using Fennedor.Services.Tools.Internal.Enums;
 using Fennedor.Services.Tools.Internal.Models;
 using Fennedor.Services.Tools.Internal.Models.ServerData;
 using Fennedor.Services.Tools.Models;
-using Fennedor.Tests.FennedorServices;
 using Xunit;
 using ZetaIpc.Runtime.Client;
 using ZetaIpc.Runtime.Server;
@@ -33,9 +32,9 @@ namespace Fennedor.Tests.NetworkServices
 
         public string Registry { get; } = ProgramRunner.NewScratchFolder();
         public string DataRoot { get; } = ProgramRunner.NewScratchFolder();
-        public int WebPort { get; } = IpcManagerTests.FreePort();
-        public int ServicePort { get; } = IpcManagerTests.FreePort();
-        public int AppPort { get; } = IpcManagerTests.FreePort();
+        public int WebPort { get; } = ProgramRunner.FreePort();
+        public int ServicePort { get; } = ProgramRunner.FreePort();
+        public int AppPort { get; } = ProgramRunner.FreePort();
         public BlockingCollection<ReactivAppReturnData> AppMessages { get; } = new BlockingCollection<ReactivAppReturnData>();
         public HttpClient Http { get; } = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         public string TypedTextFile => Path.Combine(DataRoot, "typed.txt");
@@ -43,10 +42,13 @@ namespace Fennedor.Tests.NetworkServices
 
         public NetworkServiceFixture()
         {
-            WriteValues(Path.Combine("software", "fennedor", "reactiv", "services"),
-                ("IPAddress", "string", "127.0.0.1"), ("KeyboardPort", "int", WebPort.ToString()), ("DataRoot", "string", DataRoot));
-            WriteValues(Path.Combine("software", "fennedor", "reactiv", "appports"),
-                ("NetworkServicesPort", "int", ServicePort.ToString()), ("ReactivPort", "int", AppPort.ToString()));
+            ProgramRunner.WriteValues(Registry, @"software\fennedor\reactiv\services",
+                "<value name=\"IPAddress\" type=\"string\">127.0.0.1</value>",
+                $"<value name=\"KeyboardPort\" type=\"int\">{WebPort}</value>",
+                $"<value name=\"DataRoot\" type=\"string\">{DataRoot}</value>");
+            ProgramRunner.WriteValues(Registry, @"software\fennedor\reactiv\appports",
+                $"<value name=\"NetworkServicesPort\" type=\"int\">{ServicePort}</value>",
+                $"<value name=\"ReactivPort\" type=\"int\">{AppPort}</value>");
 
             appListener.ReceivedRequest += (sender, args) =>
             {
@@ -86,15 +88,6 @@ namespace Fennedor.Tests.NetworkServices
                 }
                 Thread.Sleep(300);
             }
-        }
-
-        private void WriteValues(string key, params (string Name, string Type, string Value)[] values)
-        {
-            var folder = Path.Combine(Registry, "LocalMachine", key);
-            Directory.CreateDirectory(folder);
-            var xml = "<values>\n" + string.Concat(values.Select(v =>
-                $"<value name=\"{v.Name}\" type=\"{v.Type}\">{WebUtility.HtmlEncode(v.Value)}</value>\n")) + "</values>\n";
-            File.WriteAllText(Path.Combine(folder, "values.xml"), xml);
         }
 
         public string Get(string route)

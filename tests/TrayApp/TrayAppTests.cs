@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Fennedor.Services.Models;
@@ -12,6 +11,7 @@ using Fennedor.Services.Tools.Internal.Models;
 using Fennedor.Services.Tools.Models;
 using Fennedor.Services.Tools.Internal.ConfigIpc;
 using Xunit;
+using static Fennedor.Tests.ProgramRunner;
 
 namespace Fennedor.Tests.TrayApp
 {
@@ -110,7 +110,7 @@ namespace Fennedor.Tests.TrayApp
             var scm = Path.Combine(registry, "scm");
             Directory.CreateDirectory(scm);
             WriteValues(registry, @"software\fennedor\reactiv\appports",
-                $"<value name=\"ConfigServicesPort\" type=\"int\">{UpdateSource.FreePort()}</value>");
+                $"<value name=\"ConfigServicesPort\" type=\"int\">{FreePort()}</value>");
 
             // The "Reactiv app": notes each start and ends at once.
             var launches = Path.Combine(registry, "launches.txt");
@@ -142,21 +142,13 @@ namespace Fennedor.Tests.TrayApp
             }
         }
 
-        private static void WriteValues(string registry, string key, params string[] values)
-        {
-            // Mono keeps each key as a folder (lower case) with a values.xml.
-            var dir = Path.Combine(registry, "LocalMachine", key.Replace('\\', Path.DirectorySeparatorChar));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "values.xml"), "<values>" + string.Join("", values) + "</values>");
-        }
-
         [Fact]
         public void CalendarListIsTheSignInErrorWhenSignInFails()
         {
             var registry = ProgramRunner.NewScratchFolder();
             // Sign-in authority: a closed loopback port (the plain sign-in stand-in: it never signs in).
             WriteValues(registry, @"software\fennedor\reactiv\services",
-                $"<value name=\"O365Authority\" type=\"string\">https://127.0.0.1:{UpdateSource.FreePort()}/common</value>");
+                $"<value name=\"O365Authority\" type=\"string\">https://127.0.0.1:{FreePort()}/common</value>");
 
             using (TrayProcess.Start("Fennedor.Services.TrayAppIWB.exe", registry))
             {
@@ -241,15 +233,6 @@ namespace Fennedor.Tests.TrayApp
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
-            }
-
-            public static int FreePort()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                return port;
             }
 
             public string Url { get; }
