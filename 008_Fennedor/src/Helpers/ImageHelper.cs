@@ -71,6 +71,15 @@ namespace Fennedor.Helpers {
             return image;
         }
 
+        /// <summary>A frozen bitmap of a GDI+ image, passed on as PNG.</summary>
+        public static BitmapImage GetBitmapImage(System.Drawing.Image image)
+        {
+            using (var stream = new MemoryStream()) {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return GetBitmapImage(stream.ToArray());
+            }
+        }
+
         /// <summary>
         /// The clockwise rotation (0, 90, 180 or 270) the file's EXIF orientation asks for; 0 when
         /// the file has none or can't be read.

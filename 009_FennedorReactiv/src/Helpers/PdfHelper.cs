@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Windows.Media.Imaging;
+using Fennedor.Helpers;
 using Spire.Pdf.Graphics;
 
 namespace Fennedor.Reactiv.Helpers
@@ -21,19 +21,10 @@ namespace Fennedor.Reactiv.Helpers
                     if (pdfDoc.Pages.Count == 0)
                         return null;
                     using (var image = pdfDoc.SaveAsImage(0, PdfImageType.Bitmap))
-                    using (var stream = new MemoryStream())
                     {
                         if (image == null)
                             return null;
-                        image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                        stream.Position = 0;
-                        var bitmap = new BitmapImage();
-                        bitmap.BeginInit();
-                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                        bitmap.StreamSource = stream;
-                        bitmap.EndInit();
-                        bitmap.Freeze();
-                        return bitmap;
+                        return ImageHelper.GetBitmapImage(image);
                     }
                 }
             }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using DocumentFormat.OpenXml.Packaging;
 using ReactiveUI;
 using Splat;
@@ -132,18 +131,7 @@ namespace Fennedor.Reactiv.ViewModels
                         var page = pdf.PageSizes[i];
                         var scale = Math.Min(thumb.Width / page.Width, thumb.Height / page.Height);
                         using (var image = pdf.Render(i, (int)(page.Width * scale), (int)(page.Height * scale), 96, 96, false))
-                        using (var stream = new MemoryStream())
-                        {
-                            image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                            stream.Position = 0;
-                            var bitmap = new BitmapImage();
-                            bitmap.BeginInit();
-                            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                            bitmap.StreamSource = stream;
-                            bitmap.EndInit();
-                            bitmap.Freeze();
-                            ret.Add(bitmap);
-                        }
+                            ret.Add(ImageHelper.GetBitmapImage(image));
                     }
                 }
             }

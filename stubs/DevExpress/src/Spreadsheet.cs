@@ -277,23 +277,7 @@ namespace DevExpress.Spreadsheet
                 return false;
             }
 
-            try
-            {
-                using (var doc = global::DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(fileName, false))
-                {
-                    var sheets = doc.WorkbookPart?.Workbook?.Sheets;
-                    if (sheets == null)
-                    {
-                        return false;
-                    }
-
-                    foreach (var sheet in sheets.Elements<global::DocumentFormat.OpenXml.Spreadsheet.Sheet>())
-                    {
-                        Sheets.Items.Add(new Worksheet(this, sheet.Name?.Value, Sheets.Items.Count));
-                    }
-                }
-            }
-            catch (Exception ex) when (ex is System.IO.IOException || ex is global::DocumentFormat.OpenXml.Packaging.OpenXmlPackageException || ex is System.IO.InvalidDataException)
+            if (!ReadSheets(() => global::DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(fileName, false)))
             {
                 return false;
             }
@@ -307,15 +291,21 @@ namespace DevExpress.Spreadsheet
         public bool LoadDocument(byte[] contents)
         {
             Sheets.Items.Clear();
-            if (contents == null)
+            if (contents == null || !ReadSheets(() => global::DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(new System.IO.MemoryStream(contents), false)))
             {
                 return false;
             }
 
+            Format = DocumentFormat.OpenXml;
+            return true;
+        }
+
+        /// <summary>Adds the sheets of the workbook <paramref name="open"/> opens; false when it cannot be read.</summary>
+        private bool ReadSheets(Func<global::DocumentFormat.OpenXml.Packaging.SpreadsheetDocument> open)
+        {
             try
             {
-                using (var stream = new System.IO.MemoryStream(contents))
-                using (var doc = global::DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(stream, false))
+                using (var doc = open())
                 {
                     var sheets = doc.WorkbookPart?.Workbook?.Sheets;
                     if (sheets == null)
@@ -334,7 +324,6 @@ namespace DevExpress.Spreadsheet
                 return false;
             }
 
-            Format = DocumentFormat.OpenXml;
             return true;
         }
 

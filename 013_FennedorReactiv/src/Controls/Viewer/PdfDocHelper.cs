@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Fennedor.Helpers;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.Annotations;
@@ -50,18 +50,7 @@ namespace Fennedor.Reactiv.Controls.Viewer
                 var w = (int)Math.Round(size.Width * RenderDpi / 72f);
                 var h = (int)Math.Round(size.Height * RenderDpi / 72f);
                 using (var image = pdf.Render(pageIndex, w, h, RenderDpi, RenderDpi, false))
-                using (var stream = new MemoryStream())
-                {
-                    image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                    stream.Position = 0;
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.StreamSource = stream;
-                    bitmap.EndInit();
-                    bitmap.Freeze();
-                    info.BitmapSource = bitmap;
-                }
+                    info.BitmapSource = ImageHelper.GetBitmapImage(image);
             }
 
             info.Hyperlinks = GetHyperlinks(pdfPath, pageIndex);
