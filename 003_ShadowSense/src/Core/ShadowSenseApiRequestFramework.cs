@@ -334,5 +334,5 @@ namespace ShadowSense
             }
             return device.HidWriteFeatureDataWithRetriesAsync(data, (byte)request.ReportType, request.Token, request.RetryCount, DelayBeforeWrite, DelayAfterWrite);
         }
-}
+    }
 }

@@ -122,7 +122,7 @@ namespace ShadowSense.Upgrade
             {
                 masterVersion = info.DeviceVersion;
                 var media = this.getNumberOfSlavesFromMedia != null ? await this.getNumberOfSlavesFromMedia(info.DeviceName) : new GetNumberOfSlavesFromMediaAsyncResult();
-                // No count for the frame: no plan, rather than upgrading the master alone.
+                // No count for the frame: no plan.
                 if (!media.Successful) return new GetUpgradeInfoAsyncResult(DeviceError.BadParameter, UpgradeRequest.GetDFUSlaveInfo, this.Text.GetDFUSlaveInfoFailed());
                 slaves = media.NumberOfSlaves;
             }

@@ -5,7 +5,7 @@ namespace Fennedor.Reactiv.ViewModels
 {
     /// <summary>
     /// The lobby's Microsoft 365 tab state. Renewal of the Graph subscriptions and the Teams
-    /// categories needs the cloud sign-in, which is not reachable here; it only runs while logged in.
+    /// categories needs the cloud sign-in; it only runs while logged in.
     /// </summary>
     public class MicrosoftLoginViewModel : ReactiveObject
     {

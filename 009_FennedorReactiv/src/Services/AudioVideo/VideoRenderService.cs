@@ -180,9 +180,7 @@ namespace Fennedor.Reactiv.Services
     }
 
     /// <summary>
-    /// The DirectX, WPF-capture and WinRT renderers of the original are native hosts outside this
-    /// build; each factory here gives the MediaCapture renderer, which draws the frames into a
-    /// WriteableBitmap.
+    /// Each factory gives the MediaCapture renderer, which draws the frames into a WriteableBitmap.
     /// </summary>
     public class VideoRenderFactoryWinRT : IVideoRenderFactory
     {

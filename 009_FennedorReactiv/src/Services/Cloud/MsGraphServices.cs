@@ -4,7 +4,6 @@ namespace Fennedor.Reactiv.Services
 {
     /// <summary>
     /// The Microsoft 365 account of the lobby: logged in while a cloud user is the signed-in user.
-    /// No sign-in server is reachable here, so nothing creates a cloud user and LoggedIn stays false.
     /// </summary>
     public class MsGraphServices
     {

@@ -6,8 +6,8 @@ using Splat;
 namespace Fennedor.Reactiv.Services
 {
     /// <summary>
-    /// Keeps the signed-in user's presenter role. The cloud copy needs the sign-in server (not
-    /// reachable here); the local presenter cache in the user's settings folder is written.
+    /// Keeps the signed-in user's presenter role in the local presenter cache in the user's
+    /// settings folder.
     /// </summary>
     public class SyncController : IEnableLogger
     {

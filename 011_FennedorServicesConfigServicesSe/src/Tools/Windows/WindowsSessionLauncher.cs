@@ -7,8 +7,7 @@ using Fennedor.Services.Tools.Internal.Common;
 namespace Fennedor.Services.ConfigServices.Tools.Windows
 {
     /// <summary>
-    /// Starts a program for the user signed in at the console. Here the service shares the user's
-    /// session, so the program is started directly.
+    /// Starts a program for the user signed in at the console, directly from the service's session.
     /// </summary>
     internal static class WindowsSessionLauncher
     {

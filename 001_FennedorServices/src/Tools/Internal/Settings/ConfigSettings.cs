@@ -28,8 +28,7 @@ namespace Fennedor.Services.Tools.Internal.Settings
         {
             get
             {
-                // Mono has no service manager (its ServiceController throws NotImplementedException):
-                // there ServiceControlManager, which runs the services with mono-service, answers.
+                // Mono's ServiceController throws NotImplementedException.
                 if (Type.GetType("Mono.Runtime") != null)
                 {
                     return ServiceControl.ServiceControlManager.IsRunning(ServiceName);
