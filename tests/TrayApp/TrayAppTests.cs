@@ -46,7 +46,9 @@ namespace Fennedor.Tests.TrayApp
                         Assert.Equal(installer, CheckForUpdateAsTheAppDoes(AppFileVersion));
 
                         // The download: fetched from the same source with the Blob client, then the
-                        // signature check, which fails on Mono (the installer is not signed).
+                        // signature check, which fails on Mono (the installer is not signed). Four
+                        // attempts at this version failed before: this is the fifth and last.
+                        File.WriteAllLines(failures, new[] { "1", "2", "3", "4" });
                         Assert.Equal(TrayAppEnum.Started, IpcManager.TrayApp.SendMessage(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes, TrayAppEnum.NotStarted));
                         var until = DateTime.UtcNow.AddSeconds(90);
                         while (!(File.Exists(failures) && File.ReadAllText(failures).Contains("signature verification failed")) && DateTime.UtcNow < until)
@@ -58,6 +60,8 @@ namespace Fennedor.Tests.TrayApp
                         // The failed attempt leaves the app no finished download: reset, 0 %, no installer.
                         var progress = IpcManager.TrayApp.SendMessage<UploadStatusModel>(TrayAppEnum.GetDownloadProgress, null);
                         Assert.Equal((DownloadStatusEnum.Reset, 0, false), (progress.Status, progress.Progress, File.Exists(Path.Combine(updates, installer))));
+                        // Five failed attempts at this version: updates are off.
+                        Assert.Equal(TrayAppEnum.NotStarted, IpcManager.TrayApp.SendMessage(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes, TrayAppEnum.Started));
 
                         // Same version on the server: the answer is the check's status.
                         Assert.Equal(AppUpdateCheckStatus.NoUpdateFound.ToString(), CheckForUpdateAsTheAppDoes(newer));

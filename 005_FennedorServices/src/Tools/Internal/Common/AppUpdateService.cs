@@ -363,7 +363,7 @@ namespace Fennedor.Services.Tools.Internal.Common
             {
                 if (UPDATE_IN_PROGRESS)
                     return false;
-                var failureLog = Path.Combine(DownloadLocation, "UpdateFailures.txt");
+                var failureLog = Path.Combine(DownloadLocation, "UpdateFailures_" + (LatestVersion ?? "unknown") + ".txt");
                 if (File.Exists(failureLog))
                 {
                     int prevAttempts = File.ReadAllLines(failureLog).Length;
