@@ -214,6 +214,7 @@ namespace Fennedor.Reactiv.Services.ScreenRecLibService
 				{
 					// The default monitor source is used when displayDevice is null or no display
 					// or window is selected, so it also gets the capture API and cursor setting.
+					RecorderOptions.SourceOptions = RecorderOptions.DefaultMainMonitor.SourceOptions;
 					var firstSource = RecorderOptions.SourceOptions.RecordingSources.FirstOrDefault();
 					if (firstSource != null)
 					{
