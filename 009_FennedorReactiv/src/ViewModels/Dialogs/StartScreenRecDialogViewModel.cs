@@ -277,22 +277,23 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
                 // moment are offered.
                 SetupAvailableWindows();
 
-                // WhenAnyValue emits the current value at once. A null selection sets the source
-                // to the app window and selects entry 0, which is always present. That assignment
-                // re-enters this handler with the non-null entry.
+                // WhenAnyValue emits the current value at once. A null selection selects entry 0,
+                // which is always present; that assignment re-enters this handler with the
+                // non-null entry. The source follows the selection only while the window option
+                // is chosen, so a desktop choice stays.
                 this.WhenAnyValue(x => x.SelectedWindow).Subscribe(x =>
                 {
                     switch (x)
                     {
                         case null:
                             {
-                                SetSourceType(ScreenRecSourceType.ReactivWindow);
+                                if (CaptureReactivWindowSelected) SetSourceType(ScreenRecSourceType.ReactivWindow);
                                 SelectedWindow = AvailableWindows[0];
                                 break;
                             }
                         default:
                             {
-                                SetSourceType(x.SourceType);
+                                if (CaptureReactivWindowSelected) SetSourceType(x.SourceType);
                                 break;
                             }
                     }
