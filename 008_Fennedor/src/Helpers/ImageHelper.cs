@@ -48,7 +48,7 @@ namespace Fennedor.Helpers {
 
         /// <summary>A frozen bitmap of the image file or pack URI.</summary>
         public static BitmapImage GetBitmapImage(string path) =>
-            Uri.TryCreate(path, UriKind.Absolute, out var uri) && !uri.IsFile ? LoadBitmapFromResource(uri) : LoadBitmapFromFile(path);
+            Uri.TryCreate(path, UriKind.Absolute, out var uri) ? GetBitmapImage(uri) : LoadBitmapFromFile(path);
 
         /// <summary>A frozen bitmap of a pack or file URI.</summary>
         public static BitmapImage GetBitmapImage(Uri uri)
