@@ -6,6 +6,7 @@ using MaterialDesignThemes.Wpf;
 using ReactiveUI;
 using Splat;
 using Fennedor.Controls;
+using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Services;
 
 namespace Fennedor.Reactiv.ViewModels
@@ -64,6 +65,11 @@ namespace Fennedor.Reactiv.ViewModels
 
             this.WhenAnyValue(x => x.IsMuted)
                 .Subscribe(m => VolumeIcon = m ? PackIconKind.VolumeOff : PackIconKind.VolumeHigh)
+                .DisposeWith(disposables);
+
+            // A change of mute sends the sender's volume to the service: 0 when muted, 1 otherwise.
+            this.WhenAnyValue(x => x.IsMuted).Skip(1)
+                .Subscribe(m => MessageBus.Current.SendMessage(new ScreenMirrorVolumeEvent(ConnectionId, ConnectionType, m ? 0 : 1)))
                 .DisposeWith(disposables);
         }
 
