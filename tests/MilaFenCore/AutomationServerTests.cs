@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using MilaFen.Core.Events;
@@ -33,10 +32,7 @@ namespace Fennedor.Tests.MilaFenCore
             public Server(string configFile, Action<AutomationServerOptions> configure = null)
             {
                 ConfigPath = configFile;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                var port = ProgramRunner.FreePort();
                 BaseUrl = $"http://127.0.0.1:{port}";
 
                 var options = new AutomationServerOptions { Port = port, ConfigFile = configFile, ListenOnAllInterfaces = false };
