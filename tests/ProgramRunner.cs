@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml.Linq;
 
 // Tests start programs, servers and change process-wide state: run them one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -39,16 +41,30 @@ namespace Fennedor.Tests
             File.WriteAllText(Path.Combine(dir, "values.xml"), "<values>" + string.Join("", values) + "</values>");
         }
 
-        public static (int ExitCode, string Output, string Error) Run(string exe, string registryPath, params string[] args)
+        /// <summary>Reads a value of a key (in HKLM unless another hive is named) from Mono's registry files; null when absent.</summary>
+        public static string ReadValue(string registry, string key, string name, string hive = "LocalMachine")
         {
-            var psi = new ProcessStartInfo("mono", "\"" + OutputPath(exe) + "\" " + string.Join(" ", args))
+            var file = Path.Combine(registry, hive, key.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar), "values.xml");
+            if (!File.Exists(file)) return null;
+            return XDocument.Load(file).Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault();
+        }
+
+        private static ProcessStartInfo Mono(string arguments, string registryPath, (string Name, string Value)[] environment)
+        {
+            var psi = new ProcessStartInfo("mono", arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
-            using (var process = Process.Start(psi))
+            foreach (var (name, value) in environment) psi.EnvironmentVariables[name] = value;
+            return psi;
+        }
+
+        public static (int ExitCode, string Output, string Error) Run(string exe, string registryPath, string[] args, params (string, string)[] environment)
+        {
+            using (var process = Process.Start(Mono("\"" + OutputPath(exe) + "\" " + string.Join(" ", args), registryPath, environment)))
             {
                 var output = process.StandardOutput.ReadToEndAsync();
                 var error = process.StandardError.ReadToEndAsync();
@@ -56,6 +72,15 @@ namespace Fennedor.Tests
                 process.WaitForExit();
                 return (process.ExitCode, output.Result, error.Result);
             }
+        }
+
+        /// <summary>Starts a service program under mono-service; its output is read and dropped.</summary>
+        public static Process StartService(string exe, string registryPath, string lockFile, params (string, string)[] environment)
+        {
+            var process = Process.Start(Mono($"/usr/lib/mono/4.5/mono-service.exe -d:\"{OutputPath("")}\" -l:\"{lockFile}\" {exe}", registryPath, environment));
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
         }
     }
 }

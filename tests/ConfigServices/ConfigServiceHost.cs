@@ -41,27 +41,12 @@ namespace Fennedor.Tests.ConfigServices
         private void InstallAndStart()
         {
             InstallerTests.RunInstaller(Scratch, "-i");
-            IpcPort = int.Parse(InstallerTests.ReadValue(Scratch, "LocalMachine", AppPortInfo.AppPortsPath, AppPortInfo.ConfigServicesPortName));
-            AppPort = int.Parse(InstallerTests.ReadValue(Scratch, "LocalMachine", AppPortInfo.AppPortsPath, AppPortInfo.ReactivPortName));
+            IpcPort = int.Parse(ProgramRunner.ReadValue(Registry, AppPortInfo.AppPortsPath, AppPortInfo.ConfigServicesPortName));
+            AppPort = int.Parse(ProgramRunner.ReadValue(Registry, AppPortInfo.AppPortsPath, AppPortInfo.ReactivPortName));
 
-            var psi = new ProcessStartInfo("mono",
-                $"/usr/lib/mono/4.5/mono-service.exe -d:\"{ProgramRunner.OutputPath("")}\" -l:\"{Path.Combine(Scratch, "service.lock")}\" Fennedor.Services.ConfigServices.exe")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             // Mono keeps HKEY_CURRENT_USER under $HOME/.mono/registry.
-            psi.EnvironmentVariables["HOME"] = Scratch;
-            psi.EnvironmentVariables["FENNEDOR_OSHOST_DIR"] = OsHost;
-            psi.EnvironmentVariables["FENNEDOR_SCM_DIR"] = Path.Combine(Scratch, "scm");
-            psi.EnvironmentVariables["FENNEDOR_POWERSHELL"] = ProgramRunner.OutputPath("WindowsShell.exe");
-            process = Process.Start(psi);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = ProgramRunner.StartService("Fennedor.Services.ConfigServices.exe", Registry, Path.Combine(Scratch, "service.lock"), ("HOME", Scratch),
+                ("FENNEDOR_OSHOST_DIR", OsHost), ("FENNEDOR_SCM_DIR", Path.Combine(Scratch, "scm")), ("FENNEDOR_POWERSHELL", ProgramRunner.OutputPath("WindowsShell.exe")));
 
             var until = DateTime.UtcNow.AddSeconds(60);
             while (Send("Config::Ping:") != "true")

@@ -58,25 +58,10 @@ namespace Fennedor.Tests.NetworkServices
             };
             appListener.Start(AppPort);
 
-            var dir = ProgramRunner.OutputPath("");
-            var psi = new ProcessStartInfo("mono",
-                $"/usr/lib/mono/4.5/mono-service.exe -d:{dir} -l:{Path.Combine(DataRoot, "service.lock")} Fennedor.Services.NetworkServices.exe")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = dir,
-            };
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
-            psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(DataRoot, "eventlog");
-            // a sensor bar on the ShadowSense stand-in's simulated bus, logging what is typed through it
-            psi.EnvironmentVariables["SHADOWSENSE_SIMULATED_BAR"] = "SIM0001:11.20";
-            psi.EnvironmentVariables["SHADOWSENSE_SIMULATED_BAR_TEXT"] = TypedTextFile;
-            service = Process.Start(psi);
-            service.OutputDataReceived += (s, e) => { };
-            service.ErrorDataReceived += (s, e) => { };
-            service.BeginOutputReadLine();
-            service.BeginErrorReadLine();
+            service = ProgramRunner.StartService("Fennedor.Services.NetworkServices.exe", Registry, Path.Combine(DataRoot, "service.lock"),
+                ("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(DataRoot, "eventlog")),
+                // a sensor bar on the ShadowSense stand-in's simulated bus, logging what is typed through it
+                ("SHADOWSENSE_SIMULATED_BAR", "SIM0001:11.20"), ("SHADOWSENSE_SIMULATED_BAR_TEXT", TypedTextFile));
 
             var deadline = DateTime.Now.AddSeconds(40);
             while (!(Get("ping?userName=x") == "Pinged" && Send<bool>(KeyboardEnum.Ping, "", false)))
