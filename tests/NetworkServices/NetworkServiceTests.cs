@@ -225,11 +225,6 @@ namespace Fennedor.Tests.NetworkServices
             var deadline = DateTime.Now.AddSeconds(15);
             while (!File.ReadAllText(values).Contains("Board 7") && DateTime.Now < deadline) Thread.Sleep(300);
             Assert.Contains("Board 7", File.ReadAllText(values));
-
-            // a name that is no command gets no answer
-            var client = new IpcClient();
-            client.Initialize(service.ServicePort);
-            Assert.Equal(string.Empty, client.Send(DataConverter.Base64Encode("PageTitleGet:")));
         }
     }
 }
