@@ -61,17 +61,11 @@ namespace Fennedor.Helpers.IO
                 var source = Imaging.CreateBitmapSourceFromHIcon(info.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(source));
-                var stream = new MemoryStream();
-                encoder.Save(stream);
-                stream.Position = 0;
-
-                var image = new BitmapImage();
-                image.BeginInit();
-                image.CacheOption = BitmapCacheOption.OnLoad;
-                image.StreamSource = stream;
-                image.EndInit();
-                image.Freeze();
-                return image;
+                using (var stream = new MemoryStream())
+                {
+                    encoder.Save(stream);
+                    return ImageHelper.GetBitmapImage(stream.ToArray());
+                }
             }
             finally
             {
