@@ -1,8 +1,7 @@
 using System;
-using System.IO;
 using System.Reactive.Linq;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
+using Fennedor.Helpers;
 using QRCoder;
 using ReactiveUI;
 using Splat;
@@ -147,14 +146,7 @@ namespace Fennedor.Reactiv
                 using (var generator = new QRCodeGenerator())
                 using (var data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q))
                 {
-                    byte[] png = new PngByteQRCode(data).GetGraphic(10);
-                    var image = new BitmapImage();
-                    image.BeginInit();
-                    image.CacheOption = BitmapCacheOption.OnLoad;
-                    image.StreamSource = new MemoryStream(png);
-                    image.EndInit();
-                    image.Freeze();
-                    return image;
+                    return ImageHelper.GetBitmapImage(new PngByteQRCode(data).GetGraphic(10));
                 }
             }
             catch (Exception e)
