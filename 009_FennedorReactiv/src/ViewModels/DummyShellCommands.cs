@@ -27,9 +27,6 @@ namespace Fennedor.Reactiv.ViewModels
 
 			this.HuddleCommand = ReactiveCommand.Create(() => { })
 				.DisposeWith(this.disposables);
-
-			this.BrowserCommand = ReactiveCommand.Create<string>(link => { })
-				.DisposeWith(this.disposables);
 		}
 
 		#region Members
@@ -49,8 +46,6 @@ namespace Fennedor.Reactiv.ViewModels
 		public ReactiveCommand<Unit, Unit> ScribbleCommand { get; private set; }
 
 		public ReactiveCommand<Unit, Unit> HuddleCommand { get; private set; }
-
-		public ReactiveCommand<string, Unit> BrowserCommand { get; private set; }
 
 		public ThrowToCastController ThrowToCastControl { get; private set; }
 

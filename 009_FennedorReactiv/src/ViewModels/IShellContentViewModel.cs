@@ -78,8 +78,6 @@ namespace Fennedor.Reactiv.ViewModels
 
         ReactiveCommand<Unit, Unit> HuddleCommand { get; }
 
-        ReactiveCommand<string, Unit> BrowserCommand { get; }
-
         ThrowToCastController ThrowToCastControl { get; }
     }
 }

@@ -198,9 +198,23 @@ namespace Fennedor.Reactiv.ViewModels
             if (AppInfo.Instance.IsIwbSku)
             {
                 InitIwbSignInFeatures();
+
+                BrowserCommand = ReactiveCommand.CreateFromTask<string, Unit>(
+                    async (link) =>
+                    {
+                        var webHelpLaunchService = Locator.Current.GetService<WebHelpLaunchService>();
+                        await webHelpLaunchService.ShowHelp(link);
+                        return Unit.Default;
+                    }).DisposeWith(disposables);
             }
             else
             {
+                //open external browser
+                BrowserCommand = ReactiveCommand.CreateFromTask<string, Unit>((link) => Task.Run(async() => {
+                    await OpenURLInExternalBrowser(link);
+                    return Unit.Default;
+                })).DisposeWith(disposables);
+
                 //hide sign in button since signing not supported in this version of the app
                 this.userLoggedIn = Observable.Return(false).ToProperty(this, x => x.UserLoggedIn).DisposeWith(disposables);
             }
@@ -565,13 +579,7 @@ namespace Fennedor.Reactiv.ViewModels
             get { return this.commands.HuddleCommand; }
         }
 
-        /// <summary>
-        /// The shell's browser: opens the given link (none: the page it shows) in the Browser state.
-        /// </summary>
-        public ReactiveCommand<string, Unit> BrowserCommand
-        {
-            get { return this.commands.BrowserCommand; }
-        }
+        public ReactiveCommand<string, Unit> BrowserCommand { get; private set; }
 
         public ReactiveCommand<Unit, Unit> HelpCommand { get; private set; }
 
