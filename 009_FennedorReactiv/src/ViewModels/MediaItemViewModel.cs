@@ -17,7 +17,8 @@ namespace Fennedor.Reactiv.ViewModels
     /// Base of every item placed on the Stage/Scribble canvas (images, video, documents, web pages,
     /// notes, cameras, ...): where the item's file lies, where and how large it sits on the canvas
     /// (written to the stage/scribble data files), and the state the ScatterViewItem around it reads
-    /// and sets while it is moved, pinned, zoomed, inked or cast. Written from its callers.
+    /// and sets while it is moved, pinned, zoomed, inked or cast. ReactiveObject is a [DataContract], so
+    /// Json.NET writes only the members marked [JsonProperty]. Written from its callers.
     /// </summary>
     public partial class MediaItemViewModel : ReactiveObject, IDisposable
     {
@@ -146,12 +147,15 @@ namespace Fennedor.Reactiv.ViewModels
         public string Path { get => path; set => this.RaiseAndSetIfChanged(ref path, value); }
 
         /// <summary>The full path of the item's file.</summary>
+        [JsonProperty]
         public string AbsolutePath { get => absolutePath; set => this.RaiseAndSetIfChanged(ref absolutePath, value); }
 
         /// <summary>The path below the workspace root, kept so a moved workspace still finds its files.</summary>
+        [JsonProperty]
         public string RelativePath { get => relativePath; set => this.RaiseAndSetIfChanged(ref relativePath, value); }
 
         /// <summary>The file the item was made from (the document an ink copy was saved from).</summary>
+        [JsonProperty]
         public string OriginalPath { get => originalPath; set => this.RaiseAndSetIfChanged(ref originalPath, value); }
 
         /// <summary>The file the item shows.</summary>
@@ -219,12 +223,16 @@ namespace Fennedor.Reactiv.ViewModels
 
         #region Placement on the canvas
 
+        [JsonProperty]
         public double Width { get => width; set => this.RaiseAndSetIfChanged(ref width, value); }
 
+        [JsonProperty]
         public double Height { get => height; set => this.RaiseAndSetIfChanged(ref height, value); }
 
+        [JsonProperty]
         public double PositionX { get => positionX; set => this.RaiseAndSetIfChanged(ref positionX, value); }
 
+        [JsonProperty]
         public double PositionY { get => positionY; set => this.RaiseAndSetIfChanged(ref positionY, value); }
 
         [XmlIgnore, JsonIgnore]
@@ -238,8 +246,10 @@ namespace Fennedor.Reactiv.ViewModels
             }
         }
 
+        [JsonProperty]
         public double Rotation { get => rotation; set => this.RaiseAndSetIfChanged(ref rotation, value); }
 
+        [JsonProperty]
         public double Scale { get => scale; set => this.RaiseAndSetIfChanged(ref scale, value); }
 
         public double ScaleCenterX { get => scaleCenterX; set => this.RaiseAndSetIfChanged(ref scaleCenterX, value); }
@@ -250,10 +260,13 @@ namespace Fennedor.Reactiv.ViewModels
 
         public double RotationCenterY { get => rotationCenterY; set => this.RaiseAndSetIfChanged(ref rotationCenterY, value); }
 
+        [JsonProperty]
         public double ZoomScale { get => zoomScale; set => this.RaiseAndSetIfChanged(ref zoomScale, value); }
 
+        [JsonProperty]
         public double ZoomCenterX { get => zoomCenterX; set => this.RaiseAndSetIfChanged(ref zoomCenterX, value); }
 
+        [JsonProperty]
         public double ZoomCenterY { get => zoomCenterY; set => this.RaiseAndSetIfChanged(ref zoomCenterY, value); }
 
         public double ZoomSliderValue { get => zoomSliderValue; set => this.RaiseAndSetIfChanged(ref zoomSliderValue, value); }
@@ -262,8 +275,10 @@ namespace Fennedor.Reactiv.ViewModels
 
         public virtual bool Zoomed { get => zoomed; set => this.RaiseAndSetIfChanged(ref zoomed, value); }
 
+        [JsonProperty]
         public int ZIndex { get => zIndex; set => this.RaiseAndSetIfChanged(ref zIndex, value); }
 
+        [JsonProperty]
         public Size OriginalSize { get => originalSize; set => this.RaiseAndSetIfChanged(ref originalSize, value); }
 
         /// <summary>Largest share of the screen the item may take when first placed (0: the default).</summary>
@@ -278,6 +293,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         public bool IsHyperLinkMedia { get => isHyperLinkMedia; set => this.RaiseAndSetIfChanged(ref isHyperLinkMedia, value); }
 
+        [JsonProperty]
         public int CurrentPage { get => currentPage; set => this.RaiseAndSetIfChanged(ref currentPage, value); }
 
         public TimeSpan CurrentVideoTimeStamp { get => currentVideoTimeStamp; set => this.RaiseAndSetIfChanged(ref currentVideoTimeStamp, value); }

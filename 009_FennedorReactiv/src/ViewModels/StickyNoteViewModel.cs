@@ -71,6 +71,7 @@ namespace Fennedor.Reactiv.ViewModels
             autosaveTrigger = ScribbleAutosaveObservable.Subscribe(_ => { });
         }
 
+        [JsonProperty]
         public string TextNote { get => textNote; set => this.RaiseAndSetIfChanged(ref textNote, value); }
 
         [XmlIgnore, JsonIgnore]
@@ -93,6 +94,7 @@ namespace Fennedor.Reactiv.ViewModels
         public bool HasPermanentThumb { get => hasPermanentThumb; set => this.RaiseAndSetIfChanged(ref hasPermanentThumb, value); }
 
         /// <summary>The resting height the note shrinks back to; below 1 means not known yet.</summary>
+        [JsonProperty]
         public double InitialHeight { get => initialHeight; set => this.RaiseAndSetIfChanged(ref initialHeight, value); }
 
         [XmlIgnore, JsonIgnore]

@@ -39,6 +39,7 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         /// <summary>The page shown.</summary>
+        [JsonProperty]
         public string Address { get => address; set => this.RaiseAndSetIfChanged(ref address, value); }
 
         public bool IsYoutubeEmbed { get => isYoutubeEmbed; set => this.RaiseAndSetIfChanged(ref isYoutubeEmbed, value); }
