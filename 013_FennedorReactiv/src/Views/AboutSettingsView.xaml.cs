@@ -210,6 +210,7 @@ public class AboutSettingsView : UserControl, IViewFor<AboutSettingsViewModel>, 
 			break;
 		case 3:
 			WhatsNew1 = (Button)target;
+			WhatsNew1.Click += new RoutedEventHandler(WhatsNew_ClickAsync);
 			break;
 		case 4:
 			QuickStartGuide = (Button)target;
@@ -217,6 +218,7 @@ public class AboutSettingsView : UserControl, IViewFor<AboutSettingsViewModel>, 
 			break;
 		case 5:
 			License = (Button)target;
+			License.TouchDown += new EventHandler<TouchEventArgs>(TabItem_TouchDown);
 			break;
 		case 6:
 			UpdateInfoGrid = (Grid)target;
