@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
 using Fennedor.Reactiv.ViewModels.Settings.Admin;
+using Fennedor.Reactiv.Models.FileIO;
 using Splat;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
@@ -60,6 +61,11 @@ namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
                     UIAnimationHelper.OpacityToAnimator(this.mainStackPanel, 1, UIAnimationHelper.SETTINGS_FADE_TIME);
                 }), System.Windows.Threading.DispatcherPriority.ContextIdle);
             }).DisposeWith(disposables);
+        }
+
+        private void DeleteFolder_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.DeleteCustomDirectory((BaseFSModel)((FrameworkElement)sender).DataContext);
         }
     }
 }

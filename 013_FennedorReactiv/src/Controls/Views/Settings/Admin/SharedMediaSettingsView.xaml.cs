@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Fennedor.Reactiv.ViewModels;
+using Fennedor.Reactiv.Models.FileIO;
 using WpfKb.Controls;
 
 namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
@@ -91,5 +92,10 @@ namespace Fennedor.Reactiv.Controls.Views.Settings.Admin
             }).DisposeWith(disposables);
         }
         #endregion // Constructor
+
+        private void DeleteFolder_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.DeleteCustomDirectory((BaseFSModel)((FrameworkElement)sender).DataContext);
+        }
     }
 }
