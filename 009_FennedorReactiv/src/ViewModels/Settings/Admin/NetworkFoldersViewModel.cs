@@ -36,6 +36,8 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                     this.Log().Warn(e, "Drive changes cannot be followed");
                 }
                 Refresh();
+                CanSaveNetworkPaths = true;
+                Disposable.Create(() => CanSaveNetworkPaths = false).DisposeWith(d);
             });
         }
 
