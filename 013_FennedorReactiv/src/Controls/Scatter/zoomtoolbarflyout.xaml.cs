@@ -297,6 +297,14 @@ namespace Fennedor.Reactiv.Controls.Scatter
 			}
 		}
 
+		/// <summary>
+		/// Back to no zoom. SetCurrentValue keeps the slider's binding to the item's ZoomSliderValue.
+		/// </summary>
+		private void Reset_Click(object sender, RoutedEventArgs e)
+		{
+			Slider.SetCurrentValue(RangeBase.ValueProperty, 1.0);
+		}
+
 		private void ZoomToolbarFlyout_Loaded(object sender, RoutedEventArgs e)
 		{
 		}
