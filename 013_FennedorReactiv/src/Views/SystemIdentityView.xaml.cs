@@ -60,7 +60,7 @@ public partial class SystemIdentityView : UserControl, IViewFor<SystemIdentityVi
       PersonalPhoneNumber.Text = ViewModel!.LaptopPhoneNumber;
       PersonalEmail.Text = ViewModel!.LaptopEmail;
 
-      // This is disabled after filling the laptop fields, since the phone and e-mail boxes raise
+      // This is disabled after filling the laptop fields, since their boxes raise
       // PRO_TextChanged when their Text is set.
       SubmitButtonLaptop.IsEnabled = false;
 
