@@ -11,6 +11,7 @@ using Splat;
 using Fennedor.Reactiv.Controls;
 using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Models;
+using Fennedor.Reactiv.ViewModels.Speech;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -45,6 +46,7 @@ namespace Fennedor.Reactiv.ViewModels
         {
             // The stage annotates on its background until another layer is handed in (PITCH camera background).
             annotationViewModel = background.AnnotationViewModel;
+            pitchCameraBackground = Locator.Current.GetService<PitchCameraBackgroundViewModel>();
 
             // Opening a workspace (the lobby sets CurrentPresentation) loads its stage data.
             AppInfo.Instance

@@ -25,7 +25,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
     /// reports whether it is shown; StopCommand clears it. The zoom of the background is kept
     /// here and written back to the camera item with SaveZoomSettings.
     /// </summary>
-    public class PitchCameraBackgroundViewModel : ReactiveObject, IDisposable
+    public class PitchCameraBackgroundViewModel : MediaItemViewModel
     {
         private readonly CompositeDisposable disposables = new CompositeDisposable();
         private IDisposable snapshotDisp;
@@ -115,14 +115,6 @@ namespace Fennedor.Reactiv.ViewModels.Speech
             set => this.RaiseAndSetIfChanged(ref _SnapshotVideoPath, value);
         }
 
-        private double _ZoomScale = 1.0;
-
-        public double ZoomScale
-        {
-            get => _ZoomScale;
-            set => this.RaiseAndSetIfChanged(ref _ZoomScale, value);
-        }
-
         private Point _ZoomCenterNormalized = new Point(0.5, 0.5);
 
         /// <summary>
@@ -167,10 +159,14 @@ namespace Fennedor.Reactiv.ViewModels.Speech
             ZoomCenterNormalized = zoomCenter;
         }
 
-        public void Dispose()
+        protected override void Dispose(bool disposing)
         {
-            snapshotDisp?.Dispose();
-            disposables.Dispose();
+            if (disposing)
+            {
+                snapshotDisp?.Dispose();
+                disposables.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 }
