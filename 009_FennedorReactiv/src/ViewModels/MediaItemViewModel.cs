@@ -128,6 +128,8 @@ namespace Fennedor.Reactiv.ViewModels
             ZoomOutCommand = ReactiveCommand.Create(() => { ZoomScale = Math.Max(1.0, ZoomScale / ZoomFactor); Zoomed = ZoomScale > 1.0; });
             // Passes the screen saver state on: true while the screen saver shows (videos play), false when it hides.
             ScreenSaverCommand = ReactiveCommand.Create<bool, bool>(x => x);
+            ScribbleScreenShotCommand = ReactiveCommand.Create(RequestScribbleScreenShot,
+                this.WhenAnyValue(x => x.CanScreenShot, x => x.CanExecuteIO, (canShot, canIO) => canShot && canIO).ObserveOn(RxApp.MainThreadScheduler));
             OnCreated();
         }
 
@@ -494,6 +496,10 @@ namespace Fennedor.Reactiv.ViewModels
         [XmlIgnore, JsonIgnore]
         public ReactiveCommand<bool, bool> ScreenSaverCommand { get; }
 
+        /// <summary>Asks the view for a screenshot of the item (RequestScribbleScreenShot) while neither a capture nor a write runs.</summary>
+        [XmlIgnore, JsonIgnore]
+        public ReactiveCommand<Unit, Unit> ScribbleScreenShotCommand { get; }
+
         /// <summary>Asks the view to place its toolbar again; the value says "only check the bounds".</summary>
         [XmlIgnore, JsonIgnore]
         public IObservable<bool> CalcToolbarPos => calcToolbarPos.AsObservable();
@@ -625,6 +631,7 @@ namespace Fennedor.Reactiv.ViewModels
                 ZoomInCommand?.Dispose();
                 ZoomOutCommand?.Dispose();
                 ScreenSaverCommand?.Dispose();
+                ScribbleScreenShotCommand?.Dispose();
             }
             disposed = true;
         }
