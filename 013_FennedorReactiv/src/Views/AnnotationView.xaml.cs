@@ -839,6 +839,19 @@ namespace Fennedor.Reactiv.Views
             mivm.IsBeingPinned = false;
         }
 
+        /// <summary>
+        /// Turning the Stage camera background off shows its camera item again (ScatterView) and
+        /// stops the background camera.
+        /// </summary>
+        private void CamBGToggleBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (CamBGToggleBtn.IsChecked == false && (DataContext as AnnotationViewModel)?.Parent is ViewModels.Speech.PitchCameraBackgroundViewModel bg)
+            {
+                MessageBus.Current.SendMessage(new STAGECameraBgToggleEvent(false, false, bg.ConnectMoniker, bg.WebcamConnection));
+                bg.StopCommand.Execute().Subscribe();
+            }
+        }
+
         void ReleasePins(object sender, TouchEventArgs e)
         {
 

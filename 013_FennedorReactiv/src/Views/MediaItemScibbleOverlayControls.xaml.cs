@@ -210,6 +210,10 @@ namespace Fennedor.Reactiv.Views
                 if (AppInfo.Instance.CurrentApp == AppID.STAGE)
                 {
                     MessageBus.Current.Listen<STAGECameraBgToggleEvent>().Subscribe(x => { }).DisposeWith(disposables);
+                    // Turning the toggle on shows this camera as the Stage background (ScatterView hides its item); off shows the item again.
+                    CamBGToggleBtn.WhenAnyValue(x => x.IsChecked).Skip(1)
+                        .Subscribe(on => MessageBus.Current.SendMessage(new STAGECameraBgToggleEvent(on == true, true, tempVm.ConnectionMoniker, tempVm)))
+                        .DisposeWith(disposables);
                 }
             }
 
