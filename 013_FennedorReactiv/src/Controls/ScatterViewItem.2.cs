@@ -98,7 +98,11 @@ namespace Fennedor.Reactiv.Controls
 
             Locator.Current.GetService<Fennedor.Reactiv.Services.FullScreenService>()
                 .IsScatterItemFullScreenObservable
-                .Subscribe(x => CounterScaleMediaItemUI())
+                .Subscribe(x =>
+                {
+                    CounterScaleMediaItemUI();
+                    OnFullScreenChanged(x);
+                })
                 .DisposeWith(disposables);
 
             unpinBorder = this.GetTemplateChild("UnpinBorder") as Border; ;

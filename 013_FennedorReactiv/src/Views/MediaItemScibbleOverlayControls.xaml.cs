@@ -2143,7 +2143,9 @@ namespace Fennedor.Reactiv.Views
 
         private void FullScreenTB_Click(object sender, RoutedEventArgs e)
         {
-
+            var on = FullScreenTB.IsChecked == true;
+            ViewModel.AnnotationViewModel.FullScreenEnabled = on;
+            Locator.Current.GetService<Fennedor.Reactiv.Services.FullScreenService>().ToggleScatterViewItemFullScreen(on, false, true);
         }
 
         private void FullScreenTB_TouchUp(object sender, TouchEventArgs e)
