@@ -210,6 +210,10 @@ namespace Fennedor.Reactiv.Views
                 if (AppInfo.Instance.CurrentApp == AppID.STAGE)
                 {
                     MessageBus.Current.Listen<STAGECameraBgToggleEvent>().Subscribe(x => { }).DisposeWith(disposables);
+                    // Turning the toggle on shows this camera as the Stage background (ScatterView hides its item); off shows the item again.
+                    CamBGToggleBtn.WhenAnyValue(x => x.IsChecked).Skip(1)
+                        .Subscribe(on => MessageBus.Current.SendMessage(new STAGECameraBgToggleEvent(on == true, true, tempVm.ConnectionMoniker, tempVm)))
+                        .DisposeWith(disposables);
                 }
             }
 
@@ -2139,7 +2143,9 @@ namespace Fennedor.Reactiv.Views
 
         private void FullScreenTB_Click(object sender, RoutedEventArgs e)
         {
-
+            var on = FullScreenTB.IsChecked == true;
+            ViewModel.AnnotationViewModel.FullScreenEnabled = on;
+            Locator.Current.GetService<Fennedor.Reactiv.Services.FullScreenService>().ToggleScatterViewItemFullScreen(on, false, true);
         }
 
         private void FullScreenTB_TouchUp(object sender, TouchEventArgs e)
