@@ -200,6 +200,23 @@ namespace Fennedor.Reactiv.Views
                             this.RegisterNewTextHandler();
                             await Save();
                         }).DisposeWith(disposables);
+
+                        // A note whose file does not exist yet reads nothing and still finishes loading.
+                        this.LoadStickyNoteAsync().ContinueWith(loaded => UIThreadHelper.Run(() =>
+                        {
+                            var (noteText, noteModel) = loaded.Result;
+                            if (noteText != null)
+                            {
+                                vm.TextNote = noteText;
+                            }
+
+                            if (noteModel != null)
+                            {
+                                vm.InitBgColour = noteModel.BackgroundColour;
+                            }
+
+                            vm.FinishedLoadingFromFile = true;
+                        }));
                     }
 
                     // Transparent black means the colour has not arrived yet. On the first real
