@@ -10,6 +10,7 @@ using System.Windows.Ink;
 using Newtonsoft.Json;
 using ReactiveUI;
 using Splat;
+using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Models;
 
 namespace Fennedor.Reactiv.ViewModels
@@ -167,6 +168,7 @@ namespace Fennedor.Reactiv.ViewModels
             try
             {
                 saveCanvasState.OnNext(exiting);
+                MessageBus.Current.SendMessage(new SaveEvent(exiting));
                 // The views write their state on the main thread (ObserveOn); yielding once lets
                 // those queued writes run before the models are read.
                 await Task.Yield();

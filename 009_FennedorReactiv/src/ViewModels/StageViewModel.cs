@@ -175,6 +175,12 @@ namespace Fennedor.Reactiv.ViewModels
             if (folder == null)
                 return;
 
+            // Every caller saves the stage on its way out of the workspace. The canvas writes its
+            // stacking on the main thread (ObserveOn); yielding once lets that write run before
+            // the items are read.
+            MessageBus.Current.SendMessage(new SaveEvent(true));
+            await Task.Yield();
+
             var path = ReactivSuite.GetStageDataFilePath(GetWorkspaceRoot());
             var data = new StageDataModel();
             data.Sheets.Add(new StageSheetModel { MediaItems = Items.Where(x => x.IsSerializable).ToList() });
