@@ -22,6 +22,11 @@ namespace Fennedor.Reactiv.ViewModels
             this.StageMenuButtonViewModel = new LauncherMenuBtnViewModel("Stage");
             this.ScribbleMenuButtonViewModel = new LauncherMenuBtnViewModel("Scribble");
             this.HuddleMenuButtonViewModel = new LauncherMenuBtnViewModel("Huddle");
+
+            foreach (var webapp in Locator.Current.GetService<PlayerSettings>().HuddleSettingsModel.WebAppList)
+            {
+                this.BrowserAppShortcuts.Add(new WebAppMenuButtonViewModel(webapp.ThumbnailImage, webapp.WebLink, false));
+            }
         }
 
         public LauncherMenuBtnViewModel StageMenuButtonViewModel { get; }

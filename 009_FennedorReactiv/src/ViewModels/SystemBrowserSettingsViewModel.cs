@@ -15,6 +15,7 @@ using ReactiveUI;
 using Splat;
 using Fennedor.Helpers;
 using Fennedor.Helpers.IO;
+using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Helpers;
 using Fennedor.Reactiv.Models.Huddle;
 using Fennedor.Reactiv.Resources;
@@ -324,10 +325,13 @@ namespace Fennedor.Reactiv.ViewModels {
                 // The main menu gets fresh copies, so later edits in this screen do not reach it
                 // until the next save.
                 HuddleMainMenuViewModel.BrowserAppShortcuts.Clear();
+                PlayerSettings.HuddleSettingsModel.WebAppList.Clear();
                 foreach (var item in WebAppList) {
                     var newBtn = new WebAppMenuButtonViewModel(item.ThumbnailImage, item.WebLink, false);
                     HuddleMainMenuViewModel.BrowserAppShortcuts.Add(newBtn);
+                    PlayerSettings.HuddleSettingsModel.WebAppList.Add(new WebAppShortcutDetails() { ThumbnailImage = item.ThumbnailImage, WebLink = item.WebLink });
                 }
+                MessageBus.Current.SendMessage(new WebAppListChangedEvent(PlayerSettings.HuddleSettingsModel.WebAppList));
                 var mbs = Locator.Current.GetService<IStandardMessageBoxService>();
                 var svm = Locator.Current.GetService<SettingsViewModel>();
 

@@ -55,11 +55,11 @@ namespace Fennedor.Reactiv.Models.Huddle
         }
 
         /// <summary>
-        /// WebAppList starts empty (the launcher lists its web apps at start); CachedURLList is not
-        /// created in the constructor and stays null until assigned.
+        /// WebAppList (the launcher lists its web apps at start) and CachedURLList (the browser
+        /// settings page lists it when built) start empty.
         /// </summary>
         public List<WebAppShortcutDetails> WebAppList { get; set; } = new List<WebAppShortcutDetails>();
-        public List<WebAppShortcutDetails> CachedURLList { get; set; }
+        public List<WebAppShortcutDetails> CachedURLList { get; set; } = new List<WebAppShortcutDetails>();
         public VideoSettings VideoSettings { get; private set; }
     }
 
