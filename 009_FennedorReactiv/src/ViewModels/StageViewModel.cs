@@ -44,9 +44,10 @@ namespace Fennedor.Reactiv.ViewModels
 
         public StageViewModel()
         {
-            // The stage annotates on its background until another layer is handed in (PITCH camera background).
-            annotationViewModel = background.AnnotationViewModel;
+            // The stage annotates on the camera background's layer: the press toolbar reads it there, and
+            // its camera toggle turns the camera background off again.
             pitchCameraBackground = Locator.Current.GetService<PitchCameraBackgroundViewModel>();
+            annotationViewModel = pitchCameraBackground.AnnotationViewModel;
 
             // Opening a workspace (the lobby sets CurrentPresentation) loads its stage data.
             AppInfo.Instance

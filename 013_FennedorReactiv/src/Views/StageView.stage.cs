@@ -10,9 +10,8 @@ namespace Fennedor.Reactiv.Views
     public partial class StageView
     {
         /// <summary>
-        /// Keeps the annotation layer on the stage's current annotation view model (the
-        /// background's, or the PITCH camera background's in Speech): the stage's pointer and
-        /// toolbar code reads it from AnnotationControl.DataContext.
+        /// Keeps the annotation layer on the stage's current annotation view model (the camera
+        /// background's): the stage's pointer and toolbar code reads it from AnnotationControl.DataContext.
         /// </summary>
         private void vmPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
