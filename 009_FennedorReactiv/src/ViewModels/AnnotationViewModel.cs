@@ -33,7 +33,7 @@ namespace Fennedor.Reactiv.ViewModels
         private bool overAdditionalControls;
         private bool pinsReleased;
         private bool isInkSaveSupported = true;
-        private bool fullScreenEnabled = true;
+        private bool fullScreenEnabled;
         private bool isScatterFullScreenSupported = true;
         private bool isPenSelectSupported = true;
         private bool isEditModeSupported = true;
