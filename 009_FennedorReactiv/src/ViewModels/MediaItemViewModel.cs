@@ -100,6 +100,7 @@ namespace Fennedor.Reactiv.ViewModels
         private bool canDragDrop = true;
         private bool canEdit = true;
         private bool canScreenShot = true;
+        private bool isScreenShotSupported = true;
         private bool volumeWasMutedShowUI;
         private bool isWhiteboard;
         private bool needsPlacementIntoScatterView;
@@ -465,6 +466,10 @@ namespace Fennedor.Reactiv.ViewModels
 
         [XmlIgnore, JsonIgnore]
         public bool CanScreenShot { get => canScreenShot; set => this.RaiseAndSetIfChanged(ref canScreenShot, value); }
+
+        /// <summary>False for items the toolbar's screenshot cannot capture (sticky notes).</summary>
+        [XmlIgnore, JsonIgnore]
+        public bool IsScreenShotSupported { get => isScreenShotSupported; set => this.RaiseAndSetIfChanged(ref isScreenShotSupported, value); }
 
         [XmlIgnore, JsonIgnore]
         public bool VolumeWasMutedShowUI { get => volumeWasMutedShowUI; set => this.RaiseAndSetIfChanged(ref volumeWasMutedShowUI, value); }

@@ -36,7 +36,6 @@ namespace Fennedor.Reactiv.ViewModels
         private bool isDirty;
         private bool isHoldingTitleBar;
         private bool isSaving;
-        private bool isScreenShotSupported = true;
         private bool isStickyNote = true;
         private bool isSynchronizing;
         private int lineCountProperty;
@@ -108,9 +107,6 @@ namespace Fennedor.Reactiv.ViewModels
 
         [XmlIgnore, JsonIgnore]
         public bool IsSaving { get => isSaving; set => this.RaiseAndSetIfChanged(ref isSaving, value); }
-
-        [XmlIgnore, JsonIgnore]
-        public bool IsScreenShotSupported { get => isScreenShotSupported; set => this.RaiseAndSetIfChanged(ref isScreenShotSupported, value); }
 
         [XmlIgnore, JsonIgnore]
         public bool IsStickyNote { get => isStickyNote; set => this.RaiseAndSetIfChanged(ref isStickyNote, value); }
