@@ -209,7 +209,7 @@ namespace Fennedor.Reactiv.Views
             {
                 if (AppInfo.Instance.CurrentApp == AppID.STAGE)
                 {
-                    MessageBus.Current.Listen<STAGECameraBgToggleEvent>().Subscribe(x => { }).DisposeWith(disposables);
+                    MessageBus.Current.Listen<STAGECameraBgToggleEvent>().Subscribe(x => { if (!x.ShowingBGCam) CamBGToggleBtn.IsChecked = false; }).DisposeWith(disposables);
                     // Turning the toggle on shows this camera as the Stage background (ScatterView hides its item); off shows the item again.
                     CamBGToggleBtn.WhenAnyValue(x => x.IsChecked).Skip(1)
                         .Subscribe(on => MessageBus.Current.SendMessage(new STAGECameraBgToggleEvent(on == true, true, tempVm.ConnectionMoniker, tempVm)))
@@ -2143,6 +2143,7 @@ namespace Fennedor.Reactiv.Views
 
         private void FullScreenTB_Click(object sender, RoutedEventArgs e)
         {
+            if (ViewModel?.AnnotationViewModel == null) return;
             var on = FullScreenTB.IsChecked == true;
             ViewModel.AnnotationViewModel.FullScreenEnabled = on;
             Locator.Current.GetService<Fennedor.Reactiv.Services.FullScreenService>().ToggleScatterViewItemFullScreen(on, false, true);
