@@ -1,8 +1,7 @@
 namespace Fennedor.Reactiv.ViewModels
 {
-    /// <summary>Marks the view model of a stage background (BackgroundItemViewModel).</summary>
+    /// <summary>Marks the view model of a stage background (BackgroundItemViewModel, the camera background).</summary>
     public interface IBackgroundViewModel
     {
-        MediaItemViewModel Background { get; set; }
     }
 }

@@ -25,7 +25,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
     /// reports whether it is shown; StopCommand clears it. The zoom of the background is kept
     /// here and written back to the camera item with SaveZoomSettings.
     /// </summary>
-    public class PitchCameraBackgroundViewModel : MediaItemViewModel
+    public class PitchCameraBackgroundViewModel : MediaItemViewModel, IBackgroundViewModel
     {
         private readonly CompositeDisposable disposables = new CompositeDisposable();
         private IDisposable snapshotDisp;
