@@ -10,8 +10,11 @@ namespace Fennedor.Helpers.IO
     {
         public static DirectoryInfo CreateDirectory(string path) => System.IO.Directory.CreateDirectory(path);
 
-        /// <summary>Deletes the file; a missing file is no error.</summary>
-        public static void DeleteFile(string path) => System.IO.File.Delete(path);
+        /// <summary>Deletes the file; a missing file, or a path that names none (a pack URI), is no error.</summary>
+        public static void DeleteFile(string path)
+        {
+            if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
+        }
 
         public static void WriteAllText(string path, string contents) => System.IO.File.WriteAllText(path, contents);
     }
