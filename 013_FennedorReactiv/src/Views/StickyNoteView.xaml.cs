@@ -207,7 +207,10 @@ namespace Fennedor.Reactiv.Views
                             var (noteText, noteModel) = loaded.Result;
                             if (noteText != null)
                             {
+                                // Text read back is no edit: the first save below writes the note once.
+                                vm.IsSynchronizing = true;
                                 vm.TextNote = noteText;
+                                vm.IsSynchronizing = false;
                             }
 
                             if (noteModel != null)
