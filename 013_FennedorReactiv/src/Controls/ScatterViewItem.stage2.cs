@@ -44,9 +44,18 @@ namespace Fennedor.Reactiv.Controls
             IsPinned = pinned;
         }
 
+        /// <summary>
+        /// The zoom sliders follow the content zoom: the template's ZoomSlider, and the view model's
+        /// ZoomSliderValue that the toolbar's zoom flyout binds. A spreadsheet's ZoomSliderValue is
+        /// its sheet zoom, which SpreadsheetViewModel keeps, so it is left alone.
+        /// </summary>
         private void ZoomScaleChanged(double scale)
         {
             ZoomScale = scale;
+            if (MIVM is not SpreadsheetViewModel)
+            {
+                MIVM.ZoomSliderValue = scale;
+            }
             if (zoomSlider != null && zoomSlider.Value != scale)
             {
                 zoomSlider.Value = scale;
