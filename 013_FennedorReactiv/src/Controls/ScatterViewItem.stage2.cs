@@ -62,13 +62,25 @@ namespace Fennedor.Reactiv.Controls
             }
         }
 
-        /// <summary>The zoom slider's value becomes the content zoom.</summary>
+        /// <summary>
+        /// The zoom slider's value becomes the content zoom, and is shown as SetZoomOnLoad shows it:
+        /// a web page zooms in its browser, a spreadsheet zooms its own sheet, other content gets its
+        /// zoom render transform.
+        /// </summary>
         private void SetZoomScale(double sliderValue)
         {
             if (MIVM != null && sliderValue > 0 && MIVM.ZoomScale != sliderValue)
             {
                 SetInnerScale(sliderValue);
                 SetZoomProps(sliderValue, RotCenter.X, RotCenter.Y);
+                if (MIVM is WebViewModel)
+                {
+                    (PART_Content?.Content as SimpleWebControl)?.SetBrowserZoomScale(sliderValue);
+                }
+                else if (MIVM is not SpreadsheetViewModel)
+                {
+                    SetZoomRenderTranform();
+                }
             }
         }
 
