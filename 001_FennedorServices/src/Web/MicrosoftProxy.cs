@@ -149,8 +149,10 @@ namespace Fennedor.Services.Web
             /// A null list removes every cached account; blank entries are skipped; matching
             /// ignores case and removes the first hit per email.
             /// </summary>
-            public async void ForgetAccount(List<string> emailList)
+            public void ForgetAccount(List<string> emailList)
             {
+                Task.Run(async () =>
+                {
                 var accounts = await app.GetAccountsAsync();
                 if (emailList == null)
                 {
@@ -176,6 +178,7 @@ namespace Fennedor.Services.Web
                         }
                     }
                 }
+                }).GetAwaiter().GetResult();
             }
 
             /// <summary>
