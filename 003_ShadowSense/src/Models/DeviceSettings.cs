@@ -942,6 +942,11 @@ namespace ShadowSense.Models
 
             profileSettings.Region4Mask = GetProfileScreenMask(Region4Mask, profile.Region4Mask);
 
+            profileSettings.Region1TouchesAllowed = Region1TouchesAllowed;
+            profileSettings.Region2TouchesAllowed = Region2TouchesAllowed;
+            profileSettings.Region3TouchesAllowed = Region3TouchesAllowed;
+            profileSettings.Region4TouchesAllowed = Region4TouchesAllowed;
+
             // Copy the current extra eraser settings
             List<EraserSettings> extraEraserSettingsClone = null;
             // A null list stays null in the result rather than becoming empty, and null entries
