@@ -334,8 +334,12 @@ namespace ShadowSense.Services
             {
                 try
                 {
+                    // reset work done by any earlier open
+                    await cache.ClearAsync();
+                    await devices.ClearAsync();
+
                     // defaults, if not passed as args
-                    this.baseMediaPath = baseMediaPath ?? GetDefaultBaseMediaPath();
+                    this.baseMediaPath = string.IsNullOrEmpty(baseMediaPath) ? GetDefaultBaseMediaPath() : baseMediaPath;
                     // This path is used as the media pack name by the overloads that take no media
                     // argument, so it should be one of MediaPaths.
                     this.defaultMediaPath = defaultMediaPath;
