@@ -2463,6 +2463,11 @@ namespace ShadowSense
 
         private bool ParseLedData(HidDataBufferReader reader)
         {
+            if (!this.EnableLedData)
+            {
+                return false;
+            }
+
             byte id = reader.GetByte(59);
             byte tag = reader.GetByte(60);
 
