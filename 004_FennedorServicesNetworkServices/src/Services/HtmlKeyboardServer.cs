@@ -247,7 +247,15 @@ namespace Fennedor.Services.NetworkServices.Services
                 {
                     try
                     {
-                        ShadowSenseStatus = ShadowSenseTools.GetStatus();
+                        try
+                        {
+                            ShadowSenseStatus = ShadowSenseTools.GetStatus();
+                        }
+                        catch (Exception ex)
+                        {
+                            ShadowSenseStatus = ShadowSenseEnum.NotAvailable;
+                            Logger.Config.LogError("ShadowSenseTools.GetStatus() - \n" + ex.Message);
+                        }
 
                         var httpListener = this.httpListener;
                         while (IsRunning && httpListener != null)
@@ -325,7 +333,15 @@ namespace Fennedor.Services.NetworkServices.Services
                 }
                 else
                 {
-                    ShadowSenseStatus = ShadowSenseTools.GetStatus();
+                    try
+                    {
+                        ShadowSenseStatus = ShadowSenseTools.GetStatus();
+                    }
+                    catch (Exception ex)
+                    {
+                        ShadowSenseStatus = ShadowSenseEnum.NotAvailable;
+                        Logger.Config.LogError("ShadowSenseTools.GetStatus() - \n" + ex.Message);
+                    }
                     var userName = context.Request.QueryString["userName"];
 
                     if (string.IsNullOrWhiteSpace(userName?.ToLower()))
