@@ -119,7 +119,10 @@ namespace Fennedor.Services.NetworkServices.Service
                 switch(command)
                 {
                     case KeyboardEnum.UserList_Get:
-                        args.Response = Serialization.Serialize(UserManager.Instance.ConnectedUsers.Values);
+                        lock (UserManager.Instance.ConnectedUsers)
+                        {
+                            args.Response = Serialization.Serialize(UserManager.Instance.ConnectedUsers.Values);
+                        }
                         break;
 
                     case KeyboardEnum.EnableRemoteText_Get:

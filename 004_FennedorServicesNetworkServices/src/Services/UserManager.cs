@@ -56,9 +56,13 @@ namespace Fennedor.Services.NetworkServices.Services
 
                 Task.Run(() =>
                 {
+                    try
+                    {
                     var remoteIpAddress = _RemoteEndPoint.Address.ToString().Replace("::1", "localhost").Replace(".", "");
                     var remotePort = _RemoteEndPoint.Port;
 
+                    lock (ConnectedUsers)
+                    {
                     if (!ConnectedUsers.ContainsKey(remoteIpAddress))
                     {
                         KeyboardUserModel newUser = new KeyboardUserModel
@@ -81,8 +85,9 @@ namespace Fennedor.Services.NetworkServices.Services
                             PostListOfConnectedUsers();
                         }
                     }
-
-                    logUserRequestLock = false; return;
+                    }
+                    }
+                    finally { logUserRequestLock = false; }
                 });
             }
         }
@@ -97,6 +102,8 @@ namespace Fennedor.Services.NetworkServices.Services
                     while (IsRunning)
                     {
                         var keysToDelete = new List<string>();
+                        lock (ConnectedUsers)
+                        {
                         foreach (KeyValuePair<string, KeyboardUserModel> entry in ConnectedUsers)
                         {
                             if (entry.Value.LastSignOnTime < DateTime.Now.AddMinutes(-5))
@@ -111,6 +118,7 @@ namespace Fennedor.Services.NetworkServices.Services
                                 ConnectedUsers.Remove(item);
                             }
                             PostListOfConnectedUsers();
+                        }
                         }
 
                         System.Threading.Thread.Sleep(10000);
