@@ -550,10 +550,10 @@ namespace Fennedor.Services.Tools.Internal.Common
                                     }
                                 }
 
-                                RenameFinalDownload(downloadTemp, this.DownloadFile);
-
-                                if (!IsAuthenticodeValid(this.DownloadFile))
+                                if (!IsAuthenticodeValid(downloadTemp))
                                     throw new InvalidDataException("Installer signature verification failed.");
+
+                                RenameFinalDownload(downloadTemp, this.DownloadFile);
 
                                 this.CurrentProgress = 100;
                                 TrayAppMenu.Instance.ShowDownloadProgress(100);
@@ -677,12 +677,10 @@ namespace Fennedor.Services.Tools.Internal.Common
                             if (DOWNLOAD_EXITED_WITH_ERROR)
                                 throw new IOException("Download task failed.");
 
-                            RenameFinalDownload(downloadTemp, this.DownloadFile);
-
                             if (!string.IsNullOrWhiteSpace(_expectedSha256))
                             {
                                 using (var sha = System.Security.Cryptography.SHA256.Create())
-                                using (var fs = System.IO.File.OpenRead(this.DownloadFile))
+                                using (var fs = System.IO.File.OpenRead(downloadTemp))
                                 {
                                     var hash = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", string.Empty).ToLowerInvariant();
                                     if (!string.Equals(hash, _expectedSha256.Trim().ToLowerInvariant(), StringComparison.Ordinal))
@@ -690,8 +688,10 @@ namespace Fennedor.Services.Tools.Internal.Common
                                 }
                             }
 
-                            if (!IsAuthenticodeValid(this.DownloadFile))
+                            if (!IsAuthenticodeValid(downloadTemp))
                                 throw new InvalidDataException("Installer signature verification failed.");
+
+                            RenameFinalDownload(downloadTemp, this.DownloadFile);
 
                             this.CurrentProgress = 100;
                             TrayAppMenu.Instance.ShowDownloadProgress(this.CurrentProgress);
