@@ -364,7 +364,7 @@ namespace Fennedor.Services.TrayApp.Helpers
             // shown.
             aboutViewModel.IsDownloading = true;
             aboutViewModel.IsDownloadingMessage = message;
-            trayIcon.Text = message;
+            trayIcon.Text = message.Length > 63 ? message.Substring(0, 63) : message;
         }
 
         public void ResetUpdateUI()
