@@ -435,7 +435,9 @@ namespace Fennedor.Services.TrayApp.Services
                             return new ICalEvents()
                             {
                                 EventPage = null,
-                                ErrorMesssage = errorMessage
+                                ErrorMesssage = calGroup.Count > 0 && calGroup[0].Name == "Error"
+                                    ? (string.IsNullOrEmpty(calGroup[0].ID) ? "Error: calendar list failed" : calGroup[0].ID)
+                                    : errorMessage
                             };
                         }
 
