@@ -285,9 +285,9 @@ namespace Fennedor.Controls
                 {
                     var cellHeight = constraint.Height / rowsCount;
 
-                    // A zero-height constraint stops the search, so rows and columns keep their
-                    // last values.
-                    if (cellHeight == 0)
+                    // A zero or unbounded constraint in either direction stops the search, so rows
+                    // and columns keep their last values.
+                    if (cellHeight == 0 || double.IsInfinity(cellHeight) || constraint.Width == 0 || double.IsInfinity(constraint.Width))
                     {
                         break;
                     }
@@ -327,9 +327,9 @@ namespace Fennedor.Controls
                 {
                     var cellWidth = constraint.Width / columnsCount;
 
-                    // A zero-width constraint stops the search, so rows and columns keep their
-                    // last values.
-                    if (cellWidth == 0)
+                    // A zero or unbounded constraint in either direction stops the search, so rows
+                    // and columns keep their last values.
+                    if (cellWidth == 0 || double.IsInfinity(cellWidth) || constraint.Height == 0 || double.IsInfinity(constraint.Height))
                     {
                         break;
                     }
