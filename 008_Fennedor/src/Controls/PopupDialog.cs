@@ -204,17 +204,11 @@ namespace Fennedor.Controls
             if (_CloseButton != null)
             {
                 _CloseButton.Click -= Button_Click;
-                _CloseButton.MouseUp -= Button_MouseUp;
-                _CloseButton.StylusUp -= Button_StylusUp;
-                _CloseButton.TouchUp -= Button_TouchUp;
             }
 
             if (_PrimaryButton != null)
             {
                 _PrimaryButton.Click -= Button_Click;
-                _PrimaryButton.MouseUp -= Button_MouseUp;
-                _PrimaryButton.StylusUp -= Button_StylusUp;
-                _PrimaryButton.TouchUp -= Button_TouchUp;
             }
 
             base.OnApplyTemplate();
@@ -238,17 +232,11 @@ namespace Fennedor.Controls
             if (_CloseButton != null)
             {
                 _CloseButton.Click += Button_Click;
-                _CloseButton.MouseUp += Button_MouseUp;
-                _CloseButton.StylusUp += Button_StylusUp;
-                _CloseButton.TouchUp += Button_TouchUp;
             }
 
             if (_PrimaryButton != null)
             {
                 _PrimaryButton.Click += Button_Click;
-                _PrimaryButton.MouseUp += Button_MouseUp;
-                _PrimaryButton.StylusUp += Button_StylusUp;
-                _PrimaryButton.TouchUp += Button_TouchUp;
             }
 
 					// Order matters here: waiters on the current task are released first, the flag
@@ -390,6 +378,12 @@ namespace Fennedor.Controls
             // trigger, and it is restored in finally so that nested or later dialogs see the state
             // from before this one.
             var uiPlacementSnapshot = UiPlacement.Capture();
+            // Placement settings changed below for this showing are put back in finally, so a
+            // later showing of the same instance starts from the caller's values.
+            var placementTargetBefore = PlacementTarget;
+            var placementBefore = Placement;
+            var constrainToParentWindowBefore = ConstrainToParentWindow;
+            var customPlacementCallbackBefore = CustomPopupPlacementCallback;
             // Find dialog owner window
             var window = GetDialogOwner() ?? throw new InvalidOperationException("Cannot find window for the dialog");
 
@@ -674,6 +668,15 @@ namespace Fennedor.Controls
 	            {
 		            previousFocus.Focus();
 	            }
+
+	            if (PlacementTarget != placementTargetBefore)
+		            PlacementTarget = placementTargetBefore;
+	            if (Placement != placementBefore)
+		            Placement = placementBefore;
+	            if (ConstrainToParentWindow != constrainToParentWindowBefore)
+		            ConstrainToParentWindow = constrainToParentWindowBefore;
+	            if (CustomPopupPlacementCallback != customPlacementCallbackBefore)
+		            CustomPopupPlacementCallback = customPlacementCallbackBefore;
 
 	            UiPlacement.Restore(uiPlacementSnapshot);
             }
@@ -1053,37 +1056,14 @@ namespace Fennedor.Controls
             }
         }
 
+        /// <summary>
+        /// Click is the only trigger: touch and stylus are promoted to mouse input, and Click fires
+        /// only for a press that began on the button.
+        /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             Button button = sender as Button;
             FireButton(button);
-        }
-
-        /// <summary>
-        /// Up events are handled and fire the button directly, alongside Click. Marking them
-        /// handled is meant to stop the same gesture from being processed again further up the
-        /// tree.
-        /// </summary>
-        private void Button_MouseUp(object sender, MouseButtonEventArgs e)
-        {
-            if (e.ChangedButton != MouseButton.Left)
-            {
-                return;
-            }
-            e.Handled = true;
-            FireButton(sender as Button);
-        }
-
-        private void Button_StylusUp(object sender, StylusEventArgs e)
-        {
-            e.Handled = true;
-            FireButton(sender as Button);
-        }
-
-        private void Button_TouchUp(object sender, TouchEventArgs e)
-        {
-            e.Handled = true;
-            FireButton(sender as Button);
         }
 
         /// <summary>
