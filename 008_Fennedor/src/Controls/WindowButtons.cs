@@ -233,10 +233,16 @@ namespace Fennedor.Controls
             {
                 IntPtr handle = new WindowInteropHelper(window).Handle;
 
-                // All three properties are applied together because any of them may have changed
-                // before the window loaded.
-                SetButtonState(handle, WS_MINIMIZEBOX, GetShowMinimize(window));
-                SetButtonState(handle, WS_MAXIMIZEBOX, GetShowMaximizeRestore(window));
+                // The properties are applied together because any of them may have changed
+                // before the window loaded. Button properties still at their default are skipped.
+                if (DependencyPropertyHelper.GetValueSource(window, ShowMinimizeProperty).BaseValueSource != BaseValueSource.Default)
+                {
+                    SetButtonState(handle, WS_MINIMIZEBOX, GetShowMinimize(window));
+                }
+                if (DependencyPropertyHelper.GetValueSource(window, ShowMaximizeRestoreProperty).BaseValueSource != BaseValueSource.Default)
+                {
+                    SetButtonState(handle, WS_MAXIMIZEBOX, GetShowMaximizeRestore(window));
+                }
                 SetMenuItemState(handle, SC_CLOSE, GetShowClose(window));
 
                 // The handler runs once. It unsubscribes and clears Hooked so that a later change
