@@ -271,6 +271,11 @@ namespace Fennedor.Helpers
             return Task.Factory.StartNew(() => action(p1, p2), CancellationToken.None, TaskCreationOptions.None, this).Unwrap();
         }
 
+        public Task Run<T1, T2>(Func<T1, T2, Task> action, T1 p1, T2 p2)
+        {
+            return Task.Factory.StartNew(() => action(p1, p2), CancellationToken.None, TaskCreationOptions.None, this).Unwrap();
+        }
+
         public Task<TR> RunEx<T1, T2, TR>(Func<T1, T2, Task<TR>> function, T1 p1, T2 p2, CancellationToken token)
         {
             return Task.Factory.StartNew(() => function(p1, p2), token, TaskCreationOptions.None, this).Unwrap();
