@@ -84,9 +84,9 @@ namespace Fennedor.Helpers
 
         /// <summary>
         /// Every field the pump reads is set before the thread starts. The caller gets control back
-        /// at the await, before Scheduler is assigned.
+        /// only after Scheduler is assigned.
         /// </summary>
-        private async void Initialize(UserCredentials credentials, LogonType logonType, CancellationToken token, WaitFunc waitFcn, TakeFunc takeFcn)
+        private void Initialize(UserCredentials credentials, LogonType logonType, CancellationToken token, WaitFunc waitFcn, TakeFunc takeFcn)
         {
             this.waitFunc = waitFcn;
             this.takeFunc = takeFcn;
@@ -160,7 +160,7 @@ namespace Fennedor.Helpers
             thread.Start();
 
             // Scheduler is assigned only once the pump thread has completed tcs.
-            Scheduler = await tcs.Task;
+            Scheduler = tcs.Task.Result;
         }
 
         // Expose scheduler for direct scheduling of tasks
