@@ -20,7 +20,7 @@ namespace Fennedor.Helpers
     public static class DebugOutputListener
     {
         /// <summary>
-        /// Only ever assigned by Start; Stop joins it with a bounded wait and does not clear it.
+        /// Only ever assigned by Start; Stop joins it until it exits and does not clear it.
         /// </summary>
         private static Thread _thread;
         /// <summary>
@@ -150,10 +150,9 @@ namespace Fennedor.Helpers
 
             try
             {
-                // The wait is capped at 250 ms, one loop timeout, so the thread may still be
-                // running when the handles below are closed; its catch-all absorbs the resulting
-                // failure.
-                _thread?.Join(250);
+                // The loop rechecks _running at least every 250 ms, so the thread exits soon;
+                // waiting for it ensures it is no longer reading when the handles below are closed.
+                _thread?.Join();
             }
             catch { /* ignore */ }
 
