@@ -29,8 +29,8 @@ namespace Fennedor.Helpers
                 LocalValueEntry entry = localValues.Current;
                 if (BindingOperations.IsDataBound(parent, entry.Property))
                 {
-                    BindingExpression expression =
-                        BindingOperations.GetBindingExpression(parent, entry.Property);
+                    BindingExpressionBase expression =
+                        BindingOperations.GetBindingExpressionBase(parent, entry.Property);
                     // Forcing the source update is what runs the binding's validation rules;
                     // without it HasError would reflect only earlier edits.
                     expression.UpdateSource();
@@ -73,7 +73,7 @@ namespace Fennedor.Helpers
                 LocalValueEntry entry = localValues.Current;
                 // Bindings with no ValidationRules are left alone.
                 if (BindingOperations.IsDataBound(parent, entry.Property)
-                    && BindingOperations.GetBinding(parent, entry.Property).ValidationRules.Count > 0)
+                    && BindingOperations.GetBinding(parent, entry.Property)?.ValidationRules.Count > 0)
                 {
                     // ClearInvalid removes the error state without writing to the source or
                     // rerunning the rules.
