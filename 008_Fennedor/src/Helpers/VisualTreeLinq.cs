@@ -183,24 +183,28 @@ namespace Fennedor.Helpers
             int cnt = VisualTreeHelper.GetChildrenCount(node);
             int i1;
             int i;
-            // Yields all direct children first, then recurses into each child in turn. Each call
-            // therefore lists one level before going deeper below each child, so for R with
+            Queue<DependencyObject> queue = new Queue<DependencyObject>();
+            // Yields all direct children first, then the children of each queued node in turn.
+            // Every level is therefore listed before the next deeper one, so for R with
             // A(A1,A2) and B(B1) the order is A, B, A1, A2, B1.
             for (i1 = 0; i1 < cnt; i1 = i + 1)
             {
                 DependencyObject dependencyObject = VisualTreeHelper.GetChild(node, i1);
+                queue.Enqueue(dependencyObject);
                 yield return dependencyObject;
                 i = i1;
             }
 
-            i1 = 0;
-            while (i1 < cnt)
+            while (queue.Count > 0)
             {
-                DependencyObject node1 = VisualTreeHelper.GetChild(node, i1);
-                foreach (DependencyObject descendant in VisualTreeLinq.BreadthFirstTraversal(node1))
+                DependencyObject node1 = queue.Dequeue();
+                for (i1 = 0; i1 < VisualTreeHelper.GetChildrenCount(node1); i1 = i + 1)
+                {
+                    DependencyObject descendant = VisualTreeHelper.GetChild(node1, i1);
+                    queue.Enqueue(descendant);
                     yield return descendant;
-                i = i1;
-                i1 = i + 1;
+                    i = i1;
+                }
             }
         }
 
@@ -226,23 +230,27 @@ namespace Fennedor.Helpers
             int cnt = VisualTreeHelper.GetChildrenCount(node);
             int i;
             int i1;
+            Queue<DependencyObject> queue = new Queue<DependencyObject>();
             // Same shape as BreadthFirstTraversal, with children taken from the last index to the
             // first.
             for (i = cnt - 1; i >= 0; i = i1 - 1)
             {
                 DependencyObject dependencyObject = VisualTreeHelper.GetChild(node, i);
+                queue.Enqueue(dependencyObject);
                 yield return dependencyObject;
                 i1 = i;
             }
 
-            i = cnt - 1;
-            while (i >= 0)
+            while (queue.Count > 0)
             {
-                DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
-                foreach (DependencyObject descendant in VisualTreeLinq.ReverseBreadthFirstTraversal(node1))
+                DependencyObject node1 = queue.Dequeue();
+                for (i = VisualTreeHelper.GetChildrenCount(node1) - 1; i >= 0; i = i1 - 1)
+                {
+                    DependencyObject descendant = VisualTreeHelper.GetChild(node1, i);
+                    queue.Enqueue(descendant);
                     yield return descendant;
-                i1 = i;
-                i = i1 - 1;
+                    i1 = i;
+                }
             }
         }
 
