@@ -75,10 +75,18 @@ namespace Fennedor.Services
                             await handler.Process(request, qcts.Token);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // A failing handler must not end the loop; the request itself is expected
-                        // to hold the failure or abort result.
+                        // A failing handler must not end the loop; the request itself is given
+                        // the failure or abort result.
+                        if (ex is OperationCanceledException)
+                        {
+                            request.SetAbortResult();
+                        }
+                        else
+                        {
+                            request.SetException(ex);
+                        }
                         continue;
                     }
                 }
