@@ -133,9 +133,14 @@ namespace Fennedor.Services
             {
                 if (!IsClosed)
                 {
-                    // This sets only the result and leaves the window open; the caller still has
-                    // to close it.
+                    // A new result object closes the window through its change callback; the same
+                    // object (e.g. null again) raises no change, so the window is closed here.
+                    bool unchanged = ReferenceEquals(window.DialogResultEx, parameter);
                     window.DialogResultEx = parameter;
+                    if (unchanged)
+                    {
+                        window.Close();
+                    }
                 }
             });
         }

@@ -50,7 +50,7 @@ public partial class WindowHostView : Window
 	private static void OnDialogResultExChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 	{
 		WindowHostView windowHostView = (WindowHostView)d;
-		// Any assignment closes the window. A modal window closes by setting DialogResult, which
+		// Any change of the value closes the window. A modal window closes by setting DialogResult, which
 		// ends ShowDialog; a modeless window closes directly. Setting the value after the window
 		// has closed is not guarded here.
 		if (windowHostView.IsModal)
