@@ -428,7 +428,7 @@ namespace Fennedor.ViewModels
             var entries = new ObservableCollection<CrashReportLogData>();
             try
             {
-                using (var fs = new FileStream(logFile, FileMode.Open, FileAccess.Read))
+                using (var fs = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     using (var sr = new StreamReader(fs))
                     {
