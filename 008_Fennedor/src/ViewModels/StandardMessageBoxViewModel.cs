@@ -288,8 +288,8 @@ namespace Fennedor.ViewModels
                     }
                     else
                     {
-                        // Without icons, only OK, OKCancel and YesNo produce buttons.
-                        // YesNoCheckMarkAndX leaves the list empty.
+                        // Without icons, OK, OKCancel and both Yes/No variants produce buttons.
+                        // YesNoCheckMarkAndX gets the same Yes/No buttons as YesNo.
                         if (btn == StandardMessageBoxButton.OK)
                         {
                             // Check is passed only to fill the parameter. packIconVisible false
@@ -301,7 +301,7 @@ namespace Fennedor.ViewModels
                             newButtons.Add(new StandardMessageBoxButtonViewModel(LocalLocalizationHelper.GetText("Cancel"), StandardMessageBoxResult.Cancel, ReactivIconKind.Check, false));
                             newButtons.Add(new StandardMessageBoxButtonViewModel(LocalLocalizationHelper.GetText("OK"), StandardMessageBoxResult.OK, ReactivIconKind.Check, false));
                         }
-                        if (btn == StandardMessageBoxButton.YesNo)
+                        if (btn == StandardMessageBoxButton.YesNo || btn == StandardMessageBoxButton.YesNoCheckMarkAndX)
                         {
                             newButtons.Add(new StandardMessageBoxButtonViewModel(LocalLocalizationHelper.GetText("No"), StandardMessageBoxResult.No, ReactivIconKind.Check, false));
                             newButtons.Add(new StandardMessageBoxButtonViewModel(LocalLocalizationHelper.GetText("Yes"), StandardMessageBoxResult.Yes, ReactivIconKind.Check, false));
