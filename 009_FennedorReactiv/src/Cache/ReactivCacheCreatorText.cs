@@ -109,6 +109,10 @@ namespace Fennedor.Reactiv.Cache
                     // Waits for the PDF to be completely written before PdfiumViewer opens the
                     // same path.
                     var pdfStatus = CreateDocumentAsync(src, pdf, cancellationToken, progress).Result;
+                    if (pdfStatus != ReactivCacheStatus.Success)
+                    {
+                        return new ReactivCacheResult(pdfStatus, null, ReactivCacheOperation.Create);
+                    }
 
                     //use PdfiumViewer which requires the Pdfium dlls to be on the computer
                     using (PdfiumViewer.PdfDocument pdfDoc = PdfiumViewer.PdfDocument.Load(pdf))
