@@ -348,7 +348,14 @@ namespace Fennedor.Reactiv.Cache
 		/// </summary>
 		private async void MemoryCache_ItemExpiry(object sender, ReactivMemoryCacheExpiryArgs<string, MediaItemViewModel> e)
 		{
-			await LoadThumbnailAsync(e.Value);
+			try
+			{
+				await LoadThumbnailAsync(e.Value);
+			}
+			catch (Exception ex)
+			{
+				LogHost.Default.Error(ex, ex.Message);
+			}
 		}
 
 		/// <summary>
@@ -440,7 +447,7 @@ namespace Fennedor.Reactiv.Cache
 				if (disposing)
 				{
 					// Cancel current worker block and orphan it.
-					CancelAsync(false).Forget();
+					Cancel(false);
 
 					// Cleanup event handlers and other managed resources.
 					memoryCache.ItemExpiry -= MemoryCache_ItemExpiry;
