@@ -9,7 +9,7 @@ namespace Fennedor.Reactiv.GhostscriptSharp.Settings
     public bool AllPages
     {
       get { return _allPages; }
-      set { _start = _end = -1; _allPages = true; }
+      set { if (value) { _start = _end = -1; } _allPages = value; }
     }
 
     /// <summary>
