@@ -162,6 +162,7 @@ namespace Fennedor.Reactiv.Helpers
         public static async Task<BaseFSModel> WatchFolderAsync(this BaseFSModel folderToWatch, HashSet<string> masks)
         {
             currentFolder = folderToWatch;
+            disposables.Clear();
 
             if (folderToWatch is null || string.IsNullOrWhiteSpace(folderToWatch.PhysicalPath))
             {
@@ -267,12 +268,13 @@ namespace Fennedor.Reactiv.Helpers
         }
 
         /// <summary>
-        /// Only clears the current folder: watcher callbacks then ignore every event, and the timer
-        /// stops at its next tick.
+        /// Clears the current folder and disposes the watcher: callbacks still in flight then ignore
+        /// every event, and the timer stops at its next tick.
         /// </summary>
         public static void StopWatching()
         {
             currentFolder = null;
+            disposables.Clear();
         }
 
         /// <summary>
