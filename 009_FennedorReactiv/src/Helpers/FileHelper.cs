@@ -17,7 +17,7 @@ namespace Fennedor.Reactiv.Helpers
 {
     public static class FileHelper
     {
-        private static readonly ReaderWriterLockSlim cacheDirectoryLock = new ReaderWriterLockSlim();
+        private static readonly SemaphoreSlim cacheDirectorySemaphore = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// True only when some rule allows the full Read right and no rule denies it. Rules for
@@ -111,7 +111,8 @@ namespace Fennedor.Reactiv.Helpers
                     try
                     {
 
-                        await DeleteDirectoryAsync(directory);
+                        if (!await DeleteDirectoryAsync(directory))
+                            success = false;
                         continue;
                     }
                     catch (Exception)
@@ -192,7 +193,7 @@ namespace Fennedor.Reactiv.Helpers
 
                         var destItemDirectory = Path.Combine(destFolder, item.Name);
 
-                        await CopyFilesAsync(item.Items, destItemDirectory);
+                        noOfFilesMoved += await CopyFilesAsync(item.Items, destItemDirectory);
                     }
                 }
 
@@ -293,7 +294,7 @@ namespace Fennedor.Reactiv.Helpers
             // Check files in the current directory
             foreach (var itemfile in rootDirectory.EnumerateFiles())
             {
-                var extention = itemfile.Name.Substring(itemfile.Name.LastIndexOf('.'));
+                var extention = Path.GetExtension(itemfile.Name);
 
                 // Lowercased before lookup, so fileMask entries must be lowercase with the dot;
                 // "photo.JPG" matches ".jpg".
@@ -383,7 +384,7 @@ namespace Fennedor.Reactiv.Helpers
             // Add All Supported files Folders
             foreach (var itmeFile in filePath.EnumerateFiles())
             {
-                var file_extention = itmeFile.Name.Substring(itmeFile.Name.LastIndexOf('.'));
+                var file_extention = Path.GetExtension(itmeFile.Name);
 
                 file_extention = file_extention.ToLower();
 
@@ -486,7 +487,7 @@ namespace Fennedor.Reactiv.Helpers
         {
             try
             {
-                cacheDirectoryLock.EnterWriteLock();
+                await cacheDirectorySemaphore.WaitAsync();
 
                 if (Fennedor.Helpers.IO.Directory.Exists(cacheName))
                     return true;
@@ -501,14 +502,14 @@ namespace Fennedor.Reactiv.Helpers
             }
             finally
             {
-                cacheDirectoryLock.ExitWriteLock();
+                cacheDirectorySemaphore.Release();
             }
 
             return false;
         }
 
         /// <summary>
-        /// Empties target_dir depth-first and returns false instead of throwing. It stops at the
+        /// Empties and removes target_dir depth-first and returns false instead of throwing. It stops at the
         /// first subfolder that fails.
         /// </summary>
         private static async Task<bool> DeleteDirectoryAsync(string target_dir)
@@ -533,6 +534,7 @@ namespace Fennedor.Reactiv.Helpers
                         return false;
                     }
                 }
+                Fennedor.Helpers.IO.Directory.Delete(target_dir);
                 return true;
             }
             catch (Exception)
