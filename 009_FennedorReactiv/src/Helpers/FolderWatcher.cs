@@ -39,7 +39,9 @@ namespace Fennedor.Reactiv.Helpers
                 uri = Path.GetDirectoryName(renamedEventArgs.FullPath);
             }
 
-            if (_watchers.TryGetValue(uri, out var watcher))
+            WatchedFolder watcher;
+            lock (_watchers) _watchers.TryGetValue(uri, out watcher);
+            if (watcher != null)
             {
                 watcher.Callback?.Invoke();
             }
@@ -47,6 +49,8 @@ namespace Fennedor.Reactiv.Helpers
 
         public static void StartMonitoring(string folderPath, Action callback)
         {
+            lock (_watchers)
+            {
             // A repeat call for the same path is ignored and keeps the first callback.
             if (_watchers.ContainsKey(folderPath)) return; // Are we already watching this folder?
 
@@ -65,10 +69,13 @@ namespace Fennedor.Reactiv.Helpers
             // Turned on only after every handler is attached, so no early event is missed.
             fsw.EnableRaisingEvents = true;
             _watchers.Add(folderPath, new WatchedFolder { Path = folderPath, Watcher = fsw, Callback = callback });
+            }
         }
 
         public static void StopMonitoring(string folderPath)
         {
+            lock (_watchers)
+            {
             // An unknown path is a no-op.
             if (!_watchers.TryGetValue(folderPath, out var watchedFolder)) return;
             // Disabled first so no event fires while the handlers are being detached.
@@ -81,6 +88,7 @@ namespace Fennedor.Reactiv.Helpers
 
             watchedFolder.Watcher.Dispose();
             _watchers.Remove(folderPath);
+            }
         }
     }
 }
