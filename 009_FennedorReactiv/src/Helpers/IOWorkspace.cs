@@ -36,6 +36,11 @@ namespace Fennedor.Reactiv.Helpers
         private string folderToWatch;
 
         /// <summary>
+        /// True while a tick's sync is still running
+        /// </summary>
+        private bool isSyncing;
+
+        /// <summary>
         /// Private Constructor
         /// </summary>
         private IOWorkspace()
@@ -68,9 +73,25 @@ namespace Fennedor.Reactiv.Helpers
                 return;
             }
 
-            // The handler returns to the dispatcher at this await, so the timer keeps ticking. A
-            // sync that runs longer than the ten-second interval overlaps the next tick's sync.
-            await Fennedor.Helpers.IO.Workspace.SyncFolderAsync(folderToWatch, false);
+            // The handler returns to the dispatcher at this await, so the timer keeps ticking. Ticks
+            // that arrive while a sync is still running are skipped.
+            if (isSyncing)
+            {
+                return;
+            }
+            isSyncing = true;
+            try
+            {
+                await Fennedor.Helpers.IO.Workspace.SyncFolderAsync(folderToWatch, false);
+            }
+            catch (Exception ex)
+            {
+                Splat.LogHost.Default.Error("Folder sync failed: " + ex.Message);
+            }
+            finally
+            {
+                isSyncing = false;
+            }
         }
 
         /// <summary>
@@ -103,6 +124,7 @@ namespace Fennedor.Reactiv.Helpers
                 // before its initial sync. Only one folder is watched at a time, and a later call
                 // replaces it.
                 this.folderToWatch = folderToWatch;
+                timer.Start();
             }
             return true;
         }
