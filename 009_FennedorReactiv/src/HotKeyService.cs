@@ -65,10 +65,12 @@ namespace Fennedor.Reactiv
         private System.Timers.Timer ctrlGraceTimer = new Timer();
         private System.Timers.Timer shiftGraceTimer = new Timer();
         private System.Timers.Timer altGraceTimer = new Timer();
+        private Window ownerWindow;
 
         public HotKeyService(Window owner)
         {
             // Attach to window events
+            ownerWindow = owner;
             owner.PreviewKeyUp += OwnerWindow_KeyUp;
             // Preview (tunnelling) events reach these handlers before child controls can mark the
             // key handled.
@@ -161,6 +163,9 @@ namespace Fennedor.Reactiv
 
         public void Dispose()
         {
+            ownerWindow.PreviewKeyUp -= OwnerWindow_KeyUp;
+            ownerWindow.PreviewKeyDown -= Owner_KeyDown;
+
             ctrlGraceTimer.Elapsed -= CtrlDownReset;
             shiftGraceTimer.Elapsed -= ShiftDownReset;
             altGraceTimer.Elapsed -= AltDownReset;
