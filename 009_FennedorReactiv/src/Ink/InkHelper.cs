@@ -56,8 +56,8 @@ namespace Fennedor.Reactiv.Ink
             var bounds = strokes.GetBounds();
 
             // Rounding up keeps a fractional edge from being cut off: a width of 120.3 gives 121.
-            int width = (int)Math.Ceiling(bounds.Width);
-            int height = (int)Math.Ceiling(bounds.Height);
+            int width = (int)Math.Ceiling(bounds.Width * pixelsPerDip);
+            int height = (int)Math.Ceiling(bounds.Height * pixelsPerDip);
 
             // Translate the stroke to the top-left corner at (0, 0) or it will be clipped
             var tStrokes = strokes.Clone();
