@@ -285,9 +285,9 @@ namespace Fennedor.Reactiv.Ink
             // Each stroke gets its own brush "br" + index. The traces below find their brush
             // through the same index.
             var brushes = strokes.Select((x, index) => x.DrawingAttributes.ToInkMLBrush("br" + index, 1.0, 1.0)).ToArray();
-            // Pressure is scaled by this stroke's maximum over the shared maximum. With 1023 over
-            // 4095, a pressure of 1023 is written as 256.
-            var traces = strokes.Select((x, index) => x.ToInkMLTrace(context.Id, brushes[index].Id, 1.0, 1.0, (double)x.GetMaximumNormalPressure() / maximumForce));
+            // Pressure is scaled by the shared maximum over this stroke's maximum. With 4095 over
+            // 1023, a pressure of 1023 is written as 4095.
+            var traces = strokes.Select((x, index) => x.ToInkMLTrace(context.Id, brushes[index].Id, 1.0, 1.0, (double)maximumForce / x.GetMaximumNormalPressure()));
 
             var definitions = new Definitions(context);
             definitions.Append(brushes);
