@@ -57,10 +57,12 @@ namespace Fennedor.Reactiv.Ink
             // returned task is already complete.
             var t = new Thread(() =>
             {
-                var s = new XpsDocument(sourceFile, FileAccess.Read);
-                var d = new XpsDocument(dest, FileAccess.Write);
+                XpsDocument? s = null;
+                XpsDocument? d = null;
                 try
                 {
+                    s = new XpsDocument(sourceFile, FileAccess.Read);
+                    d = new XpsDocument(dest, FileAccess.Write);
                     var dp = s.GetFixedDocumentSequence().DocumentPaginator;
 
                     XpsDocumentWriter dw = XpsDocument.CreateXpsDocumentWriter(d);
@@ -98,15 +100,21 @@ namespace Fennedor.Reactiv.Ink
                 {
                     // Both packages are closed and removed from PackageStore whether or not the
                     // write succeeded, so neither file stays registered and open.
-                    var uri1 = s.Uri;
-                    var package1 = System.IO.Packaging.PackageStore.GetPackage(uri1);
-                    package1?.Close();
-                    System.IO.Packaging.PackageStore.RemovePackage(uri1);
+                    if (s != null)
+                    {
+                        var uri1 = s.Uri;
+                        var package1 = System.IO.Packaging.PackageStore.GetPackage(uri1);
+                        package1?.Close();
+                        System.IO.Packaging.PackageStore.RemovePackage(uri1);
+                    }
 
-                    var uri2 = d.Uri;
-                    var package2 = System.IO.Packaging.PackageStore.GetPackage(uri2);
-                    package2?.Close();
-                    System.IO.Packaging.PackageStore.RemovePackage(uri2);
+                    if (d != null)
+                    {
+                        var uri2 = d.Uri;
+                        var package2 = System.IO.Packaging.PackageStore.GetPackage(uri2);
+                        package2?.Close();
+                        System.IO.Packaging.PackageStore.RemovePackage(uri2);
+                    }
 
                     // The collect, finalize and collect sequence lets finalizers release any file
                     // handles still held by the XPS objects.
