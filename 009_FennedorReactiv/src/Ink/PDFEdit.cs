@@ -129,7 +129,7 @@ namespace Fennedor.Reactiv.Ink
                 }
                 catch (Exception ex)
                 {
-                    return (true, ex.Message);
+                    return (false, ex.Message);
                 }
             });
             return res;
