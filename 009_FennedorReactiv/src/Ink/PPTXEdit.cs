@@ -52,8 +52,8 @@ namespace Fennedor.Reactiv.Ink
 
                 PptxInk.AddInk(tempDest, strokes, canvasSize);
 
-                await File.MoveAsync(tempDest, dest);
-                return (true, null);
+                var success = await File.MoveAsync(tempDest, dest);
+                return (success, null);
             });
         }
     }

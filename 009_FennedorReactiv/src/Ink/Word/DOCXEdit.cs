@@ -69,7 +69,7 @@ namespace Fennedor.Reactiv.Ink.Word
                 // final write happens with that user's rights.
                 await AppInfo.Instance.ActiveUser.Impersonate(async () =>
                 {
-                    await File.MoveAsync(tempLocalDestFile, dest);
+                    result.complete = await File.MoveAsync(tempLocalDestFile, dest);
                 });
             }
             else
