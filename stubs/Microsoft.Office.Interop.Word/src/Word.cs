@@ -13,7 +13,7 @@ namespace Microsoft.Office.Interop.Word
     public enum WdAlertLevel { wdAlertsNone = 0, wdAlertsMessageBox = -2, wdAlertsAll = -1 }
     public enum WdSaveOptions { wdDoNotSaveChanges = 0, wdPromptToSaveChanges = -2, wdSaveChanges = -1 }
     public enum WdOpenFormat { wdOpenFormatAuto = 0, wdOpenFormatText = 4 }
-    public enum WdSaveFormat { wdFormatDocumentDefault = 16, wdFormatPDF = 17 }
+    public enum WdSaveFormat { wdFormatXMLDocumentMacroEnabled = 13, wdFormatDocumentDefault = 16, wdFormatPDF = 17 }
     public enum WdExportFormat { wdExportFormatPDF = 17, wdExportFormatXPS = 18 }
     public enum WdStatistic { wdStatisticWords = 0, wdStatisticPages = 2 }
     public enum WdCollapseDirection { wdCollapseEnd = 0, wdCollapseStart = 1 }

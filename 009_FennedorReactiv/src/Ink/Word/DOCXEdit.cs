@@ -233,7 +233,7 @@ namespace Fennedor.Reactiv.Ink.Word
                 else
                 {
                     // The fifth argument keeps the saved copy out of Word's recent files list.
-                    doc.SaveAs2(destFile, Word.WdSaveFormat.wdFormatDocumentDefault, Type.Missing, Type.Missing, Microsoft.Office.Core.MsoTriState.msoFalse, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    doc.SaveAs2(destFile, Path.GetExtension(destFile) == ".docm" ? Word.WdSaveFormat.wdFormatXMLDocumentMacroEnabled : Word.WdSaveFormat.wdFormatDocumentDefault, Type.Missing, Type.Missing, Microsoft.Office.Core.MsoTriState.msoFalse, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 }
                 operSucc = true;
             }
