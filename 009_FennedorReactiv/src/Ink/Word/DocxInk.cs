@@ -386,7 +386,7 @@ namespace Fennedor.Reactiv.Ink.Word
 							List<Run> insertAfter = runsToInsert;
 							runsToInsert = null;
 							newNode = oldParagraph.CloneNode(deep: false).With(
-								oldParagraph.ParagraphProperties,
+								oldParagraph.ParagraphProperties?.CloneNode(deep: true),
 								insertAfter,
 								oldParagraph.ChildElements.Where(x => !(x is ParagraphProperties)).Select(x => RecurseElements(x)).ToArray());
 							return newNode;
