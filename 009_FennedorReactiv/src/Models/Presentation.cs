@@ -12,6 +12,7 @@ using Fennedor.Services;
 using Fennedor.Reactiv.ViewModels;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using ReactiveUI;
 using System.Reactive;
 using Fennedor.Reactiv.Models;
@@ -189,6 +190,24 @@ namespace Fennedor.Reactiv.Models
         #endregion
 
         public static readonly string DefaultPreviewImage = "pack://application:,,,/Fennedor.Reactiv.Resources;component/Images/presentation_preview_default.png";
+
+        internal sealed class WorkspaceTypeBinder : ISerializationBinder
+        {
+            private readonly DefaultSerializationBinder inner = new DefaultSerializationBinder();
+
+            public Type BindToType(string assemblyName, string typeName)
+            {
+                var type = inner.BindToType(assemblyName, typeName);
+                if (type.Namespace == null || !type.Namespace.StartsWith("Fennedor.", StringComparison.Ordinal))
+                    throw new JsonSerializationException("Type not permitted: " + typeName);
+                return type;
+            }
+
+            public void BindToName(Type serializedType, out string assemblyName, out string typeName)
+            {
+                inner.BindToName(serializedType, out assemblyName, out typeName);
+            }
+        }
         #region Save \ Load
 
         public static XmlAttributeOverrides GetAttributesOverride()
@@ -250,6 +269,7 @@ namespace Fennedor.Reactiv.Models
 
             var serializerSettings = new JsonSerializerSettings();
             serializerSettings.TypeNameHandling = TypeNameHandling.Auto;
+            serializerSettings.SerializationBinder = new WorkspaceTypeBinder();
 
             var data = JsonConvert.DeserializeObject<ScribbleDataModel>(jsonString, serializerSettings);
 
@@ -289,6 +309,7 @@ namespace Fennedor.Reactiv.Models
 
             var serializerSettings = new JsonSerializerSettings();
             serializerSettings.TypeNameHandling = TypeNameHandling.Auto;
+            serializerSettings.SerializationBinder = new WorkspaceTypeBinder();
 
             var data = JsonConvert.DeserializeObject<StageDataModel>(jsonString, serializerSettings);
 
@@ -388,7 +409,7 @@ namespace Fennedor.Reactiv.Models
                             if (currentProjectPath.Contains(scriboDataPath))
                             {
                                 var newProjectPath = currentProjectPath.Remove(0, scriboDataPath.Length);
-                                var adjustedProjectPath = rootFolder.Attributes["Path"].Value = Path.Combine(AppInfo.Instance.ApplicationCommonDataPath, newProjectPath);
+                                var adjustedProjectPath = media.Attributes["Path"].Value = Path.Combine(AppInfo.Instance.ApplicationCommonDataPath, newProjectPath);
                                 presentation.RootProjectPaths.Add(adjustedProjectPath);
 
                                 string newPath = Path.Combine(AppInfo.Instance.ApplicationDataPath, presentation.ShortName);
