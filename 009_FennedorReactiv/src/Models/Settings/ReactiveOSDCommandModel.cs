@@ -230,9 +230,9 @@ namespace Fennedor.Reactiv.Models.Settings {
                 commandLookup.SendCommandResponsePrefix + commandLookup.ResponseCommands[SliderValue.ToString()] + commandLookup.SendCommandResponseSuffix,
                 commandLookup.SendCommandPrefix,
                 false);
-              // Marks the change as finished so that device replies may again move the slider.
-              sliderValueChanging.OnNext(false);
             }
+            // Marks the change as finished so that device replies may again move the slider.
+            sliderValueChanging.OnNext(false);
             SliderValueChangedByResponse = false;
           })
           .DisposeWith(disposables);
@@ -401,8 +401,8 @@ namespace Fennedor.Reactiv.Models.Settings {
         return v;
       } else {
         double closetTick = Convert.ToDouble(v.ToString("N1"));
-        var previousTick = SliderTicks.Last(x => x.Key < closetTick).Key;
-        var nextTick = SliderTicks.First(x => x.Key > closetTick).Key;
+        var previousTick = SliderTicks.Last(x => x.Key <= closetTick).Key;
+        var nextTick = SliderTicks.First(x => x.Key >= closetTick).Key;
 
         if (closetTick - previousTick < nextTick - closetTick) {
           closetTick = previousTick;
