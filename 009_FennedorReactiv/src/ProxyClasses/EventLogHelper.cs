@@ -755,7 +755,7 @@ namespace Fennedor.Reactiv.ProxyClasses
                 AvailableVirtualMemory = computerInfo.AvailableVirtualMemory,
                 InstalledUICulture = computerInfo.InstalledUICulture,
                 OSVersion = Environment.OSVersion.VersionString,
-                WindowsRelease = PlayerSettings.SystemUpdateData.GetWindowsVersion(),
+                WindowsRelease = int.TryParse(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ReleaseId", 0).ToString(), out var releaseId) ? releaseId : 0,
                 ClrVersion = Environment.Version.ToString(),
                 Is64Bit = Environment.Is64BitOperatingSystem.ToString(),
                 ComputerID = ServiceManager.Windows.WindowsID,

@@ -47,8 +47,8 @@ namespace Fennedor.Reactiv.Models.Settings {
     public Int32 GetWindowsVersion() {
       int currentBuild;
 
-      // A missing ReleaseId value reads as the default 0. A non-numeric value also yields 0.
-      if (int.TryParse(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId", 0).ToString(), out currentBuild)) {
+      // A missing CurrentBuildNumber value reads as the default 0. A non-numeric value also yields 0.
+      if (int.TryParse(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber", 0).ToString(), out currentBuild)) {
         return currentBuild;
       }
 
