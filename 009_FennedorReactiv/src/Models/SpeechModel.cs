@@ -194,7 +194,7 @@ public class SpeechModel : ReactiveObject
         return base.Equals(obj);
     }
 
-    public override int GetHashCode() => base.GetHashCode();
+    public override int GetHashCode() => ItemPath?.GetHashCode() ?? 0;
 
     public override string ToString()
     {
