@@ -314,6 +314,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
             finally
             {
                 // This dequeue also runs when an exception skipped the earlier one.
+                Fennedor.Helpers.DialogHostLocator.BypassDialogs = false;
                 shellContentVM?.DeQueueIsBusy(networkUser);
             }
         }
@@ -396,12 +397,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
         /// The counter is raised before the base call and lowered in finally, so it stays balanced
         /// even when the base call throws. The same pattern is used by every override below.
         /// </summary>
-        public override Task<bool> File_CopyAsync(string sourceFileName, string destFileName, bool overwrite = true)
+        public override async Task<bool> File_CopyAsync(string sourceFileName, string destFileName, bool overwrite = true)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.File_CopyAsync(sourceFileName, destFileName, overwrite);
+                return await base.File_CopyAsync(sourceFileName, destFileName, overwrite);
             }
             finally
             {
@@ -409,12 +410,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
             }
         }
 
-        public override Task<bool> File_MoveAsync(string sourceFileName, string destFileName)
+        public override async Task<bool> File_MoveAsync(string sourceFileName, string destFileName)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.File_MoveAsync(sourceFileName, destFileName);
+                return await base.File_MoveAsync(sourceFileName, destFileName);
             }
             finally
             {
@@ -422,12 +423,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
             }
         }
 
-        public override Task<bool> File_DeleteToRecycleBinAsync(string path)
+        public override async Task<bool> File_DeleteToRecycleBinAsync(string path)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.File_DeleteToRecycleBinAsync(path);
+                return await base.File_DeleteToRecycleBinAsync(path);
             }
             finally
             {
@@ -448,12 +449,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
             }
         }
 
-        public override Task<bool> File_DeleteAsync(string path)
+        public override async Task<bool> File_DeleteAsync(string path)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.File_DeleteAsync(path);
+                return await base.File_DeleteAsync(path);
             }
             finally
             {
@@ -461,12 +462,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
             }
         }
 
-        public override Task<bool> File_WriteAllTextAsync(string path, string contents)
+        public override async Task<bool> File_WriteAllTextAsync(string path, string contents)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.File_WriteAllTextAsync(path, contents);
+                return await base.File_WriteAllTextAsync(path, contents);
             }
             finally
             {
@@ -487,12 +488,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
             }
         }
 
-        public override Task<DirectoryInfo> Directory_CreateDirectoryAsync(string folderToCreate)
+        public override async Task<DirectoryInfo> Directory_CreateDirectoryAsync(string folderToCreate)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.Directory_CreateDirectoryAsync(folderToCreate);
+                return await base.Directory_CreateDirectoryAsync(folderToCreate);
             }
             finally
             {
@@ -513,12 +514,12 @@ namespace Fennedor.Reactiv.Models.UserManagement
             }
         }
 
-        public override Task<DirectoryInfo> Directory_CreateDirectoryAsync(string folderToCreate, DirectorySecurity directorySecurity)
+        public override async Task<DirectoryInfo> Directory_CreateDirectoryAsync(string folderToCreate, DirectorySecurity directorySecurity)
         {
             try
             {
                 AppInfo.Instance.CurrentIOOperations++;
-                return base.Directory_CreateDirectoryAsync(folderToCreate, directorySecurity);
+                return await base.Directory_CreateDirectoryAsync(folderToCreate, directorySecurity);
             }
             finally
             {
