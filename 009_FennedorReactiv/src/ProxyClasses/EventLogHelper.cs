@@ -573,6 +573,8 @@ namespace Fennedor.Reactiv.ProxyClasses
                     {
                         // The lock is static, so uploads from all callers run one at a time.
                         asyncSendLock.Wait();
+                        // Saves wait while the stored log is read, posted and purged.
+                        asyncSaveLock.Wait();
                         if (IO.File.Exists(SaveLogPath))
                         {
                             LogHost.Log(this).Info(
@@ -735,6 +737,7 @@ namespace Fennedor.Reactiv.ProxyClasses
                         LogHost.Log(this).Info(
                             $"\nFinally");
 
+                        asyncSaveLock.Release();
                         asyncSendLock.Release();
                     }
                 }
