@@ -27,7 +27,7 @@ namespace Fennedor.Reactiv.Services
                 {
                     if (x.Item2 == false)
                     {
-                        ResetPin();
+                        lock (_lock) { ResetPin(); }
                     }
                 });
         }
