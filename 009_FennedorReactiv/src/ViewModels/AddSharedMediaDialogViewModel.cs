@@ -190,9 +190,9 @@ namespace Fennedor.Reactiv.ViewModels
         {
             if (this.AppInfo.ActiveUser.MySettings != null)
             {
-                // Reset swaps in the settings collection instance itself. The property change
+                // Reset swaps in a copy of the settings collection. The property change
                 // tells bindings about the new collection.
-                PrivateMediaFolders = this.AppInfo.ActiveUser.MySettings.MyMediaFolders;
+                PrivateMediaFolders = new ObservableCollection<BaseFSModel>(this.AppInfo.ActiveUser.MySettings.MyMediaFolders);
             }
         }
 
