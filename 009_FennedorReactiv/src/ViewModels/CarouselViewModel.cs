@@ -63,7 +63,7 @@ namespace Fennedor.Reactiv.ViewModels
                         // picked up.
                         foreach (var s in Directory.EnumerateFiles(path, "*.*", System.IO.SearchOption.TopDirectoryOnly).Where(s => s.EndsWith(".jpg") || s.EndsWith(".png") || s.EndsWith(".bmp")))
                         {
-                            Items.Add(new ImageViewModel() as MediaItemViewModel);
+                            Items.Add(new ImageViewModel() { AbsolutePath = s } as MediaItemViewModel);
                         }
                     }
                 })
