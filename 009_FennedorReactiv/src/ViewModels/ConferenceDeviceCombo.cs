@@ -327,7 +327,7 @@ namespace Fennedor.Reactiv.ViewModels
         {
             var comboClone = (this.MemberwiseClone() as ConferenceDeviceCombo);
 
-            comboClone.Video = comboClone.Video.Clone();
+            comboClone.video = video.Clone();
 
             return comboClone;
         }
