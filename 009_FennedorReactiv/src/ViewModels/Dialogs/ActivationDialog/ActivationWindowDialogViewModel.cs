@@ -245,6 +245,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
                                 }
                             case Substate.Backward:
                                 {
+                                    advanceCommandDisp?.Clear();
                                     currentState = breadCrumbList.Pop();
                                     UpdateState(currentState);
                                     break;
