@@ -126,6 +126,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
                 // the UI is idle.
                 System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    if (this.activationData.CouponInfo.SelectedDisplay == null) return;
                     this.CurrentRedeemableDisplay = new RedeemableDisplay()
                     {
                         VenderName = this.activationData.CouponInfo.SelectedDisplay.VendorName,
