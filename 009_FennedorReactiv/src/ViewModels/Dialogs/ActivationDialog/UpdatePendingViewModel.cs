@@ -131,6 +131,10 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.ActivationDialog
                         tcs.TrySetResult(false);
                     }
                 }
+                else
+                {
+                    tcs.TrySetResult(false);
+                }
             });
 
             // This is set synchronously, before the update check has finished.
