@@ -212,17 +212,21 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
 
         /// <summary>
         /// When a branding image is set without a background, a Yes/No prompt defaults to No.
-        /// Folder settings are then saved before the base class marks completion.
+        /// Unless the user answers No, folder settings are then saved before the base class marks completion.
         /// </summary>
         protected async override void SetWizardCompleted()
         {
             if(PickBackgroundImageViewModel != null && PickBackgroundImageViewModel.HasBrandingImage && !PickBackgroundImageViewModel.HasBackground)
             {
                 // prompt user to confirm they want to proceed
-                await Locator.Current.GetService<IStandardMessageBoxService>()?.ShowMessageBoxAsync(
+                var result = await Locator.Current.GetService<IStandardMessageBoxService>()?.ShowMessageBoxAsync(
                         LocalizationProviderHelper.GetLocalizedValue<string>("Branding_Image_Warning"),
                 LocalizationProviderHelper.GetLocalizedValue<string>("AreYouSure"),
                 StandardMessageBoxButton.YesNo, StandardMessageBoxImage.Question, StandardMessageBoxResult.No, true);
+                if (result != StandardMessageBoxResult.Yes)
+                {
+                    return;
+                }
             }
             
             // save paths
