@@ -316,11 +316,8 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs.AddEditWorkspace
                 await Fennedor.Helpers.IO.Workspace.Impersonate(async () =>
                 {
                     string bgImagePath = ReactivSuite.GetBackgroundImagePath(workspacePath);
-                    // The logo file is looked up only when a background path was found. Without a
-                    // background, the logo path stays null.
-                    string brandingImagePath = bgImagePath == null
-                            ? null
-                            : await ReactivSuite.GetBrandingImageFileAsync(workspacePath);
+                    // The logo file is looked up whether or not a background path was found.
+                    string brandingImagePath = await ReactivSuite.GetBrandingImageFileAsync(workspacePath);
                     Folder = new FolderModel
                     {
                         BackgroundFilePath = bgImagePath,
