@@ -885,6 +885,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 					return tmp.OrderByDescending(x => x.IsDirectory).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 				}, token);
 
+				token.ThrowIfCancellationRequested();
 				// A new collection is assigned rather than mutating the old one, so the list is
 				// replaced in one change notification.
 				Items = new ObservableCollection<PickerListItem>(list);
@@ -902,7 +903,8 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 			}
 			finally
 			{
-				IsBusy = false;
+				if (!token.IsCancellationRequested)
+					IsBusy = false;
 			}
 		}
 
