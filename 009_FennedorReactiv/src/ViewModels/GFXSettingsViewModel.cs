@@ -30,6 +30,7 @@ namespace Fennedor.Reactiv.ViewModels
         private bool _WinRTSelected = true;
         private bool _DirectXSelected = false;
         private bool _SoftwareSelected = false;
+        private bool _loadingFlags = false;
         #endregion Private Attributes
 
         #region Constructor
@@ -60,9 +61,12 @@ namespace Fennedor.Reactiv.ViewModels
                         DirectXSelected = false;
                         SoftwareSelected = false;
 
-                        Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.WinRT;
+                        if (!_loadingFlags)
+                        {
+                            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.WinRT;
 
-                        ShowRestartPCMessage();
+                            ShowRestartPCMessage();
+                        }
                     }
                 })
                 .DisposeWith(disposables);
@@ -76,9 +80,12 @@ namespace Fennedor.Reactiv.ViewModels
                         WinRTSelected = false;
                         SoftwareSelected = false;
 
-                        Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.DirectX;
+                        if (!_loadingFlags)
+                        {
+                            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.DirectX;
 
-                        ShowRestartPCMessage();
+                            ShowRestartPCMessage();
+                        }
                     }
                 })
                 .DisposeWith(disposables);
@@ -94,9 +101,12 @@ namespace Fennedor.Reactiv.ViewModels
 
                         // The software choice is always stored as WriteableBitmap. InteropBitmap
                         // is only read back, and it shows as this same option.
-                        Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.WriteableBitmap;
+                        if (!_loadingFlags)
+                        {
+                            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.WriteableBitmap;
 
-                        ShowRestartPCMessage();
+                            ShowRestartPCMessage();
+                        }
                     }
                 })
                 .DisposeWith(disposables);
@@ -105,6 +115,9 @@ namespace Fennedor.Reactiv.ViewModels
             // shows the current setting.
             this.WhenActivated(d =>
             {
+                _loadingFlags = true;
+                try
+                {
                 switch (Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType)
                 {
                     case VideoRenderCameraType.WinRT:
@@ -132,6 +145,11 @@ namespace Fennedor.Reactiv.ViewModels
                     default:
                         WinRTSelected = true;
                         break;
+                }
+                }
+                finally
+                {
+                    _loadingFlags = false;
                 }
 
                 Disposable.Create(() => { }).DisposeWith(d);
