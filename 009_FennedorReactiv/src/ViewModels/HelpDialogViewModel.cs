@@ -55,11 +55,13 @@ namespace Fennedor.Reactiv.ViewModels
                 // null HelpDocPath makes Path.Combine throw.
                 var filePath = Path.Combine(appPath, HelpDocPath);
                 var rtfText = "FILE NOT FOUND";
+                var isRtf = false;
                 if (File.Exists(filePath))
                 {
                     try
                     {
                         rtfText = File.ReadAllText(filePath);
+                        isRtf = true;
                     }
                     catch(Exception ex)
                     {
@@ -81,7 +83,14 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     FlowDocument flowDocument = new FlowDocument();
                     TextRange textRange = new TextRange(flowDocument.ContentStart, flowDocument.ContentEnd);
-                    textRange.Load(memoryStream, System.Windows.DataFormats.Rtf);
+                    if (isRtf)
+                    {
+                        textRange.Load(memoryStream, System.Windows.DataFormats.Rtf);
+                    }
+                    else
+                    {
+                        textRange.Text = rtfText;
+                    }
                     
                     HelpRichText = new System.Windows.Controls.RichTextBox(flowDocument)
                     {
