@@ -276,17 +276,21 @@ namespace Fennedor.Reactiv.ViewModels.Huddle
             // Null name parts become empty, so a missing last name gives "Alex ".
             TeamMember newContact = new TeamMember(contactFirstName + " " + ContactLastName, ContactEmail);
 
+            await EnsureMeetingsModelAsync();
+
             // The model update, the file write and the message box all run on a thread-pool
             // thread.
             await Task.Run(async () =>
             {
                 try
                 {
-                    // Any exception from the add is ignored, and the file is still written.
+                    // An exception from the add reports a failed save and skips the file write.
                     meetingsModel.AllTeamMembers.Add(newContact);
                 }
                 catch (Exception)
                 {
+                    await Splat.Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<String>("SaveFailed"), StandardMessageBoxButton.OK);
+                    return;
                     
                 }
 
@@ -309,8 +313,20 @@ namespace Fennedor.Reactiv.ViewModels.Huddle
             savedMembers.Add(newContact);
         }
 
+        private async Task EnsureMeetingsModelAsync()
+        {
+            if (meetingsModel != null)
+            {
+                return;
+            }
+
+            var result = await JsonHelper.ReadFromFileAsync<HuddleMeetingsModel>(Path.Combine(AppInfo.Instance.ApplicationCommonDataPath, "meetings.json"));
+            MeetingsModelData = result.Failed ? new HuddleMeetingsModel() : result.Data;
+        }
+
         private async Task SaveTeam()
         {
+            await EnsureMeetingsModelAsync();
             MeetingTeam newTeam = new MeetingTeam();
             // Numbered from the count before adding, so with two stored teams the new one is "Team
             // 3".
