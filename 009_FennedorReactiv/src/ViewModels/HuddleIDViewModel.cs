@@ -261,6 +261,10 @@ namespace Fennedor.Reactiv.ViewModels
 
                 this.RegisterMeetingID = ReactiveCommand.CreateFromTask(async () =>
                 {
+                    if (!AppInfo.Instance.IsAdminUnlocked)
+                    {
+                        return;
+                    }
                     // Going busy first disables Register and Unregister through their canExecute
                     // until the second toggle.
                     ToggleSpinningWheel();
