@@ -65,7 +65,8 @@ namespace Fennedor.Reactiv.ViewModels
 				.DisposeMany();
 			// Local and remote entries share one string key space, and the ref-count messages
 			// below look up by that key.
-			webcamCache = localObservable.Merge(remoteObservable).AsObservableCache();
+			webcamCache = localObservable.Merge(remoteObservable).AsObservableCache()
+				.DisposeWith(disposables);
 			webcamCache
 				.Connect()
 				.Sort(SortExpressionComparer<WebcamThumbnailViewModel>.Ascending(x => x.ConnectionType)
