@@ -449,6 +449,7 @@ namespace Fennedor.Reactiv.ViewModels
                     disposables.Dispose();
 
                     Library = null;
+                    webcamCache?.Dispose();
                     webcamCache = null;
                     webcamCollection = null;
                     deviceCollection = null;
