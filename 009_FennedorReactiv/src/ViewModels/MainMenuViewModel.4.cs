@@ -232,8 +232,8 @@ namespace Fennedor.Reactiv.ViewModels
             else
                 return;
 
-            // A blank or whitespace first root path skips the wizard.
-            if (!string.IsNullOrWhiteSpace(pres.RootProjectPaths[0]))
+            // An empty root path list or a blank or whitespace first root path skips the wizard.
+            if (pres.RootProjectPaths.Count > 0 && !string.IsNullOrWhiteSpace(pres.RootProjectPaths[0]))
             {
                 await OpenAddEditWorkspaceWizard(pres.RootProjectPaths[0], WorkspaceEditMode.EditExitingWorkspace, pres.Description, pres.Title);
             }
