@@ -122,10 +122,12 @@ namespace Fennedor.Reactiv.ViewModels
                 return;
             }
 
-            // When the lock cannot be taken, no caches are touched and ShowBusy and IsHeld keep
-            // their values.
+            // When the lock cannot be taken, no caches are touched and ShowBusy and IsHeld are
+            // cleared.
             if (!await this.workspaceLock.Lock(pres.RootProjectPaths.FirstOrDefault()))
             {
+                pres.ShowBusy = false;
+                pres.IsHeld = false;
                 await ShowPresentationLockedDialog();
                 return;
             }
