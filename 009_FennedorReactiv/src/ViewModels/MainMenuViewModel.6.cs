@@ -367,7 +367,7 @@ namespace Fennedor.Reactiv.ViewModels
                             }
 
                             //Branding Image
-                            if (!string.IsNullOrWhiteSpace(result.WorkspaceFolderDataModel.BrandingImagePath))
+                            if (!string.IsNullOrWhiteSpace(result.WorkspaceFolderDataModel?.BrandingImagePath))
                             {
                                 // Branding is handled only when a background image is set, since
                                 // this block sits inside the background branch.
