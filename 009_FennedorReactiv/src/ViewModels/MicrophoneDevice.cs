@@ -206,7 +206,12 @@ public partial class MicrophoneDevice : AudioLevelDevice, IDisposable, IAudioDev
 
     void IDragSource.DragDropOperationFinished(DragDropEffects operationResult, IDragInfo dragInfo)
     {
-        // The source slot is cleared after every finished drag, whatever operationResult reports.
+        // The drag offers Copy only, so the source slot keeps its microphone; only a Move clears it.
+        if (!operationResult.HasFlag(DragDropEffects.Move))
+        {
+            return;
+        }
+
         Id = null;
         Moniker = null;
         Name = null;

@@ -205,7 +205,12 @@ public partial class SpeakerDevice : AudioLevelDevice, IDisposable, IAudioDevice
 
     void IDragSource.DragDropOperationFinished(DragDropEffects operationResult, IDragInfo dragInfo)
     {
-        // The slot is emptied after every completed drag operation, regardless of operationResult.
+        // The drag offers Copy only, so the source slot keeps its speaker; only a Move clears it.
+        if (!operationResult.HasFlag(DragDropEffects.Move))
+        {
+            return;
+        }
+
         Id = null;
         Moniker = null;
         Name = null;
