@@ -239,7 +239,7 @@ namespace Fennedor.Reactiv.ViewModels
                                 MicrosoftSignInResult result = await ServiceManager.O365Board.SignIn(AppInfo.CurrentWindowHandle, useSystemBrowser);
 
                                 // Update UI on the main thread
-                                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                                 {
                                     // A null result counts as a failed sign-in, and the saved
                                     // account is cleared.
