@@ -339,21 +339,24 @@ namespace Fennedor.Reactiv.ViewModels
 
                             Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex = InputSelectedIndex;
                             CurrentInput = Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex];
-                            for (int i = 0; i < InputNames.Count; i++)
+                            lock (_syncLock)
                             {
-                                Inputs input = new Inputs();
-                                input.InputName = InputNames[i].InputName;
-                                if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
+                                for (int i = 0; i < InputNames.Count; i++)
                                 {
-                                    input.IsCurrent = true;
+                                    Inputs input = new Inputs();
+                                    input.InputName = InputNames[i].InputName;
+                                    if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
+                                    {
+                                        input.IsCurrent = true;
+                                    }
+                                    else
+                                    {
+                                        input.IsCurrent = false;
+                                    }
+                                    // Each item is replaced with a new Inputs, which makes the
+                                    // collection itself raise a change for that position.
+                                    InputNames[InputNames.IndexOf(InputNames[i])] = input;
                                 }
-                                else
-                                {
-                                    input.IsCurrent = false;
-                                }
-                                // Each item is replaced with a new Inputs, which makes the
-                                // collection itself raise a change for that position.
-                                InputNames[InputNames.IndexOf(InputNames[i])] = input;
                             }
                         }
                     }
@@ -389,19 +392,22 @@ namespace Fennedor.Reactiv.ViewModels
 
                             Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex = projectorNamesIndex;
                             CurrentInput = Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex];
-                            for (int i = 0; i < InputNames.Count; i++)
+                            lock (_syncLock)
                             {
-                                Inputs input = new Inputs();
-                                input.InputName = InputNames[i].InputName;
-                                if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
+                                for (int i = 0; i < InputNames.Count; i++)
                                 {
-                                    input.IsCurrent = true;
+                                    Inputs input = new Inputs();
+                                    input.InputName = InputNames[i].InputName;
+                                    if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
+                                    {
+                                        input.IsCurrent = true;
+                                    }
+                                    else
+                                    {
+                                        input.IsCurrent = false;
+                                    }
+                                    InputNames[InputNames.IndexOf(InputNames[i])] = input;
                                 }
-                                else
-                                {
-                                    input.IsCurrent = false;
-                                }
-                                InputNames[InputNames.IndexOf(InputNames[i])] = input;
                             }
                         }
                     }
@@ -733,7 +739,7 @@ namespace Fennedor.Reactiv.ViewModels
 
                 if (answer == StandardMessageBoxResult.Yes)
                 {
-                    int projectorToRemoveIndex = 0;
+                    int projectorToRemoveIndex = -1;
                     if (Projectors.Count > 0 && ProjectorSelectedIndex >= 0 && ProjectorSelectedIndex < Projectors.Count)
                     {
                         for(int  i = 0; i < Projectors.Count; i++)
@@ -747,14 +753,15 @@ namespace Fennedor.Reactiv.ViewModels
                             } catch { }
                         }
                     }
-                    for (int i = 0; i < projectorService.ProjectorInfoList.Count; i++)
+                    for (int i = 0; projectorToRemoveIndex >= 0 && i < projectorService.ProjectorInfoList.Count; i++)
                     {
                         try
                         {
-                            if(projectorService.ProjectorInfoList[i].IpAddress == projectorService.ProjectorInfoList[ProjectorSelectedIndex].IpAddress)
+                            if(projectorService.ProjectorInfoList[i].IpAddress == Projectors[projectorToRemoveIndex].IpAddress)
                             {
                                 projectorService.ProjectorInfoList.RemoveAt(i);
                                 Projectors.RemoveAt(projectorToRemoveIndex);
+                                break;
                             }
                         } catch { }
                     }
@@ -852,7 +859,7 @@ namespace Fennedor.Reactiv.ViewModels
                         }
 
                         // Only a reply containing the PJLink greeting counts as a projector. Any
-                        // other reply leaves the entry's state untouched.
+                        // other reply marks the entry disconnected below.
                         if (response.Contains("PJLINK"))
                         {
                             Fennedor.Reactiv.Services.Projectors.Projector projector = new Fennedor.Reactiv.Services.Projectors.Projector(Projectors[ProjectorIndex].IpAddress, ProjectorHasInputsHandler, Projectors[ProjectorIndex].Name);
@@ -909,6 +916,12 @@ namespace Fennedor.Reactiv.ViewModels
                         }
                     }
                     catch (Exception){ }
+                    if (ProjectorIndex < Projectors.Count && Projectors[ProjectorIndex].IsLoading)
+                    {
+                        Projectors[ProjectorIndex].IsConnected = false;
+                        ShowOneRefreshProgress = false;
+                        Projectors[ProjectorIndex].IsLoading = false;
+                    }
                 }
                 else
                 {
