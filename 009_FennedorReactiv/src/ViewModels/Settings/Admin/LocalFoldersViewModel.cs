@@ -614,6 +614,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
             // The new contents become the baseline that Reset restores.
             initialFolderList.Clear();
             initialFolderList.AddRange(PlayerSettings.LocalRootDirectories);
+            PlayerSettings.Save();
             return true;
         }
 
