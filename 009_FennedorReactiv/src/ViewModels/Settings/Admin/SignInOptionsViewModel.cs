@@ -34,6 +34,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
         public SignInOptionsViewModel(PlayerSettings playerSettings)
             : base(playerSettings, "AutoSignOut", "TimerSettings", false)
         {
+            UseAutoSignOut = playerSettings.UseAutoSignOut;
             TimeoutInMinutes = playerSettings.SignedInNoInteractionTimeout;
             // The static events hold a reference to this view model, so these handlers keep
             // running while the monitor exists, whether or not the page is shown.
@@ -120,6 +121,8 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                     // same owner after sign-out.
                     scvm.QueueIsBusy(this);
                     DialogHostLocator.BypassDialogs = true;  // need to set this to ensure that no dialog like unsaved white boards etc are not going to show now. We just want to leave and get out and really this is all we should be doing. No dialog should show anymore.
+                    try
+                    {
                     if (AppInfo.Instance.CurrentApp == AppID.Browser && !scvm.InWorkspace)
                     {
                         // we are in the Launch Browser so we need to go BACK.
@@ -146,9 +149,13 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                         // this point because of the check in the timeout handler.
                         Helpers.UserManagement.UserHelper.Instance.SignOutAllUsers();
                     }
-                    DialogHostLocator.BypassDialogs = false;
-                    countdownModel.ResetCountdown();
-                    scvm.DeQueueIsBusy(this);
+                    }
+                    finally
+                    {
+                        DialogHostLocator.BypassDialogs = false;
+                        countdownModel.ResetCountdown();
+                        scvm.DeQueueIsBusy(this);
+                    }
                 }
             }
             finally
