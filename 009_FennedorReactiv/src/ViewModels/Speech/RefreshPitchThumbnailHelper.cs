@@ -3,6 +3,7 @@ using System.IO;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using ReactiveUI;
 using Splat;
@@ -181,9 +182,9 @@ namespace Fennedor.Reactiv.ViewModels.Speech
             public WorkerBlock(int totalThreads)
             {
                 this.cancelSource = new CancellationTokenSource();
-                // The cast selects the Action overload of the constructor for the method group.
+                // The cast selects the Func overload of the constructor for the method group.
                 this.workerBlock = new ActionBlock<SpeechModel>(
-                    (Action<SpeechModel>)this.UpdateThumbnail,
+                    (Func<SpeechModel, Task>)this.UpdateThumbnail,
                     new ExecutionDataflowBlockOptions()
                     {
                         MaxDegreeOfParallelism = totalThreads
@@ -202,9 +203,8 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                 this.workerBlock.Complete();
                 if (waitForCompletion)
                 {
-                    // Waits only while items are still queued. An empty queue returns at once.
-                    if (this.workerBlock.InputCount > 0)
-                        this.workerBlock.Completion.Wait();
+                    // Waits until all queued and running items have finished.
+                    this.workerBlock.Completion.Wait();
                 }
             }
 
@@ -216,8 +216,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                 this.cancelSource.Cancel();
                 if (waitForCompletion)
                 {
-                    if (this.workerBlock.InputCount > 0)
-                        this.workerBlock.Completion.Wait();
+                    this.workerBlock.Completion.Wait();
                 }
             }
 
@@ -258,7 +257,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
             /// <summary>
             /// Every failure is logged here, so an item never throws out of the block's delegate.
             /// </summary>
-            private async void UpdateThumbnail(SpeechModel model)
+            private async Task UpdateThumbnail(SpeechModel model)
             {
                 try
                 {
