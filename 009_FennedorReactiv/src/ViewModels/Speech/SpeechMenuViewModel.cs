@@ -410,6 +410,12 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                 {
                     // Only the list of the current tab is cleared.
                     RecentSpeeches.Clear();
+                    // Before sign-in the private tab shows its own list while CurrentSettings
+                    // stays public, so the settings list is cleared only when it is the tab's own.
+                    if (CurrentSettings.IsPublic != IsPrivateTab)
+                    {
+                        CurrentSettings.RecentSpeeches.Clear();
+                    }
                     await CurrentSettings.SaveAsync();
                 }
             }).DisposeWith(disposables);
@@ -427,6 +433,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                         await ReactivSuite.DeleteThumbnail(speech.ItemPath);
 
                         RecentSpeeches.Remove(speech);
+                        CurrentSettings.RecentSpeeches.Remove(speech);
                         await CurrentSettings.SaveAsync();
                     }
                 });
@@ -493,6 +500,12 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                         IsSignInVisible = false;
                         CurrentSettings = publicSpeechSettings;
                         privateSpeechSettings = null;
+                        PrivateSelectedRecentSpeech = null;
+                        if (IsPrivateTab)
+                        {
+                            SelectedRecentSpeech = null;
+                        }
+                        PrivateRecentSpeeches.Clear();
                         PrivateTabName = LocalizationProviderHelper.GetLocalizedValue<string>("PrivateContent");
                     }
 
@@ -2419,8 +2432,8 @@ namespace Fennedor.Reactiv.ViewModels.Speech
             bool _ShowOverlays;
 
             /// <summary>
-            /// Any two Default backgrounds compare equal whatever their paths. Other types are
-            /// equal only when both type and ThumbnailPath match. Remove, IndexOf and Contains on
+            /// Two backgrounds are equal only when both type and ThumbnailPath match. Remove,
+            /// IndexOf and Contains on
             /// the background lists follow this rule.
             /// </summary>
             public override bool Equals(object obj)
@@ -2431,7 +2444,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                     {
                         if (BackgroundType == SpeechBackgroundType.Default)
                         {
-                            return true;
+                            return string.Equals(bg.ThumbnailPath, this.ThumbnailPath);
                         }
                         return bg.ThumbnailPath.Equals(this.ThumbnailPath);
                     }
