@@ -587,8 +587,9 @@ namespace Fennedor.Reactiv.ViewModels
                     }
                     // Could not save
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    this.Log().Error(ex, "Error saving ink: " + filePath);
                     // Any exception, including a rethrow from SaveAsOpenXml, removes the partly
                     // written temp file.
                     if (tempDest != null && File.Exists(tempDest))
@@ -597,6 +598,18 @@ namespace Fennedor.Reactiv.ViewModels
                     }
                     var msg = new MessageDialog();
                     msg.Message = LocalizationProviderHelper.GetLocalizedValue<string>("ErrorWhileSaving");
+                    UIThreadHelper.RunAsync(async () =>
+                    {
+                        var standardMessageBoxService = Locator.Current.GetService<IStandardMessageBoxService>();
+                        if (standardMessageBoxService != null)
+                        {
+                            await standardMessageBoxService.ShowMessageBoxAsync($"{msg.Message}: {ex.Message}",
+                                                                LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
+                                                                StandardMessageBoxButton.OK,
+                                                                StandardMessageBoxImage.Error,
+                                                                true);
+                        }
+                    });
                 }
                 finally
                 {
