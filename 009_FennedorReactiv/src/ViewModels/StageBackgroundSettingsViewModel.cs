@@ -214,7 +214,14 @@ public class StageBackgroundSettingsViewModel : ReactiveObject, IBackgroundPicke
             {
                 if (saveBackground && KeepChanges)
                 {
-                    await SaveChanges();
+                    try
+                    {
+                        await SaveChanges();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogHost.Default.Error(ex, ex.Message, "SaveChanges");
+                    }
                     requestStageBGUpdate?.OnNext(Unit.Default);
 
                 }
@@ -793,8 +800,8 @@ public class StageBackgroundSettingsViewModel : ReactiveObject, IBackgroundPicke
             // Converts the stored factor back to a whole percent, truncated: 0.357 gives 35. The
             // source follows saveBackground: the workspace data when this dialog saves, the
             // background view model otherwise.
-            BrightnessPercent = saveBackground ? (int)(Folder.WorkspaceFolderDataModel.BackgroundBrightness * 100) : (int)(Folder.BackgroundViewModel.Brightness * 100);
-            Blur = saveBackground ? Folder.WorkspaceFolderDataModel.BackgroundBlur : Folder.BackgroundViewModel.Blur;
+            BrightnessPercent = saveBackground ? (int)(Folder.WorkspaceFolderDataModel.BackgroundBrightness * 100) : (int)((Folder.BackgroundViewModel?.Brightness ?? 0) * 100);
+            Blur = saveBackground ? Folder.WorkspaceFolderDataModel.BackgroundBlur : (Folder.BackgroundViewModel?.Blur ?? 0);
         }
         else
         {
