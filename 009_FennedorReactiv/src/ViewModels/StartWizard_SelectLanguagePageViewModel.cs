@@ -37,6 +37,7 @@ namespace Fennedor.Reactiv.ViewModels
             var playerSettings = Locator.Current.GetService<PlayerSettings>();
 
             this.languageSettings = Locator.Current.GetService<LanguageSettingsViewModel>();
+            var savedLanguage = playerSettings.Language;
 
             // Every selection change sets the UI culture and stores the language in
             // PlayerSettings. WhenAnyValue also emits the current value as soon as it subscribes.
@@ -49,9 +50,11 @@ namespace Fennedor.Reactiv.ViewModels
             }).DisposeWith(disposables);
 
             this.LanguageList = languageSettings.SupportedLanguages;
-            // Takes the first supported entry whose Language equals PlayerSettings.Language, or
-            // null when none matches.
-            LanguageDataTwo preSelectedLanguage = this.LanguageList.Where(x => x.Language == playerSettings.Language).FirstOrDefault();
+            // Takes the first supported entry whose Language equals the saved language. When none
+            // matches (the default "en-US" is not listed), it takes the entry for the "en" that
+            // the first emission stored.
+            LanguageDataTwo preSelectedLanguage = this.LanguageList.Where(x => x.Language == savedLanguage).FirstOrDefault()
+                ?? this.LanguageList.Where(x => x.Language == playerSettings.Language).FirstOrDefault();
             this.SelectedLanguage = preSelectedLanguage;
         }
     }
