@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reactive;
 using System.Reactive.Disposables;
+using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -378,8 +379,10 @@ namespace Fennedor.Reactiv.ViewModels {
                     // Remembered so the next file dialog opens in the same folder.
                     AppInfo.Instance.ActiveUser.DefaultDir = Path.GetDirectoryName(filePath);
 
-                    if (!x.ThumbnailImage.StartsWith(BrowserImagesFolder)) {
-                        //If image does not belong to Browser Images Folder, delete it
+                    if (x.ThumbnailImage != null && x.ThumbnailImage.StartsWith(BrowserImagesFolder)
+                        && !HuddleMainMenuViewModel.BrowserAppShortcuts.Any(s => s.ThumbnailImage == x.ThumbnailImage)
+                        && !PlayerSettings.HuddleSettingsModel.CachedURLList.Any(s => s.ThumbnailImage == x.ThumbnailImage)) {
+                        //If image belongs to Browser Images Folder and no saved shortcut uses it, delete it
                         Unmanaged.DeleteFile(x.ThumbnailImage);
                     }
 
