@@ -695,8 +695,9 @@ namespace Fennedor.Reactiv.ViewModels
 
         private void SetHilighter()
         {
-            DrawingAttributes.Color = SelectedHighlighterColor.Color;
-            DrawingAttributes.Width = SelectedHighlighterSize;
+            Color highlighterColor = SelectedHighlighterColor.Color;
+            DrawingAttributes.Color = Color.FromArgb(84, highlighterColor.R, highlighterColor.G, highlighterColor.B);
+            DrawingAttributes.Width = SelectedHighlighterSize * 0.333;
             DrawingAttributes.Height = SelectedHighlighterSize;
         }
 
@@ -1262,6 +1263,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         public void Dispose()
         {
+            disposables.Dispose();
         }
 
         /// <summary>
