@@ -828,8 +828,8 @@ namespace Fennedor.Reactiv.ViewModels
 		{
 			return Task.Run(async () =>
 			{
-				// Each start and stop helper checks disposed inside its task and returns a failure
-				// result without calling the services.
+				// Each start and stop helper checks disposed and returns a failure result without
+				// calling the services. The stop helpers read it when called, before their task runs.
 				if (this.disposed)
 					return new WebcamConnectionStartResult(CameraError.NotFound);
 
@@ -881,9 +881,10 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private Task<bool> StopCameraAsync(string moniker)
 		{
+			bool disposedAtCall = this.disposed;
 			return Task.Run(async () =>
 			{
-				if (this.disposed)
+				if (disposedAtCall)
 					return false;
 				if (string.IsNullOrEmpty(moniker))
 					return false;
@@ -908,9 +909,10 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private Task<bool> StopStreamAsync(string moniker)
 		{
+			bool disposedAtCall = this.disposed;
 			return Task.Run(() =>
 			{
-				if (this.disposed)
+				if (disposedAtCall)
 					return false;
 
 				if (string.IsNullOrEmpty(moniker))
