@@ -21,6 +21,7 @@ namespace Fennedor.Reactiv.ViewModels
 	public class WirelessDeviceDialogViewModel : ReactiveObject<CustomMessageBoxResult>, IWindowHostSessionRequired, IWindowHostCanClose, IWindowHostClosing, IActivatableViewModel, IDisposable
 	{
 		private bool disposed;
+		private bool serversRunning;
 		private CompositeDisposable disposables = new CompositeDisposable();
 
 		/// <summary>
@@ -77,7 +78,11 @@ namespace Fennedor.Reactiv.ViewModels
 
 		public IWindowHostSession Session { get; set; }
 
-		public bool ServersRunning { get; set; }
+		public bool ServersRunning
+		{
+			get { return this.serversRunning; }
+			set { this.RaiseAndSetIfChanged(ref this.serversRunning, value); }
+		}
 
 		public IObservable<bool> CanClose { get { return this.canCloseWindow; } }
 
