@@ -27,7 +27,9 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 if (disposing)
                 {
+                    disposables.Dispose();
                 }
+                this.disposed = true;
             }
         }
 
