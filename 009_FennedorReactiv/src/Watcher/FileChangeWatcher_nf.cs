@@ -472,7 +472,14 @@ namespace Fennedor.Reactiv.Watcher
                 return;
             }
 
-            if (fileInfo.Attributes.HasFlag(FileAttributes.Hidden))
+            try
+            {
+                if (fileInfo.Attributes.HasFlag(FileAttributes.Hidden))
+                {
+                    return;
+                }
+            }
+            catch (Exception)
             {
                 return;
             }
