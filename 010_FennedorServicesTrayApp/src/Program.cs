@@ -24,7 +24,7 @@ namespace Fennedor.Services.TrayApp
 
 			// The mutex is named by the assembly's GUID attribute, so every launch of this build
 			// shares it; firstInstance is false when another process already created it.
-			using (Mutex mutex = new Mutex(false, appGuid, out bool firstInstance))
+			using (Mutex mutex = new Mutex(true, appGuid, out bool firstInstance))
 			{
 				if (!firstInstance)
 				{
@@ -41,8 +41,8 @@ namespace Fennedor.Services.TrayApp
 					try
 					{
 						// Waiting here lets this launch continue only if the other copy releases
-						// or abandons the mutex within 500 ms; otherwise it quits after asking
-						// that copy to show settings.
+						// the mutex within 500 ms; otherwise, or when that copy ended without
+						// releasing it, it quits after asking that copy to show settings.
 						if (!mutex.WaitOne(500))
 						{
 							return;
