@@ -152,7 +152,7 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
         public void CloseFirewall(string firewallRuleName)
         {
             // Repeats removal until no rule with this display name remains, which also clears
-            // duplicates; if removal keeps failing, this loops indefinitely.
+            // duplicates; if removal reports errors, an exception is thrown.
             while (IsFirewallOpen(firewallRuleName))
             {
                 using (var powershell = PowerShell.Create())
@@ -160,6 +160,10 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
                     string command = $"Remove-NetFirewallRule -DisplayName '{EscapeQuoted(firewallRuleName)}'";
                     powershell.AddScript(command);
                     _ = powershell.Invoke();
+                    if (powershell.HadErrors)
+                    {
+                        throw new InvalidOperationException($"Failed to remove firewall rule '{firewallRuleName}'.");
+                    }
                 }
             }
         }
