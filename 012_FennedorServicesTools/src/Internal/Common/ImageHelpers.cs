@@ -29,8 +29,8 @@ namespace Fennedor.Services.Tools.Internal.Common
             string newName = imgInfo.Name.Substring(0, imgInfo.Name.IndexOf(imgInfo.Extension));
 
             string jpegPath = Path.Combine(imgInfo.Directory.FullName, $"{newName}.jpg");
-            Image tempImage = Image.FromFile(imagePath);
-            tempImage.Save(tempFile, ImageFormat.Jpeg);
+            using (Image tempImage = Image.FromFile(imagePath))
+                tempImage.Save(tempFile, ImageFormat.Jpeg);
 
             try
             {
@@ -179,12 +179,13 @@ namespace Fennedor.Services.Tools.Internal.Common
                 imageToResize.RotateFlip(RotateFlipType.Rotate180FlipX);
                 imageToResize.RotateFlip(RotateFlipType.Rotate180FlipX);
 
-                // When the source is larger in both directions, it is scaled to the target width.
+                // When the source is larger in both directions, it is scaled by the larger of the
+                // width and height ratios, so it covers the target.
                 // For example, 3840x2160 to 1920x1080 gives ratio 0.5, so 1920x1080. A taller
                 // source ends up with extra height that the crop cuts off.
                 if (imageToResize.Width >= newWidth && imageToResize.Height >= newHeight)
                 {
-                    float ratio = 1.0f * newWidth / imageToResize.Width;
+                    float ratio = Math.Max(1.0f * newWidth / imageToResize.Width, 1.0f * newHeight / imageToResize.Height);
 
                     int widt = Convert.ToInt32((imageToResize.Width * ratio));
                     int height = Convert.ToInt32((imageToResize.Height * ratio));
