@@ -144,7 +144,7 @@ namespace Fennedor.Services.Tools.Internal.Common
 
         /// <summary>
         /// Maps user name to session ID and skips sessions with no user, such as the services
-        /// session. If one user has two sessions, Add throws ArgumentException.
+        /// session. If one user has two sessions, the first one found is kept.
         /// </summary>
         private static Dictionary<string, int> GetUserSessionDictionary(IntPtr server, List<int> sessions)
         {
@@ -153,7 +153,7 @@ namespace Fennedor.Services.Tools.Internal.Common
             foreach (int sessionID in sessions)
             {
                 string userName = GetUserName(sessionID, server);
-                if (!string.IsNullOrWhiteSpace(userName))
+                if (!string.IsNullOrWhiteSpace(userName) && !names.ContainsKey(userName))
                     names.Add(userName, sessionID);
             }
 
