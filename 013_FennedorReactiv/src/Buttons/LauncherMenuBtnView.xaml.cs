@@ -164,7 +164,7 @@ namespace Fennedor.Reactiv.Buttons
             var dc = DataContext as LauncherMenuBtnViewModel;
             // Enabled is cleared before the animation, so further releases during it cannot call
             // Select twice. It is not restored here.
-            if (dc.Enabled)
+            if (dc != null && dc.Enabled)
             {
                 dc.Enabled = false;
 
