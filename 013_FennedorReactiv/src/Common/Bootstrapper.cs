@@ -1258,6 +1258,22 @@ namespace Fennedor.Reactiv.Common
                 {
                     this.Log().Info("CEF: Cookie persistence disabled - OKTA SSO sessions will NOT persist");
                     cefSettings.CefCommandLineArgs.Add("disable-application-cache", "1");
+                    // Cookie files left on disk by an earlier run are removed so no session carries over.
+                    foreach (var cookieDir in new[] { cachePath, userDataDir })
+                    {
+                        try
+                        {
+                            if (System.IO.Directory.Exists(cookieDir))
+                            {
+                                foreach (var cookieFile in System.IO.Directory.EnumerateFiles(cookieDir, "Cookies*", System.IO.SearchOption.AllDirectories).ToList())
+                                {
+                                    try { System.IO.File.SetAttributes(cookieFile, System.IO.FileAttributes.Normal); } catch { }
+                                    try { System.IO.File.Delete(cookieFile); } catch { }
+                                }
+                            }
+                        }
+                        catch { }
+                    }
                 }
                 else
                 {
