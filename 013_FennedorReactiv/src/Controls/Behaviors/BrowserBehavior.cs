@@ -33,7 +33,7 @@ namespace Fennedor.Reactiv.Controls.Behaviors
         {
             WebBrowser wb = d as WebBrowser;
             if (wb != null)
-                wb.NavigateToString(e.NewValue as string);
+                wb.NavigateToString(string.IsNullOrEmpty(e.NewValue as string) ? "<html></html>" : (string)e.NewValue);
         }
     }
 }
