@@ -18,15 +18,17 @@ namespace Fennedor.Reactiv.Controls.Behaviors
         {
             base.OnAttached();
 
-            // The window is hooked on visibility changes rather than here, because the element may
-            // not be in a window yet.
+            // The window is hooked on visibility and load changes rather than here, because the
+            // element may not be in a window yet.
             AssociatedObject.IsVisibleChanged += AssociatedObject_IsVisibleChanged;
+            AssociatedObject.Loaded += AssociatedObject_Loaded;
             AssociatedObject.Unloaded += AssociatedObject_Unloaded;
         }
 
         protected override void OnDetaching()
         {
             AssociatedObject.IsVisibleChanged -= AssociatedObject_IsVisibleChanged;
+            AssociatedObject.Loaded -= AssociatedObject_Loaded;
             AssociatedObject.Unloaded -= AssociatedObject_Unloaded;
 
             // Removes the window handlers so the window holds no reference to this behaviour after
@@ -34,6 +36,11 @@ namespace Fennedor.Reactiv.Controls.Behaviors
             UnhookWindow();
 
             base.OnDetaching();
+        }
+
+        private void AssociatedObject_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            this.UpdateWindowHooks();
         }
 
         private void AssociatedObject_Unloaded(object sender, System.Windows.RoutedEventArgs e)
