@@ -76,16 +76,24 @@ namespace Fennedor.Reactiv.Controls
             // A second tap must come within one second of the first.
             doubletap_timer.Interval = TimeSpan.FromMilliseconds(1000);
             doubletap_timer.Tick += doubletap_timer_Tick;
+            this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
         }
 
         #endregion
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            doubletap_timer.Tick -= doubletap_timer_Tick;
+            doubletap_timer.Tick += doubletap_timer_Tick;
+        }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
             // The timer stops and is unhooked on unload so no tick runs after the control leaves
             // the tree.
             doubletap_timer.Stop();
+            isDoubleTapTimerRunning = false;
             doubletap_timer.Tick -= doubletap_timer_Tick;
         }
 
