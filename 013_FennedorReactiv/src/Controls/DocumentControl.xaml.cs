@@ -266,6 +266,7 @@ namespace Fennedor.Reactiv.Controls
                 if ((this.ViewModel != null) && (sourcePath == this.ViewModel.AbsolutePath))
                 {
                     this.ViewModel.AbsolutePath = args.FilePath;
+                    this.Source = args.FilePath;
                     
                     // RelativePath is the absolute path with the first root project path's length
                     // cut off. Root "D:\Proj" (7 characters) and "D:\Proj\Docs\a.pdf" give
@@ -287,7 +288,11 @@ namespace Fennedor.Reactiv.Controls
 
             if (this.ViewModel.SourceFileMissing)
             {
-                this.InitializeMissingOfficeFile();
+                this.InitializeMissingSourceFile();
+                this.DocumentGrid.Width = DEFAULTDOCUMENTWIDTH;
+                this.DocumentGrid.Height = DEFAULTDOCUMENTHEIGHT;
+                this.ViewModel.OriginalSize = new Size(DEFAULTDOCUMENTWIDTH, DEFAULTDOCUMENTHEIGHT);
+                this.xFlipView.ItemsSource = this.LocalPageList;
             }
             else if (!this.Source.EndsWith(".xps"))
             {
@@ -1305,8 +1310,8 @@ namespace Fennedor.Reactiv.Controls
 
                         // Save the content
                         IDocument doc = null;
-                        // An extension without a case leaves doc null. The method then returns
-                        // true without writing anything.
+                        // An extension without a case leaves doc null. Nothing is written then,
+                        // and the method returns false.
                         switch (ext)
                         {
                             case ".pdf":
@@ -1328,7 +1333,8 @@ namespace Fennedor.Reactiv.Controls
                                 doc = new DOCXEdit();
                                 targetFile = name + ".docx";
                                 break;
-                            case ".xps":
+                            case ".xls":
+                            case ".xlsx":
                                 doc = new XlsEdit();
                                 break;
                         }
@@ -1360,7 +1366,7 @@ namespace Fennedor.Reactiv.Controls
                             }
                         }
 
-                        return true;
+                        return doc != null;
                     }
                     catch (FileChangedException)
                     {
