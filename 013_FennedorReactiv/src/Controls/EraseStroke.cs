@@ -66,6 +66,8 @@ namespace Fennedor.Reactiv.Controls
                     }
                 }
             }
+            // The current batch has been removed; keep its due time but nothing more to remove.
+            strokePointCounter = new Tuple<int, int>(0, strokePointCounter.Item2);
             if (erasePointCounts.Count > 0)
             {
                 strokePointCounter = erasePointCounts.Dequeue();
