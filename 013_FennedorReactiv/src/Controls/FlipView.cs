@@ -200,8 +200,8 @@ namespace Fennedor.Reactiv.Controls
         {
             if (mivm != null)
             {
-                if (mivm.AnnotationViewModel != null && mivm.AnnotationViewModel.IsToolBarMoving
-                    || mivm.AnnotationViewModel.EditMode)
+                if (mivm.AnnotationViewModel != null && (mivm.AnnotationViewModel.IsToolBarMoving
+                    || mivm.AnnotationViewModel.EditMode))
                 {
                     return;
                 }
@@ -289,7 +289,7 @@ namespace Fennedor.Reactiv.Controls
 
         private void OnRootManipulationStarting(object sender, ManipulationStartingEventArgs e)
         {
-            if (mivm.AnnotationViewModel.IsToolBarMoving || mivm.AnnotationViewModel.EditMode)
+            if (mivm.AnnotationViewModel != null && (mivm.AnnotationViewModel.IsToolBarMoving || mivm.AnnotationViewModel.EditMode))
             {
                 return;
             }
