@@ -116,6 +116,7 @@ namespace Fennedor.Reactiv.Controls
         private BitmapImage bImg;
         private DialogSession session;
         private CompositeDisposable disposables = new CompositeDisposable();
+        private SerialDisposable inkSaveSubscription = new SerialDisposable();
 
 
 
@@ -154,7 +155,7 @@ namespace Fennedor.Reactiv.Controls
                     }).DisposeWith(this.disposables);
 
                     // IO commands stay disabled until loading finishes. RefreshMediaImage sets
-                    // CanExecuteIO back to true at its end.
+                    // CanExecuteIO back to true at its end; a direct load sets it once started.
                     this.ViewModel.CanExecuteIO = false;
                     AppInfo.Instance.WorkspaceFileUpdated += WorkspaceFileUpdated;
                     if (!this.ViewModel.DirectLoad)
@@ -170,6 +171,7 @@ namespace Fennedor.Reactiv.Controls
                                 this.GetImageDirectLoad();
                             }
                         });
+                        this.ViewModel.CanExecuteIO = true;
                     }
                 }
                 this.InitializeFocus().DisposeWith(waDisposables);
@@ -519,10 +521,9 @@ namespace Fennedor.Reactiv.Controls
                         {
                             if (this.ViewModel.InkSaveCommand != null)
                             {
-                                // This subscription is added to disposables on every refresh. Each
-                                // rename refresh therefore adds another handler for the same
-                                // command.
-                                this.ViewModel.InkSaveCommand.Subscribe(async x =>
+                                // This subscription is held in inkSaveSubscription, so each
+                                // refresh replaces the previous handler for the same command.
+                                this.inkSaveSubscription.Disposable = this.ViewModel.InkSaveCommand.Subscribe(async x =>
                                 {
                                     // Each early exit sets CanExecuteIO back to true. Without
                                     // that, IO commands would stay disabled, since the constructor
@@ -545,14 +546,14 @@ namespace Fennedor.Reactiv.Controls
                                         }
                                         return;
                                     }
-                                    // The saved file uses the decoded bitmap's pixel size, not the
-                                    // on-screen size, so annotations get scaled to full
-                                    // resolution. bImg must have loaded before a save command
-                                    // arrives.
-                                    var outputSize = new Size(this.bImg.PixelWidth, this.bImg.PixelHeight);
-
                                     try
                                     {
+                                        // The saved file uses the decoded bitmap's pixel size, not the
+                                        // on-screen size, so annotations get scaled to full
+                                        // resolution. If bImg has not loaded, saving reports an
+                                        // error.
+                                        var outputSize = new Size(this.bImg.PixelWidth, this.bImg.PixelHeight);
+
                                         // Laser strokes are short-lived pointer marks. They are
                                         // cleared first so they do not end up in the saved image.
                                         this.inkCanvas?.ClearLaserStrokes();
@@ -581,7 +582,7 @@ namespace Fennedor.Reactiv.Controls
                                             this.ViewModel.CanExecuteIO = true;
                                         }
                                     }
-                                }).DisposeWith(disposables);
+                                });
                             }
                             if (this.ViewModel?.AnnotationViewModel != null)
                             {
@@ -702,10 +703,10 @@ namespace Fennedor.Reactiv.Controls
             catch (IOException)
             {
                 // An IOException is taken to mean the file is busy. When the background settings
-                // view model exists, loading waits until IsSaveBackupImages clears and then tries
-                // again, with no limit on attempts.
+                // view model is saving backups, loading waits until IsSaveBackupImages clears and
+                // then tries again.
                 var settingsVM = Locator.Current.GetService<StageBackgroundSettingsViewModel>();
-                if (settingsVM != null)
+                if (settingsVM != null && settingsVM.IsSaveBackupImages)
                 {
                     while (settingsVM.IsSaveBackupImages)
                     {
@@ -800,6 +801,7 @@ namespace Fennedor.Reactiv.Controls
 
             this.Visibility = Visibility.Collapsed;
             AppInfo.Instance.WorkspaceFileUpdated -= WorkspaceFileUpdated;
+            this.inkSaveSubscription.Dispose();
             if (this.image != null)
             {
                 this.image.Source = null;
