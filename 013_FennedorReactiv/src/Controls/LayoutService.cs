@@ -83,6 +83,7 @@ namespace Fennedor.Reactiv.Controls
             if (completedTask == delayTask)
             {
                 cancellationTokenSource.Cancel();
+                recentListLoadInitiated = false;
                 return;
             }
 
