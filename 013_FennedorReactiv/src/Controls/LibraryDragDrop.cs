@@ -59,6 +59,7 @@ namespace Fennedor.Reactiv.Controls
 
         private Window topWindow;
         private Canvas dragDropContainer;
+        private Canvas createdDragDropContainer;
         private UIElement dropTarget;
         private DragDropPreviewBase dragDropPreviewControl;
         private object dragDropPreviewControlDataContext;
@@ -559,17 +560,21 @@ namespace Fennedor.Reactiv.Controls
                 }
 
                 dragDropContainer = LibraryDragDrop.GetDragDropContainer(sender as DependencyObject) as Canvas;
-                // With no container attached, a Canvas is created inside ShellLayoutRoot to host
-                // the preview. If that grid is missing, the container stays null and no drag can
-                // start.
+                // With no container attached, a Canvas is created once inside ShellLayoutRoot to
+                // host the preview and reused by later presses. If that grid is missing, the
+                // container stays null and no drag can start.
                 if (dragDropContainer == null)
                 {
                     //Create the Drag-Drop Container programmatically:
                     Grid shellLayoutRoot = VisualUtility.FindChild(topWindow, "ShellLayoutRoot") as Grid;
                     if (shellLayoutRoot != null)
                     {
-                        dragDropContainer = new Canvas();
-                        shellLayoutRoot.Children.Add(dragDropContainer);
+                        if (createdDragDropContainer == null || createdDragDropContainer.Parent != shellLayoutRoot)
+                        {
+                            createdDragDropContainer = new Canvas();
+                            shellLayoutRoot.Children.Add(createdDragDropContainer);
+                        }
+                        dragDropContainer = createdDragDropContainer;
                     }
                 }
 
@@ -679,8 +684,12 @@ namespace Fennedor.Reactiv.Controls
                     Grid shellLayoutRoot = VisualUtility.FindChild(topWindow, "ShellLayoutRoot") as Grid;
                     if (shellLayoutRoot != null)
                     {
-                        dragDropContainer = new Canvas();
-                        shellLayoutRoot.Children.Add(dragDropContainer);
+                        if (createdDragDropContainer == null || createdDragDropContainer.Parent != shellLayoutRoot)
+                        {
+                            createdDragDropContainer = new Canvas();
+                            shellLayoutRoot.Children.Add(createdDragDropContainer);
+                        }
+                        dragDropContainer = createdDragDropContainer;
                     }
                 }
 
@@ -752,6 +761,7 @@ namespace Fennedor.Reactiv.Controls
         void HandleDragSourcePointerUp(FrameworkElement pointerOverElement)
         {
             CurrentDragItem = null;
+            isItemHeld = false;
 
             MediaItemViewModel pointerMIVM = dragDropPreviewControlDataContext as MediaItemViewModel;
             if (pointerMIVM != null)
