@@ -68,6 +68,7 @@ namespace Fennedor.Reactiv.Controls
         {
             var control = (LightBox)d;
             control.ContentWidth = (int)e.NewValue;
+            if (control.cp != null) control.cp.Width = (int)e.NewValue;
         }
 
 
@@ -75,12 +76,14 @@ namespace Fennedor.Reactiv.Controls
         {
             var control = (LightBox)d;
             control.ContentHeight = (int)e.NewValue;
+            if (control.cp != null) control.cp.Height = (int)e.NewValue;
         }
 
         private static void UiElementContentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var control = (LightBox)d;
             control.UIElementContent = e.NewValue;
+            if (control.cp != null) control.cp.Content = e.NewValue;
         }
 
 
@@ -97,7 +100,7 @@ namespace Fennedor.Reactiv.Controls
             grid.ApplyTemplate();
             cp = grid.FindName(CONTENT) as ContentPresenter;
             // The presenter gets its content and size only here, once per template application.
-            // Later property changes are not pushed to it.
+            // Later property changes are pushed to it by the change callbacks.
             cp.Content = UIElementContent;
             cp.Width = ContentWidth;
             cp.Height = ContentHeight;
@@ -118,15 +121,15 @@ namespace Fennedor.Reactiv.Controls
         {
             var viewModel = grid.DataContext as LightBoxViewModel;
             var source = e.Source as Grid;
-            if (viewModel != null && source != null)
+            if (viewModel != null && source != null && source == grid)
             {
                 // Execute returns an observable, and Subscribe is what makes the command run.
                 viewModel.CloseCommand.Execute(viewModel).Subscribe();
             }
 
-            // Any touch not sourced from a ContentPresenter is marked handled, so it goes no
-            // further. Touches on the presenter pass on to the shown content.
-            if (e.Source.GetType() != typeof(ContentPresenter))
+            // A touch sourced from the backdrop grid is marked handled, so it goes no
+            // further. Other touches pass on to the shown content.
+            if (e.Source == grid)
             {
                 e.Handled = true;
             }
