@@ -63,6 +63,7 @@ namespace Fennedor.Reactiv.Controls
                     deltaHeight = Math.Max(deltaTime.TotalMinutes + ((e.VerticalChange / 196.0) * 60), 30);
                     deltaHeight = Math.Round(deltaHeight / 15) * 15;
                     apmt.EndTime = apmt.StartTime.AddMinutes(deltaHeight);
+                    deltaTime = apmt.EndTime - apmt.StartTime;
                 }
             }
             e.Handled = true;            
