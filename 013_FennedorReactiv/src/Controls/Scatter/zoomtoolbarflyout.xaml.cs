@@ -307,6 +307,10 @@ namespace Fennedor.Reactiv.Controls.Scatter
 
 		private void ZoomToolbarFlyout_Loaded(object sender, RoutedEventArgs e)
 		{
+			if (disposables.IsDisposed)
+			{
+				OnApplyTemplate();
+			}
 		}
 
 		/// <summary>
