@@ -970,9 +970,7 @@ namespace Fennedor.Reactiv.Controls
                                 case SpeechAlignType.STAGEBlackboardMode:
                                     bgCameraVM.AlignType = align;
                                     scatterViewItem.Visibility = Visibility.Hidden;
-                                    // return, not continue: this leaves SpeechGridAlign entirely,
-                                    // so later items and CenterMedia are skipped.
-                                    return;
+                                    continue;
                                 case SpeechAlignType.SpeechLibrary:
                                     offset = 0;
                                     ScatterView.webCamScreenSpacePercentage = ScatterView.webCamScreenSpacePercentage * 1;
@@ -1015,7 +1013,7 @@ namespace Fennedor.Reactiv.Controls
                         {
                             bgCameraVM.AlignType = align;
                             scatterViewItem.Visibility = Visibility.Hidden;
-                            return;
+                            continue;
                         }
                     }
                     else
