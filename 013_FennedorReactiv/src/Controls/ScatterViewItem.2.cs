@@ -293,21 +293,20 @@ namespace Fennedor.Reactiv.Controls
                 SetZoomOnLoad();
             }
 
-            // From here on mivm is dereferenced without a null check. The null checks above do not
-            // protect these subscriptions.
-            mivm.WhenAnyValue(x => x.IsBeingPinned)
+            // The subscriptions below are skipped when mivm is null.
+            mivm?.WhenAnyValue(x => x.IsBeingPinned)
                 .Subscribe(IsBeingPinnedChanged)
                 .DisposeWith(disposables);
 
-            mivm.WhenAnyValue(x => x.ZoomScale)
+            mivm?.WhenAnyValue(x => x.ZoomScale)
                 .Subscribe(ZoomScaleChanged)
                 .DisposeWith(disposables);
 
-            mivm.WhenAnyValue(x => x.ZoomSliderValue)
+            mivm?.WhenAnyValue(x => x.ZoomSliderValue)
                 .Subscribe(SetZoomScale)
                 .DisposeWith(disposables);
 
-            mivm.WhenAnyValue(x => x.IsPinned)
+            mivm?.WhenAnyValue(x => x.IsPinned)
                 .Subscribe(IsPinnedChanged)
                 .DisposeWith(disposables);
 
@@ -383,8 +382,8 @@ namespace Fennedor.Reactiv.Controls
                     else
                     {
                         // CombineLatest only emits once both events have fired at least once.
-                        // Take(1) makes this a one-shot trigger. In this branch only the streamer
-                        // is created; no media is streamed from here.
+                        // Take(1) makes this a one-shot trigger that creates the streamer and
+                        // streams the media, as in the visible case.
                         var observable = Observable.CombineLatest(Observable.FromEventPattern<DependencyPropertyChangedEventHandler, DependencyPropertyChangedEventArgs>(
                             handler => mview.IsVisibleChanged += handler,
                             handler => mview.IsVisibleChanged -= handler),
@@ -396,6 +395,7 @@ namespace Fennedor.Reactiv.Controls
                         observable.Subscribe(x =>
                         {
                             ScribbleSheetStreamerManager.Instance.GetOrCreateStreamer(ScribbleSheet.ViewModel.ScribbleID);
+                            ScribbleSheetStreamerManager.Instance.StreamMediaItemInScribble(mview, StageView.ViewModel);
                         }).DisposeWith(disposables);
                     }
 
