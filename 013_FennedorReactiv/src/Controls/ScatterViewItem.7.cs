@@ -528,8 +528,9 @@ namespace Fennedor.Reactiv.Controls
 			}
 			else
 			{
-				// Pinned, oversized or sheet-less items never pan. Only the flag is cleared here,
-				// and AutoPanning returns early on it while still subscribed.
+				// Pinned, oversized or sheet-less items never pan, so AutoPanning is detached from
+				// Rendering and the flag is cleared.
+				CompositionTarget.Rendering -= AutoPanning;
 				isAutoPanning = false;
 				pastRight = false;
 				pastBottom = false;
