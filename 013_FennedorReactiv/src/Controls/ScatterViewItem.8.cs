@@ -62,7 +62,7 @@ namespace Fennedor.Reactiv.Controls
                         AppInfo.Instance.CurrentApp == AppID.WheelhouseApp &&
                         this.startCountdown < ScatterViewItem.INACTIVTY_OVER_ELAPSED)
                     {
-                        ShowControls(false);
+                        ShowControls(true);
                         return;
                     }
 
