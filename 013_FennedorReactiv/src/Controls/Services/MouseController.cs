@@ -44,7 +44,7 @@ namespace Fennedor.Reactiv.Controls.Services
                     rootPos.X + control.ActualWidth / 2.0,
                     rootPos.Y + control.ActualHeight / 3.333);
 
-                var screenPos = control.PointToScreen(mouseOffset);
+                var screenPos = Window.GetWindow(control).PointToScreen(mouseOffset);
 
                 var currentMouseCoords = GetMousePosition();
                 var currentCursor = control.Cursor;
