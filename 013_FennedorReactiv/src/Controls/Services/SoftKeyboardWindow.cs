@@ -363,12 +363,15 @@ namespace Fennedor.Reactiv.Controls.Services
             keys.AddRange(KeyDef.Letters("ASDFGHJKL"));
             keys.AddRange(KeyDef.Row((";", ';', ':'), ("'", '\'', '"')));
             keys.Add(KeyDef.Special("Enter", KeyKind.Enter));
+            keys.Add(KeyDef.Special("", KeyKind.None));
 
             // Bottom letter row.
             keys.Add(KeyDef.Special("Shift", KeyKind.Shift));
             keys.AddRange(KeyDef.Letters("ZXCVBNM"));
             keys.AddRange(KeyDef.Row((",", ',', '<'), (".", '.', '>'), ("/", '/', '?')));
             keys.Add(KeyDef.Special("Shift", KeyKind.Shift));
+            keys.Add(KeyDef.Special("", KeyKind.None));
+            keys.Add(KeyDef.Special("", KeyKind.None));
 
             // Space row.
             keys.Add(KeyDef.Special("", KeyKind.None));
