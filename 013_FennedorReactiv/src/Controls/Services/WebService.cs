@@ -539,6 +539,7 @@ namespace Fennedor.Reactiv.Controls.Services
             velocity = e.FinalVelocities.LinearVelocity.Y * -5;
 
             // Momentum starts before the swipe checks, so a navigation swipe also scrolls.
+            CompositionTarget.Rendering -= UpdateVelocity;
             CompositionTarget.Rendering += UpdateVelocity;
 
             // Swipes with more than 100 units of vertical travel count as scrolling, not
