@@ -75,6 +75,8 @@ namespace Fennedor.Reactiv.Controls
             if (!initComplete)
             {
                 initComplete = true;
+                if (this.disposables == null)
+                    this.disposables = new CompositeDisposable();
 
                 // Leaving the workspace tears the control down fully, in the order CleanUp first
                 // and then Dispose.
@@ -710,8 +712,8 @@ namespace Fennedor.Reactiv.Controls
         /// <summary>
         /// Returns a task that completes with the user's allow or block answer for a certificate
         /// failure. It answers false at once after Dispose or once the dispatcher is shutting down,
-        /// and returns a cached allow without showing anything. While a prompt is open, every
-        /// further call shares that prompt's task, whatever its host.
+        /// and returns a cached allow without showing anything. While a prompt is open, further
+        /// calls for the same host share that prompt's task, and calls for other hosts answer false.
         /// </summary>
         private Task<bool> HandleCertificateErrorAsync(CefErrorCode errorCode, string requestUrl)
         {
@@ -755,12 +757,12 @@ namespace Fennedor.Reactiv.Controls
                 else
                 {
                     // Keep one outstanding yes/no request at a time.
-                    decisionTask = certificatePromptDecision.Task;
+                    decisionTask = Task.FromResult(false);
                 }
             }
 
-            // Only the call that created the pending task shows the overlay; the others just wait
-            // on the same task.
+            // Only the call that created the pending task shows the overlay; the others for the
+            // same host just wait on the same task.
             if (shouldPromptUser)
             {
                 // Send priority runs the overlay setup ahead of other queued dispatcher work.
