@@ -54,6 +54,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
 
         private CellAddress manipTopLeftCell;
         private bool manipIsPanning;
+        private bool manipHasAnchor;
 
         private ScatterViewItem ScatterParent;
         private bool[] sheetWasVisited;
@@ -520,6 +521,7 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
         // This workaround lets SpreadsheetView subscribe to touch events _before_ Scatterview gets them.
         private void SpreadsheetView_ManipulationStarting(object sender, ManipulationStartingEventArgs e)
         {
+            manipHasAnchor = false;
             if (ViewModel.AnnotationViewModel.EditMode)
             {
                 return;
@@ -550,11 +552,12 @@ namespace Fennedor.Reactiv.Controls.Spreadsheet
             // Anchor for the whole gesture; each delta is measured from this cell.
             manipTopLeftCell = new CellAddress(visibleRange.TopRowIndex, visibleRange.LeftColumnIndex);
             manipIsPanning = false;
+            manipHasAnchor = true;
         }
 
         private void SpreadsheetView_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
         {
-            if (!ViewModel.IsPinned)
+            if (!ViewModel.IsPinned || !manipHasAnchor)
             {
                 return;
             }
