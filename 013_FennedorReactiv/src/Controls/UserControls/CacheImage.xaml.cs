@@ -71,6 +71,17 @@ namespace Fennedor.Reactiv.Controls.UserControls
         {
             if (d is CacheImage ci)
             {
+                if (e.OldValue is string oldPath)
+                {
+                    lock (lockObj)
+                    {
+                        if (cachedImages.TryGetValue(oldPath, out var oldId) && oldId.Owners.Remove(ci) && !oldId.HasOwner)
+                        {
+                            oldId.LastOwnedTime = DateTime.UtcNow;
+                        }
+                    }
+                }
+
                 var img = ci.ImageHost;
                 var bmp = await GetBitmapImage(ci.ImagePath, ci);
                 img.Source = bmp;
@@ -161,10 +172,9 @@ namespace Fennedor.Reactiv.Controls.UserControls
         /// </summary>
         private async void CacheImage_Loaded(object sender, RoutedEventArgs e)
         {
-            LoadingSpinner.Visibility = Visibility.Visible;
-
             if (this.RestoreImageOnReload)
             {
+                LoadingSpinner.Visibility = Visibility.Visible;
                 var img = ImageHost;
                 img.Source = await GetBitmapImage(ImagePath, this);
                 this.RestoreImageOnReload = false;
