@@ -43,7 +43,7 @@ namespace Fennedor.Reactiv.Controls.UserControls
                 nameof(Progress),
                 typeof(int),
                 typeof(CircularProgressBar2),
-                new PropertyMetadata(-1)
+                new PropertyMetadata(-1, OnProgressChanged)
             );
 
         private readonly DispatcherTimer _animationTimer;
@@ -85,8 +85,8 @@ namespace Fennedor.Reactiv.Controls.UserControls
         public int Progress
         {
             get => (int)GetValue(ProgressProperty);
-            // The text refreshes only through this wrapper. Values set by binding, style or
-            // SetValue never reach UpdateProgress.
+            // The change callback also refreshes the text for values set by binding, style or
+            // SetValue.
             set
             {
                 SetValue(ProgressProperty, value);
@@ -168,12 +168,17 @@ namespace Fennedor.Reactiv.Controls.UserControls
 
         #endregion
 
+        private static void OnProgressChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((CircularProgressBar2)d).UpdateProgress((int)e.NewValue);
+        }
+
         /// <summary>
         /// The default of -1 and anything outside 0..100 show no text.
         /// </summary>
         private void UpdateProgress(int progress)
         {
-            // In the setter
+            // In the setter and the change callback
             ProgressText.Text = progress < 0 || progress > 100 ? string.Empty : $"{progress} %";
         }
     }
