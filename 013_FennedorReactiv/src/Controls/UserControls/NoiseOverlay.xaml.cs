@@ -272,7 +272,11 @@ namespace Fennedor.Reactiv.Controls.UserControls
                     // A one-second pause before drawing resumes. While it lasts, OverlayRunning
                     // may change, so it is checked again afterwards.
                     await Task.Delay(1000);
-                    if (OverlayRunning) CompositionTarget.Rendering += OnRendering;
+                    if (OverlayRunning)
+                    {
+                        CompositionTarget.Rendering -= OnRendering;
+                        CompositionTarget.Rendering += OnRendering;
+                    }
                 }
             }
             catch (Exception)
@@ -550,7 +554,11 @@ namespace Fennedor.Reactiv.Controls.UserControls
             _pixelCount = (int)(_bitmap.PixelWidth * _bitmap.PixelHeight * PixelPercentage);
             image.Source = _bitmap;
             await Task.Delay(1000);
-            if (OverlayRunning) CompositionTarget.Rendering += OnRendering;
+            if (OverlayRunning)
+            {
+                CompositionTarget.Rendering -= OnRendering;
+                CompositionTarget.Rendering += OnRendering;
+            }
         }
 
         private bool isUpdating = false;
