@@ -1569,7 +1569,7 @@ namespace Fennedor.Reactiv.Controls
 
 		public Visual MediaElementContainer
 		{
-			get { return MediaElementContainer; }
+			get { return MediaPlayer; }
 		}
 
 		public static double CONTROLBAR_DEFAULT_SCALE = .75;
