@@ -735,9 +735,8 @@ namespace Fennedor.Reactiv.Controls.Viewer
 
             double totalRatio = RowAboveRatio + RowBelowRatio;
             double totalHeight = row1.ActualHeight + row2.ActualHeight;
-            // If both rows have zero height, for example before layout, the division yields NaN or
-            // infinity unless verticalChange is 0.
-            double deltaRatio = verticalChange / totalHeight * totalRatio;
+            // If both rows have zero height, for example before layout, no delta is applied.
+            double deltaRatio = totalHeight > 0 ? verticalChange / totalHeight * totalRatio : 0;
 
             double newAbove = RowAboveRatio + deltaRatio;
             double newBelow = RowBelowRatio - deltaRatio;
