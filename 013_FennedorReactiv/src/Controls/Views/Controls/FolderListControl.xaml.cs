@@ -88,7 +88,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
             get { return (string)GetValue(DefaultPathProperty); }
             set { SetValue(DefaultPathProperty, value); }
         }
-        public ObservableCollection<BaseFSModel> FolderList { get; set; }
+        public ObservableCollection<BaseFSModel> FolderList { get; set; } = new ObservableCollection<BaseFSModel>();
         #endregion Public properties
 
         public FolderListControl()
