@@ -65,7 +65,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls {
                 } else {
                     interaction.SetOutput(false);
                 }
-            });
+            }).DisposeWith(disposables);
         }
 
         public static readonly DependencyProperty ShowHelpVideoBtnProperty =
@@ -276,11 +276,14 @@ namespace Fennedor.Reactiv.Controls.Views.Controls {
                     if (fe.DataContext is PresentationModel presentationModel) {
                         shellContentView.IsBusyProgressText = NonTranslatedStrings.LoadingPresentation;
                         // The busy indicator is queued under this view and dequeued after the
-                        // presentation command finishes. If the command throws, DeQueueIsBusy is
-                        // skipped and this view's busy entry stays queued.
+                        // presentation command finishes, whether or not the command throws.
                         shellContentView.QueueIsBusy(this);
-                        await mainMenuViewModel?.StartPresentation?.Execute(presentationModel);
-                        shellContentView.DeQueueIsBusy(this);
+                        try {
+                            await mainMenuViewModel?.StartPresentation?.Execute(presentationModel);
+                        } catch { 
+                        } finally {
+                            shellContentView.DeQueueIsBusy(this);
+                        }
                     } else if (fe.DataContext is MarketplaceSample marketplaceSample) {
                         // Marketplace samples are downloaded on double-click instead of being
                         // started.
