@@ -18,8 +18,9 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs
     public partial class TourDialogView : UserControl, IViewFor<TourDialogViewModel>, IDisposable
     {
         /// <summary>
-        /// Builds the view and fixes the header and navigation row heights. It creates one WebView2
-        /// per view instance, which is placed in BrowserHost only when the view is activated.
+        /// Builds the view and fixes the header and navigation row heights. It creates a WebView2,
+        /// recreated on activation after a deactivation released it, which is placed in
+        /// BrowserHost only when the view is activated.
         /// </summary>
         public TourDialogView()
         {
@@ -42,6 +43,11 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs
             this.WhenActivated(d =>
             {
                 var vm = ViewModel;
+                if (webView == null)
+                {
+                    webView = new WebView2();
+                    webView.NavigationCompleted += WebView_NavigationCompleted;
+                }
                 BrowserHost.Content = webView;
                 vm.RefreshContentCommand.Subscribe(x =>
                     {
