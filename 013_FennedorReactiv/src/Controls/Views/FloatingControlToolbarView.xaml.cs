@@ -31,7 +31,6 @@ namespace Fennedor.Reactiv.Controls.Views
 			{
 				Disposable.Create(() =>
 				{
-					disposables.Dispose();
 				}).DisposeWith(d);
 			}).DisposeWith(disposables);
 		}
