@@ -128,6 +128,7 @@ namespace Fennedor.Reactiv.Controls.Views
 
                             kbd.BeginInit();
                             OnScreenKeyboard.Content = kbd;
+                            kbd.EndInit();
                         }
 
                         // The two tabs are selected opposite to each other, so the remote flag
@@ -550,9 +551,12 @@ namespace Fennedor.Reactiv.Controls.Views
             if (mouseDown)
             {
                 DragHandle.ReleaseMouseCapture();
+                if (IsDragging)
+                {
+                    IsAllowedToFade = _isAllowedToFadeValueBeforeDrag;
+                }
                 IsDragging = false;
                 mouseDown = false;
-                IsAllowedToFade = _isAllowedToFadeValueBeforeDrag;
             }
         }
 
