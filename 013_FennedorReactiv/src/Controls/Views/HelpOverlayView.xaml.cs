@@ -196,6 +196,8 @@ public partial class HelpOverlayView
     private void StartScreenRecordingCountdown()
     {
         _countdownCts?.Cancel();
+        _countdownCts = new CancellationTokenSource();
+        var ct = _countdownCts.Token;
         // The countdown starts at 3 and the timer ticks every second, so the text runs 3, 2, 1 and
         // then shows "Recording..." three seconds after the overlay appears.
         int count = 3;
@@ -225,11 +227,13 @@ public partial class HelpOverlayView
                     {
                         Dispatcher.Invoke(() =>
                         {
-                            _viewModel.ShowHelpOverlay = false;
+                            if (!ct.IsCancellationRequested)
+                                _viewModel.ShowHelpOverlay = false;
                         });
                     }, TaskScheduler.Default);
                 }
             });
+        ct.Register(() => countdownSubscription?.Dispose());
     }
 
     
@@ -237,18 +241,24 @@ public partial class HelpOverlayView
     {
         // Duration is in milliseconds. The fade-out starts after it elapses and then clears
         // ShowHelpOverlay.
+        _countdownCts?.Cancel();
+        _countdownCts = new CancellationTokenSource();
+        var ct = _countdownCts.Token;
         Task.Delay(_viewModel.Duration)
             .ContinueWith(_ =>
             {
                 this.Dispatcher.Invoke(() =>
                 {
+                    if (ct.IsCancellationRequested)
+                        return;
                     UIAnimationHelper.OpacityToAnimator(
                         MainGrid, 
                         opacity: 0.0, 
                         durationMs: _viewModel.FadeTime, 
                         onComplete: () =>
                         {  
-                            _viewModel.ShowHelpOverlay = false;
+                            if (!ct.IsCancellationRequested)
+                                _viewModel.ShowHelpOverlay = false;
                         }
                         
                         );
