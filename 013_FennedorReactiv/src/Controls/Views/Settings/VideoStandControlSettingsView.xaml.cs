@@ -48,6 +48,7 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
 
                 Disposable.Create(() =>
                 {
+                    StopMoving();
                 }).DisposeWith(d);
             })
             .DisposeWith(disposables);
@@ -62,6 +63,7 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
             {
                 if (disposing)
                 {
+                    StopMoving();
                     disposables.Dispose();
                 }
                 disposed = true;
@@ -90,6 +92,14 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
         private IDisposable moveUpDisposable;
         private IDisposable moveDownDisposable;
 
+        private void StopMoving()
+        {
+            movingUp = false;
+            movingDown = false;
+            moveUpDisposable?.Dispose();
+            moveDownDisposable?.Dispose();
+        }
+
         /// <summary>
         /// Moves once immediately, then repeats every 50 ms until release; holding 1 s gives about
         /// 21 MoveUp calls.
@@ -100,6 +110,7 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
             {
                 ViewModel.MoveUp();
                 movingUp = true;
+                (sender as UIElement)?.CaptureTouch(e.TouchDevice);
                 // Drops any running timer so a second touch-down never leaves two repeating.
                 moveUpDisposable?.Dispose();
                 // Interval ticks off the UI thread; ObserveOn brings each MoveUp back onto it.
@@ -125,6 +136,7 @@ namespace Fennedor.Reactiv.Controls.Views.Settings
             {
                 ViewModel.MoveDown();
                 movingDown = true;
+                (sender as UIElement)?.CaptureTouch(e.TouchDevice);
                 moveDownDisposable?.Dispose();
                 moveDownDisposable = Observable.Interval(TimeSpan.FromMilliseconds(50)).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => ViewModel.MoveDown());
             }
