@@ -43,10 +43,7 @@ namespace Fennedor.Reactiv.Controls.Views
         {
             InitializeComponent();
 
-            this.WhenAnyValue(x => x.ViewModel).Where(x => this.DataContext != x).Do(x =>
-            {
-                
-            }).BindTo(this, x => x.DataContext).DisposeWith(disposables);
+            BindDataContext();
 
             // Assumes an AdornerLayer already exists above BrandingImageBorder when the
             // constructor runs; AdornerLayer.GetAdornerLayer returns null if it doesn't.
@@ -57,8 +54,23 @@ namespace Fennedor.Reactiv.Controls.Views
             this.Loaded += StageBackgroundSettingsView_Loaded;
         }
 
+        private void BindDataContext()
+        {
+            this.WhenAnyValue(x => x.ViewModel).Where(x => this.DataContext != x).Do(x =>
+            {
+                
+            }).BindTo(this, x => x.DataContext).DisposeWith(disposables);
+        }
+
         private void StageBackgroundSettingsView_Loaded(object sender, RoutedEventArgs e)
         {
+            // Bound again only for a view model of its own: a view shown by a DataTemplate keeps the
+            // DataContext it inherits, which the binding would otherwise replace with null.
+            if (disposables.Count == 0 && ViewModel != null)
+            {
+                BindDataContext();
+            }
+
             if (DataContext is PickBackgroundImageViewModel pbivm)
             {
                 // The freemium prompt handler is registered only when the DataContext is a
@@ -134,6 +146,11 @@ namespace Fennedor.Reactiv.Controls.Views
         {
             var viewModel = ViewModel;
 
+            // Disposes all subscriptions, so the view does not keep reacting after it is unloaded;
+            // they are set up again when the view is loaded. This runs before the snapshot is
+            // awaited, so a reload during the save keeps the subscriptions it sets up.
+            disposables.Clear();
+
             // A preview is saved only when leaving Pitch mode with a background and KeepChanges
             // set.
             if (viewModel != null && viewModel.InPitch && viewModel.HasBackground && viewModel.KeepChanges)
@@ -176,12 +193,6 @@ namespace Fennedor.Reactiv.Controls.Views
                 // Folder is cleared even when the snapshot is null or saving fails.
                 viewModel.Folder = null;
             }
-
-            // Unsubscribes this handler and disposes all subscriptions, so the view does not keep
-            // reacting after it is unloaded.
-            Unloaded -= StageBackgroundSettingsView_UnloadedAsync;
-
-            disposables.Dispose();
         }
     }
 }
