@@ -207,9 +207,9 @@ namespace Fennedor.Reactiv.Services
                     AddPdfPage();
                     ScalingFactor = 1;
                     ScalingPage(currentPageClass.PagRect, currentPageClass.PagRatio, currentPageClass.PagOrientation, currentPageClass.IsFullScreen);
-                    // The flag is overwritten on every page, so only the result of the last page
-                    // decides whether the error box is shown after the save.
-                    scatterItemsDrawSuccess = await DrawScatterViewItems(currentPageClass.PagRect);
+                    // A failure on any page keeps the flag false, so the error box is shown after
+                    // the save.
+                    scatterItemsDrawSuccess &= await DrawScatterViewItems(currentPageClass.PagRect);
                     var strokesOnThisPage = ContainedStrokes(currentPageClass.PagRect);
                     DrawStrokes(strokesOnThisPage, currentPageClass.PagRect);
                 }
@@ -218,6 +218,10 @@ namespace Fennedor.Reactiv.Services
                 {
                     // save with temp file
                     string savePath = Path.Combine(folderPath, pdfPath + ".pdf");
+                    if (!Directory.Exists(folderPath))
+                    {
+                        await Directory.CreateDirectoryAsync(folderPath);
+                    }
                     // The PDF is first written to a temporary path next to the intended target.
                     // The save dialog gets that temporary path along with the chosen name and
                     // folder, and the final copy is left to the dialog.
@@ -225,11 +229,6 @@ namespace Fennedor.Reactiv.Services
                     pdf.Save(tmpFileName);
 
                     var saveDialog = new PaginationSaveDialogViewModel();
-
-                    if (!Directory.Exists(folderPath))
-                    {
-                        await Directory.CreateDirectoryAsync(folderPath);
-                    }
 
                     saveDialog.TempFilePath = tmpFileName;
                     saveDialog.SaveFileName = pdfPath;
