@@ -88,7 +88,7 @@ namespace Fennedor.Reactiv.UserControls
                     return;
                 }).DisposeWith(waDisposables);
 
-                ViewModel.SelectAll += (object? sender, EventArgs e) =>
+                void OnSelectAll(object? sender, EventArgs e)
                 {
                     // Select-all adds only files in SelectFiles, and re-adds the view model's
                     // current selection in SelectFilesWithOneFolder. Each add raises
@@ -108,11 +108,14 @@ namespace Fennedor.Reactiv.UserControls
                             FileItemList.SelectedItems.Add(item);
                         }
                     }
-                };
+                }
+
+                var selectAllViewModel = ViewModel;
+                selectAllViewModel.SelectAll += OnSelectAll;
 
                 Disposable.Create(() =>
                 {
-
+                    selectAllViewModel.SelectAll -= OnSelectAll;
                 }).DisposeWith(waDisposables);
             }).DisposeWith(disposables);
         }
