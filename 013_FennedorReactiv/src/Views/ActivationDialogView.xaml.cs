@@ -108,6 +108,11 @@ namespace Fennedor.Reactiv.Views
                 // available, otherwise the busy state is just cleared.
                 if (AppInfo.Instance.TrayAppRunning)
                 {
+                    if (ViewModel == null)
+                    {
+                        return;
+                    }
+
                     ViewModel.WhenAnyValue(x => x.UpdateIsDownloading)
                         .Subscribe(updateIsDownloading =>
                             {
@@ -151,9 +156,9 @@ namespace Fennedor.Reactiv.Views
                     // Shows a blocking message box, so the session closes only after the user
                     // dismisses it.
                     _ = MessageBox.Show("Reactiv TrayApp is not running - Please reinstall Reactiv SUITE");
-                    ViewModel.Session.Close();
+                    ViewModel?.Session.Close();
                 }
-                else
+                else if (ViewModel != null)
                 {
                     ViewModel.ShowBusy = false;
                 }
