@@ -283,7 +283,7 @@ namespace Fennedor.Reactiv.Views
                        {
                            BoundaryChecking();
                            PlaceSubMenus();
-                       });
+                       }).DisposeWith(disposables);
                 }
             }
 
@@ -342,7 +342,7 @@ namespace Fennedor.Reactiv.Views
                 }).DisposeWith(disposables);
 
             // Disable if refreshing thumbnail
-            mivm.WhenAnyValue(x => x.RefreshingThumbnail)
+            mivm?.WhenAnyValue(x => x.RefreshingThumbnail)
                 .Skip(1).Subscribe(x =>
                 {
 
