@@ -97,9 +97,9 @@ namespace Fennedor.Reactiv.Views
             // never do.
             if (e.VerticalChange > 0)
             {
-                // Exact equality: the buttons turn on only when the viewport's bottom edge lands
-                // right on the end of the content.
-                if (e.VerticalOffset + e.ViewportHeight == e.ExtentHeight)
+                // The buttons turn on once the viewport's bottom edge is within a pixel of the end
+                // of the content.
+                if (e.ExtentHeight - (e.VerticalOffset + e.ViewportHeight) < 1.0)
                 {
                     ViewModel.ButtonsEnabled = true;
                 }
