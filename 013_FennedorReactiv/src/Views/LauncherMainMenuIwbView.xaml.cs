@@ -63,7 +63,7 @@ namespace Fennedor.Reactiv.Views
             MainMenu = null;
             YouTubeTranslate = null;
             ChromeTranslate = null;
-            disposables.Dispose();
+            disposables.Clear();
         }
 
         private void HuddleMainMenuView_Loaded(object sender, RoutedEventArgs e)
