@@ -33,7 +33,7 @@ namespace Fennedor.Reactiv.Views
             MainMenu = null;
             YouTubeTranslate = null;
             ChromeTranslate = null;
-            disposables.Dispose();
+            disposables.Clear();
         }
 
         public LauncherMainMenuViewModel ViewModel { get; private set; }
