@@ -144,6 +144,7 @@ namespace Fennedor.Reactiv.Views
                     {
                         CompositionTarget.Rendering -= UpdateVelocity;
                         deltas.Clear();
+                        velocity = 0;
                     }
                 }
             }

@@ -78,6 +78,7 @@ namespace Fennedor.Reactiv.Views
                     {
                         CompositionTarget.Rendering -= UpdateVelocity;
                         deltas.Clear();
+                        velocity = 0;
                     }
                 }
             }
