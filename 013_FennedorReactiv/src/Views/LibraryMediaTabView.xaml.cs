@@ -1200,7 +1200,7 @@ namespace Fennedor.Reactiv.Views
                             //else default to created file name
                             cacheName = await DeleteCacheImageAsync(vm);
                         }
-                        string fileToCache = cacheName + vm.Name;
+                        string fileToCache = Path.Combine(cacheName, Path.GetFileName(vm.AbsolutePath)) + ".png";
 
                         MediaItemViewModel? targetItemVM = (lastInteractedItem.DataContext as MediaItemViewModel);
 
