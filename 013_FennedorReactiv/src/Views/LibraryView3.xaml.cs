@@ -1044,7 +1044,7 @@ namespace Fennedor.Reactiv.Views
                 // we need to get the size of what we are saving - the cameras container using Panel.
                 element = Util.GetVisualAncestor<ISnapshotable>(this) as FrameworkElement;
 
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     var screenshotWidth = element.ActualWidth;
                     var screenshotHeight = element.ActualHeight;
