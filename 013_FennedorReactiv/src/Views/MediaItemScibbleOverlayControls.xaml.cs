@@ -840,7 +840,7 @@ namespace Fennedor.Reactiv.Views
                         var uniqueScreenshotPath = updatedPath + ".png";
                         uniqueScreenshotPath = await IO.Util.CreateUniquePathAsync(uniqueScreenshotPath);
                         //already preseved screenshot
-                        if (await ImageHelper.SaveAsPngAsync(gridToScreenshot, uniqueScreenshotPath.TrimEnd(".png".ToCharArray()), 0))
+                        if (await ImageHelper.SaveAsPngAsync(gridToScreenshot, Path.Combine(Path.GetDirectoryName(uniqueScreenshotPath), Path.GetFileNameWithoutExtension(uniqueScreenshotPath)), 0))
                         {
                             AddScreenshotToCanvas(scatterViewItem, uniqueScreenshotPath);
                         }
@@ -2137,7 +2137,12 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private void EnableScreenShot(object sender, ElapsedEventArgs e)
         {
-            ViewModel.CanScreenShot = true;
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                var vm = ViewModel;
+                if (vm != null)
+                    vm.CanScreenShot = true;
+            }));
 
         }
 
