@@ -580,7 +580,7 @@ namespace Fennedor.Reactiv.Views
             if (bLRelativeToScribbleSheet.Y > actualWorkArea.ActualHeight)
             {
                 //off screen bottom
-                if (e.IsInertial && (((bLRelativeToScribbleSheet.Y - tLRelativeToScribbleSheet.Y) * 0.5) + tLRelativeToScribbleSheet.Y) >= (actualWorkArea.ActualHeight * 0.5))
+                if (e.IsInertial && (((bLRelativeToScribbleSheet.Y - tLRelativeToScribbleSheet.Y) * 0.5) + tLRelativeToScribbleSheet.Y) >= actualWorkArea.ActualHeight)
                 {
                     //moving down and will take more than half of page off screen
                     e.Complete();
