@@ -86,12 +86,12 @@ namespace Fennedor.Reactiv.Views
         private void ScrollChangedHandler(object sender, ScrollChangedEventArgs e)
         {
             // After a touch or mouse press on either list, the next scroll change is not written
-            // to the view model; instead the scroller is sent to the negated change as an offset,
+            // to the view model; instead the scroller is sent back to its previous offset,
             // and the flag is cleared so only that one change is treated this way.
             if (selected)
             {
                 var difference = e.HorizontalChange;
-                PagePreviewScroller.ScrollToHorizontalOffset((-1) * difference);
+                PagePreviewScroller.ScrollToHorizontalOffset(e.HorizontalOffset - difference);
                 selected = false;
             }
             else
