@@ -173,7 +173,7 @@ namespace Fennedor.Reactiv.Views
             // are added to the canvas a single time.
             if (PageLoadedDisp == null)
             {
-                PageLoadedDisp = scribbleSheetViewModel?.WhenAnyValue(x => x.SheetContentsLoaded).Subscribe(loaded =>
+                PageLoadedDisp = scribbleSheetViewModel?.WhenAnyValue(x => x.SheetContentsLoaded).Where(loaded => loaded == true).Take(1).Subscribe(loaded =>
                 {
                     if (loaded == true)
                     {
@@ -183,14 +183,14 @@ namespace Fennedor.Reactiv.Views
                 });
             }
 
+            // Remove before adding so a handler is never attached twice.
+            ViewModel.DeletingPage -= DeletingPageHandler;
+            ViewModel.DeletingPage += DeletingPageHandler;
+
             if (initComplete)
                 return;
 
             initComplete = true;
-
-            // Remove before adding so a handler is never attached twice.
-            ViewModel.DeletingPage -= DeletingPageHandler;
-            ViewModel.DeletingPage += DeletingPageHandler;
 
             tools = Locator.Current.GetService<ToolsViewModel>();
 
@@ -1251,6 +1251,7 @@ namespace Fennedor.Reactiv.Views
         public async Task Paginate(object sender, RoutedEventArgs e)
         {
             var pagesInfo = new List<PagePDFClass>();
+            var fullSheetAdded = false;
 
             // Sorted so the PDF pages follow PageId order.
             Pages.Sort((page1, page2) => page1.ViewModel.PageId.CompareTo(page2.ViewModel.PageId));
@@ -1274,8 +1275,9 @@ namespace Fennedor.Reactiv.Views
                     var parent = VisualTreeHelper.GetParent(child) as UIElement;
                     var topLeft = child.TranslatePoint(new Point(0, 0), parent);
 
-                    if (ViewModel.IsFullPagination)
+                    if (ViewModel.IsFullPagination && !fullSheetAdded)
                     {
+                        fullSheetAdded = true;
                         Rect fullSheetRect = new Rect(0, 0, pageBounds.Width, pageBounds.Height);
                         pagesInfo.Add(new PagePDFClass(fullSheetRect, true));
                     }
