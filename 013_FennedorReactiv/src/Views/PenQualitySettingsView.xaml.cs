@@ -53,11 +53,11 @@ namespace Fennedor.Reactiv.Views
                     UIAnimationHelper.OpacityToAnimator(mainStackPanel, 1, UIAnimationHelper.SETTINGS_FADE_TIME);
                 }), DispatcherPriority.ContextIdle);
 
-                // Deactivation disposes the whole view, including the activation subscription. A
-                // later activation of this instance no longer fades in or resizes text.
+                // Deactivation releases the fade animator only. A later activation of this
+                // instance fades in and resizes text again.
                 Disposable.Create(() =>
                 {
-                    this.Dispose();
+                    UIAnimationHelper.ReleaseOpacityAnimator(mainStackPanel);
                 }).DisposeWith(waDisposables);
             })
             .DisposeWith(disposables);
