@@ -200,7 +200,7 @@ namespace Fennedor.Reactiv.Views
                                             vm.CanExecuteIO = true;
                                     }
                                 })
-                                .DisposeWith(waDisposables);
+                                .DisposeWith(disposables);
                         }
 
                         // Ink layer saving is not supported for this app
@@ -520,8 +520,8 @@ namespace Fennedor.Reactiv.Views
                 {
                     int tid = e.TouchDevice.Id;
                     var pos = e.GetTouchPoint(this).Position;
-                    if (!IsOverContent(pos))
-                        return; // ignore touch up outside the mirrored content area
+                    if (!IsOverContent(pos) && !activeTouchPoints.ContainsKey(tid))
+                        return; // ignore untracked touch up outside the mirrored content area
 
                     // Send a touch-up for this touch slot before removing it
                     SendSingleTouchUibc(pos, tid, false, 0);
