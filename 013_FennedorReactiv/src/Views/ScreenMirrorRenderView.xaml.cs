@@ -69,10 +69,10 @@ namespace Fennedor.Reactiv.Views
 
                             // OpenedEventHandler keeps the dialog session, so the save step can
                             // close it or replace its content with an error message.
-                            await DialogHost.Show(new Resources.Dialogs.SaveMessageDialog(), "RootDialog", OpenedEventHandler,
-                                ClosedSaveInkProgressDialogEventHandler);
                             try
                             {
+                                _ = DialogHostLocator.GetDialogHost().ShowDialog(new Resources.Dialogs.SaveMessageDialog(), OpenedEventHandler,
+                                    ClosedSaveInkProgressDialogEventHandler);
                                 await ImageHelper.SaveAsPngAsync(this.ScreenVisual, name);
                                 // Item1 also swaps the thumbnail for the saved file, e.g. "slide"
                                 // becomes "slide.png".
