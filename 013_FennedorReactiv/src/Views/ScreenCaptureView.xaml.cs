@@ -156,6 +156,7 @@ namespace Fennedor.Reactiv.Views
                                     SaveMessageDialog dialog = new();
                                     try
                                     {
+                                        _ = DialogHostLocator.GetDialogHost().ShowDialog(dialog, OpenedEventHandler, ClosedSaveInkProgressDialogEventHandler);
                                         var cleanFileName = ReactivSuite.RemoveIllegalFileCharacters(vm.ConnectionName);
                                         string folder = LibraryViewModel.GetCurrentFolderOrDefault(Library);
                                         // The file name is the cleaned connection name, an

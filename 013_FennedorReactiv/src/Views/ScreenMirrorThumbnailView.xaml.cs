@@ -249,7 +249,7 @@ namespace Fennedor.Reactiv.Views
             // Determine if Ink Saving support should be show per license level
             if (licensingService.CanRunSuite)
             {
-                if (this.ViewModel.InkSaveCommand != null)
+                if (this.ViewModel?.InkSaveCommand != null)
                 {
                     this.ViewModel.InkSaveCommand.Subscribe(async x =>
                     {
@@ -266,6 +266,7 @@ namespace Fennedor.Reactiv.Views
 
                         try
                         {
+                            _ = DialogHostLocator.GetDialogHost().ShowDialog(dialog, OpenedEventHandler, ClosedSaveInkProgressDialogEventHandler);
                             // Renders the whole grid, including the overlay, to a PNG named after
                             // the given name.
                             await ImageHelper.SaveAsPngAsync(this.TheGrid, name, 0);

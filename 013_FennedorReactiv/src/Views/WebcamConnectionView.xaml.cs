@@ -294,6 +294,7 @@ namespace Fennedor.Reactiv.Views
 
                                      try
                                      {
+                                         _ = DialogHostLocator.GetDialogHost().ShowDialog(message, OpenedEventHandler, ClosedSaveInkProgressDialogEventHandler);
                                          string connectionName = this.ViewModel.ConnectionName;
 
                                          string saveFolderPath;
