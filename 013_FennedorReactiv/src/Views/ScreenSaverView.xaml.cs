@@ -26,7 +26,7 @@ namespace Fennedor.Reactiv.Views
         {
             InitializeComponent();
 
-            disposables.Add(this.Events().DataContextChanged.Subscribe(x =>
+            Action<DependencyPropertyChangedEventArgs> onDataContextChanged = x =>
             {
                 if (x.NewValue is ISheetViewModel svm)
                 {
@@ -35,7 +35,7 @@ namespace Fennedor.Reactiv.Views
                     {
                         // Assigning DataContext raises DataContextChanged again, so this handler
                         // runs a second time with the new value.
-                        DataContext = ViewModel;
+                        DataContext = svm.ScreenSaver;
                     }
                 }
                 else if (x.NewValue is ScreenSaverViewModel ssvm)
@@ -90,9 +90,16 @@ namespace Fennedor.Reactiv.Views
                         ScreenSaverEl.Height = ViewModel.Height;
                     }));
                 }
-            }));
+            };
+            disposables.Add(this.Events().DataContextChanged.Subscribe(onDataContextChanged));
             this.WhenActivated(waDisposables =>
             {
+                if (disposables == null)
+                {
+                    disposables = new List<IDisposable>();
+                    disposables.Add(this.Events().DataContextChanged.Subscribe(onDataContextChanged));
+                    onDataContextChanged(new DependencyPropertyChangedEventArgs(DataContextProperty, null, DataContext));
+                }
                 Disposable.Create(() =>
                 {
                     // Deactivation disposes every subscription, so the view stops following the
