@@ -50,6 +50,7 @@ namespace Fennedor.Reactiv.Views
             Root.AddHandler(UIElement.PreviewTouchDownEvent, new EventHandler<TouchEventArgs>(Root_PreviewTouchDown), true);
             Root.AddHandler(UIElement.PreviewTouchMoveEvent, new EventHandler<TouchEventArgs>(Root_PreviewTouchMove), true);
             Root.AddHandler(UIElement.PreviewTouchUpEvent, new EventHandler<TouchEventArgs>(Root_PreviewTouchUp), true);
+            Root.AddHandler(UIElement.TouchLeaveEvent, new EventHandler<TouchEventArgs>(Root_TouchLeave), true);
             // This must run even when an inner ListBox or ScrollViewer has already handled the
             // wheel, so it can redirect scrolling to a viewer that can actually move.
             Root.AddHandler(UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(Root_MouseWheel), handledEventsToo: true);
@@ -445,6 +446,18 @@ namespace Fennedor.Reactiv.Views
 
             // State is cleared whether or not a drag became active, which frees the handlers for
             // the next first contact.
+            dragScrollPointerId = -1;
+            dragScrollViewer = null;
+            dragScrollActive = false;
+        }
+
+        private void Root_TouchLeave(object sender, TouchEventArgs e)
+        {
+            // Without capture, a contact that leaves the root sends no further events here,
+            // so tracking is dropped to free the handlers for the next first contact.
+            if (dragScrollPointerId != e.TouchDevice.Id || dragScrollActive)
+                return;
+
             dragScrollPointerId = -1;
             dragScrollViewer = null;
             dragScrollActive = false;
