@@ -562,12 +562,18 @@ namespace Fennedor.Reactiv.Views
 
                 // Runs under the puck's LoadGate so rotation changes never overlap a config
                 // refresh or base-content load for the same puck.
-                await RunTuioOperationAsync(state, async () =>
+                try
                 {
-                    await ApplyRotationContentAsync(state, request.Value.AngleRadians, request.Value.Position, state?.PuckId ?? -1);
-                    await RecalculateZTiersAsync();
-                    await RepairStageZIndexesContiguousAsync();
-                });
+                    await RunTuioOperationAsync(state, async () =>
+                    {
+                        await ApplyRotationContentAsync(state, request.Value.AngleRadians, request.Value.Position, state?.PuckId ?? -1);
+                        await RecalculateZTiersAsync();
+                        await RepairStageZIndexesContiguousAsync();
+                    });
+                }
+                catch (Exception)
+                {
+                }
             }
         }
         private int GetBucketIndex(MediaItem item, double angle)
