@@ -412,9 +412,9 @@ namespace Fennedor.Reactiv.Views
                 {
                     try
                     {
-                        using (FileStream zipToOpen = new FileStream(zipFilePath, FileMode.Open))
+                        using (FileStream zipToOpen = new FileStream(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            using (var archive = new ZipArchive(zipToOpen, ZipArchiveMode.Update))
+                            using (var archive = new ZipArchive(zipToOpen, ZipArchiveMode.Read))
                             {
                                 foreach (var entry in archive.Entries)
                                 {
@@ -575,8 +575,10 @@ namespace Fennedor.Reactiv.Views
                     await this.OverwriteThumbImage();
                 });
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogHost.Default.Error(e, "Could not save Sticky Note");
+                throw;
             }
         }
 
@@ -640,7 +642,15 @@ namespace Fennedor.Reactiv.Views
             vm.IsSaving = true;
             // The snapshot is taken before writing so the thumbnail matches the saved content.
             await PrepareThumbnail();
-            await SaveStickyNote();
+            try
+            {
+                await SaveStickyNote();
+            }
+            catch (Exception)
+            {
+                vm.IsSaving = false;
+                return;
+            }
             vm.IsSaving = false;
             vm.IsDirty = false;
         }
