@@ -127,7 +127,7 @@ namespace Fennedor.Reactiv.Views
                             {
                                 this.UpdateLayout();
                             })
-                            .DisposeWith(wadisposables);
+                            .DisposeWith(disposables);
                     }
 
                     // A zoom center stored in layouts already matches the saved size, so only a
@@ -168,7 +168,7 @@ namespace Fennedor.Reactiv.Views
 
                     //Handle volume, mute and audio output device slider
                     HookVolumeSlider()
-                        .DisposeWith(wadisposables);
+                        .DisposeWith(disposables);
 
                     wcvm.WhenAnyValue(x => x.ConferenceCamMask)
                         .ObserveOn(RxApp.MainThreadScheduler)
@@ -203,7 +203,7 @@ namespace Fennedor.Reactiv.Views
                                     this.DefaultOverlays.Visibility = Visibility.Visible;
                                     break;
                             }
-                        }).DisposeWith(wadisposables);
+                        }).DisposeWith(disposables);
 
                     //Need this to initialize out layer offset...
                     this.scatterViewItem = Fennedor.Helpers.Util.FindParent<ScatterViewItem>(this);
@@ -374,7 +374,7 @@ namespace Fennedor.Reactiv.Views
                                      }
                                  });
                              })
-                            .DisposeWith(wadisposables);
+                            .DisposeWith(disposables);
                         // Ink saving is advertised to the annotation layer only outside DEXT.
                         if (AppInfo.Instance.CurrentApp != AppID.DEXT)
                         {
@@ -619,7 +619,7 @@ namespace Fennedor.Reactiv.Views
             //Sometimes, the control can be on hide mode on mouse hover; we can't expect the control to move within
             //that short time...
 
-            if (this.VideoControls.Visibility == Visibility.Visible)
+            if (this.VideoControls?.Visibility == Visibility.Visible)
             {
                 //Test for touch down on controls
                 //Order of detection:
