@@ -314,7 +314,7 @@ namespace MilaFen.Core.Hosting
     {
         response.Headers["Access-Control-Allow-Origin"] = "*";
         response.Headers["Access-Control-Allow-Methods"] = "GET,POST,OPTIONS";
-        response.Headers["Access-Control-Allow-Headers"] = "Content-Type";
+        response.Headers["Access-Control-Allow-Headers"] = "Content-Type, X-Api-Key";
     }
 
     private void Log(string message)
