@@ -162,7 +162,9 @@ namespace Fennedor.Reactiv.DirectX
                     if (null != d3DImage)
 					{
                         IntPtr backBuffer = System.IntPtr.Zero;
+                        m_d3dImage.Lock();
                         m_d3dImage.SetBackBuffer(D3DResourceType.IDirect3DSurface9, backBuffer);
+                        m_d3dImage.Unlock();
                     }
                     m_d3dImage = value;
                 }
