@@ -1107,7 +1107,7 @@ namespace Fennedor.Reactiv
         {
             Locator.Current.GetService<IApplicationShutdownService>().RegisterShutdownCallbackAsync(async x =>
             {
-                var timeoutTime = DateTime.Now.Ticks + 10000L;
+                var timeoutTime = DateTime.Now.Ticks + TimeSpan.FromMilliseconds(10000L).Ticks;
 
                 // The loop polls every 100 ms while I/O operations are pending, up to the
                 // deadline, then logs how many are left.
