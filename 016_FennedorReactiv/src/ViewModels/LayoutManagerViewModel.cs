@@ -267,9 +267,9 @@ namespace Fennedor.Reactiv.ViewModels
 
                 showKeyboardInformation.Subscribe(showLink =>
                 {
-                    // This overwrites the value derived from the four feature flags. Whichever of
-                    // the two subscriptions fires last decides ShowRemoteServicesInStatusBar.
-                    this.ShowRemoteServicesInStatusBar = showLink;
+                    // ShowRemoteServicesInStatusBar is left to the four feature flags; this
+                    // stream decides ShowKeyboardInfo.
+                    this.ShowKeyboardInfo = showLink;
                     this.ShowQRCode = showLink;
                     if (showLink)
                     {
