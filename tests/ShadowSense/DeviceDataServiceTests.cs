@@ -45,5 +45,19 @@ namespace Fennedor.Tests.ShadowSense
             Assert.Equal(DataServiceState.FileNotFound, service.GetDeviceSettings("FRAME", new ShadowSenseVersion(10, 0)).State);
             Assert.Equal(DataServiceState.Exception, service.GetDeviceSettings("BROKEN", new ShadowSenseVersion(12, 0)).State);
         }
+
+        [Fact]
+        public void OpenedAgainOnAnotherFolderServesThatFolder()
+        {
+            var service = new DeviceDataService();
+            service.Open(MediaFolder(), "Media");
+            Assert.Equal(2, service.GetDeviceConfiguration("FRAME", new ShadowSenseVersion(12, 0)).Data.Columns);
+
+            var other = MediaFolder();
+            File.WriteAllText(Path.Combine(other, "Media", "11.20", "FRAME.xml"), Layout.Replace("Columns=\"2\"", "Columns=\"3\""));
+            Assert.True(service.Open(other, "Media").Successful);
+
+            Assert.Equal(3, service.GetDeviceConfiguration("FRAME", new ShadowSenseVersion(12, 0)).Data.Columns);
+        }
     }
 }
