@@ -1,5 +1,6 @@
 using System.IO;
 using ShadowSense;
+using ShadowSense.Models;
 using ShadowSense.Services;
 using Xunit;
 
@@ -58,6 +59,17 @@ namespace Fennedor.Tests.ShadowSense
             Assert.True(service.Open(other, "Media").Successful);
 
             Assert.Equal(3, service.GetDeviceConfiguration("FRAME", new ShadowSenseVersion(12, 0)).Data.Columns);
+        }
+
+        [Fact]
+        public void ProfileSettingsKeepTheRegionTouchLimits()
+        {
+            var settings = new DeviceSettings { Region1TouchesAllowed = 1, Region2TouchesAllowed = 2, Region3TouchesAllowed = 3, Region4TouchesAllowed = 4 };
+
+            var profile = settings.GetProfileSettings(DeviceProfile.Default);
+
+            Assert.Equal(new byte[] { 1, 2, 3, 4 },
+                new[] { profile.Region1TouchesAllowed, profile.Region2TouchesAllowed, profile.Region3TouchesAllowed, profile.Region4TouchesAllowed });
         }
     }
 }
