@@ -233,5 +233,26 @@ namespace Fennedor.Tests.MilaFenCore
             Assert.Equal(200, server.Send("GET", "/api/media/active").Status);
             Assert.Equal(200, server.Send("POST", "/api/media/add", "{\"Id\":2}", "secret").Status);
         }
+
+        [Fact]
+        public void PreflightAllowsTheApiKeyHeader()
+        {
+            using var server = StartWithConfig(o => { o.ApiKey = "secret"; o.RequireApiKeyOnPosts = true; });
+            // A browser's preflight before a cross-origin POST carrying the key.
+            var request = (HttpWebRequest)WebRequest.Create(server.BaseUrl + "/api/media/add");
+            request.Method = "OPTIONS";
+            request.Timeout = 10000;
+            request.Headers["Origin"] = "http://panel.example";
+            request.Headers["Access-Control-Request-Method"] = "POST";
+            request.Headers["Access-Control-Request-Headers"] = "content-type,x-api-key";
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(200, (int)response.StatusCode);
+                var allowed = new List<string>();
+                foreach (var name in (response.Headers["Access-Control-Allow-Headers"] ?? string.Empty).Split(',')) allowed.Add(name.Trim().ToLowerInvariant());
+                Assert.Contains("content-type", allowed);
+                Assert.Contains("x-api-key", allowed);
+            }
+        }
     }
 }
