@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Fennedor.Services.Models;
 using Fennedor.Services.Tools.Enums;
 using Fennedor.Services.Tools.Internal.Models.ServerData;
 using Fennedor.Tests.ElevatedPrivilegesHelper;
@@ -106,6 +109,28 @@ namespace Fennedor.Tests.ConfigServices
                 Assert.Equal("/api/media/add", (string)request["Path"]);
                 Assert.Equal(7, (int)request["Id"]);
                 Assert.True((bool)request["Success"]);
+            }
+        }
+
+        [Fact]
+        public void LockScreenImageCoversAScreenOfAnotherShape()
+        {
+            // A 16:9 picture on a 5:4 screen: scaled to cover the screen, the sides cut off.
+            var background = Path.Combine(host.Scratch, "wide.png");
+            using (var picture = new Bitmap(1920, 1080))
+            {
+                using (var g = Graphics.FromImage(picture)) g.Clear(Color.White);
+                picture.Save(background, ImageFormat.Png);
+            }
+            var saved = Path.Combine(host.Scratch, "lockscreen.jpg");
+            var info = new LockScreenModel { BackgroundImagePath = background, ScreenWidth = 1280, ScreenHeight = 1024, BitsPerPixel = 96, SavePath = saved };
+
+            Assert.Equal("true", host.Send("Windows::SetLockScreenImage:" + Newtonsoft.Json.JsonConvert.SerializeObject(info)));
+
+            using (var image = new Bitmap(saved))
+            {
+                Assert.Equal((1280, 1024), (image.Width, image.Height));
+                Assert.True(image.GetPixel(640, 1000).R > 200, "the bottom of the screen is not covered by the picture");
             }
         }
     }
