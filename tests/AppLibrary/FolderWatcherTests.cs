@@ -36,6 +36,29 @@ namespace Fennedor.Tests.AppLibrary
         }
 
         [Fact]
+        public void StartsForOneFolderAtOnceWatchItOnce()
+        {
+            var errors = 0;
+            using (var start = new Barrier(8))
+            {
+                var threads = new Thread[8];
+                for (int i = 0; i < threads.Length; i++)
+                {
+                    threads[i] = new Thread(() =>
+                    {
+                        start.SignalAndWait();
+                        try { FolderWatcher.StartMonitoring(folder, () => { }); }
+                        catch (ArgumentException) { Interlocked.Increment(ref errors); }
+                    });
+                    threads[i].Start();
+                }
+                foreach (var thread in threads) thread.Join();
+            }
+
+            Assert.Equal(0, errors);
+        }
+
+        [Fact]
         public void NoCallbackAfterStopMonitoring()
         {
             using (var called = new ManualResetEventSlim())
