@@ -339,31 +339,39 @@ namespace Fennedor.Reactiv.ViewModels
 
                             Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex = InputSelectedIndex;
                             CurrentInput = Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex];
-                            lock (_syncLock)
-                            {
-                                for (int i = 0; i < InputNames.Count; i++)
-                                {
-                                    Inputs input = new Inputs();
-                                    input.InputName = InputNames[i].InputName;
-                                    if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
-                                    {
-                                        input.IsCurrent = true;
-                                    }
-                                    else
-                                    {
-                                        input.IsCurrent = false;
-                                    }
-                                    // Each item is replaced with a new Inputs, which makes the
-                                    // collection itself raise a change for that position.
-                                    InputNames[InputNames.IndexOf(InputNames[i])] = input;
-                                }
-                            }
+                            MarkCurrentInput();
                         }
                     }
                     catch (Exception) { }
                 }
             });
             
+        }
+
+        /// <summary>
+        /// Marks the selected projector's selected input as current in InputNames.
+        /// </summary>
+        private void MarkCurrentInput()
+        {
+            lock (_syncLock)
+            {
+                for (int i = 0; i < InputNames.Count; i++)
+                {
+                    Inputs input = new Inputs();
+                    input.InputName = InputNames[i].InputName;
+                    if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
+                    {
+                        input.IsCurrent = true;
+                    }
+                    else
+                    {
+                        input.IsCurrent = false;
+                    }
+                    // Each item is replaced with a new Inputs, which makes the
+                    // collection itself raise a change for that position.
+                    InputNames[InputNames.IndexOf(InputNames[i])] = input;
+                }
+            }
         }
 
         private async Task ProcessSetDefaultInput()
@@ -392,23 +400,7 @@ namespace Fennedor.Reactiv.ViewModels
 
                             Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex = projectorNamesIndex;
                             CurrentInput = Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex];
-                            lock (_syncLock)
-                            {
-                                for (int i = 0; i < InputNames.Count; i++)
-                                {
-                                    Inputs input = new Inputs();
-                                    input.InputName = InputNames[i].InputName;
-                                    if (Projectors[ProjectorSelectedIndex].Inputs.InputNames[Projectors[ProjectorSelectedIndex].Inputs.SelectedIndex] == InputNames[i].InputName)
-                                    {
-                                        input.IsCurrent = true;
-                                    }
-                                    else
-                                    {
-                                        input.IsCurrent = false;
-                                    }
-                                    InputNames[InputNames.IndexOf(InputNames[i])] = input;
-                                }
-                            }
+                            MarkCurrentInput();
                         }
                     }
                     catch (Exception) { }
