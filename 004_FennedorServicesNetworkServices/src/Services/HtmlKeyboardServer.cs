@@ -197,15 +197,7 @@ namespace Fennedor.Services.NetworkServices.Services
                 {
                     IsRunning = true;
 
-                    try
-                    {
-                        ShadowSenseStatus = ShadowSenseTools.GetStatus();
-                    }
-                    catch (Exception ex)
-                    {
-                        ShadowSenseStatus = ShadowSenseEnum.NotAvailable;
-                        Logger.Config.LogError("ShadowSenseTools.GetStatus() - \n" + ex.Message);
-                    }
+                    RefreshShadowSenseStatus();
 
                     keyboardPage = HtmlHelper.GetWebPage("Keyboard.html");
 
@@ -234,6 +226,22 @@ namespace Fennedor.Services.NetworkServices.Services
             }
         }
 
+        /// <summary>
+        /// Reads the ShadowSense status. A query that throws is logged and counts as NotAvailable.
+        /// </summary>
+        private void RefreshShadowSenseStatus()
+        {
+            try
+            {
+                ShadowSenseStatus = ShadowSenseTools.GetStatus();
+            }
+            catch (Exception ex)
+            {
+                ShadowSenseStatus = ShadowSenseEnum.NotAvailable;
+                Logger.Config.LogError("ShadowSenseTools.GetStatus() - \n" + ex.Message);
+            }
+        }
+
         private void RunServiceAsync(string ipaddress)
         {
             try
@@ -247,15 +255,7 @@ namespace Fennedor.Services.NetworkServices.Services
                 {
                     try
                     {
-                        try
-                        {
-                            ShadowSenseStatus = ShadowSenseTools.GetStatus();
-                        }
-                        catch (Exception ex)
-                        {
-                            ShadowSenseStatus = ShadowSenseEnum.NotAvailable;
-                            Logger.Config.LogError("ShadowSenseTools.GetStatus() - \n" + ex.Message);
-                        }
+                        RefreshShadowSenseStatus();
 
                         var httpListener = this.httpListener;
                         while (IsRunning && httpListener != null)
@@ -333,15 +333,7 @@ namespace Fennedor.Services.NetworkServices.Services
                 }
                 else
                 {
-                    try
-                    {
-                        ShadowSenseStatus = ShadowSenseTools.GetStatus();
-                    }
-                    catch (Exception ex)
-                    {
-                        ShadowSenseStatus = ShadowSenseEnum.NotAvailable;
-                        Logger.Config.LogError("ShadowSenseTools.GetStatus() - \n" + ex.Message);
-                    }
+                    RefreshShadowSenseStatus();
                     var userName = context.Request.QueryString["userName"];
 
                     if (string.IsNullOrWhiteSpace(userName?.ToLower()))
