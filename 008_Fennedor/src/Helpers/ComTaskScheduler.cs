@@ -273,7 +273,7 @@ namespace Fennedor.Helpers
 
         public Task Run<T1, T2>(Func<T1, T2, Task> action, T1 p1, T2 p2)
         {
-            return Task.Factory.StartNew(() => action(p1, p2), CancellationToken.None, TaskCreationOptions.None, this).Unwrap();
+            return RunEx(action, p1, p2);
         }
 
         public Task<TR> RunEx<T1, T2, TR>(Func<T1, T2, Task<TR>> function, T1 p1, T2 p2, CancellationToken token)

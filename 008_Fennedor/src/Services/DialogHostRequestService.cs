@@ -75,19 +75,15 @@ namespace Fennedor.Services
                             await handler.Process(request, qcts.Token);
                         }
                     }
+                    // A failing handler must not end the loop; the request itself is given the
+                    // failure or abort result.
+                    catch (OperationCanceledException)
+                    {
+                        request.SetAbortResult();
+                    }
                     catch (Exception ex)
                     {
-                        // A failing handler must not end the loop; the request itself is given
-                        // the failure or abort result.
-                        if (ex is OperationCanceledException)
-                        {
-                            request.SetAbortResult();
-                        }
-                        else
-                        {
-                            request.SetException(ex);
-                        }
-                        continue;
+                        request.SetException(ex);
                     }
                 }
             }
