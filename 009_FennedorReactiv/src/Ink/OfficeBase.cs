@@ -43,6 +43,23 @@ namespace Fennedor.Reactiv.Ink
             return Task.FromResult<(bool ok, string reason)>((true, string.Empty));
         }
 
+        /// <summary>
+        /// Closes an opened XPS document's package and removes it from PackageStore; a document
+        /// that was never opened is skipped.
+        /// </summary>
+        private static void ReleasePackage(XpsDocument? document)
+        {
+            if (document == null)
+            {
+                return;
+            }
+
+            var uri = document.Uri;
+            var package = System.IO.Packaging.PackageStore.GetPackage(uri);
+            package?.Close();
+            System.IO.Packaging.PackageStore.RemovePackage(uri);
+        }
+
         public virtual Task<(bool ok, string reason)> SaveDocument(string source, string dest, List<StrokeCollection> strokes, Size canvasSize)
         {
             var cacheName = Util.CreateCacheName(Path.GetDirectoryName(source));
@@ -100,21 +117,8 @@ namespace Fennedor.Reactiv.Ink
                 {
                     // Both packages are closed and removed from PackageStore whether or not the
                     // write succeeded, so neither file stays registered and open.
-                    if (s != null)
-                    {
-                        var uri1 = s.Uri;
-                        var package1 = System.IO.Packaging.PackageStore.GetPackage(uri1);
-                        package1?.Close();
-                        System.IO.Packaging.PackageStore.RemovePackage(uri1);
-                    }
-
-                    if (d != null)
-                    {
-                        var uri2 = d.Uri;
-                        var package2 = System.IO.Packaging.PackageStore.GetPackage(uri2);
-                        package2?.Close();
-                        System.IO.Packaging.PackageStore.RemovePackage(uri2);
-                    }
+                    ReleasePackage(s);
+                    ReleasePackage(d);
 
                     // The collect, finalize and collect sequence lets finalizers release any file
                     // handles still held by the XPS objects.

@@ -191,7 +191,7 @@ namespace Fennedor.Reactiv.Models
 
         public static readonly string DefaultPreviewImage = "pack://application:,,,/Fennedor.Reactiv.Resources;component/Images/presentation_preview_default.png";
 
-        internal sealed class WorkspaceTypeBinder : ISerializationBinder
+        private sealed class WorkspaceTypeBinder : ISerializationBinder
         {
             private readonly DefaultSerializationBinder inner = new DefaultSerializationBinder();
 
@@ -207,6 +207,15 @@ namespace Fennedor.Reactiv.Models
             {
                 inner.BindToName(serializedType, out assemblyName, out typeName);
             }
+        }
+
+        /// <summary>
+        /// Settings for reading a workspace's data file: item types come from the file's type
+        /// names, which may only name Fennedor types.
+        /// </summary>
+        internal static JsonSerializerSettings WorkspaceReadSettings()
+        {
+            return new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new WorkspaceTypeBinder() };
         }
         #region Save \ Load
 
@@ -267,9 +276,7 @@ namespace Fennedor.Reactiv.Models
 
             var jsonString = Fennedor.Helpers.IO.File.ReadAllText(scribbleDataPath);
 
-            var serializerSettings = new JsonSerializerSettings();
-            serializerSettings.TypeNameHandling = TypeNameHandling.Auto;
-            serializerSettings.SerializationBinder = new WorkspaceTypeBinder();
+            var serializerSettings = WorkspaceReadSettings();
 
             var data = JsonConvert.DeserializeObject<ScribbleDataModel>(jsonString, serializerSettings);
 
@@ -307,9 +314,7 @@ namespace Fennedor.Reactiv.Models
 
             var jsonString = Fennedor.Helpers.IO.File.ReadAllText(stageDataPath);
 
-            var serializerSettings = new JsonSerializerSettings();
-            serializerSettings.TypeNameHandling = TypeNameHandling.Auto;
-            serializerSettings.SerializationBinder = new WorkspaceTypeBinder();
+            var serializerSettings = WorkspaceReadSettings();
 
             var data = JsonConvert.DeserializeObject<StageDataModel>(jsonString, serializerSettings);
 

@@ -61,12 +61,7 @@ namespace Fennedor.Reactiv.ViewModels
                         DirectXSelected = false;
                         SoftwareSelected = false;
 
-                        if (!_loadingFlags)
-                        {
-                            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.WinRT;
-
-                            ShowRestartPCMessage();
-                        }
+                        StoreRenderType(VideoRenderCameraType.WinRT);
                     }
                 })
                 .DisposeWith(disposables);
@@ -80,12 +75,7 @@ namespace Fennedor.Reactiv.ViewModels
                         WinRTSelected = false;
                         SoftwareSelected = false;
 
-                        if (!_loadingFlags)
-                        {
-                            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.DirectX;
-
-                            ShowRestartPCMessage();
-                        }
+                        StoreRenderType(VideoRenderCameraType.DirectX);
                     }
                 })
                 .DisposeWith(disposables);
@@ -101,12 +91,7 @@ namespace Fennedor.Reactiv.ViewModels
 
                         // The software choice is always stored as WriteableBitmap. InteropBitmap
                         // is only read back, and it shows as this same option.
-                        if (!_loadingFlags)
-                        {
-                            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = VideoRenderCameraType.WriteableBitmap;
-
-                            ShowRestartPCMessage();
-                        }
+                        StoreRenderType(VideoRenderCameraType.WriteableBitmap);
                     }
                 })
                 .DisposeWith(disposables);
@@ -208,6 +193,22 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 ShowRestartPCMessage();
             });
+        }
+
+        /// <summary>
+        /// Stores the chosen render type and asks for a restart, unless the flags are only being
+        /// set to show the stored setting.
+        /// </summary>
+        private void StoreRenderType(VideoRenderCameraType renderType)
+        {
+            if (_loadingFlags)
+            {
+                return;
+            }
+
+            Locator.Current.GetService<PlayerSettings>().VideoRenderCameraType = renderType;
+
+            ShowRestartPCMessage();
         }
 
         /// <summary>

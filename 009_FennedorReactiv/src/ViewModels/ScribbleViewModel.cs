@@ -110,7 +110,7 @@ namespace Fennedor.Reactiv.ViewModels
                         if (Fennedor.Helpers.IO.File.Exists(dataPath))
                         {
                             var json = await Task.Run(() => Fennedor.Helpers.IO.File.ReadAllText(dataPath));
-                            var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new Presentation.WorkspaceTypeBinder() };
+                            var settings = Presentation.WorkspaceReadSettings();
                             data = JsonConvert.DeserializeObject<ScribbleDataModel>(json, settings);
                         }
                     }

@@ -550,18 +550,7 @@ namespace Fennedor.Reactiv.ViewModels
                             catch (Exception ex)
                             {
                                 this.Log().Error(ex, $"Error deleting temp file: {tempDest}");
-                                UIThreadHelper.RunAsync(async () =>
-                                {
-                                    var standardMessageBoxService = Locator.Current.GetService<IStandardMessageBoxService>();
-                                    if (standardMessageBoxService != null)
-                                    {
-                                        await standardMessageBoxService.ShowMessageBoxAsync($"{LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError")}: {ex.Message}",
-                                                                            LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
-                                                                            StandardMessageBoxButton.OK,
-                                                                            StandardMessageBoxImage.Error,
-                                                                            true);
-                                    }
-                                });
+                                ShowErrorMessage(LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"), ex);
                                 return;
                             }
                         }
@@ -596,25 +585,31 @@ namespace Fennedor.Reactiv.ViewModels
                     {
                         await File.DeleteAsync(tempDest);
                     }
-                    var msg = new MessageDialog();
-                    msg.Message = LocalizationProviderHelper.GetLocalizedValue<string>("ErrorWhileSaving");
-                    UIThreadHelper.RunAsync(async () =>
-                    {
-                        var standardMessageBoxService = Locator.Current.GetService<IStandardMessageBoxService>();
-                        if (standardMessageBoxService != null)
-                        {
-                            await standardMessageBoxService.ShowMessageBoxAsync($"{msg.Message}: {ex.Message}",
-                                                                LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
-                                                                StandardMessageBoxButton.OK,
-                                                                StandardMessageBoxImage.Error,
-                                                                true);
-                        }
-                    });
+                    ShowErrorMessage(LocalizationProviderHelper.GetLocalizedValue<string>("ErrorWhileSaving"), ex);
                 }
                 finally
                 {
                     // IO is re-enabled on every exit path, including the early returns inside try.
                     CanExecuteIO = true;
+                }
+            });
+        }
+
+        /// <summary>
+        /// Shows "prefix: the exception's message" in an error box, on the UI thread.
+        /// </summary>
+        private static void ShowErrorMessage(string prefix, Exception ex)
+        {
+            UIThreadHelper.RunAsync(async () =>
+            {
+                var standardMessageBoxService = Locator.Current.GetService<IStandardMessageBoxService>();
+                if (standardMessageBoxService != null)
+                {
+                    await standardMessageBoxService.ShowMessageBoxAsync($"{prefix}: {ex.Message}",
+                                                        LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
+                                                        StandardMessageBoxButton.OK,
+                                                        StandardMessageBoxImage.Error,
+                                                        true);
                 }
             });
         }
@@ -652,18 +647,7 @@ namespace Fennedor.Reactiv.ViewModels
                 catch (Exception ex)
                 {
                     this.Log().Error(ex, "Error converting spreadsheet file: " + srcFile);
-                    UIThreadHelper.RunAsync(async () =>
-                    {
-                        var standardMessageBoxService = Locator.Current.GetService<IStandardMessageBoxService>();
-                        if (standardMessageBoxService != null)
-                        {
-                            await standardMessageBoxService.ShowMessageBoxAsync($"{LocalizationProviderHelper.GetLocalizedValue<string>("FileLoadError")}: {ex.Message}",
-                                                                LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"),
-                                                                StandardMessageBoxButton.OK,
-                                                                StandardMessageBoxImage.Error,
-                                                                true);
-                        }
-                    });
+                    ShowErrorMessage(LocalizationProviderHelper.GetLocalizedValue<string>("FileLoadError"), ex);
                     // Rethrown so SaveInk's catch deletes the temp file and skips the move.
                     throw;
                 }
