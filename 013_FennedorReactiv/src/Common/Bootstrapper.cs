@@ -969,6 +969,29 @@ namespace Fennedor.Reactiv.Common
 
         }
 
+        /// <summary>
+        /// Deletes the cookie files under dir and its subfolders; a missing folder or a file that
+        /// cannot be deleted is skipped.
+        /// </summary>
+        private static void DeleteCookieFiles(string dir)
+        {
+            try
+            {
+                if (System.IO.Directory.Exists(dir))
+                {
+                    // ToList takes a snapshot of the matching files before deleting them.
+                    // Attributes are reset first so that read-only cookie files can be deleted.
+                    var cookieFiles = System.IO.Directory.EnumerateFiles(dir, "Cookies*", System.IO.SearchOption.AllDirectories).ToList();
+                    for (int i = 0; i < cookieFiles.Count; i++)
+                    {
+                        try { System.IO.File.SetAttributes(cookieFiles[i], System.IO.FileAttributes.Normal); } catch { }
+                        try { System.IO.File.Delete(cookieFiles[i]); } catch { }
+                    }
+                }
+            }
+            catch { }
+        }
+
         public void OnStartup(StartupEventArgs startupEvt)
         {
             this.Log().Info("Fennedor Suite is starting...");
@@ -1182,22 +1205,7 @@ namespace Fennedor.Reactiv.Common
                         // Optionally clear cookies too
                         if (clearCookiesArg)
                         {
-                            try
-                            {
-                                if (System.IO.Directory.Exists(cachePath))
-                                {
-                                    // ToList takes a snapshot of the matching files before
-                                    // deleting them. Attributes are reset first so that read-only
-                                    // cookie files can be deleted.
-                                    var cookieFiles = System.IO.Directory.EnumerateFiles(cachePath, "Cookies*", System.IO.SearchOption.AllDirectories).ToList();
-                                    for (int i = 0; i < cookieFiles.Count; i++)
-                                    {
-                                        try { System.IO.File.SetAttributes(cookieFiles[i], System.IO.FileAttributes.Normal); } catch { }
-                                        try { System.IO.File.Delete(cookieFiles[i]); } catch { }
-                                    }
-                                }
-                            }
-                            catch { }
+                            DeleteCookieFiles(cachePath);
                         }
                     }
                     catch { }
@@ -1259,21 +1267,8 @@ namespace Fennedor.Reactiv.Common
                     this.Log().Info("CEF: Cookie persistence disabled - OKTA SSO sessions will NOT persist");
                     cefSettings.CefCommandLineArgs.Add("disable-application-cache", "1");
                     // Cookie files left on disk by an earlier run are removed so no session carries over.
-                    foreach (var cookieDir in new[] { cachePath, userDataDir })
-                    {
-                        try
-                        {
-                            if (System.IO.Directory.Exists(cookieDir))
-                            {
-                                foreach (var cookieFile in System.IO.Directory.EnumerateFiles(cookieDir, "Cookies*", System.IO.SearchOption.AllDirectories).ToList())
-                                {
-                                    try { System.IO.File.SetAttributes(cookieFile, System.IO.FileAttributes.Normal); } catch { }
-                                    try { System.IO.File.Delete(cookieFile); } catch { }
-                                }
-                            }
-                        }
-                        catch { }
-                    }
+                    DeleteCookieFiles(cachePath);
+                    DeleteCookieFiles(userDataDir);
                 }
                 else
                 {

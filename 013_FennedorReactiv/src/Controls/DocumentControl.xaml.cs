@@ -280,6 +280,17 @@ namespace Fennedor.Reactiv.Controls
             }));
         }
 
+        /// <summary>
+        /// Placeholder pages always use the fixed 1200 x 1200 document size.
+        /// </summary>
+        private void ApplyPlaceholderLayout()
+        {
+            this.DocumentGrid.Width = DEFAULTDOCUMENTWIDTH;
+            this.DocumentGrid.Height = DEFAULTDOCUMENTHEIGHT;
+            this.ViewModel.OriginalSize = new Size(DEFAULTDOCUMENTWIDTH, DEFAULTDOCUMENTHEIGHT);
+            this.xFlipView.ItemsSource = this.LocalPageList;
+        }
+
         async Task RefreshMedia()
         {
             // Rebuilds the page list from scratch. An .xps source stops after this with the list
@@ -289,10 +300,7 @@ namespace Fennedor.Reactiv.Controls
             if (this.ViewModel.SourceFileMissing)
             {
                 this.InitializeMissingSourceFile();
-                this.DocumentGrid.Width = DEFAULTDOCUMENTWIDTH;
-                this.DocumentGrid.Height = DEFAULTDOCUMENTHEIGHT;
-                this.ViewModel.OriginalSize = new Size(DEFAULTDOCUMENTWIDTH, DEFAULTDOCUMENTHEIGHT);
-                this.xFlipView.ItemsSource = this.LocalPageList;
+                this.ApplyPlaceholderLayout();
             }
             else if (!this.Source.EndsWith(".xps"))
             {
@@ -321,11 +329,7 @@ namespace Fennedor.Reactiv.Controls
                             this.InitializeMissingSourceFile();
                         }
 
-                        // Placeholder pages always use the fixed 1200 x 1200 document size.
-                        this.DocumentGrid.Width = DEFAULTDOCUMENTWIDTH;
-                        this.DocumentGrid.Height = DEFAULTDOCUMENTHEIGHT;
-                        this.ViewModel.OriginalSize = new Size(DEFAULTDOCUMENTWIDTH, DEFAULTDOCUMENTHEIGHT);
-                        this.xFlipView.ItemsSource = this.LocalPageList;
+                        this.ApplyPlaceholderLayout();
                         this.ViewModel.CanExecuteIO = true;
                         return;
                     }

@@ -559,24 +559,9 @@ namespace Fennedor.Reactiv.Controls
                     }
                 }
 
-                dragDropContainer = LibraryDragDrop.GetDragDropContainer(sender as DependencyObject) as Canvas;
-                // With no container attached, a Canvas is created once inside ShellLayoutRoot to
-                // host the preview and reused by later presses. If that grid is missing, the
-                // container stays null and no drag can start.
-                if (dragDropContainer == null)
-                {
-                    //Create the Drag-Drop Container programmatically:
-                    Grid shellLayoutRoot = VisualUtility.FindChild(topWindow, "ShellLayoutRoot") as Grid;
-                    if (shellLayoutRoot != null)
-                    {
-                        if (createdDragDropContainer == null || createdDragDropContainer.Parent != shellLayoutRoot)
-                        {
-                            createdDragDropContainer = new Canvas();
-                            shellLayoutRoot.Children.Add(createdDragDropContainer);
-                        }
-                        dragDropContainer = createdDragDropContainer;
-                    }
-                }
+                // If no container is attached and ShellLayoutRoot is missing, the container stays
+                // null and no drag can start.
+                dragDropContainer = GetOrCreateDragDropContainer(sender as DependencyObject);
 
                 dropTarget = LibraryDragDrop.GetDropTarget(sender as DependencyObject);
                 if (dropTarget == null)
@@ -678,20 +663,7 @@ namespace Fennedor.Reactiv.Controls
                     }
                 }
 
-                dragDropContainer = LibraryDragDrop.GetDragDropContainer(sender as DependencyObject) as Canvas;
-                if (dragDropContainer == null)
-                {
-                    Grid shellLayoutRoot = VisualUtility.FindChild(topWindow, "ShellLayoutRoot") as Grid;
-                    if (shellLayoutRoot != null)
-                    {
-                        if (createdDragDropContainer == null || createdDragDropContainer.Parent != shellLayoutRoot)
-                        {
-                            createdDragDropContainer = new Canvas();
-                            shellLayoutRoot.Children.Add(createdDragDropContainer);
-                        }
-                        dragDropContainer = createdDragDropContainer;
-                    }
-                }
+                dragDropContainer = GetOrCreateDragDropContainer(sender as DependencyObject);
 
                 // A candidate is stored only when the sender is a DependencyObject.
                 if (touchDragCandidate.DragObject != null)
@@ -752,6 +724,34 @@ namespace Fennedor.Reactiv.Controls
             activeDragTouchId = -1;
             activeDragTouchDevice = null;
             HandleDragSourcePointerUp(e.TouchDevice.DirectlyOver as FrameworkElement);
+        }
+
+        /// <summary>
+        /// The drag-drop container attached to source or, with none attached, a Canvas created
+        /// once inside ShellLayoutRoot to host the preview and reused by later presses. Null when
+        /// neither exists.
+        /// </summary>
+        private Canvas GetOrCreateDragDropContainer(DependencyObject source)
+        {
+            var container = LibraryDragDrop.GetDragDropContainer(source) as Canvas;
+            if (container != null)
+            {
+                return container;
+            }
+
+            //Create the Drag-Drop Container programmatically:
+            Grid shellLayoutRoot = VisualUtility.FindChild(topWindow, "ShellLayoutRoot") as Grid;
+            if (shellLayoutRoot == null)
+            {
+                return null;
+            }
+
+            if (createdDragDropContainer == null || createdDragDropContainer.Parent != shellLayoutRoot)
+            {
+                createdDragDropContainer = new Canvas();
+                shellLayoutRoot.Children.Add(createdDragDropContainer);
+            }
+            return createdDragDropContainer;
         }
 
         /// <summary>

@@ -954,12 +954,7 @@ namespace Fennedor.Reactiv.Controls
 
             // Auto-panning is stopped on every release that reaches this point, including those
             // that return early below.
-            CompositionTarget.Rendering -= AutoPanning;
-            isAutoPanning = false;
-            pastRight = false;
-            pastBottom = false;
-            pastTop = false;
-            pastLeft = false;
+            StopAutoPanning();
 
             if (!IsZoomable)
             {

@@ -530,12 +530,7 @@ namespace Fennedor.Reactiv.Controls
 			{
 				// Pinned, oversized or sheet-less items never pan, so AutoPanning is detached from
 				// Rendering and the flag is cleared.
-				CompositionTarget.Rendering -= AutoPanning;
-				isAutoPanning = false;
-				pastRight = false;
-				pastBottom = false;
-				pastTop = false;
-				pastLeft = false;
+				StopAutoPanning();
 			}
 
 
@@ -831,6 +826,19 @@ namespace Fennedor.Reactiv.Controls
 			{
 				ScribbleSheet.BypassManip = false;
 			}
+		}
+
+		/// <summary>
+		/// Detaches AutoPanning from Rendering and clears the auto-pan flag and the edge flags.
+		/// </summary>
+		private void StopAutoPanning()
+		{
+			CompositionTarget.Rendering -= AutoPanning;
+			isAutoPanning = false;
+			pastRight = false;
+			pastBottom = false;
+			pastTop = false;
+			pastLeft = false;
 		}
 
 		private void AutoPanning(object sender, EventArgs e)

@@ -555,12 +555,7 @@ namespace Fennedor.Reactiv.Controls
                 SwipeRight = mivm.SwipeRight = false;
                 SwipeUp = mivm.SwipeUp = false;
                 SwipeDown = mivm.SwipeDown = false;
-                CompositionTarget.Rendering -= AutoPanning;
-                isAutoPanning = false;
-                pastRight = false;
-                pastBottom = false;
-                pastTop = false;
-                pastLeft = false;
+                StopAutoPanning();
 
                 unpinTimer?.Stop();
                 if (scatterView == null) return;

@@ -91,9 +91,7 @@ namespace Fennedor.Reactiv.Views
 
             // Drag state is reset so a contact cut off by unload does not leave a stale pointer
             // id; while that id is not -1, every new touch is ignored.
-            dragScrollPointerId = -1;
-            dragScrollViewer = null;
-            dragScrollActive = false;
+            StopDragScroll();
         }
 
         private void SettingsView_Loaded(object sender, RoutedEventArgs e)
@@ -379,9 +377,7 @@ namespace Fennedor.Reactiv.Views
             if (dragScrollViewer.ScrollableHeight <= 0)
             {
                 // Viewer is no longer scrollable (host window grew, etc.); stop tracking.
-                dragScrollPointerId = -1;
-                dragScrollViewer = null;
-                dragScrollActive = false;
+                StopDragScroll();
                 return;
             }
 
@@ -446,6 +442,14 @@ namespace Fennedor.Reactiv.Views
 
             // State is cleared whether or not a drag became active, which frees the handlers for
             // the next first contact.
+            StopDragScroll();
+        }
+
+        /// <summary>
+        /// Drops the tracked contact and its viewer, so the next first contact can start a drag.
+        /// </summary>
+        private void StopDragScroll()
+        {
             dragScrollPointerId = -1;
             dragScrollViewer = null;
             dragScrollActive = false;
@@ -458,9 +462,7 @@ namespace Fennedor.Reactiv.Views
             if (dragScrollPointerId != e.TouchDevice.Id || dragScrollActive)
                 return;
 
-            dragScrollPointerId = -1;
-            dragScrollViewer = null;
-            dragScrollActive = false;
+            StopDragScroll();
         }
 
         /// <summary>

@@ -195,9 +195,7 @@ public partial class HelpOverlayView
     
     private void StartScreenRecordingCountdown()
     {
-        _countdownCts?.Cancel();
-        _countdownCts = new CancellationTokenSource();
-        var ct = _countdownCts.Token;
+        var ct = RestartCountdown();
         // The countdown starts at 3 and the timer ticks every second, so the text runs 3, 2, 1 and
         // then shows "Recording..." three seconds after the overlay appears.
         int count = 3;
@@ -241,9 +239,7 @@ public partial class HelpOverlayView
     {
         // Duration is in milliseconds. The fade-out starts after it elapses and then clears
         // ShowHelpOverlay.
-        _countdownCts?.Cancel();
-        _countdownCts = new CancellationTokenSource();
-        var ct = _countdownCts.Token;
+        var ct = RestartCountdown();
         Task.Delay(_viewModel.Duration)
             .ContinueWith(_ =>
             {
@@ -265,13 +261,21 @@ public partial class HelpOverlayView
                 });
             }, TaskScheduler.Default);
     }
-    private void RestartPinTimeout()
+    /// <summary>
+    /// Cancels the running countdown and returns the token of a new one.
+    /// </summary>
+    private CancellationToken RestartCountdown()
     {
-        // cancel existing countdown
         _countdownCts?.Cancel();
         _countdownCts?.Dispose();
         _countdownCts = new CancellationTokenSource();
-        var ct = _countdownCts.Token;
+        return _countdownCts.Token;
+    }
+
+    private void RestartPinTimeout()
+    {
+        // cancel existing countdown
+        var ct = RestartCountdown();
 
         int duration = _viewModel.Duration;
         // The countdown text fills the last 10 seconds. For example, a Duration of 15000 waits
