@@ -120,8 +120,7 @@ namespace Fennedor.Reactiv.Controls
         private void GridTouchDown(object sender, TouchEventArgs e)
         {
             var viewModel = grid.DataContext as LightBoxViewModel;
-            var source = e.Source as Grid;
-            if (viewModel != null && source != null && source == grid)
+            if (viewModel != null && e.Source == grid)
             {
                 // Execute returns an observable, and Subscribe is what makes the command run.
                 viewModel.CloseCommand.Execute(viewModel).Subscribe();

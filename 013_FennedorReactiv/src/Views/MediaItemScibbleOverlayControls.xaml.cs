@@ -840,7 +840,7 @@ namespace Fennedor.Reactiv.Views
                         var uniqueScreenshotPath = updatedPath + ".png";
                         uniqueScreenshotPath = await IO.Util.CreateUniquePathAsync(uniqueScreenshotPath);
                         //already preseved screenshot
-                        if (await ImageHelper.SaveAsPngAsync(gridToScreenshot, Path.Combine(Path.GetDirectoryName(uniqueScreenshotPath), Path.GetFileNameWithoutExtension(uniqueScreenshotPath)), 0))
+                        if (await ImageHelper.SaveAsPngAsync(gridToScreenshot, Path.ChangeExtension(uniqueScreenshotPath, null), 0))
                         {
                             AddScreenshotToCanvas(scatterViewItem, uniqueScreenshotPath);
                         }

@@ -169,18 +169,11 @@ namespace Fennedor.Reactiv.Views
 
             }).DisposeWith(lifetimeDisposable);
 
-            // Arm the loader only once; it disposes itself after the first load, so saved frames
-            // are added to the canvas a single time.
+            // Arm the loader only once; it ends after the first load, so saved frames are added to
+            // the canvas a single time.
             if (PageLoadedDisp == null)
             {
-                PageLoadedDisp = scribbleSheetViewModel?.WhenAnyValue(x => x.SheetContentsLoaded).Where(loaded => loaded == true).Take(1).Subscribe(loaded =>
-                {
-                    if (loaded == true)
-                    {
-                        LoadPaginationPagesCache();
-                        PageLoadedDisp?.Dispose();
-                    }
-                });
+                PageLoadedDisp = scribbleSheetViewModel?.WhenAnyValue(x => x.SheetContentsLoaded).Where(loaded => loaded == true).Take(1).Subscribe(_ => LoadPaginationPagesCache());
             }
 
             // Remove before adding so a handler is never attached twice.

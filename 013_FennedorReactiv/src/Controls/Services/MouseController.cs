@@ -39,12 +39,13 @@ namespace Fennedor.Reactiv.Controls.Services
             {
                 // Throws if the control is not inside a Window; the catch below swallows that and
                 // no click happens.
-                var rootPos = control.TransformToAncestor(Window.GetWindow(control)).Transform(new Point(0, 0));
+                var window = Window.GetWindow(control);
+                var rootPos = control.TransformToAncestor(window).Transform(new Point(0, 0));
                 var mouseOffset = new Point(
                     rootPos.X + control.ActualWidth / 2.0,
                     rootPos.Y + control.ActualHeight / 3.333);
 
-                var screenPos = Window.GetWindow(control).PointToScreen(mouseOffset);
+                var screenPos = window.PointToScreen(mouseOffset);
 
                 var currentMouseCoords = GetMousePosition();
                 var currentCursor = control.Cursor;

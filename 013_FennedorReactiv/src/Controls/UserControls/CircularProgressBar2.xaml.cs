@@ -85,12 +85,11 @@ namespace Fennedor.Reactiv.Controls.UserControls
         public int Progress
         {
             get => (int)GetValue(ProgressProperty);
-            // The change callback also refreshes the text for values set by binding, style or
+            // The change callback refreshes the text, also for values set by binding, style or
             // SetValue.
             set
             {
                 SetValue(ProgressProperty, value);
-                UpdateProgress(value);
             }
         }
 
@@ -178,7 +177,7 @@ namespace Fennedor.Reactiv.Controls.UserControls
         /// </summary>
         private void UpdateProgress(int progress)
         {
-            // In the setter and the change callback
+            // In the change callback
             ProgressText.Text = progress < 0 || progress > 100 ? string.Empty : $"{progress} %";
         }
     }

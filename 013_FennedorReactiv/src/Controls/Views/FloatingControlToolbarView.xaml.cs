@@ -29,9 +29,6 @@ namespace Fennedor.Reactiv.Controls.Views
 
 			this.WhenActivated((CompositeDisposable d) =>
 			{
-				Disposable.Create(() =>
-				{
-				}).DisposeWith(d);
 			}).DisposeWith(disposables);
 		}
 

@@ -18,9 +18,9 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs
     public partial class TourDialogView : UserControl, IViewFor<TourDialogViewModel>, IDisposable
     {
         /// <summary>
-        /// Builds the view and fixes the header and navigation row heights. It creates a WebView2,
-        /// recreated on activation after a deactivation released it, which is placed in
-        /// BrowserHost only when the view is activated.
+        /// Builds the view and fixes the header and navigation row heights. Each activation
+        /// without a WebView2 (the first, or one after a deactivation released it) creates one and
+        /// places it in BrowserHost.
         /// </summary>
         public TourDialogView()
         {
@@ -36,16 +36,14 @@ namespace Fennedor.Reactiv.Controls.Views.Dialogs
             TourMainGrid.RowDefinitions[0].Height = new GridLength(120.0);
             ContentGrid.RowDefinitions[1].Height = new GridLength(80.0);
             Header.FontSize = 24;
-            webView = new WebView2();
-            // Subscribed before any Source is set, so the first navigation's completion is also
-            // seen.
-            webView.NavigationCompleted += WebView_NavigationCompleted;
             this.WhenActivated(d =>
             {
                 var vm = ViewModel;
                 if (webView == null)
                 {
                     webView = new WebView2();
+                    // Subscribed before any Source is set, so the first navigation's completion is
+                    // also seen.
                     webView.NavigationCompleted += WebView_NavigationCompleted;
                 }
                 BrowserHost.Content = webView;
