@@ -843,7 +843,8 @@ namespace Fennedor.Reactiv.ViewModels
         /// <summary>
         /// Select only gates this command; the move itself uses the Stage or Scribble trigger
         /// chosen by defaultAppId. Any other value leaves the shell in the lobby and still returns
-        /// true. With no library folders, a warning is shown and no presentation is set.
+        /// true. With no library folders, a warning is shown, no presentation is set and no app
+        /// opens.
         /// </summary>
         private async Task<bool> ProcessSelectCommand(Models.PresentationModel presentation)
         {
@@ -852,6 +853,7 @@ namespace Fennedor.Reactiv.ViewModels
                 return false;
             }
 
+            bool hasFolders = false;
             await UIThreadHelper.RunAsync(async () =>
             {
                 var library = LibraryViewModel;
@@ -859,6 +861,7 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     // The presentation's root is always the library's first folder.
                     presentation.RootFolder = library.Folders[0];
+                    hasFolders = true;
                     ActivePresentation = presentation;
                     AppInfo.Instance.CurrentPresentation = presentation;
                 
@@ -875,6 +878,11 @@ namespace Fennedor.Reactiv.ViewModels
                     await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("ProjectHasNoFolders"), StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning);
                 }
             });
+
+            if (!hasFolders)
+            {
+                return false;
+            }
 
             switch (defaultAppId)
             {
