@@ -790,7 +790,7 @@ namespace Fennedor.Reactiv.Views
                 }
             }
 
-            Settings.UIScaleFactor = maxScaleFactorSetting;
+            Settings.UIScaleFactor = Math.Min(playerSettings.UIScaleFactor, maxScaleFactorSetting);
         }
 
         private void InitCustomCursors()
