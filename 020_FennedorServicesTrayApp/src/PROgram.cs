@@ -24,7 +24,7 @@ namespace Fennedor.Services.TrayApp
 
             // The mutex is named after the assembly GUID, so only one copy holds it. It stays
             // owned until Run returns.
-            using (Mutex mutex = new Mutex(false, appGuid, out bool createdNew))
+            using (Mutex mutex = new Mutex(true, appGuid, out bool createdNew))
             {
                 if (!createdNew)
                 {
@@ -70,6 +70,7 @@ namespace Fennedor.Services.TrayApp
                 {
                     Logger.TrayApp.LogError(exc, true);
                 }
+                mutex.ReleaseMutex();
             }
         }
     }
