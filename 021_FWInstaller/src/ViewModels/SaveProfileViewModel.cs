@@ -97,7 +97,7 @@ namespace FWInstaller.ViewModels
 				if (success)
 					DeviceInfo.SetProfileResults(ResultType.Success, ApplySettings.Activity);
 				else
-					DeviceInfo.SetProfileResults(ResultType.Success, ApplySettings.Activity);
+					DeviceInfo.SetProfileResults(ResultType.Error, ApplySettings.Activity);
 				// Cleared only after the result is recorded, so Next never enables before the
 				// result exists.
 				Configuring = false;
