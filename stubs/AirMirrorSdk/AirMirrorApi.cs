@@ -1,4 +1,4 @@
-// Plain stand-in for the native AirPlay receiver SDK that the 022 wrapper (AirMirrorManagedApi) calls:
+// Plain stand-in for the native AirPlay receiver SDK that the evmenia.airmirror.managed.sdk wrapper (AirMirrorManagedApi) calls:
 // the native AirMirrorApi object (constructed in place in memory the wrapper allocates to its size)
 // and its two setting enums. It keeps the receiver's settings and open/broadcasting state and reports
 // the simulated sender AIRPLAY_SIMULATED_SENDER names (stubs/MirrorSimulatedSender); it decodes and

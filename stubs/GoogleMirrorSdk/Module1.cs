@@ -1,4 +1,4 @@
-// Plain stand-in for the native Google Cast receiver SDK that the 023 wrapper (GoogleMirrorManagedApi)
+// Plain stand-in for the native Google Cast receiver SDK that the evmenia.googlemirror.managed wrapper (GoogleMirrorManagedApi)
 // calls: the assembly's global native functions (Module1, under the short names the wrapper calls) and
 // the native GoogleMirrorApi object. It keeps the server's open and broadcasting state and reports the
 // simulated sender GOOGLECAST_SIMULATED_SENDER names (stubs/MirrorSimulatedSender); it decodes and

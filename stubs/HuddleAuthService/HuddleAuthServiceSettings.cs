@@ -1,5 +1,5 @@
 // Stand-in for the Huddle sign-in service's meeting-ID calls (a cloud service that cannot be had here); compiled into the
-// app (013 project) because it implements the app's IHuddleAuthServiceSettings.
+// app (Fennedor.Reactiv.Controls project) because it implements the app's IHuddleAuthServiceSettings.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Plain stand-in for the native Miracast receiver SDK that the 018 wrapper (MiraMirrorManagedApi)
+// Plain stand-in for the native Miracast receiver SDK that the BriroVia wrapper (MiraMirrorManagedApi)
 // calls: the assembly's global native functions (Module1), the native MiraMirrorApi object and its
 // two setting enums. It keeps the receiver's settings and open/closed state, and reports the simulated
 // sender MIRACAST_SIMULATED_SENDER names (stubs/MirrorSimulatedSender), which records the touch, pen

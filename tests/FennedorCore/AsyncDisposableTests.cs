@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Fennedor.Tests.FennedorCore
 {
-    // 008's AsyncDisposable (linked source), as the webcam view model uses it to stop a camera once.
+    // Fennedor.Core's AsyncDisposable (linked source), as the webcam view model uses it to stop a camera once.
     public class AsyncDisposableTests
     {
         [Fact]

@@ -75,11 +75,11 @@ namespace Fennedor.Tests.TrayApp
             }
         }
 
-        /// <summary>The app's file version (016 AssemblyInfo).</summary>
+        /// <summary>The app's file version (Reactiv.Suite.App AssemblyInfo).</summary>
         private const string AppFileVersion = "3.4.4.17";
 
         /// <summary>
-        /// The messages the app's update check sends (019 TrayAppService.CheckForUpdate, a WPF
+        /// The messages the app's update check sends (Fennedor.Services.WindowsServices TrayAppService.CheckForUpdate, a WPF
         /// library the tests can't load): the app's version, then the check.
         /// </summary>
         private static string CheckForUpdateAsTheAppDoes(string appVersion)

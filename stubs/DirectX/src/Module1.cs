@@ -1,4 +1,4 @@
-// Plain stand-in for the native global functions of 015 Fennedor.Reactiv.DirectX (kernel32
+// Plain stand-in for the native global functions of Fennedor.Reactiv.DirectX (kernel32
 // mutex/handle calls, d3d9 / d3d10_1 device creation, the surface queue, the surface manager
 // teardown and the recorder's screen/audio capture and file writer). It keeps real object
 // state and reference counts but renders, captures and encodes nothing.

@@ -1,5 +1,5 @@
 // Plain stand-in for the native types of the Direct3D/DXGI/surface-queue renderer that
-// 015 Fennedor.Reactiv.DirectX holds by pointer. Each object is a block of unmanaged memory whose
+// Fennedor.Reactiv.DirectX holds by pointer. Each object is a block of unmanaged memory whose
 // first field is a handle to the stand-in's managed state (StandInObject); these pointers are not
 // real COM objects and must not reach real Direct3D or WPF interop calls.
 using System;

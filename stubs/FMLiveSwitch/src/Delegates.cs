@@ -1,5 +1,5 @@
 // Stand-in for FM.LiveSwitch (library not served): the delegate types the suite's
-// deferred-call wrappers (015 ActionLinqN / FunctionLinqN) take.
+// deferred-call wrappers (Fennedor.Reactiv.DirectX ActionLinqN / FunctionLinqN) take.
 namespace FM.LiveSwitch
 {
     public delegate void Action0();

@@ -1,4 +1,4 @@
-// Stand-in part: the icon names the firmware installer (021) and the app (009/013/016) use.
+// Stand-in part: the icon names the firmware installer (FWInstaller) and the app (Fennedor.Reactiv, Fennedor.Reactiv.Controls, Reactiv.Suite.App) use.
 namespace MaterialDesignThemes.Wpf
 {
     public enum PackIconKind

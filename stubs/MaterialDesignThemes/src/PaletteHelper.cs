@@ -1,4 +1,4 @@
-// Stand-in part (added for the firmware installer, 021): the palette calls the installer makes.
+// Stand-in part (added for the firmware installer, FWInstaller): the palette calls the installer makes.
 // The chosen colours and the light/dark choice are kept as application resources
 // (PrimaryColorName, AccentColorName, IsDarkTheme) for the views to use.
 using System.Windows;

@@ -15,7 +15,7 @@ using Fennedor.Reactiv.ViewModels;
 namespace Fennedor.Reactiv.Services
 {
     /// <summary>
-    /// Runs the AirPlay, Google Cast and Miracast receivers (the 022, 023 and 018 wrappers) and
+    /// Runs the AirPlay, Google Cast and Miracast receivers (the evmenia.airmirror.managed.sdk, evmenia.googlemirror.managed and BriroVia wrappers) and
     /// keeps the list of connected senders the device tab shows.
     /// </summary>
     public class ScreenMirrorService : ReactiveObject, IScreenMirrorService, IDisposable
