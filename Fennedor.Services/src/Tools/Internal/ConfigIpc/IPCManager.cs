@@ -48,9 +48,9 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
             /// </summary>
             public static (ConfigServiceType ServiceType, string Data) Decode(string encodedString)
             {
-                var x = encodedString.IndexOf("::");
-                var serviceType = encodedString.Substring(0, x);
-                var data = encodedString.Substring(x + 2);
+                var separatorIndex = encodedString.IndexOf("::");
+                var serviceType = encodedString.Substring(0, separatorIndex);
+                var data = encodedString.Substring(separatorIndex + 2);
                 if (Enum.TryParse(serviceType, out ConfigServiceType configServiceType))
                 {
                     return (configServiceType, data);
@@ -118,12 +118,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
                 /// </summary>
                 public static (ConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    if (Enum.TryParse(action, out ConfigEnum ConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out ConfigEnum command))
                     {
-                        return (ConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -146,12 +146,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
                 public static (ReactivConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    if (Enum.TryParse(action, out ReactivConfigEnum ReactivConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out ReactivConfigEnum command))
                     {
-                        return (ReactivConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -174,12 +174,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
                 public static (HotspotConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    if (Enum.TryParse(action, out HotspotConfigEnum HotspotConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out HotspotConfigEnum command))
                     {
-                        return (HotspotConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -202,12 +202,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
                 public static (KeyboardConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    if (Enum.TryParse(action, out KeyboardConfigEnum KeyboardConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out KeyboardConfigEnum command))
                     {
-                        return (KeyboardConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -230,13 +230,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
                 public static (NetworkConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    // The local variable name is kept as is; the value is a NetworkConfigEnum.
-                    if (Enum.TryParse(action, out NetworkConfigEnum ReactivConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out NetworkConfigEnum command))
                     {
-                        return (ReactivConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -259,12 +258,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
                 public static (Internal.Enums.Config.TrayAppConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    if (Enum.TryParse(action, out Internal.Enums.Config.TrayAppConfigEnum TrayAppConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out Internal.Enums.Config.TrayAppConfigEnum command))
                     {
-                        return (TrayAppConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -287,12 +286,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
 
                 public static (WindowsConfigEnum Action, string Data) GetCommand(string encodedString)
                 {
-                    var x = encodedString.IndexOf(":");
-                    var action = encodedString.Substring(0, x);
-                    var data = encodedString.Substring(x + 1);
-                    if (Enum.TryParse(action, out WindowsConfigEnum WindowsConfigEnum))
+                    var separatorIndex = encodedString.IndexOf(":");
+                    var action = encodedString.Substring(0, separatorIndex);
+                    var data = encodedString.Substring(separatorIndex + 1);
+                    if (Enum.TryParse(action, out WindowsConfigEnum command))
                     {
-                        return (WindowsConfigEnum, data);
+                        return (command, data);
                     }
                     else
                     {
@@ -359,12 +358,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
             /// </summary>
             public static (TrayAppEnum Action, string Data) GetCommand(string encodedString)
             {
-                var x = encodedString.IndexOf(":");
-                var action = encodedString.Substring(0, x);
-                var data = encodedString.Substring(x + 1);
-                if (Enum.TryParse(action, out TrayAppEnum TrayAppEnum))
+                var separatorIndex = encodedString.IndexOf(":");
+                var action = encodedString.Substring(0, separatorIndex);
+                var data = encodedString.Substring(separatorIndex + 1);
+                if (Enum.TryParse(action, out TrayAppEnum command))
                 {
-                    return (TrayAppEnum, data);
+                    return (command, data);
                 }
                 else
                 {
@@ -425,12 +424,12 @@ namespace Fennedor.Services.Tools.Internal.ConfigIpc
             /// </summary>
             public static (Internal.Enums.KeyboardEnum Action, string Data) GetCommand(string encodedString)
             {
-                var x = encodedString.IndexOf(":");
-                var action = encodedString.Substring(0, x);
-                var data = encodedString.Substring(x + 1);
-                if (Enum.TryParse(action, out Internal.Enums.KeyboardEnum networkEnum))
+                var separatorIndex = encodedString.IndexOf(":");
+                var action = encodedString.Substring(0, separatorIndex);
+                var data = encodedString.Substring(separatorIndex + 1);
+                if (Enum.TryParse(action, out Internal.Enums.KeyboardEnum command))
                 {
-                    return (networkEnum, data);
+                    return (command, data);
                 }
                 else
                 {
