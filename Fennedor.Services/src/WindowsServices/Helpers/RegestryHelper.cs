@@ -19,13 +19,13 @@ namespace Fennedor.Services.WindowsServices.Helpers {
             public static int GetInt(string name, int defaultValue, string subKey = null) {
                 var path = string.IsNullOrEmpty(subKey) ? DefaultRootPath : $@"{DefaultRootPath}\{subKey}";
                 using (var key = Registry.CurrentUser.CreateSubKey(path)) {
-                    var val = key.GetValue(name);
-                    if (val == null) {
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) {
                         key.SetValue(name, defaultValue, RegistryValueKind.DWord);
                         return defaultValue;
                     }
 
-                    return (int)val;
+                    return (int)storedValue;
                 }
             }
 
@@ -43,15 +43,15 @@ namespace Fennedor.Services.WindowsServices.Helpers {
             public static bool GetBool(string name, bool defaultValue, string subKey = null) {
                 var path = string.IsNullOrEmpty(subKey) ? DefaultRootPath : $@"{DefaultRootPath}\{subKey}";
                 using (var key = Registry.CurrentUser.CreateSubKey(path)) {
-                    var val = key.GetValue(name);
-                    if (val == null) {
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) {
                         key.SetValue(name, defaultValue, RegistryValueKind.DWord);
                         return defaultValue;
                     }
 
                     // The cast throws InvalidCastException if the value was stored as a string or
                     // other kind.
-                    return (int)val == 1;
+                    return (int)storedValue == 1;
                 }
             }
 
@@ -69,13 +69,13 @@ namespace Fennedor.Services.WindowsServices.Helpers {
             public static string GetString(string name, string defaultValue, string subKey = null) {
                 var path = string.IsNullOrEmpty(subKey) ? DefaultRootPath : $@"{DefaultRootPath}\{subKey}";
                 using (var key = Registry.CurrentUser.CreateSubKey(path)) {
-                    var val = key.GetValue(name);
-                    if (val == null) {
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) {
                         key.SetValue(name, defaultValue, RegistryValueKind.String);
                         return defaultValue;
                     }
 
-                    return (string)val;
+                    return (string)storedValue;
                 }
             }
 
@@ -154,23 +154,23 @@ namespace Fennedor.Services.WindowsServices.Helpers {
                 using (var key = Registry.LocalMachine.OpenSubKey(path)) {
                     if (key == null) return null;
 
-                    var val = key.GetValue(name);
-                    if (val == null) return null;
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) return null;
 
-                    return (int)val;
+                    return (int)storedValue;
                 }
             }
 
             public static int GetInt(string name, int defaultValue, string subKey = null) {
                 var path = string.IsNullOrEmpty(subKey) ? DefaultRootPath : $@"{DefaultRootPath}\{subKey}";
                 using (var key = Registry.LocalMachine.CreateSubKey(path)) {
-                    var val = key.GetValue(name);
-                    if (val == null) {
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) {
                         key.SetValue(name, defaultValue, RegistryValueKind.DWord);
                         return defaultValue;
                     }
 
-                    return (int)val;
+                    return (int)storedValue;
                 }
             }
 
@@ -186,23 +186,23 @@ namespace Fennedor.Services.WindowsServices.Helpers {
                 using (var key = Registry.LocalMachine.OpenSubKey(path)) {
                     if (key == null) return null;
 
-                    var val = key.GetValue(name);
-                    if (val == null) return null;
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) return null;
 
-                    return (int)val == 1;
+                    return (int)storedValue == 1;
                 }
             }
 
             public static bool GetBool(string name, bool defaultValue, string subKey = null) {
                 var path = string.IsNullOrEmpty(subKey) ? DefaultRootPath : $@"{DefaultRootPath}\{subKey}";
                 using (var key = Registry.LocalMachine.CreateSubKey(path)) {
-                    var val = key.GetValue(name);
-                    if (val == null) {
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) {
                         key.SetValue(name, defaultValue, RegistryValueKind.DWord);
                         return defaultValue;
                     }
 
-                    return (int)val == 1;
+                    return (int)storedValue == 1;
                 }
             }
 
@@ -218,10 +218,10 @@ namespace Fennedor.Services.WindowsServices.Helpers {
                 using (var key = Registry.LocalMachine.OpenSubKey(path)) {
                     if (key == null) return null;
 
-                    var val = key.GetValue(name);
-                    if (val == null) return null;
+                    var storedValue = key.GetValue(name);
+                    if (storedValue == null) return null;
 
-                    return (string)val;
+                    return (string)storedValue;
                 }
             }
 
@@ -233,13 +233,13 @@ namespace Fennedor.Services.WindowsServices.Helpers {
                 try {
                     var path = string.IsNullOrEmpty(subKey) ? DefaultRootPath : $@"{DefaultRootPath}\{subKey}";
                     using (var key = Registry.LocalMachine.CreateSubKey(path)) {
-                        var val = key.GetValue(name);
-                        if (val == null) {
+                        var storedValue = key.GetValue(name);
+                        if (storedValue == null) {
                             key.SetValue(name, defaultValue, RegistryValueKind.String);
                             return defaultValue;
                         }
 
-                        return (string)val;
+                        return (string)storedValue;
                     }
                 } catch {
                     return null;
