@@ -12,45 +12,45 @@ namespace Fennedor.Services.Tools.Internal.Common
     /// </summary>
     internal class Logger
     {
-        internal static void LogMessage(int dept, string message, string source)
+        internal static void LogMessage(int depth, string message, string source)
         {
             // Any failure, whether in the stack walk or in the event log write, is swallowed, so
             // logging never throws into the caller.
             try {
-                // dept counts frames up from this method: 1 is the direct caller and 2 is that
+                // depth counts frames up from this method: 1 is the direct caller and 2 is that
                 // caller's caller. The nested wrappers pass 2 so the entry names the code that
                 // called the wrapper, not the wrapper itself.
-                MethodBase method = new StackFrame(dept).GetMethod();
+                MethodBase method = new StackFrame(depth).GetMethod();
                 string timeStamp = $"[{DateTime.Now} - { method.DeclaringType.FullName}.{ method.Name}()]";
                 EventLog.WriteEntry(source, $"{ timeStamp} { message}", EventLogEntryType.Information);
             }
             catch { /*Okay for it to not work*/ }
         }
 
-        internal static void LogWarning(int dept, string message, string source)
+        internal static void LogWarning(int depth, string message, string source)
         {
             try {
-                MethodBase method = new StackFrame(dept).GetMethod();
+                MethodBase method = new StackFrame(depth).GetMethod();
                 string timeStamp = $"[{DateTime.Now} - { method.DeclaringType.FullName}.{ method.Name}()]";
                 EventLog.WriteEntry(source, $"{ timeStamp} { message}", EventLogEntryType.Warning);
             }
             catch { /*Okay for it to not work*/ }
         }
 
-        internal static void LogError(int dept, string error, string source)
+        internal static void LogError(int depth, string error, string source)
         {
             try {
-                MethodBase method = new StackFrame(dept).GetMethod();
+                MethodBase method = new StackFrame(depth).GetMethod();
                 string timeStamp = $"[{DateTime.Now} - { method.DeclaringType.FullName}.{ method.Name}()]";
                 EventLog.WriteEntry(source, $"{ timeStamp} { error}", EventLogEntryType.Error);
             }
             catch { /*Okay for it to not work*/ }
         }
 
-        internal static void LogError(int dept, Exception ex, string source, bool includeTrace = true)
+        internal static void LogError(int depth, Exception ex, string source, bool includeTrace = true)
         {
             try {
-                MethodBase method = new StackFrame(dept).GetMethod();
+                MethodBase method = new StackFrame(depth).GetMethod();
                 string timeStamp = $"[{DateTime.Now} - { method.DeclaringType.FullName}.{ method.Name}()]";
                 // Only the first inner exception's message is included; deeper inner exceptions
                 // are dropped.
