@@ -31,13 +31,13 @@ namespace Fennedor.Services.Tools.Helpers
             var psOutput = pipeline.Invoke();
             runspace.Close();
 
-            var notReturnValues = new List<string>();
-            foreach (var obj in psOutput) {
-                var str = obj.ToString().Replace("\r", "").Split('\n');
-                notReturnValues.AddRange(str);
+            var lines = new List<string>();
+            foreach (var output in psOutput) {
+                var outputLines = output.ToString().Replace("\r", "").Split('\n');
+                lines.AddRange(outputLines);
             }
 
-            return notReturnValues;
+            return lines;
         }
     }
 }
