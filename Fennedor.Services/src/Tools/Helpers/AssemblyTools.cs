@@ -35,8 +35,8 @@ namespace Fennedor.Services.Tools.Helpers
                 string lowerResourceName = resourceName.ToLower();
                 // Single throws unless exactly one resource name ends with the given name,
                 // compared case-insensitively. Either failure is logged and null is returned.
-                string res = assembly.GetManifestResourceNames().Single(str => str.ToLower().EndsWith(lowerResourceName));
-                using (Stream stream = assembly.GetManifestResourceStream(res)) {
+                string fullResourceName = assembly.GetManifestResourceNames().Single(str => str.ToLower().EndsWith(lowerResourceName));
+                using (Stream stream = assembly.GetManifestResourceStream(fullResourceName)) {
                     Image img = Image.FromStream(stream);
                     // Copying to a new image keeps it usable after the stream is disposed.
                     return img.GetThumbnailImage(img.Width, img.Height, null, IntPtr.Zero);
@@ -54,14 +54,14 @@ namespace Fennedor.Services.Tools.Helpers
         /// </summary>
         public static string GetStringResource(string resourceName)
         {
-            string result = null;
+            string fullResourceName = null;
             try {
 
                 string lowerResourceName = resourceName.ToLower();
                 Assembly assembly = Assembly.GetCallingAssembly();
-                result = assembly.GetManifestResourceNames().Single(str => str.ToLower().EndsWith(lowerResourceName));
+                fullResourceName = assembly.GetManifestResourceNames().Single(str => str.ToLower().EndsWith(lowerResourceName));
 
-                using (Stream stream = assembly.GetManifestResourceStream(result))
+                using (Stream stream = assembly.GetManifestResourceStream(fullResourceName))
                 using (StreamReader reader = new StreamReader(stream)) {
                     return reader.ReadToEnd();
                 }
