@@ -61,11 +61,11 @@ namespace Fennedor.Services.Tools.Helpers
             // ev must not be null. An empty JoinUrl falls through to OnlineMeetingUrl.
             if (ev.OnlineMeeting != null) {
                 // Looked up by reflection to stay safe across SDK changes
-                var pi = ev.OnlineMeeting.GetType().GetProperty("JoinUrl");
-                if (pi != null) {
-                    var val = pi.GetValue(ev.OnlineMeeting) as string;
-                    if (!string.IsNullOrEmpty(val)) {
-                        return val;
+                var joinUrlProperty = ev.OnlineMeeting.GetType().GetProperty("JoinUrl");
+                if (joinUrlProperty != null) {
+                    var joinUrl = joinUrlProperty.GetValue(ev.OnlineMeeting) as string;
+                    if (!string.IsNullOrEmpty(joinUrl)) {
+                        return joinUrl;
                     }
                 }
             }
