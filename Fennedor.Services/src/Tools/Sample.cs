@@ -20,9 +20,9 @@ namespace Fennedor.Services.Tools {
         public override string ToString()
             => $"{nameof(OrgName)}={OrgName}, {nameof(Title)}={Title}";
         public override bool Equals(object obj) {
-            var t = obj as Sample;
-            if (t != null) {
-                return this.ID.Equals(t.ID);
+            var other = obj as Sample;
+            if (other != null) {
+                return this.ID.Equals(other.ID);
             }
             // Non-Sample objects fall back to reference equality.
             return base.Equals(obj);

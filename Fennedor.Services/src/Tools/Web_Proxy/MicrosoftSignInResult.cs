@@ -15,10 +15,10 @@ namespace Fennedor.Services.Tools.Web_Proxy
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (obj is MicrosoftSignInResult work)
+            if (obj is MicrosoftSignInResult other)
             {
-                return Email == work.Email
-                    && ErrorMessage == work.ErrorMessage;
+                return Email == other.Email
+                    && ErrorMessage == other.ErrorMessage;
             }
 
             return base.Equals(obj);
