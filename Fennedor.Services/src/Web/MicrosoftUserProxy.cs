@@ -88,8 +88,7 @@ namespace Fennedor.Services.Web
                         if (response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
                             var responseBody = await response.Content.ReadAsStringAsync();
-                            var result = JsonConvert.DeserializeObject<T>(responseBody);
-                            return result;
+                            return JsonConvert.DeserializeObject<T>(responseBody);
                         }
                         else
                         {

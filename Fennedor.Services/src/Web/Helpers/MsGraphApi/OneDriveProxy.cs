@@ -29,8 +29,7 @@ namespace Fennedor.Services.Web.Helpers.MsGraphApi
             {
                 try
                 {
-                    var folderItem = string.IsNullOrEmpty(folderId) ? await client.Me.Drive.Root.Children.Request().GetAsync() : await client.Me.Drive.Items[folderId].Children.Request().GetAsync();
-                    return folderItem;
+                    return string.IsNullOrEmpty(folderId) ? await client.Me.Drive.Root.Children.Request().GetAsync() : await client.Me.Drive.Items[folderId].Children.Request().GetAsync();
                 }
                 catch
                 {
