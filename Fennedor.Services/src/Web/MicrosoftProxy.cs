@@ -223,8 +223,7 @@ namespace Fennedor.Services.Web
 
                     if (useSystemBrowser)
                     {
-                        // Written by the local focus function and read nowhere else in the shown
-                        // code.
+                        // Written by the local focus function and read nowhere else.
                         var browserWindowHandle = IntPtr.Zero;
 
                         var systemWebViewOptions = new SystemWebViewOptions
