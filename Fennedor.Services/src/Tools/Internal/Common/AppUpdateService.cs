@@ -38,10 +38,8 @@ namespace Fennedor.Services.Tools.Internal.Common
         {
             if (WindowsHelper.IsProcessRunning(ProcessName))
             {
-                string prod = "Reactiv Suite";
-
                 WpfMessageBox.Show(
-                    string.Format(Resources.ReactivIsStillRunning, prod),
+                    string.Format(Resources.ReactivIsStillRunning, "Reactiv Suite"),
                     Fennedor.Services.TrayApp.Helpers.TrayAppMenu.Instance.ReactivName,
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning
@@ -97,8 +95,7 @@ namespace Fennedor.Services.Tools.Internal.Common
                         var currentVersion = new Version(Fennedor.Services.TrayApp.Helpers.TrayAppMenu.Instance.ReactivVersion);
                         var otherVersion = new Version(this.LatestVersion);
 
-                        var verComparison = currentVersion < otherVersion;
-                        if (verComparison)
+                        if (currentVersion < otherVersion)
                         {
                             Fennedor.Services.TrayApp.Helpers.TrayAppMenu.Instance.ShowUpdateAvailable(isAvailable: true, notifyUserNow: true);
                         }
@@ -902,9 +899,7 @@ namespace Fennedor.Services.Tools.Internal.Common
                         return true;
                     }
 
-                    bool isClear = ClearDownloadDir(this.DownloadLocation);
-
-                    if (!isClear)
+                    if (!ClearDownloadDir(this.DownloadLocation))
                     {
                         TrayAppMenu.Instance.ShowFileLocked();
                         return false;
