@@ -382,7 +382,7 @@ namespace Fennedor.Services.Tools.Internal.Common
             { return false; }
         }
 
-        public bool StartUpdateAsync0()
+        public bool StartUpdateWithoutAttemptCheck()
         {
             try
             {
@@ -745,7 +745,7 @@ namespace Fennedor.Services.Tools.Internal.Common
             });
         }
 
-        private Task<bool> DownloadUpdateAsync1()
+        private Task<bool> DownloadUpdateInPlaceUnverifiedAsync()
         {
             return Task.Run(async () =>
             {
@@ -847,7 +847,7 @@ namespace Fennedor.Services.Tools.Internal.Common
             });
         }
 
-        private Task<bool> DownloadUpdateAsync0()
+        private Task<bool> DownloadUpdateUnverifiedAsync()
         {
             return Task.Run(async () =>
             {
