@@ -187,7 +187,7 @@ namespace Fennedor.Services.TrayApp.Services
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        public async Task<CalendarEventsResponseModel> GetEvents0(CalendarEventsRequestModel request)
+        public async Task<CalendarEventsResponseModel> GetEventsWithoutZoomLinks(CalendarEventsRequestModel request)
         {
             // Load events
             List<Event> newEvents = new();
