@@ -35,7 +35,7 @@ namespace Fennedor.Services.TrayApp.Services
         internal class ICalEvents
         {
             public ICalendarCalendarViewCollectionPage EventPage { get; set; } = null;
-            public string ErrorMesssage { get; set; } = null;
+            public string ErrorMessage { get; set; } = null;
             public CalendarModel CurrentCalendar { get; set; }
         }
 
@@ -161,9 +161,9 @@ namespace Fennedor.Services.TrayApp.Services
                 }
                 else
                 {
-                    if (!string.IsNullOrEmpty(eventResult.ErrorMesssage))
+                    if (!string.IsNullOrEmpty(eventResult.ErrorMessage))
                     {
-                        errorMessage = eventResult.ErrorMesssage;
+                        errorMessage = eventResult.ErrorMessage;
                     }
                 }
             }
@@ -236,9 +236,9 @@ namespace Fennedor.Services.TrayApp.Services
                 }
                 else
                 {
-                    if (!string.IsNullOrEmpty(eventResult.ErrorMesssage))
+                    if (!string.IsNullOrEmpty(eventResult.ErrorMessage))
                     {
-                        errorMessage = eventResult.ErrorMesssage;
+                        errorMessage = eventResult.ErrorMessage;
                     }
                 }
             }
@@ -435,7 +435,7 @@ namespace Fennedor.Services.TrayApp.Services
                             return new ICalEvents()
                             {
                                 EventPage = null,
-                                ErrorMesssage = calGroup.Count > 0 && calGroup[0].Name == "Error"
+                                ErrorMessage = calGroup.Count > 0 && calGroup[0].Name == "Error"
                                     ? (string.IsNullOrEmpty(calGroup[0].ID) ? "Error: calendar list failed" : calGroup[0].ID)
                                     : errorMessage
                             };
@@ -454,7 +454,7 @@ namespace Fennedor.Services.TrayApp.Services
                     return new ICalEvents()
                     {
                         EventPage = eventResult,
-                        ErrorMesssage = string.Empty,
+                        ErrorMessage = string.Empty,
                         CurrentCalendar = request.Calendar
                     };
                 }   // try
@@ -484,7 +484,7 @@ namespace Fennedor.Services.TrayApp.Services
             return new ICalEvents()
             {
                 EventPage = null,
-                ErrorMesssage = errorMessage,
+                ErrorMessage = errorMessage,
             };
         }   // GetEventsApi
     }
