@@ -55,11 +55,11 @@ namespace Fennedor.Services.TrayApp.Services
             // only replaced when the call returns; on an exception the previous proxy stays.
             try
             {
-                (MicrosoftSignInResult, MicrosoftUserProxy) re =
+                (MicrosoftSignInResult, MicrosoftUserProxy) signIn =
                     await MicrosoftProxy.Board.Instance.GetBoardAccount(email, hwnd, useSystemBrowser);
 
-                this.Proxy = re.Item2;
-                return re.Item1;
+                this.Proxy = signIn.Item2;
+                return signIn.Item1;
             }
             catch (UnauthorizedAccessException)
             {
