@@ -62,11 +62,11 @@ namespace Fennedor.Services.TrayApp
 
             Task.Factory.StartNew(async () =>
             {
-                using (var s = new IpcServer())
+                using (var server = new IpcServer())
                 {
-                    s.ReceivedRequest += RequestHandler;
+                    server.ReceivedRequest += RequestHandler;
 
-                    s.Start(TrayAppSettings.IpcPort);                    
+                    server.Start(TrayAppSettings.IpcPort);                    
 
                     runTrayApp = true;
                     do
@@ -75,9 +75,9 @@ namespace Fennedor.Services.TrayApp
 
                         await Task.Delay(1000);
 
-                        var old = ConfigServiceIsRunning;
+                        var wasRunning = ConfigServiceIsRunning;
                         ConfigServiceIsRunning = ConfigSettings.IsRunning;
-                        if (!old && ConfigServiceIsRunning)
+                        if (!wasRunning && ConfigServiceIsRunning)
                         {
                             StartKiosk();
                         }
@@ -236,12 +236,12 @@ namespace Fennedor.Services.TrayApp
 
                         break;
                     case TrayAppEnum.O365BoardSignIn:
-                        var req = Serialization.Deserialize<CalendarSignInRequest>(value, null);
-                        var si = O365BoardService.Instance
-                            .SignIn(req.Email, req.HWnd, req.UseSystemBrowser)
+                        var signInRequest = Serialization.Deserialize<CalendarSignInRequest>(value, null);
+                        var signInResult = O365BoardService.Instance
+                            .SignIn(signInRequest.Email, signInRequest.HWnd, signInRequest.UseSystemBrowser)
                             .Result;
 
-                        args.Response = Serialization.Serialize(si);
+                        args.Response = Serialization.Serialize(signInResult);
 
                         break;
                     case TrayAppEnum.ForgetAccounts:
@@ -251,15 +251,15 @@ namespace Fennedor.Services.TrayApp
 
                         break;
                     case TrayAppEnum.O365BoardEvents_Get:
-                        var req2 = Serialization.Deserialize<CalendarEventsRequestModel>(value, null);
-                        var evs = O365BoardService.Instance.GetEvents(req2).Result;
-                        args.Response = Serialization.Serialize(evs);
+                        var eventsRequest = Serialization.Deserialize<CalendarEventsRequestModel>(value, null);
+                        var eventsResponse = O365BoardService.Instance.GetEvents(eventsRequest).Result;
+                        args.Response = Serialization.Serialize(eventsResponse);
 
                         break;
                     case TrayAppEnum.CalendarList_Get:
-                        var req3 = Serialization.Deserialize<CalendarRequestModel>(value, null);
-                        var cals = O365BoardService.Instance.GetCalendarList(req3).Result;
-                        args.Response = Serialization.Serialize(cals);
+                        var calendarRequest = Serialization.Deserialize<CalendarRequestModel>(value, null);
+                        var calendarGroups = O365BoardService.Instance.GetCalendarList(calendarRequest).Result;
+                        args.Response = Serialization.Serialize(calendarGroups);
 
                         break;
                     case TrayAppEnum.ShowNotification:
