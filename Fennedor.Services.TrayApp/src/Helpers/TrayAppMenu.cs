@@ -45,7 +45,7 @@ namespace Fennedor.Services.TrayApp.Helpers
         {
             // Built once here, so the downloading item keeps the text it had at startup; progress
             // is shown in the tray tooltip instead.
-            var isDowloadingString = Resources.UpdateIsAvailable + " - " + Resources.Downloading;
+            var downloadingText = Resources.UpdateIsAvailable + " - " + Resources.Downloading;
 
             /// Create Tray Icon Items
             UpdateMenuItem = HandlerHelper(Resources.InstallUpdate, Resources.InstallUpdate,
@@ -53,7 +53,7 @@ namespace Fennedor.Services.TrayApp.Helpers
 
             // The downloading item opens About rather than the installer, so the user can watch
             // progress while the download is still running.
-            DownloadingMenuItem = HandlerHelper(isDowloadingString, isDowloadingString,
+            DownloadingMenuItem = HandlerHelper(downloadingText, downloadingText,
                 (sender, args) => { ShowAboutDialog(); });
 
 
