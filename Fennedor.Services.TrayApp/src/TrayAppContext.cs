@@ -264,7 +264,7 @@ namespace Fennedor.Services.TrayApp
                         break;
                     case TrayAppEnum.ShowNotification:
                         var trayMessage = Serialization.Deserialize<string>(value, null);
-                        TrayAppMenu.showNotification(trayMessage);
+                        TrayAppMenu.ShowNotification(trayMessage);
                         args.Response = Serialization.Serialize(true);
                         break;
                 }

@@ -240,7 +240,7 @@ namespace Fennedor.Services.TrayApp.Helpers
                 String.Format("{0} - {1} %", Resources.Downloading, progress);
         }
 
-        public void showNotification(string message)
+        public void ShowNotification(string message)
         {
             trayIcon.BalloonTipText = message;
             trayIcon.ShowBalloonTip(AppUpdateService.Instance.NotifyDurationInSeconds * 1000);
@@ -309,7 +309,7 @@ namespace Fennedor.Services.TrayApp.Helpers
                 $"Required: {requiredMB} MB, " +
                 $"Available: {availableMB} MB.";
 
-            showNotification(message);
+            ShowNotification(message);
 
             UpdateVersion = AppUpdateService.Instance.LatestVersion;
             // IsDownloading stays true so the About view shows the message text in its downloading
@@ -357,7 +357,7 @@ namespace Fennedor.Services.TrayApp.Helpers
 
         public void ShowDownloadFailed(string message)
         {
-            showNotification(message);
+            ShowNotification(message);
 
             aboutViewModel.UpdateAvailable = false;
             // As with low disk space, IsDownloading is set true only so the failure message is
