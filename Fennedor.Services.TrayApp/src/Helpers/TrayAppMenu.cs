@@ -48,12 +48,12 @@ namespace Fennedor.Services.TrayApp.Helpers
             var downloadingText = Resources.UpdateIsAvailable + " - " + Resources.Downloading;
 
             /// Create Tray Icon Items
-            UpdateMenuItem = HandlerHelper(Resources.InstallUpdate, Resources.InstallUpdate,
+            UpdateMenuItem = CreateMenuItem(Resources.InstallUpdate, Resources.InstallUpdate,
                 (sender, args) => { ShowUpdateDialog(); });
 
             // The downloading item opens About rather than the installer, so the user can watch
             // progress while the download is still running.
-            DownloadingMenuItem = HandlerHelper(downloadingText, downloadingText,
+            DownloadingMenuItem = CreateMenuItem(downloadingText, downloadingText,
                 (sender, args) => { ShowAboutDialog(); });
 
 
@@ -110,11 +110,11 @@ namespace Fennedor.Services.TrayApp.Helpers
 
             // Formatting About with an empty name gives the menu label without a product name.
             var aboutResourceName = String.Format(Resources.About, string.Empty);
-            trayIcon.ContextMenuStrip.Items.Add(HandlerHelper(aboutResourceName, aboutResourceName,
+            trayIcon.ContextMenuStrip.Items.Add(CreateMenuItem(aboutResourceName, aboutResourceName,
                 (sender, args) => { ShowAboutDialog(); }));
 
             trayIcon.ContextMenuStrip.Items.Add(new ToolStripSeparator());
-            trayIcon.ContextMenuStrip.Items.Add(HandlerHelper(Resources.ExitTrayApp, Resources.ExitTrayApp,
+            trayIcon.ContextMenuStrip.Items.Add(CreateMenuItem(Resources.ExitTrayApp, Resources.ExitTrayApp,
                 (sender, args) =>
                 {
                     // Ends the Windows Forms message loop; the tray icon is not hidden here.
@@ -282,9 +282,9 @@ namespace Fennedor.Services.TrayApp.Helpers
             }
         }
 
-        private ToolStripMenuItem HandlerHelper(string displayText, string tooltipText, EventHandler eventHandler)
+        private ToolStripMenuItem CreateMenuItem(string displayText, string tooltipText, EventHandler eventHandler)
         {
-            var result = new ToolStripMenuItem(displayText)
+            var menuItem = new ToolStripMenuItem(displayText)
             {
                 ToolTipText = tooltipText,
                 BackColor = System.Drawing.Color.AliceBlue
@@ -292,10 +292,10 @@ namespace Fennedor.Services.TrayApp.Helpers
 
             if (eventHandler != null)
             {
-                result.Click += eventHandler;
+                menuItem.Click += eventHandler;
             }
 
-            return result;
+            return menuItem;
         }
 
         public void ShowInsufficientDiskSpace(long requiredBytes, long availableBytes)
