@@ -53,10 +53,10 @@ namespace Fennedor.Services.TrayApp.Services
             // track the loop or its exceptions.
             Task.Factory.StartNew(async () =>
             {
-                var fi = new FileInfo(appPath);
+                var appFile = new FileInfo(appPath);
                 // The process is matched by file name without extension. A name with no dot makes
                 // LastIndexOf return -1, and Substring then throws.
-                string appName = fi.Name.Substring(0, fi.Name.LastIndexOf('.'));
+                string appName = appFile.Name.Substring(0, appFile.Name.LastIndexOf('.'));
                 while (KioskMode && TrayAppContext.ConfigServiceIsRunning)
                 {
                     try
@@ -95,16 +95,16 @@ namespace Fennedor.Services.TrayApp.Services
 
         public void CloseReactivBackgroundProcess()
         {
-            Process[] xProcesses = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
 
-            foreach (var Rxp in xProcesses)
+            foreach (var process in processes)
             {
                 // On Windows the list carries each name; Mono reads it when asked, and a process
                 // that ended since the list was taken has none (InvalidOperationException).
                 string processName;
                 try
                 {
-                    processName = Rxp.ProcessName;
+                    processName = process.ProcessName;
                 }
                 catch (InvalidOperationException)
                 {
@@ -114,9 +114,9 @@ namespace Fennedor.Services.TrayApp.Services
                 // StartInfo is only filled in for processes started through it. For processes
                 // found with GetProcesses, WindowStyle is the default value, not the real window
                 // state.
-                if (processName.Contains("Reactiv") && Rxp.StartInfo.WindowStyle == ProcessWindowStyle.Hidden)
+                if (processName.Contains("Reactiv") && process.StartInfo.WindowStyle == ProcessWindowStyle.Hidden)
                 {
-                    Rxp.Kill();
+                    process.Kill();
                     Logger.TrayApp.LogWarning("Non-responsive Reactiv instance closed.");
                 }
             }
