@@ -315,21 +315,21 @@ namespace Fennedor.Services.NetworkServices.Services
 
                 if (path.StartsWith("/reactiv/ping"))
                 {
-                    byte[] out0 = System.Text.Encoding.ASCII.GetBytes("Pinged");
-                    response.ContentLength64 = out0.Length;
-                    response.OutputStream.Write(out0, 0, out0.Length);
+                    byte[] content = System.Text.Encoding.ASCII.GetBytes("Pinged");
+                    response.ContentLength64 = content.Length;
+                    response.OutputStream.Write(content, 0, content.Length);
                 }
                 else if (path.StartsWith("/reactiv/images"))
                 {
-                    var out0 = HtmlHelper.GetBinaryResource(path.Substring(17));
-                    response.ContentLength64 = out0.Length;
-                    response.OutputStream.Write(out0, 0, out0.Length);
+                    var content = HtmlHelper.GetBinaryResource(path.Substring(17));
+                    response.ContentLength64 = content.Length;
+                    response.OutputStream.Write(content, 0, content.Length);
                 }
                 else if (path.StartsWith("/reactiv/resources"))
                 {
-                    var out0 = HtmlHelper.GetTextResource(path.Substring(20));
-                    response.ContentLength64 = out0.Length;
-                    response.OutputStream.Write(out0, 0, out0.Length);
+                    var content = HtmlHelper.GetTextResource(path.Substring(20));
+                    response.ContentLength64 = content.Length;
+                    response.OutputStream.Write(content, 0, content.Length);
                 }
                 else
                 {
