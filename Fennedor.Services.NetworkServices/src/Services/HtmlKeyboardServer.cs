@@ -166,11 +166,11 @@ namespace Fennedor.Services.NetworkServices.Services
         {
             get
             {
-                var UrlInUse = string.IsNullOrWhiteSpace(_CustomDisplayHostname)
+                var hostInUse = string.IsNullOrWhiteSpace(_CustomDisplayHostname)
                     ? PreferredIP
                     : _CustomDisplayHostname;
 
-                return HtmlHelper.GetKeyboardUrlFromIp(UrlInUse);
+                return HtmlHelper.GetKeyboardUrlFromIp(hostInUse);
             }
         }
 
