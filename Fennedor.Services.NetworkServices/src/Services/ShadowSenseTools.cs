@@ -174,13 +174,13 @@ namespace Fennedor.Services.NetworkServices.Services
 
                         numberOfCharacters = 0;
                         textBuffer.Clear();
-                        System.Threading.Thread.Sleep(50);
+                        System.Threading.Thread.Sleep(NetworkSettings.KeyPackageSendDelay);
                     }
                 }
 
                 if (numberOfCharacters > 0)
                 {
-                    System.Threading.Thread.Sleep(50);
+                    System.Threading.Thread.Sleep(NetworkSettings.KeyPackageSendDelay);
                     yield return new ComPassThroughData
                     {
                         KeyboardModifier = ComPassThroughKeyboardModifier.None,
