@@ -31,11 +31,11 @@ namespace Fennedor.Services.NetworkServices.Services
                     UserName = userName
                 };
 
-                string newLine = uploadedTextData.TextSent;
-                string id = "/" + '\r';
-                if (newLine.Contains(id) && uploadedTextData.IsWebLink)
+                string sentText = uploadedTextData.TextSent;
+                string slashReturn = "/" + '\r';
+                if (sentText.Contains(slashReturn) && uploadedTextData.IsWebLink)
                 {
-                    uploadedTextData.TextSent = newLine.Replace(id, "/");
+                    uploadedTextData.TextSent = sentText.Replace(slashReturn, "/");
                 }
 
                 PostUploadedText(uploadedTextData);
@@ -66,11 +66,11 @@ namespace Fennedor.Services.NetworkServices.Services
                         Data = Serialization.Serialize(textData),
                         DataType = ServerData.ReactivAppEnum.TextUploaded
                     };
-                    var strdata = Serialization.Serialize(data);
+                    var message = Serialization.Serialize(data);
 
                     var ipcClient = new ZetaIpc.Runtime.Client.IpcClient();
                     ipcClient.Initialize(ReactivSettings.IpcPort);
-                    ipcClient.Send(strdata);
+                    ipcClient.Send(message);
                 }
                 catch (System.Net.WebException)
                 {
