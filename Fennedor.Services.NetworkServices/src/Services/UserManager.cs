@@ -48,7 +48,7 @@ namespace Fennedor.Services.NetworkServices.Services
             string hostName = System.Net.Dns.GetHostName();
             var ipAddresses = System.Net.Dns.GetHostAddresses(hostName);
 
-            var _RemoteEndPoint = request.RemoteEndPoint;
+            var remoteEndPoint = request.RemoteEndPoint;
 
             if (!logUserRequestLock)
             {
@@ -58,8 +58,8 @@ namespace Fennedor.Services.NetworkServices.Services
                 {
                     try
                     {
-                    var remoteIpAddress = _RemoteEndPoint.Address.ToString().Replace("::1", "localhost").Replace(".", "");
-                    var remotePort = _RemoteEndPoint.Port;
+                    var remoteIpAddress = remoteEndPoint.Address.ToString().Replace("::1", "localhost").Replace(".", "");
+                    var remotePort = remoteEndPoint.Port;
 
                     lock (ConnectedUsers)
                     {
@@ -134,16 +134,16 @@ namespace Fennedor.Services.NetworkServices.Services
         {
             try
             {
-                var data0 = new ReactivAppReturnData
+                var returnData = new ReactivAppReturnData
                 {
                     Data = Serialization.Serialize(ConnectedUsers.Values.ToList()),
                     DataType = ServerData.ReactivAppEnum.UserListChanged
                 };
-                var data = Serialization.Serialize(data0);
+                var message = Serialization.Serialize(returnData);
 
                 var ipcClient = new IpcClient();
                 ipcClient.Initialize(ReactivSettings.IpcPort);
-                ipcClient.Send(data);
+                ipcClient.Send(message);
             }
             catch (System.Net.WebException)
             {
