@@ -9,6 +9,7 @@ using Fennedor.Services.Models;
 using Fennedor.Services.Tools.Internal.Models;
 using ServerData = Fennedor.Services.Tools.Internal.Models.ServerData;
 using Fennedor.Services.Tools.Internal.Settings;
+using Fennedor.Services.Tools.Settings;
 
 namespace Fennedor.Services.NetworkServices.Services
 {
@@ -106,7 +107,7 @@ namespace Fennedor.Services.NetworkServices.Services
                         {
                         foreach (KeyValuePair<string, KeyboardUserModel> entry in ConnectedUsers)
                         {
-                            if (entry.Value.LastSignOnTime < DateTime.Now.AddMinutes(-5))
+                            if (entry.Value.LastSignOnTime < DateTime.Now.AddMinutes(-NetworkSettings.SignedInUserTrackTime))
                             {
                                 keysToDelete.Add(entry.Key);
                             }
