@@ -64,13 +64,13 @@ namespace Fennedor.Services.NetworkServices.Helpers
                         {
                             if (assemblyResToUse.ToLower().EndsWith(".html"))
                             {
-                                StringBuilder temp = new StringBuilder(reader.ReadToEnd());
+                                StringBuilder page = new StringBuilder(reader.ReadToEnd());
 
                                 var reactivVersionString = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion;
 
-                                temp.Replace("http://localhost/Reactiv/", HtmlServer.HtmlKeyboardUrl);
-                                temp.Replace("ReplaceRemoteKeyboardTitle", HtmlServer.Title);
-                                temp.Replace("TheReactivVersionString", reactivVersionString);
+                                page.Replace("http://localhost/Reactiv/", HtmlServer.HtmlKeyboardUrl);
+                                page.Replace("ReplaceRemoteKeyboardTitle", HtmlServer.Title);
+                                page.Replace("TheReactivVersionString", reactivVersionString);
 
                                 var activeTab = 1;
 
@@ -78,38 +78,38 @@ namespace Fennedor.Services.NetworkServices.Helpers
                                 {
                                     if (!HtmlServer.EnableFileTransfer && !HtmlServer.EnableWebBrowsing && !HtmlServer.EnableDownload)
                                     {
-                                        temp.Replace("initialTabSetup(true);", "initialTabSetup(false);");
-                                        return Encoding.UTF8.GetBytes(temp.ToString());
+                                        page.Replace("initialTabSetup(true);", "initialTabSetup(false);");
+                                        return Encoding.UTF8.GetBytes(page.ToString());
                                     }
                                 }
 
                                 if (!HtmlServer.EnableRemoteText || HtmlServer.ShadowSenseStatus != ShadowSenseEnum.Available)
                                 {
-                                    temp.Replace("setTextInput();", string.Empty);
+                                    page.Replace("setTextInput();", string.Empty);
                                     activeTab = 2;
                                 }
 
                                 if (!HtmlServer.EnableFileTransfer)
                                 {
-                                    temp.Replace("setFileUpload();", string.Empty);
+                                    page.Replace("setFileUpload();", string.Empty);
                                     if (activeTab == 2) activeTab = 3;
                                 }
 
                                 if (!HtmlServer.EnableWebBrowsing)
                                 {
-                                    temp.Replace("setWebSearchInput();", string.Empty);
+                                    page.Replace("setWebSearchInput();", string.Empty);
                                     if (activeTab == 3) activeTab = 4;
                                 }
 
                                 if (!HtmlServer.EnableDownload)
                                 {
-                                    temp.Replace("setDownloadFileList();", string.Empty);
+                                    page.Replace("setDownloadFileList();", string.Empty);
                                     if (activeTab == 4) activeTab = 5;
                                 }
 
-                                temp.Replace("$(\"#tabs\").tabs({ active: 1 });", $"$(\"#tabs\").tabs({{ active: {activeTab} }});");
+                                page.Replace("$(\"#tabs\").tabs({ active: 1 });", $"$(\"#tabs\").tabs({{ active: {activeTab} }});");
 
-                                return Encoding.UTF8.GetBytes(temp.ToString());
+                                return Encoding.UTF8.GetBytes(page.ToString());
                             }
                             else
                             {
@@ -119,9 +119,9 @@ namespace Fennedor.Services.NetworkServices.Helpers
                     }
                     else
                     {
-                        using (BinaryReader br = new BinaryReader(stream))
+                        using (BinaryReader binaryReader = new BinaryReader(stream))
                         {
-                            return br.ReadBytes((int)stream.Length);
+                            return binaryReader.ReadBytes((int)stream.Length);
                         }
                     }
                 }
