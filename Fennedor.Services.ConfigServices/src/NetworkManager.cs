@@ -115,10 +115,10 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
         /// </summary>
         public int GetFreeIpPort()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
             return port;
         }
 
@@ -174,11 +174,11 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
             {
                 string command = $"Get-NetFirewallRule -DisplayName '{EscapeQuoted(firewallRuleName)}'";
                 powershell.AddScript(command);
-                ICollection pss = powershell.Invoke();
+                ICollection rules = powershell.Invoke();
 
                 // Open means at least one rule with this display name exists, regardless of its
                 // enabled state or action.
-                return pss.Count > 0;
+                return rules.Count > 0;
             }
         }
     }
