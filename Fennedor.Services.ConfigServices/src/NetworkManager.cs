@@ -67,10 +67,10 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
         {
             get
             {
-                string storeName = RegestryServicePaths.Network.HttpsCertName;
+                string issuerName = RegestryServicePaths.Network.HttpsCertName;
                 // With no configured name, an empty model is returned instead of searching the
                 // store.
-                if (string.IsNullOrWhiteSpace(storeName))
+                if (string.IsNullOrWhiteSpace(issuerName))
                 {
                     return new ReactivCertInfoModel();
                 }
@@ -81,7 +81,7 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
 
                     // The configured name is matched against issuer names, and expired or
                     // untrusted certificates are included.
-                    X509Certificate2Collection collection = store.Certificates.Find(X509FindType.FindByIssuerName, storeName, validOnly: false);
+                    X509Certificate2Collection collection = store.Certificates.Find(X509FindType.FindByIssuerName, issuerName, validOnly: false);
                     // Only the first match is used; with no match the empty model below is
                     // returned.
                     foreach (X509Certificate2 cert in collection)
