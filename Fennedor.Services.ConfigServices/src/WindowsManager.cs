@@ -49,15 +49,15 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
                 case WindowsConfigEnum.LockWorkstation:
                     return Serialization.Serialize(WindowsManager.LockWorkStation());
                 case WindowsConfigEnum.DeleteItem:
-                    string dirToDelete = Serialization.Deserialize<string>(data, null);
-                    if (Directory.Exists(dirToDelete))
+                    string pathToDelete = Serialization.Deserialize<string>(data, null);
+                    if (Directory.Exists(pathToDelete))
                     {
-                        Directory.Delete(dirToDelete, true);
+                        Directory.Delete(pathToDelete, true);
                         return Serialization.Serialize(true);
                     }
-                    if (File.Exists(dirToDelete))
+                    if (File.Exists(pathToDelete))
                     {
-                        File.Delete(dirToDelete);
+                        File.Delete(pathToDelete);
                         return Serialization.Serialize(true);
                     }
                     return Serialization.Serialize(false);
@@ -244,9 +244,9 @@ namespace Fennedor.Services.ConfigServices.ServiceProviders
                     FileIOHelper.GrantFullAccess(dir.FullName);
                     SetFullPermissions(dir.FullName);
                 }
-                foreach (FileInfo file2 in directory.GetFiles())
+                foreach (FileInfo childFile in directory.GetFiles())
                 {
-                    FileIOHelper.GrantFullAccess(file2.FullName);
+                    FileIOHelper.GrantFullAccess(childFile.FullName);
                 }
                 return true;
             }
