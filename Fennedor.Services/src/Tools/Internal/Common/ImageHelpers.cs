@@ -187,9 +187,9 @@ namespace Fennedor.Services.Tools.Internal.Common
                 {
                     float ratio = Math.Max(1.0f * newWidth / imageToResize.Width, 1.0f * newHeight / imageToResize.Height);
 
-                    int widt = Convert.ToInt32((imageToResize.Width * ratio));
+                    int width = Convert.ToInt32((imageToResize.Width * ratio));
                     int height = Convert.ToInt32((imageToResize.Height * ratio));
-                    return CropImage(imageToResize.GetThumbnailImage(widt, height, null, IntPtr.Zero), newWidth, newHeight, bitsPerPixel);
+                    return CropImage(imageToResize.GetThumbnailImage(width, height, null, IntPtr.Zero), newWidth, newHeight, bitsPerPixel);
                 }
                 else
                 {
