@@ -84,88 +84,88 @@ namespace Fennedor.Services.Tools.Internal.Common
                 bool round_tl, bool round_tr,
                 bool round_br, bool round_bl)
         {
-            PointF Pt;
-            PointF Pt2;
-            GraphicsPath Gp = new GraphicsPath();
+            PointF lineStart;
+            PointF lineEnd;
+            GraphicsPath path = new GraphicsPath();
             // Top left corner.
             if (round_tl)
             {
                 // The arc sweeps 90 degrees starting at 180, which is the left-to-top quarter
                 // inside a 2*xradius by 2*yradius box.
-                Gp.AddArc(new RectangleF(rect.X, rect.Y,
+                path.AddArc(new RectangleF(rect.X, rect.Y,
                             2 * xradius, 2 * yradius),
                     180, 90);
-                Pt = new PointF(rect.X + xradius, rect.Y);
+                lineStart = new PointF(rect.X + xradius, rect.Y);
             }
             else
-                Pt = new PointF(rect.X, rect.Y);
+                lineStart = new PointF(rect.X, rect.Y);
 
             // Top side.
             if (round_tr)
-                Pt2 = new PointF(rect.Right - xradius, rect.Y);
+                lineEnd = new PointF(rect.Right - xradius, rect.Y);
             else
-                Pt2 = new PointF(rect.Right, rect.Y);
-            Gp.AddLine(Pt, Pt2);
+                lineEnd = new PointF(rect.Right, rect.Y);
+            path.AddLine(lineStart, lineEnd);
 
             // Top right corner.
             if (round_tr)
             {
-                Gp.AddArc(new RectangleF(rect.Right - 2 * xradius, rect.Y,
+                path.AddArc(new RectangleF(rect.Right - 2 * xradius, rect.Y,
                             2 * xradius, 2 * yradius),
                     270, 90);
-                Pt = new PointF(rect.Right, rect.Y + yradius);
+                lineStart = new PointF(rect.Right, rect.Y + yradius);
             }
             else
-                Pt = new PointF(rect.Right, rect.Y);
+                lineStart = new PointF(rect.Right, rect.Y);
 
             // Right side.
             if (round_br)
-                Pt2 = new PointF(rect.Right, rect.Bottom - yradius);
+                lineEnd = new PointF(rect.Right, rect.Bottom - yradius);
             else
-                Pt2 = new PointF(rect.Right, rect.Bottom);
-            Gp.AddLine(Pt, Pt2);
+                lineEnd = new PointF(rect.Right, rect.Bottom);
+            path.AddLine(lineStart, lineEnd);
 
             // Bottom right corner.
             if (round_br)
             {
-                Gp.AddArc(new RectangleF(
+                path.AddArc(new RectangleF(
                         rect.Right - 2 * xradius, rect.Bottom - 2 * yradius,
                         2 * xradius, 2 * yradius),
                     0, 90);
-                Pt = new PointF(rect.Right - xradius, rect.Bottom);
+                lineStart = new PointF(rect.Right - xradius, rect.Bottom);
             }
             else
-                Pt = new PointF(rect.Right, rect.Bottom);
+                lineStart = new PointF(rect.Right, rect.Bottom);
 
             // Bottom side.
             if (round_bl)
-                Pt2 = new PointF(rect.X + xradius, rect.Bottom);
+                lineEnd = new PointF(rect.X + xradius, rect.Bottom);
             else
-                Pt2 = new PointF(rect.X, rect.Bottom);
-            Gp.AddLine(Pt, Pt2);
+                lineEnd = new PointF(rect.X, rect.Bottom);
+            path.AddLine(lineStart, lineEnd);
 
             // Bottom left corner.
             if (round_bl)
             {
-                Gp.AddArc(new RectangleF(
+                path.AddArc(new RectangleF(
                         rect.X, rect.Bottom - 2 * yradius,
                         2 * xradius, 2 * yradius),
                     90, 90);
-                Pt = new PointF(rect.X, rect.Bottom - yradius);
+                lineStart = new PointF(rect.X, rect.Bottom - yradius);
             }
             else
-                Pt = new PointF(rect.X, rect.Bottom);
+                lineStart = new PointF(rect.X, rect.Bottom);
 
             // Left side.
             if (round_tl)
-                Pt2 = new PointF(rect.X, rect.Y + yradius);
+                lineEnd = new PointF(rect.X, rect.Y + yradius);
             else
-                Pt2 = new PointF(rect.X, rect.Y);
-            Gp.AddLine(Pt, Pt2);
+                lineEnd = new PointF(rect.X, rect.Y);
+            path.AddLine(lineStart, lineEnd);
 
             // Finish.
-            Gp.CloseFigure();
-            return Gp;
+            path.CloseFigure();
+            return path;
         }
 
         /// <summary>
