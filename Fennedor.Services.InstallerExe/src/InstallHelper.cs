@@ -13,21 +13,21 @@ namespace Fennedor.Services.InstallerExe
         {
             // Each port is written under the same name through both registry helpers. The four
             // calls are separate, so the values are not guaranteed to differ.
-            var p = GetFreeTcpPort();
-            RegestryServiceTools.SetValue("ReactivPort", p, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("ReactivPort", p, "AppPorts");
+            var reactivPort = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("ReactivPort", reactivPort, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("ReactivPort", reactivPort, "AppPorts");
 
-            var tap = GetFreeTcpPort();
-            RegestryServiceTools.SetValue("TrayAppPort", tap, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("TrayAppPort", tap, "AppPorts");
+            var trayAppPort = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("TrayAppPort", trayAppPort, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("TrayAppPort", trayAppPort, "AppPorts");
 
-            var nsp = GetFreeTcpPort();
-            RegestryServiceTools.SetValue("NetworkServicesPort", nsp, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("NetworkServicesPort", nsp, "AppPorts");
+            var networkServicesPort = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("NetworkServicesPort", networkServicesPort, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("NetworkServicesPort", networkServicesPort, "AppPorts");
 
-            var csp = GetFreeTcpPort();
-            RegestryServiceTools.SetValue("ConfigServicesPort", csp, "Software\\Fennedor\\Reactiv\\AppPorts");
-            RegestryHelper.CurrentUser.SetInt("ConfigServicesPort", csp, "AppPorts");
+            var configServicesPort = GetFreeTcpPort();
+            RegestryServiceTools.SetValue("ConfigServicesPort", configServicesPort, "Software\\Fennedor\\Reactiv\\AppPorts");
+            RegestryHelper.CurrentUser.SetInt("ConfigServicesPort", configServicesPort, "AppPorts");
         }
 
         /// <summary>
