@@ -16,9 +16,9 @@ namespace Fennedor.Services.InstallerExe
         /// </summary>
         public static void CloseFirewalls()
         {
-            foreach (var nIpcPort in RegestryServicePaths.Network.FirewallRules)
+            foreach (var ruleName in RegestryServicePaths.Network.FirewallRules)
             {
-                NetworkManager.Instance.CloseFirewall(nIpcPort);
+                NetworkManager.Instance.CloseFirewall(ruleName);
             }
         }
     }
