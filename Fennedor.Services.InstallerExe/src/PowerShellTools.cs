@@ -10,11 +10,11 @@ namespace Fennedor.Services.InstallerExe
         /// </summary>
         public static bool RunPsCommand(string script)
         {
-            using (PowerShell PowerShellInstance = PowerShell.Create())
+            using (PowerShell powerShell = PowerShell.Create())
             {
-                PowerShellInstance.AddScript(script);
-                PowerShellInstance.Invoke();
-                return !PowerShellInstance.HadErrors;
+                powerShell.AddScript(script);
+                powerShell.Invoke();
+                return !powerShell.HadErrors;
             }
         }
 
