@@ -63,16 +63,16 @@ namespace Fennedor.Services.Tools.Internal.Common
 
         public static List<string> GetKeys(string root = DefaultRootPath)
         {
-            List<string> returnVal = new List<string>();
+            List<string> valueNames = new List<string>();
             foreach (var view in GetReadViews())
             {
                 using (var regKey = OpenKey(view, root))
                 {
-                    returnVal.AddRange(regKey.GetValueNames());
+                    valueNames.AddRange(regKey.GetValueNames());
                 }
             }
 
-            return returnVal.Distinct().ToList();
+            return valueNames.Distinct().ToList();
         }
 
         /// <summary>
@@ -85,9 +85,9 @@ namespace Fennedor.Services.Tools.Internal.Common
             {
                 using (var regKey = OpenKey(view, root))
                 {
-                    object val = regKey.GetValue(name);
-                    if (val != null)
-                        return (int)val;
+                    object storedValue = regKey.GetValue(name);
+                    if (storedValue != null)
+                        return (int)storedValue;
                 }
             }
 
@@ -115,9 +115,9 @@ namespace Fennedor.Services.Tools.Internal.Common
             {
                 using (var regKey = OpenKey(view, root))
                 {
-                    object val = regKey.GetValue(name);
-                    if (val != null)
-                        return (int)val == 1;
+                    object storedValue = regKey.GetValue(name);
+                    if (storedValue != null)
+                        return (int)storedValue == 1;
                 }
             }
 
@@ -146,9 +146,9 @@ namespace Fennedor.Services.Tools.Internal.Common
             {
                 using (var regKey = OpenKey(view, root))
                 {
-                    string val = regKey.GetValue(name) as string;
-                    if (val != null)
-                        return val;
+                    string storedValue = regKey.GetValue(name) as string;
+                    if (storedValue != null)
+                        return storedValue;
                 }
             }
             SetValue(name, defaultValue, root);
