@@ -22,28 +22,28 @@ namespace Fennedor.Services.Tools.Internal.Common
             {
                 get
                 {
-                    string returnVal = RegestryServiceTools.GetValue("IPAddress", string.Empty);
+                    string storedIp = RegestryServiceTools.GetValue("IPAddress", string.Empty);
                     //if its a good IP, return it
-                    if (NetworkHelper.IsValidIP(returnVal))
-                        return returnVal;
+                    if (NetworkHelper.IsValidIP(storedIp))
+                        return storedIp;
 
                     if (Environment.Is64BitOperatingSystem)
                     {
                         // CreateSubKey makes the key if it is absent, so this needs write access
                         // to HKLM.
-                        using (var hkEmbedded = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32).CreateSubKey(RegestryServiceTools.DefaultRootPath))
+                        using (var nativeViewKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32).CreateSubKey(RegestryServiceTools.DefaultRootPath))
                         {
-                            string returnVal64 = hkEmbedded.GetValue("IPAddress") as string;
+                            string nativeViewIp = nativeViewKey.GetValue("IPAddress") as string;
                             // if the 64bit belongs, move it to the 32 bit, then return with the prefered
-                            if (!string.IsNullOrWhiteSpace(returnVal64) && NetworkHelper.IsValidIP(returnVal64))
+                            if (!string.IsNullOrWhiteSpace(nativeViewIp) && NetworkHelper.IsValidIP(nativeViewIp))
                             {
-                                RegestryServiceTools.SetValue("IPAddress", returnVal64);
-                                return returnVal64;
+                                RegestryServiceTools.SetValue("IPAddress", nativeViewIp);
+                                return nativeViewIp;
                             }
                         }
                     }
 
-                    return returnVal;
+                    return storedIp;
                 }
                 set
                 {
