@@ -15,16 +15,16 @@ namespace Fennedor.Services.Tools.Internal.Common
         {
             try
             {
-                var dInfo = new DirectoryInfo(fullPath);
-                var dAcl = dInfo.GetAccessControl();
-                dAcl.AddAccessRule(new FileSystemAccessRule(
+                var directory = new DirectoryInfo(fullPath);
+                var acl = directory.GetAccessControl();
+                acl.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                     FileSystemRights.FullControl,
                     InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow)
                 );
-                dInfo.SetAccessControl(dAcl);
+                directory.SetAccessControl(acl);
                 return true;
             }
             catch
