@@ -32,7 +32,7 @@ namespace Fennedor.Services.TrayApp
                     {
                         // Asks the running copy to exit. Errors are ignored because that copy may
                         // already be gone. The pause gives it time to shut down.
-                        bool exitResult = IpcManager.TrayApp.SendMessage<bool>(TrayAppEnum.ShutDown, false);
+                        IpcManager.TrayApp.SendMessage<bool>(TrayAppEnum.ShutDown, false);
                         Thread.Sleep(300);
                     }
                     catch (Exception)
