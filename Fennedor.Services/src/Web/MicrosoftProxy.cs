@@ -100,19 +100,19 @@ namespace Fennedor.Services.Web
                 {
                     try
                     {
-                        MicrosoftUserProxy Board = new MicrosoftUserProxy(tokenResult.Account);
+                        MicrosoftUserProxy boardProxy = new MicrosoftUserProxy(tokenResult.Account);
                         // The profile fetch is the first Graph call, so a token Graph rejects
                         // surfaces here as Failed, not Succeeded.
-                        Board.User = await Board.Api.Me.Request().GetAsync();
+                        boardProxy.User = await boardProxy.Api.Me.Request().GetAsync();
 
                         return (
                             new MicrosoftSignInResult()
                             {
                                 Result = WebRequestResult.Succeeded,
                                 Email = tokenResult.Email,
-                                Username = Board.User?.DisplayName,
+                                Username = boardProxy.User?.DisplayName,
                                 ErrorMessage = tokenResult.Error
-                            }, Board);
+                            }, boardProxy);
                     }
                     catch (Exception ex)
                     {
