@@ -61,7 +61,7 @@ namespace Fennedor.Services.Tools.Helpers
                     var samples = new List<Sample>();
                     // sample elements are taken from any depth, and a missing child becomes an
                     // empty string.
-                    foreach (XElement sample in xdocs.Descendants("sample").Select(b => b)) {
+                    foreach (XElement sample in xdocs.Descendants("sample")) {
                         samples.Add(new Sample {
                             Title = (string)sample.Element("title") ?? string.Empty,
                             Filename = (string)sample.Element("filename") ?? string.Empty,
