@@ -56,12 +56,12 @@ namespace Fennedor.Services.Tools.Helpers
                         file.Content.CopyTo(stream);
                         stream.Close();
                     }
-                    var xdocs = XDocument.Parse(File.ReadAllText(tempFile));
+                    var catalogue = XDocument.Parse(File.ReadAllText(tempFile));
 
                     var samples = new List<Sample>();
                     // sample elements are taken from any depth, and a missing child becomes an
                     // empty string.
-                    foreach (XElement sample in xdocs.Descendants("sample")) {
+                    foreach (XElement sample in catalogue.Descendants("sample")) {
                         samples.Add(new Sample {
                             Title = (string)sample.Element("title") ?? string.Empty,
                             Filename = (string)sample.Element("filename") ?? string.Empty,
