@@ -266,11 +266,11 @@ namespace Fennedor.Services.Tools.Internal.Common
                 XDocument xmlDocument = XDocument.Parse(File.ReadAllText(destFile));
 
                 var updates = xmlDocument.Descendants("versioninformation").Select(
-                b => new UpdateModel
+                versionInfo => new UpdateModel
                 {
-                    Version = (string)b.Element("latestversion") ?? "0.0.0.0",
-                    Filename = (string)b.Element("filename") ?? "",
-                    Description = (string)b.Element("description") ?? ""
+                    Version = (string)versionInfo.Element("latestversion") ?? "0.0.0.0",
+                    Filename = (string)versionInfo.Element("filename") ?? "",
+                    Description = (string)versionInfo.Element("description") ?? ""
                 });
 
                 _expectedSha256 = xmlDocument.Descendants("versioninformation").Elements("sha256").FirstOrDefault()?.Value;
