@@ -80,10 +80,10 @@ namespace Fennedor.Services.Tools.Internal.Models
             // Children.Count without a null check.
             parentItem.Children = new List<FileDownloadDataModel>();
 
-            var i = parentItem.ID;
+            var lastId = parentItem.ID;
             if (files == null)
             {
-                return i;
+                return lastId;
             }
 
             foreach (var file in files)
@@ -102,12 +102,12 @@ namespace Fennedor.Services.Tools.Internal.Models
                 {
                     iconUri = "/Reactiv/Images/Folder_Generic_48px.png";
                 }
-                var newItem = new FileDownloadDataModel() { ID = ++i, Icon = iconUri, Data = new DataClass() { IsFile = file.IsFile, Path = file.Path, Size = file.Size }, Name = file.Name };
+                var newItem = new FileDownloadDataModel() { ID = ++lastId, Icon = iconUri, Data = new DataClass() { IsFile = file.IsFile, Path = file.Path, Size = file.Size }, Name = file.Name };
                 //If we are a folder we add the children first and if there are children we add the actual folder as a child in the new list.
                 if (!file.IsFile)
                 {
                     // Continue numbering from the last ID the subtree used.
-                    i = Copy(file.Children, newItem, copyAll);
+                    lastId = Copy(file.Children, newItem, copyAll);
 
                     if (newItem.Children.Count > 0)
                     {
@@ -134,7 +134,7 @@ namespace Fennedor.Services.Tools.Internal.Models
                 }
             }
 
-            return i;
+            return lastId;
         }
 
 
