@@ -9,7 +9,7 @@ namespace Fennedor.Services.InstallerExe
 {
     internal static class InstallHelper
     {
-        public static void RegesterIpcPorts()
+        public static void RegisterIpcPorts()
         {
             // Each port is written under the same name through both registry helpers. The four
             // calls are separate, so the values are not guaranteed to differ.

@@ -55,7 +55,7 @@ namespace Fennedor.Services.InstallerExe
             // failure in port registration skips the firewall step.
             try
             {
-                InstallHelper.RegesterIpcPorts();
+                InstallHelper.RegisterIpcPorts();
 
                 RegestryServiceTools.SetValue("Reactiv_RemoteKeyboardService", true, "Software\\Fennedor\\Reactiv\\FirewallRules");
                 // Remote RemoteKeyboardEntry firewall rule
