@@ -50,28 +50,28 @@ namespace ShadowSense
             switch (Enum.GetUnderlyingType(typeof(TEnum)).Name)
             {
                 case "SByte":
-                    this.WriteSByte(Convert.ToSByte((object)value));
+                    this.WriteSByte(Convert.ToSByte(value));
                     break;
                 case "Byte":
-                    this.WriteByte(Convert.ToByte((object)value));
+                    this.WriteByte(Convert.ToByte(value));
                     break;
                 case "Int16":
-                    this.WriteInt16(Convert.ToInt16((object)value), littleEndian);
+                    this.WriteInt16(Convert.ToInt16(value), littleEndian);
                     break;
                 case "UInt16":
-                    this.WriteUInt16(Convert.ToUInt16((object)value), littleEndian);
+                    this.WriteUInt16(Convert.ToUInt16(value), littleEndian);
                     break;
                 case "Int32":
-                    this.WriteInt32(Convert.ToInt32((object)value), littleEndian);
+                    this.WriteInt32(Convert.ToInt32(value), littleEndian);
                     break;
                 case "UInt32":
-                    this.WriteUInt32(Convert.ToUInt32((object)value), littleEndian);
+                    this.WriteUInt32(Convert.ToUInt32(value), littleEndian);
                     break;
                 case "Int64":
-                    this.WriteInt64(Convert.ToInt64((object)value), littleEndian);
+                    this.WriteInt64(Convert.ToInt64(value), littleEndian);
                     break;
                 case "UInt64":
-                    this.WriteUInt64(Convert.ToUInt64((object)value), littleEndian);
+                    this.WriteUInt64(Convert.ToUInt64(value), littleEndian);
                     break;
                 default:
                     throw new ArgumentException("TEnum");
@@ -162,28 +162,28 @@ namespace ShadowSense
             switch (Enum.GetUnderlyingType(typeof(TEnum)).Name)
             {
                 case "SByte":
-                    this.SetSByte(offset, Convert.ToSByte((object)value));
+                    this.SetSByte(offset, Convert.ToSByte(value));
                     break;
                 case "Byte":
-                    this.SetByte(offset, Convert.ToByte((object)value));
+                    this.SetByte(offset, Convert.ToByte(value));
                     break;
                 case "Int16":
-                    this.SetInt16(offset, Convert.ToInt16((object)value), littleEndian);
+                    this.SetInt16(offset, Convert.ToInt16(value), littleEndian);
                     break;
                 case "UInt16":
-                    this.SetUInt16(offset, Convert.ToUInt16((object)value), littleEndian);
+                    this.SetUInt16(offset, Convert.ToUInt16(value), littleEndian);
                     break;
                 case "Int32":
-                    this.SetInt32(offset, Convert.ToInt32((object)value), littleEndian);
+                    this.SetInt32(offset, Convert.ToInt32(value), littleEndian);
                     break;
                 case "UInt32":
-                    this.SetUInt32(offset, Convert.ToUInt32((object)value), littleEndian);
+                    this.SetUInt32(offset, Convert.ToUInt32(value), littleEndian);
                     break;
                 case "Int64":
-                    this.SetInt64(offset, Convert.ToInt64((object)value), littleEndian);
+                    this.SetInt64(offset, Convert.ToInt64(value), littleEndian);
                     break;
                 case "UInt64":
-                    this.SetUInt64(offset, Convert.ToUInt64((object)value), littleEndian);
+                    this.SetUInt64(offset, Convert.ToUInt64(value), littleEndian);
                     break;
                 default:
                     throw new ArgumentException("TEnum");
@@ -204,13 +204,13 @@ namespace ShadowSense
         {
             if (littleEndian)
             {
-                this.buffer[offset + 1] = (byte)((uint)value >> 8 & (uint)byte.MaxValue);
-                this.buffer[offset] = (byte)((int)value & (int)byte.MaxValue);
+                this.buffer[offset + 1] = (byte)((uint)value >> 8 & byte.MaxValue);
+                this.buffer[offset] = (byte)((int)value & byte.MaxValue);
             }
             else
             {
-                this.buffer[offset] = (byte)((uint)value >> 8 & (uint)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)((int)value & (int)byte.MaxValue);
+                this.buffer[offset] = (byte)((uint)value >> 8 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)((int)value & byte.MaxValue);
             }
         }
 
@@ -218,13 +218,13 @@ namespace ShadowSense
         {
             if (littleEndian)
             {
-                this.buffer[offset + 1] = (byte)((int)value >> 8 & (int)byte.MaxValue);
-                this.buffer[offset] = (byte)((uint)value & (uint)byte.MaxValue);
+                this.buffer[offset + 1] = (byte)((int)value >> 8 & byte.MaxValue);
+                this.buffer[offset] = (byte)((uint)value & byte.MaxValue);
             }
             else
             {
-                this.buffer[offset] = (byte)((int)value >> 8 & (int)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)((uint)value & (uint)byte.MaxValue);
+                this.buffer[offset] = (byte)((int)value >> 8 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)((uint)value & byte.MaxValue);
             }
         }
 
@@ -236,17 +236,17 @@ namespace ShadowSense
         {
             if (littleEndian)
             {
-                this.buffer[offset + 3] = (byte)(value >> 24 & (int)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 16 & (int)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 8 & (int)byte.MaxValue);
-                this.buffer[offset] = (byte)(value & (int)byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset] = (byte)(value & byte.MaxValue);
             }
             else
             {
-                this.buffer[offset] = (byte)(value >> 24 & (int)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 16 & (int)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 8 & (int)byte.MaxValue);
-                this.buffer[offset + 3] = (byte)(value & (int)byte.MaxValue);
+                this.buffer[offset] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value & byte.MaxValue);
             }
         }
 
@@ -254,17 +254,17 @@ namespace ShadowSense
         {
             if (littleEndian)
             {
-                this.buffer[offset + 3] = (byte)(value >> 24 & (uint)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 16 & (uint)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 8 & (uint)byte.MaxValue);
-                this.buffer[offset] = (byte)(value & (uint)byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset] = (byte)(value & byte.MaxValue);
             }
             else
             {
-                this.buffer[offset] = (byte)(value >> 24 & (uint)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 16 & (uint)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 8 & (uint)byte.MaxValue);
-                this.buffer[offset + 3] = (byte)(value & (uint)byte.MaxValue);
+                this.buffer[offset] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value & byte.MaxValue);
             }
         }
 
@@ -272,25 +272,25 @@ namespace ShadowSense
         {
             if (littleEndian)
             {
-                this.buffer[offset + 7] = (byte)(value >> 56 & (long)byte.MaxValue);
-                this.buffer[offset + 6] = (byte)(value >> 48 & (long)byte.MaxValue);
-                this.buffer[offset + 5] = (byte)(value >> 40 & (long)byte.MaxValue);
-                this.buffer[offset + 4] = (byte)(value >> 32 & (long)byte.MaxValue);
-                this.buffer[offset + 3] = (byte)(value >> 24 & (long)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 16 & (long)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 8 & (long)byte.MaxValue);
-                this.buffer[offset] = (byte)(value & (long)byte.MaxValue);
+                this.buffer[offset + 7] = (byte)(value >> 56 & byte.MaxValue);
+                this.buffer[offset + 6] = (byte)(value >> 48 & byte.MaxValue);
+                this.buffer[offset + 5] = (byte)(value >> 40 & byte.MaxValue);
+                this.buffer[offset + 4] = (byte)(value >> 32 & byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset] = (byte)(value & byte.MaxValue);
             }
             else
             {
-                this.buffer[offset] = (byte)(value >> 56 & (long)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 48 & (long)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 40 & (long)byte.MaxValue);
-                this.buffer[offset + 3] = (byte)(value >> 32 & (long)byte.MaxValue);
-                this.buffer[offset + 4] = (byte)(value >> 24 & (long)byte.MaxValue);
-                this.buffer[offset + 5] = (byte)(value >> 16 & (long)byte.MaxValue);
-                this.buffer[offset + 6] = (byte)(value >> 8 & (long)byte.MaxValue);
-                this.buffer[offset + 7] = (byte)(value & (long)byte.MaxValue);
+                this.buffer[offset] = (byte)(value >> 56 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 48 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 40 & byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value >> 32 & byte.MaxValue);
+                this.buffer[offset + 4] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 5] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 6] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset + 7] = (byte)(value & byte.MaxValue);
             }
         }
 
@@ -298,33 +298,33 @@ namespace ShadowSense
         {
             if (littleEndian)
             {
-                this.buffer[offset + 7] = (byte)(value >> 56 & (ulong)byte.MaxValue);
-                this.buffer[offset + 6] = (byte)(value >> 48 & (ulong)byte.MaxValue);
-                this.buffer[offset + 5] = (byte)(value >> 40 & (ulong)byte.MaxValue);
-                this.buffer[offset + 4] = (byte)(value >> 32 & (ulong)byte.MaxValue);
-                this.buffer[offset + 3] = (byte)(value >> 24 & (ulong)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 16 & (ulong)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 8 & (ulong)byte.MaxValue);
-                this.buffer[offset] = (byte)(value & (ulong)byte.MaxValue);
+                this.buffer[offset + 7] = (byte)(value >> 56 & byte.MaxValue);
+                this.buffer[offset + 6] = (byte)(value >> 48 & byte.MaxValue);
+                this.buffer[offset + 5] = (byte)(value >> 40 & byte.MaxValue);
+                this.buffer[offset + 4] = (byte)(value >> 32 & byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset] = (byte)(value & byte.MaxValue);
             }
             else
             {
-                this.buffer[offset] = (byte)(value >> 56 & (ulong)byte.MaxValue);
-                this.buffer[offset + 1] = (byte)(value >> 48 & (ulong)byte.MaxValue);
-                this.buffer[offset + 2] = (byte)(value >> 40 & (ulong)byte.MaxValue);
-                this.buffer[offset + 3] = (byte)(value >> 32 & (ulong)byte.MaxValue);
-                this.buffer[offset + 4] = (byte)(value >> 24 & (ulong)byte.MaxValue);
-                this.buffer[offset + 5] = (byte)(value >> 16 & (ulong)byte.MaxValue);
-                this.buffer[offset + 6] = (byte)(value >> 8 & (ulong)byte.MaxValue);
-                this.buffer[offset + 7] = (byte)(value & (ulong)byte.MaxValue);
+                this.buffer[offset] = (byte)(value >> 56 & byte.MaxValue);
+                this.buffer[offset + 1] = (byte)(value >> 48 & byte.MaxValue);
+                this.buffer[offset + 2] = (byte)(value >> 40 & byte.MaxValue);
+                this.buffer[offset + 3] = (byte)(value >> 32 & byte.MaxValue);
+                this.buffer[offset + 4] = (byte)(value >> 24 & byte.MaxValue);
+                this.buffer[offset + 5] = (byte)(value >> 16 & byte.MaxValue);
+                this.buffer[offset + 6] = (byte)(value >> 8 & byte.MaxValue);
+                this.buffer[offset + 7] = (byte)(value & byte.MaxValue);
             }
         }
 
-        public void SetData(int offset, byte[] data) => Array.Copy((Array)data, 0, (Array)this.buffer, offset, data.Length);
+        public void SetData(int offset, byte[] data) => Array.Copy(data, 0, this.buffer, offset, data.Length);
 
-        public void SetData(int offset, byte[] data, int start) => Array.Copy((Array)data, start, (Array)this.buffer, offset, data.Length - start);
+        public void SetData(int offset, byte[] data, int start) => Array.Copy(data, start, this.buffer, offset, data.Length - start);
 
-        public void SetData(int offset, byte[] data, int start, int length) => Array.Copy((Array)data, start, (Array)this.buffer, offset, length);
+        public void SetData(int offset, byte[] data, int start, int length) => Array.Copy(data, start, this.buffer, offset, length);
 
         /// <summary>
         /// Leaves the skipped bytes untouched; in a fresh buffer they remain 0.
@@ -350,7 +350,7 @@ namespace ShadowSense
 
         public void Clear()
         {
-            Array.Clear((Array)this.buffer, 0, this.buffer.Length);
+            Array.Clear(this.buffer, 0, this.buffer.Length);
             this.offset = 0;
         }
 
