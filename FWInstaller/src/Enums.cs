@@ -72,7 +72,3 @@ namespace FWInstaller.ViewModels
         Error,
     }
 }
-
-// Namespaces of the Fennedor base the view models import; the installer uses nothing from them.
-namespace Fennedor.Mvvm { }
-namespace Fennedor.Collections { }
