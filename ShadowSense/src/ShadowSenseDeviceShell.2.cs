@@ -3,8 +3,6 @@
 namespace ShadowSense
 {
     using ShadowSense.Events;
-    using ShadowSense.Exceptions;
-    using ShadowSense.HumanInterfaceDevice;
     using ShadowSense.Models;
 
     using System;

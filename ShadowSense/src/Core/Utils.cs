@@ -25,7 +25,3 @@ namespace ShadowSense.Utils
         }
     }
 }
-
-namespace ShadowSense.Utilities { }
-namespace ShadowSense.Exceptions { }
-namespace ShadowSense.HumanInterfaceDevice { }
