@@ -472,7 +472,7 @@ namespace ShadowSense
             }
 
             // The switch copies each edge separately from the record. The returned mask is
-            // detached from rm.Data and keeps only the four edge values.
+            // detached from data.Data and keeps only the four edge values.
             switch (id)
             {
                 case Regions.Region1:
