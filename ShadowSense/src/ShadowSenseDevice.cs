@@ -1951,7 +1951,7 @@ namespace ShadowSense
         {
             // The queue is owned by the process thread: it is created here and disposed on exit.
             // The field is cleared afterwards so the reader stops adding to a disposed queue.
-            var bc = this.processQueue = new BlockingCollection<byte[]>(new ConcurrentQueue<byte[]>());
+            var queue = this.processQueue = new BlockingCollection<byte[]>(new ConcurrentQueue<byte[]>());
             try
             {
                 foreach (var data in this.processQueue.GetConsumingEnumerable(token))
@@ -1972,7 +1972,7 @@ namespace ShadowSense
             }
             finally
             {
-                bc?.Dispose();
+                queue?.Dispose();
             }
 
             this.processQueue = null;
