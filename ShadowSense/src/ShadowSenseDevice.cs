@@ -3137,8 +3137,8 @@ namespace ShadowSense
                             touch.Height = width & 0x1FFF;
                             touch.State = TouchState.TouchMove;
 
-                            touch.Type = (TouchType)(((width & 0xC000) > 0) ? 0 : 1);
-                            touch.Mode = (StylusMode)(((width & 0x4000) > 0) ? 1 : 0);
+                            touch.Type = ((width & 0xC000) > 0) ? TouchType.Stylus : TouchType.Touch;
+                            touch.Mode = ((width & 0x4000) > 0) ? StylusMode.Erase : StylusMode.Draw;
                             touch.Hover = ((width & 0x2000) > 0) ? true : false;
                             touch.SyncId = this.frameCount;
                             touch.Debug1 = debug1;
@@ -3167,8 +3167,8 @@ namespace ShadowSense
                         touch.Height = width & 0x1FFF;
                         touch.State = TouchState.TouchDown;
 
-                        touch.Type = (TouchType)(((width & 0xC000) > 0) ? 0 : 1);
-                        touch.Mode = (StylusMode)(((width & 0x4000) > 0) ? 1 : 0);
+                        touch.Type = ((width & 0xC000) > 0) ? TouchType.Stylus : TouchType.Touch;
+                        touch.Mode = ((width & 0x4000) > 0) ? StylusMode.Erase : StylusMode.Draw;
                         touch.Hover = ((width & 0x2000) > 0) ? true : false;
                         touch.SyncId = this.frameCount;
                         touch.Debug1 = debug1;
@@ -3194,8 +3194,8 @@ namespace ShadowSense
                         shadowSenseTouch.Height = 0;
                         shadowSenseTouch.State = TouchState.TouchUp;
 
-                        shadowSenseTouch.Type = (TouchType)(((width & 0xC000) > 0) ? 0 : 1);
-                        shadowSenseTouch.Mode = (StylusMode)(((width & 0x4000) > 0) ? 1 : 0);
+                        shadowSenseTouch.Type = ((width & 0xC000) > 0) ? TouchType.Stylus : TouchType.Touch;
+                        shadowSenseTouch.Mode = ((width & 0x4000) > 0) ? StylusMode.Erase : StylusMode.Draw;
                         shadowSenseTouch.Hover = ((width & 0x2000) > 0) ? true : false;
                         shadowSenseTouch.SyncId = this.frameCount;
                         shadowSenseTouch.Debug1 = debug1;
