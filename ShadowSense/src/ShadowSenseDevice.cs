@@ -3139,7 +3139,7 @@ namespace ShadowSense
 
                             touch.Type = ((width & 0xC000) > 0) ? TouchType.Stylus : TouchType.Touch;
                             touch.Mode = ((width & 0x4000) > 0) ? StylusMode.Erase : StylusMode.Draw;
-                            touch.Hover = ((width & 0x2000) > 0) ? true : false;
+                            touch.Hover = (width & 0x2000) > 0;
                             touch.SyncId = this.frameCount;
                             touch.Debug1 = debug1;
                             touch.Debug2 = debug2;
@@ -3169,7 +3169,7 @@ namespace ShadowSense
 
                         touch.Type = ((width & 0xC000) > 0) ? TouchType.Stylus : TouchType.Touch;
                         touch.Mode = ((width & 0x4000) > 0) ? StylusMode.Erase : StylusMode.Draw;
-                        touch.Hover = ((width & 0x2000) > 0) ? true : false;
+                        touch.Hover = (width & 0x2000) > 0;
                         touch.SyncId = this.frameCount;
                         touch.Debug1 = debug1;
                         touch.Debug2 = debug2;
@@ -3196,7 +3196,7 @@ namespace ShadowSense
 
                         shadowSenseTouch.Type = ((width & 0xC000) > 0) ? TouchType.Stylus : TouchType.Touch;
                         shadowSenseTouch.Mode = ((width & 0x4000) > 0) ? StylusMode.Erase : StylusMode.Draw;
-                        shadowSenseTouch.Hover = ((width & 0x2000) > 0) ? true : false;
+                        shadowSenseTouch.Hover = (width & 0x2000) > 0;
                         shadowSenseTouch.SyncId = this.frameCount;
                         shadowSenseTouch.Debug1 = debug1;
                         shadowSenseTouch.Debug2 = debug2;

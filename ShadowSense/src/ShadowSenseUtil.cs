@@ -51,7 +51,7 @@ namespace ShadowSense
             string mediaName1 = GetMediaName(name1);
             string mediaName2 = GetMediaName(name2);
 
-            return String.Equals(mediaName1, mediaName2, StringComparison.InvariantCultureIgnoreCase) ? true : false;
+            return String.Equals(mediaName1, mediaName2, StringComparison.InvariantCultureIgnoreCase);
         }
 
 

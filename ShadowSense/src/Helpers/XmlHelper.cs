@@ -25,12 +25,12 @@ namespace ShadowSense.Helpers
 
         public Boolean Successful
         {
-            get { return ( this.State == XmlHelperState.OK ? true : false ); }
+            get { return ( this.State == XmlHelperState.OK ); }
         }
 
         public Boolean Failed
         {
-            get { return ( this.State == XmlHelperState.OK ? false : true ); }
+            get { return ( this.State != XmlHelperState.OK ); }
         }
     }
 
@@ -54,12 +54,12 @@ namespace ShadowSense.Helpers
 
         public Boolean Successful
         {
-            get { return ( this.State == XmlHelperState.OK ? true : false ); }
+            get { return ( this.State == XmlHelperState.OK ); }
         }
 
         public Boolean Failed
         {
-            get { return ( this.State == XmlHelperState.OK ? false : true ); }
+            get { return ( this.State != XmlHelperState.OK ); }
         }
     }
 

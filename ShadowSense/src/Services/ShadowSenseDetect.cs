@@ -1247,9 +1247,9 @@ namespace ShadowSense.Services
         /// </summary>
         private static Boolean DevicePathValid(string devicePath, string mode, Int32 vid, Int32 pid)
         {
-            return (devicePath.IndexOf(mode, StringComparison.InvariantCultureIgnoreCase) < 0 ||
+            return !(devicePath.IndexOf(mode, StringComparison.InvariantCultureIgnoreCase) < 0 ||
                 devicePath.IndexOf(string.Format("VID_{0:X4}", vid), StringComparison.InvariantCultureIgnoreCase) < 0 ||
-                devicePath.IndexOf(string.Format("PID_{0:X4}", pid), StringComparison.InvariantCultureIgnoreCase) < 0) ? false : true;
+                devicePath.IndexOf(string.Format("PID_{0:X4}", pid), StringComparison.InvariantCultureIgnoreCase) < 0);
         }
 
         /// <summary>
@@ -1257,8 +1257,8 @@ namespace ShadowSense.Services
         /// </summary>
         private static Boolean DevicePathValid(string devicePath, Int32 vid, Int32 pid)
         {
-            return (devicePath.IndexOf(string.Format("VID_{0:X4}", vid), StringComparison.InvariantCultureIgnoreCase) < 0 ||
-                    devicePath.IndexOf(string.Format("PID_{0:X4}", pid), StringComparison.InvariantCultureIgnoreCase) < 0) ? false : true;
+            return !(devicePath.IndexOf(string.Format("VID_{0:X4}", vid), StringComparison.InvariantCultureIgnoreCase) < 0 ||
+                    devicePath.IndexOf(string.Format("PID_{0:X4}", pid), StringComparison.InvariantCultureIgnoreCase) < 0);
         }
 
         private static async Task<Boolean> DevicePathValidAsync(string devicePath, string mode, Int32 vid, Int32 pid)
