@@ -95,8 +95,7 @@ namespace FWInstaller
 
         private static ShadowSenseService CreateShadowSenseService()
         {
-            var shadowsenseService = new ShadowSenseService(new ShadowSenseFocus());
-            return shadowsenseService;
+            return new ShadowSenseService(new ShadowSenseFocus());
         }
 
         private static ShadowSenseDeviceDFU CreateShadowSenseDeviceDFU()
