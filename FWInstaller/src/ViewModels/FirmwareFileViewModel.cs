@@ -127,18 +127,18 @@ namespace FWInstaller.ViewModels
                     BrowseDirectoryPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                 }
 
-                var d = await ofds.ShowAsync(LocalLocalizationHelper.GetText("SelectUpgradeFile_Caption"),
-                                             LocalLocalizationHelper.GetText("SelectUpgradeFile_Types"),
-                                             BrowseDirectoryPath,
-                                             false);
-                if (d.Success)
+                var dialogResult = await ofds.ShowAsync(LocalLocalizationHelper.GetText("SelectUpgradeFile_Caption"),
+                                                        LocalLocalizationHelper.GetText("SelectUpgradeFile_Types"),
+                                                        BrowseDirectoryPath,
+                                                        false);
+                if (dialogResult.Success)
                 {
                     // Setting the path triggers the WhenAnyValue subscription, which opens and
                     // checks the file.
-                    DeviceInfo.UpgradeFilePath = d.FilePath;
+                    DeviceInfo.UpgradeFilePath = dialogResult.FilePath;
                     if (updatePath)
                     {
-                        BrowseDirectoryPath = Path.GetDirectoryName(d.FilePath);
+                        BrowseDirectoryPath = Path.GetDirectoryName(dialogResult.FilePath);
                     }
                 }
 

@@ -510,8 +510,8 @@ namespace FWInstaller.ViewModels
                 // any file type the shell can open, not only an executable.
                 if (!string.IsNullOrWhiteSpace(relaunchPath) && File.Exists(relaunchPath))
                 {
-                    var di = new Process() { StartInfo = new ProcessStartInfo(relaunchPath) { UseShellExecute = true } };
-                    di.Start();
+                    var process = new Process() { StartInfo = new ProcessStartInfo(relaunchPath) { UseShellExecute = true } };
+                    process.Start();
                 }
 
                 // The dialog closes with the exit code collected in DeviceInfo, after the device
