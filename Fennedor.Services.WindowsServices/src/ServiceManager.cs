@@ -26,8 +26,6 @@ using Splat;
 
 namespace Fennedor.Services.WindowsServices
 {
-    using T = ServiceManager;
-
     /// <summary>
     ///
     /// </summary>
@@ -70,7 +68,7 @@ namespace Fennedor.Services.WindowsServices
         /// <summary>
         ///
         /// </summary>
-        internal static T Instance { get; } = new T();
+        internal static ServiceManager Instance { get; } = new ServiceManager();
 
         /// <summary>
         /// Reused across refreshes and cleared before each comparison; the same instances are

@@ -3,8 +3,6 @@ using Fennedor.Services.Tools.Enums;
 
 namespace Fennedor.Services.WindowsServices
 {
-    using T = ShadowSenseEventArgs;
-
     /// <inheritdoc />
     public class ShadowSenseEventArgs : EventArgs
     {
