@@ -59,7 +59,7 @@ namespace Fennedor.Services.WindowsServices
         /// the result is cached even if one is registered later.
         /// </summary>
         private static readonly Lazy<ShadowSenseServiceProxy> sssLazy = new Lazy<ShadowSenseServiceProxy>(
-            () => Splat.Locator.Current.GetService<IShadowSenseService>() is IShadowSenseService obj ? new ShadowSenseServiceProxy(obj) : null,
+            () => Splat.Locator.Current.GetService<IShadowSenseService>() is IShadowSenseService service ? new ShadowSenseServiceProxy(service) : null,
             LazyThreadSafetyMode.ExecutionAndPublication);
         private static readonly Lazy<WindowsService> wLazy = new Lazy<WindowsService>(
             () => new WindowsService(), LazyThreadSafetyMode.ExecutionAndPublication);
