@@ -2419,7 +2419,7 @@ namespace ShadowSense
             // This is the id of the first LED in the packet. Each packet holds up to 29 16-bit
             // values at consecutive ids. Ids at or beyond TotalLeds are skipped without reading,
             // so a short final packet does not consume padding bytes as data.
-            int loopLedNumber = (int)reader.ReadUInt16();
+            int loopLedNumber = reader.ReadUInt16();
             int ledNumber = loopLedNumber;
 
             int currentDataFieldsInReport = 0;
@@ -2662,8 +2662,8 @@ namespace ShadowSense
         {
             if (configuration == null) return false;
 
-            int physicalWidth = (int)reader.ReadUInt16(true);
-            int physicalHeight = (int)reader.ReadUInt16(true);
+            int physicalWidth = reader.ReadUInt16(true);
+            int physicalHeight = reader.ReadUInt16(true);
 
             this.physicalSizeObservable.OnNext(new PhysicalSize(physicalWidth, physicalHeight));
 

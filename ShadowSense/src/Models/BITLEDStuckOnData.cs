@@ -16,7 +16,7 @@ namespace ShadowSense.Models
         public BITLEDStuckOnData(int numSensors = 6)
         {
 
-            SensorLEDStuckOnReadingsList = new List<int>(new int[(int)numSensors]);
+            SensorLEDStuckOnReadingsList = new List<int>(new int[numSensors]);
 
         }
 

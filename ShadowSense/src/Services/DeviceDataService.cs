@@ -169,7 +169,7 @@ namespace ShadowSense.Services
         {
             // Blocks on the async version through Task.Run, so the call does not deadlock on a UI
             // synchronization context.
-            return RunSynchronous(async () => { return await OpenAsync((string)null, defaultMediaPath); });
+            return RunSynchronous(async () => { return await OpenAsync(null, defaultMediaPath); });
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace ShadowSense.Services
         /// <returns>Operation result</returns>
         public Task<DataServiceResult> OpenAsync(string defaultMediaPath)
         {
-            return OpenAsync((string)null, defaultMediaPath);
+            return OpenAsync(null, defaultMediaPath);
         }
 
         /// <summary>

@@ -1122,7 +1122,7 @@ namespace ShadowSense.Services
                                 deviceInfo.DeviceMode = DeviceMode.Normal;
                                 // VersionNumber packs major and minor into one 16-bit value. For
                                 // example, 0x0123 gives major 1 and minor 0x23 = 35.
-                                deviceInfo.DeviceVersion = new ShadowSenseVersion((Int32)((attrib.VersionNumber & 0xFF00) >> 8), (Int32)(attrib.VersionNumber & 0xFF));
+                                deviceInfo.DeviceVersion = new ShadowSenseVersion((attrib.VersionNumber & 0xFF00) >> 8, attrib.VersionNumber & 0xFF);
                                 // A normal-mode device reports no DFU version, so a default
                                 // version is stored.
                                 deviceInfo.DfuVersion = new ShadowSenseVersion();
