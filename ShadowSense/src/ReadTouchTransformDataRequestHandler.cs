@@ -78,12 +78,12 @@ namespace ShadowSense
                 {
                     // Gain comes in hundredths and offset in ten-thousandths, so 150 gives 1.5 and
                     // 2500 gives 0.25.
-                    value.TouchPositionGainX = (float)buffer.ReadInt32() / 100.0f;
+                    value.TouchPositionGainX = (float)buffer.ReadInt32() / ShadowSenseDevice.GAIN_MULTIPLIER;
                     buffer.ReadInt32();
-                    value.TouchPositionOffsetX = (float)buffer.ReadInt32() / 10000.0f;
+                    value.TouchPositionOffsetX = (float)buffer.ReadInt32() / ShadowSenseDevice.OFFSET_MULTIPLIER;
                     buffer.ReadInt32();
-                    value.TouchPositionGainY = (float)buffer.ReadInt32() / 100.0f;
-                    value.TouchPositionOffsetY = (float)buffer.ReadInt32() / 10000.0f;
+                    value.TouchPositionGainY = (float)buffer.ReadInt32() / ShadowSenseDevice.GAIN_MULTIPLIER;
+                    value.TouchPositionOffsetY = (float)buffer.ReadInt32() / ShadowSenseDevice.OFFSET_MULTIPLIER;
                     buffer.ReadInt32();
                     buffer.ReadInt32();
                     buffer.ReadInt32();
@@ -92,15 +92,15 @@ namespace ShadowSense
                 {
                     // Matrix entries are in units of 1e-5, so 100000 gives 1.0. The float cast
                     // drops precision before the value is stored as a double.
-                    value.M11 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M12 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M13 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M21 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M22 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M23 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M31 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M32 = (float)buffer.ReadInt32() / 100000.0f;
-                    value.M33 = (float)buffer.ReadInt32() / 100000.0f;
+                    value.M11 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M12 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M13 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M21 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M22 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M23 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M31 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M32 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
+                    value.M33 = (float)buffer.ReadInt32() / ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER;
                     // Gain and offset are set to an identity mapping so matrix mode never leaves
                     // stale values behind.
                     value.TouchPositionGainX = 1;

@@ -29,12 +29,12 @@ namespace ShadowSense
             {
                 // The int cast truncates toward zero, so a gain of 1.239 is stored as 123. Values
                 // that scale past the int range will not fit.
-                buffer.WriteInt32((int)(request.Data.TouchPositionGainX * 100.0f));
+                buffer.WriteInt32((int)(request.Data.TouchPositionGainX * ShadowSenseDevice.GAIN_MULTIPLIER));
                 buffer.WriteInt32(0);
-                buffer.WriteInt32((int)(request.Data.TouchPositionOffsetX * 10000.0f));
+                buffer.WriteInt32((int)(request.Data.TouchPositionOffsetX * ShadowSenseDevice.OFFSET_MULTIPLIER));
                 buffer.WriteInt32(0);
-                buffer.WriteInt32((int)(request.Data.TouchPositionGainY * 100.0f));
-                buffer.WriteInt32((int)(request.Data.TouchPositionOffsetY * 10000.0f));
+                buffer.WriteInt32((int)(request.Data.TouchPositionGainY * ShadowSenseDevice.GAIN_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.TouchPositionOffsetY * ShadowSenseDevice.OFFSET_MULTIPLIER));
                 buffer.WriteInt32(0);
                 buffer.WriteInt32(0);
                 buffer.WriteInt32(1);
@@ -43,15 +43,15 @@ namespace ShadowSense
             {
                 // The matrix is scaled by 1e5, so each entry must stay within about ±21474 to fit
                 // in an int32.
-                buffer.WriteInt32((int)(request.Data.M11 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M12 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M13 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M21 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M22 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M23 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M31 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M32 * 100000.0));
-                buffer.WriteInt32((int)(request.Data.M33 * 100000.0));
+                buffer.WriteInt32((int)(request.Data.M11 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M12 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M13 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M21 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M22 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M23 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M31 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M32 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
+                buffer.WriteInt32((int)(request.Data.M33 * ShadowSenseDevice.TRANSFORM_MATRIX_MULTIPLIER));
             }
             data = buffer.Data;
             return true;
