@@ -28,7 +28,7 @@ namespace ShadowSense
 
     class ReadTouchTransformDataRequest : ReadSubIdFeatureReportRequest<TouchTransformData>
     {
-        public ReadTouchTransformDataRequest(System.Threading.CancellationToken token, int retryCount = 10)
+        public ReadTouchTransformDataRequest(System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.TouchTransform, token, retryCount)
         {
         }

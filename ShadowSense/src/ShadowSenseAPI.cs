@@ -29,7 +29,7 @@ namespace ShadowSense
 
     class ReadWaterReportDataRequest : ReadSubIdFeatureReportRequest<WaterReportData>
     {
-        public ReadWaterReportDataRequest(System.Threading.CancellationToken token, int retryCount = 10)
+        public ReadWaterReportDataRequest(System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.Water, token, retryCount)
         {
         }
@@ -80,7 +80,7 @@ namespace ShadowSense
 
     class WriteWaterReportDataRequest : WriteFeatureReportWithAckRequest<WaterReportData>
     {
-        public WriteWaterReportDataRequest(WaterReportData data, System.Threading.CancellationToken token, int retryCount = 10)
+        public WriteWaterReportDataRequest(WaterReportData data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.Water, data, token, retryCount)
         {
         }

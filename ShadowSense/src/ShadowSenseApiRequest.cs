@@ -15,7 +15,7 @@ namespace ShadowSense
 	internal class WriteFeatureReportWithAckRequest<TParameter> :
 		WriteFeatureReportRequest<TParameter>
 	{
-		public WriteFeatureReportWithAckRequest(OutFeatureReport t, TParameter data, CancellationToken token, int retryCount = 10)
+		public WriteFeatureReportWithAckRequest(OutFeatureReport t, TParameter data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
 			: base(t, data, token, retryCount)
 		{
 		}
@@ -145,7 +145,7 @@ namespace ShadowSense
 	internal class WriteFeatureReportRequest<TParameter> : 
 		ShadowSenseApiRequest<AcknowledgeEvent>
 	{
-		public WriteFeatureReportRequest(OutFeatureReport t, TParameter data, CancellationToken token, int retryCount = 10)
+		public WriteFeatureReportRequest(OutFeatureReport t, TParameter data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
 		{
 			ReportType = t;
 			Data = data;
@@ -276,7 +276,7 @@ namespace ShadowSense
 
 	internal class ReadInputReportRequest<TReturn> : ShadowSenseApiRequest<AcknowledgeEvent<TReturn>>
 	{
-		public ReadInputReportRequest(OutFeatureReport t, CancellationToken token, int retryCount = 10)
+		public ReadInputReportRequest(OutFeatureReport t, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
 		{
 			ReportType = t;
 			Token = token;
@@ -436,7 +436,7 @@ namespace ShadowSense
 	internal class ReadSubIdFeatureReportRequest<TReturn> :
 		ShadowSenseApiRequest<AcknowledgeEvent<TReturn>>
 	{
-		public ReadSubIdFeatureReportRequest(InFeatureReport t, CancellationToken token, int retryCount = 10)
+		public ReadSubIdFeatureReportRequest(InFeatureReport t, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
 		{
 			ReportType = t;
 			Token = token;
@@ -542,7 +542,7 @@ namespace ShadowSense
 	internal class ReadFeatureReportRequest<TReturn> : 
 		ShadowSenseApiRequest<AcknowledgeEvent<TReturn>>
 	{
-		public ReadFeatureReportRequest(InFeatureReport t, CancellationToken token, int retryCount = 10)
+		public ReadFeatureReportRequest(InFeatureReport t, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
 		{
 			ReportType = t;
 			Token = token;

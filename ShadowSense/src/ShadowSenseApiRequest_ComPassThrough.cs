@@ -9,7 +9,7 @@ namespace ShadowSense
 	/// </summary>
 	internal class WriteComPassThroughDataRequest : WriteFeatureReportWithAckRequest<ComPassThroughData>
 	{
-		public WriteComPassThroughDataRequest(ComPassThroughData data, CancellationToken token, int retryCount = 10) 
+		public WriteComPassThroughDataRequest(ComPassThroughData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT) 
 			: base(OutFeatureReport.ComPassThrough, data, token, retryCount)
 		{
 		}
@@ -77,7 +77,7 @@ namespace ShadowSense
 	/// </summary>
 	internal class ReadComPassThroughDataRequest : ReadSubIdFeatureReportRequest<ComPassThroughData>
 	{
-		public ReadComPassThroughDataRequest(CancellationToken token, int retryCount = 10)
+		public ReadComPassThroughDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
 			: base(InFeatureReport.ComPassThrough, token, retryCount)
 		{
 		}

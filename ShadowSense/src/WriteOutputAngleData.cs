@@ -18,7 +18,7 @@ namespace ShadowSense
     
     internal class WriteOutputAngleDataRequest : WriteOutputReportRequest<OutputAngleData>
     {
-        public WriteOutputAngleDataRequest(OutputAngleData data, System.Threading.CancellationToken token, int retryCount = 10) : base(OutputReport.DebugAngleData, data, token, retryCount)
+        public WriteOutputAngleDataRequest(OutputAngleData data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT) : base(OutputReport.DebugAngleData, data, token, retryCount)
         {
         }
     }

@@ -17,7 +17,7 @@ namespace ShadowSense
 
     internal class WriteOutputAngleDataExRequest : WriteOutputReportRequest<OutputAngleDataEx>
     {
-        public WriteOutputAngleDataExRequest(OutputAngleDataEx data, System.Threading.CancellationToken token, int retryCount = 10) : base(OutputReport.DebugAngleDataEx, data, token, retryCount)
+        public WriteOutputAngleDataExRequest(OutputAngleDataEx data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT) : base(OutputReport.DebugAngleDataEx, data, token, retryCount)
         {
         }
     }

@@ -11,7 +11,7 @@ namespace ShadowSense
     
     internal class WriteOutputClearDataRequest : WriteOutputReportRequest<OutputClearData>
     {
-        public WriteOutputClearDataRequest(OutputClearData data, System.Threading.CancellationToken token, int retryCount = 10) : base(OutputReport.DebugClearData, data, token, retryCount)
+        public WriteOutputClearDataRequest(OutputClearData data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT) : base(OutputReport.DebugClearData, data, token, retryCount)
         {
         }
     }

@@ -19,7 +19,7 @@ namespace ShadowSense
 
     internal class WriteOutputLedDataRequest : WriteOutputReportRequest<OutputLedData>
     {
-        public WriteOutputLedDataRequest(OutputLedData data, System.Threading.CancellationToken token, int retryCount = 10) : base(OutputReport.DebugLedData, data, token, retryCount)
+        public WriteOutputLedDataRequest(OutputLedData data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT) : base(OutputReport.DebugLedData, data, token, retryCount)
         {
         }
     }

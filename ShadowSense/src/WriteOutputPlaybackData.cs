@@ -12,7 +12,7 @@ namespace ShadowSense
 
     internal class WriteOutputPlaybackDataRequest : WriteOutputReportRequest<OutputPlaybackData>
     {
-        public WriteOutputPlaybackDataRequest(OutputPlaybackData data, System.Threading.CancellationToken token, int retryCount = 10) : base(OutputReport.DebugPlayBackData, data, token, retryCount)
+        public WriteOutputPlaybackDataRequest(OutputPlaybackData data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT) : base(OutputReport.DebugPlayBackData, data, token, retryCount)
         {
         }
     }

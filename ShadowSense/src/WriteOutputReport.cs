@@ -11,7 +11,7 @@ namespace ShadowSense
     /// </summary>
     internal class WriteOutputReportRequest<TParameter> : ShadowSenseApiRequest<AcknowledgeEvent>
     {
-        public WriteOutputReportRequest(OutputReport t, TParameter data, CancellationToken token, int retryCount = 10)
+        public WriteOutputReportRequest(OutputReport t, TParameter data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
         {
             ReportType = t;
             Data = data;

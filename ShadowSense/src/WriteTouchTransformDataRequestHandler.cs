@@ -2,7 +2,7 @@ namespace ShadowSense
 {
     class WriteTouchTransformDataRequest : WriteFeatureReportWithAckRequest<TouchTransformData>
     {
-        public WriteTouchTransformDataRequest(TouchTransformData data, System.Threading.CancellationToken token, int retryCount = 10)
+        public WriteTouchTransformDataRequest(TouchTransformData data, System.Threading.CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.TouchTransform, data, token, retryCount)
         {
         }

@@ -54,7 +54,7 @@ namespace ShadowSense
     #region CalibrationData
     class ReadCalibrationDataRequest : ReadSubIdFeatureReportRequest<CalibrationData>
     {
-        public ReadCalibrationDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadCalibrationDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.CalibrationData, token, retryCount) { }
     }
 
@@ -91,7 +91,7 @@ namespace ShadowSense
 
     class WriteCalibrationDataRequest : WriteFeatureReportWithAckRequest<CalibrationData>
     {
-        public WriteCalibrationDataRequest(CalibrationData data, CancellationToken token, int retryCount = 10)
+        public WriteCalibrationDataRequest(CalibrationData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.CalibrationData, data, token, retryCount) { }
     }
 
@@ -122,7 +122,7 @@ namespace ShadowSense
     #region CalibrationDataEx
     class ReadCalibrationExRequest : ReadSubIdFeatureReportRequest<CalibrationDataEx>
     {
-        public ReadCalibrationExRequest(CancellationToken token, int retryCount = 10)
+        public ReadCalibrationExRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.CalibrationDataEx, token, retryCount) { }
     }
 
@@ -157,7 +157,7 @@ namespace ShadowSense
 
     class WriteCalibrationDataExRequest : WriteFeatureReportWithAckRequest<CalibrationDataEx>
     {
-        public WriteCalibrationDataExRequest(CalibrationDataEx data, CancellationToken token, int retryCount = 10)
+        public WriteCalibrationDataExRequest(CalibrationDataEx data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.CalibrationDataEx, data, token, retryCount) { }
     }
 
@@ -188,7 +188,7 @@ namespace ShadowSense
     #region StylusData
     class ReadStylusDataRequest : ReadSubIdFeatureReportRequest<StylusData>
     {
-        public ReadStylusDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadStylusDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.Stylus, token, retryCount) { }
     }
 
@@ -223,7 +223,7 @@ namespace ShadowSense
 
     class WriteStylusDataRequest : WriteFeatureReportWithAckRequest<StylusData>
     {
-        public WriteStylusDataRequest(StylusData data, CancellationToken token, int retryCount = 10)
+        public WriteStylusDataRequest(StylusData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.Stylus, data, token, retryCount) { }
     }
 
@@ -252,7 +252,7 @@ namespace ShadowSense
     #region StylusShadowsData
     class ReadStylusShadowsDataRequest : ReadSubIdFeatureReportRequest<StylusShadowsData>
     {
-        public ReadStylusShadowsDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadStylusShadowsDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.StylusShadows, token, retryCount) { }
     }
 
@@ -283,7 +283,7 @@ namespace ShadowSense
 
     class WriteStylusShadowsDataRequest : WriteFeatureReportWithAckRequest<StylusShadowsData>
     {
-        public WriteStylusShadowsDataRequest(StylusShadowsData data, CancellationToken token, int retryCount = 10)
+        public WriteStylusShadowsDataRequest(StylusShadowsData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.StylusShadows, data, token, retryCount) { }
     }
 
@@ -308,7 +308,7 @@ namespace ShadowSense
     #region TouchModesData
     class ReadTouchModesDataRequest : ReadSubIdFeatureReportRequest<TouchModesData>
     {
-        public ReadTouchModesDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadTouchModesDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.TouchModes, token, retryCount) { }
     }
 
@@ -352,7 +352,7 @@ namespace ShadowSense
 
     class WriteTouchModesDataRequest : WriteFeatureReportWithAckRequest<TouchModesData>
     {
-        public WriteTouchModesDataRequest(TouchModesData data, CancellationToken token, int retryCount = 10)
+        public WriteTouchModesDataRequest(TouchModesData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.TouchModes, data, token, retryCount) { }
     }
     #endregion
@@ -360,7 +360,7 @@ namespace ShadowSense
     #region PowerModeData
     class ReadPowerModeDataRequest : ReadSubIdFeatureReportRequest<PowerModeData>
     {
-        public ReadPowerModeDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadPowerModeDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.PowerMode, token, retryCount) { }
     }
 
@@ -385,7 +385,7 @@ namespace ShadowSense
 
     class WritePowerModeDataRequest : WriteFeatureReportWithAckRequest<PowerModeData>
     {
-        public WritePowerModeDataRequest(PowerModeData data, CancellationToken token, int retryCount = 10)
+        public WritePowerModeDataRequest(PowerModeData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.SetPowerMode, data, token, retryCount) { }
     }
 
@@ -406,7 +406,7 @@ namespace ShadowSense
     #region ScreenMaskData
     class ReadScreenMaskDataRequest : ReadSubIdFeatureReportRequest<ScreenMaskData>
     {
-        public ReadScreenMaskDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadScreenMaskDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.ScreenMask, token, retryCount) { }
     }
 
@@ -441,7 +441,7 @@ namespace ShadowSense
 
     class WriteScreenMaskDataRequest : WriteFeatureReportWithAckRequest<ScreenMaskData>
     {
-        public WriteScreenMaskDataRequest(ScreenMaskData data, CancellationToken token, int retryCount = 10)
+        public WriteScreenMaskDataRequest(ScreenMaskData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.ScreenMask, data, token, retryCount) { }
     }
 
@@ -467,7 +467,7 @@ namespace ShadowSense
     #region RegionsMaskData
     class ReadRegionsMaskDataRequest : ReadSubIdFeatureReportRequest<RegionsMaskData>
     {
-        public ReadRegionsMaskDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadRegionsMaskDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.RegionsMask, token, retryCount) { }
     }
 
@@ -511,7 +511,7 @@ namespace ShadowSense
 
     class WriteRegionsMaskDataRequest : WriteFeatureReportWithAckRequest<RegionsMaskData>
     {
-        public WriteRegionsMaskDataRequest(RegionsMaskData data, CancellationToken token, int retryCount = 10)
+        public WriteRegionsMaskDataRequest(RegionsMaskData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.RegionsMask, data, token, retryCount) { }
     }
 
@@ -547,7 +547,7 @@ namespace ShadowSense
     #region SetupData
     class ReadSetupDataRequest : ReadInputReportRequest<DeviceConfiguration>
     {
-        public ReadSetupDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadSetupDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.Setup, token, retryCount) { }
     }
 
@@ -583,7 +583,7 @@ namespace ShadowSense
     #region Commands
     class ResetCalibrationRequest : WriteFeatureReportWithAckRequest<object>
     {
-        public ResetCalibrationRequest(CancellationToken token, int retryCount = 10)
+        public ResetCalibrationRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.ResetCalibration, null, token, retryCount) { }
     }
 
@@ -600,7 +600,7 @@ namespace ShadowSense
 
     class RebootRequest : WriteFeatureReportWithAckRequest<object>
     {
-        public RebootRequest(CancellationToken token, int retryCount = 10)
+        public RebootRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.Reboot, null, token, retryCount) { }
     }
 
@@ -620,7 +620,7 @@ namespace ShadowSense
     /// </summary>
     class WriteHidDetachRequest : WriteFeatureReportWithAckRequest<short>
     {
-        public WriteHidDetachRequest(short slaveId, CancellationToken token, int retryCount = 10)
+        public WriteHidDetachRequest(short slaveId, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.DFU, slaveId, token, retryCount) { }
     }
 
@@ -641,7 +641,7 @@ namespace ShadowSense
     #region Serial / Revision
     class ReadSerialNumberDataRequest : ReadSubIdFeatureReportRequest<SerialNumberData>
     {
-        public ReadSerialNumberDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadSerialNumberDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.Serial, token, retryCount) { }
     }
 
@@ -670,7 +670,7 @@ namespace ShadowSense
 
     class WriteSerialNumberDataRequest : WriteFeatureReportWithAckRequest<SerialNumberData>
     {
-        public WriteSerialNumberDataRequest(SerialNumberData data, CancellationToken token, int retryCount = 10)
+        public WriteSerialNumberDataRequest(SerialNumberData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.Serial, data, token, retryCount) { }
     }
 
@@ -691,7 +691,7 @@ namespace ShadowSense
 
     class ReadRevisionNumberDataRequest : ReadFeatureReportRequest<RevisionNumberData>
     {
-        public ReadRevisionNumberDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadRevisionNumberDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.Revision_Number, token, retryCount) { }
     }
 
@@ -721,7 +721,7 @@ namespace ShadowSense
     #region AuxiliaryPortData
     class ReadAuxiliaryPortDataRequest : ReadSubIdFeatureReportRequest<AuxiliaryPortData>
     {
-        public ReadAuxiliaryPortDataRequest(CancellationToken token, int retryCount = 10)
+        public ReadAuxiliaryPortDataRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.AuxiliaryPort, token, retryCount) { }
     }
 
@@ -782,7 +782,7 @@ namespace ShadowSense
 
     class WriteAuxiliaryPortDataRequest : WriteFeatureReportWithAckRequest<AuxiliaryPortData>
     {
-        public WriteAuxiliaryPortDataRequest(AuxiliaryPortData data, CancellationToken token, int retryCount = 10)
+        public WriteAuxiliaryPortDataRequest(AuxiliaryPortData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.AuxiliaryPort, data, token, retryCount) { }
     }
 
@@ -835,7 +835,7 @@ namespace ShadowSense
     /// </summary>
     class ReadVirtualButtonDataRequest : ReadSubIdFeatureReportRequest<List<VirtualButtonData>>
     {
-        public ReadVirtualButtonDataRequest(byte id, CancellationToken token, int retryCount = 10)
+        public ReadVirtualButtonDataRequest(byte id, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.VirtualButton, token, retryCount)
         {
             Id = id;
@@ -882,7 +882,7 @@ namespace ShadowSense
 
     class WriteVirtualButtonDataRequest : WriteFeatureReportWithAckRequest<List<VirtualButtonData>>
     {
-        public WriteVirtualButtonDataRequest(List<VirtualButtonData> data, CancellationToken token, int retryCount = 10)
+        public WriteVirtualButtonDataRequest(List<VirtualButtonData> data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.VirtualButton, data, token, retryCount) { }
     }
 
@@ -913,7 +913,7 @@ namespace ShadowSense
     #region DebugLedData
     class ReadToggleDebugLEDRequest : ReadSubIdFeatureReportRequest<DebugLedData>
     {
-        public ReadToggleDebugLEDRequest(CancellationToken token, int retryCount = 10)
+        public ReadToggleDebugLEDRequest(CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(InFeatureReport.ToggleDebugLED, token, retryCount) { }
     }
 
@@ -938,7 +938,7 @@ namespace ShadowSense
 
     class WriteToggleDebugLEDRequest : WriteFeatureReportWithAckRequest<DebugLedData>
     {
-        public WriteToggleDebugLEDRequest(DebugLedData data, CancellationToken token, int retryCount = 10)
+        public WriteToggleDebugLEDRequest(DebugLedData data, CancellationToken token, int retryCount = ShadowSenseDevice.RETRYCOUNT)
             : base(OutFeatureReport.ToggleDebugLED, data, token, retryCount) { }
     }
 
