@@ -160,11 +160,11 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             }
             protected override WebRequest GetWebRequest(Uri address)
             {
-                var objWebRequest = base.GetWebRequest(address);
+                var webRequest = base.GetWebRequest(address);
                 // Sets the per-request timeout in milliseconds. The default is 60000 (60 s), and
                 // CheckInternet passes 10000.
-                objWebRequest.Timeout = Timeout;
-                return objWebRequest;
+                webRequest.Timeout = Timeout;
+                return webRequest;
             }
         }
     }
