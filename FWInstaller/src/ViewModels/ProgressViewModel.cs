@@ -47,61 +47,61 @@ namespace FWInstaller.ViewModels
 
             this.WhenActivated(d =>
             {
-                var sssDfu = Splat.Locator.Current.GetService<IShadowSenseDeviceDFU>();
-                var sss = Splat.Locator.Current.GetService<IShadowSenseService>();
+                var dfu = Splat.Locator.Current.GetService<IShadowSenseDeviceDFU>();
+                var shadowSenseService = Splat.Locator.Current.GetService<IShadowSenseService>();
                 // Set before launching so Next is disabled from the moment the page is shown.
                 Upgrading = true;
 
                 // Subscriptions are made before the launch so that events raised as soon as the
                 // upgrade starts reach this page. They are released when the page is deactivated.
-                sssDfu.UpgradeProgressObservable.ObserveOn(RxApp.MainThreadScheduler)
-                                                .Subscribe(p =>
-                                                {
-                                                    BatchPercentage = p.BatchPercentage;
-                                                    DevicePercentage = p.DevicePercentage;
-                                                    DeviceActivity = p.DeviceActivity;
-                                                    StepPercentage = p.StepPercentage;
-                                                    StepActivity = p.StepActivity;
-                                                }).DisposeWith(d);
-
-                sssDfu.UpgradeErrorObservable.ObserveOn(RxApp.MainThreadScheduler)
-                                             .Subscribe(e =>
+                dfu.UpgradeProgressObservable.ObserveOn(RxApp.MainThreadScheduler)
+                                             .Subscribe(p =>
                                              {
-                                                 // An error sets exit code 31, and a completed
-                                                 // upgrade sets 0.
-                                                 DeviceInfo.ExitCode = 31;
-                                                 string message;
-                                                 // A negative SlaveId refers to the master. Slave
-                                                 // numbers are shown one-based, so SlaveId 0 appears
-                                                 // as slave 1.
-                                                 if (e.SlaveId >= 0)
-                                                 {
-                                                     message = LocalLocalizationHelper.GetTextFormat("ErrorUpgradingSlave", e.SlaveId + 1, e.DeviceErrorMessage);
-                                                 }
-                                                 else
-                                                 {
-                                                     message = LocalLocalizationHelper.GetTextFormat("ErrorUpgradingMaster", e.DeviceErrorMessage);
-                                                 }
-
-                                                 DeviceInfo.SetUpgradeResults(ResultType.Error, message);
-                                                 Upgrading = false;
-                                                 // CurrentDevice is replaced with the device at the
-                                                 // path given by the event, so later pages use the
-                                                 // device as it is after the upgrade.
-                                                 DeviceInfo.CurrentDevice = sss.GetDevice(e.DevicePath, false, ConnectionType.UB_100);
+                                                 BatchPercentage = p.BatchPercentage;
+                                                 DevicePercentage = p.DevicePercentage;
+                                                 DeviceActivity = p.DeviceActivity;
+                                                 StepPercentage = p.StepPercentage;
+                                                 StepActivity = p.StepActivity;
                                              }).DisposeWith(d);
 
-                sssDfu.UpgradeCompleteObservable.ObserveOn(RxApp.MainThreadScheduler)
-                                                .Subscribe(c =>
-                                                {
-                                                    DeviceInfo.ExitCode = 0;
-                                                    DeviceInfo.SetUpgradeResults(ResultType.Success, LocalLocalizationHelper.GetText("UpgradeSuccessful"));
-                                                    Upgrading = false;
-                                                    DeviceInfo.CurrentDevice = sss.GetDevice(c.DevicePath, true, ConnectionType.UB_100);
-                                                }).DisposeWith(d);
+                dfu.UpgradeErrorObservable.ObserveOn(RxApp.MainThreadScheduler)
+                                          .Subscribe(e =>
+                                          {
+                                              // An error sets exit code 31, and a completed
+                                              // upgrade sets 0.
+                                              DeviceInfo.ExitCode = 31;
+                                              string message;
+                                              // A negative SlaveId refers to the master. Slave
+                                              // numbers are shown one-based, so SlaveId 0 appears
+                                              // as slave 1.
+                                              if (e.SlaveId >= 0)
+                                              {
+                                                  message = LocalLocalizationHelper.GetTextFormat("ErrorUpgradingSlave", e.SlaveId + 1, e.DeviceErrorMessage);
+                                              }
+                                              else
+                                              {
+                                                  message = LocalLocalizationHelper.GetTextFormat("ErrorUpgradingMaster", e.DeviceErrorMessage);
+                                              }
+
+                                              DeviceInfo.SetUpgradeResults(ResultType.Error, message);
+                                              Upgrading = false;
+                                              // CurrentDevice is replaced with the device at the
+                                              // path given by the event, so later pages use the
+                                              // device as it is after the upgrade.
+                                              DeviceInfo.CurrentDevice = shadowSenseService.GetDevice(e.DevicePath, false, ConnectionType.UB_100);
+                                          }).DisposeWith(d);
+
+                dfu.UpgradeCompleteObservable.ObserveOn(RxApp.MainThreadScheduler)
+                                             .Subscribe(c =>
+                                             {
+                                                 DeviceInfo.ExitCode = 0;
+                                                 DeviceInfo.SetUpgradeResults(ResultType.Success, LocalLocalizationHelper.GetText("UpgradeSuccessful"));
+                                                 Upgrading = false;
+                                                 DeviceInfo.CurrentDevice = shadowSenseService.GetDevice(c.DevicePath, true, ConnectionType.UB_100);
+                                             }).DisposeWith(d);
 
                 // Start upgrade thread
-                sssDfu.LaunchUpgradeAsync(DeviceInfo.UpgradeInfo).Forget();
+                dfu.LaunchUpgradeAsync(DeviceInfo.UpgradeInfo).Forget();
 
                 Disposable.Create(() => { }).DisposeWith(d);
             });
