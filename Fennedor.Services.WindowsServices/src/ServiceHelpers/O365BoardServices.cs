@@ -167,7 +167,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                     // The flag is set only after the tray program is started, so a second caller
                     // during that start-up can still pass the guard above.
                     isRefreshing = true;
-                    var meetingsTask = await Task.Run(() =>
+                    var meetingsResponse = await Task.Run(() =>
                     {
                         var request = new CalendarEventsRequestModel
                         {
@@ -184,22 +184,22 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
                     // The tray program's fallback result carries ServerDownError, so matching that
                     // text is how an unreachable tray program is told apart from a real sign-in or
                     // calendar error.
-                    if (meetingsTask.ErrorMessage == ServerDownError)
+                    if (meetingsResponse.ErrorMessage == ServerDownError)
                     {
                         Events = null;
                         ErrorMessage = "Can't connect to Tray App";
                         ErrorStatus = RefreshStatusEnum.ServerDown;
                     }
-                    else if (!string.IsNullOrEmpty(meetingsTask.ErrorMessage))
+                    else if (!string.IsNullOrEmpty(meetingsResponse.ErrorMessage))
                     {
                         Events = null;
-                        ErrorMessage = meetingsTask.ErrorMessage;
+                        ErrorMessage = meetingsResponse.ErrorMessage;
                         ErrorStatus = RefreshStatusEnum.Failed;
                     }
                     else
                     {
-                        CurrentCalendar = meetingsTask.CurrentCalendar;
-                        Events = meetingsTask.Events;
+                        CurrentCalendar = meetingsResponse.CurrentCalendar;
+                        Events = meetingsResponse.Events;
                         ErrorMessage = string.Empty;
                         // A successful reply with no event list is reported as NoEvents rather
                         // than Success.
