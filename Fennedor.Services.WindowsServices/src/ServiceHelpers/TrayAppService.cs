@@ -96,9 +96,9 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
 
         public bool StartDownloadingUpdate()
         {
-            var r = IpcManager.TrayApp.SendMessage<TrayAppEnum>(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes);
+            var reply = IpcManager.TrayApp.SendMessage<TrayAppEnum>(TrayAppEnum.StartUpdateDownload, TrayAppEnum.Yes);
             // The tray answers Started when the download began; progress polling begins then.
-            if (r == TrayAppEnum.Started)
+            if (reply == TrayAppEnum.Started)
             {
                 StartUpdatePolling();
                 return true;
