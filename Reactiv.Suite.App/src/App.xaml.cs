@@ -490,7 +490,7 @@ namespace Fennedor.Reactiv
             _ = Task.Run(() => ClearOldLockFiles(settings));
 
             // Return tray app running status
-            return ServiceManager.TrayApp.IsTrayAppRunnung;
+            return ServiceManager.TrayApp.IsTrayAppRunning;
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             SetTrayAppPath();
             // Launches the tray program at construction only when it does not answer the running
             // check and a path was found.
-            if (!IsTrayAppRunnung && !string.IsNullOrEmpty(TrayAppPath))
+            if (!IsTrayAppRunning && !string.IsNullOrEmpty(TrayAppPath))
             {
                 StartTrayApp();
             }
@@ -134,7 +134,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
             {
                 // Start errors are logged and swallowed, so callers see a completed task even when
                 // the launch failed.
-                if (!IsTrayAppRunnung && !string.IsNullOrEmpty(TrayAppPath) && File.Exists(TrayAppPath))
+                if (!IsTrayAppRunning && !string.IsNullOrEmpty(TrayAppPath) && File.Exists(TrayAppPath))
                 {
                     try
                     {
@@ -178,7 +178,7 @@ namespace Fennedor.Services.WindowsServices.ServiceHelpers
         /// <summary>
         /// Each read sends a message to the tray program; no answer counts as not running.
         /// </summary>
-        public bool IsTrayAppRunnung { get { return IpcManager.TrayApp.SendMessage<bool>(TrayAppEnum.TrayAppIsRunning, false); } }
+        public bool IsTrayAppRunning { get { return IpcManager.TrayApp.SendMessage<bool>(TrayAppEnum.TrayAppIsRunning, false); } }
         public int IpcPort { get { return TrayAppSettings.IpcPort; } }
 
         public string TrayAppPath { get; private set; }

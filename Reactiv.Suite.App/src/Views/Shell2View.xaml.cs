@@ -573,7 +573,7 @@ namespace Fennedor.Reactiv.Views
             await Task.Delay(0);
 
             // Check TrayAppRunning
-            Fennedor.Reactiv.AppInfo.Instance.TrayAppRunning = ServiceManager.TrayApp.IsTrayAppRunnung;
+            Fennedor.Reactiv.AppInfo.Instance.TrayAppRunning = ServiceManager.TrayApp.IsTrayAppRunning;
             // The prompt is skipped when shutdown is already in progress. Choosing Yes requests a
             // full shutdown, and not just an exit of the app.
             if (Fennedor.Reactiv.AppInfo.Instance.TrayAppRunning == false && appShutdownService.IsShuttingDown == false)
