@@ -83,8 +83,8 @@ namespace Fennedor.Reactiv.Views
                 if (existing.SessionId != sessionId)
                     existing.SessionId = sessionId;
                 existing.LastAngleRadians = e.Angle;
-                existing.LastPosition = ((Tuio11Point)e).Position;
-                await stageView.QueueRotationUpdateAsync(existing, id, e.Angle, ((Tuio11Point)e).Position);
+                existing.LastPosition = e.Position;
+                await stageView.QueueRotationUpdateAsync(existing, id, e.Angle, e.Position);
             }
             else
             {
@@ -93,7 +93,7 @@ namespace Fennedor.Reactiv.Views
                 TuioNet.Demo.MediaItem config = TuioNet.Demo.MediaLookupService.GetMediaItemById(id);
                 if (config == null)
                 {
-                    stageView.ShowTuioDebugMessage(string.Format("TUIO ID:{0} not in tuioData.json", (object)id));
+                    stageView.ShowTuioDebugMessage(string.Format("TUIO ID:{0} not in tuioData.json", id));
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace Fennedor.Reactiv.Views
                         SessionId = sessionId,
                         Config = config,
                         LastAngleRadians = e.Angle,
-                        LastPosition = ((Tuio11Point)e).Position
+                        LastPosition = e.Position
                     };
                     // Indexer assignment, so a stale entry for the same id is replaced rather than
                     // throwing.
@@ -125,9 +125,9 @@ namespace Fennedor.Reactiv.Views
                     // The stack holds each id at most once.
                     if (!stageView._tuioPuckStack.Contains(id))
                         stageView._tuioPuckStack.Add(id);
-                    stageView.ShowTuioDebugMessage(string.Format("TUIO ID:{0} Added", (object)id));
+                    stageView.ShowTuioDebugMessage(string.Format("TUIO ID:{0} Added", id));
                     string spinnerInitialLabel = stageView.BuildInitialTuioSpinnerLabel(state, e.Angle);
-                    await stageView.ExecuteWithTuioSpinnerAsync((Func<Task>)(async () =>
+                    await stageView.ExecuteWithTuioSpinnerAsync(async () =>
                     {
                         StageViewModel viewModel = stageView.GetViewModel();
                         // If the stage or its ScatterView is not ready yet, waits 500 ms once and
@@ -140,12 +140,12 @@ namespace Fennedor.Reactiv.Views
                         }
                         // Base content is spawned first. ApplyRotationContentAsync stacks rotation
                         // content above MaxBaseContentZ, and that value is set here.
-                        await stageView.ApplyBaseContentAsync(state, ((Tuio11Point)e).Position, id);
-                        await stageView.ApplyRotationContentAsync(state, e.Angle, ((Tuio11Point)e).Position, id);
+                        await stageView.ApplyBaseContentAsync(state, e.Position, id);
+                        await stageView.ApplyRotationContentAsync(state, e.Angle, e.Position, id);
                         // Marked initialised only after both base and rotation content have been
                         // applied.
                         state.IsInitialized = true;
-                    }), spinnerInitialLabel);
+                    }, spinnerInitialLabel);
                 }
             }
         }
@@ -174,7 +174,7 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private void OnTuioConfigParseFailed(string filePath, string errorMessage)
         {
-            UIThreadHelper.RunAsync((Func<Task>)(async () =>
+            UIThreadHelper.RunAsync(async () =>
             {
                 // The flag is set and read on the UI thread, and the finally block always clears
                 // it, including when no message box service is registered.
@@ -200,7 +200,7 @@ namespace Fennedor.Reactiv.Views
                 {
                     this._tuioConfigParseDialogVisible = false;
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private void OnAutomationConfigParseFailed(string filePath, string errorMessage)
         {
-            UIThreadHelper.RunAsync((Func<Task>)(async () =>
+            UIThreadHelper.RunAsync(async () =>
             {
                 if (this._automationConfigParseDialogVisible)
                     return;
@@ -233,7 +233,7 @@ namespace Fennedor.Reactiv.Views
                 {
                     this._automationConfigParseDialogVisible = false;
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -247,16 +247,16 @@ namespace Fennedor.Reactiv.Views
             {
                 EventInfo eventInfo = typeof(MediaLookupService).GetEvent("ConfigParseFailed",
                     BindingFlags.Static | BindingFlags.Public);
-                if (eventInfo == (EventInfo)null)
+                if (eventInfo == null)
                     return;
                 // With throwOnBindFailure set to false, a signature mismatch returns null instead
                 // of throwing. In that case nothing is attached.
                 Delegate handler =
-                    Delegate.CreateDelegate(eventInfo.EventHandlerType, (object)this,
+                    Delegate.CreateDelegate(eventInfo.EventHandlerType, this,
                         "OnAutomationConfigParseFailed", false);
                 if (handler == null)
                     return;
-                eventInfo.AddEventHandler((object)null, handler);
+                eventInfo.AddEventHandler(null, handler);
             }
             catch (Exception ex)
             {
@@ -273,14 +273,14 @@ namespace Fennedor.Reactiv.Views
             {
                 EventInfo eventInfo = typeof(MediaLookupService).GetEvent("ConfigParseFailed",
                     BindingFlags.Static | BindingFlags.Public);
-                if (eventInfo == (EventInfo)null)
+                if (eventInfo == null)
                     return;
                 Delegate handler =
-                    Delegate.CreateDelegate(eventInfo.EventHandlerType, (object)this,
+                    Delegate.CreateDelegate(eventInfo.EventHandlerType, this,
                         "OnAutomationConfigParseFailed", false);
                 if (handler == null)
                     return;
-                eventInfo.RemoveEventHandler((object)null, handler);
+                eventInfo.RemoveEventHandler(null, handler);
             }
             catch (Exception ex)
             {
@@ -450,7 +450,7 @@ namespace Fennedor.Reactiv.Views
                 {
                     var instances =
                         state.BaseInstances.Concat<TuioContentInstance>(
-                            (IEnumerable<TuioContentInstance>)state.SubInstances).ToList<TuioContentInstance>();
+                            state.SubInstances).ToList<TuioContentInstance>();
                     await stageView.RemoveContentInstancesAsync(instances);
                 }
                 await stageView.ClearEntireStageAsync();
@@ -471,7 +471,7 @@ namespace Fennedor.Reactiv.Views
             lock (this._automationStateLock)
             {
                 if (!this._automationContentStates.TryGetValue(id, out AutomationContentState automationContentState))
-                    return (AutomationContentState)null;
+                    return null;
                 this._automationContentStates.Remove(id);
                 return automationContentState;
             }
@@ -494,21 +494,21 @@ namespace Fennedor.Reactiv.Views
             {
                 acquiredHere =
                     await TryWaitAutomationGateAsync(stageView._automationGate,
-                        string.Format("InvalidateAutomationStateAsync(id={0})", (object)automationId));
+                        string.Format("InvalidateAutomationStateAsync(id={0})", automationId));
                 if (!acquiredHere)
                     return;
             }
-            stageView.BeginTuioSpinner(string.Format("Automation INVALIDATE ID:{0}", (object)automationId));
+            stageView.BeginTuioSpinner(string.Format("Automation INVALIDATE ID:{0}", automationId));
             try
             {
                 var instances = state.BaseInstances.Concat<TuioContentInstance>(
-                    (IEnumerable<TuioContentInstance>)state.SubInstances).ToList<TuioContentInstance>();
+                    state.SubInstances).ToList<TuioContentInstance>();
                 state.BaseInstances.Clear();
                 state.SubInstances.Clear();
                 state.CurrentSubId = new int?();
                 await stageView.RemoveContentInstancesAsync(instances);
                 stageView.ShowTuioDebugMessage(string.Format("Automation ID:{0} cache invalidated ({1})",
-                    (object)automationId, (object)reason));
+                    automationId, reason));
             }
             finally
             {
@@ -560,9 +560,9 @@ namespace Fennedor.Reactiv.Views
             {
                 PropertyInfo property =
                     source.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
-                if (property == (PropertyInfo)null)
+                if (property == null)
                     return new double?();
-                object obj = property.GetValue(source, (object[])null);
+                object obj = property.GetValue(source, null);
                 switch (obj)
                 {
                     case null:
@@ -570,20 +570,20 @@ namespace Fennedor.Reactiv.Views
                     case double d:
                         return new double?(d);
                     case float num1:
-                        return new double?((double)num1);
+                        return new double?(num1);
                     case Decimal num2:
                         return new double?((double)num2);
                     case int num3:
-                        return new double?((double)num3);
+                        return new double?(num3);
                     case long num4:
-                        return new double?((double)num4);
+                        return new double?(num4);
                     case short num5:
-                        return new double?((double)num5);
+                        return new double?(num5);
                     default:
                         double result;
                         return !double.TryParse(
-                            Convert.ToString(obj, (IFormatProvider)CultureInfo.InvariantCulture),
-                            NumberStyles.Float, (IFormatProvider)CultureInfo.InvariantCulture, out result)
+                            Convert.ToString(obj, CultureInfo.InvariantCulture),
+                            NumberStyles.Float, CultureInfo.InvariantCulture, out result)
                             ? new double?()
                             : new double?(result);
                 }
@@ -600,30 +600,30 @@ namespace Fennedor.Reactiv.Views
         private static string TryGetOptionalStringProperty(object source, string propertyName)
         {
             if (source == null || string.IsNullOrWhiteSpace(propertyName))
-                return (string)null;
+                return null;
             try
             {
                 PropertyInfo property =
                     source.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
-                return !(property == (PropertyInfo)null) ? property.GetValue(source, (object[])null) as string : null;
+                return !(property == null) ? property.GetValue(source, null) as string : null;
             }
             catch
             {
             }
-            return (string)null;
+            return null;
         }
 
         private TuioContentDefinition ConvertToTuioContent(ContentDefinition definition)
         {
             if (definition == null)
-                return (TuioContentDefinition)null;
+                return null;
             // The content type is "layout" only when it matches case-insensitively. Anything else
             // is treated as media.
             bool isLayout = string.Equals(definition.ContentType, "layout", StringComparison.OrdinalIgnoreCase);
-            double? numericProperty1 = StageView.TryGetOptionalNumericProperty((object)definition, "Scale");
+            double? numericProperty1 = StageView.TryGetOptionalNumericProperty(definition, "Scale");
             // A missing, zero or negative Scale becomes 1.0. A missing ZOffset becomes 0.
             double num = numericProperty1.HasValue && numericProperty1.Value > 0.0 ? numericProperty1.Value : 1.0;
-            double valueOrDefault = StageView.TryGetOptionalNumericProperty((object)definition, "ZOffset")
+            double valueOrDefault = StageView.TryGetOptionalNumericProperty(definition, "ZOffset")
                 .GetValueOrDefault();
             TuioContentDefinition tuioContent = new TuioContentDefinition()
             {
@@ -636,16 +636,16 @@ namespace Fennedor.Reactiv.Views
             };
             // Position is text in the form "x,y" with invariant numbers, so " 0.5, 0.25" gives
             // (0.5, 0.25). Any other shape, such as "1,2,3", leaves the (-1, -1) default.
-            string str = StageView.TryGetOptionalStringProperty((object)definition, "Position");
+            string str = StageView.TryGetOptionalStringProperty(definition, "Position");
             if (!string.IsNullOrWhiteSpace(str))
             {
                 string[] strArray = str.Split(',');
                 double x;
                 double y;
                 if (strArray.Length == 2 && double.TryParse(strArray[0].Trim(),
-                    NumberStyles.Float, (IFormatProvider)CultureInfo.InvariantCulture, out x) &&
+                    NumberStyles.Float, CultureInfo.InvariantCulture, out x) &&
                     double.TryParse(strArray[1].Trim(),
-                        NumberStyles.Float, (IFormatProvider)CultureInfo.InvariantCulture, out y))
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out y))
                     tuioContent.Position = new Point(x, y);
             }
             return tuioContent;
@@ -682,8 +682,8 @@ namespace Fennedor.Reactiv.Views
             if (!this._activeTuioPucks.TryGetValue(id, out TuioPuckState state))
                 return;
             state.LastAngleRadians = e.Angle;
-            state.LastPosition = ((Tuio11Point)e).Position;
-            await this.QueueRotationUpdateAsync(state, id, e.Angle, ((Tuio11Point)e).Position);
+            state.LastPosition = e.Position;
+            await this.QueueRotationUpdateAsync(state, id, e.Angle, e.Position);
         }
 
         private async Task HandleTuioObjectRemovedAsync(Tuio11Object e)
@@ -705,7 +705,7 @@ namespace Fennedor.Reactiv.Views
                 return;
             List<TuioContentInstance> instances =
                 await this.SpawnContentAsync(state.Config.BaseContent, tuioPosition, state.BaseZTier, true);
-            state.BaseContent.AddRange((IEnumerable<TuioContentInstance>)instances);
+            state.BaseContent.AddRange(instances);
             string label = this.BuildTuioContentSpinnerLabel(puckId, state.Config.BaseContent, null);
             if (!string.IsNullOrWhiteSpace(label))
                 this.UpdateTuioSpinnerMessage(label);
@@ -765,7 +765,7 @@ namespace Fennedor.Reactiv.Views
                 // BaseZTier, because the capture below uses BaseZTier. With BaseZTier 10,
                 // MaxBaseContentZ 12 and offsets -2 and 0, they become 0 and 2, then 3 and 5. That
                 // gives final z values of 13 and 15.
-                double val1 = instances.Min<TuioContentInstance>((Func<TuioContentInstance, double>)(x => x.ZOffset));
+                double val1 = instances.Min<TuioContentInstance>(x => x.ZOffset);
                 if (val1 < 0.0)
                 {
                     for (int index = 0; index < instances.Count; ++index)
@@ -799,7 +799,7 @@ namespace Fennedor.Reactiv.Views
                 }
                 await this.CaptureScatterItemsAsync(instances, state.BaseZTier);
             }
-            state.RotationContent.AddRange((IEnumerable<TuioContentInstance>)instances);
+            state.RotationContent.AddRange(instances);
             string label = this.BuildTuioContentSpinnerLabel(puckId, mapping.Content, null);
             if (string.IsNullOrWhiteSpace(label))
                 return;
@@ -820,7 +820,7 @@ namespace Fennedor.Reactiv.Views
             if (StageView.IsLayoutContent(content))
             {
                 List<TuioContentInstance> layoutInstances = await this.SpawnLayoutContentAsync(content, baseZ);
-                instances.AddRange((IEnumerable<TuioContentInstance>)layoutInstances);
+                instances.AddRange(layoutInstances);
             }
             else
             {
