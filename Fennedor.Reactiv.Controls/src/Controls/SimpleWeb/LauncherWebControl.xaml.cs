@@ -185,15 +185,15 @@ namespace Fennedor.Reactiv.Controls.SimpleWeb
                         {
                             // Navigation waits until the browser is initialised. If waiting fails,
                             // the key press is dropped.
-                            bool val1 = await WebService.WaitForBrowserIniitialization(ViewModel);
-                            if (!val1)
+                            bool browserReady = await WebService.WaitForBrowserIniitialization(ViewModel);
+                            if (!browserReady)
                             {
                                 return;
                             }
                             try
                             {
-                                bool val2 = await ServiceManager.Network.HasInternet();
-                                if (!val2)
+                                bool hasInternet = await ServiceManager.Network.HasInternet();
+                                if (!hasInternet)
                                 {
                                     await (Locator.Current.GetService<IStandardMessageBoxService>()).ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("NoInternet"), LocalizationProviderHelper.GetLocalizedValue<string>("ConnectionError"), StandardMessageBoxButton.OK, StandardMessageBoxImage.Error, true);
                                 }
@@ -285,17 +285,17 @@ namespace Fennedor.Reactiv.Controls.SimpleWeb
                 ViewModel.WhenAnyValue(x => x.UpdatedAddress)
                     .Subscribe(redirectedAddress =>
                     {
-                        bool val1 = false;
+                        bool isBookmarked = false;
                         foreach (string bookMark in ViewModel.BookMarks)
                         {
                             if(redirectedAddress == bookMark)
                             {
                                 FavouritesIcon.Kind = PackIconKind.Bookmark;
-                                val1 = true;
+                                isBookmarked = true;
                                 break;
                             }
                         }
-                        if(!val1)
+                        if(!isBookmarked)
                         {
                             FavouritesIcon.Kind = PackIconKind.BookmarkOutline;
                         }
@@ -320,8 +320,8 @@ namespace Fennedor.Reactiv.Controls.SimpleWeb
                                 // The browser host only exists after initialisation, so the mute
                                 // change waits for it. Any failure leaves the mute state as it
                                 // was.
-                                bool val1 = await WebService.WaitForBrowserIniitialization(ViewModel);
-                                if (!val1)
+                                bool browserReady = await WebService.WaitForBrowserIniitialization(ViewModel);
+                                if (!browserReady)
                                     return;
                                 if (!IsBrowserReady(out var browser))
                                     return;
@@ -431,22 +431,22 @@ namespace Fennedor.Reactiv.Controls.SimpleWeb
                 ViewModel.ImportURLCommand.Subscribe(async x =>
 
                 {
-                    string byWeb1 = null;
-                    bool val1;
+                    string importName = null;
+                    bool hasAddress;
                     
                     // An empty page title falls back to a fixed default name.
                     if (!(string.IsNullOrEmpty(ViewModel.Title)))
                     {
-                        byWeb1 = ViewModel.Title;
+                        importName = ViewModel.Title;
 
                     }
                     else
                     {
-                        byWeb1 = "Website_Link";
+                        importName = "Website_Link";
                     }
                     var dialog = new WebImportDialogViewModel
                     {
-                        ImportFileName = byWeb1.Substring(0, Math.Min(byWeb1.Length, MAXURLHEADERLENGTH))
+                        ImportFileName = importName.Substring(0, Math.Min(importName.Length, MAXURLHEADERLENGTH))
                     };
                     
                     IDialogHostService service = Splat.Locator.Current.GetService<IDialogHostService>();
@@ -458,8 +458,8 @@ namespace Fennedor.Reactiv.Controls.SimpleWeb
                         ViewModel.IsImportingURL = false;
                         return;
                     }
-                    val1 = !string.IsNullOrWhiteSpace(ViewModel.Address);
-                    if (val1)
+                    hasAddress = !string.IsNullOrWhiteSpace(ViewModel.Address);
+                    if (hasAddress)
                     { 
                         String result = await WebHelper.AddWebViewToMediaLibrary(ViewModel.Address, dialog.ImportFileName);
                         
