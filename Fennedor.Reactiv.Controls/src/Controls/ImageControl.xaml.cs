@@ -222,15 +222,15 @@ namespace Fennedor.Reactiv.Controls
                     // RefreshMediaImage.
                     if (properties != null && properties.ContainsQuery(orientationQuery))
                     {
-                        object val = properties.GetQuery(orientationQuery);
-                        if (val != null)
+                        object orientation = properties.GetQuery(orientationQuery);
+                        if (orientation != null)
                         {
 
                             // EXIF orientation 6 and 8 mean the picture is stored turned a
                             // quarter, so the displayed size swaps the pixel width and height. For
                             // example, 4000x3000 stored pixels with value 6 give an original size
                             // of 3000x4000.
-                            if ((ushort)val == 6 || (ushort)val == 8)
+                            if ((ushort)orientation == 6 || (ushort)orientation == 8)
                             {
                                 //Here we have to invert if the image was rotated
                                 originalSize.Width = bitmapFrame.PixelHeight;
@@ -406,11 +406,11 @@ namespace Fennedor.Reactiv.Controls
                                 var properties = bitmapFrame.Metadata as BitmapMetadata;
                                 if (properties != null && properties.ContainsQuery(orientationQuery))
                                 {
-                                    object val = properties.GetQuery(orientationQuery);
-                                    if (val != null)
+                                    object orientation = properties.GetQuery(orientationQuery);
+                                    if (orientation != null)
                                     {
 
-                                        if ((ushort)val == 6 || (ushort)val == 8)
+                                        if ((ushort)orientation == 6 || (ushort)orientation == 8)
                                         {
                                             //Here we have to invert if the image was rotated
                                             originalSize.Width = bitmapFrame.PixelHeight;
