@@ -229,8 +229,7 @@ namespace Fennedor.Reactiv.Views
                     {
                         // Pages[PageId] assumes the sorted list holds PageIds 0..n-1 in order.
                         Pages.Sort((page1, page2) => page1.ViewModel.PageId.CompareTo(page2.ViewModel.PageId));
-                        var val = previewPage.PageId;
-                        var selectedPage = Pages[val];
+                        var selectedPage = Pages[previewPage.PageId];
 
                         ZoomPage(selectedPage, scribbleSheet);
                         // Reset so choosing the same preview again still raises a change.
