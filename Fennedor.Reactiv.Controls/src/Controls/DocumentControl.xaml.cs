@@ -2084,8 +2084,7 @@ namespace Fennedor.Reactiv.Controls
                 return Windows.Foundation.Rect.Empty;
             }
 
-            var xReactiv = new Windows.Foundation.Rect(offset2.X, offset2.Y, offset3.X, offset3.Y);
-            return xReactiv;
+            return new Windows.Foundation.Rect(offset2.X, offset2.Y, offset3.X, offset3.Y);
         }
 
         /// <summary>
