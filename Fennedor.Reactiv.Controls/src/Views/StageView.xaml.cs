@@ -562,27 +562,27 @@ namespace Fennedor.Reactiv.Views
                     source.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
                 if (property == null)
                     return new double?();
-                object obj = property.GetValue(source, null);
-                switch (obj)
+                object value = property.GetValue(source, null);
+                switch (value)
                 {
                     case null:
                         return new double?();
                     case double d:
                         return new double?(d);
-                    case float num1:
-                        return new double?(num1);
-                    case Decimal num2:
-                        return new double?((double)num2);
-                    case int num3:
-                        return new double?(num3);
-                    case long num4:
-                        return new double?(num4);
-                    case short num5:
-                        return new double?(num5);
+                    case float floatValue:
+                        return new double?(floatValue);
+                    case Decimal decimalValue:
+                        return new double?((double)decimalValue);
+                    case int intValue:
+                        return new double?(intValue);
+                    case long longValue:
+                        return new double?(longValue);
+                    case short shortValue:
+                        return new double?(shortValue);
                     default:
                         double result;
                         return !double.TryParse(
-                            Convert.ToString(obj, CultureInfo.InvariantCulture),
+                            Convert.ToString(value, CultureInfo.InvariantCulture),
                             NumberStyles.Float, CultureInfo.InvariantCulture, out result)
                             ? new double?()
                             : new double?(result);
@@ -620,10 +620,10 @@ namespace Fennedor.Reactiv.Views
             // The content type is "layout" only when it matches case-insensitively. Anything else
             // is treated as media.
             bool isLayout = string.Equals(definition.ContentType, "layout", StringComparison.OrdinalIgnoreCase);
-            double? numericProperty1 = StageView.TryGetOptionalNumericProperty(definition, "Scale");
+            double? scaleValue = StageView.TryGetOptionalNumericProperty(definition, "Scale");
             // A missing, zero or negative Scale becomes 1.0. A missing ZOffset becomes 0.
-            double num = numericProperty1.HasValue && numericProperty1.Value > 0.0 ? numericProperty1.Value : 1.0;
-            double valueOrDefault = StageView.TryGetOptionalNumericProperty(definition, "ZOffset")
+            double scale = scaleValue.HasValue && scaleValue.Value > 0.0 ? scaleValue.Value : 1.0;
+            double zOffset = StageView.TryGetOptionalNumericProperty(definition, "ZOffset")
                 .GetValueOrDefault();
             TuioContentDefinition tuioContent = new TuioContentDefinition()
             {
@@ -631,20 +631,20 @@ namespace Fennedor.Reactiv.Views
                 LayoutName = definition.LayoutName,
                 MediaPath = this.ResolveAutomationMediaPath(definition.MediaPath),
                 Position = new Point(-1.0, -1.0),
-                Scale = num,
-                ZOffset = valueOrDefault
+                Scale = scale,
+                ZOffset = zOffset
             };
             // Position is text in the form "x,y" with invariant numbers, so " 0.5, 0.25" gives
             // (0.5, 0.25). Any other shape, such as "1,2,3", leaves the (-1, -1) default.
-            string str = StageView.TryGetOptionalStringProperty(definition, "Position");
-            if (!string.IsNullOrWhiteSpace(str))
+            string position = StageView.TryGetOptionalStringProperty(definition, "Position");
+            if (!string.IsNullOrWhiteSpace(position))
             {
-                string[] strArray = str.Split(',');
+                string[] parts = position.Split(',');
                 double x;
                 double y;
-                if (strArray.Length == 2 && double.TryParse(strArray[0].Trim(),
+                if (parts.Length == 2 && double.TryParse(parts[0].Trim(),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out x) &&
-                    double.TryParse(strArray[1].Trim(),
+                    double.TryParse(parts[1].Trim(),
                         NumberStyles.Float, CultureInfo.InvariantCulture, out y))
                     tuioContent.Position = new Point(x, y);
             }
@@ -714,9 +714,9 @@ namespace Fennedor.Reactiv.Views
             state.MaxBaseContentZ = (int)state.BaseZTier;
             foreach (TuioContentInstance instance in instances)
             {
-                int num = (int)Math.Round(state.BaseZTier + instance.ZOffset);
-                if (num > state.MaxBaseContentZ)
-                    state.MaxBaseContentZ = num;
+                int roundedZ = (int)Math.Round(state.BaseZTier + instance.ZOffset);
+                if (roundedZ > state.MaxBaseContentZ)
+                    state.MaxBaseContentZ = roundedZ;
             }
         }
 
@@ -765,13 +765,13 @@ namespace Fennedor.Reactiv.Views
                 // BaseZTier, because the capture below uses BaseZTier. With BaseZTier 10,
                 // MaxBaseContentZ 12 and offsets -2 and 0, they become 0 and 2, then 3 and 5. That
                 // gives final z values of 13 and 15.
-                double val1 = instances.Min<TuioContentInstance>(x => x.ZOffset);
-                if (val1 < 0.0)
+                double minZOffset = instances.Min<TuioContentInstance>(x => x.ZOffset);
+                if (minZOffset < 0.0)
                 {
                     for (int index = 0; index < instances.Count; ++index)
                     {
                         TuioContentInstance instance = instances[index];
-                        double zOffset = instance.ZOffset - val1;
+                        double zOffset = instance.ZOffset - minZOffset;
                         bool isWebcam = instance.IsWebcam;
                         Guid viewModelId = instance.ViewModelId;
                         instances[index] =
