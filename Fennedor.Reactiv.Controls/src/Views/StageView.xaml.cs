@@ -34,18 +34,17 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private void OnTuioConfigReloaded(object sender, EventArgs e)
         {
-            StageView stageView = this;
-            stageView.Dispatcher.Invoke<Task>(async () =>
+            this.Dispatcher.Invoke<Task>(async () =>
             {
                 // If no shell content view model is set on the view or registered in the locator,
                 // there is nowhere to show the spinner, so the reload is skipped.
-                if ((stageView._shellContentViewModel ?? Locator.Current.GetService<IShellContentViewModel>()) == null)
+                if ((this._shellContentViewModel ?? Locator.Current.GetService<IShellContentViewModel>()) == null)
                     return;
-                stageView.BeginTuioSpinner("TUIO config reloaded");
+                this.BeginTuioSpinner("TUIO config reloaded");
                 try
                 {
                     try {
-                        await stageView.RefreshActiveTuioPucksForNewConfigAsync("TUIO config reloaded");
+                        await this.RefreshActiveTuioPucksForNewConfigAsync("TUIO config reloaded");
                     }
                     catch (Exception ex)
                     {
@@ -57,7 +56,7 @@ namespace Fennedor.Reactiv.Views
                     // refresh throws, so a quick reload still shows briefly before EndTuioSpinner
                     // hides it.
                     await Task.Delay(750);
-                    stageView.EndTuioSpinner();
+                    this.EndTuioSpinner();
                 }
             });
         }
@@ -68,23 +67,22 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private async Task HandleTuioObjectAddedAsync(Tuio11Object e)
         {
-            StageView stageView = this;
-            await stageView.EnsureTuioWorkspaceUpToDateAsync();
+            await this.EnsureTuioWorkspaceUpToDateAsync();
             int id = (int)e.SymbolId;
             long sessionId = (long)e.SessionId;
             // A known id usually means the puck was lifted and put down again. Its pending removal
             // is cancelled and its content is kept. Only the session, angle and position are
             // refreshed.
-            if (stageView._activeTuioPucks.TryGetValue(id, out TuioPuckState existing))
+            if (this._activeTuioPucks.TryGetValue(id, out TuioPuckState existing))
             {
-                stageView.CancelPendingRemoval(existing);
+                this.CancelPendingRemoval(existing);
                 // Takes the new session id so the later removal check in
                 // HandleTuioObjectRemovedAsync matches this session, not the old one.
                 if (existing.SessionId != sessionId)
                     existing.SessionId = sessionId;
                 existing.LastAngleRadians = e.Angle;
                 existing.LastPosition = e.Position;
-                await stageView.QueueRotationUpdateAsync(existing, id, e.Angle, e.Position);
+                await this.QueueRotationUpdateAsync(existing, id, e.Angle, e.Position);
             }
             else
             {
@@ -93,7 +91,7 @@ namespace Fennedor.Reactiv.Views
                 TuioNet.Demo.MediaItem config = TuioNet.Demo.MediaLookupService.GetMediaItemById(id);
                 if (config == null)
                 {
-                    stageView.ShowTuioDebugMessage(string.Format("TUIO ID:{0} not in tuioData.json", id));
+                    this.ShowTuioDebugMessage(string.Format("TUIO ID:{0} not in tuioData.json", id));
                 }
                 else
                 {
@@ -110,7 +108,7 @@ namespace Fennedor.Reactiv.Views
                     // ClearOnStart empties the stage before this puck's state is registered, so
                     // the clear cannot remove the content this puck is about to spawn.
                     if (config.ClearOnStart)
-                        await stageView.ClearEntireStageAsync();
+                        await this.ClearEntireStageAsync();
                     TuioPuckState state = new TuioPuckState()
                     {
                         PuckId = id,
@@ -121,27 +119,27 @@ namespace Fennedor.Reactiv.Views
                     };
                     // Indexer assignment, so a stale entry for the same id is replaced rather than
                     // throwing.
-                    stageView._activeTuioPucks[id] = state;
+                    this._activeTuioPucks[id] = state;
                     // The stack holds each id at most once.
-                    if (!stageView._tuioPuckStack.Contains(id))
-                        stageView._tuioPuckStack.Add(id);
-                    stageView.ShowTuioDebugMessage(string.Format("TUIO ID:{0} Added", id));
-                    string spinnerInitialLabel = stageView.BuildInitialTuioSpinnerLabel(state, e.Angle);
-                    await stageView.ExecuteWithTuioSpinnerAsync(async () =>
+                    if (!this._tuioPuckStack.Contains(id))
+                        this._tuioPuckStack.Add(id);
+                    this.ShowTuioDebugMessage(string.Format("TUIO ID:{0} Added", id));
+                    string spinnerInitialLabel = this.BuildInitialTuioSpinnerLabel(state, e.Angle);
+                    await this.ExecuteWithTuioSpinnerAsync(async () =>
                     {
-                        StageViewModel viewModel = stageView.GetViewModel();
+                        StageViewModel viewModel = this.GetViewModel();
                         // If the stage or its ScatterView is not ready yet, waits 500 ms once and
                         // fetches the view model again. Content is applied either way after that
                         // single retry.
                         if ((viewModel != null ? (viewModel.ScatterView != null ? 1 : 0) : 0) == 0)
                         {
                             await Task.Delay(500);
-                            viewModel = stageView.GetViewModel();
+                            viewModel = this.GetViewModel();
                         }
                         // Base content is spawned first. ApplyRotationContentAsync stacks rotation
                         // content above MaxBaseContentZ, and that value is set here.
-                        await stageView.ApplyBaseContentAsync(state, e.Position, id);
-                        await stageView.ApplyRotationContentAsync(state, e.Angle, e.Position, id);
+                        await this.ApplyBaseContentAsync(state, e.Position, id);
+                        await this.ApplyRotationContentAsync(state, e.Angle, e.Position, id);
                         // Marked initialised only after both base and rotation content have been
                         // applied.
                         state.IsInitialized = true;
@@ -349,18 +347,17 @@ namespace Fennedor.Reactiv.Views
 
         private void OnAutomationConfigReloaded(object sender, EventArgs e)
         {
-            StageView stageView = this;
             // Marshals to the UI thread. Errors are swallowed so a bad reload does not escape into
             // the watcher's event.
-            stageView.Dispatcher.Invoke<Task>(async () =>
+            this.Dispatcher.Invoke<Task>(async () =>
             {
                 try
                 {
-                    await stageView.EnsureTuioWorkspaceUpToDateAsync();
-                    string configFileName = string.IsNullOrWhiteSpace(stageView._automationConfigPath)
+                    await this.EnsureTuioWorkspaceUpToDateAsync();
+                    string configFileName = string.IsNullOrWhiteSpace(this._automationConfigPath)
                         ? "mediaConfig.json"
-                        : Path.GetFileName(stageView._automationConfigPath);
-                    await stageView.RefreshActiveAutomationForNewConfigAsync("Automation CONFIG RELOAD (" +
+                        : Path.GetFileName(this._automationConfigPath);
+                    await this.RefreshActiveAutomationForNewConfigAsync("Automation CONFIG RELOAD (" +
                         configFileName + ") -> refreshed");
                 }
                 catch (Exception ex)
@@ -433,33 +430,32 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private async Task HandleAutomationAllClearedAsync()
         {
-            StageView stageView = this;
-            if (!await TryWaitAutomationGateAsync(stageView._automationGate,
+            if (!await TryWaitAutomationGateAsync(this._automationGate,
                     "HandleAutomationAllClearedAsync()"))
                 return;
-            stageView.BeginTuioSpinner("Automation CLEAR ALL");
+            this.BeginTuioSpinner("Automation CLEAR ALL");
             try
             {
                 List<AutomationContentState> diffs;
-                lock (stageView._automationStateLock)
+                lock (this._automationStateLock)
                 {
-                    diffs = stageView._automationContentStates.Values.ToList<AutomationContentState>();
-                    stageView._automationContentStates.Clear();
+                    diffs = this._automationContentStates.Values.ToList<AutomationContentState>();
+                    this._automationContentStates.Clear();
                 }
                 foreach (AutomationContentState state in diffs)
                 {
                     var instances =
                         state.BaseInstances.Concat<TuioContentInstance>(
                             state.SubInstances).ToList<TuioContentInstance>();
-                    await stageView.RemoveContentInstancesAsync(instances);
+                    await this.RemoveContentInstancesAsync(instances);
                 }
-                await stageView.ClearEntireStageAsync();
-                stageView.ShowTuioDebugMessage("Automation CLEAR ALL");
+                await this.ClearEntireStageAsync();
+                this.ShowTuioDebugMessage("Automation CLEAR ALL");
             }
             finally
             {
-                stageView.EndTuioSpinner();
-                stageView._automationGate.Release();
+                this.EndTuioSpinner();
+                this._automationGate.Release();
             }
         }
 
@@ -484,7 +480,6 @@ namespace Fennedor.Reactiv.Views
         private async Task InvalidateAutomationStateAsync(int automationId, AutomationContentState state,
             string reason, bool gateAlreadyHeld = false)
         {
-            StageView stageView = this;
             if (state == null)
                 return;
             // acquiredHere stays false when the caller already holds the gate, so the finally
@@ -493,12 +488,12 @@ namespace Fennedor.Reactiv.Views
             if (!gateAlreadyHeld)
             {
                 acquiredHere =
-                    await TryWaitAutomationGateAsync(stageView._automationGate,
+                    await TryWaitAutomationGateAsync(this._automationGate,
                         string.Format("InvalidateAutomationStateAsync(id={0})", automationId));
                 if (!acquiredHere)
                     return;
             }
-            stageView.BeginTuioSpinner(string.Format("Automation INVALIDATE ID:{0}", automationId));
+            this.BeginTuioSpinner(string.Format("Automation INVALIDATE ID:{0}", automationId));
             try
             {
                 var instances = state.BaseInstances.Concat<TuioContentInstance>(
@@ -506,15 +501,15 @@ namespace Fennedor.Reactiv.Views
                 state.BaseInstances.Clear();
                 state.SubInstances.Clear();
                 state.CurrentSubId = new int?();
-                await stageView.RemoveContentInstancesAsync(instances);
-                stageView.ShowTuioDebugMessage(string.Format("Automation ID:{0} cache invalidated ({1})",
+                await this.RemoveContentInstancesAsync(instances);
+                this.ShowTuioDebugMessage(string.Format("Automation ID:{0} cache invalidated ({1})",
                     automationId, reason));
             }
             finally
             {
-                stageView.EndTuioSpinner();
+                this.EndTuioSpinner();
                 if (!gateAlreadyHeld & acquiredHere)
-                    stageView._automationGate.Release();
+                    this._automationGate.Release();
             }
         }
 
