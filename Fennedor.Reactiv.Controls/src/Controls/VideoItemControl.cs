@@ -1446,7 +1446,7 @@ namespace Fennedor.Reactiv.Controls
 				new Action(() =>
 				{
 					if (videoItemControl != null && videoItemControl.MediaPlayer != null)
-						videoItemControl.MediaPlayer.SpeedRatio = (double)videoItemControl.SpeedRatio;
+						videoItemControl.MediaPlayer.SpeedRatio = videoItemControl.SpeedRatio;
 				}));
 		}
 

@@ -421,8 +421,8 @@ namespace Fennedor.Reactiv.Views
                     var threshold = playerSettings.DoubleClickDragCancelThreshold;
 
                     bool dragging = LibraryDragDrop.IsDragging();
-                    bool xMovedOverThreshold = Math.Abs(itemMouseDownPos.X - evtPos.X) >= (double)threshold;
-                    bool yMovedOverThreshold = Math.Abs(itemMouseDownPos.Y - evtPos.Y) >= (double)threshold;
+                    bool xMovedOverThreshold = Math.Abs(itemMouseDownPos.X - evtPos.X) >= threshold;
+                    bool yMovedOverThreshold = Math.Abs(itemMouseDownPos.Y - evtPos.Y) >= threshold;
 
                     // check movement distance relative to x,y positions
                     if (dragging || xMovedOverThreshold || yMovedOverThreshold)
