@@ -773,12 +773,12 @@ namespace Fennedor.Reactiv.Controls {
 			// Snap to the nearest multiple of 90° when within the threshold. For example, 93°
 			// rounds to 1 and gives a correction of 3°, which is prepended about the item centre
 			// so the centre stays in place.
-			double closestSnapAngle = (Math.Round(angle / 90));
-			if(Math.Abs(angle) > Math.Abs(closestSnapAngle * 90) - CONTENT_SNAP_ANGLE_THRESHOLD
-				&& Math.Abs(angle) < Math.Abs(closestSnapAngle * 90) + CONTENT_SNAP_ANGLE_THRESHOLD) {
+			double closestSnapAngle = (Math.Round(angle / CONTENT_SNAP_ANGLE));
+			if(Math.Abs(angle) > Math.Abs(closestSnapAngle * CONTENT_SNAP_ANGLE) - CONTENT_SNAP_ANGLE_THRESHOLD
+				&& Math.Abs(angle) < Math.Abs(closestSnapAngle * CONTENT_SNAP_ANGLE) + CONTENT_SNAP_ANGLE_THRESHOLD) {
 
-					rotation += angle - closestSnapAngle * 90;  // ViewModel Rotation
-					newMatrix.RotateAtPrepend(angle - closestSnapAngle * 90, ActualWidth / 2, ActualHeight / 2);
+					rotation += angle - closestSnapAngle * CONTENT_SNAP_ANGLE;  // ViewModel Rotation
+					newMatrix.RotateAtPrepend(angle - closestSnapAngle * CONTENT_SNAP_ANGLE, ActualWidth / 2, ActualHeight / 2);
 
 				// tcs completes only when the animation does, so callers that await this method
 				// see the final position. The branch without a snap completes it immediately.
@@ -809,11 +809,11 @@ namespace Fennedor.Reactiv.Controls {
 			
 			double angle = Math.Atan2(renderMatrix.M21, renderMatrix.M11) * 180 / Math.PI;
 
-			double closestSnapAngle = (Math.Round(angle / 90));
-			if(Math.Abs(angle) > Math.Abs(closestSnapAngle * 90) - CONTENT_SNAP_ANGLE_THRESHOLD
-				&& Math.Abs(angle) < Math.Abs(closestSnapAngle * 90) + CONTENT_SNAP_ANGLE_THRESHOLD) {
+			double closestSnapAngle = (Math.Round(angle / CONTENT_SNAP_ANGLE));
+			if(Math.Abs(angle) > Math.Abs(closestSnapAngle * CONTENT_SNAP_ANGLE) - CONTENT_SNAP_ANGLE_THRESHOLD
+				&& Math.Abs(angle) < Math.Abs(closestSnapAngle * CONTENT_SNAP_ANGLE) + CONTENT_SNAP_ANGLE_THRESHOLD) {
 
-				fixedMatrix.RotateAtPrepend(angle - closestSnapAngle * 90, centerX, centerY);
+				fixedMatrix.RotateAtPrepend(angle - closestSnapAngle * CONTENT_SNAP_ANGLE, centerX, centerY);
 			}
 
 			return fixedMatrix;
