@@ -436,13 +436,13 @@ namespace Fennedor.Reactiv.Views
             this.BeginTuioSpinner("Automation CLEAR ALL");
             try
             {
-                List<AutomationContentState> diffs;
+                List<AutomationContentState> snapshot;
                 lock (this._automationStateLock)
                 {
-                    diffs = this._automationContentStates.Values.ToList<AutomationContentState>();
+                    snapshot = this._automationContentStates.Values.ToList<AutomationContentState>();
                     this._automationContentStates.Clear();
                 }
-                foreach (AutomationContentState state in diffs)
+                foreach (AutomationContentState state in snapshot)
                 {
                     var instances =
                         state.BaseInstances.Concat<TuioContentInstance>(
