@@ -169,9 +169,9 @@ namespace Fennedor.Reactiv.DirectX
         /// Both paths end in Release, so the disposing flag changes nothing here.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-            if (A_0)
+            if (disposing)
 			{
                 this.Release();
             }

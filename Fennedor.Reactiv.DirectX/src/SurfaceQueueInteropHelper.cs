@@ -238,9 +238,9 @@ namespace Fennedor.Reactiv.DirectX
         /// leaves the handle open.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
 				this.ReleaseAll();
             }

@@ -70,9 +70,9 @@ namespace Fennedor.Reactiv.DirectX
         /// <summary>
         /// The helper is released only on the disposing path.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-            if (A_0)
+            if (disposing)
 			{
 				this.ReleaseHelper();
 			}
