@@ -60,10 +60,9 @@ namespace evmenia.airmirror.managed.sdk
 				l_ptrNativeAirMirrorApiInstance->Dispose();
 				Marshal.FreeHGlobal((IntPtr)l_ptrNativeAirMirrorApiInstance);
 			}
-			var val = (IntPtr)0;
             // Zeroing the pointer makes a second dispose skip the null-checked release, so the
             // block is never freed twice.
-            m_private_instance = val;
+            m_private_instance = IntPtr.Zero;
 
 			GC.KeepAlive(this);
 		}

@@ -42,13 +42,11 @@ Module1.pv(private_instance);
 }
 public unsafe Int32 ResumeBroadcast( ) {
 evmenia.googlemirror.sdk.GoogleMirrorApi *private_instance = (evmenia.googlemirror.sdk.GoogleMirrorApi* )m_private_instance.ToPointer();
-var returnValue = Module1.px(private_instance);
-return returnValue;
+return Module1.px(private_instance);
 }
 public unsafe Int32 StopBroadcast( ) {
 evmenia.googlemirror.sdk.GoogleMirrorApi *private_instance = (evmenia.googlemirror.sdk.GoogleMirrorApi* )m_private_instance.ToPointer();
-var returnValue = Module1.py(private_instance);
-return returnValue;
+return Module1.py(private_instance);
 }
             protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) {
                 // The native engine is freed only on the disposing path.

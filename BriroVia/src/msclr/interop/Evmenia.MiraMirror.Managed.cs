@@ -48,8 +48,7 @@ namespace msclr.interop
         {
             // Copies the string into unmanaged memory as null-terminated UTF-16; the pointer
             // written to the caller stays valid only until this marshaler is disposed.
-            IntPtr _local_handle = Marshal.StringToHGlobalUni(_from_object);
-            this._ip = _local_handle;
+            this._ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)this._ip.ToPointer();
         }
 
@@ -233,8 +232,7 @@ namespace evmenia.miramirror.@managed.sdk
 
         public void Dispose()
         {
-            bool flag = true;
-            this.Dispose(flag);
+            this.Dispose(true);
             GC.SuppressFinalize(this);
         }
     }
