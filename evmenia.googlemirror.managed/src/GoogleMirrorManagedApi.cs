@@ -34,7 +34,7 @@ namespace evmenia.googlemirror.@managed
                 }
                 // Zeroing the handle makes a second Dispose a no-op instead of freeing the same
                 // memory twice.
-                m_private_instance = (IntPtr)0;
+                m_private_instance = IntPtr.Zero;
             }
         public unsafe void CloseServer( ) {
 evmenia.googlemirror.sdk.GoogleMirrorApi *private_instance = (evmenia.googlemirror.sdk.GoogleMirrorApi* )m_private_instance.ToPointer();
