@@ -17,7 +17,7 @@ namespace evmenia.googlemirror.@managed
                     }
                     finally {
                         if (!constructed) {
-                            Module1.delete((void*)memory);
+                            Module1.delete(memory);
                         }
                     }
                     // A null allocation stores zero here, which DestroyInstance then skips.
@@ -30,7 +30,7 @@ namespace evmenia.googlemirror.@managed
                  evmenia.googlemirror.sdk.GoogleMirrorApi *private_instance = (evmenia.googlemirror.sdk.GoogleMirrorApi* )m_private_instance.ToPointer();
                 if (private_instance != null) {
                     Module1.qa(private_instance);
-                    Module1.delete ((void*)private_instance);
+                    Module1.delete(private_instance);
                 }
                 // Zeroing the handle makes a second Dispose a no-op instead of freeing the same
                 // memory twice.

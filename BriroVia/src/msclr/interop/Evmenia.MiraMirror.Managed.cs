@@ -18,7 +18,7 @@ namespace msclr.interop
 
         private unsafe void ReleaseBuffer()
         {
-            Module1.operator_delete((void*)this._ptr);
+            Module1.operator_delete(this._ptr);
             GC.KeepAlive(this);
         }
 
@@ -26,7 +26,7 @@ namespace msclr.interop
         {
             if (disposing)
             {
-                Module1.operator_delete((void*)this._ptr);
+                Module1.operator_delete(this._ptr);
                 GC.KeepAlive(this);
                 return;
             }
@@ -161,11 +161,11 @@ namespace evmenia.miramirror.@managed.sdk
                 // on success ownership passes to m_private_instance.
                 if (!constructed)
                 {
-                    Module1.operator_delete((void*)allocated, 8ul);
+                    Module1.operator_delete(allocated, 8ul);
                 }
             }
 
-            this.m_private_instance = (System.IntPtr)(void*)instance;
+            this.m_private_instance = (System.IntPtr)instance;
 
             // Keeps this object reachable until the native work above has finished, so a finalizer
             // cannot run mid-call.
@@ -179,7 +179,7 @@ namespace evmenia.miramirror.@managed.sdk
             if (tmp_0 != null)
             {
                 Module1.MiraMirrorApi_Destruct(tmp_0);
-                Module1.operator_delete((void*)tmp_0, 8ul);
+                Module1.operator_delete(tmp_0, 8ul);
             }
 
             // Zeroing the handle makes a second release a no-op, so Dispose may be called more
