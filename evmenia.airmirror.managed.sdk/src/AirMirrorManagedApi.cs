@@ -27,18 +27,18 @@ namespace evmenia.airmirror.managed.sdk
 			evmenia.airmirror.sdk.AirMirrorApi* l_allocNativeAirMirrorApiInstance = (evmenia.airmirror.sdk.AirMirrorApi*)Marshal.AllocHGlobal(sizeof(evmenia.airmirror.sdk.AirMirrorApi)).ToPointer();
 			// Set only after the native object has been constructed, so the finally block frees
 			// the memory only when construction threw, and the exception still propagates.
-			var l_catch2 = false;
+			var l_constructed = false;
 			try
 			{
 				if (l_allocNativeAirMirrorApiInstance != null)
 				{
 					*l_allocNativeAirMirrorApiInstance = new evmenia.airmirror.sdk.AirMirrorApi();
 				}
-				l_catch2 = true;
+				l_constructed = true;
 			}
 			finally
 			{
-				if(l_catch2 == false)
+				if(l_constructed == false)
 				{
 					if (l_allocNativeAirMirrorApiInstance != null)
 					{

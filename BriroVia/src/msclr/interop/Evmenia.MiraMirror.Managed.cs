@@ -174,12 +174,12 @@ namespace evmenia.miramirror.@managed.sdk
 
         private unsafe void ReleaseInstance()
         {
-            evmenia.miramirror.sdk.MiraMirrorApi* tmp_0 = (evmenia.miramirror.sdk.MiraMirrorApi*)this.m_private_instance.ToPointer();
+            evmenia.miramirror.sdk.MiraMirrorApi* instance = (evmenia.miramirror.sdk.MiraMirrorApi*)this.m_private_instance.ToPointer();
 
-            if (tmp_0 != null)
+            if (instance != null)
             {
-                Module1.MiraMirrorApi_Destruct(tmp_0);
-                Module1.operator_delete(tmp_0, 8ul);
+                Module1.MiraMirrorApi_Destruct(instance);
+                Module1.operator_delete(instance, 8ul);
             }
 
             // Zeroing the handle makes a second release a no-op, so Dispose may be called more
