@@ -47,7 +47,7 @@ namespace Fennedor.Reactiv.DirectX
         private void Release()
 		{
             Debug.WriteLine("Release DecoderConfig");
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
 
         public string FileNameRestructed
@@ -185,7 +185,7 @@ namespace Fennedor.Reactiv.DirectX
 		{
 			this.Dispose(true);
 			GC.SuppressFinalize(this);
-			GC.KeepAlive((object)this);
+			GC.KeepAlive(this);
         }
     }
 }

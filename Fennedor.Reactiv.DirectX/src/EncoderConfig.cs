@@ -248,7 +248,7 @@ namespace Fennedor.Reactiv.DirectX
             // SuppressFinalize after Dispose(true) stops the finalizer from logging a second
             // release.
             this.Dispose(true);
-            global::System.GC.SuppressFinalize((object)this);
+            global::System.GC.SuppressFinalize(this);
         }
     }
 }

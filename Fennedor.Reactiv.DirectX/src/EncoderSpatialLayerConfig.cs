@@ -166,7 +166,7 @@ namespace Fennedor.Reactiv.DirectX
             // Dispose(true) runs first, then SuppressFinalize stops the finalizer from running
             // Dispose(false) a second time.
             this.Dispose(true);
-            global::System.GC.SuppressFinalize((object)this);
+            global::System.GC.SuppressFinalize(this);
         }
     }
 }

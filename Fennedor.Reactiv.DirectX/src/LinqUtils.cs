@@ -24,7 +24,7 @@ namespace Fennedor.Reactiv.DirectX
             // KeepAlive after the call keeps the wrapper reachable until the delegate has
             // returned.
             action();
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 
@@ -51,7 +51,7 @@ namespace Fennedor.Reactiv.DirectX
         public void Run()
 		{
             action(p1);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 
@@ -76,7 +76,7 @@ namespace Fennedor.Reactiv.DirectX
         public void Run()
 		{
             action(p1, p2);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 
@@ -102,7 +102,7 @@ namespace Fennedor.Reactiv.DirectX
         public void Run()
 		{
             action(p1, p2, p3);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 
@@ -130,7 +130,7 @@ namespace Fennedor.Reactiv.DirectX
         public void Run()
 		{
             action(p1, p2, p3, p4);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
     
@@ -160,7 +160,7 @@ namespace Fennedor.Reactiv.DirectX
         public void Run()
 		{
             action(p1, p2, p3, p4, p5);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 
@@ -192,7 +192,7 @@ namespace Fennedor.Reactiv.DirectX
         public void Run()
 		{
             action(p1, p2, p3, p4, p5, p6);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 
@@ -214,7 +214,7 @@ namespace Fennedor.Reactiv.DirectX
             // The result is held in a local so that KeepAlive runs after the call and before the
             // return.
             TR tr = function();
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }
@@ -238,7 +238,7 @@ namespace Fennedor.Reactiv.DirectX
         public TR Run()
 		{
             TR tr = function(p1);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }
@@ -263,7 +263,7 @@ namespace Fennedor.Reactiv.DirectX
         public TR Run()
 		{
             TR tr = function(p1, p2);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }
@@ -290,7 +290,7 @@ namespace Fennedor.Reactiv.DirectX
         public TR Run()
 		{
             TR tr = function(p1, p2, p3);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }
@@ -319,7 +319,7 @@ namespace Fennedor.Reactiv.DirectX
         public TR Run()
 		{
             TR tr = function(p1, p2, p3, p4);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }
@@ -350,7 +350,7 @@ namespace Fennedor.Reactiv.DirectX
         public TR Run()
 		{
             TR tr = function(p1, p2, p3, p4, p5);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }
@@ -383,7 +383,7 @@ namespace Fennedor.Reactiv.DirectX
         public TR Run()
 		{
             TR tr = function(p1, p2, p3, p4, p5, p6);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return tr;
         }
     }

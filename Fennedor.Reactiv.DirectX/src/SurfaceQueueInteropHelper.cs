@@ -52,11 +52,11 @@ namespace Fennedor.Reactiv.DirectX
         /// </summary>
         public unsafe SurfaceQueueInteropHelper()
 		{
-			this.m_dec_surface_manager = (D3DSurfaceManager*)null;
-            this.m_cam_surface_manager = (D3DSurfaceManager*)null;
-            this.m_enc_surface_manager = (D3DSurfaceManager*)null;
+			this.m_dec_surface_manager = null;
+            this.m_cam_surface_manager = null;
+            this.m_enc_surface_manager = null;
             this.m_mtx = (void*)Module1.CreateMutexW(0L, 0, 0L);
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
         }
         
         /// <summary>
@@ -65,9 +65,9 @@ namespace Fennedor.Reactiv.DirectX
         /// </summary>
         public void RenderToDXGI(IntPtr pdxgiSurface, [MarshalAs(UnmanagedType.U1)] bool isNewSurface)
         {
-            if (null != (MulticastDelegate)this.m_renderD2D)
+            if (null != this.m_renderD2D)
                 this.m_renderD2D(pdxgiSurface, isNewSurface);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
         
         /// <summary>
@@ -80,41 +80,41 @@ namespace Fennedor.Reactiv.DirectX
             if (this.m_areSurfacesInitialized)
                 this.CleanupSurfaces();
             D3DSurfaceManager* pManager1 = this.m_dec_surface_manager;
-            if ((IntPtr) pManager1 != IntPtr.Zero)
+            if (pManager1 != null)
             {
                 Module1.fgc(pManager1);
                 // The field is read again after fgc, and only a non-null pointer reaches delete.
                 D3DSurfaceManager* pManager2 = this.m_dec_surface_manager;
-                if ((IntPtr) pManager2 != IntPtr.Zero)
+                if (pManager2 != null)
                 {
                     Module1.dib(pManager2);
-                    Module1.delete((void*) pManager2, 144UL);
+                    Module1.delete(pManager2, 144UL);
                 }
-                this.m_dec_surface_manager = (D3DSurfaceManager*) null;
+                this.m_dec_surface_manager = null;
             }
             D3DSurfaceManager* pManager3 = this.m_cam_surface_manager;
-            if ((IntPtr) pManager3 != IntPtr.Zero)
+            if (pManager3 != null)
             {
                 Module1.fgc(pManager3);
                 D3DSurfaceManager* pManager2 = this.m_cam_surface_manager;
-                if ((IntPtr) pManager2 != IntPtr.Zero)
+                if (pManager2 != null)
                 {
                     Module1.dib(pManager2);
-                    Module1.delete((void*) pManager2, 144UL);
+                    Module1.delete(pManager2, 144UL);
                 }
-                this.m_cam_surface_manager = (D3DSurfaceManager*) null;
+                this.m_cam_surface_manager = null;
             }
             D3DSurfaceManager* pManager4 = this.m_enc_surface_manager;
-            if ((IntPtr) pManager4 != IntPtr.Zero)
+            if (pManager4 != null)
             {
                 Module1.fgc(pManager4);
                 D3DSurfaceManager* pManager2 = this.m_enc_surface_manager;
-                if ((IntPtr) pManager2 != IntPtr.Zero)
+                if (pManager2 != null)
                 {
                     Module1.dib(pManager2);
-                    Module1.delete((void*) pManager2, 144UL);
+                    Module1.delete(pManager2, 144UL);
                 }
-                this.m_enc_surface_manager = (D3DSurfaceManager*) null;
+                this.m_enc_surface_manager = null;
             }
             // Cleared before the devices are released so the next InitD3D builds everything again.
             this.m_isD3DInitialized = false;
@@ -157,7 +157,7 @@ namespace Fennedor.Reactiv.DirectX
             // Assigning null only detaches the old one.
             set  {
                 D3DImage d3DImage = this.m_d3dImage;
-                if (value != (object)d3DImage)
+                if (value != d3DImage)
 				{
                     if (null != d3DImage)
 					{
@@ -192,7 +192,7 @@ namespace Fennedor.Reactiv.DirectX
         /// </summary>
         public void SetPixelSize(UInt32 pixelWidth, UInt32 pixelHeight)
 		{
-            if ((int) this.m_pixelWidth != (int) pixelWidth || (int) this.m_pixelHeight != (int) pixelHeight)
+            if (this.m_pixelWidth != pixelWidth || this.m_pixelHeight != pixelHeight)
 			{
                 this.m_pixelWidth = pixelWidth;
                 this.m_pixelHeight = pixelHeight;
@@ -205,13 +205,13 @@ namespace Fennedor.Reactiv.DirectX
 		{
 			get  {
                 IntPtr m_hwnd = (IntPtr)(void*)this.m_hwnd;
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return m_hwnd;
             }
             set
 			{
-				m_hwnd = (HWND__*)(void*)(System.IntPtr)value;
-                GC.KeepAlive((object)this);
+				m_hwnd = (HWND__*)(void*)value;
+                GC.KeepAlive(this);
             }
         }
 
@@ -230,7 +230,7 @@ namespace Fennedor.Reactiv.DirectX
 		{
 			this.CleanupD3D();
             Module1.CloseHandle(m_mtx);
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
         }
         
         /// <summary>
@@ -257,8 +257,8 @@ namespace Fennedor.Reactiv.DirectX
         public void Dispose()
 		{
 			this.Dispose(true);
-			GC.SuppressFinalize((object)this);
-			GC.KeepAlive((object)this);
+			GC.SuppressFinalize(this);
+			GC.KeepAlive(this);
         }
         
         public enum QueueRenderMode

@@ -29,8 +29,8 @@ namespace Fennedor.Reactiv.DirectX
             SurfaceQueueInteropHelper Helper = this.Helper;
             if (Helper != null)
             {
-                ((IDisposable) Helper).Dispose();
-                this.Helper = (SurfaceQueueInteropHelper) null;
+                Helper.Dispose();
+                this.Helper = null;
             }
         }
 
@@ -39,8 +39,8 @@ namespace Fennedor.Reactiv.DirectX
             SurfaceQueueInteropHelper Helper = this.Helper;
             if (Helper != null)
             {
-                ((IDisposable) Helper).Dispose();
-                this.Helper = (SurfaceQueueInteropHelper) null;
+                Helper.Dispose();
+                this.Helper = null;
             }
         }
 
@@ -64,7 +64,7 @@ namespace Fennedor.Reactiv.DirectX
             this.EnsureHelper();
             // Negative sizes wrap in the cast, so -1 becomes 4294967295.
             this.Helper.SetPixelSize((UInt32)pixelWidth, (UInt32)pixelHeight);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -81,8 +81,8 @@ namespace Fennedor.Reactiv.DirectX
         public void Dispose()
 		{
 			this.Dispose(true);
-			GC.SuppressFinalize((object)this);
-			GC.KeepAlive((object)this);
+			GC.SuppressFinalize(this);
+			GC.KeepAlive(this);
         }
     }
 }
