@@ -37,10 +37,9 @@ namespace Fennedor.Helpers
                 throw new ArgumentNullException(nameof(node));
             if (includeNode)
                 yield return node;
-            int num;
             // The child count is read again on every pass, so the tree should not change while the
             // sequence is being enumerated.
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i = num + 1)
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++)
             {
                 DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
                 // Each recursive call keeps its default includeNode of true, so includeNode=false
@@ -48,7 +47,6 @@ namespace Fennedor.Helpers
                 // cost grow with depth.
                 foreach (DependencyObject descendant in VisualTreeLinq.PreorderVisualTreeTraversal(node1))
                     yield return descendant;
-                num = i;
             }
         }
 
@@ -73,15 +71,13 @@ namespace Fennedor.Helpers
         {
             if (node == null)
                 throw new ArgumentNullException(nameof(node));
-            int num;
             // Children come first, left to right, and the node itself comes last; for root R with
             // children A(A1) and B the order is A1, A, B, R.
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i = num + 1)
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++)
             {
                 DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
                 foreach (DependencyObject descendant in VisualTreeLinq.PostorderVisualTreeTraversal(node1))
                     yield return descendant;
-                num = i;
             }
 
             if (includeNode)
@@ -112,15 +108,13 @@ namespace Fennedor.Helpers
             if (includeNode)
                 yield return node;
             int cnt = VisualTreeHelper.GetChildrenCount(node);
-            int num;
             // Visits children from the last index to the first; for R with A(A1) and B the order
             // is R, B, A, A1.
-            for (int i = cnt - 1; i >= 0; i = num - 1)
+            for (int i = cnt - 1; i >= 0; i--)
             {
                 DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
                 foreach (DependencyObject descendant in VisualTreeLinq.ReversePreorderVisualTreeTraversal(node1))
                     yield return descendant;
-                num = i;
             }
         }
 
@@ -147,15 +141,12 @@ namespace Fennedor.Helpers
                 throw new ArgumentNullException(nameof(node));
             int cnt = VisualTreeHelper.GetChildrenCount(node);
             int i = cnt - 1;
-            int num1;
             // For R with A(A1) and B the order is B, A1, A, R.
-            for (; i >= 0; i = num1 - 1)
+            for (; i >= 0; i--)
             {
                 DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
                 foreach (DependencyObject descendant in VisualTreeLinq.ReversePostorderVisualTreeTraversal(node1))
                     yield return descendant;
-                int num2 = i;
-                num1 = num2;
             }
 
             if (includeNode)
@@ -181,29 +172,26 @@ namespace Fennedor.Helpers
                 throw new ArgumentNullException(nameof(node));
             // The starting node is never yielded.
             int cnt = VisualTreeHelper.GetChildrenCount(node);
-            int i1;
             int i;
             Queue<DependencyObject> queue = new Queue<DependencyObject>();
             // Yields all direct children first, then the children of each queued node in turn.
             // Every level is therefore listed before the next deeper one, so for R with
             // A(A1,A2) and B(B1) the order is A, B, A1, A2, B1.
-            for (i1 = 0; i1 < cnt; i1 = i + 1)
+            for (i = 0; i < cnt; i++)
             {
-                DependencyObject dependencyObject = VisualTreeHelper.GetChild(node, i1);
+                DependencyObject dependencyObject = VisualTreeHelper.GetChild(node, i);
                 queue.Enqueue(dependencyObject);
                 yield return dependencyObject;
-                i = i1;
             }
 
             while (queue.Count > 0)
             {
                 DependencyObject node1 = queue.Dequeue();
-                for (i1 = 0; i1 < VisualTreeHelper.GetChildrenCount(node1); i1 = i + 1)
+                for (i = 0; i < VisualTreeHelper.GetChildrenCount(node1); i++)
                 {
-                    DependencyObject descendant = VisualTreeHelper.GetChild(node1, i1);
+                    DependencyObject descendant = VisualTreeHelper.GetChild(node1, i);
                     queue.Enqueue(descendant);
                     yield return descendant;
-                    i = i1;
                 }
             }
         }
@@ -229,27 +217,24 @@ namespace Fennedor.Helpers
                 throw new ArgumentNullException(nameof(node));
             int cnt = VisualTreeHelper.GetChildrenCount(node);
             int i;
-            int i1;
             Queue<DependencyObject> queue = new Queue<DependencyObject>();
             // Same shape as BreadthFirstTraversal, with children taken from the last index to the
             // first.
-            for (i = cnt - 1; i >= 0; i = i1 - 1)
+            for (i = cnt - 1; i >= 0; i--)
             {
                 DependencyObject dependencyObject = VisualTreeHelper.GetChild(node, i);
                 queue.Enqueue(dependencyObject);
                 yield return dependencyObject;
-                i1 = i;
             }
 
             while (queue.Count > 0)
             {
                 DependencyObject node1 = queue.Dequeue();
-                for (i = VisualTreeHelper.GetChildrenCount(node1) - 1; i >= 0; i = i1 - 1)
+                for (i = VisualTreeHelper.GetChildrenCount(node1) - 1; i >= 0; i--)
                 {
                     DependencyObject descendant = VisualTreeHelper.GetChild(node1, i);
                     queue.Enqueue(descendant);
                     yield return descendant;
-                    i1 = i;
                 }
             }
         }
@@ -367,8 +352,7 @@ namespace Fennedor.Helpers
                     yield return @object;
                 foreach (dependencyObjectSubClass childOfChild in FindVisualChildren<dependencyObjectSubClass>(child))
                     yield return childOfChild;
-                int num = i;
-                i = num + 1;
+                i++;
             }
         }
 
