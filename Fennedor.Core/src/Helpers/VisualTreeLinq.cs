@@ -316,10 +316,10 @@ namespace Fennedor.Helpers
             this DependencyObject leaf,
             DependencyObject ancestor)
         {
-            DependencyObject dependencyObject = (DependencyObject) null;
+            DependencyObject dependencyObject = null;
             foreach (DependencyObject leaf1 in leaf.GetVisualAncestry())
             {
-                if (object.Equals((object) leaf1, (object) ancestor))
+                if (object.Equals(leaf1, ancestor))
                     return true;
                 dependencyObject = leaf1;
             }

@@ -317,8 +317,8 @@ public partial class WindowHostView : Window
 		{
 			// Working-area pixels are divided by the DPI scale to get device-independent units.
 			// For example, 2560 px at scale 1.25 gives 2048.
-			double maxWidth = (double)screen.WorkingArea.Width / screen.DpiScale.X;
-			double maxHeight = (double)screen.WorkingArea.Height / screen.DpiScale.Y;
+			double maxWidth = screen.WorkingArea.Width / screen.DpiScale.X;
+			double maxHeight = screen.WorkingArea.Height / screen.DpiScale.Y;
 			double width = System.Math.Min(System.Math.Max(settings.Width, settings.MinWidth), maxWidth);
 			double height = System.Math.Min(System.Math.Max(settings.Height, settings.MinHeight), maxHeight);
 			// A maximised or minimised owner gives no usable bounds, so the window is centred on
