@@ -18,7 +18,7 @@ namespace Fennedor.Helpers
         {
             return element.RunAsync(delegate
             {
-                DoubleAnimationUsingKeyFrames obj = new DoubleAnimationUsingKeyFrames
+                DoubleAnimationUsingKeyFrames animation = new DoubleAnimationUsingKeyFrames
                 {
                     KeyFrames = new DoubleKeyFrameCollection
                     {
@@ -34,8 +34,8 @@ namespace Fennedor.Helpers
                         }
                     }
                 };
-                Storyboard.SetTargetProperty(obj, new PropertyPath("(UIElement.Opacity)"));
-                return obj;
+                Storyboard.SetTargetProperty(animation, new PropertyPath("(UIElement.Opacity)"));
+                return animation;
             });
         }
 
@@ -60,10 +60,10 @@ namespace Fennedor.Helpers
                 TaskCompletionSource<Unit> tcs = new TaskCompletionSource<Unit>();
                 await UIThreadHelper.RunAsync(delegate
                 {
-                    TAnimation val = createAnimation();
+                    TAnimation animation = createAnimation();
                     Storyboard storyboard = new Storyboard
                     {
-                        Children = new TimelineCollection { val }
+                        Children = new TimelineCollection { animation }
                     };
                     EventHandler handler = null;
                     handler = delegate
@@ -74,8 +74,8 @@ namespace Fennedor.Helpers
                         tcs.SetResult(default(Unit));
                     };
                     storyboard.Completed += handler;
-                    storyboard.Children.Add(val);
-                    Storyboard.SetTarget(val, element);
+                    storyboard.Children.Add(animation);
+                    Storyboard.SetTarget(animation, element);
                     storyboard.Begin();
                 });
                 return await tcs.Task;

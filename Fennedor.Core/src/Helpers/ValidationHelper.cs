@@ -44,12 +44,12 @@ namespace Fennedor.Helpers
             }
 
             // Validate all the bindings on the children
-            foreach (object obj in LogicalTreeHelper.GetChildren(parent))
+            foreach (object child in LogicalTreeHelper.GetChildren(parent))
             {
-                if (!(obj is DependencyObject)) continue;
+                if (!(child is DependencyObject)) continue;
                 // Non-DependencyObject children such as plain strings are skipped above; the
                 // result is false if any descendant fails.
-                if (!((DependencyObject) obj).Validate()) isValid = false;
+                if (!((DependencyObject) child).Validate()) isValid = false;
             }
 
             return isValid;
@@ -82,11 +82,11 @@ namespace Fennedor.Helpers
             }
 
             // Clear the bindings on children
-            foreach (object obj in LogicalTreeHelper.GetChildren(parent))
+            foreach (object child in LogicalTreeHelper.GetChildren(parent))
             {
-                if (obj is DependencyObject)
+                if (child is DependencyObject)
                 {
-                    ((DependencyObject) obj).ClearErrors();
+                    ((DependencyObject) child).ClearErrors();
                 }
             }
         }

@@ -41,11 +41,11 @@ namespace Fennedor.Helpers
             // sequence is being enumerated.
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++)
             {
-                DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
+                DependencyObject child = VisualTreeHelper.GetChild(node, i);
                 // Each recursive call keeps its default includeNode of true, so includeNode=false
                 // drops only the starting node itself, never a child. Nested iterators make the
                 // cost grow with depth.
-                foreach (DependencyObject descendant in VisualTreeLinq.PreorderVisualTreeTraversal(node1))
+                foreach (DependencyObject descendant in VisualTreeLinq.PreorderVisualTreeTraversal(child))
                     yield return descendant;
             }
         }
@@ -75,8 +75,8 @@ namespace Fennedor.Helpers
             // children A(A1) and B the order is A1, A, B, R.
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++)
             {
-                DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
-                foreach (DependencyObject descendant in VisualTreeLinq.PostorderVisualTreeTraversal(node1))
+                DependencyObject child = VisualTreeHelper.GetChild(node, i);
+                foreach (DependencyObject descendant in VisualTreeLinq.PostorderVisualTreeTraversal(child))
                     yield return descendant;
             }
 
@@ -112,8 +112,8 @@ namespace Fennedor.Helpers
             // is R, B, A, A1.
             for (int i = cnt - 1; i >= 0; i--)
             {
-                DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
-                foreach (DependencyObject descendant in VisualTreeLinq.ReversePreorderVisualTreeTraversal(node1))
+                DependencyObject child = VisualTreeHelper.GetChild(node, i);
+                foreach (DependencyObject descendant in VisualTreeLinq.ReversePreorderVisualTreeTraversal(child))
                     yield return descendant;
             }
         }
@@ -144,8 +144,8 @@ namespace Fennedor.Helpers
             // For R with A(A1) and B the order is B, A1, A, R.
             for (; i >= 0; i--)
             {
-                DependencyObject node1 = VisualTreeHelper.GetChild(node, i);
-                foreach (DependencyObject descendant in VisualTreeLinq.ReversePostorderVisualTreeTraversal(node1))
+                DependencyObject child = VisualTreeHelper.GetChild(node, i);
+                foreach (DependencyObject descendant in VisualTreeLinq.ReversePostorderVisualTreeTraversal(child))
                     yield return descendant;
             }
 
@@ -186,10 +186,10 @@ namespace Fennedor.Helpers
 
             while (queue.Count > 0)
             {
-                DependencyObject node1 = queue.Dequeue();
-                for (i = 0; i < VisualTreeHelper.GetChildrenCount(node1); i++)
+                DependencyObject current = queue.Dequeue();
+                for (i = 0; i < VisualTreeHelper.GetChildrenCount(current); i++)
                 {
-                    DependencyObject descendant = VisualTreeHelper.GetChild(node1, i);
+                    DependencyObject descendant = VisualTreeHelper.GetChild(current, i);
                     queue.Enqueue(descendant);
                     yield return descendant;
                 }
@@ -229,10 +229,10 @@ namespace Fennedor.Helpers
 
             while (queue.Count > 0)
             {
-                DependencyObject node1 = queue.Dequeue();
-                for (i = VisualTreeHelper.GetChildrenCount(node1) - 1; i >= 0; i--)
+                DependencyObject current = queue.Dequeue();
+                for (i = VisualTreeHelper.GetChildrenCount(current) - 1; i >= 0; i--)
                 {
-                    DependencyObject descendant = VisualTreeHelper.GetChild(node1, i);
+                    DependencyObject descendant = VisualTreeHelper.GetChild(current, i);
                     queue.Enqueue(descendant);
                     yield return descendant;
                 }
@@ -317,11 +317,11 @@ namespace Fennedor.Helpers
             DependencyObject ancestor)
         {
             DependencyObject dependencyObject = null;
-            foreach (DependencyObject leaf1 in leaf.GetVisualAncestry())
+            foreach (DependencyObject visual in leaf.GetVisualAncestry())
             {
-                if (object.Equals(leaf1, ancestor))
+                if (object.Equals(visual, ancestor))
                     return true;
-                dependencyObject = leaf1;
+                dependencyObject = visual;
             }
 
             // dependencyObject holds the last element of the visual chain, which is the visual
