@@ -415,11 +415,11 @@ namespace Fennedor.Controls
                 {
                     // Fall back to the last trigger's screen rectangle; if it belongs to another
                     // window, normal window-center placement stays.
-                    Window triggerWindow2;
+                    Window triggerWindow;
                     Rect triggerRect;
-                    if (UiPlacement.TryGetLastTriggerRectScreen(TimeSpan.FromSeconds(3), out triggerWindow2, out triggerRect))
+                    if (UiPlacement.TryGetLastTriggerRectScreen(TimeSpan.FromSeconds(3), out triggerWindow, out triggerRect))
                     {
-                        if (triggerWindow2 == null || ReferenceEquals(triggerWindow2, window))
+                        if (triggerWindow == null || ReferenceEquals(triggerWindow, window))
                         {
                             try
                             {
@@ -1214,21 +1214,21 @@ namespace Fennedor.Controls
 
             // At this point "left" and "top" can be negative numbers
             // This also constrains popup to be within target element
-            double left1 =
+            double popupLeft =
                     popupSize.Width > targetMaxSize.Width
                     ? (targetMaxSize.Width - popupSize.Width) / 2
                     : Math.Max(Math.Min(left, targetMaxSize.Width - popupSize.Width), 0);
-            double top1 =
+            double popupTop =
                     popupSize.Height > targetMaxSize.Height
                     ? (targetMaxSize.Height - popupSize.Height) / 2
                     : Math.Max(Math.Min(top, targetMaxSize.Height - popupSize.Height), 0);
 
             // Converts from target-relative to window-relative coordinates, matching the window
             // PlacementTarget set in ShowAsync.
-            left1 += rect.Left - windowPos.X;
-            top1 += rect.Top - windowPos.Y;
+            popupLeft += rect.Left - windowPos.X;
+            popupTop += rect.Top - windowPos.Y;
 
-            return new[] { new CustomPopupPlacement { Point = new Point(left1, top1) } };
+            return new[] { new CustomPopupPlacement { Point = new Point(popupLeft, popupTop) } };
         }
     }
 }

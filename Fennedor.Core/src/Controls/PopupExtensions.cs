@@ -104,25 +104,25 @@ public static class PopupExtensions
 		if (hWnd == IntPtr.Zero)
 			return false;
 
-		if (!Native.User32.GetClientRect(hWnd, out var rect1))
+		if (!Native.User32.GetClientRect(hWnd, out var clientRect))
 			return false;
 
-		var point1 = new Native.User32.POINT(0, 0);
+		var topLeft = new Native.User32.POINT(0, 0);
 
-		if (!Native.User32.ClientToScreen(hWnd, ref point1))
+		if (!Native.User32.ClientToScreen(hWnd, ref topLeft))
 			return false;
 
-		var point2 = new Native.User32.POINT(rect1.Right, rect1.Bottom);
+		var bottomRight = new Native.User32.POINT(clientRect.Right, clientRect.Bottom);
 
-		if (!Native.User32.ClientToScreen(hWnd, ref point2))
+		if (!Native.User32.ClientToScreen(hWnd, ref bottomRight))
 			return false;
 
 		rect = new Native.User32.RECT
 		{
-			Left   = point1.X,
-			Top    = point1.Y,
-			Right  = point2.X,
-			Bottom = point2.Y
+			Left   = topLeft.X,
+			Top    = topLeft.Y,
+			Right  = bottomRight.X,
+			Bottom = bottomRight.Y
 		};
 		return true;
 	}
