@@ -39,9 +39,8 @@ namespace Fennedor.Reactiv.DirectX
             // A new condition per Start; Stop locks and halts the one created here, so Stop must
             // follow Start or it fails on a null condition.
             captureCondition = new ManagedCondition();
-            ManagedThread managedThread = new ManagedThread(DoProcess);
-            captureThread = managedThread;
-            managedThread.Start();
+            captureThread = new ManagedThread(DoProcess);
+            captureThread.Start();
             GC.KeepAlive(this);
         }
         public void Stop()

@@ -52,8 +52,7 @@ namespace Fennedor.Reactiv.DirectX
         {
             if (null == this.Helper)
 			{
-                var num = new SurfaceQueueInteropHelper();
-                this.Helper = num;
+                this.Helper = new SurfaceQueueInteropHelper();
                 this.Helper.HWND = this.WindowOwner;
                 this.Helper.D3DImage = this;
             }
