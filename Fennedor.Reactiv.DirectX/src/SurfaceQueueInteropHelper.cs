@@ -79,40 +79,40 @@ namespace Fennedor.Reactiv.DirectX
         {
             if (this.m_areSurfacesInitialized)
                 this.CleanupSurfaces();
-            D3DSurfaceManager* pManager1 = this.m_dec_surface_manager;
-            if (pManager1 != null)
+            D3DSurfaceManager* decManager = this.m_dec_surface_manager;
+            if (decManager != null)
             {
-                Module1.fgc(pManager1);
+                Module1.fgc(decManager);
                 // The field is read again after fgc, and only a non-null pointer reaches delete.
-                D3DSurfaceManager* pManager2 = this.m_dec_surface_manager;
-                if (pManager2 != null)
+                D3DSurfaceManager* manager = this.m_dec_surface_manager;
+                if (manager != null)
                 {
-                    Module1.dib(pManager2);
-                    Module1.delete(pManager2, 144UL);
+                    Module1.dib(manager);
+                    Module1.delete(manager, 144UL);
                 }
                 this.m_dec_surface_manager = null;
             }
-            D3DSurfaceManager* pManager3 = this.m_cam_surface_manager;
-            if (pManager3 != null)
+            D3DSurfaceManager* camManager = this.m_cam_surface_manager;
+            if (camManager != null)
             {
-                Module1.fgc(pManager3);
-                D3DSurfaceManager* pManager2 = this.m_cam_surface_manager;
-                if (pManager2 != null)
+                Module1.fgc(camManager);
+                D3DSurfaceManager* manager = this.m_cam_surface_manager;
+                if (manager != null)
                 {
-                    Module1.dib(pManager2);
-                    Module1.delete(pManager2, 144UL);
+                    Module1.dib(manager);
+                    Module1.delete(manager, 144UL);
                 }
                 this.m_cam_surface_manager = null;
             }
-            D3DSurfaceManager* pManager4 = this.m_enc_surface_manager;
-            if (pManager4 != null)
+            D3DSurfaceManager* encManager = this.m_enc_surface_manager;
+            if (encManager != null)
             {
-                Module1.fgc(pManager4);
-                D3DSurfaceManager* pManager2 = this.m_enc_surface_manager;
-                if (pManager2 != null)
+                Module1.fgc(encManager);
+                D3DSurfaceManager* manager = this.m_enc_surface_manager;
+                if (manager != null)
                 {
-                    Module1.dib(pManager2);
-                    Module1.delete(pManager2, 144UL);
+                    Module1.dib(manager);
+                    Module1.delete(manager, 144UL);
                 }
                 this.m_enc_surface_manager = null;
             }
@@ -129,15 +129,15 @@ namespace Fennedor.Reactiv.DirectX
         /// </summary>
         public int InitD3D()
         {
-            int num = 0;
+            int hr = 0;
             if (!this.m_isD3DInitialized)
             {
-                if ((num = this.InitD3D9()) >= 0 && (num = this.InitD3D10()) >= 0)
+                if ((hr = this.InitD3D9()) >= 0 && (hr = this.InitD3D10()) >= 0)
                     this.m_isD3DInitialized = true;
                 else
                     this.CleanupD3D();
             }
-            return num;
+            return hr;
         }
         
         public Action<IntPtr, bool> RenderD2D
@@ -204,9 +204,9 @@ namespace Fennedor.Reactiv.DirectX
         public unsafe IntPtr HWND
 		{
 			get  {
-                IntPtr m_hwnd = (IntPtr)(void*)this.m_hwnd;
+                IntPtr hwnd = (IntPtr)(void*)this.m_hwnd;
                 GC.KeepAlive(this);
-                return m_hwnd;
+                return hwnd;
             }
             set
 			{
