@@ -1145,7 +1145,7 @@ namespace Fennedor.Reactiv
         public static int? GetStartScreenId()
         {
             string HKCU_Software_Root = AppInfo.Instance.IsIwbSku ? HKCU_IWBSoftwareRoot : HKCU_PROSoftwareRoot;
-            Object someObject = null;
+            Object storedValue = null;
             try
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(HKCU_Software_Root))
@@ -1153,11 +1153,11 @@ namespace Fennedor.Reactiv
                     if (key == null)
                         return null;
 
-                    someObject = key.GetValue(StartMonitorIdKeyName);
+                    storedValue = key.GetValue(StartMonitorIdKeyName);
                     int monitorId;
-                    if (someObject is int)
+                    if (storedValue is int)
                     {
-                        monitorId = (int)someObject;
+                        monitorId = (int)storedValue;
                     }
                     else
                     {

@@ -128,9 +128,9 @@ namespace Fennedor.Reactiv.ViewModels
             this.ToggleFullScreen = ReactiveCommand.Create(this.ProcessToggleFullScreen)
                 .DisposeWith(this.disposables);
 
-            this.ShowSettingsCommand = ReactiveCommand.CreateFromTask(async (ShowSettingsState b) =>
+            this.ShowSettingsCommand = ReactiveCommand.CreateFromTask(async (ShowSettingsState state) =>
             {
-                await this.ProcessShowSettings(b);
+                await this.ProcessShowSettings(state);
             })
             .DisposeWith(this.disposables);
 
@@ -211,14 +211,14 @@ namespace Fennedor.Reactiv.ViewModels
                                     args.TextSent = queryString;
                                 }
 
-                                var dont = DependencyResolverMixins.GetService<FileUploadDialogViewModel>(Locator.Current, null);
-                                dont.UserName = args.UserName;
-                                dont.IsFileUpload = false;
-                                dont.WebQueryString = args.TextSent;
+                                var linkDialog = DependencyResolverMixins.GetService<FileUploadDialogViewModel>(Locator.Current, null);
+                                linkDialog.UserName = args.UserName;
+                                linkDialog.IsFileUpload = false;
+                                linkDialog.WebQueryString = args.TextSent;
 
                                 // The browser starts only when the user picks Launch. Any other
                                 // result drops the link.
-                                if (await DependencyResolverMixins.GetService<IDialogHostService>(Locator.Current, null).ShowDialogAsync<FileUploadDialogResult>(dont) == FileUploadDialogResult.Launch)
+                                if (await DependencyResolverMixins.GetService<IDialogHostService>(Locator.Current, null).ShowDialogAsync<FileUploadDialogResult>(linkDialog) == FileUploadDialogResult.Launch)
                                 {
                                     if (browserShowing)
                                         MessageBus.Current.SendMessage(new RemoteWebLinkInBrowserEvent(args.TextSent));
@@ -562,9 +562,9 @@ namespace Fennedor.Reactiv.ViewModels
         /// <summary>
         /// View show setting dialog method
         /// </summary>
-        /// <param name="val"></param>
+        /// <param name="state"></param>
         /// <returns>view task</returns>
-        private Task ProcessShowSettings(ShowSettingsState val)
+        private Task ProcessShowSettings(ShowSettingsState state)
         {
             return UIThreadHelper.RunAsync(async () =>
             {
@@ -585,13 +585,13 @@ namespace Fennedor.Reactiv.ViewModels
                     AppInfo.Instance.IsAdminUnlocked = true;
                 }
 
-                var openSettingsFlyout = val != ShowSettingsState.Off;
+                var openSettingsFlyout = state != ShowSettingsState.Off;
                 this.ResetUserSettings(openSettingsFlyout);
 
                 var svm = this.SettingsViewModel;
                 // Any state other than Open and Off opens straight on the device manager. For Open
                 // or Off, a locked admin sends system settings to the sign-in view.
-                if (val != ShowSettingsState.Open && val != ShowSettingsState.Off)
+                if (state != ShowSettingsState.Open && state != ShowSettingsState.Off)
                 {
                     svm.CurrentSettingsView = svm.DeviceManager;
                 }
@@ -621,18 +621,18 @@ namespace Fennedor.Reactiv.ViewModels
                 var mainWindow = Application.Current.MainWindow;
                 var windowScreen = Screen.FromVisual(mainWindow);
 
-                var s = DependencyResolverMixins.GetService<IWindowHostService>(Locator.Current, null);
+                var windowHostService = DependencyResolverMixins.GetService<IWindowHostService>(Locator.Current, null);
                 // Without a window host service, no settings window is shown, nothing is saved and
                 // no Off event is sent.
-                if (s != null)
+                if (windowHostService != null)
                 {
                     // Working-area values are divided by the DPI scale to get DIPs. A scale of
                     // zero or less falls back to 1.0, so no division is by zero. Example: 3840 x
                     // 2160 at scale 1.5 becomes 2560 x 1440 DIPs.
                     var dpiScaleX = windowScreen.DpiScale.X > 0 ? windowScreen.DpiScale.X : 1.0;
                     var dpiScaleY = windowScreen.DpiScale.Y > 0 ? windowScreen.DpiScale.Y : 1.0;
-                    var wvs = windowScreen.WorkingArea.Width / dpiScaleX;
-                    var hvs = windowScreen.WorkingArea.Height / dpiScaleY;
+                    var workingAreaWidth = windowScreen.WorkingArea.Width / dpiScaleX;
+                    var workingAreaHeight = windowScreen.WorkingArea.Height / dpiScaleY;
 
                     double widthWindow = PlayerSettings.SettingsWindowSize.Width;
                     double heightWindow = PlayerSettings.SettingsWindowSize.Height;
@@ -652,8 +652,8 @@ namespace Fennedor.Reactiv.ViewModels
                         }
                         else
                         {
-                            widthWindow = wvs * 0.8;
-                            heightWindow = hvs * 0.8;
+                            widthWindow = workingAreaWidth * 0.8;
+                            heightWindow = workingAreaHeight * 0.8;
                         }
 
                         // The 1920 x 1080 cap is in physical pixels, converted to DIPs. Example: a
@@ -666,8 +666,8 @@ namespace Fennedor.Reactiv.ViewModels
                     // Min is applied after Max, so a working area smaller than 800 x 500 DIPs wins
                     // over the minimum. Example: a 700 DIP wide working area gives a width of 700.
                     // Saved sizes also pass through this clamp.
-                    widthWindow = Math.Min(Math.Max(widthWindow, 800.0), wvs);
-                    heightWindow = Math.Min(Math.Max(heightWindow, 500.0), hvs);
+                    widthWindow = Math.Min(Math.Max(widthWindow, 800.0), workingAreaWidth);
+                    heightWindow = Math.Min(Math.Max(heightWindow, 500.0), workingAreaHeight);
 
                     SettingsViewModel.WindowWidth = widthWindow;
                     SettingsViewModel.WindowHeight = heightWindow;
@@ -675,8 +675,8 @@ namespace Fennedor.Reactiv.ViewModels
                     /* WORKING AREA SIZE = The maximum size of a window that fits entirely on the screen without being obscured by the taskbar or other top level windows placed as topmost z-order */
                     var workingAreaLeft = windowScreen.WorkingArea.Left / dpiScaleX;
                     var workingAreaTop = windowScreen.WorkingArea.Top / dpiScaleY;
-                    var screenRight = workingAreaLeft + wvs;
-                    var screenBottom = workingAreaTop + hvs;
+                    var screenRight = workingAreaLeft + workingAreaWidth;
+                    var screenBottom = workingAreaTop + workingAreaHeight;
                     bool hasRestrictedMultiMonitorPlacement;
                     // Wall SKUs always place the window beside the trigger. Other SKUs do so only
                     // when WallStyleDialogPlacement.SettingsWindow is set, and a null setting
@@ -692,8 +692,8 @@ namespace Fennedor.Reactiv.ViewModels
 
                     // Centred on the main window's screen. This is kept only when placement is not
                     // restricted.
-                    var windowLeft = workingAreaLeft + (wvs - widthWindow) / 2;
-                    var windowTop = workingAreaTop + (hvs - heightWindow) / 2;
+                    var windowLeft = workingAreaLeft + (workingAreaWidth - widthWindow) / 2;
+                    var windowTop = workingAreaTop + (workingAreaHeight - heightWindow) / 2;
 
                     if (hasRestrictedMultiMonitorPlacement)
                     {
@@ -757,13 +757,13 @@ namespace Fennedor.Reactiv.ViewModels
 
                             workingAreaLeft = triggerScreen.WorkingArea.Left / triggerDpiX;
                             workingAreaTop = triggerScreen.WorkingArea.Top / triggerDpiY;
-                            wvs = triggerScreen.WorkingArea.Width / triggerDpiX;
-                            hvs = triggerScreen.WorkingArea.Height / triggerDpiY;
-                            screenRight = workingAreaLeft + wvs;
-                            screenBottom = workingAreaTop + hvs;
+                            workingAreaWidth = triggerScreen.WorkingArea.Width / triggerDpiX;
+                            workingAreaHeight = triggerScreen.WorkingArea.Height / triggerDpiY;
+                            screenRight = workingAreaLeft + workingAreaWidth;
+                            screenBottom = workingAreaTop + workingAreaHeight;
 
-                            widthWindow = Math.Min(widthWindow, wvs);
-                            heightWindow = Math.Min(heightWindow, hvs);
+                            widthWindow = Math.Min(widthWindow, workingAreaWidth);
+                            heightWindow = Math.Min(heightWindow, workingAreaHeight);
                             SettingsViewModel.WindowWidth = widthWindow;
                             SettingsViewModel.WindowHeight = heightWindow;
 
@@ -838,7 +838,7 @@ namespace Fennedor.Reactiv.ViewModels
                     // settings saved and the Off event sent.
                     try
                     {
-                        await s.ShowDialogAsync<bool>(
+                        await windowHostService.ShowDialogAsync<bool>(
                             windowHostSettings,
                             ownerViewModel: this,
                             viewModel: this.SettingsViewModel);

@@ -246,14 +246,14 @@ namespace Fennedor.Reactiv.Views
                         {
                             fps = "0" + fps;
                         }
-                        string val;
+                        string line;
 
                         // Each camera has one line, keyed by id. A new report replaces that
                         // camera's line, and the list is rebound to a fresh array.
-                        if (camInfos.TryGetValue(x.Id, out val))
+                        if (camInfos.TryGetValue(x.Id, out line))
                         {
-                            val = $"{x.Name}\t\t| FPS: {fps} | Drop Frame Count: {x.DropframeCount}";
-                            camInfos[x.Id] = val;
+                            line = $"{x.Name}\t\t| FPS: {fps} | Drop Frame Count: {x.DropframeCount}";
+                            camInfos[x.Id] = line;
                         }
                         else
                         {
