@@ -33,7 +33,6 @@ using Fennedor.Services.Events;
 using Fennedor.Services.WindowsServices;
 using Fennedor.Interfaces;
 using Fennedor.Helpers;
-using DependencyResolverMixins = Splat.DependencyResolverMixins;
 
 namespace Fennedor.Reactiv.ViewModels
 {
@@ -70,10 +69,10 @@ namespace Fennedor.Reactiv.ViewModels
         {
             // A missing service stays null, but a registered IWindowManager of any other type
             // makes this cast throw.
-            this.windowManager = (AppWindowManager)DependencyResolverMixins.GetService<IWindowManager>(Locator.Current, null);
-            this.PresentationMenuViewModel = DependencyResolverMixins.GetService<MainMenuViewModel>(Locator.Current, null);
-            this.PlayerSettings = DependencyResolverMixins.GetService<PlayerSettings>(Locator.Current, null);
-            IWindowHostService service = DependencyResolverMixins.GetService<IWindowHostService>(Locator.Current, null);
+            this.windowManager = (AppWindowManager)Locator.Current.GetService<IWindowManager>();
+            this.PresentationMenuViewModel = Locator.Current.GetService<MainMenuViewModel>();
+            this.PlayerSettings = Locator.Current.GetService<PlayerSettings>();
+            IWindowHostService service = Locator.Current.GetService<IWindowHostService>();
             if (service != null)
             {
                 service.ForceClose = AppInfo.Instance.CloseAllWindowsObservable;
@@ -89,12 +88,11 @@ namespace Fennedor.Reactiv.ViewModels
             // ReminderViewModel stays null on other SKUs.
             if (AppInfo.Instance.IsIwbSku)
             {
-                this.ReminderViewModel = DependencyResolverMixins.GetService<ReminderViewModel>(Locator.Current, null);
+                this.ReminderViewModel = Locator.Current.GetService<ReminderViewModel>();
             }
-            this.VideoRenderService = DependencyResolverMixins.GetService<VideoRenderService>(Locator.Current, null);
-            this.LayoutManager = DependencyResolverMixins.GetService<LayoutManagerViewModel>(Locator.Current, null);
-            this.menuService = DependencyResolverMixins
-                .GetService<IApplicationMenuService>(Locator.Current, null);
+            this.VideoRenderService = Locator.Current.GetService<VideoRenderService>();
+            this.LayoutManager = Locator.Current.GetService<LayoutManagerViewModel>();
+            this.menuService = Locator.Current.GetService<IApplicationMenuService>();
 
             // The keyboard view model comes from a field initializer, which runs before this
             // constructor body, so it is not null here.
@@ -144,7 +142,7 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 // Presentation mode is set before the current presentation is opened for editing.
                 this.PlayerSettings.IsInPresentation = true;
-                DependencyResolverMixins.GetService<MainMenuViewModel>(Locator.Current, null).EditPresentation.Execute(this.AppInfo.CurrentPresentation).Subscribe(_ => { }, _ => { });
+                Locator.Current.GetService<MainMenuViewModel>().EditPresentation.Execute(this.AppInfo.CurrentPresentation).Subscribe(_ => { }, _ => { });
             })
             .DisposeWith(this.disposables);
 
@@ -184,7 +182,7 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     if (args.IsWebLink && this.PlayerSettings.OpenSentWebLinks)
                     {
-                        var scvm = DependencyResolverMixins.GetService<ShellContentViewModel>(Locator.Current, null);
+                        var scvm = Locator.Current.GetService<ShellContentViewModel>();
                         // Nothing happens if the shell content cannot fire the browser trigger at
                         // this moment, unless the browser shows: then the link is loaded in it
                         // (LauncherWebControl listens for RemoteWebLinkInBrowserEvent).
@@ -211,14 +209,14 @@ namespace Fennedor.Reactiv.ViewModels
                                     args.TextSent = queryString;
                                 }
 
-                                var linkDialog = DependencyResolverMixins.GetService<FileUploadDialogViewModel>(Locator.Current, null);
+                                var linkDialog = Locator.Current.GetService<FileUploadDialogViewModel>();
                                 linkDialog.UserName = args.UserName;
                                 linkDialog.IsFileUpload = false;
                                 linkDialog.WebQueryString = args.TextSent;
 
                                 // The browser starts only when the user picks Launch. Any other
                                 // result drops the link.
-                                if (await DependencyResolverMixins.GetService<IDialogHostService>(Locator.Current, null).ShowDialogAsync<FileUploadDialogResult>(linkDialog) == FileUploadDialogResult.Launch)
+                                if (await Locator.Current.GetService<IDialogHostService>().ShowDialogAsync<FileUploadDialogResult>(linkDialog) == FileUploadDialogResult.Launch)
                                 {
                                     if (browserShowing)
                                         MessageBus.Current.SendMessage(new RemoteWebLinkInBrowserEvent(args.TextSent));
@@ -276,7 +274,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// single resolve.
         /// </summary>
         private Lazy<SettingsViewModel> settingsViewModelLazy = new Lazy<SettingsViewModel>(
-            () => DependencyResolverMixins.GetService<SettingsViewModel>(Locator.Current, null), LazyThreadSafetyMode.ExecutionAndPublication);
+            () => Locator.Current.GetService<SettingsViewModel>(), LazyThreadSafetyMode.ExecutionAndPublication);
 
         public SettingsViewModel SettingsViewModel => this.settingsViewModelLazy.Value;
 
@@ -311,7 +309,7 @@ namespace Fennedor.Reactiv.ViewModels
                 // Resolved on first read and cached. A null result is looked up again next time.
                 if (this.screenMirror == null)
                 {
-                    this.screenMirror = DependencyResolverMixins.GetService<IScreenMirrorService>(Locator.Current, null);
+                    this.screenMirror = Locator.Current.GetService<IScreenMirrorService>();
                 }
                 return this.screenMirror;
             }
@@ -367,7 +365,7 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         private Lazy<HelpOverlayViewModel> helpOverlayViewModelLazy = new Lazy<HelpOverlayViewModel>(
-            () => DependencyResolverMixins.GetService<HelpOverlayViewModel>(Locator.Current, null), LazyThreadSafetyMode.ExecutionAndPublication);
+            () => Locator.Current.GetService<HelpOverlayViewModel>(), LazyThreadSafetyMode.ExecutionAndPublication);
 
         public HelpOverlayViewModel HelpOverlayViewModel
         {
@@ -403,9 +401,9 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         private readonly Lazy<PresentationIOService> presentationIOServiceLazy = new Lazy<PresentationIOService>(
-                    () => DependencyResolverMixins.GetService<PresentationIOService>(Locator.Current, null), LazyThreadSafetyMode.ExecutionAndPublication);
+                    () => Locator.Current.GetService<PresentationIOService>(), LazyThreadSafetyMode.ExecutionAndPublication);
 
-        private readonly IStandardMessageBoxService dialogBox = DependencyResolverMixins.GetService<IStandardMessageBoxService>(Locator.Current, null);
+        private readonly IStandardMessageBoxService dialogBox = Locator.Current.GetService<IStandardMessageBoxService>();
 
 
         public bool IsSettingsOpen
@@ -576,7 +574,7 @@ namespace Fennedor.Reactiv.ViewModels
                     // unlocked.
                     AppInfo.Instance.IsAdminUnlocked = string.IsNullOrEmpty(ServiceManager.Reactiv.AdminPassword);
 
-                    var ss = DependencyResolverMixins.GetService<SystemSignInViewModel>(Locator.Current, null);
+                    var ss = Locator.Current.GetService<SystemSignInViewModel>();
                     ss.Password = null;
                     ss.ConfirmPassword = null;
                 }
@@ -597,8 +595,8 @@ namespace Fennedor.Reactiv.ViewModels
                 }
                 else if (!AppInfo.Instance.IsAdminUnlocked)
                 {
-                    DependencyResolverMixins.GetService<SystemSettingsViewModel>(Locator.Current, null).CurrentSettingsView =
-                        DependencyResolverMixins.GetService<SystemSignInViewModel>(Locator.Current, null);
+                    Locator.Current.GetService<SystemSettingsViewModel>().CurrentSettingsView =
+                        Locator.Current.GetService<SystemSignInViewModel>();
                 }
 
                 // Reset displays to user's saved settings when Settings is closed to prevent new Windows Display settings from persisting
@@ -621,7 +619,7 @@ namespace Fennedor.Reactiv.ViewModels
                 var mainWindow = Application.Current.MainWindow;
                 var windowScreen = Screen.FromVisual(mainWindow);
 
-                var windowHostService = DependencyResolverMixins.GetService<IWindowHostService>(Locator.Current, null);
+                var windowHostService = Locator.Current.GetService<IWindowHostService>();
                 // Without a window host service, no settings window is shown, nothing is saved and
                 // no Off event is sent.
                 if (windowHostService != null)
@@ -872,7 +870,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// </summary>
         private void ResetUserSettings(bool openSettingsFlyout)
         {
-            var nfvm = DependencyResolverMixins.GetService<NetworkFoldersViewModel>(Locator.Current, null);
+            var nfvm = Locator.Current.GetService<NetworkFoldersViewModel>();
             nfvm.CanSaveNetworkPaths = false;
 
             nfvm.NetworkProjectsRootFolder = UserServices.Instance.NetworkProjectsRootFolder;
