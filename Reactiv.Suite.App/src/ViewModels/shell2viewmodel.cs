@@ -710,7 +710,7 @@ namespace Fennedor.Reactiv.ViewModels
                             triggerScreenRect = triggerWorkingAreaScreenRect;
                         }
 
-                        var navPanel = ((DependencyObject)mainWindow).FindVisualChildren<Fennedor.Reactiv.Controls.Views.Navigation.LeftSideNav>().FirstOrDefault();
+                        var navPanel = mainWindow.FindVisualChildren<Fennedor.Reactiv.Controls.Views.Navigation.LeftSideNav>().FirstOrDefault();
                         if (navPanel != null)
                         {
                             if (navPanel.FindName("SettingsBtn") is Button settingsBtn)
