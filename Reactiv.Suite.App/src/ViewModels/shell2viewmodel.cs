@@ -512,7 +512,7 @@ namespace Fennedor.Reactiv.ViewModels
             await UIThreadHelper.RunAsync(async () =>
             {
                 await this.PresentationMenuViewModel.SetupQuickStartPresentationAsync(false);
-                await this.menuService.RequestToSuiteLauncher(true, 1d);
+                await this.menuService.RequestToSuiteLauncher(true, ApplicationMenuService.MENU_ANIM_DUR);
             });
         }
 
