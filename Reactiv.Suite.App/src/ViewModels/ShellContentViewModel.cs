@@ -2739,10 +2739,10 @@ namespace Fennedor.Reactiv.ViewModels
                                                                 if (orientation == 6 || orientation == 8)
                                                                 {
                                                                     var tmpHeight = actualHeight;
-                                                                    var tmpWeigth = actualWidth;
+                                                                    var tmpWidth = actualWidth;
 
                                                                     actualWidth = tmpHeight;
-                                                                    actualHeight = tmpWeigth;
+                                                                    actualHeight = tmpWidth;
                                                                 }
                                                             }
                                                         }
