@@ -811,10 +811,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// </summary>
         private async Task<LibraryButtonEvent.ScreenMirrorInfo> ProcessScreenMirror(LibraryButtonEvent.ScreenMirrorInfo turnOn)
         {
-            LibraryButtonEvent.ScreenMirrorInfo ret =
-                turnOn;
-
-            return await UIThreadHelper.RunAsync(() => ret);
+            return await UIThreadHelper.RunAsync(() => turnOn);
         }
 
         /// <summary>
