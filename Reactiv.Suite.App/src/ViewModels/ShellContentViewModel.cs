@@ -2600,7 +2600,7 @@ namespace Fennedor.Reactiv.ViewModels
                 ScribbleSheetViewModel scribbleSheet = ScribbleViewModel.CurrentScribbleSheetViewModel;
                 if (scribbleSheet != null)
                 {
-                    // IWB issue fix for scribble and the activity markers
+                    // Scribble marks the items of its current sheet instead of the stage's.
                     items = scribbleSheet.Items;
                 }
             }
@@ -2651,7 +2651,7 @@ namespace Fennedor.Reactiv.ViewModels
                 }
             }
 
-            // IWB issue fix for bg mediatab and the activity markers
+            // Mirror thumbnails on the device tab get their activity markers from the same items.
             foreach (BaseThumbnailViewModel vm in library.DeviceTab.MirrorCollection.ToList())
             {
                 // The loop walks a ToList copy of the mirror collection, so changes to it while
