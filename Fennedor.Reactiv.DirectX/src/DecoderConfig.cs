@@ -149,15 +149,15 @@ namespace Fennedor.Reactiv.DirectX
         /// </summary>
         public DecoderConfig DeepCopy()
         {
-            DecoderConfig DecoderConfig = new DecoderConfig();
-            DecoderConfig.fileNameRestructed = this.fileNameRestructed;
-            DecoderConfig.cpuLoad = this.cpuLoad;
-            DecoderConfig.targetDqLayer = this.targetDqLayer;
-            DecoderConfig.ecActive = this.ecActive;
-            DecoderConfig.parseOnly = this.parseOnly;
-            DecoderConfig.videoSize = this.videoSize;
-            DecoderConfig.videoBsType = this.videoBsType;
-            return DecoderConfig;
+            DecoderConfig copy = new DecoderConfig();
+            copy.fileNameRestructed = this.fileNameRestructed;
+            copy.cpuLoad = this.cpuLoad;
+            copy.targetDqLayer = this.targetDqLayer;
+            copy.ecActive = this.ecActive;
+            copy.parseOnly = this.parseOnly;
+            copy.videoSize = this.videoSize;
+            copy.videoBsType = this.videoBsType;
+            return copy;
         }
 
         private void ReleaseOnFinalize()
