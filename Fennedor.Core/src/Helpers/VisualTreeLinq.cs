@@ -348,8 +348,8 @@ namespace Fennedor.Helpers
                 // Matching children are yielded before their own descendants, giving pre-order.
                 // Recursion goes into every child, matching or not, so matches nested under
                 // non-matching elements are still found.
-                if (child != null && child is dependencyObjectSubClass @object)
-                    yield return @object;
+                if (child != null && child is dependencyObjectSubClass match)
+                    yield return match;
                 foreach (dependencyObjectSubClass childOfChild in FindVisualChildren<dependencyObjectSubClass>(child))
                     yield return childOfChild;
                 i++;
