@@ -144,18 +144,18 @@ namespace Fennedor.Reactiv.ViewModels
 				return null;
 			}
 
-			var array = WebcamCollection.ToArray();
+			var webcams = WebcamCollection.ToArray();
 
-			if (array.Length < 1)
+			if (webcams.Length < 1)
 			{
 				return null;
 			}
 
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < webcams.Length; i++)
 			{
-				if (string.Equals(array[i].ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(webcams[i].ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase))
 				{
-					return array[i];
+					return webcams[i];
 				}
 			}
 
@@ -174,35 +174,35 @@ namespace Fennedor.Reactiv.ViewModels
 				return null;
 			}
 
-			var array = WebcamCollection.ToArray();
+			var webcams = WebcamCollection.ToArray();
 
-			if (array.Length <= 1)
+			if (webcams.Length <= 1)
 			{
 				return null;
 			}
 
 			int index = 0;
-			for (; index < array.Length; index++)
+			for (; index < webcams.Length; index++)
 			{
-				if (string.Equals(array[index].ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(webcams[index].ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase))
 				{
 					break;
 				}
 			}
 
-			if (index == array.Length)
+			if (index == webcams.Length)
 			{
 				return null;
 			}
 
 			index = index + 1;
 
-			if (index < array.Length)
+			if (index < webcams.Length)
 			{
-				return array[index];
+				return webcams[index];
 			}
 
-			return array[0];
+			return webcams[0];
 		}
 
 		private Task ProcessSettingsCommand()
