@@ -513,8 +513,8 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
             {
                 StringBuilder lpRemoteName = new StringBuilder(512);
                 int capacity = lpRemoteName.Capacity;
-                int num = WNetGetConnection(driveName, lpRemoteName, ref capacity);
-                if (num == 0)
+                int error = WNetGetConnection(driveName, lpRemoteName, ref capacity);
+                if (error == 0)
                 {
                     // For a mapped drive with no label, or the label "Data", the alias is the last
                     // segment of the remote path: "\\host\share\" gives "share".
