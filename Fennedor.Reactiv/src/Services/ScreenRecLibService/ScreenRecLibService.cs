@@ -496,7 +496,7 @@ namespace Fennedor.Reactiv.Services.ScreenRecLibService
 			{
 				IntPtr pInputType = IntPtr.Zero;
 				IntPtr ppActivate = IntPtr.Zero;
-				int num = 0;
+				int decoderCount = 0;
 				bool startedMf = false;
 
 				try
@@ -520,15 +520,15 @@ namespace Fennedor.Reactiv.Services.ScreenRecLibService
 					Marshal.StructureToPtr(type, pInputType, false);
 
 					var cat = MFT_CATEGORY_VIDEO_DECODER;
-					// Filters on HEVC input with any output. num is the count of matching
+					// Filters on HEVC input with any output. decoderCount is the count of matching
 					// decoders, and 0 means none is installed.
-					int hr = MFTEnumEx(ref cat, MFT_ENUM_FLAG_ALL, pInputType, IntPtr.Zero, out ppActivate, out num);
+					int hr = MFTEnumEx(ref cat, MFT_ENUM_FLAG_ALL, pInputType, IntPtr.Zero, out ppActivate, out decoderCount);
 					if (hr < 0)
 					{
 						return true;
 					}
 
-					return num > 0;
+					return decoderCount > 0;
 				}
 				catch
 				{
@@ -541,9 +541,9 @@ namespace Fennedor.Reactiv.Services.ScreenRecLibService
 					{
 						// Each activation object in the returned array holds a COM reference.
 						// Release them before the array itself is freed with CoTaskMemFree.
-						if (ppActivate != IntPtr.Zero && num > 0)
+						if (ppActivate != IntPtr.Zero && decoderCount > 0)
 						{
-							for (int i = 0; i < num; i++)
+							for (int i = 0; i < decoderCount; i++)
 							{
 								IntPtr p = Marshal.ReadIntPtr(ppActivate, i * IntPtr.Size);
 								if (p != IntPtr.Zero)
