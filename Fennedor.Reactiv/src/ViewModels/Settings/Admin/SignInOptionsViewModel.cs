@@ -58,13 +58,13 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                         {
                             // Rounds to two decimals before saving, e.g. 1.23456 becomes 1.23
                             // minutes, which is 73.8 seconds.
-                            var val = Math.Round(x, 2);
+                            var minutes = Math.Round(x, 2);
 
-                            playerSettings.SignedInNoInteractionTimeout = (int)Math.Round(val);
+                            playerSettings.SignedInNoInteractionTimeout = (int)Math.Round(minutes);
 
                             // Passes the current toggle with the timeout, so changing the minutes
                             // also reapplies whether the timer is active.
-                            Fennedor.Reactiv.Helpers.InteractionMonitor.SetTimeout(UseAutoSignOut, TimeSpan.FromMinutes(val));
+                            Fennedor.Reactiv.Helpers.InteractionMonitor.SetTimeout(UseAutoSignOut, TimeSpan.FromMinutes(minutes));
 
                         })
                         .DisposeWith(waDisp);
