@@ -54,8 +54,8 @@ namespace Fennedor.Reactiv.Helpers
             Reset();
         }
 
-        // Set the properties of the monitor, useTimeout is a bool, val is a TimeSpan
-        public static void SetTimeout(bool useTimeout, TimeSpan val)
+        // Set the properties of the monitor, useTimeout is a bool, timeout is a TimeSpan
+        public static void SetTimeout(bool useTimeout, TimeSpan timeout)
         {
             // Calls made before Initialize are dropped and not remembered.
             if (interactionTimeoutTimer == null)
@@ -64,7 +64,7 @@ namespace Fennedor.Reactiv.Helpers
             }
 
             UseTimeOut = useTimeout;
-            interactionTimeoutTimer.Interval = val;
+            interactionTimeoutTimer.Interval = timeout;
             // Restarting here makes the new duration count from now, not from the last
             // interaction.
             Reset();
