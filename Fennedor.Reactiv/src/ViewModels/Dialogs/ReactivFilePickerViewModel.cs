@@ -230,7 +230,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 			{
 				var children = await Task.Run(() =>
 				{
-					var tmp = new List<PickerTreeNode>();
+					var nodes = new List<PickerTreeNode>();
 					try
 					{
 						foreach (var dir in Directory.EnumerateDirectories(node.FullPath))
@@ -243,7 +243,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 								var child = PickerTreeNode.ForFolder(di.FullName);
 								// Add dummy for expander, we won't traverse further.
 								child.Children.Add(PickerTreeNode.Dummy);
-								tmp.Add(child);
+								nodes.Add(child);
 							}
 							catch { }
 						}
@@ -251,7 +251,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 					catch { }
 					// Children are sorted by display name with current-culture, case-insensitive
 					// order.
-					return tmp.OrderBy(x => x.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
+					return nodes.OrderBy(x => x.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
 				});
 
 				// The clear happens after the awaited listing, so the Dummy child stays visible
@@ -829,7 +829,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 			{
 				var list = await Task.Run(() =>
 				{
-					var tmp = new List<PickerListItem>();
+					var items = new List<PickerListItem>();
 					// An unreadable directory gives an empty or partial list rather than an error.
 					// Cancellation inside this block is caught here too, and the list built so far
 					// is still returned.
@@ -843,7 +843,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 								var di = new DirectoryInfo(dir);
 								if (!IsDisplayableDirectory(di))
 									continue;
-								tmp.Add(PickerListItem.FromDirectory(di));
+								items.Add(PickerListItem.FromDirectory(di));
 							}
 							catch { }
 						}
@@ -866,7 +866,7 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 										continue;
 									if (filter != null && !filter.Matches(fi))
 										continue;
-									tmp.Add(PickerListItem.FromFile(fi));
+									items.Add(PickerListItem.FromFile(fi));
 								}
 								catch { }
 							}
@@ -877,12 +877,12 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
 					// Folder mode should only show folders.
 					if (IsFolderMode)
 					{
-						tmp = tmp.Where(x => x.IsDirectory).ToList();
+						items = items.Where(x => x.IsDirectory).ToList();
 					}
 
 					// Folders are listed before files. Within each group the order is by
 					// current-culture name, ignoring case.
-					return tmp.OrderByDescending(x => x.IsDirectory).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+					return items.OrderByDescending(x => x.IsDirectory).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 				}, token);
 
 				token.ThrowIfCancellationRequested();
