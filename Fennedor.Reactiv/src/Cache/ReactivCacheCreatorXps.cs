@@ -82,8 +82,7 @@ namespace Fennedor.Reactiv.Cache
                         return new ReactivCacheResult(r1, null, ReactivCacheOperation.Create);
                     }
                     cancellationToken.ThrowIfCancellationRequested();
-                    var r2 = await CreateBitmapSourceFromXpsAsync(xps, dst, thumb, cancellationToken);
-                    return r2;
+                    return await CreateBitmapSourceFromXpsAsync(xps, dst, thumb, cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {

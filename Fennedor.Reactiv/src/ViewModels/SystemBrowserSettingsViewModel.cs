@@ -299,8 +299,7 @@ namespace Fennedor.Reactiv.ViewModels {
             }
         }
         private WebAppMenuButtonViewModel GetWebAppBtn(string thumbPath, string webLink, bool selected = false) {
-            var newBtn = new WebAppMenuButtonViewModel(thumbPath, webLink, selected);
-            return newBtn;
+            return new WebAppMenuButtonViewModel(thumbPath, webLink, selected);
         }
 
         /// <summary>

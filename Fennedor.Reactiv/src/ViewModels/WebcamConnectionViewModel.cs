@@ -1203,8 +1203,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 		public override Task<string> SaveScreenShotAsync(FrameworkElement elementToScreenshot, string folderpath)
 		{
-			var result = base.SaveScreenShotAsync(elementToScreenshot, folderpath);
-			return result;
+			return base.SaveScreenShotAsync(elementToScreenshot, folderpath);
 		}
 
 		public override void UpdateMissingFileFlag()

@@ -35,8 +35,7 @@ internal static class PowerPointNotes
             ret.Append(text);
 
         }
-        var paragraphRet = new Paragraph(new Run(ret.ToString()));
-        return paragraphRet;
+        return new Paragraph(new Run(ret.ToString()));
     }
     private static IEnumerable<Paragraph> GetParagraphs(this TextBody textBody)
     {
