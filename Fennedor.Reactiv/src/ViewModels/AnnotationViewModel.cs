@@ -108,7 +108,7 @@ namespace Fennedor.Reactiv.ViewModels
                 return await Parent.InkSaveCommand.Execute();
             }).DisposeWith(disposables);
 
-            InitFinish();
+            InitClearStrokesAndFauxModes();
 
             // The highlighter draws a wide, see-through stroke; the other pens an opaque one.
             this.WhenAnyValue(x => x.SelectedPenMode)

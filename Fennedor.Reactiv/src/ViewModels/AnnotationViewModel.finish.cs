@@ -38,7 +38,7 @@ namespace Fennedor.Reactiv.ViewModels
             clearStrokes.OnNext(Unit.Default);
         }
 
-        private void InitFinish()
+        private void InitClearStrokesAndFauxModes()
         {
             ClearStrokes = ReactiveCommand.Create<bool>(_ => clearStrokes.OnNext(Unit.Default)).DisposeWith(disposables);
 
