@@ -164,7 +164,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private async Task NewPresentationAsync(string[] files)
 		{
-			// The only difference from NewPresentationAlternateAsync is the true flag.
+			// Creates the workspace on the public tab; NewPresentationAlternateAsync uses the private tab.
 			await CreatePublicWorkspace(files);
 		}
 
