@@ -136,7 +136,7 @@ namespace Fennedor.Reactiv.ViewModels
 			this.GetMarketplacePresentationsCommand = ReactiveCommand.CreateFromTask(async (p) => { await TryToGetMarketplacePresentationsAsync(); }).DisposeWith(this.disposables);
 
 
-			this.AddFile = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await EditBeforeGetFile1(p); }).DisposeWith(this.disposables);
+			this.AddFile = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await CopyFileIntoWorkspaceAsync(p); }).DisposeWith(this.disposables);
 			// Passes null, so closing the dialog is not tied to any presentation.
 			this.CloseEditDialog = ReactiveCommand.CreateFromTask(async (p) => { await ProcessCloseEditDialog(); }).DisposeWith(this.disposables);
 

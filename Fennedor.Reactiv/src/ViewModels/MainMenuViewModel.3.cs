@@ -210,7 +210,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private async Task AddFileAsync(PresentationModel pres)
 		{
-			await EditBeforeGetFile1(pres);
+			await CopyFileIntoWorkspaceAsync(pres);
 		}
 
 		#endregion Commands and Actions

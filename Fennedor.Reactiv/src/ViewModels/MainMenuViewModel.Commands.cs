@@ -399,7 +399,7 @@ namespace Fennedor.Reactiv.ViewModels
         }
 
         // Adds files to the workspace: the chosen file is copied into the workspace's first folder.
-        private async Task EditBeforeGetFile1(PresentationModel pres)
+        private async Task CopyFileIntoWorkspaceAsync(PresentationModel pres)
         {
             var target = pres?.RootProjectPaths.FirstOrDefault();
             if (string.IsNullOrWhiteSpace(target))
@@ -420,7 +420,7 @@ namespace Fennedor.Reactiv.ViewModels
             }
             catch (Exception e)
             {
-                LogHost.Default.Error(e, "Adding a file to the workspace failed: " + dest, nameof(EditBeforeGetFile1));
+                LogHost.Default.Error(e, "Adding a file to the workspace failed: " + dest, nameof(CopyFileIntoWorkspaceAsync));
                 await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(LocalizationProviderHelper.GetLocalizedValue<string>("FileSystemError"),
                     StandardMessageBoxButton.OK, StandardMessageBoxImage.Warning, true);
             }
