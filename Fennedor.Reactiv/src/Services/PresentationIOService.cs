@@ -105,7 +105,7 @@ namespace Fennedor.Reactiv.Services
         /// Saves to the file paths already set on the presentation. Only folder write access is
         /// checked first. Returns false if any folder is not writable or the save throws.
         /// </summary>
-        public async Task<bool> ProcessSavePresentation2(LibraryViewModel lvm, PresentationModel presentation, AddEditMode addEditMode = AddEditMode.Add, bool skipDialogs = false)
+        public async Task<bool> ProcessSavePresentationAccessCheckOnly(LibraryViewModel lvm, PresentationModel presentation, AddEditMode addEditMode = AddEditMode.Add, bool skipDialogs = false)
         {
             // The write-permission check and the file save run inside the same Impersonate call
             // for the active user.
@@ -403,7 +403,7 @@ namespace Fennedor.Reactiv.Services
                                 dlg.PlacementTarget = owner;
                                 dlg.Placement = PlacementMode.Custom;
 
-                                // Same placement rule as in ProcessSavePresentation2: centered on
+                                // Same placement rule as in ProcessSavePresentationAccessCheckOnly: centered on
                                 // the trigger, below if it fits, otherwise above, clamped to a 10
                                 // px margin.
                                 dlg.CustomPopupPlacementCallback = (popupSize, targetSize, offset) =>
@@ -436,7 +436,7 @@ namespace Fennedor.Reactiv.Services
                         return await dlg.ShowAsync();
                     });
 
-                    // Same root-path rule as in ProcessSavePresentation2; it runs before
+                    // Same root-path rule as in ProcessSavePresentationAccessCheckOnly; it runs before
                     // StartPresentation is executed.
                     if (presentation.RootProjectPaths.Count == 0 && lvm.Folders != null && lvm.Folders.Count > 0 && !string.IsNullOrWhiteSpace(lvm.Folders[0].AbsolutePath))
                     {

@@ -555,11 +555,11 @@ namespace Fennedor.Reactiv.ViewModels
                 // EditExitingWorkspace both save with Edit.
                 if (workspaceEditMode == WorkspaceEditMode.NewWorkspace)
                 {
-                    await presentationIOService.ProcessSavePresentation2(library, newPres, AddEditMode.Add, false);
+                    await presentationIOService.ProcessSavePresentationAccessCheckOnly(library, newPres, AddEditMode.Add, false);
                 }
                 else
                 {
-                    await presentationIOService.ProcessSavePresentation2(library, newPres, AddEditMode.Edit, false);
+                    await presentationIOService.ProcessSavePresentationAccessCheckOnly(library, newPres, AddEditMode.Edit, false);
                 }
 
                 // Update recently used workspace parent folders
