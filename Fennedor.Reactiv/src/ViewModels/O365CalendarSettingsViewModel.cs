@@ -160,14 +160,14 @@ namespace Fennedor.Reactiv.ViewModels
                 }).DisposeWith(disposables);
 
             // Paired with MeetingsUpdated below, which clears the busy flag after every refresh.
-            ServiceManager.O365Board.RefreshStarted += (object obj, EventArgs args) =>
+            ServiceManager.O365Board.RefreshStarted += (object sender, EventArgs args) =>
             {
                 ShowBusy = true;
             };
 
             // NoChanges and any unlisted status update RefreshStatus but leave the message as it
             // was.
-            ServiceManager.O365Board.MeetingsUpdated += (object obj, MeetingInviteEvent args) =>
+            ServiceManager.O365Board.MeetingsUpdated += (object sender, MeetingInviteEvent args) =>
             {
                 RefreshStatus = args.Status;
                 switch (args.Status)

@@ -100,7 +100,7 @@ namespace Fennedor.Reactiv.ViewModels.Controls
                 })
                 .DisposeWith(Disposables);
 
-            ServiceManager.O365Board.RefreshStarted += (obj, args) =>
+            ServiceManager.O365Board.RefreshStarted += (sender, args) =>
             {
                 UIThreadHelper.Run(() =>
                 {
@@ -133,7 +133,7 @@ namespace Fennedor.Reactiv.ViewModels.Controls
 
             }).DisposeWith(Disposables);
 
-            ServiceManager.O365Board.MeetingsUpdated += (obj, eventArgs) =>
+            ServiceManager.O365Board.MeetingsUpdated += (sender, eventArgs) =>
             {
                 switch (eventArgs.Status)
                 {
