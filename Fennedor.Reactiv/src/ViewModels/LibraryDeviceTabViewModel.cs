@@ -355,22 +355,22 @@ namespace Fennedor.Reactiv.ViewModels
                         var screenWidth = screen.WorkingArea.Width / screen.DpiScale.X;
                         var screenHeight = screen.WorkingArea.Height / screen.DpiScale.Y;
 
-                        var base2 = screenWidth;
-                        var base3 = window.ActualWidth;
+                        var screenBaseWidth = screenWidth;
+                        var windowBaseWidth = window.ActualWidth;
                         if (AppInfo.Instance != null && AppInfo.Instance.IsWallSku)
                         {
                             // On the wall SKU the width base is capped at a 16:9 share of the
                             // height. A screen height of 1080 caps it at 1920.
-                            base2 = Math.Min(screenWidth, screenHeight * (16 / 9.0));
-                            base3 = Math.Min(window.ActualWidth, window.ActualHeight * (16 / 9.0));
+                            screenBaseWidth = Math.Min(screenWidth, screenHeight * (16 / 9.0));
+                            windowBaseWidth = Math.Min(window.ActualWidth, window.ActualHeight * (16 / 9.0));
                         }
 
                         // When the window is maximized or minimized, the size comes from the
                         // screen. When it is in the normal state, it comes from the window's own
                         // size.
                         var (w, h) = window.WindowState != WindowState.Normal
-                                    ? (base2 * 0.2 * columns, screenHeight * 0.6)
-                                    : (base3 * 0.2 * columns, window.ActualHeight * 0.6);
+                                    ? (screenBaseWidth * 0.2 * columns, screenHeight * 0.6)
+                                    : (windowBaseWidth * 0.2 * columns, window.ActualHeight * 0.6);
                         // The saved size is reused only when the column count matches the last
                         // opening and both saved dimensions are positive. Otherwise the computed
                         // size is used.
@@ -382,10 +382,10 @@ namespace Fennedor.Reactiv.ViewModels
 
                         // This keeps a 100-unit margin in both directions. If that margin would
                         // push the maximum below the minimum, the full extent is used instead.
-                        var maxWidth = base2 - diffHeight;
+                        var maxWidth = screenBaseWidth - diffHeight;
                         if (maxWidth < minWidth)
                         {
-                            maxWidth = base2;
+                            maxWidth = screenBaseWidth;
                         }
                         var maxHeight = screenHeight - diffHeight;
                         if (maxHeight < minHeight)
