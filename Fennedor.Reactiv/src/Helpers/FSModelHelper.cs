@@ -356,16 +356,16 @@ namespace Fennedor.Reactiv.Helpers
                 return null;
             }
 
-            BaseFSModel root2 = GetRootFolder(parentFolder);
-            if (root2 is null)
+            BaseFSModel matchedRoot = GetRootFolder(parentFolder);
+            if (matchedRoot is null)
             {
-                root2 = GetRootOfPath(parentFolder);
+                matchedRoot = GetRootOfPath(parentFolder);
             }
 
             // The matched root's path is always a prefix of the folder. Example: root "C:\Sync\"
             // and folder "C:\Sync\Decks\Q1" give the segments ["Decks", "Q1"].
-            string[] pathSegments = parentFolder.FullName.Substring(root2.PhysicalPath.Length, parentFolder.FullName.Length - root2.PhysicalPath.Length).Split(dividers, StringSplitOptions.RemoveEmptyEntries);
-            return await PopulateModelAsync(await ConvertToFSModel(root2, pathSegments), iwbMasks, forceresyncing, addChildPlaceholders);
+            string[] pathSegments = parentFolder.FullName.Substring(matchedRoot.PhysicalPath.Length, parentFolder.FullName.Length - matchedRoot.PhysicalPath.Length).Split(dividers, StringSplitOptions.RemoveEmptyEntries);
+            return await PopulateModelAsync(await ConvertToFSModel(matchedRoot, pathSegments), iwbMasks, forceresyncing, addChildPlaceholders);
         }
 
         private static async Task<BaseFSModel> PopulateModelAsync(this BaseFSModel parentFolder, HashSet<string> masks, bool forceresyncing,bool addChildPlaceholders)
