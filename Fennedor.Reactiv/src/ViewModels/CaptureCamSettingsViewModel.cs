@@ -833,10 +833,10 @@ namespace Fennedor.Reactiv.ViewModels
             {
                 if (cameraCache != null && !string.IsNullOrWhiteSpace(moniker))
                 {
-                    DDKernel.Optional<CameraInformation> obs1 = cameraCache.Lookup(moniker);
-                    if (obs1.HasValue)
+                    DDKernel.Optional<CameraInformation> cachedCamera = cameraCache.Lookup(moniker);
+                    if (cachedCamera.HasValue)
                     {
-                        return obs1.Value;
+                        return cachedCamera.Value;
                     }
                 }
 
