@@ -75,11 +75,11 @@ namespace Fennedor.Reactiv.Cache
                     // The cached copy is named from src with an .xps extension. Clear and rename
                     // rely on the same name.
                     var xps = ReactivSuite.GetCacheFilePath(src, ".xps");
-                    var r1 = await CreateDocumentAsync(src, xps, cancellationToken);
+                    var copyStatus = await CreateDocumentAsync(src, xps, cancellationToken);
                     // A failed or canceled copy passes its own status through unchanged.
-                    if (r1 != ReactivCacheStatus.Success)
+                    if (copyStatus != ReactivCacheStatus.Success)
                     {
-                        return new ReactivCacheResult(r1, null, ReactivCacheOperation.Create);
+                        return new ReactivCacheResult(copyStatus, null, ReactivCacheOperation.Create);
                     }
                     cancellationToken.ThrowIfCancellationRequested();
                     return await CreateBitmapSourceFromXpsAsync(xps, dst, thumb, cancellationToken);
