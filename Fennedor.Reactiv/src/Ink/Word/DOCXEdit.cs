@@ -156,7 +156,7 @@ namespace Fennedor.Reactiv.Ink.Word
                     RowLeftIndent = tableRowLeftIndent,
                 };
             }
-            WordPageInfo pageInfo = new WordPageInfo
+            return new WordPageInfo
             {
                 PageNumber = pageNumber,
                 PageWidth = pageWidth,
@@ -168,7 +168,6 @@ namespace Fennedor.Reactiv.Ink.Word
                 TopMargin = pageTopMargin,
                 TableInfo = wordTableInfo,
             };
-            return pageInfo;
         }
         /// <summary>
         /// On .NET Framework 4 and later, an AccessViolationException from the Word COM calls can

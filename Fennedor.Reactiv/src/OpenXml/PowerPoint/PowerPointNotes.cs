@@ -17,9 +17,8 @@ internal static class PowerPointNotes
             return new List<FlowDocument>();
         // The FlowDocuments are created inside UIThreadHelper.Run because WPF objects belong to
         // the thread that creates them.
-        var ret = UIThreadHelper.Run(() =>
+        return UIThreadHelper.Run(() =>
           slideParts.Select(x => x.GetNotes() ?? new FlowDocument()).ToList());
-        return ret;
     }
 
     /// <summary>
