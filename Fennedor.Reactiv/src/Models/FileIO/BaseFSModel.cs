@@ -101,10 +101,10 @@ namespace Fennedor.Reactiv.Models.FileIO
             {
                 // Null terminators are stripped before comparing, so a value that differs only by
                 // trailing nulls is not a change.
-                string str = ReactivSuite.StripNullTerminators(value);
-                if (str != _Path)
+                string strippedPath = ReactivSuite.StripNullTerminators(value);
+                if (strippedPath != _Path)
                 {
-                    this.RaiseAndSetIfChanged(ref _Path, str);
+                    this.RaiseAndSetIfChanged(ref _Path, strippedPath);
                     // Both derived paths are refreshed only when the path really changes.
                     // PhysicalPath is reset to the logical path, so any mapped physical path must
                     // be assigned after Path.
