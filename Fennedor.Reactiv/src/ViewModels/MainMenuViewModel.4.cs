@@ -55,8 +55,8 @@ namespace Fennedor.Reactiv.ViewModels
         /// <summary>
         /// Invoked when the SelectLauncherView tells us to start Scribble
         /// </summary>
-        /// <param name="x"></param>
-        private async void StartScribble(LauncherMenuBtnViewModel x)
+        /// <param name="button"></param>
+        private async void StartScribble(LauncherMenuBtnViewModel button)
         {
             // CurrentApp is set before the launcher request, so the AppID subscription sees the
             // new app first.
@@ -67,21 +67,21 @@ namespace Fennedor.Reactiv.ViewModels
             // The button is re-enabled only after the launcher request finishes and a further
             // one-second pause, which stops repeat clicks during the switch.
             await Task.Delay(TimeSpan.FromSeconds(1));
-            x.Enabled = true;
+            button.Enabled = true;
         }
 
         /// <summary>
         /// Invoked when the SelectLauncherView tells us to start the Stage
         /// </summary>
-        /// <param name="x"></param>
-        private async void StartStage(LauncherMenuBtnViewModel x)
+        /// <param name="button"></param>
+        private async void StartStage(LauncherMenuBtnViewModel button)
         {
             AppInfo.Instance.CurrentApp = AppID.Stage;
             mainMenuModel.IsStage = true;
 
             await mainMenuModel.menuService.RequestToSuiteLauncher(false, 1d);
             await Task.Delay(TimeSpan.FromSeconds(1));
-            x.Enabled = true;
+            button.Enabled = true;
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// <summary>
         /// Tab titles are rebuilt whatever culture arrives.
         /// </summary>
-        private void LocalizationSelectedValueChanged(System.Globalization.CultureInfo x)
+        private void LocalizationSelectedValueChanged(System.Globalization.CultureInfo culture)
         {
             SetTabTitles();
         }
@@ -72,10 +72,10 @@ namespace Fennedor.Reactiv.ViewModels
             ShowLicenseValid = valid;
         }
 
-        private void CurrentAppChanged(AppID x)
+        private void CurrentAppChanged(AppID app)
         {
-            // This branches on AppInfo's current app, not on x. Any app other than Whiteboard or
-            // Stage keeps the previous IsStage and button texts.
+            // This branches on AppInfo's current app, not on the app passed in. Any app other than
+            // Whiteboard or Stage keeps the previous IsStage and button texts.
             if (Fennedor.Reactiv.AppInfo.Instance.CurrentApp == AppID.Whiteboard)
             {
                 IsStage = false;
