@@ -369,7 +369,7 @@ namespace Fennedor.Reactiv.ViewModels {
         /// File selection and copying run as the active user. Cancelling the dialog returns null
         /// and leaves the icon unchanged.
         /// </summary>
-        private Task GetImageForIcon(WebAppMenuButtonViewModel x) {
+        private Task GetImageForIcon(WebAppMenuButtonViewModel button) {
             return AppInfo.Instance.ActiveUser.Impersonate(async () => {
                 var filePath = await FileExplorer.SelectFileAsync(this, FileMasks.Images, NonTranslatedStrings.SelectImage);
 
@@ -378,15 +378,15 @@ namespace Fennedor.Reactiv.ViewModels {
                     // Remembered so the next file dialog opens in the same folder.
                     AppInfo.Instance.ActiveUser.DefaultDir = Path.GetDirectoryName(filePath);
 
-                    if (x.ThumbnailImage != null && x.ThumbnailImage.StartsWith(BrowserImagesFolder)
-                        && !HuddleMainMenuViewModel.BrowserAppShortcuts.Any(s => s.ThumbnailImage == x.ThumbnailImage)
-                        && !PlayerSettings.HuddleSettingsModel.CachedURLList.Any(s => s.ThumbnailImage == x.ThumbnailImage)) {
+                    if (button.ThumbnailImage != null && button.ThumbnailImage.StartsWith(BrowserImagesFolder)
+                        && !HuddleMainMenuViewModel.BrowserAppShortcuts.Any(s => s.ThumbnailImage == button.ThumbnailImage)
+                        && !PlayerSettings.HuddleSettingsModel.CachedURLList.Any(s => s.ThumbnailImage == button.ThumbnailImage)) {
                         //If image belongs to Browser Images Folder and no saved shortcut uses it, delete it
-                        Unmanaged.DeleteFile(x.ThumbnailImage);
+                        Unmanaged.DeleteFile(button.ThumbnailImage);
                     }
 
                     await UIThreadHelper.RunAsync(() => {
-                        x.ThumbnailImage = image;
+                        button.ThumbnailImage = image;
                     });
                 }
             });
