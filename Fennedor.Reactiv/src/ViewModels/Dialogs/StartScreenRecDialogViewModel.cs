@@ -389,9 +389,9 @@ namespace Fennedor.Reactiv.ViewModels.Dialogs
         /// CanClose turns true only after a 10 ms delay, so a close request handled in the same
         /// pass still sees false.
         /// </summary>
-        private async void Settings_OnShowSettingsView_UserClosing(ShowSettingsEvent x)
+        private async void Settings_OnShowSettingsView_UserClosing(ShowSettingsEvent settingsEvent)
         {
-            if (CanClose == false && x.State == ShowSettingsState.UserClosing)
+            if (CanClose == false && settingsEvent.State == ShowSettingsState.UserClosing)
             {
                 await Task.Delay(10);
                 CanClose = true;
