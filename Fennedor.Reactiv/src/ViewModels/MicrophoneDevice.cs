@@ -93,9 +93,9 @@ public partial class MicrophoneDevice : AudioLevelDevice, IDisposable, IAudioDev
             })
             .DisposeWith(disposables);
 
-        SpecialMoniker.CreateDisplayNameObservable(this).ObserveOn(RxApp.MainThreadScheduler).Subscribe(delegate (string n)
+        SpecialMoniker.CreateDisplayNameObservable(this).ObserveOn(RxApp.MainThreadScheduler).Subscribe(delegate (string displayName)
         {
-            DisplayName = n;
+            DisplayName = displayName;
         }).DisposeWith(disposables);
     }
 
