@@ -400,17 +400,17 @@ namespace Fennedor.Reactiv.Models.Settings {
       if (SliderTicks.Keys.Contains(v)) {
         return v;
       } else {
-        double closetTick = Convert.ToDouble(v.ToString("N1"));
-        var previousTick = SliderTicks.Last(x => x.Key <= closetTick).Key;
-        var nextTick = SliderTicks.First(x => x.Key >= closetTick).Key;
+        double closestTick = Convert.ToDouble(v.ToString("N1"));
+        var previousTick = SliderTicks.Last(x => x.Key <= closestTick).Key;
+        var nextTick = SliderTicks.First(x => x.Key >= closestTick).Key;
 
-        if (closetTick - previousTick < nextTick - closetTick) {
-          closetTick = previousTick;
+        if (closestTick - previousTick < nextTick - closestTick) {
+          closestTick = previousTick;
         } else {
-          closetTick = nextTick;
+          closestTick = nextTick;
         }
 
-        return closetTick;
+        return closestTick;
       }
     }
 
