@@ -396,11 +396,11 @@ namespace Fennedor.Reactiv.Models.Settings {
     }
 
     // Helper function for mapping slider values (like 23.4) to Command Keys (like 23.5)
-    private double ReturnClosestTick(double v) {
-      if (SliderTicks.Keys.Contains(v)) {
-        return v;
+    private double ReturnClosestTick(double sliderValue) {
+      if (SliderTicks.Keys.Contains(sliderValue)) {
+        return sliderValue;
       } else {
-        double closestTick = Convert.ToDouble(v.ToString("N1"));
+        double closestTick = Convert.ToDouble(sliderValue.ToString("N1"));
         var previousTick = SliderTicks.Last(x => x.Key <= closestTick).Key;
         var nextTick = SliderTicks.First(x => x.Key >= closestTick).Key;
 
