@@ -162,13 +162,13 @@ namespace Fennedor.Reactiv.ViewModels
 			AppInfo.Instance.CurrentRootDrives = Workspace.RootDrives;
 		}
 
-		private async Task NewPresentationAsync(string[] files)
+		private async Task NewPublicPresentationAsync(string[] files)
 		{
-			// Creates the workspace on the public tab; NewPresentationAlternateAsync uses the private tab.
+			// Creates the workspace on the public tab; NewUserPresentationAsync uses the private tab.
 			await CreatePublicWorkspace(files);
 		}
 
-		private async Task NewPresentationAlternateAsync(string[] files)
+		private async Task NewUserPresentationAsync(string[] files)
 		{
 			await CreateUserWorkspace(files);
 		}
