@@ -121,7 +121,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 			this.NewUserPresentation = ReactiveCommand.CreateFromTask<string[]>(CreateUserWorkspace).DisposeWith(this.disposables);
 
-			this.EditPresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await this.OnStartPresentation(p); }).DisposeWith(this.disposables);
+			this.EditPresentation = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await this.OpenEditWorkspaceWizardAsync(p); }).DisposeWith(this.disposables);
 
 			this.DeletePresentationCache = ReactiveCommand.CreateFromTask<PresentationModel>(async (p) => { await ResetPresentationThumbnailsAsync(p); }).DisposeWith(this.disposables);
 

@@ -175,7 +175,7 @@ namespace Fennedor.Reactiv.ViewModels
 
 		private async Task EditPresentationAsync(PresentationModel pres)
 		{
-			await OnStartPresentation(pres);
+			await OpenEditWorkspaceWizardAsync(pres);
 		}
 
 		private async Task DeletePresentationCacheAsync(PresentationModel pres)

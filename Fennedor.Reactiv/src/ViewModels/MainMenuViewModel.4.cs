@@ -220,7 +220,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// Opens the workspace wizard to edit the given presentation
         /// </summary>
         /// <param name="pres"></param>
-        private async Task OnStartPresentation(PresentationModel? pres)
+        private async Task OpenEditWorkspaceWizardAsync(PresentationModel? pres)
         {
             //Cancel the presentation menu
             if (pres != null)
