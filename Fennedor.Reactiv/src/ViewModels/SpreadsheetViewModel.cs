@@ -156,8 +156,7 @@ namespace Fennedor.Reactiv.ViewModels
             if (this.ActiveSheetIndex == -1) { return; }
             // A mismatch means this value is stale by the time it is observed on the main thread.
             if (zoomvalue != ActiveViewZoom) { return; }  // If they mismatch, we wait for the `ZoomSliderValue` call which will set this correctly.
-            var _zoomvalue = RemapSpreadsheetToSliderZoom(zoomvalue);
-            this.ZoomSliderValue = _zoomvalue;
+            this.ZoomSliderValue = RemapSpreadsheetToSliderZoom(zoomvalue);
         }
 
         private void HandleZoomOnSliderValueUpdate(double zoomSlidervalue)
