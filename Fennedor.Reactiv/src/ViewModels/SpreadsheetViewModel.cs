@@ -165,12 +165,12 @@ namespace Fennedor.Reactiv.ViewModels
             // IsOnCanvas gates slider-driven zoom, so slider changes made off the canvas never
             // change the sheet zoom.
             if (!IsOnCanvas) { return; }  // Ignore these while we are in the ribbon (like when resetting)
-            var _zoomSlidervalue = RemapSliderToSpreadsheetZoom(zoomSlidervalue);
+            var sheetZoom = RemapSliderToSpreadsheetZoom(zoomSlidervalue);
             // Comparing before ZoomTo avoids a feedback loop: the zoom change updates the slider,
             // which would otherwise zoom again.
-            if (ActiveViewZoom != _zoomSlidervalue)
+            if (ActiveViewZoom != sheetZoom)
             {
-                ZoomTo((int)_zoomSlidervalue);
+                ZoomTo((int)sheetZoom);
             }
         }
 
