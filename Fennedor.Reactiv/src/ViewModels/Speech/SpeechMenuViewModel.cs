@@ -1618,7 +1618,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                     case SpeechMediaType.AVcapture:
                         {
                             var devicesViewmodel = AppInfo.Instance.CurrentLibraryVM.DeviceTab.WebcamCollection;
-                            var camera = (WebcamThumbnailViewModel)devicesViewmodel.FirstOrDefault(x => speech.DeviceMoniker == x.ConnectionMoniker);
+                            var camera = devicesViewmodel.FirstOrDefault(x => speech.DeviceMoniker == x.ConnectionMoniker);
                             if (camera == null)
                             {
                                 var msg = await Locator.Current.GetService<IStandardMessageBoxService>().ShowMessageBoxAsync(string.Format(NonTranslatedStrings.UnableToAccess, LocalizationProviderHelper.GetLocalizedValue<string>("DEVICE")), LocalizationProviderHelper.GetLocalizedValue<string>("LoadingError"), StandardMessageBoxButton.OK, StandardMessageBoxImage.Error, true);
@@ -1785,7 +1785,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
 
                             if (camera == null)
                             {
-                                camera = (WebcamThumbnailViewModel)cameraThumbnailViewModels.FirstOrDefault(x => speech.CameraMoniker == x.ConnectionMoniker);
+                                camera = cameraThumbnailViewModels.FirstOrDefault(x => speech.CameraMoniker == x.ConnectionMoniker);
                             }
 
                             if (camera != null)
