@@ -496,8 +496,7 @@ namespace Fennedor.Reactiv.ViewModels
                 // Only the zoom is applied here; the saved TopLeft is not used by this method.
                 // Indexing relies on the state array having one entry per sheet, which
                 // ParseWorkbookState provides.
-                var sheetTopLeftLocation = CurrentWorkspaceState[i].Zoom;
-                sheet.ActiveView.Zoom = sheetTopLeftLocation;
+                sheet.ActiveView.Zoom = CurrentWorkspaceState[i].Zoom;
             }
         }
 
