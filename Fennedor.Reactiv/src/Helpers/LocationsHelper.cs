@@ -139,7 +139,7 @@ namespace Fennedor.Reactiv.Helpers
                 {
                     if (playerSettings != null)
                         playerSettings.RecentWorkspaceParentFolders = RecentWorkspaceParentFolders;
-                    saved = await ((PlayerSettings)playerSettings).SaveAsync();                    
+                    saved = await playerSettings.SaveAsync();                    
                 }
 
                 return saved;
