@@ -108,9 +108,9 @@ namespace Fennedor.Reactiv.Ink
             string item = @"/ppt/ink/ink";
             if (uri.StartsWith(item, StringComparison.OrdinalIgnoreCase) &&
                 uri.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) &&
-                Int32.TryParse(uri.Substring(item.Length, uri.Length - item.Length - ".xml".Length), out var val))
+                Int32.TryParse(uri.Substring(item.Length, uri.Length - item.Length - ".xml".Length), out var inkFileNumber))
             {
-                return val;
+                return inkFileNumber;
             }
             return null;
         }
@@ -129,9 +129,9 @@ namespace Fennedor.Reactiv.Ink
         {
             string item = @"rId";
             if (relationshipId.StartsWith(item, StringComparison.OrdinalIgnoreCase) &&
-                Int32.TryParse(relationshipId.Substring(item.Length), out var val))
+                Int32.TryParse(relationshipId.Substring(item.Length), out var idNumber))
             {
-                return val;
+                return idNumber;
             }
             return null;
         }
@@ -200,7 +200,7 @@ namespace Fennedor.Reactiv.Ink
         /// A missing or non-numeric id counts as 0.
         /// </summary>
         static int GetNonVisualPropertyId(this OpenXmlElement element) =>
-            Int32.TryParse(element.GetAttribute("id") ?? string.Empty, out var val) ? val : 0;
+            Int32.TryParse(element.GetAttribute("id") ?? string.Empty, out var id) ? id : 0;
 
         static uint GetMaxNonVisualPropertyId(this ShapeTree shapeTree)
         {

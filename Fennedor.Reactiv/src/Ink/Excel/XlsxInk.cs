@@ -221,8 +221,8 @@ namespace Fennedor.Reactiv.Ink.Excel
             if (uri.StartsWith("/xl/ink/ink", StringComparison.OrdinalIgnoreCase) &&
                 uri.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)
                 && int.TryParse(uri.Substring(
-                    "/xl/ink/ink".Length, uri.Length - "/xl/ink/ink".Length - ".xml".Length), out var val))
-                return val;
+                    "/xl/ink/ink".Length, uri.Length - "/xl/ink/ink".Length - ".xml".Length), out var inkFileNumber))
+                return inkFileNumber;
             return null;
         }
 
