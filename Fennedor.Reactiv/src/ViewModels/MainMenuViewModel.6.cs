@@ -390,8 +390,8 @@ namespace Fennedor.Reactiv.ViewModels
                                         {
                                             if (!newFolderExt.Equals(Path.GetExtension(name), StringComparison.OrdinalIgnoreCase))
                                             {
-                                                string destBrandingImagePath2 = Path.Combine(result.WorkspacePath, "background_brandingImage" + name);
-                                                IO.File.Delete(destBrandingImagePath2);
+                                                string staleBrandingImagePath = Path.Combine(result.WorkspacePath, "background_brandingImage" + name);
+                                                IO.File.Delete(staleBrandingImagePath);
 
                                             }
                                         }
