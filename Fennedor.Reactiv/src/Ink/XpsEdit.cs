@@ -36,9 +36,9 @@ namespace Fennedor.Reactiv.Ink
                 {
                     var items = File.ReadAllBytes(targetFilePdf);
 
-                    var filePath2 = Path.GetDirectoryName(name);
+                    var targetFolder = Path.GetDirectoryName(name);
                     var fileName = Path.GetFileName(targetFilePdf);
-                    var dest = Path.Combine(filePath2, fileName);
+                    var dest = Path.Combine(targetFolder, fileName);
 
                     await File.DeleteAsync(dest);
                     // The copy drops ".xps": "D:\docs\Report.xps.pdf" becomes
