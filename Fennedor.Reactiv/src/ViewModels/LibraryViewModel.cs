@@ -1811,11 +1811,11 @@ namespace Fennedor.Reactiv.ViewModels {
             #region AVDevice
             if (AVDeviceCollection.Count > 0)
             {
-                var haveOneOnCanvasInstance_1 = AVDeviceCollection.FirstOrDefault(x => x.InstanceActiveOnCanvas == true);
+                var haveOneOnCanvasAVDevice = AVDeviceCollection.FirstOrDefault(x => x.InstanceActiveOnCanvas == true);
                 
                 foreach (var avdevice in AVDeviceCollection)
                 {
-                    if (haveOneOnCanvasInstance_1 != null)
+                    if (haveOneOnCanvasAVDevice != null)
                     {
                         if (avdevice.InstanceActiveOnCanvas == true)
                             avdevice.EnabledInLibrary = true;
