@@ -708,7 +708,7 @@ namespace Fennedor.Reactiv.ViewModels
             // Worked numbers: 101 becomes 105 (101/5 = 20, plus 1 is 21, times 5), 303 becomes 305
             // and is capped to 300, 12 becomes 15 and is raised to 30, and -7 becomes 0 and is
             // raised to 30. Values already on a step of 5 pass through unchanged.
-            return Math.Max(Math.Min((zoom % ZOOM_STEP == 0) ? zoom : (int)(zoom/ZOOM_STEP+1)*ZOOM_STEP, ZOOM_MAX), ZOOM_MIN);
+            return Math.Max(Math.Min((zoom % ZOOM_STEP == 0) ? zoom : (zoom/ZOOM_STEP+1)*ZOOM_STEP, ZOOM_MAX), ZOOM_MIN);
         }
 
         public void ZoomIn()
