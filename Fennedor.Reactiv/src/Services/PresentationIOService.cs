@@ -93,7 +93,7 @@ namespace Fennedor.Reactiv.Services
             }
 
             // Same reserved-title rule as in ProcessSavePresentation: exact, case-sensitive match.
-            if (presentation.Title.Equals("Quick Start Project"))
+            if (presentation.Title.Equals(AppInfo.BLANK_PROJECT_TITLE))
             {
                 return false;
             }
@@ -287,7 +287,7 @@ namespace Fennedor.Reactiv.Services
                 }
 
                 // Exact, case-sensitive match: "quick start project" is accepted.
-                if (presentation.Title.Equals("Quick Start Project"))
+                if (presentation.Title.Equals(AppInfo.BLANK_PROJECT_TITLE))
                 {
                     return false;
                 }

@@ -93,7 +93,7 @@ namespace Fennedor.Reactiv.ViewModels
             // passes.
             var normalizedTitle = (result.Title ?? string.Empty).Trim().TrimEnd('.');
             if (string.IsNullOrWhiteSpace(normalizedTitle) ||
-                normalizedTitle == "Quick Start Project")
+                normalizedTitle == AppInfo.BLANK_PROJECT_TITLE)
             {
                 // Without a message box service the name is still rejected, just silently.
                 if (messageBoxService != null)
