@@ -29,8 +29,8 @@ namespace Fennedor.Reactiv.Helpers
             if (dir.EndsWith("System Volume Information")) return true;
             if (dir.Contains(@"$RECYCLE.BIN")) return true;
             if (dir.Contains(@"_$")) return true;
-            if (dir.Contains(@"_scribbleData")) return true;
-            if (dir.Contains(@"_stageData")) return true;
+            if (dir.Contains(ReactivSuite.ScribbleDataFolderName)) return true;
+            if (dir.Contains(ReactivSuite.StageDataFolderName)) return true;
 
             return false;
         }

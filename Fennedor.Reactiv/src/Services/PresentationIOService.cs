@@ -487,7 +487,7 @@ namespace Fennedor.Reactiv.Services
             if (lastScribbleDataPath != string.Empty && lvm.Folders.Count >= 1)
             {
                 lvm.Folders[0].IsScribbleStorageFolder = true;
-                string directory = System.IO.Path.Combine(lastScribbleDataPath, $"_scribbleData");
+                string directory = System.IO.Path.Combine(lastScribbleDataPath, ReactivSuite.ScribbleDataFolderName);
                 if (!Fennedor.Helpers.IO.Directory.Exists(directory))
                 {
                     lastScribbleDataPath = string.Empty;
