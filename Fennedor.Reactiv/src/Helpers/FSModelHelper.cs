@@ -476,7 +476,7 @@ namespace Fennedor.Reactiv.Helpers
                 if (ReactivSuite.IsSupportedFile(info.FullName, false) || ReactivSuite.IsPlaceholderFile(info.FullName))
                 {
                     FileFSModel child = null;
-                    if (info.Extension == ".placeholder" || info.Extension == ".syncing")
+                    if (info.Extension == ReactivSuite.PlaceholderExtension || info.Extension == ReactivSuite.SyncingExtension)
                     {
                         string aliasName = System.IO.Path.GetFileNameWithoutExtension(info.Name);
                         // The special-file test strips a second extension, so
