@@ -377,7 +377,7 @@ namespace Fennedor.Reactiv.ViewModels
                                 // example, "...\background.jpg" with branding "logo.PNG" gives
                                 // "...\background_brandingImage.PNG". Unlike the other targets,
                                 // the extension keeps its case.
-                                string destBrandingImagePath = (Path.ChangeExtension(destBGImagePath, null)) + "_brandingImage" + Path.GetExtension(result.WorkspaceFolderDataModel.BrandingImagePath);
+                                string destBrandingImagePath = (Path.ChangeExtension(destBGImagePath, null)) + ReactivSuite.BrandingImageSuffix + Path.GetExtension(result.WorkspaceFolderDataModel.BrandingImagePath);
 
                                 if ((await IO.File.ExistsAsync(result.WorkspaceFolderDataModel.BrandingImagePath))
                                     && !(result.WorkspaceFolderDataModel.BrandingImagePath.Equals(destBrandingImagePath, StringComparison.OrdinalIgnoreCase)))

@@ -717,7 +717,7 @@ public class StageBackgroundSettingsViewModel : ReactiveObject, IBackgroundPicke
 
                 // The logo name is built from the background name. For example,
                 // D:\F\background.png with logo.jpg gives D:\F\background_brandingImage.jpg.
-                var newBrandingImagePath = Path.ChangeExtension(newBackgroundPath, null) + "_brandingImage" + Path.GetExtension(BrandingImagePath);
+                var newBrandingImagePath = Path.ChangeExtension(newBackgroundPath, null) + ReactivSuite.BrandingImageSuffix + Path.GetExtension(BrandingImagePath);
                 if (!BrandingImagePath.Equals(newBrandingImagePath))
                 {
                     await ReactivSuite.ClearBrandingImageAsync(newBackgroundPath);

@@ -859,7 +859,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
                 {
                     // Branding copies share the folder as "<name>_brandingImage<ext>" and are not
                     // listed as backgrounds.
-                    if (ReactivSuite.IsImageFile(file) && !file.Contains("_brandingImage"))
+                    if (ReactivSuite.IsImageFile(file) && !file.Contains(ReactivSuite.BrandingImageSuffix))
                     {
                         UserBackgroundImages.Add(new BackgroundImage(EditBGCallback, DeleteBGCallback, file));
                     }
@@ -1363,7 +1363,7 @@ namespace Fennedor.Reactiv.ViewModels.Speech
 
                 // Path.ChangeExtension(path, null) strips the extension, so the suffix sits
                 // between the name and the branding extension.
-                var brandingCachedPath = Path.ChangeExtension(bgCachedPath, null) + "_brandingImage" + Path.GetExtension(bGFolder.BrandingImagePath);
+                var brandingCachedPath = Path.ChangeExtension(bgCachedPath, null) + ReactivSuite.BrandingImageSuffix + Path.GetExtension(bGFolder.BrandingImagePath);
                 bGFolder.WorkspaceFolderDataModel.BrandingImagePath = brandingCachedPath;
                 // Copy the file to the cache
                 await IO.File.CopyAsync(bGFolder.BrandingImagePath, brandingCachedPath, true);
