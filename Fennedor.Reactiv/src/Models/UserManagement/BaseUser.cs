@@ -92,7 +92,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
         {
             return new FolderFSModel
             {
-                ID = "Root",
+                ID = BaseFSModel.RootFolderIDString,
                 Alias = "Root",
                 Parent = null,
                 FileSystemType = FileSystemTypeEnum.LocalDir,
