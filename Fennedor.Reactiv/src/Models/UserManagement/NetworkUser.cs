@@ -376,7 +376,7 @@ namespace Fennedor.Reactiv.Models.UserManagement
             if (DefaultDir == null) DefaultDir = rootFolder;
             await Task.Run(() =>
                 {
-                    string speechSettingsFilePath = System.IO.Path.Combine(settingsFolder, "SpeechSettings.json");
+                    string speechSettingsFilePath = System.IO.Path.Combine(settingsFolder, Fennedor.Reactiv.SpeechSettings.FileName);
                     SpeechSettings = Fennedor.Reactiv.SpeechSettings.Load(speechSettingsFilePath);
                 }
             );
