@@ -100,7 +100,7 @@ namespace Fennedor.Reactiv.Views
         /// </summary>
         private BaseFSModel GetRoot(BaseFSModel item)
         {
-            if (item.Parent == null || item.Parent.ID == "Root")
+            if (item.Parent == null || item.Parent.ID == BaseFSModel.RootFolderIDString)
             {
                 return item;
             }
