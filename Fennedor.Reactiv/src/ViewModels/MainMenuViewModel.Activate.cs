@@ -19,6 +19,7 @@ using Fennedor.Reactiv.Events;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Scribble.Events;
+using Fennedor.Reactiv.Resources.Services;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Services.Licensing;
 using Fennedor.Reactiv.ViewModels.Dialogs;
@@ -76,7 +77,7 @@ namespace Fennedor.Reactiv.ViewModels
 			// launcher request has completed.
 			if (AppInfo.Instance.RootApplication == AppID.Suite)
 			{
-				await menuService.RequestToSuiteLauncher(false, 1d);
+				await menuService.RequestToSuiteLauncher(false, ApplicationMenuService.MENU_ANIM_DUR);
 				this.EnableHuddleSwitch = true;
 			}
 			else

@@ -19,6 +19,7 @@ using Fennedor.Reactiv.Interfaces;
 using Fennedor.Reactiv.Models;
 using Fennedor.Reactiv.Models.UserManagement;
 using Fennedor.Reactiv.Resources;
+using Fennedor.Reactiv.Resources.Services;
 using Fennedor.Reactiv.Scribble.Events;
 using Fennedor.Reactiv.Services;
 using Fennedor.Reactiv.Views;
@@ -63,7 +64,7 @@ namespace Fennedor.Reactiv.ViewModels
             AppInfo.Instance.CurrentApp = AppID.Scribble;
             mainMenuModel.IsStage = false;
 
-            await mainMenuModel.menuService.RequestToSuiteLauncher(false, 1d);
+            await mainMenuModel.menuService.RequestToSuiteLauncher(false, ApplicationMenuService.MENU_ANIM_DUR);
             // The button is re-enabled only after the launcher request finishes and a further
             // one-second pause, which stops repeat clicks during the switch.
             await Task.Delay(TimeSpan.FromSeconds(1));
@@ -79,7 +80,7 @@ namespace Fennedor.Reactiv.ViewModels
             AppInfo.Instance.CurrentApp = AppID.Stage;
             mainMenuModel.IsStage = true;
 
-            await mainMenuModel.menuService.RequestToSuiteLauncher(false, 1d);
+            await mainMenuModel.menuService.RequestToSuiteLauncher(false, ApplicationMenuService.MENU_ANIM_DUR);
             await Task.Delay(TimeSpan.FromSeconds(1));
             button.Enabled = true;
         }
