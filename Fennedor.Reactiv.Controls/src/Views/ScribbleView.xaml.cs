@@ -34,7 +34,7 @@ namespace Fennedor.Reactiv.Views
 				IShellContentViewModel shellContentVM = Locator.Current.GetService<IShellContentViewModel>();
 				shellContentVM.QueueIsBusy(this);
 				this.TouchDown += ScribbleView_TouchDown;
-				shellContentVM.UpdateAcytivityStatusOnLibraryMediaItems();
+				shellContentVM.UpdateActivityStatusOnLibraryMediaItems();
 				// This keeps the busy state for at least 250 ms. The TouchDown cleanup below is
 				// registered only after this delay.
 				await Task.Delay(250);

@@ -84,7 +84,7 @@ namespace Fennedor.Reactiv.Views {
                 .Subscribe(SetupBrandIcon)
                 .DisposeWith(waDisposables);
 
-            shellContentVM.UpdateAcytivityStatusOnLibraryMediaItems();
+            shellContentVM.UpdateActivityStatusOnLibraryMediaItems();
 
             // The timers are created once and reused across activations. Cleanup nulls
             // mouseInactivityTimer, so a new one is built next time, while inactivityTimer is only

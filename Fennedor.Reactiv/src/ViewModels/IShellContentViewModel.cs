@@ -39,7 +39,7 @@ namespace Fennedor.Reactiv.ViewModels
 
         void DeQueueIsBusy(object source);
 
-        void UpdateAcytivityStatusOnLibraryMediaItems();
+        void UpdateActivityStatusOnLibraryMediaItems();
 
         IEnumerable<WebcamConnectionViewModel> GetAllCameras();
 

@@ -1614,7 +1614,7 @@ namespace Fennedor.Reactiv.ViewModels {
                 (shellContentVm.CurrentViewModel as ScribbleViewModel)?.Tools.CreateStickyNote.Execute().Subscribe();
 
             await Task.Delay(1000);
-            shellContentVm.UpdateAcytivityStatusOnLibraryMediaItems();
+            shellContentVm.UpdateActivityStatusOnLibraryMediaItems();
         }
 
         /// <summary>

@@ -226,7 +226,7 @@ namespace Fennedor.Reactiv.ViewModels
                         webcam.WasRemoved = true;
                         webcam.IsOnCanvas = false;
                         webcam.Dispose();
-                        UpdateAcytivityStatusOnLibraryMediaItems();
+                        UpdateActivityStatusOnLibraryMediaItems();
                     }
                 })
                 .DisposeWith(disposables);
@@ -474,7 +474,7 @@ namespace Fennedor.Reactiv.ViewModels
                 {
                     if (currentLibraryTab == LibraryTabEnum.MediaTab || currentLibraryTab == LibraryTabEnum.SharedMediaTab)
                     {
-                        UpdateAcytivityStatusOnLibraryMediaItems();
+                        UpdateActivityStatusOnLibraryMediaItems();
                     }
                 })
                 .DisposeWith(disposables);
@@ -2572,7 +2572,7 @@ namespace Fennedor.Reactiv.ViewModels
         /// sheet's while in Scribble. Each library entry is cleared, then marked active if any
         /// canvas item shares its AbsolutePath, so the cost is library entries times canvas items.
         /// </summary>
-        public async void UpdateAcytivityStatusOnLibraryMediaItems()
+        public async void UpdateActivityStatusOnLibraryMediaItems()
         {
             // needed so no collisions on scatterview items
             await Task.Delay(10);
