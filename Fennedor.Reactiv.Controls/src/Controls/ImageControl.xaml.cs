@@ -366,7 +366,7 @@ namespace Fennedor.Reactiv.Controls
                             if (AppInfo.Instance.ActiveUser is CloudUser)
                             {
                                 //Check if still downloading
-                                var syncingFile = absPath + ".syncing";
+                                var syncingFile = absPath + ReactivSuite.SyncingExtension;
                                 var count = 0;
                                 while (Fennedor.Helpers.IO.File.Exists(syncingFile) && count < 5)
                                 {

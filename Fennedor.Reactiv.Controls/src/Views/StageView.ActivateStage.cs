@@ -133,7 +133,7 @@ namespace Fennedor.Reactiv.Views {
                 // "_stageData". Otherwise the stage view model supplies the folder, which may be
                 // empty, in which case no layouts folder is set.
                 string stageMetaFolder = !string.IsNullOrWhiteSpace(workspaceRoot)
-                    ? Path.Combine(workspaceRoot, "_stageData")
+                    ? Path.Combine(workspaceRoot, ReactivSuite.StageDataFolderName)
                     : await shellVM.StageViewModel.GetStageDataFolderAsync();
 
                 _tuioStageMetaFolder = stageMetaFolder;

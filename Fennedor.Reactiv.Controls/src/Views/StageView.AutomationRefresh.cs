@@ -151,7 +151,7 @@ namespace Fennedor.Reactiv.Views
 					// A path that GetFullPath rejects falls through to the next source instead of
 					// failing.
 					var presentationFolder = Path.GetFullPath(currentPresentationRootFolder!.Trim());
-					return (Path.Combine(presentationFolder, "_stageData"), presentationFolder);
+					return (Path.Combine(presentationFolder, ReactivSuite.StageDataFolderName), presentationFolder);
 				}
 				catch
 				{
@@ -170,7 +170,7 @@ namespace Fennedor.Reactiv.Views
 					try
 					{
 						var presentationFolder = Path.GetFullPath(rootProjectPath.Trim());
-						return (Path.Combine(presentationFolder, "_stageData"), presentationFolder);
+						return (Path.Combine(presentationFolder, ReactivSuite.StageDataFolderName), presentationFolder);
 					}
 					catch
 					{
@@ -194,7 +194,7 @@ namespace Fennedor.Reactiv.Views
 					try
 					{
 						var presentationFolder = Path.GetFullPath(candidateFolderPath!.Trim());
-						var candidateStageDataFolder = Path.Combine(presentationFolder, "_stageData");
+						var candidateStageDataFolder = Path.Combine(presentationFolder, ReactivSuite.StageDataFolderName);
 						return (candidateStageDataFolder, presentationFolder);
 					}
 					catch

@@ -41,7 +41,7 @@ namespace Fennedor.Reactiv.Views
         {
             string workspaceRoot = GetTuioWorkspaceRoot();
             string stageMetaFolder = !string.IsNullOrWhiteSpace(workspaceRoot)
-                ? Path.Combine(workspaceRoot, "_stageData")
+                ? Path.Combine(workspaceRoot, ReactivSuite.StageDataFolderName)
                 : await (Locator.Current.GetService<IShellContentViewModel>()?.StageViewModel?.GetStageDataFolderAsync() ?? Task.FromResult<string>(null));
             return (stageMetaFolder, workspaceRoot);
         }
