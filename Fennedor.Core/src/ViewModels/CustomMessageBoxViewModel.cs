@@ -168,7 +168,7 @@ namespace Fennedor.ViewModels
                     {
                         throw new ArgumentException("buttonText4");
                     }
-                    else if (defaultResult > CustomMessageBoxResult.Custom3)
+                    else if (defaultResult > CustomMessageBoxResult.Custom2)
                     {
                         throw new ArgumentException("defaultResult");
                     }
