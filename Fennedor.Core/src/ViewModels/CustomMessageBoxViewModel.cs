@@ -154,7 +154,7 @@ namespace Fennedor.ViewModels
 
                         ButtonList.Add(new CustomMessageBoxButtonViewModel(buttonText4, CustomMessageBoxResult.Custom4));
                     }
-                    else if (defaultResult > CustomMessageBoxResult.Custom4)
+                    else if (defaultResult > CustomMessageBoxResult.Custom3)
                     {
                         // The '>' comparison depends on the enum declaring Custom1..Custom4 in
                         // ascending order after the other results.
