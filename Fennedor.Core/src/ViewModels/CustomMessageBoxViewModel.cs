@@ -185,7 +185,7 @@ namespace Fennedor.ViewModels
                 {
                     throw new ArgumentException("buttonText4");
                 }
-                else if (defaultResult > CustomMessageBoxResult.Custom2)
+                else if (defaultResult > CustomMessageBoxResult.Custom1)
                 {
                     throw new ArgumentException("defaultResult");
                 }
