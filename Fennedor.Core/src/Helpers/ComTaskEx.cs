@@ -50,12 +50,12 @@ namespace Fennedor.Helpers
                 return new ComTaskLoginResult(ComTaskLoginError.MissingCredentials);
             }
 
-            // DOMAIN\user is turned round to user.DOMAIN; its separator then stands right after
-            // the user part, which may itself hold dots.
+            // DOMAIN\user is turned round to user@DOMAIN; its separator then stands right after
+            // the user part, which may itself hold dots (first.last has no domain part).
             int slash = username.IndexOf('\\');
-            if (slash > 0) username = username.Substring(slash + 1) + "." + username.Substring(0, slash);
-            username = username.Replace('@', '.').Replace('\\', '.');
-            int index = slash > 0 ? username.Length - slash - 1 : username.IndexOf('.');
+            if (slash > 0) username = username.Substring(slash + 1) + "@" + username.Substring(0, slash);
+            username = username.Replace('\\', '.');
+            int index = slash > 0 ? username.Length - slash - 1 : username.IndexOf('@');
             // Only a separator after the first character starts a domain part. A name with no
             // separator, or with one at position 0, skips the domain check and is passed on whole.
             if (index > 0)
