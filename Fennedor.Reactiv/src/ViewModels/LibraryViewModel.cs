@@ -1233,16 +1233,16 @@ namespace Fennedor.Reactiv.ViewModels {
                             }
                         }
 
-                        // The entry is removed whatever the dialog result. The next upload from
-                        // this device then opens a fresh dialog.
-                        lock (this.userListLock) {
-                            this.UserList.Remove(e.IPAddress);
-                        }
-
                         // Delete our root folder
                         ServiceManager.FileIO.DeleteFolder(e.RootFolder);
                     }
                     finally {
+                        // The entry is removed whatever the dialog result, also when the dialog or
+                        // the copy throws. The next upload from this device then opens a fresh dialog.
+                        lock (this.userListLock) {
+                            this.UserList.Remove(e.IPAddress);
+                        }
+
                         fileUploadViewModel?.Dispose();
                         fileUploadViewModel = null;
                     }
