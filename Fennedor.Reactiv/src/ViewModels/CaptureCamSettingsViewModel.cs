@@ -252,6 +252,8 @@ namespace Fennedor.Reactiv.ViewModels
 
                     DeviceCombo.Video = new VideoDevice(AVService, x.Item2.Id, x.Item2.Moniker, x.Item2.Name);
 
+                    // The previous camera's modes are dropped first, so the list and the default lookup hold only this camera's.
+                    VideoModeInfo.ClearModes();
                     VideoModeInfo.AddModeRange(x.Item2.Modes);
 
 
