@@ -991,12 +991,12 @@ this.WhenAnyValue(x => x.RefCount,
                 if (disp is null)
                     return true;
 
+                // Store the cameraError so it can be handled in the async RasyncDispose Action
+                updateError = cameraError;
+
                 await disp.DisposeAsync().ConfigureAwait(false);
 
                 VideoRenderingAsyncDisp = null;
-
-                // Store the cameraError so it can be handled in the async RasyncDispose Action
-                updateError = cameraError;
 
                 return true;
             });
