@@ -62,6 +62,12 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
         /// </summary>
         private List<BaseFSModel> initialFolderList = new List<BaseFSModel>();
 
+        /// <summary>
+        /// The path and alias of each baseline root, in the same order. Edits change the roots in
+        /// place, so Reset puts these back.
+        /// </summary>
+        private List<(string Path, string Alias)> initialFolderValues = new List<(string Path, string Alias)>();
+
         public ObservableCollection<BaseFSModel> _LocalDirectories = new ObservableCollection<BaseFSModel>();
         public ObservableCollection<BaseFSModel> _OnlineDirectories = new ObservableCollection<BaseFSModel>();
         public ObservableCollection<BaseFSModel> _CustomDirectories = new ObservableCollection<BaseFSModel>();
@@ -256,6 +262,12 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                 {
                     CanSaveFoldersCommand = false;
 
+                    for (var i = 0; i < initialFolderList.Count; i++)
+                    {
+                        initialFolderList[i].Path = initialFolderValues[i].Path;
+                        initialFolderList[i].Alias = initialFolderValues[i].Alias;
+                    }
+
                     CustomDirectories.Clear();
                     CustomDirectories.AddRange(GetCustomFolders(initialFolderList, FileSystemTypeEnum.CustomDir));
 
@@ -272,6 +284,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
                 // Each activation takes a fresh baseline for Reset.
                 initialFolderList.Clear();
                 initialFolderList.AddRange(PlayerSettings.LocalRootDirectories);
+                initialFolderValues = initialFolderList.Select(d => (d.Path, d.Alias)).ToList();
                 Disposable.Create(() =>
                 {
                 })
@@ -614,6 +627,7 @@ namespace Fennedor.Reactiv.ViewModels.Settings.Admin
             // The new contents become the baseline that Reset restores.
             initialFolderList.Clear();
             initialFolderList.AddRange(PlayerSettings.LocalRootDirectories);
+            initialFolderValues = initialFolderList.Select(d => (d.Path, d.Alias)).ToList();
             PlayerSettings.Save();
             return true;
         }
