@@ -69,8 +69,17 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                                     IShellContentViewModel shell = Locator.Current.GetService<IShellContentViewModel>();
                                     shell.IsBusyProgressText = Fennedor.Reactiv.Resources.NonTranslatedStrings.LoadingPresentation;
                                     shell.QueueIsBusy(this, bgOpacity: 0.5);
-                                    await mainMenuViewModel?.StartPresentation?.Execute(presentation);
-                                    shell.DeQueueIsBusy(this);
+                                    try
+                                    {
+                                        await mainMenuViewModel?.StartPresentation?.Execute(presentation);
+                                    }
+                                    catch
+                                    {
+                                    }
+                                    finally
+                                    {
+                                        shell.DeQueueIsBusy(this);
+                                    }
                                 }
                             }
                         }
