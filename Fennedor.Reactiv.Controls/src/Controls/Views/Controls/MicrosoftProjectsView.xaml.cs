@@ -61,10 +61,17 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                         // runs.
                         await Task.Delay(100);
                         // Starting requires Hold to exist as well as a presentation; if either is
-                        // missing the indicator is only dequeued.
+                        // missing the indicator is only dequeued. It is dequeued too when
+                        // starting throws.
                         if (presentation != null && mainMenuViewModel?.Hold != null)
                         {
-                            await mainMenuViewModel?.StartPresentation?.Execute(presentation);
+                            try
+                            {
+                                await mainMenuViewModel?.StartPresentation?.Execute(presentation);
+                            }
+                            catch
+                            {
+                            }
                         }
                         shell.DeQueueIsBusy(this);
                     }
