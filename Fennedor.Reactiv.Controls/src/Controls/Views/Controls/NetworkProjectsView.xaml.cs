@@ -75,15 +75,20 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                         var shellContentViewModel = Splat.Locator.Current.GetService<IShellContentViewModel>();
                         shellContentViewModel.IsBusyProgressText = NonTranslatedStrings.LoadingPresentation;
                         // The busy indicator is queued with this view as its key, and the same key
-                        // dequeues it below.
+                        // dequeues it below, also when starting throws.
                         shellContentViewModel.QueueIsBusy(this);
                         // Yielding for 100 ms lets the dispatcher render the busy text before the
                         // presentation starts.
                         await Task.Delay(100);
                         if (presentation != null && mainMenuViewModel?.Hold != null)
                         {
-                            await mainMenuViewModel?.StartPresentation?.Execute(presentation);
-
+                            try
+                            {
+                                await mainMenuViewModel?.StartPresentation?.Execute(presentation);
+                            }
+                            catch
+                            {
+                            }
                         }
                         shellContentViewModel.DeQueueIsBusy(this);
 
