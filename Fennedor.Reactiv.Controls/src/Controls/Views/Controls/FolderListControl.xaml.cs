@@ -341,7 +341,7 @@ namespace Fennedor.Reactiv.Controls.Views.Controls
                 AppInfo.Instance.ActiveUser = currActiveUser;
                 AppInfo.Instance.CurrentRootDrives = Workspace.RootDrives;
             }
-            else if (FolderType == "NetworkUser")
+            else if (FolderType == "Private" || FolderType == "NetworkUser")
             {
                 if (await FileSystemTools.EnsureNetworkPathsAsync(FolderList, true))
                 {
