@@ -105,9 +105,11 @@ public partial class WindowDialog : Window
             if (this.DataContext is not EnterWorkspaceDialogViewModel vm)
                 throw new NullReferenceException("EnterWorkspaceDialog DataContext was Null");
 
-            // Created once per instance; closes without the discard prompt.
+            // Created once per instance and hooked to the view model's Completed; closes without the
+            // discard prompt.
             if (this.outerCompletionHandler == null)
                 this.outerCompletionHandler = new EventHandler<Fennedor.Reactiv.ViewModels.Dialogs.WizardBase.CompleteEventArgs>((o, ev) => { this.allowClose = true; this.Close(); });
+            vm.Completed += this.outerCompletionHandler;
 
             CancelEventHandler closingHandler = null;
             // Closing is cancelled at once because the prompt is awaited, and the handler returns
