@@ -14,6 +14,9 @@ namespace TuioNet.Demo
         // The list to store all media items.
         private static readonly List<MediaItem> _mediaItems;
 
+        // Guards _mediaItems: the watcher reloads it on pool threads while the UI thread looks items up.
+        private static readonly object _mediaItemsLock = new object();
+
         // The workspace root path for relative path resolution.
         private static string? _workspaceRootPath;
 
@@ -35,7 +38,7 @@ namespace TuioNet.Demo
         /// <summary>
         /// Gets the collection of all media items.
         /// </summary>
-        public static IReadOnlyList<MediaItem> MediaItems => _mediaItems.AsReadOnly();
+        public static IReadOnlyList<MediaItem> MediaItems { get { lock (_mediaItemsLock) return new List<MediaItem>(_mediaItems).AsReadOnly(); } }
 
         /// <summary>
         /// Gets the number of media items in the collection.
@@ -128,17 +131,20 @@ namespace TuioNet.Demo
 
                 // Clearing only after parsing succeeds means a JSON error never reaches this line,
                 // so the catch alone decides whether old items survive.
-                _mediaItems.Clear();
-                if (loadedItems != null)
+                lock (_mediaItemsLock)
                 {
-                    foreach (var item in loadedItems)
+                    _mediaItems.Clear();
+                    if (loadedItems != null)
                     {
-                        // Items are normalized before they are published, so lookups see relative
-                        // media paths already resolved against the workspace root.
-                        NormalizeItem(item);
-                    }
+                        foreach (var item in loadedItems)
+                        {
+                            // Items are normalized before they are published, so lookups see relative
+                            // media paths already resolved against the workspace root.
+                            NormalizeItem(item);
+                        }
 
-                    _mediaItems.AddRange(loadedItems);
+                        _mediaItems.AddRange(loadedItems);
+                    }
                 }
 
                 // Mark as successfully loaded
@@ -156,7 +162,7 @@ namespace TuioNet.Demo
                 // file's items are not served.
                 if (!_hasLoadedSuccessfully || isInitialLoad)
                 {
-                    _mediaItems.Clear();
+                    lock (_mediaItemsLock) _mediaItems.Clear();
                 }
 
                 // Setup watcher even if load failed, so we can detect when the file is fixed
@@ -232,15 +238,20 @@ namespace TuioNet.Demo
                 string json = File.ReadAllText(_watchedFilePath);
                 List<MediaItem>? loadedItems = JsonConvert.DeserializeObject<List<MediaItem>>(json);
 
-                _mediaItems.Clear();
-                if (loadedItems != null)
+                // Under the lock a lookup never sees a half-filled table, and overlapping reloads do not
+                // both add their items.
+                lock (_mediaItemsLock)
                 {
-                    foreach (var item in loadedItems)
+                    _mediaItems.Clear();
+                    if (loadedItems != null)
                     {
-                        NormalizeItem(item);
-                    }
+                        foreach (var item in loadedItems)
+                        {
+                            NormalizeItem(item);
+                        }
 
-                    _mediaItems.AddRange(loadedItems);
+                        _mediaItems.AddRange(loadedItems);
+                    }
                 }
 
                 // Mark as successfully loaded
@@ -280,7 +291,7 @@ namespace TuioNet.Demo
         {
             // The watcher stops before state is cleared so no new change event refills the table.
             StopFileWatcher();
-            _mediaItems.Clear();
+            lock (_mediaItemsLock) _mediaItems.Clear();
             _workspaceRootPath = null;
             _watchedFilePath = null;
             // With this flag false, the next load of any file behaves as a first load, and a parse
@@ -297,7 +308,7 @@ namespace TuioNet.Demo
         {
             // With duplicate Ids in the file, the first match wins. Returns null when no item
             // matches.
-            return _mediaItems.Find(item => item.Id == id);
+            lock (_mediaItemsLock) return _mediaItems.Find(item => item.Id == id);
         }
 
         private static IEnumerable<MediaItem> PrepareForSerialization()
