@@ -121,6 +121,11 @@ namespace Fennedor.Reactiv.Views
             point.X -= keyboardWidth / 2;
             point.Y -= keyboardHeight / 2;
 
+            // The pop-out keyboard is the one the keyboard service holds for the current owner.
+            var keyboardView = Locator.Current.GetService<OnScreenKeyboardService>().KeyboardView;
+            keyboardView.HorizontalOffset = point.X;
+            keyboardView.VerticalOffset = point.Y;
+
             this.RestrictKeyboardBounds();
         }
 
@@ -140,6 +145,15 @@ namespace Fennedor.Reactiv.Views
             // right edge.
             double maxXOffset = (screen.Bounds.Right - (keyboardWidth + 10)) / (screen.Dpi.X / 96);
             double minXOffset = (screen.Bounds.Left) / (screen.Dpi.X / 96);
+
+            // These are the limits the keyboard can be dragged within.
+            if (Locator.Current.GetService<OnScreenKeyboardService>().KeyboardView is Fennedor.Reactiv.Controls.Views.FloatingReactivKeyboardView keyboardView)
+            {
+                keyboardView.maxTop = minYOffset;
+                keyboardView.maxBottom = maxYOffset;
+                keyboardView.maxRight = maxXOffset;
+                keyboardView.maxLeft = minXOffset;
+            }
         }
 
         protected virtual void Dispose(bool disposing)
