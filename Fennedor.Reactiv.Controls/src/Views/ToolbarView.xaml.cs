@@ -748,12 +748,12 @@ public partial class ToolbarView : UserControl
     }
 
     /// <summary>
-    /// The dock position is written back only when the drag ended on a dock. A Free drop leaves
-    /// viewModel.ToolBarDockPos unchanged.
+    /// The dock position is written back when the drag ended on a dock, or when the toolbar was
+    /// moved past the debounce and dropped Free. A tap leaves viewModel.ToolBarDockPos unchanged.
     /// </summary>
     private void EndToolbarDrag()
     {
-        if (toolsDockPos != ToolsViewModel.ToolsDockPos.Free)
+        if (toolsDockPos != ToolsViewModel.ToolsDockPos.Free || totalDeltaMoved >= 10)
         {
             viewModel.ToolBarDockPos = toolsDockPos;
         }
