@@ -6,6 +6,7 @@ namespace Fennedor.Services.Tools.Internal.Common
     using System.Linq;
     using System.Net.Http;
     using System.Net.NetworkInformation;
+    using System.Runtime.InteropServices;
     using System.Security.Cryptography.X509Certificates;
     using System.Threading.Tasks;
     using System.Windows;
@@ -1079,22 +1080,80 @@ namespace Fennedor.Services.Tools.Internal.Common
             }
         }
 
+        /// <summary>
+        /// True when the file's Authenticode signature matches its contents (WinVerifyTrust), its
+        /// signer is the publisher that signed this program, and the signer's chain builds.
+        /// </summary>
         private static bool IsAuthenticodeValid(string filePath)
         {
             try
             {
                 var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
+                var publisher = new X509Certificate2(X509Certificate.CreateFromSignedFile(typeof(AppUpdateService).Assembly.Location));
                 var chain = new X509Chain();
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
                 chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
                 chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(15);
-                return chain.Build(cert);
+                return IsSignatureIntact(filePath) && cert.Subject == publisher.Subject && chain.Build(cert);
             }
             catch (Exception ex)
             {
                 Logger.TrayApp.LogError(ex);
                 return false;
+            }
+        }
+
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, ref WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        /// <summary>
+        /// WinVerifyTrust with the generic Authenticode policy, no UI (2), on a file (1): false when
+        /// the file was altered after signing or its signature is not trusted.
+        /// </summary>
+        private static bool IsSignatureIntact(string filePath)
+        {
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = filePath };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
             }
         }
 
