@@ -32,8 +32,8 @@ namespace Fennedor.Services.Web
                                               }
                                           )
                                          );
-            // Outlook is never assigned, so it stays null.
             OneDrive = new OneDriveProxy(Api, this);
+            Outlook = new OutlookProxy(Api, this);
         }
 
         public User User { get; internal set; }
