@@ -71,5 +71,18 @@ namespace Fennedor.Tests.ShadowSense
             Assert.Equal(new byte[] { 1, 2, 3, 4 },
                 new[] { profile.Region1TouchesAllowed, profile.Region2TouchesAllowed, profile.Region3TouchesAllowed, profile.Region4TouchesAllowed });
         }
+
+        [Fact]
+        public void EditingACloneLeavesTheOriginal()
+        {
+            var settings = new DeviceSettings();
+
+            var clone = settings.Clone();
+            clone.PortData.Port1.Enable = true;
+            clone.VirtualButtonDataList.Add(new VirtualButtonData { Id = 1 });
+
+            Assert.False(settings.PortData.Port1.Enable);
+            Assert.Empty(settings.VirtualButtonDataList);
+        }
     }
 }

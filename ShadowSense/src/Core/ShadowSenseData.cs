@@ -140,6 +140,8 @@ namespace ShadowSense
         public StopBits StopBits { get; set; }
         public DataBits DataBits { get; set; }
         public uint BaudRate { get; set; }
+
+        public AuxiliaryPort Clone() => (AuxiliaryPort)MemberwiseClone();
     }
 
     /// <summary>One GPIO line of the auxiliary port.</summary>
@@ -148,6 +150,8 @@ namespace ShadowSense
         public GpioFunction UartFunction { get; set; }
         public GpioDirection Direction { get; set; }
         public GpioSignal Signal { get; set; }
+
+        public GpioPort Clone() => (GpioPort)MemberwiseClone();
     }
 
     /// <summary>Auxiliary ports and GPIO lines (report 0x0D).</summary>
@@ -159,6 +163,8 @@ namespace ShadowSense
         public GpioPort GpioRx { get; set; } = new GpioPort();
         public GpioPort GpioTx { get; set; } = new GpioPort();
         public GpioPort GpioSel { get; set; } = new GpioPort();
+
+        public AuxiliaryPortData Clone() => new AuxiliaryPortData { Port1 = Port1?.Clone(), Port2 = Port2?.Clone(), GpioEnable = GpioEnable, GpioRx = GpioRx?.Clone(), GpioTx = GpioTx?.Clone(), GpioSel = GpioSel?.Clone() };
     }
 
     /// <summary>A screen area that sends a button press instead of a touch (report 0x0E).</summary>
@@ -171,6 +177,8 @@ namespace ShadowSense
         public ushort Width { get; set; }
         public ushort Height { get; set; }
         public ushort Value { get; set; }
+
+        public VirtualButtonData Clone() => (VirtualButtonData)MemberwiseClone();
     }
 
     /// <summary>What the debug LED shows (report 0x77).</summary>

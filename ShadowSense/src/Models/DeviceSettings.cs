@@ -705,8 +705,8 @@ namespace ShadowSense.Models
                 Region3TouchesAllowed = Region3TouchesAllowed,
                 Region4TouchesAllowed = Region4TouchesAllowed,
 
-                PortData = PortData,
-                VirtualButtonDataList = VirtualButtonDataList,
+                PortData = PortData?.Clone(),
+                VirtualButtonDataList = VirtualButtonDataList?.Select(b => b?.Clone()).ToList(),
                 CompilerOptions = CompilerOptions,
 
                 Profiles = profilesClone,
