@@ -104,7 +104,7 @@ namespace ShadowSense.Helpers
             set
             {
                 if (key == null) throw new ArgumentNullException("key");
-                this.AddOrUpdateAsync(key).GetAwaiter();
+                this.dictionary[key] = CreateAddParameter(value);
             }
         }
 
