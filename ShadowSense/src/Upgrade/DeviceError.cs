@@ -41,7 +41,7 @@ namespace ShadowSense.Upgrade
         /// The last three codes follow UnexpectedError at 0x1234_0017.
         /// </summary>
         Timeout                          = 0x1234_0018,
-        CRCError                         = 0x1234_0018,
-        Canceled                         = 0x1234_0019,
+        CRCError                         = 0x1234_0019,
+        Canceled                         = 0x1234_001A,
     }
 }
